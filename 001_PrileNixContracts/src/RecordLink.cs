@@ -1,0 +1,5 @@
+namespace PrileNix.Contracts;
+
+// •• Spójne odwołanie do innego rekordu ••
+
+public sealed record RecordLink(string Kind, Guid Id, string Title);

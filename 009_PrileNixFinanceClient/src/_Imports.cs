@@ -1,0 +1,9 @@
+global using System;
+global using System.Collections.Generic;
+global using System.Net.Http.Json;
+global using System.Threading;
+global using System.Threading.Tasks;
+global using Microsoft.AspNetCore.Components;
+global using Syncfusion.Blazor.Calendars;
+global using Syncfusion.Blazor.Grids;
+global using PrileNix.Contracts.Client;

@@ -1,0 +1,16 @@
+namespace PrileNix.Catalog.Contracts;
+
+public enum ProductKind
+{
+    /// <summary>
+    /// Goods is 0, so an unset ProductKind reads as Goods.
+    /// </summary>
+    Goods = 0,
+
+    Service = 1
+}
+
+public static class Units
+{
+    public const string Piece = "pcs";
+}

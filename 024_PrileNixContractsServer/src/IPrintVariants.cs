@@ -1,0 +1,15 @@
+namespace PrileNix.Contracts.Server;
+
+/// <summary>
+/// Поиск того, что прикрепить к печатному документу: единственная реализация — поставщик печатных макетов (архитектура §20.5);
+/// его обслуживают два потребителя — блок «Вложения» и установка печатного макета (спецификация §8.5.6).
+/// В платформе нет второй реализации под отдельную таблицу вида и нет запасного списка готовых файлов.
+/// </summary>
+public interface IPrintVariants
+{
+    /// <summary>Вид одного экземпляра документа: формат и наполнение текстового представления (спецификация §8.5.4).</summary>
+    Task<PrintVariantChoice> ResolveAsync(PrintVariantQuery query, CancellationToken cancellationToken);
+
+    /// <summary>Все установленные виды вида документа, основные — первыми (§8.5.6): отдельный источник для окна установки в печать.</summary>
+    Task<IReadOnlyList<PrintVariantSummary>> ListAsync(string definitionKey, CancellationToken cancellationToken);
+}

@@ -1,0 +1,4 @@
+namespace PrileNix.Contracts.Server;
+
+/// <summary>One per plugin context; collected at startup.</summary>
+public sealed record PluginDbContextRegistration(Type ContextType);

@@ -1,0 +1,15 @@
+global using System;
+global using System.Collections.Generic;
+global using System.Globalization;
+global using System.Net;
+global using System.Net.Http;
+global using System.Net.Http.Json;
+global using System.Text.Json;
+global using System.Threading;
+global using System.Threading.Tasks;
+global using Microsoft.AspNetCore.Components;
+global using Microsoft.AspNetCore.Components.Routing;
+global using Microsoft.Extensions.Localization;
+global using Microsoft.JSInterop;
+global using PrileNix.Contracts.Api;
+global using PrileNix.Contracts.Portal;

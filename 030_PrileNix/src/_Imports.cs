@@ -1,0 +1,9 @@
+global using Microsoft.AspNetCore.Authorization;
+global using Microsoft.AspNetCore.Components.Authorization;
+global using System.Linq.Expressions;
+global using Microsoft.Extensions.Localization;
+global using Syncfusion.Blazor;
+global using Syncfusion.Blazor.Grids;
+global using PrileNix.Contracts;
+global using PrileNix.Contracts.Client;
+global using PrileNix.Fiscal.Contracts;

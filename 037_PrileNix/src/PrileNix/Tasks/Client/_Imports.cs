@@ -1,0 +1,3 @@
+namespace PrileNix.Tasks.Client;
+
+public partial class _Imports;
