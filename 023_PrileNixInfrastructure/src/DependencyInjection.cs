@@ -15,7 +15,6 @@ using PrileNix.Contracts.Security;
 using PrileNix.Contracts.Settings;
 using PrileNix.Infrastructure.Automation;
 using PrileNix.Contracts.Server;
-using PrileNix.Domain.Availability;
 using PrileNix.Infrastructure.Company;
 using PrileNix.Infrastructure.Dashboard;
 using PrileNix.Infrastructure.Dictionaries;
@@ -140,7 +139,7 @@ public static class DependencyInjection
 		   .Column(nameof(ExchangeRateEntry.TableNumber), width: 170)
 		   .Column(nameof(ExchangeRateEntry.Source), width: 110)
 		   .Column(nameof(ExchangeRateEntry.Note), width: 220)
-		   .SortBy(nameof(ExchangeRateEntry.Date), descending: true)
+		   .SortBy(nameof(ExchangeRateEntry.Date), desc: true)
 		   .Require(nameof(ExchangeRateEntry.Source))
 		   .PageSize(50);
 		services.AddScoped<INumberSequence, NumberSequence>();
@@ -241,7 +240,7 @@ public static class DependencyInjection
 		services.AddScheduledJob<ExchangeRatesJob>("core.exchange-rates", "Job.core.exchange-rates", "30 12,14 * * 1-5")
 		   .Parameter("days", "Job.core.exchange-rates.Days", ParameterType.Number, "60")
 		// A failed run is retried after ten minutes instead of waiting for the next scheduled run.
-		   .Retry(maxAttempts: 3, delay: TimeSpan.FromMinutes(10));
+		   .Retry(retries: 2, delay: TimeSpan.FromMinutes(10)); // three attempts at most
 		services.AddScheduledJob<CleanupJobRunsJob>("core.cleanup-job-runs", "Job.core.cleanup-job-runs", "30 3 * * *")
 		   .Parameter("days", "Job.Param.KeepDays", ParameterType.Number, "30");
 		services.AddScheduledJob<CleanupListExportsJob>("core.cleanup-list-exports", "Job.core.cleanup-list-exports", "15 * * * *");

@@ -48,7 +48,7 @@ public sealed class DashboardWidgetBuilder
         this.registration = registration;
     }
 
-    public DashboardWidgetBuilder Size(int width, int height, int? minWidth = null, int? minHeight = null)
+    public DashboardWidgetBuilder Size(int width, int height, int? minCols = null, int? minRows = null)
     {
         // Width and height are set first because the minimums below are clamped against them.
         // Width is clamped to 1–12, so Size(20, 0) gives 12 by 1.
@@ -56,8 +56,8 @@ public sealed class DashboardWidgetBuilder
         registration.Height = Math.Clamp(height, 1, 12);
         // Without an explicit minimum, the earlier one is kept but never exceeds the new size. For
         // example, the default MinWidth 2 becomes 1 after Size(1, 1).
-        registration.MinWidth = Math.Clamp(minWidth ?? Math.Min(registration.MinWidth, registration.Width), 1, registration.Width);
-        registration.MinHeight = Math.Clamp(minHeight ?? Math.Min(registration.MinHeight, registration.Height), 1, registration.Height);
+        registration.MinWidth = Math.Clamp(minCols ?? Math.Min(registration.MinWidth, registration.Width), 1, registration.Width);
+        registration.MinHeight = Math.Clamp(minRows ?? Math.Min(registration.MinHeight, registration.Height), 1, registration.Height);
         return this;
     }
 
@@ -73,7 +73,7 @@ public sealed class DashboardWidgetBuilder
         return this;
     }
 
-    public DashboardWidgetBuilder InFactoryDashboard(int row, int column)
+    public DashboardWidgetBuilder InFactoryDashboard(int row = 0, int column = 0)
     {
         // Rows only have a lower bound, while columns are kept within 0–11, so (-3, 15) becomes
         // (0, 11).

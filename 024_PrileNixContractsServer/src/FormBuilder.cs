@@ -10,6 +10,7 @@ public sealed class FormBuilder(FormRegistration registration)
     /// throw while it is null.
     /// </summary>
     FormSectionRegistration? _current;
+    int? _row; // row number of the current section's last field, when the fields give one
     string? _tab; // tab for the next Section(...), or null for "above the tabs" (fixed/above sections)
 
     /// <summary>
@@ -124,13 +125,15 @@ public sealed class FormBuilder(FormRegistration registration)
         // The tab is captured when the section is created. A later Tab(...) call does not move
         // this section.
         _current = new FormSectionRegistration(key, labelKey) { Tab = _tab };
+        _row = null;
         registration.Sections.Add(_current);
         return this;
     }
 
     /// <summary>
     /// <paramref name="weight"/> — a relative column weight within its row (1 = equal, 2 = twice a neighbour),
-    /// clamped to 1–6.
+    /// clamped to 1–6. <paramref name="row"/> (or <paramref name="order"/>) numbers the field's row in its
+    /// section: a field whose number differs from the previous field's starts a new row.
     /// </summary>
     public FormBuilder Field(
         string key,
@@ -138,23 +141,30 @@ public sealed class FormBuilder(FormRegistration registration)
         FormEditor editor = FormEditor.Auto,
         bool locked = false,
         IReadOnlyList<FormOptionDto>? options = null,
-        int columnSpan = 1,
+        int span = 1,
         string? optionsEndpoint = null,
         FieldWidth? width = null,
         bool newRow = false,
         bool joinPrevious = false,
-        int weight = 1)
+        int weight = 1,
+        bool required = false,
+        int? row = null,
+        int? order = null)
     {
         if (_current is null)
         {
             throw new InvalidOperationException("Call Section(...) before adding fields.");
         }
-        _current.Fields.Add(new FormFieldRegistration(key, labelKey, editor, locked, options, columnSpan, optionsEndpoint)
+        var number = row ?? order;
+        newRow |= number is not null && _row is not null && number != _row;
+        _row = number ?? _row;
+        _current.Fields.Add(new FormFieldRegistration(key, labelKey, editor, locked, options, span, optionsEndpoint)
         {
             Width = width,
             NewRow = newRow,
             Joined = joinPrevious,
             Weight = Math.Clamp(weight, 1, 6),
+            Required = required,
         });
         return this;
     }

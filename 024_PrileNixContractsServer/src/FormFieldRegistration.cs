@@ -23,4 +23,7 @@ public sealed record FormFieldRegistration(
 
     /// <summary>Relative column weight within its row.</summary>
     public int Weight { get; init; } = 1;
+
+    /// <summary>The field must be filled in.</summary>
+    public bool Required { get; init; }
 }

@@ -12,6 +12,8 @@ public sealed class PrintBlockedException : DomainException
 {
     /// <summary>Причина блокировки.</summary>
     public PrintBlock Block { get; }
+
+    public PrintBlockedException(PrintBlock block) : base(block.Code, block.Arguments) => Block = block;
 }
 
 /// <summary>Правило печати: блокировка печати записи и дополнение документа.</summary>

@@ -54,7 +54,7 @@ public sealed class QueryEntityBuilder
 
     /// <summary>Adds a computed SQL column with an explicit logical type.</summary>
     public QueryEntityBuilder Computed(string name, string labelKey, string sql,
-        ListFieldType type, string? permission = null, string? format = null)
+        ListFieldType type = ListFieldType.String, string? permission = null, string? format = null)
     {
         // Computed fields have Sql and no Property. Mapped fields have the reverse, so every field
         // built here has exactly one of the two.
@@ -89,13 +89,13 @@ public sealed class QueryEntityBuilder
     }
 
     /// <summary>Points open actions for rows of this entity at its edit card and adds its label fields.</summary>
-    public QueryEntityBuilder Card(string route, string? permission = null, params string[] labelFields)
+    public QueryEntityBuilder Card(string route, string? permission = null, params string[] titleFields)
     {
         _entity.CardRoute = route;
         _entity.CardPermission = permission;
         // Calling Card again overwrites the route and permission, but label fields keep
         // accumulating.
-        _entity.LabelFields.UnionWith(labelFields);
+        _entity.LabelFields.UnionWith(titleFields);
         return this;
     }
 

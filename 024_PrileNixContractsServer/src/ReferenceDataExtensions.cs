@@ -35,7 +35,7 @@ public static class ReferenceDataExtensions
     /// carrying the value, ordered by kind and order. What is not found is refused, naming the code or the value as a percentage.</summary>
     public static VatRateDto ResolveVatRate(IReadOnlyList<VatRateDto> rates, string? code, decimal rate, DateOnly day) =>
         (string.IsNullOrWhiteSpace(code)
-            ? rates.Where(r => r.IsValidOn(day)).Where(r => r.Rate == rate && r.Kind is VatRateKind.Standard or VatRateKind.Reduced).OrderBy(r => r.Kind).ThenBy(r => r.Order).FirstOrDefault()
+            ? rates.Where(r => r.IsValidOn(day)).Where(r => r.Rate == rate && r.Kind == VatRateKind.Standard /* percentage rates, reduced ones included */).OrderBy(r => r.Kind).ThenBy(r => r.Order).FirstOrDefault()
             : rates.Where(r => r.IsValidOn(day)).FirstOrDefault(r => r.Code == code.Trim()))
         ?? throw new DomainException("vat_rate_not_valid", string.IsNullOrWhiteSpace(code) ? DictionaryRules.RateValue(rate) + "%" : code.Trim(), day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
 

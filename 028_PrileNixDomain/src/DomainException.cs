@@ -5,10 +5,10 @@ namespace PrileNix.Domain;
 /// <summary>
 /// Brott mot en domänregel. Bär en översättningsnyckel + argument.
 /// </summary>
-public class DomainException : Exception
+public class DomainException(string code, params object[] args) : Exception(code)
 {
-    public string Code { get; }
-    public object[] Arguments { get; }
+    public string Code { get; } = code;
+    public object[] Arguments { get; } = args;
 }
 
 /// <summary>

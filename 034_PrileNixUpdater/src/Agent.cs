@@ -324,7 +324,7 @@ public sealed class Agent(UpdateOptions options, byte[] publicKey, ICommandRunne
             throw new InvalidOperationException("Wrong options of the trial.");
 
         return NewTrial().StartAsync(new TrialOptions(Package, request.Databases, request.Port, request.Days,
-            FailOnMigrationError: false, 1024), CancellationToken.None);
+            Replace: false, 1024), CancellationToken.None);
     }
 
     private async Task<int> UpdateAsync(UpdateRequest request)

@@ -151,7 +151,7 @@ public sealed class AgentService(UpdateOptions options, ICommandRunner commands)
 
   /// <summary>Stopping and deleting an existing service.</summary>
   private async Task RemoveWindowsAsync(CancellationToken cancellationToken) {
-    var state = await _commands.RunAsync("sc.exe", ["query", WindowsName], new CommandOptions(IgnoreExitCode: true), cancellationToken);
+    var state = await _commands.RunAsync("sc.exe", ["query", WindowsName], new CommandOptions(AllowFailure: true), cancellationToken);
     // Query output holds either word only when the service exists. The exit code is ignored
     // because the query fails when there is none.
     if (state.Contains("STATE", StringComparison.OrdinalIgnoreCase) || state.Contains("STAN", StringComparison.OrdinalIgnoreCase)) {
@@ -167,9 +167,9 @@ public sealed class AgentService(UpdateOptions options, ICommandRunner commands)
     if (OperatingSystem.IsWindows()) await RemoveWindowsAsync(cancellationToken);
     else {
       // Exit codes are ignored so that removing a unit that is not there still succeeds.
-      await _commands.RunAsync("systemctl", ["disable", "--now", Unit], new CommandOptions(IgnoreExitCode: true), cancellationToken);
+      await _commands.RunAsync("systemctl", ["disable", "--now", Unit], new CommandOptions(AllowFailure: true), cancellationToken);
       File.Delete("/etc/systemd/system/" + Unit + ".service");
-      await _commands.RunAsync("systemctl", ["daemon-reload"], new CommandOptions(IgnoreExitCode: true), cancellationToken);
+      await _commands.RunAsync("systemctl", ["daemon-reload"], new CommandOptions(AllowFailure: true), cancellationToken);
     }
     log("The update agent was removed.");
   }

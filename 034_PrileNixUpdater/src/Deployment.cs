@@ -68,7 +68,7 @@ public interface ITrialHost
     /// <summary>
     /// Either figure may be null, so callers must handle an unknown size.
     /// </summary>
-    Task<(long? Free, long? Total)> FreeSpaceAsync(CancellationToken cancellationToken);
+    Task<(long? Database, long? Files)> FreeSpaceAsync(CancellationToken cancellationToken);
 
     Task<long> FilesSizeAsync(CancellationToken cancellationToken);
 
@@ -96,6 +96,8 @@ public enum TrialStatus
     Preparing = 0,
     Running = 1,
     Failed = 2,
+    /// <summary>No trial: a state that stands for nothing to run, report or expire.</summary>
+    None = 3,
 }
 
 /// <summary>
@@ -104,6 +106,8 @@ public enum TrialStatus
 /// </summary>
 public enum UpdateStage
 {
+    /// <summary>Before the swap: the application may be stopped and its copy being made, but nothing is replaced yet.</summary>
+    Checking = -1,
     Stopped = 0,
     Swapped = 1,
     Migrating = 2,

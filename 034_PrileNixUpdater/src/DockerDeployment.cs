@@ -25,7 +25,7 @@ public sealed class DockerDeployment : IDeployment
         _publicKey = publicKey;
         _commands = commands;
         Root = Path.GetFullPath(options.Root);
-        _compose = new DockerCompose(Root, commands, tty: false);
+        _compose = new DockerCompose(Root, commands);
         _env = Path.Combine(Root, ".env");
         // Read once here for the connection string. The Env property re-reads the file on every
         // access, so later edits such as PRILENIX_VERSION are seen.

@@ -1,7 +1,6 @@
 using System.Net.NetworkInformation;
 using System.Text.Json;
 using PrileNix.Licensing;
-using PrileNix.Service.Updating;
 
 namespace PrileNix.Updater;
 

@@ -181,7 +181,7 @@ public sealed class FilesTrialHost : ITrialHost
         // This must run after the settings are written. The trial folder is loaded as a
         // deployment, so environment variables take part just as they do for the host.
         var resolved = new FilesDeployment(iq with { Root = ip.Folder }, ir, it).Configuration;
-        var database = new NpgsqlConnectionStringBuilder(Installation.SystemDatabase.FromConfiguration(resolved).ConnectionString).Database;
+        var database = new NpgsqlConnectionStringBuilder(PrileNix.Infrastructure.Installation.SystemDatabase.FromConfiguration(resolved).ConnectionString).Database;
         // Only the database name and Trial:Version are compared. A differing host with the same
         // database name passes.
         if (database != state.SystemDatabase || resolved["Trial:Version"] != state.Version)

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-using PrileNix.Domain.Security;
 
 namespace PrileNix.Updater;
 

@@ -101,7 +101,7 @@ public sealed class Trial(UpdateOptions options, byte[] publicKey, ICommandRunne
                 problems.AddRange((await databases.ExistingAsync(plan, cancellationToken))
                     .Select(name => new UpdateProblem("database_exists",
                         $"The database {name} is there already (an interrupted trial? – remove it: tfc-update trial remove).", false)
-                    { Arguments = new(name) }));
+                    { Arguments = [name] }));
                 problems.AddRange(await SpaceAsync(databases, plan, host, trial, package, cancellationToken));
                 if (problems.Count > 0)
                 {
@@ -340,7 +340,7 @@ public sealed class Trial(UpdateOptions options, byte[] publicKey, ICommandRunne
         if (Memory.Available() is { } free && free < trial.MinimumMemoryMb * 1024L * 1024L)
             problems.Add(new UpdateProblem("memory",
                 $"Only {Megabytes(free)} of memory is free, a second application needs {trial.MinimumMemoryMb} MB (--min-memory).", false)
-            { Arguments = new(Megabytes(free), $"{trial.MinimumMemoryMb} MB") });
+            { Arguments = [Megabytes(free), $"{trial.MinimumMemoryMb} MB"] });
         return problems;
     }
 
@@ -386,5 +386,5 @@ public static class SpaceCheck
 
     private static UpdateProblem Problem(string code, long need, long free, string where) =>
         new(code, $"{Trial.Megabytes(need)} is needed on {where}, {Trial.Megabytes(free)} is free.", false)
-        { Arguments = new(Trial.Megabytes(need), Trial.Megabytes(free)) };
+        { Arguments = [Trial.Megabytes(need), Trial.Megabytes(free)] };
 }

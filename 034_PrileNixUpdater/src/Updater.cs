@@ -2,7 +2,6 @@ using System.IO.Compression;
 
 using PrileNix.Contracts.Licensing;
 using PrileNix.Contracts.Logs;
-using PrileNix.Domain.Licensing;
 using PrileNix.Licensing;
 
 namespace PrileNix.Updater;
@@ -318,6 +317,125 @@ public sealed class Updater( UpdateOptions options, byte[] publicKey, ICommandRu
         return true;
     }
 
+
+    /// <summary>
+    /// The update itself (<c>tfc-update update</c>, and the agent promoting its trial): the package
+    /// is opened and checked while the application still runs; then it is stopped and copied, the
+    /// release swapped in and migrated, and the application started and waited for. Once anything
+    /// is replaced a failure rolls back; the journal covers a process that dies meanwhile.
+    /// </summary>
+    /// <returns>0 when updated, 2 when the check holds the release back, 1 when it failed.</returns>
+    public async Task<int> RunAsync( CancellationToken cancellationToken )
+    {
+        var root = _deployment.Root;
+        using var only = InstallationLock.Take( root );
+        Step( "check" );
+        var package = _options.FromTrial ? TrialPackage() : _options.Package;
+        if ( !_options.FromTrial )
+            WarnAboutTrial( package );
+
+        // An unsigned or altered package stops here, before anything is touched.
+        var (directory, release, temporary) = OpenPackage( package, _publicKey, _options.WorkFolder );
+        try
+        {
+            var target = release.Release.Version;
+            Log( $"Package {target} ({release.Release.Channel}, {release.Release.ReleasedAt:yyyy-MM-dd}) – signature OK." );
+            var (installed, found) = await CheckAsync( release, directory, cancellationToken );
+            var problems = found.Where( ForceChannelSatisfied ).ToList();
+            _options.Watcher?.Problems?.Invoke( problems );
+            if ( problems.Count > 0 )
+            {
+                problems.ForEach( p => Log( "  ✗ " + p.Message ) );
+                Log( "Nothing was changed." );
+                return 2;
+            }
+
+            // A Docker image is built while the old version still serves.
+            Step( "prepare" );
+            await _deployment.PrepareAsync( release, directory, Log, cancellationToken );
+
+            var installation = new Installation( _deployment.Configuration );
+            var backups = CreateBackups();
+            var journal = new UpdateJournal( installed, target, UpdateStage.Checking, DateTimeOffset.Now );
+            journal.Write( root );
+
+            IDisposable? page = null;
+            string backup;
+            try
+            {
+                Step( "stop" );
+                Log( $"Stopping {installed} …" );
+                await _deployment.StopAsync( cancellationToken );
+                page = _deployment.Page( target, Log );
+                Step( "backup" );
+                Log( "Copy of the databases …" );
+                backup = await backups.CreateAsync(
+                    installed, target, await installation.DatabasesAsync( cancellationToken ), Log, cancellationToken );
+                // The files of an older release go before the journal says Stopped, so neither a
+                // rollback nor a recovery takes them for the ones this update replaces.
+                await _deployment.DropPreviousAsync( cancellationToken );
+            }
+            catch ( Exception ex )
+            {
+                // Nothing was replaced yet: the application only has to run again.
+                Log( $"✗ {ex.Message}" );
+                page?.Dispose();
+                await StartAgainAsync();
+                UpdateJournal.Delete( root );
+                return 1;
+            }
+
+            try
+            {
+                Step( "swap" );
+                Log( $"{installed} → {target} …" );
+                ( journal = journal with { Stage = UpdateStage.Stopped, Backup = backup } ).Write( root );
+                await _deployment.SwapAsync( release, directory, Log, cancellationToken );
+                ( journal = journal with { Stage = UpdateStage.Swapped } ).Write( root );
+                StageUpdater( directory );
+
+                Step( "migrate" );
+                Log( "Migrations …" );
+                ( journal = journal with { Stage = UpdateStage.Migrating } ).Write( root );
+                await MigrateAsync( cancellationToken );
+
+                Step( "start" );
+                page?.Dispose();
+                page = null;
+                await _deployment.StartAsync( cancellationToken );
+                if ( _deployment.Managed )
+                {
+                    var health = await Deployments.WaitForAsync( _deployment.HealthAsync, target,
+                                     TimeSpan.FromSeconds( _options.HealthSeconds ), cancellationToken )
+                                 ?? throw new InvalidOperationException(
+                                     $"The version {target} did not answer as healthy within {_options.HealthSeconds} s." );
+                    Log( $"  healthy: {health.Version}, {health.Plugins} plugin(s)" +
+                         ( health.Failed is { Count: > 0 } failed ? ", failed: " + string.Join( ", ", failed ) : "" ) + "." );
+                }
+                else
+                    Log( $"  start the application ({target}) now." );
+            }
+            catch ( Exception ex )
+            {
+                Log( $"✗ {ex.Message}" );
+                // The databases come back only once the migrations may have touched them.
+                await RollBackAsync( installation, backups,
+                    journal.Stage == UpdateStage.Migrating ? backup : null, page );
+                UpdateJournal.Delete( root );
+                return 1;
+            }
+
+            UpdateJournal.Delete( root );
+            Step( "finish" );
+            await FinishAsync( installation, backups, backup, installed, target, cancellationToken );
+            return 0;
+        }
+        finally
+        {
+            if ( temporary )
+                Directory.Delete( directory, true );
+        }
+    }
 
     /// <summary>
     /// The package of the running trial – only while the trial still runs

@@ -11,9 +11,9 @@ public static class BrandStyles
     /// </summary>
     private static readonly Dictionary<string, Palette> Palettes = new(StringComparer.Ordinal)
     {
-        [BrandInfo.Fakturka.Key] = new(
-            Light: new(BrandInfo.Fakturka.Accent, "#bfe5cf", "#eaf6ef", "#18704a", "#12583a", "#5fd39b"),
-            Dark: new(BrandInfo.Fakturka.AccentDark, "#1d4d36", "#163a29", "#6fd3a2", "#93e0bb", "#5fd39b"))
+        [BrandInfo.Mellara.Key] = new(
+            Light: new(BrandInfo.Mellara.Accent, "#bfe5cf", "#eaf6ef", "#18704a", "#12583a", "#5fd39b"),
+            Dark: new(BrandInfo.Mellara.AccentDark, "#1d4d36", "#163a29", "#6fd3a2", "#93e0bb", "#5fd39b"))
     };
 
     /// <summary>

@@ -150,7 +150,7 @@ public sealed class DictionaryService(CoreDbContext db, IBusinessCalendar calend
             entry.Kind = request.Kind;
             // The basis is kept only for exemptions. For other kinds it is dropped, though the
             // length check above still applies.
-            entry.ExemptionBasis = request.Kind == VatRateKind.Exemption ? basis : null;
+            entry.ExemptionBasis = request.Kind == VatRateKind.Exempt ? basis : null;
             entry.ValidFrom = request.ValidFrom;
             entry.ValidTo = request.ValidTo;
             return Task.CompletedTask;

@@ -1,3 +1,4 @@
+using PrileNix.Contracts.Dictionaries;
 using Microsoft.Extensions.Localization;
 using PrileNix.Contracts.Server;
 using PrileNix.Domain;

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Serialization;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using PrileNix.Domain;
 
@@ -35,10 +36,14 @@ public sealed class NbpClient
     private readonly IHttpClientFactory _http;
     private readonly ILogger<NbpClient> _logger;
 
-    public NbpClient(IHttpClientFactory http, ILogger<NbpClient> logger)
+    /// <summary>Adres API NBP — ustawienie <c>Nbp:BaseUrl</c>, domyślnie prawdziwy.</summary>
+    private readonly string _baseUrl;
+
+    public NbpClient(IHttpClientFactory http, ILogger<NbpClient> logger, IConfiguration? configuration = null)
     {
         _http = http;
         _logger = logger;
+        _baseUrl = (configuration?["Nbp:BaseUrl"] is { Length: > 0 } url ? url : "https://api.nbp.pl").TrimEnd('/');
     }
 
     /// <summary>
@@ -58,7 +63,7 @@ public sealed class NbpClient
             // culture is.
             using var response = await client.GetAsync(
                 string.Create(CultureInfo.InvariantCulture,
-                    $"https://api.nbp.pl/api/exchangerates/tables/a/{from:yyyy-MM-dd}/{to:yyyy-MM-dd}/?format=json"),
+                    $"{_baseUrl}/api/exchangerates/tables/a/{from:yyyy-MM-dd}/{to:yyyy-MM-dd}/?format=json"),
                 cancellationToken);
 
             // A 404 means NBP published no table in the range, so it yields an empty list rather

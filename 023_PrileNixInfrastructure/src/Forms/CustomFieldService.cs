@@ -106,7 +106,7 @@ public sealed partial class CustomFieldService
             // record then passes.
             codes[name] = dictionaries is null
                 ? new HashSet<string>()
-                : (await dictionaries.GetOptionsAsync(name, cancellationToken: cancellationToken)).Select(o => o.Value).ToHashSet(StringComparer.Ordinal);
+                : (await dictionaries.GetOptionsAsync(name, null, cancellationToken)).Select(o => o.Value).ToHashSet(StringComparer.Ordinal);
         }
 
         var failures = new List<ValidationFailure>();

@@ -683,6 +683,26 @@ public sealed partial class DatabaseProvisioner
         finally { OneAtATime.Release(); }
     }
 
+    /// <summary>
+    /// Whether the database holds any account; null when that cannot be told (the database is
+    /// unreachable or not built yet), which callers treat as "has accounts".
+    /// </summary>
+    public async Task<bool?> HasUsersAsync(string key, CancellationToken cancellationToken)
+    {
+        if (_catalog.Find(key) is null) throw new NotFoundException("Database", key);
+        try
+        {
+            await using var connection = await _catalog.DataSource(key).OpenConnectionAsync(cancellationToken);
+            await using var command = connection.CreateCommand();
+            command.CommandText = "SELECT EXISTS (SELECT 1 FROM core.\"AspNetUsers\")";
+            return (bool)(await command.ExecuteScalarAsync(cancellationToken))!;
+        }
+        catch (Exception exception) when (exception is NpgsqlException or InvalidOperationException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>The database's own accounts – its administrators first, then by username.</summary>
     public async Task<IReadOnlyList<DatabaseUserDto>> ListUsersAsync(string key, CancellationToken cancellationToken)
     {

@@ -35,7 +35,7 @@ namespace PrileNix.Infrastructure.Installation
                 Url = Tenancy.IsCloud && d.Address is { } a ? Tenancy.CompanyUrl(a) : null,
                 Maintenance = d.Maintenance,
                 MaintenanceMessage = d.MaintenanceMessage,
-                Unavailable = catalog.Unavailable(d.Key) is { } state ? state.Kind.ToString() : null,
+                Unavailable = catalog.Unavailable(d.Key) is { } state ? state.State.ToString() : null,
                 UnavailableDetail = catalog.Unavailable(d.Key)?.Detail,
                 ServiceAccessUntil = d.ServiceAccessUntil > Now ? d.ServiceAccessUntil : null,
                 ServiceAccessBy = d.ServiceAccessUntil > Now ? d.ServiceAccessBy : null

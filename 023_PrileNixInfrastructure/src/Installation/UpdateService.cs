@@ -227,7 +227,7 @@ public sealed class UpdateService : IDisposable
     public void DiscardPackage(string operatorName)
     {
         RequireFree();
-        Ask(Request(UpdateAction.Discard, operatorName));
+        Ask(Request(UpdateAction.DiscardPackage, operatorName));
     }
 
     /// <summary>

@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using PrileNix.Contracts.Licensing;
+using PrileNix.Contracts.Logs;
 using PrileNix.Contracts.Plugins;
 using PrileNix.Infrastructure.Installation;
 using PrileNix.Infrastructure.Installation.Copies;
@@ -40,12 +41,12 @@ public sealed class InstallationHealth
             // Failed runs count too, so this is the latest finished run rather than the latest
             // good one.
             lastBackup = await db.BackupRuns.AsNoTracking()
-                .Where(r => r.Status == BackupStatus.Succeeded || r.Status == BackupStatus.Failed)
+                .Where(r => r.Status == PrileNix.Contracts.Api.BackupRunStatus.Ok || r.Status == PrileNix.Contracts.Api.BackupRunStatus.Failed)
                 .MaxAsync(r => r.FinishedAt, cancellationToken);
             // Only the newest 5000 warnings and errors after the cutoff are read, so all counts
             // cover at most those rows.
             var rows = await db.Logs.AsNoTracking()
-                .Where(l => l.At > since && (l.Level == LogLevel.Warning || l.Level == LogLevel.Error))
+                .Where(l => l.At > since && (l.Level == SystemLogLevel.Warning || l.Level == SystemLogLevel.Error))
                 .Select(l => new { l.Source, l.Category, l.Template, l.Exception, l.At, l.Repeated })
                 .OrderByDescending(l => l.At)
                 .Take(5000)

@@ -93,7 +93,7 @@ public sealed class OnlineLicense
         using var client = Client(address);
         using var request = new HttpRequestMessage(HttpMethod.Post, "public/publisher/activate")
         {
-            Content = JsonContent.Create(new PublisherActivationRequest(activationKey, license.InstallationId))
+            Content = JsonContent.Create(new PublisherActivationRequest(activationKey, license.InstallationId, HostVersion.Current))
         };
         HttpResponseMessage response;
         try

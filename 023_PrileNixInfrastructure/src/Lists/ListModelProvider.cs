@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using PrileNix.Contracts.Forms;
-using PrileNix.Contracts.Auth;
 using PrileNix.Contracts.Lists;
 using PrileNix.Contracts.Server;
 using PrileNix.Infrastructure.Forms;

@@ -140,14 +140,14 @@ public sealed class PrintService
 
     /// <summary>Wydruk systemowy: bez sprawdzania uprawnień.</summary>
     /// <param name="variantId">Jawnie wybrany wariant wzoru; bez niego wariant rozpoznawany jest na podstawie nabywcy.</param>
-    public Task<PrintResult> RenderForSystemAsync(string key, Guid id, string language, CancellationToken cancellationToken, Guid? variantId = null)
+    public Task<RenderedPrint> RenderForSystemAsync(string key, Guid id, string language, CancellationToken cancellationToken, Guid? variantId = null)
         => RenderCoreAsync(key, id, language, permissions: null, variantId, cancellationToken);
 
-    public Task<PrintResult> RenderAsync(string key, Guid? id, string language, IReadOnlySet<string> permissions,
+    public Task<RenderedPrint> RenderAsync(string key, Guid? id, string language, IReadOnlySet<string> permissions,
         CancellationToken cancellationToken, Guid? variantId = null)
         => RenderCoreAsync(key, id, language, permissions, variantId, cancellationToken);
 
-    private async Task<PrintResult> RenderCoreAsync(string key, Guid? id, string language,
+    private async Task<RenderedPrint> RenderCoreAsync(string key, Guid? id, string language,
         IReadOnlySet<string>? permissions, Guid? variantId, CancellationToken cancellationToken)
     {
         var definition = Definition(key);
@@ -224,7 +224,7 @@ public sealed class PrintService
         using (context.UseCulture())
         {
             var bytes = await engine.RenderAsync(document, context, template, PrintFormat.Pdf, cancellationToken);
-            return new PrintResult(bytes, FileName(document), "application/pdf");
+            return new RenderedPrint(bytes, FileName(document), "application/pdf");
         }
     }
 

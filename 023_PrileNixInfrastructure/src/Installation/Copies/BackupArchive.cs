@@ -119,7 +119,7 @@ public static class BackupArchive
                 ? throw new DomainException("backup_format_unknown")
                 : manifest;
     }
-    public static async Task<(long Size, string Sha256)> AddAsync(ZipArchive archive, string entryName, string file, CompressionLevel level, CancellationToken cancellationToken)
+    public static async Task<(long Size, string Sha256)> AddAsync(this ZipArchive archive, string entryName, string file, CompressionLevel level, CancellationToken cancellationToken)
     {
         ZipArchiveEntry entry = archive.CreateEntry(entryName, level);
         await using FileStream input = new(file, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, true);

@@ -142,10 +142,12 @@ public sealed partial class BackupService
         // turned on. A success from before the plan was last turned on does not count. For
         // example, a plan turned on at 10:00 with no good copy since is overdue 48 hours later, at
         // 10:00 two days on.
-        dto.Overdue = plan.Enabled && !trial && enabledSince is { } since
-                      && now - (lastSuccess is { } last && last > since ? last : since) > OverdueAfter;
-        dto.Trial = trial;
-        return dto;
+        return dto with
+        {
+            Overdue = plan.Enabled && !trial && enabledSince is { } since
+                      && now - (lastSuccess is { } last && last > since ? last : since) > OverdueAfter,
+            Trial = trial,
+        };
     }
 
     public async Task<IReadOnlyList<BackupRunDto>> RunsAsync(CancellationToken cancellationToken)

@@ -151,7 +151,7 @@ public sealed class ListExportSheet(IStringLocalizer localizer, ListRuleSet rule
     public string Text(ListExportColumn column, ListExportTotalCell cell) =>
         cell.IsCount ? ((decimal)cell.Value).ToString("N0", Culture) : Text(column, cell.Value, null);
 
-    public string Text(ListExportColumn column, object? value, ListRuleResult? rule, bool shorten = false)
+    public string Text(ListExportColumn column, object? value, ListRuleResult? rule = null, bool shorten = false)
     {
         var full = Full(column, value, rule?.Format ?? ListValueFormat.Text);
         // Shortening applies only to the Image format. With the default limit of 30, a

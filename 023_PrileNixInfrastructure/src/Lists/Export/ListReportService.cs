@@ -2,13 +2,11 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Localization;
-using PrileNix.Authorization;
 using PrileNix.Contracts.Lists;
 using PrileNix.Contracts.Operations;
 using PrileNix.Contracts.Server;
 using PrileNix.Domain;
 using PrileNix.Infrastructure.Persistence;
-using PrileNix.Infrastructure.Persistence.Lookup;
 
 namespace PrileNix.Infrastructure.Lists.Export;
 

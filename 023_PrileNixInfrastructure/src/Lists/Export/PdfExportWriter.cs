@@ -76,7 +76,7 @@ internal sealed class PdfExportWriter : IListExportWriter
         void CloseFooters(object[] next)
         {
             foreach (var total in sheet.Closing(previous, next))
-                table.Rows.Add(new PrintTableRow(Total(sheet, total), level: Math.Max(0, total.Level), total: true));
+                table.Rows.Add(new PrintTableRow(Total(sheet, total), Level: Math.Max(0, total.Level), Total: true));
         }
 
         await foreach (var values in rows.WithCancellation(cancellationToken))
@@ -103,7 +103,7 @@ internal sealed class PdfExportWriter : IListExportWriter
                 var column = sheet.Columns[i];
                 var style = styles[i];
                 cells[i] = new PrintTableCell(
-                    sheet.Text(column, ListExportSheet.Value(values, column), rule[i], localized: true),
+                    sheet.Text(column, ListExportSheet.Value(values, column), rule[i], shorten: true),
                     Html(style.TextColor), Html(style.BackgroundColor), style.Bold, style.Italic);
             }
             table.Rows.Add(new PrintTableRow(cells));
@@ -125,7 +125,7 @@ internal sealed class PdfExportWriter : IListExportWriter
     {
         var cells = new PrintTableCell[sheet.Columns.Count];
         for (var i = 0; i < cells.Length; i++)
-            cells[i] = new PrintTableCell(i == 0 ? total.Label : total.Cells[i] is { } cell ? sheet.Text(sheet.Columns[i], cell) : "", bold: true);
+            cells[i] = new PrintTableCell(i == 0 ? total.Label : total.Cells[i] is { } cell ? sheet.Text(sheet.Columns[i], cell) : "", Bold: true);
         return cells;
     }
 

@@ -1,0 +1,5 @@
+namespace PrileNix.Contracts.Dictionaries;
+
+public enum PaymentKind { Cash, Card, Transfer, Cheque, Other, InCash = Cash, NonCash = Card, PaymentOrder = Transfer }
+
+public enum ExchangeRateSource { Manual, Nbp }

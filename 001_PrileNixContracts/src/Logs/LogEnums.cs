@@ -1,0 +1,7 @@
+namespace PrileNix.Contracts.Logs;
+
+public enum SystemLogLevel { Debug, Information, Warning, Error, Critical, Info = Information, System = Information, Fatal = Critical }
+
+public enum SystemLogKind { Application, Audit, ErrorLog, Operational, Update }
+
+public enum LogSourceKind { Core, Host, Module, Plugin, Http, Tool }
