@@ -17,7 +17,7 @@ public static class KsefPurchaseRules
     public static PrileNix.Finance.Contracts.VatDeduction Deduction(
         PrileNix.Finance.Contracts.VatDeduction? given,
         PrileNix.Finance.Contracts.CostCategoryDto? category) =>
-        given ?? category?.DefaultDeduction ?? PrileNix.Finance.Contracts.VatDeduction.FULL;
+        given ?? category?.DefaultDeduction ?? PrileNix.Finance.Contracts.VatDeduction.Full;
 
     /// <summary>The single active centre when there is exactly one; otherwise none (must be chosen).</summary>
     public static Guid? OnlyCentre(IEnumerable<PrileNix.Finance.Contracts.CostCentreDto> centres)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using PrileNix.Contracts;
-using PrileNix.Contracts.Common;
 
 namespace PrileNix.Inventory.Contracts;
 

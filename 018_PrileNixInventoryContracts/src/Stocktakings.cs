@@ -49,7 +49,7 @@ public sealed class OpenStocktakingRequestValidator : AbstractValidator<OpenStoc
         RuleFor(x => x.WarehouseId).NotEmpty()
             .WithMessage(_ => localizer["Validation.Required"]);
         // Бүгд биш бол тооллогод юу ч орохгүй тайлбар болно.
-        RuleFor(x => x).Must(x => x.Kind == StocktakingKind.All
+        RuleFor(x => x).Must(x => x.Kind == StocktakingKind.Full
                 || x.CategoryIds.Count + x.ProductIds.Count > 0)
             .WithMessage(_ => localizer["Inventory.Stocktaking.Validation.Scope"]);
         // Null passes, since MaximumLength only checks text that is present.

@@ -1,3 +1,5 @@
+using FluentValidation;
+
 namespace PrileNix.Catalog.Contracts;
 
 public sealed record CategoryDto(

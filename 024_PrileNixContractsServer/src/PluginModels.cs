@@ -32,7 +32,7 @@ public sealed class PluginSettingsBuilder
 {
     private PluginSettingsRegistration _registration;
     public PluginSettingsBuilder(PluginSettingsRegistration registration) => _registration = registration;
-    public PluginSettingsBuilder Field(string key, string labelKey, ParameterType type, string? defaultValue = null, IReadOnlyList<FormOptionDto>? options = null, string? optionsEndpoint = null)
+    public PluginSettingsBuilder Field(string key, string labelKey, ParameterType type = ParameterType.Text, string? defaultValue = null, IReadOnlyList<FormOptionDto>? options = null, string? optionsEndpoint = null)
     {
         _registration.Fields.Add(new(key, labelKey, type, defaultValue, options, optionsEndpoint));
         return this;

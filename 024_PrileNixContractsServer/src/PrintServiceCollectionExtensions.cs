@@ -10,7 +10,7 @@ public static class PrintServiceCollectionExtensions
     /// <param name="key">Ключ определения печатной формы.</param>
     /// <param name="titleKey">Ключ заголовка печатной формы.</param>
     /// <param name="permission">Разрешение на использование печатной формы.</param>
-    public static PrintDefinitionBuilder AddPrintDefinition<TProvider>(this IServiceCollection services, string key, string titleKey, string permission)
+    public static PrintDefinitionBuilder AddPrintDefinition<TProvider>(this IServiceCollection services, string key, string titleKey, string permissions)
         where TProvider : class, IPrintDataProvider
     {
         // The provider is registered under its own concrete type, the same type stored in
@@ -20,7 +20,7 @@ public static class PrintServiceCollectionExtensions
         {
             Key = key,
             TitleKey = titleKey,
-            Permission = permission,
+            Permission = permissions,
             ProviderType = typeof(TProvider)
         };
         // Each call adds another singleton registration, and duplicate keys are not checked.

@@ -81,8 +81,8 @@ public sealed class QueryEntityBuilder
         return this;
     }
 
-    /// <summary>Sets the property that holds the entity's custom fields.</summary>
-    public QueryEntityBuilder WithCustomFields(string property)
+    /// <summary>Sets the property that holds the entity's custom fields (<c>CustomFields</c> unless named).</summary>
+    public QueryEntityBuilder WithCustomFields(string property = "CustomFields")
     {
         _entity.CustomFieldsProperty = property;
         return this;

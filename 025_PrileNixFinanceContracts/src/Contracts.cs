@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using FluentValidation;
 using Microsoft.Extensions.Localization;
-using PrileNix.Contracts.Infrastructure;
 
 namespace PrileNix.Finance.Contracts;
 

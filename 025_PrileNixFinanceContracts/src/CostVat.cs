@@ -65,6 +65,14 @@ public static class CostVat
             _ => 0m,
         };
 
+    /// <summary>Kod rozpoznany (jak przy zapisie: po Trim i małymi literami ma stawkę).</summary>
+    public static bool IsKnownCode(string? code) => RateOf(Normalize(code)) is not null;
+
+    /// <summary>Kod bez VAT (zw, np, np2, oo) — VAT musi być 0.</summary>
+    public static bool IsNoVat(string? code) => !HasVat(Normalize(code));
+
+    private static string? Normalize(string? code) => code?.Trim().ToLowerInvariant();
+
     /// <summary>Tolerancja zgodności kwot (0.05).</summary>
     public const decimal Tolerance = 0.05m;
 }

@@ -17,9 +17,9 @@ public static class FinanceDocumentTypes
     /// </summary>
     public static string For(RegisterType type, CashDirection direction) => (type, direction) switch
     {
-        (RegisterType.Cash, CashDirection.In) => CashIn,
+        (RegisterType.Cash, CashDirection.Income) => CashIn,
         (RegisterType.Cash, _) => CashOut,
-        (_, CashDirection.In) => BankIn,
+        (_, CashDirection.Income) => BankIn,
         _ => BankOut
     };
 }

@@ -118,7 +118,7 @@ public sealed class ListModel(IEnumerable<ListEntityModel> entities, IEnumerable
             ListExpressionException error = default;
             if (condition is not null)
             {
-                if (!ListExpression.TryParse(condition, ref expression, ref error)) { removed.Add(condition); continue; }
+                if (!ListExpression.TryParse(condition, out expression, out error)) { removed.Add(condition); continue; }
                 // Every path the condition references must resolve. The first one that does not is
                 // reported and the whole rule is dropped.
                 if (expression.Paths.FirstOrDefault(path => !TryResolve(list, path, permissions, out _)) is { } denied) { removed.Add(denied); continue; }

@@ -264,7 +264,7 @@ public sealed class ListModelProvider
                 fields[CustomFieldKeys.FieldKey(custom.Key)] = new ListFieldModel(
                     CustomFieldKeys.FieldKey(custom.Key), "", expression, type,
                     CustomFieldService.ViewPermissionOf(registrations, custom),
-                    LabelsSource: view.Labels)
+                    Labels: view.Labels)
                 {
                     // A number can be summed up; the aggregate is wanted for an amount, not for
                     // a date or a code.

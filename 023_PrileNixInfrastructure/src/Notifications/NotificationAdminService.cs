@@ -134,7 +134,7 @@ public sealed class NotificationAdminService(
 
                 return new NotificationTemplateDto(
                     t.Key, t.TitleKey, t.Parameters, language,
-                    subject, body, IsCustomized: s is not null)
+                    subject, body, IsOverridden: s is not null)
                 {
                     ShortBody = s is not null
                         ? s.ShortBody
@@ -233,7 +233,7 @@ public sealed class NotificationAdminService(
                     null,
                     request.Email?.Trim(),
                     request.Phone?.Trim(),
-                    Channel: string.IsNullOrWhiteSpace(request.Email) ? "sms" : null),
+                    PreferredChannel: string.IsNullOrWhiteSpace(request.Email) ? "sms" : null),
                 Parameters = template.Parameters.ToDictionary(
                     p => p, p => $"[{p}]"),
                 Reference = "test",

@@ -319,13 +319,13 @@ public sealed class NotificationSender
                 recipient.PreferredChannel, entry.OnlyPreferredChannel, hasFiles), cancellationToken);
 
             // This channel takes the message at once.
-            if (choice == NotificationChoice.Refuse)
+            if (choice == NotificationChoice.Wanted)
             {
                 return (channel, address);
             }
 
             // Otherwise the first channel willing to take it.
-            if (choice == NotificationChoice.Instead && delivery is null)
+            if (choice == NotificationChoice.Possible && delivery is null)
             {
                 delivery = (channel, address);
             }

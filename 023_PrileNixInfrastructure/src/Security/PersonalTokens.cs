@@ -46,7 +46,7 @@ public sealed class PersonalTokenService
     public async Task<IReadOnlyList<PersonalTokenDto>> ListAsync(Guid userId, CancellationToken cancellationToken) =>
         (await db.PersonalTokens.AsNoTracking().Where(t => t.UserId == userId)
             .OrderByDescending(t => t.CreatedAt).ToListAsync(cancellationToken))
-        .Select(t => new PersonalTokenDto(t.Id, t.Name, t.Prefix, t.CreatedAt, t.ExpiresAt, t.LastUsedAt, t.RevokedAt))
+        .Select(t => new PersonalTokenDto(t.Id, t.Name, t.Prefix, t.CreatedAt, t.ExpiresAt, t.LastUsedAt, t.RevokedAt is not null))
         .ToList();
 
     public async Task<CreatedPersonalToken> CreateAsync(

@@ -45,7 +45,7 @@ public sealed class PluginSettingsService(
 
         return allowed.Select(r => stored.TryGetValue(r.Key, out var s)
             ? new PluginSettingsSummaryDto(r.Key, r.TitleKey, s.UpdatedAt, s.UpdatedBy)
-            : new PluginSettingsSummaryDto(r.Key, r.TitleKey)).ToList();
+            : new PluginSettingsSummaryDto(r.Key, r.TitleKey, null, null)).ToList();
     }
 
     public async Task<PluginSettingsDto> GetAsync(string key, IReadOnlySet<string> permissions, CancellationToken cancellationToken)

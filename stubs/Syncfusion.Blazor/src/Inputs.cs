@@ -34,12 +34,12 @@ namespace Syncfusion.Blazor
         protected string? InnerPlaceholder => FloatLabelType == FloatLabelType.Never ? Placeholder : null;
 
         /// <summary>Opens the wrapper span (and the floating label); the caller closes it.</summary>
-        protected void OpenWrapper(RenderTreeBuilder b, string kind, bool splat = true)
+        protected void OpenWrapper(RenderTreeBuilder b, string kind, bool splat = true, string? style = null)
         {
             b.OpenElement(0, "span");
             b.AddAttribute(1, "class", Css("e-input-group e-control-wrapper", kind, FloatLabelType != FloatLabelType.Never ? "e-float-input" : null,
                 Enabled ? null : "e-disabled", CssClass));
-            b.AddAttribute(2, "style", Width is null ? null : $"width:{Size(Width)}");
+            b.AddAttribute(2, "style", Css(Width is null ? null : $"width:{Size(Width)};", style));
             if (splat) Splat(b, 3);
             if (FloatLabelType != FloatLabelType.Never && !string.IsNullOrEmpty(Placeholder))
             {
@@ -56,7 +56,7 @@ namespace Syncfusion.Blazor
             b.OpenElement(seq, "span");
             b.AddAttribute(seq + 1, "class", "e-clear-icon");
             b.AddAttribute(seq + 2, "role", "button");
-            b.AddAttribute(seq + 3, "title", Text("DropDowns_Clear"));
+            b.AddAttribute(seq + 3, "title", Caption("DropDowns_Clear"));
             b.AddAttribute(seq + 4, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, clear));
             b.AddContent(seq + 5, "×");
             b.CloseElement();

@@ -116,7 +116,7 @@ public abstract class SfBase : ComponentBase
     [Parameter] public string? CssClass { get; set; }
     [Inject] private IServiceProvider Services { get; set; } = default!;
 
-    protected string Text(string key) =>
+    protected string Caption(string key) =>
         (Services.GetService<ISyncfusionStringLocalizer>() ?? SyncfusionStringLocalizer.Default).GetText(key);
 
     protected static string Css(params string?[] parts) => string.Join(' ', parts.Where(p => !string.IsNullOrWhiteSpace(p)));

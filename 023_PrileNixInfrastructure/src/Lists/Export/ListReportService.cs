@@ -219,7 +219,7 @@ public sealed partial class ListReportService: IListReports
 
     private List<PrintField> Info(Plan plan, IReadOnlyList<ListExportColumn> groups, ListReportUser user, long count, CultureInfo culture)
     {
-        string text = _describer.Describe(_lists.Model, plan.List, plan.Filter, plan.Permissions, culture, lookupImageTitles: false);
+        string text = _describer.Describe(_lists.Model, plan.List, plan.Filter, plan.Permissions, culture);
         List<PrintField> fields = new List<PrintField>
         {
             new PrintField(_localizer["Lists.Export.List"], _localizer[plan.List.TitleKey]),
