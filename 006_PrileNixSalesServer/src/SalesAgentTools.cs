@@ -99,7 +99,7 @@ internal static class SalesAgentTools
                 // Validation and the line rules both run before the draft is created, so nothing
                 // is written when either fails.
                 await ValidateAsync(context, request);
-                await context.Service<SalesLineRules>().EnsureAllowedAsync(request, cancellationToken: context.CancellationToken);
+                await context.Service<SalesLineRules>().EnsureAllowedAsync(request, null, context.CancellationToken);
                 var id = await context.Service<DocumentDraftService>().CreateAsync(request, context.CancellationToken);
                 // The draft is read back so the result shows the totals as they were stored.
                 var draft = await context.Service<DocumentDraftService>().GetAsync(id, context.CancellationToken);

@@ -23,11 +23,6 @@ namespace PrileNix.Sales.Server;
 public sealed partial class SalesPlugin : IServerPlugin
 {
     /// <summary>
-    /// The cap on distinct product ids priced in one request to the price route.
-    /// </summary>
-    private const int ListLimit = 500;
-
-    /// <summary>
     /// The factory layout sets the totals and the comparison side by side in the first row (6 + 6
     /// columns, the comparison placed at column 6). The ranking and the order statuses fill the
     /// second row (4 + 4 columns, at columns 0 and 4).
@@ -134,13 +129,8 @@ public sealed partial class SalesPlugin : IServerPlugin
         MapOrders(endpoints.MapGroup("/orders"));
         MapStats(endpoints.MapGroup("/stats"));
         // Every issued sales document, newest first.
-        endpoints.MapGet("/documents", static async (SalesDbContext db, CancellationToken ct) =>
-            (await db.IssuedDocuments.AsNoTracking()
-                .OrderByDescending(d => d.CreatedAtUtc)
-                .Select(d => new SalesDocumentDto(d.Id, d.Type, d.Number, d.Date,
-                    d.CustomerName, d.CustomerCompanyCode == null || d.CustomerCompanyCode == ""
-                        ? null : d.CustomerCompanyCode, d.RegistryType, d.CashReceipt, d.FiscalInvoice, d.Total))
-                .ToListAsync(ct)).ToList()).RequirePermission("sales.orders.view");
+        endpoints.MapGet("/documents", static (SalesDbContext db, CancellationToken ct) => ListAsync(db, ct))
+            .RequirePermission("sales.orders.view");
         MapPortalAccounts(endpoints);
         // When the reader finds nothing, the thrown not-found exception becomes the response
         // instead of a null body.
@@ -217,7 +207,7 @@ public sealed partial class SalesPlugin : IServerPlugin
         {
             // The line rules are checked before anything is issued, so a request they reject
             // creates no document.
-            await rules.EnsureAllowedAsync(request, ct: ct);
+            await rules.EnsureAllowedAsync(request, null, ct);
             // The answer is 200 with the new document's id, not 201 with a location.
             return Results.Ok(new CreatedResponse((await service.IssueAsync(request, ct)).Id));
         }).WithValidation<DirectSaleRequest>().RequirePermission("sales.documents.issue");

@@ -21,8 +21,6 @@ namespace PrileNix.Sales.Server;
 
 public sealed partial class SalesPlugin : IServerPlugin
 {
-    const int ListLimit = 500;
-
     static void MapOrders(RouteGroupBuilder group)
     {
         group.MapGet("/", async (SalesDbContext db, IProductCatalog products, IStockQuery stock, CancellationToken ct) =>
@@ -50,7 +48,7 @@ public sealed partial class SalesPlugin : IServerPlugin
         {
             // Rules run before anything is created. Without an id they judge the request as a new
             // order.
-            await rules.EnsureOrderAllowedAsync(request, ct: ct);
+            await rules.EnsureOrderAllowedAsync(request, null, ct);
             return Results.Ok(new CreatedResponse((await service.CreateAsync(request, ct)).Id));
         }).WithValidation<CreateSalesOrderRequest>().RequirePermission("sales.orders.manage");
 
@@ -160,77 +158,6 @@ public sealed partial class SalesPlugin : IServerPlugin
         // together with the request.
         group.MapPost("/{id:guid}/delete", async (Guid id, DeleteRequest request, ClaimsPrincipal user, SalesOrderDeleting deleting, CancellationToken ct) =>
             await deleting.DeleteAsync(id, request, user, ct)).RequirePermission("sales.orders.view");
-    }
-
-    // Batch-resolves captions once per graph; status labels are NOT on the wire
-    // (the client resolves them from /api/forms/options/{resource} by value).
-    internal static async Task<List<SalesOrderDto>> ToDtosAsync(List<SalesOrder> orders, SalesDbContext db, IProductCatalog products, IStockQuery stock, CancellationToken ct)
-    {
-        // Taken once so every order's reservation state is judged against the same instant.
-        var now = DateTimeOffset.UtcNow;
-
-        // One query per related table for the whole batch instead of one per order. An empty order
-        // list gives empty maps.
-        var orderIds = orders.Select(o => o.Id).ToHashSet();
-        // Orders with no reservations have no key here. The lookup below then yields null, which
-        // is replaced by an empty list.
-        var reservationsByOrder = (await db.Reservations.AsNoTracking().Where(r => orderIds.Contains(r.OrderId)).ToListAsync(ct))
-            .GroupBy(r => r.OrderId).ToDictionary(g => g.Key, g => g.ToList());
-        // Shipments come from this separate query with their lines. The DTO uses these rather than
-        // the Shipments included on the order.
-        var shipmentsByOrder = (await db.Shipments.AsNoTracking().Include(s => s.Lines).Where(s => orderIds.Contains(s.OrderId)).ToListAsync(ct))
-            .GroupBy(s => s.OrderId).ToDictionary(g => g.Key, g => g.ToList());
-
-        var customerIds = orders.Select(o => o.CustomerId).Distinct().ToArray();
-        // Customers absent from this map yield null Inn and CardNumber rather than failing the
-        // whole batch.
-        var customerMap = await db.Customers.AsNoTracking().Where(c => customerIds.Contains(c.Id))
-            .ToDictionaryAsync(c => c.Id, c => (Inn: c.Inn, CardNumber: c.CardNumber), ct);
-
-        var productIds = orders.SelectMany(o => o.Lines).Select(l => l.ProductId).Distinct().ToArray();
-        var packagingIds = orders.SelectMany(o => o.Lines).Select(l => l.PackagingOptionId).Distinct().ToArray();
-        // ToDictionary throws if two ProductRefs rows share a ProductId, so one row per product is
-        // assumed. A product with no row gives null article and name.
-        var productMap = (await db.ProductRefs.AsNoTracking().Where(p => productIds.Contains(p.ProductId)).ToListAsync(ct))
-            .ToDictionary(p => p.ProductId);
-        var packagingMap = (await db.PackagingOptionRefs.AsNoTracking().Where(p => packagingIds.Contains(p.PackagingOptionId)).ToListAsync(ct))
-            .ToDictionary(p => p.PackagingOptionId);
-
-        // Bill-of-materials support per product — the kit line can't be reserved (a kit is composed
-        // of stocked items), so the reserve UI hides its action. Legacy orders may carry kit lines.
-        var bomSupport = await products.HasBillOfMaterialsAsync(productIds, ct);
-
-        // Select keeps input order, which callers indexing the result rely on.
-        return orders.Select(order =>
-        {
-            var customer = customerMap.GetValueOrDefault(order.CustomerId, (Inn: (string?)null, CardNumber: (string?)null));
-            var reservations = reservationsByOrder.GetValueOrDefault(order.Id);
-            var shipments = shipmentsByOrder.GetValueOrDefault(order.Id);
-            // Only the first loaded reservation is exposed as the order's reservation, and it is
-            // null when there are none. A product absent from the BOM result counts as having no
-            // bill of materials. History is sorted newest first.
-            return new SalesOrderDto(
-                order.Id, order.Number, order.CustomerId, order.WarehouseId, order.Status, order.BaseCurrency, order.TradeCurrency,
-                order.TradeExchangeRate, order.VatMode, order.VatPercent, order.PaymentMethod, order.ClientOrderNumber, order.Notes,
-                order.Description,
-                customer.Inn, customer.CardNumber,
-                order.SubtotalBase, order.VatBase, order.TotalBase, order.SubtotalTrade, order.VatTrade, order.TotalTrade,
-                order.BackOrder, order.CreditOverride, order.CreditOverrideReason, order.CreatedAt, order.CreatedBy,
-                order.Lines.Select(l => new SalesOrderLineDto(
-                        l.Id, l.ProductId, productMap.GetValueOrDefault(l.ProductId)?.Article, productMap.GetValueOrDefault(l.ProductId)?.Name,
-                        l.PackagingOptionId, packagingMap.GetValueOrDefault(l.PackagingOptionId)?.Name,
-                        l.Quantity, l.Price, bomSupport.GetValueOrDefault(l.ProductId, false)))
-                    .ToList(),
-                (shipments ?? []).Select(s => new OrderShipmentDto(s.Id, s.Number, s.PostedAtAccounting,
-                        s.Lines.Select(l => new OrderShipmentLineRow(l.Id, l.ProductId, productMap.GetValueOrDefault(l.ProductId)?.Article, productMap.GetValueOrDefault(l.ProductId)?.Name,
-                            l.RequestedQty, l.DeliveredQty, l.UnitPrice, l.UnitCost)).ToList()))
-                    .ToList(),
-                ComputeReservationState(order.Status, reservations ?? [], now, order.ReminderAtLastReservedQty, TimeSpan.FromSeconds(OrderReservationPolicy.UnauthorizedReleaseSeconds)),
-                reservations is { Count: > 0 } ? new OrderReservationDto(reservations[0].Id, reservations[0].ExpiresAt, reservations[0].PolicyStatus,
-                        reservations[0].PolicyReleaseReason, reservations[0].AllowedModes, reservations[0].WorkingSetExpiresAt,
-                        reservations[0].PolicyCheckedAt, reservations[0].LocationId, reservations[0].CreatedAt, reservations[0].CreatedBy) : null,
-                order.History.Select(h => new OrderHistoryEntryDto(h.Id, h.CreatedAt, h.EventType, h.OldValue, h.NewValue, h.Reason, h.UserId, h.MetadataJson)).OrderByDescending(h => h.CreatedAt).ToList());
-        }).ToList();
     }
 
     /// <summary>

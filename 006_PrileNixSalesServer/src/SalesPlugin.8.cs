@@ -14,7 +14,7 @@ public sealed partial class SalesPlugin : IServerPlugin
     /// with equal IssuedAt have no fixed order, so which of them fall under the cap can vary.
     /// AsNoTracking suits this read-only list.
     /// </summary>
-    private async Task<List<SalesDocumentDto>> ListAsync(SalesDbContext db, CancellationToken ct)
+    private static async Task<List<SalesDocumentDto>> ListAsync(SalesDbContext db, CancellationToken ct)
         => await db.Documents.AsNoTracking()
             .OrderByDescending(d => d.IssuedAt)
             .Take(ListLimit)
@@ -71,17 +71,8 @@ public sealed partial class SalesPlugin : IServerPlugin
                             l.ShortageNote, l.ShortageBy, l.ShortageAt ?? o.CreatedAt),
                 };
             }).ToList(),
-            o.Shipments.OrderBy(s => s.CreatedAt).Select(s => new SalesShipmentDto(
-                s.Id, s.Number, s.Status, s.WarehouseId,
-                warehouses.TryGetValue(s.WarehouseId, out var sw) ? sw.Code : "?",
-                s.WarehouseDocumentId, s.WarehouseDocumentNumber, s.CreatedAt, s.ConfirmedAt, s.CreatedBy,
-                s.Lines.Select(l =>
-                {
-                    // Shipment lines use the same "?" fallback as order lines for products missing
-                    // from the catalog.
-                    catalog.TryGetValue(l.ProductId, out var p);
-                    return new SalesShipmentLineDto(l.ProductId, p?.Code ?? "?", p?.Name ?? "?", l.No, l.Quantity);
-                }).ToList())).ToList())
+            o.Shipments.OrderBy(s => s.ShippedAt)
+                .Select(s => new SalesShipmentDto(s.MovementId, s.MovementNumber, s.ShippedAt)).ToList())
         {
             // Shipments are listed oldest first but history newest first. Indexing the ILookup
             // gives an empty sequence for an order with no linked documents, so Documents is never
@@ -90,9 +81,8 @@ public sealed partial class SalesPlugin : IServerPlugin
             DeliveryAddress = o.DeliveryAddress,
             RecipientId = o.RecipientId,
             PointOfSaleId = o.PointOfSaleId,
-            History = o.History.OrderByDescending(h => h.CreatedAt)
-                .Select(h => new OrderHistoryDto(h.Id, h.Event, h.Summary, h.Postings, h.SourceId,
-                    h.SourceNumber, h.CreatedAt, h.CreatedBy)).ToList(),
+            History = o.History.OrderByDescending(h => h.At)
+                .Select(h => new OrderHistoryDto(h.At, h.Action, h.UserName, h.Note ?? "")).ToList(),
             CustomerOrderNumber = o.CustomerOrderNumber,
             PaymentMethod = o.PaymentMethod,
             PaymentTermDays = o.PaymentTermDays,

@@ -10,8 +10,8 @@ using PrileNix.Sales.Server.Infrastructure;
 
 public sealed partial class SalesPlugin : IServerPlugin
 {
-    private static async Task<List<SalesOrderDto>> ToDtos(
-        List<SalesOrder> orders, SalesDbContext db, IStockQuery stock, IProductCatalog products, CancellationToken ct)
+    internal static async Task<List<SalesOrderDto>> ToDtosAsync(
+        List<SalesOrder> orders, SalesDbContext db, IProductCatalog products, IStockQuery stock, CancellationToken ct)
     {
         List<Guid> customerIds = [.. orders.Select(o => o.CustomerId).Distinct()];
         Dictionary<Guid, string> customers = await db.Customers.AsNoTracking()
@@ -32,14 +32,6 @@ public sealed partial class SalesPlugin : IServerPlugin
         // Every row matched a non-null id from orderIds, so Value cannot throw; orders without
         // documents get an empty group.
         ILookup<Guid, SalesDocumentLinkDto> documents = links.ToLookup(d => d.OrderId!.Value, d => d.Link);
-        // An unknown customer, product or warehouse yields a null name rather than failing.
-        return [.. orders.Select(o => new SalesOrderDto(o.Id, o.Number, customers.GetValueOrDefault(o.CustomerId), o.CustomerId,
-            [.. o.Lines.Select(l => new SalesOrderLineDto(l.Id, l.ProductId, catalog.GetValueOrDefault(l.ProductId)?.Name,
-                l.SerialNumberId, l.WarehouseId, l.Quantity, l.PriceExcludingTax, l.VatRateBps,
-                l.DiscountPercent, l.NetValue, l.VatValue, l.GrossValue, l.InitialNetValue, l.InitialVatValue, l.InitialGrossValue,
-                l.SerialNumberValue))],
-            o.NetTotal, o.VatTotal, o.GrossTotal, o.CreatedAt, warehouses.GetValueOrDefault(o.WarehouseId)?.Name,
-            o.VatBaseValue, o.ExciseValue, o.MarginTaxValue, o.NoVatValue,
-            [.. documents[o.Id]]))];
+        return [.. orders.Select(o => ToOrderDto(o, customers, warehouses, catalog, documents))];
     }
 }

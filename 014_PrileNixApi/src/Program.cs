@@ -109,7 +109,7 @@ try
     var checkSignatures = builder.Environment.IsDevelopment()
         ? null
         : new Func<string, PluginManifest, string?>((directory, manifest) => PrileNix.Licensing.PluginSignature.Verify(directory, manifest.Id, PrileNix.Licensing.PublisherKey.Bytes));
-    var plugins = new PluginLoader(bootstrapLoggers.CreateLogger<PluginLoader>()).Load(pluginsPath, checkSignatures: checkSignatures);
+    var plugins = new PluginLoader(bootstrapLoggers.CreateLogger<PluginLoader>()).Load(pluginsPath, verify: checkSignatures);
     builder.Services.AddSingleton(plugins);
 
     // a plugin may be turned off in the catalog (PUT /api/plugins/{id}/enabled) –
@@ -210,7 +210,7 @@ try
     // reaches the switch. Debug lowers the switch; every other floor sets it to Information.
     logStore.FloorChanged += floor => levelSwitch.MinimumLevel = floor == SystemLogLevel.Debug ? Serilog.Events.LogEventLevel.Debug : Serilog.Events.LogEventLevel.Information;
 
-    await logStore.LoadSettingsAsync(usePresets: true, CancellationToken.None);
+    await logStore.LoadSettingsAsync(force: true, CancellationToken.None);
 
     // migrations run by themselves only with --migrate or when the configuration asks for it
     var autoMigrate = migrateOnly || app.Configuration.GetValue("Database:AutoMigrate", false);
@@ -247,7 +247,7 @@ try
                 app.Services.GetRequiredService<BackgroundMigrations>().Enqueue(database.Key);
                 continue;
             }
-            await startup.PrepareAsync(database.Key, runMigrations: autoMigrate);
+            await startup.PrepareAsync(database.Key, migrate: autoMigrate, CancellationToken.None);
         }
         catch (Exception ex)
         {
@@ -265,13 +265,13 @@ try
             using (WriteGuard.Allow())
             {
                 await using var scope = app.Services.CreateAsyncScope();
-                await scope.ServiceProvider.GetRequiredService<DatabaseProvisioner>().CleanCopyAsync(db.Key);
+                await scope.ServiceProvider.GetRequiredService<DatabaseProvisioner>().CleanCopyAsync(db.Key, CancellationToken.None);
             }
 
     // Setup runs only if no database failed or was blocked above, that is, while the exit code is
     // still 0.
     if (setupCompany != null && Environment.ExitCode == 0)
-        Environment.ExitCode = await SetupCompanyCommand.RunAsync(app.Services, SetupCompanyCommand.Read(setupCompany));
+        Environment.ExitCode = await SetupCompanyCommand.RunAsync(app.Services, SetupCompanyCommand.Read(setupCompany), CancellationToken.None);
 
     // With --migrate the process ends here without serving; the exit code set above stays as it
     // is.
@@ -281,7 +281,7 @@ try
         return;
     }
 
-    await app.Services.GetRequiredService<OperatorService>().AnnounceSetupAsync();
+    await app.Services.GetRequiredService<OperatorService>().AnnounceSetupAsync(CancellationToken.None);
 
     app.Services.GetRequiredService<OperatorService>().AnnounceRecovery();
 
@@ -534,10 +534,10 @@ try
             plugins = plugins.Loaded.Count(),
 
             // a plugin whose own code could not be loaded – everything else running
-            loadFailures = plugins.All.Where(p => p.Status == PluginStatus.LoadFailure).Select(p => p.Manifest.Id).ToList(),
+            loadFailures = plugins.All.Where(p => p.Status == PluginStatus.Failed).Select(p => p.Manifest.Id).ToList(),
 
             blockedDatabases = databases.All.Where(d => databases.BlockedReason(d.Key) != null).Select(d => d.Key).ToList(),
-            unavailableDatabases = databases.All.Where(d => databases.Unavailable(d.Key) is { Item1: DatabaseUnavailability.Maintenance }).Select(d => d.Key).ToList(),
+            unavailableDatabases = databases.All.Where(d => databases.Unavailable(d.Key) is { Item1: not DatabaseUnavailability.Migrating }).Select(d => d.Key).ToList(),
             migratingDatabases = databases.All.Where(d => databases.Unavailable(d.Key) is { Item1: DatabaseUnavailability.Migrating }).Select(d => d.Key).ToList(),
         }, cancellationToken: context.RequestAborted),
     });

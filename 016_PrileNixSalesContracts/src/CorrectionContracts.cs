@@ -1,5 +1,3 @@
-using PrileNix.Sales.Domain;
-
 namespace PrileNix.Sales.Contracts;
 
 /// <summary>

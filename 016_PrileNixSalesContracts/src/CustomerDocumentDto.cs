@@ -10,3 +10,12 @@ public sealed record CustomerDocumentDto(
     DateOnly? DueDate,
     string? PaymentMethod,
     decimal GrossTotal);
+
+/// <summary>An order on the customer card; RecipientName is set when the goods go to a recipient.</summary>
+public sealed record CustomerOrderDto(
+    Guid Id,
+    string Number,
+    SalesOrderStatus Status,
+    DateTimeOffset CreatedAt,
+    decimal GrossTotal,
+    string? RecipientName);

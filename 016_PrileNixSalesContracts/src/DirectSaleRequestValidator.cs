@@ -19,8 +19,8 @@ public sealed class DirectSaleRequestValidator : AbstractValidator<DirectSaleReq
             .Must(e => e.Count <= 20 && e.All(p => p.Key.Length <= 64 && (p.Value?.Length ?? 0) <= 500))
             .WithMessage(_ => localizer["Validation.MaxLength", 500]);
 
-        // Any type other than Invoice or InterimInvoice fails here with the Required message.
-        RuleFor(x => x.Type).Must(t => t is SalesDocumentType.Invoice or SalesDocumentType.InterimInvoice)
+        // Any type other than Invoice or Receipt fails here with the Required message.
+        RuleFor(x => x.Type).Must(t => t is SalesDocumentType.Invoice or SalesDocumentType.Receipt)
             .WithMessage(_ => localizer["Validation.Required"]);
 
         // SoC: Required only for type Invoice; akış tipi sorar

@@ -1,4 +1,3 @@
-using PrileNix.Core;
 namespace PrileNix.Sales.Contracts;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using PrileNix.Sales.Model;
-
 namespace PrileNix.Sales.Contracts;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using PrileNix.Documents.Contracts;
-
 namespace PrileNix.Sales.Contracts;
 
 /// <summary>
@@ -30,7 +28,7 @@ public sealed record SalesOrderDto(
     /// <summary>
     /// Every other status counts as open, so a new terminal status must be added here too.
     /// </summary>
-    public bool IsClosed => Status is SalesOrderStatus.Completed or SalesOrderStatus.Cancelled or SalesOrderStatus.Returned;
+    public bool IsClosed => Status is SalesOrderStatus.Closed or SalesOrderStatus.Invoiced or SalesOrderStatus.Cancelled;
 
     /// <summary>
     /// History and Documents default to empty lists when not set.
@@ -66,6 +64,9 @@ public sealed record SalesOrderDto(
     public DocumentCurrencyDto? Currency { get; init; }
 }
 
+// SalesOrderLineDto stood here a second time (a foreign shape with ItemId, VatRateId and
+// SerialValues that no caller builds); the one in use is in DirectorSalesOrderSaveContracts.cs.
+#if STALE_COPY // left out of the build: see the comment above
 /// <summary>
 /// When GrossTotalInCurrency is omitted, the property is set once at construction to GrossTotal
 /// divided by Quantity, with a zero quantity treated as 1 (e.g. 246 over 2 gives 123). A `with`
@@ -114,3 +115,4 @@ public sealed record SalesOrderLineDto(
 
     public IReadOnlyList<SerialProfileValueDto> SerialValues { get; init; } = [];
 }
+#endif

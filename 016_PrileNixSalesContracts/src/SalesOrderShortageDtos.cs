@@ -22,3 +22,15 @@ public sealed class CloseOrderShortRequest
     /// </summary>
     public List<CloseShortLineRequest> Lines { get; set; } = new();
 }
+
+/// <summary>A reason for closing an order short, in the order the lists show it.</summary>
+public sealed record ShortageReasonDto(string Code, string Name, bool IsActive, int Order);
+
+/// <summary>Creates a reason or updates the one with this code. New reasons default to active.</summary>
+public sealed class SaveShortageReasonRequest
+{
+    public string Code { get; set; } = "";
+    public string Name { get; set; } = "";
+    public bool IsActive { get; set; } = true;
+    public int Order { get; set; }
+}

@@ -169,3 +169,13 @@ public static class SalesPermissions
         new(OverrideBindingPrices, "Permission.sales.prices.override_contract", "Menu.Sales"),
     ];
 }
+
+/// <summary>Short names of the sales permissions used by the endpoints and the order list.</summary>
+public static class Permissions
+{
+    public const string OrdersView = SalesPermissions.ViewOrders;
+    public const string OrdersManage = SalesPermissions.ManageOrders;
+    public const string OrdersDelete = SalesPermissions.DeleteOrders;
+    public const string CustomersManage = SalesPermissions.ManageCustomers;
+    public const string PointsManage = SalesPermissions.ManagePointsOfSale;
+}

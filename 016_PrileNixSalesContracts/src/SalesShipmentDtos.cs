@@ -1,5 +1,3 @@
-using PrileNix.Sales.Model;
-
 namespace PrileNix.Sales.Contracts;
 
 public sealed record OrderShipmentLineDto(Guid ProductId, string ProductCode, string Name, string UnitCode, int UnitPrecision,

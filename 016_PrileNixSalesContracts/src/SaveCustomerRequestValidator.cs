@@ -21,7 +21,7 @@ public sealed class SaveCustomerRequestValidator : AbstractValidator<SaveCustome
         RuleFor(x => x.PostalCode).MaximumLength(16).WithMessage(_ => localizer["Validation.MaxLength", 16]);
         RuleFor(x => x.City).MaximumLength(100).WithMessage(_ => localizer["Validation.MaxLength", 100]);
         // Kontrahent ma mieć co najmniej jedną rolę.
-        RuleFor(x => x.IsRecipient).Must((request, _) => request.Roles is not SaleRoles.None).WithMessage(_ => localizer["Validation.CustomerRoleRequired"]);
+        RuleFor(x => x.IsRecipient).Must((request, _) => request.Roles is not CustomerRoles.None).WithMessage(_ => localizer["Validation.CustomerRoleRequired"]);
         RuleFor(x => x.PaymentTermDays).InclusiveBetween(0, 365).WithMessage(_ => localizer["Validation.Range", 0, 365]);
         RuleFor(x => x.DiscountPercent).InclusiveBetween(0m, 100m).WithMessage(_ => localizer["Validation.Range", 0, 100]);
         // A null limit is accepted; only a set limit must be zero or more.

@@ -10,6 +10,10 @@ using PrileNix.Contracts.Forms;
 using PrileNix.Contracts.Lists;
 using PrileNix.Contracts.Localization;
 using PrileNix.Contracts.Server;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.EntityFrameworkCore;
 
 namespace PrileNix.Catalog.Server;
@@ -54,7 +58,7 @@ public sealed class CatalogPlugin : IServerPlugin
         // The catalogue search for the chat agent: a free-form match on code, name and barcode.
         services.AddAgentTool("find_products",
             "Finds products and services of the catalogue by a part of the code or name, or by a barcode. Returns up to 20 active ones with id, code, name, kind (Goods / Service), unit, net price (PLN) and VAT rate code.",
-            schema: Schema(new { text = new { type = "string", description = "A part of the code or name, or a barcode." } }, new[] { "text" }),
+            schema: AgentToolServiceCollectionExtensions.Schema(new { text = new { type = "string", description = "A part of the code or name, or a barcode." } }, new[] { "text" }),
             execute: async i =>
             {
                 var text = i.RequiredText("text");
@@ -137,7 +141,7 @@ public sealed class CatalogPlugin : IServerPlugin
             .Computed("VisibleExternally", "Catalog.Product.Visible", VisibleOf, ListFieldType.Boolean)
             .Computed("Barcodes", "Catalog.Product.Barcodes", BarcodesOf)
             .WithCustomFields("CustomFields")
-            .Card("catalog/products/{id}", fieldLabels: new[] { "Code", "Name" });
+            .Card("catalog/products/{id}", titleFields: new[] { "Code", "Name" });
 
         services.AddSearchProvider<ProductSearch>("catalog.products", "Catalog.Products", "catalog.products.view", 40);
 

@@ -16,6 +16,26 @@ public enum AccountingNoteKind
 
 // NoteLineDto and IssueAccountingNoteRequest stood here a second time as stale records; the
 // shapes the callers use are in AccountingNoteDtos.cs.
+#if STALE_COPY // left out of the build: see the comment above
+/// <summary>A single note line — it shows on the document exactly as it is written, it comes back unchanged.</summary>
+public sealed record NoteLineDto(string Description, decimal Amount);
+
+/// <summary>A settlement evidence document at the boundary of another module (POS, the orders bridge) (debit).</summary>
+public sealed record IssueAccountingNoteRequest(
+    Guid CustomerId,
+    string Title,
+    IReadOnlyList<NoteLineDto> Lines,
+    DateOnly? DueDate = null,
+    string? Notes = null,
+    string? Source = null,
+    string? SourceNumber = null,
+    Guid? PointOfSaleId = null,
+    string PaymentMethod = "transfer",
+    AccountingNoteKind Kind = AccountingNoteKind.Debit,
+    DateTimeOffset? CreatedAt = null,
+    string? CreatedBy = null,
+    Guid? Id = null);
+#endif
 
 /// <summary>Issues accounting notes on behalf of other modules.</summary>
 public interface IAccountingNotes
@@ -26,6 +46,21 @@ public interface IAccountingNotes
 
 // SaveAccountingNoteRequest and SaveNoteLineRequest stood here a second time as stale records;
 // the classes the callers use are in AccountingNoteDtos.cs.
+#if STALE_COPY // left out of the build: see the comment above
+/// <summary>A free-form note from the "Finance → Notes" screen — the user picks the customer, the kind and the lines.</summary>
+public sealed record SaveAccountingNoteRequest(
+    Guid? CustomerId,
+    string Title,
+    DateOnly IssueDate,
+    DateOnly? DueDate,
+    AccountingNoteKind Kind,
+    string? PaymentMethod,
+    string? Notes,
+    List<SaveNoteLineRequest> Lines);
+
+/// <summary>A line as entered by the user.</summary>
+public sealed record SaveNoteLineRequest(string Description, decimal Amount);
+#endif
 
 /// <summary>Note line validation — consistent with what the API offers.</summary>
 public sealed class SaveNoteLineRequestValidator : AbstractValidator<SaveNoteLineRequest>

@@ -71,6 +71,19 @@ public sealed record OrderPaymentsDto(
 
 // ReceiveOrderPaymentRequest and RefundOrderPaymentRequest stood here a second time as stale
 // records; the classes the callers use are in OrderPayments.cs.
+#if STALE_COPY // left out of the build: see the comment above
+/// <summary>
+/// Приём по заказу одним платежом (поступление), без распределения. Валюта — из расходов
+/// регистра (мультивалютность — отдельным контрактом). <c>TransactionId</c> — ID транзакции
+/// провайдера, который привёл к оплате (пересмены mTill, пояса и т.п.).
+/// </summary>
+public sealed record ReceiveOrderPaymentRequest(
+    Guid RegisterId,
+    decimal Amount,
+    DateOnly Date,
+    string? Description,
+    string? TransactionId);
+#endif
 
 public sealed class ReceiveOrderPaymentRequestValidator : AbstractValidator<ReceiveOrderPaymentRequest>
 {
@@ -93,6 +106,23 @@ public sealed class ReceiveOrderPaymentRequestValidator : AbstractValidator<Rece
         RuleFor(x => x.TransactionId).MaximumLength(100).WithMessage(_ => (string)localizer["Validation.MaxLength", 100]!);
     }
 }
+
+#if STALE_COPY // left out of the build: see the comment above
+/// <summary>
+/// Возврат по заказу поступлением с отрицательной суммой, привязанный к исходной оплате.
+/// Сумма возврата <c>Amount</c> — положительная величина; проверка по остатку: в кассу — по
+/// «остатку к возврату за кассой» (контроль наличности), во все остальные способы — по остатку
+/// к возврату по платежу. <c>TransactionId</c> — ID транзакции провайдера, по которой без
+/// перезаполнения реквизитов сразу проводится возврат (перезаполнение открывает сценарий
+/// перевода, <c>System.Refund</c>).
+/// </summary>
+public sealed record RefundOrderPaymentRequest(
+    Guid RegisterId,
+    decimal Amount,
+    DateOnly Date,
+    string? Description,
+    string? TransactionId);
+#endif
 
 /// <summary>
 /// Checks only the shape of a refund request; nothing here compares the amount with what remains to

@@ -66,7 +66,7 @@ public sealed class TasksPlugin : IServerPlugin
         // The one dashboard widget the plugin owns: the person's open work.
         services.AddDashboardWidget("tasks.mine", "Tasks.Widget.Title", "tasks.view")
             .Description("Tasks.Widget.Description")
-            .Size(sizeX: 4, sizeY: 3, minSizeX: 3, minSizeY: 2)
+            .Size(4, 3, minCols: 3, minRows: 2)
             .Parameter("scope", "Tasks.Widget.Scope", ParameterType.Select,
                 "Assigned", Enum.GetNames<TaskScope>().Select(n => new FormOptionDto(n, $"Enum.TaskScope.{n}")).ToList())
             .Parameter("top", "Widget.Param.Top", ParameterType.Number, "5");
@@ -97,7 +97,7 @@ public sealed class TasksPlugin : IServerPlugin
             .Column(nameof(WorkTask.AssigneeName), 180)
             .Column(nameof(WorkTask.AuthorName), 160)
             .Column(nameof(WorkTask.CreatedAt), 150)
-            .SortBy(nameof(WorkTask.CreatedAt), descending: true)
+            .SortBy(nameof(WorkTask.CreatedAt), desc: true)
             .Require(nameof(WorkTask.Title), nameof(WorkTask.Status))
             .PageSize(50);
     }

@@ -80,7 +80,7 @@ public sealed class DirectSaleService
         _unitOfWork.ExecuteAsync(async ct =>
         {
             var point = await _points.RequireAsync(request.PointOfSaleId, request.WarehouseId,
-                controlled: false, ct);
+                false, ct);
             point.EnsureIssues(request.Type);
             // Flags are only checked when a registry is registered.
             _flags?.EnsureAllowed(request.Flags, request.Type);

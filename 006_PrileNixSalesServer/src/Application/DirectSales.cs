@@ -21,7 +21,7 @@ internal sealed class DirectSales : PrileNix.Sales.Contracts.IDirectSales
         CancellationToken cancellationToken = default)
     {
         // The rules check runs first, so issuing only starts once it completes.
-        await rules.EnsureAllowedAsync(request, ct: cancellationToken);
+        await rules.EnsureAllowedAsync(request, null, cancellationToken);
 
         // Without options, AllowBelowStock is false, so stock limits apply unless the caller
         // explicitly waives them.

@@ -123,11 +123,11 @@ public sealed class DocumentDraftService(SalesDbContext db,
         if (request.DueDate is { } dueDay && dueDay < issueDay) throw new DomainException("document_due_before_issue");
         var currency = await rates.CurrencyAsync(request.Currency, request.Type, ct);
         DocumentRates.EnsureSoldOn(issueDay, request.SoldOn);
-        // Only ReceiptBook drafts carry a checked period. Other types store none.
-        var period = request.Type is SalesDocumentType.ReceiptBook
+        // Only invoice drafts carry a checked period. Other types store none.
+        var period = request.Type is SalesDocumentType.Invoice
             ? SalesDocument.CheckPeriod(request.Type, request.PeriodFrom, request.PeriodTo, request.SoldOn, issueDay)
             : (PeriodFrom: null, PeriodTo: null);
-        DocumentRates.EnsurePeriod(issueDay, period.PeriodTo);
+        DocumentRates.EnsurePeriod(issueDay, period.To);
         // A draft may be saved with no lines, in which case line preparation is skipped.
         var prepared = request.Lines.Count == 0 ? [] : await sales.PrepareLinesAsync(request.Lines, issueDay, ct);
         var defaults = await calculation.DefaultsAsync(ct);
@@ -156,7 +156,7 @@ public sealed class DocumentDraftService(SalesDbContext db,
                 request.CustomerOrderNumber,
                 request.DiscountPercent,
                 request.PriceBasis,
-                request.Notes) { SoldOn = request.Type == SalesDocumentType.ReceiptBook ? request.SoldOn : null, PeriodFrom = period.PeriodFrom, PeriodTo = period.PeriodFrom is null ? null : request.PeriodTo, Currency = currency, ExchangeRate = currency is null ? null : request.ExchangeRate },
+                request.Notes) { SoldOn = request.Type == SalesDocumentType.Invoice ? request.SoldOn : null, PeriodFrom = period.From, PeriodTo = period.From is null ? null : request.PeriodTo, Currency = currency, ExchangeRate = currency is null ? null : request.ExchangeRate },
             prepared.Select(p => new DraftLineData(
                 p.Line.ProductId,
                 p.Line.Quantity,

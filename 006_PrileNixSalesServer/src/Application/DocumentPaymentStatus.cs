@@ -21,5 +21,5 @@ internal sealed partial class DocumentPaymentStatus(
     /// every instance.
     /// </summary>
     private static readonly SalesDocumentType[] Tracked =
-        [SalesDocumentType.CreditNoteIssued, SalesDocumentType.Refund];
+        [SalesDocumentType.Correction, SalesDocumentType.ReceiptReturn];
 }

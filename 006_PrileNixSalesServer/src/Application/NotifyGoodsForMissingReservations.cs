@@ -8,9 +8,9 @@ using PrileNix.Sales.Server.Infrastructure;
 namespace PrileNix.Sales.Server.Application;
 
 /// <summary>
-/// Когда складской приход повышает доступный остаток — сообщает операторам и отправителям,
-/// что отложенные заказы можно распределить: идентификаторы самих заказов события не несут,
-/// поэтому источником служит каждый заказ с ещё не распределёнными позициями.
+/// Когда складской приход повышает доступный остаток — сообщает подтвердившему заказ,
+/// что недостающий резерв можно дополнить: идентификаторы самих заказов события не несут,
+/// поэтому источником служит каждый заказ склада с ещё не зарезервированными позициями.
 /// </summary>
 internal sealed class NotifyGoodsForMissingReservations(SalesDbContext db, IProductCatalog products,
         INotificationService notifications, IUserDirectory directory, IUnitOfWork unitOfWork)
@@ -26,20 +26,22 @@ internal sealed class NotifyGoodsForMissingReservations(SalesDbContext db, IProd
         // announced.
         if (received.Values.All(q => q <= 0)) { return; }
 
-        var warehouseId = movement.WarehouseId;
-        var states = new[] { OrderReservationState.Exhausted, OrderReservationState.Partial };
+        // Only the receiving warehouse gains stock.
+        if (movement.TargetWarehouseId is not { } warehouseId) { return; }
+        // The states in which a held reservation still lacks stock.
+        var states = new[] { OrderReservationState.NeedsMore, OrderReservationState.Expired };
         var productIds = received.Keys.ToList();
         // Product ids with a non-positive total still reach the query; the line filter below drops
-        // them.
-        var candidates = await db.Orders
+        // them. MissingQuantity is computed, so it is checked after loading.
+        var candidates = await db.Orders.AsNoTracking()
             .Include(o => o.Lines)
             .Where(o => o.WarehouseId == warehouseId && states.Contains(o.ReservationState)
-                        && o.Lines.Any(l => l.MissingQuantity > 0 && productIds.Contains(l.ProductId)))
+                        && o.Lines.Any(l => productIds.Contains(l.ProductId)))
             .ToListAsync(cancellationToken);
         if (candidates.Count == 0) { return; }
 
         // The catalog is queried only once some order matches.
-        var codes = (await products.GetSnapshotsAsync(productIds, cancellationToken))
+        var codes = (await products.GetAsync(productIds, cancellationToken))
             .ToDictionary(p => p.Key, p => p.Value.Code);
         var requests = new List<NotificationRequest>();
         foreach (var order in candidates)
@@ -49,26 +51,22 @@ internal sealed class NotifyGoodsForMissingReservations(SalesDbContext db, IProd
                 .ToList();
             if (lines.Count == 0) { continue; }
 
-            var sender = await OrderPeople.RecipientAsync(directory, order.CreatedById, cancellationToken);
+            // The person who confirmed the order is told; without an active one nothing is sent.
+            var recipient = await OrderPeople.RecipientAsync(directory, order.ConfirmedById, cancellationToken);
+            if (recipient is null) { continue; }
             // Products missing from the catalog snapshot show as "?".
             var hit = string.Join(", ", lines.Select(l => codes.GetValueOrDefault(l.ProductId, "?")));
-            var parameters = new Dictionary<string, string>
+            const string template = "sales.reservation_stock_arrived";
+            requests.Add(new NotificationRequest
             {
-                ["order"] = order.DocumentNumber, ["date"] = order.OrderedOn.ToString("yyyy-MM-dd"),
-                ["warehouse"] = movement.WarehouseId.ToString(), ["items"] = hit, ["ref"] = order.Id.ToString(),
-            };
-            VipChecks.AddColor(parameters, order.Color);
-            // This request has no recipient and goes out even when the author has no active
-            // account.
-            requests.Add(new NotificationRequest(NotificationTemplates.ReceiptReservable, parameters,
-                Channel: NotificationChannel.Telegram));
-
-            if (sender is not null)
-            {
-                // The author's copy shares the same parameter dictionary, colour included.
-                requests.Add(new NotificationRequest(NotificationTemplates.ReceiptReservable, parameters,
-                    sender, Channel: NotificationChannel.Telegram));
-            }
+                Template = template,
+                Recipient = recipient,
+                Parameters = new Dictionary<string, string>
+                {
+                    ["number"] = order.Number, ["products"] = hit, ["movement"] = movement.Number,
+                },
+                Reference = $"{template}:{order.Id}:{movement.MovementId}"
+            });
         }
         // All requests are queued in one unit of work.
         await unitOfWork.ExecuteAsync(async ct =>

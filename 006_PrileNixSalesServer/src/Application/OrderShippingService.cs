@@ -42,7 +42,7 @@ public sealed class OrderShippingService(
                 l.Quantity, l.ShippedQuantity, l.OpenQuantity, l.ReservedQuantity, tol,
                 Math.Max(0, Floor(SalesShippingRules.Max(l.Quantity, tol), precision) - l.ShippedQuantity),
                 l.OpenQuantity == 0 ? 0 : Math.Max(0, SalesShippingRules.Min(l.Quantity, tol) - l.ShippedQuantity))
-            { UnitName = u is not null ? u.Names.Name(u.Code) : p?.UnitCode ?? "" };
+            { UnitName = u is not null ? ReferenceDataExtensions.Name(u.Names, u.Code) : p?.UnitCode ?? "" };
         }).ToList();
         var mode = await OverModeAsync(cancellationToken);
         return new OrderShipmentDto(order.Id, order.Number, order.Status, mode, lines);
@@ -70,8 +70,8 @@ public sealed class OrderShippingService(
                     lines.Where(l => known.ContainsKey(l.ProductId))
                         .Select(l => (known[l.ProductId].UnitCode, l.Quantity, known[l.ProductId].Code)), ct);
             // Over-tolerance needs the request's confirmation plus either the caller's permission
-            // or the Allow setting; otherwise it is off.
-            var over = request.ConfirmOver && (allowOver || await OverModeAsync(ct) == ShipmentOverMode.Allow);
+            // or the Warn setting; otherwise it is off.
+            var over = request.ConfirmOver && (allowOver || await OverModeAsync(ct) == ShipmentOverMode.Warn);
             return await orders.ShipAsync(orderId, lines!, new(await PercentAsync(known, ct), over), ct);
         }, cancellationToken);
 

@@ -42,7 +42,7 @@ internal sealed record PaymentChain(
     /// <summary>
     /// An untracked root is NotApplicable whatever its figures.
     /// </summary>
-    public SalesPaymentStatus Status => Tracked ? StatusOf(Due, Paid, DueDate, Today) : SalesPaymentStatus.NotApplicable;
+    public SalesPaymentStatus Status => Tracked ? StatusOf(Due, Paid, DueDate, Today) : SalesPaymentStatus.None;
 
     /// <summary>
     /// The status rule, derived from the figures alone.
@@ -53,7 +53,7 @@ internal sealed record PaymentChain(
 
         // Nothing to cover and nothing covering it: the chain is not
         // participating.
-        if (due == 0m && paid == 0m) return SalesPaymentStatus.NotApplicable;
+        if (due == 0m && paid == 0m) return SalesPaymentStatus.None;
 
         // This is checked before Overdue, so a chain settled exactly is Paid even after its due
         // date.
@@ -69,6 +69,6 @@ internal sealed record PaymentChain(
 
         // Nothing taken yet is Awaiting; anything short of the full amount is
         // PartiallyPaid.
-        return paid == 0m ? SalesPaymentStatus.Awaiting : SalesPaymentStatus.PartiallyPaid;
+        return paid == 0m ? SalesPaymentStatus.Unpaid : SalesPaymentStatus.PartiallyPaid;
     }
 }

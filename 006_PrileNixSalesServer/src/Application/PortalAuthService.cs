@@ -2,6 +2,8 @@ using System.Globalization;
 
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
 
 using PrileNix.Contracts.Notifications;
 using PrileNix.Contracts.Server;

@@ -114,7 +114,7 @@ public sealed class PortalService(
         {
             TwoFactor = a.TwoFactor,
             SetupRequired = a.PasswordHash is null ||
-                a.TwoFactor == PortalTwoFactor.Off,
+                a.TwoFactor == PortalTwoFactor.None,
             LockedUntil = a.LockedUntil,
             PhoneHint = a.Phone is null ? null : PhoneNumbers.Hint(a.Phone)
         }).ToList();

@@ -7,7 +7,7 @@ namespace PrileNix.Sales.Server.Application;
 
 /// <summary>
 /// Регламентное задание: предупреждает ответственного, что резерв заканчивается.
-/// Резервы, привязанные к доставке, не напоминаются.
+/// Напоминание — только для резерва со сроком (режим Until), один раз на срок.
 /// </summary>
 internal sealed class ReservationReminderJob(SalesDbContext db, IUnitOfWork unitOfWork,
     IPluginSettings settings, IBusinessCalendar calendar, INotificationService notifications,
@@ -25,34 +25,31 @@ internal sealed class ReservationReminderJob(SalesDbContext db, IUnitOfWork unit
 
         var count = await unitOfWork.ExecuteAsync(async ct =>
         {
+            // Only a held reservation with an end date (mode Until) ends; each is reminded once
+            // until its term changes.
             var orders = await db.Orders
-                .Include(o => o.Reservations)
-                .Where(o => o.Reservations.Any(r => !r.Released && r.RemindedAt == null && !r.DeliveryId.HasValue
-                                                    && r.UntilDate != null && r.UntilDate <= last))
+                .Where(o => (o.Status == SalesOrderStatus.Confirmed || o.Status == SalesOrderStatus.PartiallyShipped)
+                            && o.ReserveStock && o.ReservationMode == ReservationMode.Until && !o.ReservationExpired
+                            && o.ReservationRemindedAt == null && o.ReservedUntil != null && o.ReservedUntil <= last)
                 .ToListAsync(ct);
             foreach (var order in orders)
             {
-                // Include loads every reservation of the order, so each is checked again; a null
-                // UntilDate fails the comparison.
-                foreach (var reservation in order.Reservations)
-                {
-                    if (!reservation.Released && reservation.RemindedAt == null
-                        && !reservation.DeliveryId.HasValue && reservation.UntilDate <= last)
-                    {
-                        // The mark is set even when no recipient is found, so such reservations
-                        // are never reminded again.
-                        reservation.RemindedAt = clock.GetUtcNow().UtcDateTime;
-                    }
-                }
-                var recipient = await OrderPeople.RecipientAsync(directory, order.CreatedById, ct);
+                // The mark is set even when no recipient is found, so such orders are never
+                // reminded again.
+                order.MarkReservationReminded(clock.GetUtcNow());
+                var recipient = await OrderPeople.RecipientAsync(directory, order.ConfirmedById, ct);
                 if (recipient is null) { continue; }
-                var parameters = new Dictionary<string, string?>
+                const string template = "sales.reservation_expiring";
+                await notifications.EnqueueAsync(new NotificationRequest
                 {
-                    ["order"] = order.DocumentNumber, ["until"] = last.ToString("yyyy-MM-dd"),
-                };
-                VipChecks.AddColor(parameters, order.Color);
-                await notifications.EnqueueAsync(new NotificationRequest(NotificationTemplates.ReservationEnds,
-                    parameters, recipient, Channel: NotificationChannel.Telegram), ct);
+                    Template = template,
+                    Recipient = recipient,
+                    Parameters = new Dictionary<string, string>
+                    {
+                        ["number"] = order.Number, ["until"] = order.ReservedUntil!.Value.ToString("yyyy-MM-dd"),
+                    },
+                    Reference = $"{template}:{order.Id}:{order.ReservedUntil:yyyy-MM-dd}"
+                }, ct);
             }
             // Counts matched orders, including those skipped for lack of a recipient.
             return orders.Count;

@@ -52,7 +52,7 @@ public sealed class SalesAdvanceInvoices : IAdvanceInvoices
     public async Task<AdvancePreviewDto> PreviewAsync(Guid orderId, decimal amount, DateOnly receivedOn,
         CancellationToken cancellationToken = default)
     {
-        var order = await OrderAsync(orderId, tracking: false, cancellationToken);
+        var order = await OrderAsync(orderId, false, cancellationToken);
         EnsureInPln(order);
 
         var (advanced, advances) = await AdvancedAsync(orderId, cancellationToken);
@@ -124,10 +124,8 @@ public sealed class SalesAdvanceInvoices : IAdvanceInvoices
                         order.PaymentMethod,
                         0m,
                         PriceBasis.Net,
-                        VatCalculation.PerTotal,
-                        DueDate: null,
-                        Notes: null,
-                        OwnerBankReserve: 0m),
+                        VatCalculation.RateTotals,
+                        DueDate: null),
                     order,
                     request.Amount,
                     request.ReceivedOn,
@@ -205,10 +203,8 @@ public sealed class SalesAdvanceInvoices : IAdvanceInvoices
                         advance.PaymentMethod,
                         0m,
                         PriceBasis.Net,
-                        VatCalculation.PerTotal,
-                        DueDate: null,
-                        Notes: null,
-                        OwnerBankReserve: 0m),
+                        VatCalculation.RateTotals,
+                        DueDate: null),
                     advance,
                     refundedGross,
                     _localizer["Sales.Advance.CorrectionLineName", advance.Number].Value);
@@ -280,7 +276,7 @@ public sealed class SalesAdvanceInvoices : IAdvanceInvoices
             return await _db.PointsOfSale.AsNoTracking().SingleOrDefaultAsync(p => p.Id == id, cancellationToken)
                    ?? throw new DomainException("point_of_sale_unknown");
 
-        return await _points.RequireAsync(null, warehouseId, tracking: false, cancellationToken);
+        return await _points.RequireAsync(null, warehouseId, false, cancellationToken);
     }
 
     private async Task<(decimal Advanced, IReadOnlyList<string> Numbers)> AdvancedAsync(Guid orderId, CancellationToken cancellationToken)

@@ -68,15 +68,35 @@ public sealed class SalesCorrectionService(
         if ((latest.IsArchived || latest.ImportSource is not null) && latest.IsCorrection)
             throw new DomainException("document_archived", original.Number);
 
-        if (original.Type is not (SalesDocumentType.Sale or SalesDocumentType.SyvarioInvoice))
+        if (original.Type is not (SalesDocumentType.Receipt or SalesDocumentType.Invoice))
             throw new DomainException("correction_not_allowed", original.Number);
 
         if (original.SettlesAdvances)
             throw new DomainException("correction_final_invoice", original.Number);
 
         // A receipt whose lines are all at zero in the latest state has nothing left to return.
-        if (original.Type == SalesDocumentType.Sale && latest.LineStates().All(l => l.Quantity == 0))
+        if (original.Type == SalesDocumentType.Receipt && latest.LineStates().All(l => l.Quantity == 0))
             throw new DomainException("return_nothing_left", original.Number);
+    }
+
+    /// <summary>Основа для диалога исправления: последний документ цепочки, его позиции и склад выдачи.</summary>
+    /// <remarks>
+    /// Склад — склад заказа, из которого выставлен исходный документ, иначе склад его точки продажи.
+    /// </remarks>
+    public async Task<CorrectionBaseDto> BaseAsync(Guid documentId, CancellationToken cancellationToken)
+    {
+        var (original, latest) = await ChainAsync(documentId, cancellationToken);
+        Require(original, latest);
+        var order = original.OrderId is { } orderId
+            ? await db.Orders.AsNoTracking().Include(o => o.Shipments).SingleOrDefaultAsync(o => o.Id == orderId, cancellationToken)
+            : null;
+        var warehouseId = order?.WarehouseId ?? (original.PointOfSaleId is { } pointId
+            ? await db.PointsOfSale.AsNoTracking().Where(p => p.Id == pointId).Select(p => (Guid?)p.WarehouseId).SingleOrDefaultAsync(cancellationToken)
+            : null);
+        return new CorrectionBaseDto(latest.Id, latest.Number, latest.Type, original.Id, original.Number,
+            latest.PriceBasis, latest.LineStates(), warehouseId,
+            original.GoodsIssueId is not null || order?.Shipments.Count > 0)
+        { Currency = latest.CurrencyInfo };
     }
 
     /// <param name="documentId">Исправляемый документ — последний в цепочке.</param>
@@ -92,7 +112,7 @@ public sealed class SalesCorrectionService(
 
             // A receipt is refunded through a return. A syvario invoice gets a correction
             // instead.
-            var refunds = original.Type == SalesDocumentType.Sale;
+            var refunds = original.Type == SalesDocumentType.Receipt;
 
             // Дата выпуска исправления не раньше исходного документа и не позже сегодняшнего дня.
             var issueDate = request.IssueDate ?? calendar.Today;
@@ -176,7 +196,7 @@ public sealed class SalesCorrectionService(
 
                 // A changed rate must resolve against the dictionary on the correction's issue
                 // date.
-                var rate = vats.ResolveVatRate(change.VatCode, change.VatRate, issueDate);
+                var rate = ReferenceDataExtensions.ResolveVatRate(vats, change.VatCode, change.VatRate, issueDate);
                 change.VatCode = rate.Code;
                 change.VatRate = rate.Rate;
             }
@@ -188,13 +208,14 @@ public sealed class SalesCorrectionService(
                 point, paymentMethod ?? latest.PaymentMethod,
                 0,
                 // Единая модель: цены исправления не пересчитываются в сумму без НДС, как и исходный чек.
-                PriceBasis.VatIncluded, VatCalculation.Inclusive,
-                issueDate.AddDays(creditDays));
-            header.Rate = await documentRates.ForCorrectionAsync(original, request, issueDate, ct);
-
-            // Период поставки переносится только в корректировку счёта.
-            header.PeriodFrom = type == SalesDocumentType.Correction ? original.PeriodFrom : null;
-            header.PeriodTo = type == SalesDocumentType.Correction ? original.PeriodTo : null;
+                PriceBasis.Gross, VatCalculation.LineSum,
+                issueDate.AddDays(creditDays))
+            {
+                Rate = await documentRates.ForCorrectionAsync(original, request, issueDate, ct),
+                // Период поставки переносится только в корректировку счёта.
+                PeriodFrom = type == SalesDocumentType.Correction ? original.PeriodFrom : null,
+                PeriodTo = type == SalesDocumentType.Correction ? original.PeriodTo : null,
+            };
 
             var replacement = SalesDocument.Correct(header, latest, original, states, changes,
                 request.Reason, request.ReasonText, request.PersonName);
@@ -255,7 +276,7 @@ public sealed class SalesCorrectionService(
             var (original, latest) = await ChainAsync(request.ReceiptId, ct);
             Require(original, latest);
 
-            if (original.Type != SalesDocumentType.Sale)
+            if (original.Type != SalesDocumentType.Receipt)
                 throw new DomainException("correction_not_allowed", original.Number);
 
             var vats = await dictionaries.GetVatRatesAsync(ct);
@@ -278,7 +299,7 @@ public sealed class SalesCorrectionService(
 
             var replacement = SalesDocument.CorrectToSyvario(
                 new DocumentHeader(number, SalesDocumentType.SyvarioRefund, customer, issuedAt, day,
-                    point, latest.PaymentMethod, 0, PriceBasis.VatIncluded, VatCalculation.Inclusive, day),
+                    point, latest.PaymentMethod, 0, PriceBasis.Gross, VatCalculation.LineSum, day),
                 latest, original, latest.LineStates(), request.ExportedQuantities, rate.Code, request.Reason, request.Refunded);
 
             db.Documents.Add(replacement);

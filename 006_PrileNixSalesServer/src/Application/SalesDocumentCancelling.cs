@@ -71,10 +71,10 @@ public sealed class SalesDocumentCancelling // guardrail:no-line-limit — cykl 
         var mode = await ModeAsync(cancellationToken);
         var notices = await NoticesAsync(document, mode, principal, cancellationToken);
         return DeletePreviews.Of(document.Id, document.Number, notices, p => Granted(principal, p),
-                                 document.Type is SalesDocumentType.CorrectionInvoice
+                                 document.Type is SalesDocumentType.Correction
                                               or SalesDocumentType.AdvanceCorrection
-                                              or SalesDocumentType.TaxExemptSale
-                                              or SalesDocumentType.TaxExemptCorrection) with
+                                              or SalesDocumentType.SyvarioRefund
+                                              or SalesDocumentType.ReceiptReturn) with
         {
             Cancels = mode == DocumentRemovalMode.Cancel
         };
@@ -190,7 +190,7 @@ public sealed class SalesDocumentCancelling // guardrail:no-line-limit — cykl 
         }
         // An advance document is blocked once its order already has a sales invoice or receipt.
         if (document.IsAdvanceDocument && document.OrderId is { } advanceOrder && await db.Documents
-                .Where(d => d.OrderId == advanceOrder && (d.Type == SalesDocumentType.SalesInvoice ||
+                .Where(d => d.OrderId == advanceOrder && (d.Type == SalesDocumentType.Invoice ||
                                                           d.Type == SalesDocumentType.Receipt))
                 .Select(d => d.Number).FirstOrDefaultAsync(ct) is { } final)
         {
@@ -253,7 +253,7 @@ public sealed class SalesDocumentCancelling // guardrail:no-line-limit — cykl 
 
     private async Task<SalesOrder?> InvoicedOrderAsync(SalesDocument document, bool tracked, CancellationToken ct)
     {
-        if (document.OrderId is not { } orderId || document.Type is not (SalesDocumentType.SalesInvoice
+        if (document.OrderId is not { } orderId || document.Type is not (SalesDocumentType.Invoice
                                                                         or SalesDocumentType.Receipt))
         {
             return null;

@@ -167,7 +167,7 @@ public sealed class SalesDocumentEditing(
     private async Task<(string Reason, string? Argument)?> BlockAsync(SalesDocument document,
         CancellationToken ct)
     {
-        if (document.Type is not (SalesDocumentType.Invoice or SalesDocumentType.SalesReceipt))
+        if (document.Type is not (SalesDocumentType.Invoice or SalesDocumentType.Receipt))
             return ("document_type_not_sale", null);
         // Imported documents are refused with the same reason as archived ones.
         if (document.IsArchived || document.ImportSource is not null)

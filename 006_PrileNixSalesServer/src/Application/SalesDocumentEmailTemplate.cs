@@ -21,7 +21,7 @@ internal sealed class SalesDocumentEmailTemplate : IEmailTemplateProvider
         if (document is null || document.IsArchived) return null;
         // Correcting receipts share the correcting-invoice title; unlisted types fall back to
         // "Faktura".
-        var kind = document.Type switch { SalesDocumentType.Receipt => "Paragon", SalesDocumentType.Proforma => "Faktura zaliczkowa", SalesDocumentType.CorrectingInvoice or SalesDocumentType.CorrectingReceipt => "Faktura korygująca", _ => "Faktura" };
+        var kind = document.Type switch { SalesDocumentType.Receipt => "Paragon", SalesDocumentType.Proforma => "Faktura zaliczkowa", SalesDocumentType.Correction or SalesDocumentType.ReceiptReturn => "Faktura korygująca", _ => "Faktura" };
         var contact = document.CustomerId is { } customerId ? await customers.GetContactAsync(customerId, cancellationToken) : null;
         // Slashes become underscores so the number works as a file name, e.g. "FV/12/3" gives
         // "FV_12_3.pdf". The gross amount in the document currency wins over GrossTotal, with "zł"

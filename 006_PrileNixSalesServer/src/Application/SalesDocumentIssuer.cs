@@ -49,7 +49,7 @@ internal sealed partial class SalesDocumentIssuer(
             else
             {
                 // без посочена точка я определя DocumentPoints.
-                point = await points.RequireAsync(null, null, required: false, ct);
+                point = await points.RequireAsync(null, null, false, ct);
             }
             // Checked for both an explicit and an automatically chosen point.
             point.EnsureIssues(request.Type);
@@ -79,7 +79,7 @@ internal sealed partial class SalesDocumentIssuer(
             var rates = await dictionaries.GetVatRatesAsync(ct);
             // The resolved list keeps the order of request.Lines; the lines below pick their rate
             // by the same index i, so it must not be filtered or reordered.
-            var resolved = request.Lines.Select(l => rates.ResolveVatRate(l.VatCode, l.VatRate, today)).ToList();
+            var resolved = request.Lines.Select(l => ReferenceDataExtensions.ResolveVatRate(rates, l.VatCode, l.VatRate, today)).ToList();
 
             // The same instant is used for the number and the header.
             var issuedAt = clock.GetUtcNow();
@@ -90,7 +90,7 @@ internal sealed partial class SalesDocumentIssuer(
 
             var header = new DocumentHeader(number, request.Type, customer, issuedAt, today, point, method,
                 request.PaidAmount,
-                PriceBasis.Net, VatCalculation.PerLine, null, null, 0m)
+                PriceBasis.Net, VatCalculation.LineSum, null, null, 0m)
             {
                 // „От дата ... до дата ...“ и „Дата на продажба/на плащане“
                 // се попълват само при фактура (т.18.2); при квитанция

@@ -42,7 +42,7 @@ internal sealed class SalesImportService(SalesDbContext db, ICustomFieldService 
         customer.Update(customer.Name, data.TaxId, data.Email, data.Street,
             data.PostalCode, data.City, data.IsActive);
         customer.Classify(CustomerType.Local,
-            data.Roles == CustomerRoles.None ? CustomerRoles.Buyer : data.Roles);
+            data.Roles == CustomerRoles.None ? CustomerRoles.Recipient : data.Roles);
         customer.SetTerms(data.CreditLimit, data.PaymentTermDays, data.PaymentMethod,
             data.DiscountPercent);
         if (data.GroupId is { } groupId)

@@ -172,13 +172,13 @@ public sealed class SalesLineRules(SalesDbContext db,
         if (VatCode(line) != PrileNix.Contracts.Dictionaries.DictionaryRules.VatCodeOf(product.VatCode, product.VatRate)) return false;
         // With no document rate, the line is compared with the catalogue net price, which is
         // stored excluding VAT.
-        if (rate is null) return SamePrice(List(line, basis, product.VatRate), basis, product.NetPrice, PriceBasis.Excluding, product.VatRate);
+        if (rate is null) return SamePrice(List(line, basis, product.VatRate), basis, product.NetPrice, PriceBasis.Net, product.VatRate);
         // Without a stored price in this currency, the converted catalogue price must match
         // exactly, without round-trip tolerance.
         if (!product.CurrencyPrices.TryGetValue(rate.Currency, out var perCurrency))
             return List(line, basis, product.VatRate)
                 == CurrencyCalculator.CatalogPrice(product.NetPrice, product.VatRate, basis, rate.Rate);
-        return SamePrice(List(line, basis, product.VatRate), basis, perCurrency, PriceBasis.Excluding, product.VatRate);
+        return SamePrice(List(line, basis, product.VatRate), basis, perCurrency, PriceBasis.Net, product.VatRate);
     }
 
     /// <summary>
@@ -188,9 +188,9 @@ public sealed class SalesLineRules(SalesDbContext db,
         => (string.IsNullOrWhiteSpace(line.Name) || line.Name.Trim() == product.Name.Trim())
             && string.IsNullOrWhiteSpace(line.Description)
             && VatCode(line) == PrileNix.Contracts.Dictionaries.DictionaryRules.VatCodeOf(product.VatCode, product.VatRate)
-            && (SamePrice(List(line, basis, product.VatRate), basis, price.ListPrice, PriceBasis.Excluding, product.VatRate)
+            && (SamePrice(List(line, basis, product.VatRate), basis, price.ListPrice, PriceBasis.Net, product.VatRate)
                 || (line.DiscountPercent is null or 0
-                    && SamePrice(List(line, basis, product.VatRate), basis, price.NetPrice, PriceBasis.Excluding, product.VatRate)));
+                    && SamePrice(List(line, basis, product.VatRate), basis, price.NetPrice, PriceBasis.Net, product.VatRate)));
 
     /// <summary>
     /// Null and blank names or descriptions count as equal here, so a description copied from the
@@ -211,7 +211,7 @@ public sealed class SalesLineRules(SalesDbContext db,
     /// excludes VAT.
     /// </summary>
     private static decimal List(SalesOrderLineRequest line, PriceBasis basis, decimal vatRate)
-        => line.ListPrice ?? (basis != PriceBasis.Excluding
+        => line.ListPrice ?? (basis != PriceBasis.Net
             ? DocumentCalculator.GrossOf(line.NetPrice, vatRate)
             : line.NetPrice);
 
@@ -222,7 +222,7 @@ public sealed class SalesLineRules(SalesDbContext db,
     /// </summary>
     internal static bool SamePrice(decimal price, PriceBasis basis, decimal expected, PriceBasis expectedBasis, decimal vatRate)
     {
-        var alternate = expectedBasis == PriceBasis.Excluding ? PriceBasis.Including : PriceBasis.Excluding;
+        var alternate = expectedBasis == PriceBasis.Net ? PriceBasis.Gross : PriceBasis.Net;
         var converted = DocumentCalculator.Convert(expected, vatRate, expectedBasis);
         var roundTrip = DocumentCalculator.Convert(converted, vatRate, alternate);
         return basis == expectedBasis

@@ -76,7 +76,7 @@ public sealed class SalesOrderDeleting(
             // number. Any refusal throws, so the unit of work makes no changes.
             if (DeletePreviews.Refusal(notices, permission => Granted(principal, permission), order.Number, request.Number, checkNumber: true) is { } refused)
             {
-                throw new DomainException(refused.code, refused.argument);
+                throw new DomainException(refused.Code, refused.Argument);
             }
 
             // The snapshot is taken after the checks pass but before any stock movement,

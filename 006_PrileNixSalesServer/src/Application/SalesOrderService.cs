@@ -218,7 +218,7 @@ public sealed class SalesOrderService(
             // The point of sale is resolved before the number, because the number range is keyed
             // by the point's code and the warehouse's code.
             var point = await points.RequireAsync(request.PointOfSaleId, request.WarehouseId, false, ct);
-            var number = await numbers.NextAsync("sales.order", new NumberingContext { PointOfSale = point.Code, Warehouse = warehouse.Code }, ct: ct);
+            var number = await numbers.NextAsync("sales.order", new NumberingContext { PointOfSale = point.Code, Warehouse = warehouse.Code }, cancellationToken: ct);
 
             var order = SalesOrder.Create(number, request.CustomerId, request.WarehouseId, lines, clock.GetUtcNow(), request.Note, terms, reserveStock);
 
@@ -300,7 +300,7 @@ public sealed class SalesOrderService(
             var released = order.ReleaseDone();
             if (released.Count > 0) await reservations.ReleaseProductsAsync(Reference(order), released, ct);
 
-            return new OrderShipmentResult(issued.MovementId, issued.MovementNumber, order.Status == SalesOrderStatus.Delivered);
+            return new OrderShipmentResult(issued.MovementId, issued.MovementNumber, order.Status == SalesOrderStatus.Closed);
         }, cancellationToken);
 
     /// <summary>Close the rest of the order as not being delivered – the shipments are kept;
@@ -339,7 +339,7 @@ public sealed class SalesOrderService(
             // point is required, as for any caller.
             var point = byPlugin && chosen is { } issuing
                 ? await points.OfPluginAsync(issuing, ct)                                      // the plugin chose – only on its own cash register
-                : await points.RequireAsync(chosen, order.WarehouseId, withStock: false, ct);
+                : await points.RequireAsync(chosen, order.WarehouseId, false, ct);
 
             var customer = await db.Customers.SingleAsync(c => c.Id == order.CustomerId, ct);
             var names = (await products.GetAsync(order.Lines.Select(l => l.ProductId), ct)).ToDictionary(p => p.Key, p => p.Value.Name);
@@ -361,7 +361,7 @@ public sealed class SalesOrderService(
             // Every order line gets normalised fields, including lines with nothing billed.
             foreach (var line in order.Lines)
                 lineFields[line.Id] = await customFields.NormalizeAsync(
-                    "sales.document-line", customFields.Read(line.CustomFields), DirectSaleService.Related(productFields.GetValueOrDefault(line.ProductId)), ct: ct);
+                    "sales.document-line", customFields.Read(line.CustomFields), DirectSaleService.Related(productFields.GetValueOrDefault(line.ProductId)), cancellationToken: ct);
 
             var payments = new List<OrderPaymentInfo>();
             foreach (var source in paymentsInfo)
@@ -426,7 +426,7 @@ public sealed class SalesOrderService(
             // The point of sale is set only once. An edit never moves an order that already has
             // one.
             if (order.PointOfSaleId is null)
-                order.SetPointOfSale(await points.RequireAsync(request.PointOfSaleId, request.WarehouseId, withStock: false, ct));
+                order.SetPointOfSale(await points.RequireAsync(request.PointOfSaleId, request.WarehouseId, false, ct));
             order.Update(request.CustomerId, request.WarehouseId, lines, request.Note, user.UserName, clock.GetUtcNow(), terms, reserveStock);
 
             // The delivery is only checked and rewritten when the request does not keep it.
@@ -528,7 +528,7 @@ public sealed class SalesOrderService(
         foreach (var line in requested)
         {
             var fields = await customFields.NormalizeAsync(
-                "sales.order-line", line.CustomFields, DirectSaleService.Related(productFields.GetValueOrDefault(line.ProductId)), ct: ct);
+                "sales.order-line", line.CustomFields, DirectSaleService.Related(productFields.GetValueOrDefault(line.ProductId)), cancellationToken: ct);
 
             // Whether a line is held follows its own switch, otherwise the order's.
             var input = SalesCalculation.LineInput(line, known[line.ProductId].Name, fields, terms.Basis, terms.DiscountPercent, terms.Discounts);

@@ -19,7 +19,7 @@ internal sealed class SalesPaidDocumentGuard(SalesDbContext db, SalesPaymentMode
     /// Blocks an edit only when sales tracks payments and this very document holds an untransferred
     /// payment. Payments on its corrections do not count, and the argument is always null.
     /// </summary>
-    public async Task<(string Code, string Argument)?> BlockReasonAsync(Guid documentId,
+    public async Task<(string Tag, string Argument)?> BlockReasonAsync(Guid documentId,
         CancellationToken cancellationToken = default) =>
         mode.Enabled && await db.Payments.AnyAsync(p => p.DocumentId == documentId &&
                 p.TransferredAt == null, cancellationToken) ? ("document_paid_here", null!) : null;

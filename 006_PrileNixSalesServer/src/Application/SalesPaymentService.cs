@@ -261,10 +261,10 @@ public sealed class SalesPaymentService(
         }, cancellationToken);
 
     /// <summary>
-    /// Only Completed and Cancelled orders count as closed.
+    /// Only Invoiced and Cancelled orders count as closed.
     /// </summary>
     private static bool Closed(SalesOrder order)
-        => order.Status is SalesOrderStatus.Completed or SalesOrderStatus.Cancelled;
+        => order.Status is SalesOrderStatus.Invoiced or SalesOrderStatus.Cancelled;
 
     private async Task<SalesPayment> OrderPaymentAsync(Guid paymentId, CancellationToken cancellationToken)
         => await db.Payments.AsNoTracking().SingleOrDefaultAsync(

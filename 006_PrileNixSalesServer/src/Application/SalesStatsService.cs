@@ -43,7 +43,7 @@ public sealed class SalesStatsService(SalesDbContext db, IBusinessCalendar calen
             SalesComparison.PreviousPeriod =>
                 await SeriesAsync(Periods.Compare(request.Period, calendar.Today, sameLastYear: false),
                     request.Grouping, request.WarehouseId, cancellationToken),
-            SalesComparison.SameLastYear =>
+            SalesComparison.PreviousYear =>
                 await SeriesAsync(Periods.Compare(request.Period, calendar.Today, sameLastYear: true),
                     request.Grouping, request.WarehouseId, cancellationToken),
             _ => null
@@ -74,7 +74,7 @@ public sealed class SalesStatsService(SalesDbContext db, IBusinessCalendar calen
         var totalGross = totalsRow?.Gross ?? 0m;
 
         List<(Guid Id, string Name, decimal Net, decimal Gross)> rows;
-        if (request.Subject == SalesRankingSubject.Sellers)
+        if (request.Subject == SalesRankingSubject.Customers)
         {
             // A sale to no named customer is not a seller — excluded outright rather than ranked as one blank row.
             var sellers = documents.Where(d => d.CustomerId != null)
@@ -234,11 +234,11 @@ public sealed class SalesStatsService(SalesDbContext db, IBusinessCalendar calen
 
         var query = db.Documents.AsNoTracking()
             .Where(d => d.IssuedAt >= start && d.IssuedAt < end)
-            .Where(d => d.Type == SalesDocumentType.Sale
-                     || d.Type == SalesDocumentType.Return
+            .Where(d => d.Type == SalesDocumentType.Invoice
+                     || d.Type == SalesDocumentType.ReceiptReturn
                      || d.Type == SalesDocumentType.Receipt
-                     || d.Type == SalesDocumentType.InvoiceB2B
-                     || d.Type == SalesDocumentType.InvoiceB2C);
+                     || d.Type == SalesDocumentType.Correction
+                     || d.Type == SalesDocumentType.SyvarioRefund);
 
         // A warehouse's stats are the REVENUE ITS SHIFTS RUNG UP. A DTE document has no warehouse
         // column of its own — the link runs through the sales order that spawned it, whose

@@ -24,7 +24,7 @@ internal static class SalesVat
         var rates = await data.GetVatRatesAsync(cancellationToken);
         foreach (var line in lines)
         {
-            var rate = rates.ResolveVatRate(line.VatCode, line.VatRate, day);
+            var rate = ReferenceDataExtensions.ResolveVatRate(rates, line.VatCode, line.VatRate, day);
             // Both values are overwritten with the catalogue's, so the request's own code and rate
             // only act as the lookup key.
             line.VatCode = rate.Code;

@@ -14,7 +14,7 @@ public sealed class SplitPaymentCheck(SalesDbContext db, IProductCatalog catalog
         if (!SplitPaymentRule.Applies(document.Type) || document.IsArchived) return;
         var annex15 = document.Lines.Any(l => l.Annex15);
         var amount = document.GrossTotal;
-        if ((document.Type == SalesDocumentType.Deposit || document.SettlesAdvances)
+        if ((document.Type == SalesDocumentType.AdvanceInvoice || document.SettlesAdvances)
             && document.OrderId is { } orderId)
         {
             var order = await db.Orders.AsNoTracking().Include(o => o.Lines)

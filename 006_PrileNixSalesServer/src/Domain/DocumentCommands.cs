@@ -21,10 +21,10 @@ public sealed record DocumentHeader(
     DateTimeOffset Now,
     DateOnly IssueDay,
     PointOfSale PointOfSale,
-    string PaymentMethod,
+    string? PaymentMethod = null,
     decimal PaidAmount = 0m,
-    PriceBasis Basis = PriceBasis.Stated,
-    VatCalculation Vat = VatCalculation.FromGross,
+    PriceBasis Basis = PriceBasis.Net,
+    VatCalculation Vat = VatCalculation.LineSum,
     DateOnly? DueDate = null,
     string? CustomerOrderNumber = null,
     decimal DiscountPercent = 0m)

@@ -50,7 +50,7 @@ public sealed record OrderTerms(
   VatCalculation Vat)
 {
   /// <summary>No terms: 14 days over a bank transfer, prices without VAT.</summary>
-  public static readonly OrderTerms Default = new(null, "Transfer", 14, 0, PriceBasis.PriceExVat, VatCalculation.RealValue);
+  public static readonly OrderTerms Default = new(null, "Transfer", 14, 0, PriceBasis.Net, VatCalculation.LineSum);
   /// <summary>
   /// Which rate pair this order renders with — null means the policy default at the
   /// document date.

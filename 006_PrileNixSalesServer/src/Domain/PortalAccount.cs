@@ -101,7 +101,7 @@ public sealed class PortalAccount : AggregateRoot
         // These checks run before any change: App needs a secret and SMS needs a phone. A rejected
         // call leaves the account as it was.
         if (method == PortalTwoFactor.None ||
-            (method == PortalTwoFactor.App && protectedTotpSecret is null) ||
+            (method == PortalTwoFactor.Totp && protectedTotpSecret is null) ||
             (method == PortalTwoFactor.Sms && phone is null))
         {
             throw new DomainException("portal_two_factor_required");
@@ -111,7 +111,7 @@ public sealed class PortalAccount : AggregateRoot
         TwoFactor = method;
         // The other method's secret or phone is cleared, so switching methods keeps no stale
         // factor.
-        TotpSecret = method == PortalTwoFactor.App ? protectedTotpSecret : null;
+        TotpSecret = method == PortalTwoFactor.Totp ? protectedTotpSecret : null;
         TotpLastStep = totpStep;
         Phone = method == PortalTwoFactor.Sms ? phone : null;
         // Ten new codes replace all earlier ones. Only their hashes are kept, so the plain list

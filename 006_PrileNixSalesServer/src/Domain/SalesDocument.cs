@@ -43,7 +43,7 @@ public sealed partial class SalesDocument : AggregateRoot
         // A single end date is rejected before the type check, so a receipt with only an end date
         // also gets "incomplete".
         if (from is not { } start) throw new DomainException("document_period_incomplete");
-        if (type is SalesDocumentType.Receipt or SalesDocumentType.Return or SalesDocumentType.SyvarioInvoice)
+        if (type is SalesDocumentType.Receipt or SalesDocumentType.ReceiptReturn or SalesDocumentType.SyvarioRefund)
             throw new DomainException("document_period_invoice_only");
         // Example: start 1 Jan, no end and no sale date, issued 31 Jan gives the period 1 Jan–31
         // Jan.
@@ -254,7 +254,7 @@ public sealed partial class SalesDocument : AggregateRoot
     /// <summary>Faktura bez NIP nabywcy — zostaje poza KSeF.</summary>
     public bool IsConsumerInvoice =>
         Type is SalesDocumentType.Invoice or SalesDocumentType.AdvanceInvoice
-            or SalesDocumentType.AdvanceCorrection or SalesDocumentType.CorrectiveInvoice
+            or SalesDocumentType.AdvanceCorrection or SalesDocumentType.Correction
         && string.IsNullOrWhiteSpace(CustomerTaxId);
 
     private void KeepConsumerOutsideKsef()
@@ -344,7 +344,7 @@ public sealed partial class SalesDocument : AggregateRoot
     public Guid? StockReturnId { get; private set; }
     public string? StockReturnNumber { get; private set; }
 
-    public bool IsCorrection => Type is SalesDocumentType.CorrectiveInvoice or SalesDocumentType.Return or SalesDocumentType.SyvarioInvoice;
+    public bool IsCorrection => Type is SalesDocumentType.Correction or SalesDocumentType.ReceiptReturn or SalesDocumentType.SyvarioRefund;
     public bool IsAdvanceDocument => Type is SalesDocumentType.AdvanceInvoice or SalesDocumentType.AdvanceCorrection;
     public IReadOnlyList<SalesDocumentLine> Lines => NumberedLines.InOrder(_lines);
 
@@ -358,12 +358,12 @@ public sealed partial class SalesDocument : AggregateRoot
         RequireSale(header.Type);
         // `with` makes a copy, so the assignments below change only header2 and not the caller's
         // header.
-        var header2 = header with { Basis = order.PriceBasis, Vat = order.VatCalculation, DiscountPercent = order.DiscountPercent };
-        header2.PaymentMethod = header.PaymentMethod ?? order.PaymentMethod;
-        // A missing due date becomes the issue day plus the order's term. Example: issued 1 March
-        // with 14 days gives 15 March.
-        header2.DueDate = header.DueDate ?? header.IssueDay.AddDays(order.PaymentTermDays);
-        header2.CustomerOrderNumber = header.CustomerOrderNumber ?? order.CustomerOrderNumber;
+        var header2 = header with { Basis = order.PriceBasis, Vat = order.VatCalculation, DiscountPercent = order.DiscountPercent,
+            PaymentMethod = header.PaymentMethod ?? order.PaymentMethod,
+            // A missing due date becomes the issue day plus the order's term. Example: issued 1 March
+            // with 14 days gives 15 March.
+            DueDate = header.DueDate ?? header.IssueDay.AddDays(order.PaymentTermDays),
+            CustomerOrderNumber = header.CustomerOrderNumber ?? order.CustomerOrderNumber };
         var document = Create(header2);
         document._paidAmount = header.PaidAmount;
         document.OrderId = order.Id;
@@ -463,9 +463,9 @@ public sealed partial class SalesDocument : AggregateRoot
         string? reasonText,
         string? personName)
     {
-        var isReturn = header.Type == SalesDocumentType.Return;
+        var isReturn = header.Type == SalesDocumentType.ReceiptReturn;
         // Pairs allowed: CorrectiveInvoice on an Invoice original, Return on a Receipt original.
-        if (header.Type is not (SalesDocumentType.CorrectiveInvoice or SalesDocumentType.Return)
+        if (header.Type is not (SalesDocumentType.Correction or SalesDocumentType.ReceiptReturn)
             || original.Type != (isReturn ? SalesDocumentType.Receipt : SalesDocumentType.Invoice))
             throw new DomainException("correction_not_allowed", corrected.Number);
         // A final invoice that settles advances cannot be corrected this way.
@@ -585,7 +585,7 @@ public sealed partial class SalesDocument : AggregateRoot
         IReadOnlyDictionary<int, decimal> exported, string vatCode, string? reasonText, decimal refunded)
     {
         // Tylko do paragonu i bez waluty obcej.
-        if (header.Type != SalesDocumentType.SyvarioInvoice
+        if (header.Type != SalesDocumentType.SyvarioRefund
             || original.Type != SalesDocumentType.Receipt
             || corrected.Currency is not null)
             throw new DomainException("correction_not_allowed", corrected.Number);
@@ -748,6 +748,7 @@ public sealed partial class SalesDocument : AggregateRoot
     public DateTimeOffset? CancelledAt { get; private set; }
     public string? CancelledBy { get; private set; }
     public string? CancelReason { get; private set; }
+    public bool IsCancelled => CancelledAt is not null;
 
     public void Cancel(string reason, string by, DateTimeOffset now)
     {
@@ -862,11 +863,11 @@ public sealed partial class SalesDocument : AggregateRoot
         var customer = header.Customer;
         // Receipts, returns and syvario corrections may have no customer; every other type needs
         // one.
-        if (header.Type is not (SalesDocumentType.Receipt or SalesDocumentType.Return or SalesDocumentType.SyvarioInvoice) && customer is null) throw new DomainException("invoice_requires_customer");
+        if (header.Type is not (SalesDocumentType.Receipt or SalesDocumentType.ReceiptReturn or SalesDocumentType.SyvarioRefund) && customer is null) throw new DomainException("invoice_requires_customer");
         var due = header.DueDate ?? customer?.DueDate(header.IssueDay) ?? header.IssueDay;
         if (due < header.IssueDay) throw new DomainException("document_due_before_issue");
         // A foreign currency is allowed only on invoices and corrective invoices.
-        if (header.Rate is not null && header.Type is not (SalesDocumentType.Invoice or SalesDocumentType.CorrectiveInvoice)) throw new DomainException("document_currency_invoice_only");
+        if (header.Rate is not null && header.Type is not (SalesDocumentType.Invoice or SalesDocumentType.Correction)) throw new DomainException("document_currency_invoice_only");
         var (periodFrom, periodTo) = CheckPeriod(header.Type, header.PeriodFrom, header.PeriodTo,
             header.SoldOn, header.IssueDay);
         return new SalesDocument

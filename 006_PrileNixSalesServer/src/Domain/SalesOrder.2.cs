@@ -247,8 +247,8 @@ public sealed class SalesOrder : AggregateRoot
             var perLine = CurrencyCalculator.Lines(
                 source.Select(l => (l.VatCode, l.VatRate, l.NetValue, l.VatValue)).ToList(), rate);
 
-            NetTotal = perLine.Sum(v => v.Net);
-            VatTotal = perLine.Sum(v => v.Vat);
+            NetTotal = perLine.Sum(v => v.NetValue);
+            VatTotal = perLine.Sum(v => v.VatValue);
             GrossTotal = NetTotal + VatTotal;
         }
     }
@@ -290,7 +290,7 @@ public sealed class SalesOrder : AggregateRoot
     }
 
     public void Confirm(
-        ReservationMode mode = ReservationMode.Manual,
+        ReservationMode mode = ReservationMode.Indefinite,
         DateOnly? until = null,
         Guid? userId = null,
         string? userName = null)
@@ -344,7 +344,7 @@ public sealed class SalesOrder : AggregateRoot
     {
         Require(SalesOrderStatus.Confirmed, SalesOrderStatus.PartiallyShipped);
         // A null date switches the reservation to manual mode, with no end date.
-        SetTimeLimit(until is null ? ReservationMode.Manual : ReservationMode.Until, until);
+        SetTimeLimit(until is null ? ReservationMode.Indefinite : ReservationMode.Until, until);
 
         // Новий строк — нове нагадування.
         ReservationRemindedAt = null;
@@ -690,7 +690,7 @@ public sealed class SalesOrder : AggregateRoot
 
         // Минулий строк резерву переходить у ручний режим.
         if (ReservationMode == ReservationMode.Until && ReservedUntil is { } until && until < today)
-            SetTimeLimit(ReservationMode.Manual, null);
+            SetTimeLimit(ReservationMode.Indefinite, null);
 
         ReservationExpired = false;
         ReservationRemindedAt = null;

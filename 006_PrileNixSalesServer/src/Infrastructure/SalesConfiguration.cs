@@ -44,7 +44,7 @@ internal sealed class SalesOrderConfiguration : IEntityTypeConfiguration<SalesOr
         builder.Property(o => o.PriceBasis).HasConversion<string>().HasMaxLength(8)
             .HasDefaultValue(PriceBasis.Net).HasSentinel(PriceBasis.Net);
         builder.Property(o => o.VatCalculation).HasConversion<string>().HasMaxLength(16)
-            .HasDefaultValue(VatCalculation.PerLine).HasSentinel(VatCalculation.PerLine);
+            .HasDefaultValue(VatCalculation.LineSum).HasSentinel(VatCalculation.LineSum);
         builder.Property(o => o.CustomerName).HasMaxLength(200);
         builder.Property(o => o.CustomerTaxId).HasMaxLength(32);
         builder.Property(o => o.CustomerAddress).HasMaxLength(600);

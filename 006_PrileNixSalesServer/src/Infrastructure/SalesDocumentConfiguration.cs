@@ -73,7 +73,7 @@ internal sealed class SalesDocumentConfiguration : IEntityTypeConfiguration<Sale
             .HasDefaultValue(PriceBasis.Net).HasSentinel(PriceBasis.Net);
         builder.Property(d => d.VatCalculation)
             .HasConversion<string>().HasMaxLength(16)
-            .HasDefaultValue(PrileNix.Sales.Contracts.VatCalculation.Item).HasSentinel(PrileNix.Sales.Contracts.VatCalculation.Item);
+            .HasDefaultValue(PrileNix.Sales.Contracts.VatCalculation.LineSum).HasSentinel(PrileNix.Sales.Contracts.VatCalculation.LineSum);
         builder.HasOne<SalesOrder>()
             .WithMany()
             .HasForeignKey(d => d.OrderId)

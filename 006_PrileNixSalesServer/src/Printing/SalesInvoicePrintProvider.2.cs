@@ -172,16 +172,16 @@ internal sealed class PrintVat(IReadOnlyDictionary<string, VatRateDto> rates, IS
     /// <summary>The name of a rate, or the stored percentage for an unknown code or a standard rate.</summary>
     public string Label(string code, decimal rate) => string.IsNullOrWhiteSpace(code) || !rates.TryGetValue(code, out var dto) || dto.Kind == VatRateKind.Standard
         ? Print.Rate(rate)
-        : dto.Names.Name(dto.Code);
+        : ReferenceDataExtensions.Name(dto.Names, dto.Code);
 
     /// <summary>The VAT notes to print, one line per kind of rate that needs one; null when none does.</summary>
     public string? Notes(IEnumerable<string> codes, string? exemptionBasis)
     {
-        // Codes missing from the dictionary are ignored. Standard and ExportRef rates need no
+        // Codes missing from the dictionary are ignored. Standard and Export0 rates need no
         // note. Each remaining kind gives one note, ordered by enum value. The exempt note uses
         // the given basis, else the first exempt rate that has one, else "—".
         var notes = codes.Select(c => rates.GetValueOrDefault(c)?.Kind).OfType<VatRateKind>()
-            .Where(k => k is not (VatRateKind.Standard or VatRateKind.ExportRef)).Distinct().OrderBy(k => k)
+            .Where(k => k is not (VatRateKind.Standard or VatRateKind.Export0)).Distinct().OrderBy(k => k)
             .Select(kind => kind == VatRateKind.Exempt
                 ? L["Print.Vat.Exempt", exemptionBasis ?? rates.Values.FirstOrDefault(r => r.Kind == VatRateKind.Exempt && r.ExemptionBasis is not null)?.ExemptionBasis ?? "—"].Value
                 : L["Print.Vat." + kind].Value)

@@ -60,7 +60,7 @@ internal sealed class SalesInvoicePrintProvider(
         var L = localizer;
         // ToDictionary throws if the dictionary holds a unit code twice.
         var units = (await dictionaries.GetUnitsAsync(cancellationToken))
-            .ToDictionary(u => u.Code, u => u.Names.Name(u.Code));
+            .ToDictionary(u => u.Code, u => ReferenceDataExtensions.Name(u.Names, u.Code));
 
         // Corrections and returns leave here with their own layout. Advance settlement and order
         // snapshot are never read for them.
@@ -101,7 +101,7 @@ internal sealed class SalesInvoicePrintProvider(
         // A recorded advance date replaces the sale date; the two fields are never both printed.
         if (invoice.AdvanceReceivedOn is { } received)
         {
-            document.Fields.Add(new PrintField(L[invoice.Type == SalesDocumentType.AdvanceRefund ? "Sales.Advance.RefundedOn" : "Sales.Advance.ReceivedOn"],
+            document.Fields.Add(new PrintField(L[invoice.Type == SalesDocumentType.AdvanceCorrection ? "Sales.Advance.RefundedOn" : "Sales.Advance.ReceivedOn"],
                 received.ToString("d", context.Culture)));
         }
         else
@@ -209,7 +209,7 @@ internal sealed class SalesInvoicePrintProvider(
         // to-pay line.
         if (invoice.IsAdvanceDocument)
         {
-            document.Totals.Add(new PrintField(L[invoice.Type == SalesDocumentType.AdvanceRefund ? "Sales.Advance.Refunded" : "Sales.Advance.Received"],
+            document.Totals.Add(new PrintField(L[invoice.Type == SalesDocumentType.AdvanceCorrection ? "Sales.Advance.Refunded" : "Sales.Advance.Received"],
                 Print.Money(invoice.GrossTotal) + " " + L["Print.Currency"]));
         }
         // taking an advance: what will actually be shown as the gross when settled?
@@ -261,7 +261,7 @@ internal sealed class SalesInvoicePrintProvider(
         if (invoice.PaymentMethod != null)
         {
             document.Payment.Add(new PrintField(L["Sales.Customer.PaymentMethod"],
-                method == null ? invoice.PaymentMethod : method.Names.Name(method.Code)));
+                method == null ? invoice.PaymentMethod : ReferenceDataExtensions.Name(method.Names, method.Code)));
         }
         // Advance documents have no due date.
         if (invoice.DueDate is { } due && !invoice.IsAdvanceDocument)
@@ -285,7 +285,7 @@ internal sealed class SalesInvoicePrintProvider(
         IReadOnlyDictionary<string, string> units, PrintContext context, CancellationToken cancellationToken)
     {
         var L = localizer;
-        var isReturn = invoice.Type == SalesDocumentType.StockReturn;
+        var isReturn = invoice.Type == SalesDocumentType.ReceiptReturn;
         // Absolute value, shared by the amount in words, the return note and the closing total, so
         // a negative correction never prints a minus there.
         var amount = Math.Abs(invoice.CurrencyGross ?? invoice.GrossTotal);
@@ -446,7 +446,7 @@ internal sealed class SalesInvoicePrintProvider(
         if (invoice.PaymentMethod != null)
         {
             document.Payment.Add(new PrintField(L[isReturn ? "Sales.Correction.RefundMethod" : "Sales.Customer.PaymentMethod"],
-                method == null ? invoice.PaymentMethod : method.Names.Name(method.Code)));
+                method == null ? invoice.PaymentMethod : ReferenceDataExtensions.Name(method.Names, method.Code)));
         }
         // Due date and bank account appear only on a non-return correction with a positive gross
         // and a due date.

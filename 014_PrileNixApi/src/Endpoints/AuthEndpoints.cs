@@ -240,18 +240,21 @@ public static class AuthEndpoints
                 MustChangePassword = userClaims.Any(c => c.Type == "tfc.must_change_password"),
                 MenuGroupOrder = await menuOrder.GetAsync(ct),
             };
-            userInfo.FirstName = me?.FirstName;
-            userInfo.LastName = me?.LastName;
-            // The display name falls back to the token's name claim and then to an empty string.
-            userInfo.DisplayName = me?.DisplayName ?? principal.FindFirstValue(JwtRegisteredClaimNames.Name) ?? "";
-            userInfo.Phone = me?.PhoneNumber;
-            userInfo.PhoneConfirmed = me?.PhoneNumberConfirmed ?? false;
-            userInfo.PendingPhone = me?.PendingPhoneNumber;
-            // IsDefined is needed because Enum.TryParse also accepts numeric strings. For example,
-            // "42" parses to (ListPanelPosition)42 but is not defined, so the result is Hidden. A
-            // missing claim also yields Hidden.
-            userInfo.FilterPanelPosition = Enum.TryParse<ListPanelPosition>(
-                userClaims.FirstOrDefault(c => c.Type == FilterPanelClaim)?.Value, out var fp) && Enum.IsDefined(fp) ? fp : ListPanelPosition.Hidden;
+            userInfo = userInfo with
+            {
+                FirstName = me?.FirstName,
+                LastName = me?.LastName,
+                // The display name falls back to the token's name claim and then to an empty string.
+                DisplayName = me?.DisplayName ?? principal.FindFirstValue(JwtRegisteredClaimNames.Name) ?? "",
+                Phone = me?.PhoneNumber,
+                PhoneConfirmed = me?.PhoneNumberConfirmed ?? false,
+                PendingPhone = me?.PendingPhoneNumber,
+                // IsDefined is needed because Enum.TryParse also accepts numeric strings. For example,
+                // "42" parses to (ListPanelPosition)42 but is not defined, so the result is Hidden. A
+                // missing claim also yields Hidden.
+                FilterPanelPosition = Enum.TryParse<ListPanelPosition>(
+                    userClaims.FirstOrDefault(c => c.Type == FilterPanelClaim)?.Value, out var fp) && Enum.IsDefined(fp) ? fp : ListPanelPosition.Hidden,
+            };
             return userInfo;
         }).RequireAuthorization();
 

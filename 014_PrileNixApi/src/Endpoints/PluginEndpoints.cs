@@ -86,8 +86,8 @@ public static class PluginEndpoints
                 stored.TryGetValue(p.Manifest.Id, out var enabled) ? enabled : p.Manifest.EnabledByDefault,
                 p.Error,
                 Active: active.Contains(p.Manifest.Id),
-                HasLicense: p.Manifest.RequiresLicense,
-                LicensedIn: states.IsLicensed(database.Key, p.Manifest))
+                RequiresLicense: p.Manifest.RequiresLicense,
+                Licensed: states.IsLicensed(database.Key, p.Manifest))
             {
                 Descriptions = p.Manifest.Descriptions,
                 Distribution = p.Manifest.Distribution,

@@ -64,8 +64,8 @@ public static class UserEndpoints
                 var assigned = roles.Where(r => r.UserId == u.Id).Select(r => r.Name ?? "").OrderBy(r => r).ToList();
                 // Policy enforcement is computed from roles and reported apart from the per-user
                 // marker. Either one can require two-factor sign-in.
-                bool enforced = policy.Mode == TwoFactorMode.AllUsers ||
-                    (policy.Mode == TwoFactorMode.SelectedRoles && assigned.Any(policy.Roles.Contains));
+                bool enforced = policy.Mode == TwoFactorMode.Everyone ||
+                    (policy.Mode == TwoFactorMode.Roles && assigned.Any(policy.Roles.Contains));
 
                 // A user counts as locked while LockoutEnd is later than now. SMS two-factor is
                 // reported only when two-factor is also enabled.

@@ -6,6 +6,7 @@ using PrileNix.Contracts.Forms;
 using PrileNix.Contracts.Server;
 using PrileNix.Domain;
 using PrileNix.Infrastructure.Forms;
+using PrileNix.Infrastructure.Persistence;
 
 namespace PrileNix.Api.Endpoints;
 
@@ -124,7 +125,7 @@ public static class ViewEndpoints
             service.RequireEntity(entityKey);
             // The admin list leaves out inactive fields, while the render description below
             // includes them.
-            return await service.GetAsync(entityKey, includeInactive: false, ct);
+            return await service.GetAsync(entityKey, activeOnly: true, ct);
         });
         fields.MapPost("/{entityKey}", async (string entityKey, SaveCustomFieldRequest request, CustomFieldService service, CancellationToken ct) =>
             await service.CreateAsync(entityKey, request, ct));
@@ -135,7 +136,7 @@ public static class ViewEndpoints
         api.MapGet("/custom-fields/{entityKey}", async (string entityKey, CustomFieldService service, CancellationToken ct) =>
             {
                 service.RequireEntity(entityKey);
-                return await service.GetAsync(entityKey, includeInactive: true, ct);
+                return await service.GetAsync(entityKey, activeOnly: false, ct);
             })
             .WithTags("Views")
             .RequireAuthorization();

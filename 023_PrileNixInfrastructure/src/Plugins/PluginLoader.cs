@@ -30,7 +30,7 @@ public sealed class PluginLoader(ILogger<PluginLoader> logger)
     /// </summary>
     public PluginCatalog Load(
         string pluginsRoot,
-        IReadOnlyDictionary<string, bool> enabledOverrides,
+        IReadOnlyDictionary<string, bool>? enabledOverrides = null,
         // Optional integrity gate: returns a failure reason, or null to let the
         // plugin be loaded (subject to the enabled/dependency checks below).
         Func<string, PluginManifest, string?>? verify = null,

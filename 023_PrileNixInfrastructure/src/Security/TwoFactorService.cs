@@ -20,7 +20,7 @@ namespace PrileNix.Infrastructure.Security;
 /// <summary>
 /// الدخول الثنائي. السياسة في الإعدادات.
 /// </summary>
-public sealed class TwoFactorService(
+public sealed partial class TwoFactorService(
     UserManager<AppUser> users,
     CoreDbContext db,
     IPluginSettings settings,

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PrileNix.Contracts.Server;
+using PrileNix.Tasks.Contracts;
 using PrileNix.Tasks.Server.Domain;
 using PrileNix.Tasks.Server.Infrastructure;
 
@@ -41,7 +42,7 @@ public sealed class TaskDueJob : IScheduledJob
             // sends nothing twice. Solved and closed tasks never get reminders.
             var due = await db.Tasks
                     .Where(t => t.DueDate != null && t.DueDate <= limit &&
-                                t.Status != TaskStatus.Solved && t.Status != TaskStatus.Closed &&
+                                t.Status != WorkTaskStatus.Done && t.Status != WorkTaskStatus.Cancelled &&
                                 (t.DueNoticeOn == null || t.DueNoticeOn < today))
                     .ToListAsync(ct);
 

@@ -219,7 +219,7 @@ public sealed partial class TaskRuleEngine(
         WorkTask? open = (rule.AppendToThread && e.ThreadKey is { } thread)
             ? await db.Tasks.Include(t => t.Links)
                 .FirstOrDefaultAsync(t => t.RuleId == rule.Id && t.ThreadKey == thread
-                                          && t.Status != WorkTaskStatus.Completed
+                                          && t.Status != WorkTaskStatus.Done
                                           && t.Status != WorkTaskStatus.Cancelled, ct)
             : null;
         if (open is not null)

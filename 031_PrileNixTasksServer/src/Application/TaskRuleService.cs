@@ -84,8 +84,8 @@ public sealed class TaskRuleService(
                 // A condition survives only if its field belongs to this source; IsEmpty and
                 // IsNotEmpty keep no words, while every other operator is dropped when its words
                 // are blank.
-                if (source.FieldKeys.Contains(field) && ((op is TaskConditionOperator.IsEmpty or TaskConditionOperator.IsNotEmpty) || Clean(words) is not null))
-                    conditions.Add(new TaskRuleCondition(field, op, op is TaskConditionOperator.IsEmpty or TaskConditionOperator.IsNotEmpty ? null : Clean(words)));
+                if (source.FieldKeys.Contains(field) && ((op is TaskConditionOperator.Empty or TaskConditionOperator.NotEmpty) || Clean(words) is not null))
+                    conditions.Add(new TaskRuleCondition(field, op, op is TaskConditionOperator.Empty or TaskConditionOperator.NotEmpty ? null : Clean(words)));
             }
             // The three simple fields become Contains conditions ahead of the request's own
             // conditions, so a rule saved from either form is evaluated the same way.

@@ -22,7 +22,7 @@ public sealed class TaskService(TasksDbContext db, IUnitOfWork unitOfWork, IUser
 		// Materialized once so that Contains in the query works over a plain list.
 		var groups = actor.Groups.ToList();
 		var query = db.Tasks.AsNoTracking();
-		query = scope == TaskScope.Created
+		query = scope == TaskScope.Ordered
 			? query.Where(t => t.AuthorId == actor.UserId)
 			: query.Where(t => t.AssigneeUserId == actor.UserId || (t.AssigneeGroupId != null && groups.Contains(t.AssigneeGroupId.Value)));
 		if (!closed)
@@ -50,7 +50,7 @@ public sealed class TaskService(TasksDbContext db, IUnitOfWork unitOfWork, IUser
 		var query = db.Tasks.AsNoTracking().Where(t => t.Status != WorkTaskStatus.Cancelled && (t.Status != WorkTaskStatus.Done || t.ClosedAt >= since));
 		if (!all)
 		{
-			query = scope == TaskScope.Created
+			query = scope == TaskScope.Ordered
 				? query.Where(t => t.AuthorId == actor.UserId)
 				: query.Where(t => t.AssigneeUserId == actor.UserId || (t.AssigneeGroupId != null && groups.Contains(t.AssigneeGroupId.Value)));
 		}
@@ -218,7 +218,7 @@ public sealed class TaskService(TasksDbContext db, IUnitOfWork unitOfWork, IUser
 
 		var previous = task.AssigneeName;
 		task.Assign(actor.UserId, null, actor.DisplayName, actor.UserId, actor.UserName);
-		task.Log(TaskEntryKind.TakenOver, actor.UserId, actor.UserName, now, from: previous, to: actor.UserName);
+		task.Log(TaskEntryKind.Taken, actor.UserId, actor.UserName, now, from: previous, to: actor.UserName);
 		// Taking a new task starts it. Other statuses are left as they are.
 		if (task.Status == WorkTaskStatus.New)
 		{
@@ -253,7 +253,7 @@ public sealed class TaskService(TasksDbContext db, IUnitOfWork unitOfWork, IUser
 
 	public Task CommentAsync(TaskActor actor, Guid id, string text, CancellationToken cancellationToken) => ChangeAsync(actor, id, async (task, now) =>
 	{
-		task.Log(TaskEntryKind.Comment, actor.UserId, actor.UserName, now, text.Trim());
+		task.Log(TaskEntryKind.Commented, actor.UserId, actor.UserName, now, text.Trim());
 		await notifications.CommentedAsync(task, actor.UserName, actor.UserId, text.Trim(), cancellationToken: default);
 	}, cancellationToken, seeIsEnough: true);
 
@@ -263,7 +263,7 @@ public sealed class TaskService(TasksDbContext db, IUnitOfWork unitOfWork, IUser
 		var item = new TaskChecklistItem { TaskId = task.Id, Text = text.Trim(), Position = task.Checklist.Count == 0 ? 0 : task.Checklist.Max(c => c.Position) + 1 };
 		db.Add(item);
 		task.Checklist.Add(item);
-		task.Log(TaskEntryKind.ChecklistItemAdded, actor.UserId, actor.UserName, now, text: item.Text);
+		task.Log(TaskEntryKind.ChecklistAdded, actor.UserId, actor.UserName, now, text: item.Text);
 		return Task.CompletedTask;
 	}, cancellationToken);
 
@@ -273,7 +273,7 @@ public sealed class TaskService(TasksDbContext db, IUnitOfWork unitOfWork, IUser
 		// reported as not found.
 		var item = task.Checklist.SingleOrDefault(c => c.Id == itemId) ?? throw new NotFoundException(nameof(TaskChecklistItem), itemId);
 		item.Done = !item.Done;
-		task.Log(item.Done ? TaskEntryKind.ChecklistItemDone : TaskEntryKind.ChecklistItemUndone, actor.UserId, actor.UserName, now, text: item.Text);
+		task.Log(item.Done ? TaskEntryKind.ChecklistChecked : TaskEntryKind.ChecklistUnchecked, actor.UserId, actor.UserName, now, text: item.Text);
 		return Task.CompletedTask;
 	}, cancellationToken);
 

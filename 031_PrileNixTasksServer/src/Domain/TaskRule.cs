@@ -49,7 +49,7 @@ public sealed class TaskRule : Entity
             void Parts(string key, string? words)
             {
                 if (!string.IsNullOrWhiteSpace(words))
-                    all.Add(new TaskRuleCondition(key, PrileNix.Tasks.Contracts.TaskConditionOperator.Any, words));
+                    all.Add(new TaskRuleCondition(key, PrileNix.Tasks.Contracts.TaskConditionOperator.Contains, words));
             }
         }
     }
@@ -72,7 +72,7 @@ public sealed class TaskRule : Entity
     public Guid? AccountId { get; set; }
     public bool OnlyCustomers { get; set; }
 
-    public string DescriptionTemplate { get; set; } = "";
+    public string? DescriptionTemplate { get; set; } = "";
     public Guid? AssigneeUserId { get; set; }
     public Guid? AssigneeGroupId { get; set; }
     public int? DueInWorkingDays { get; set; }
@@ -84,7 +84,7 @@ public sealed class TaskRule : Entity
     public int CreatedTasks { get; set; }
 
     public DateTimeOffset CreatedAt { get; set; }
-    public string CreatedBy { get; set; } = "";
+    public string? CreatedBy { get; set; } = "";
 }
 
 public sealed class TaskRuleLogEntry : Entity

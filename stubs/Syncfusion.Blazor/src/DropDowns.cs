@@ -244,7 +244,8 @@ public abstract class StandInDropDownBase<TValue, TItem> : StandInInputBase<TVal
         b.AddAttribute(14, "aria-expanded", IsOpen ? "true" : "false");
         b.AddAttribute(15, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleAsync));
         b.AddAttribute(16, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, KeyAsync));
-        b.AddElementReferenceCapture(17, e => _box = e);
+        b.AddEventStopPropagationAttribute(17, "onkeydown", IsOpen);
+        b.AddElementReferenceCapture(18, e => _box = e);
         RenderSelection(b);
         b.CloseElement();
         ClearButton(b, 20, ClearAsync);
@@ -276,15 +277,16 @@ public abstract class StandInDropDownBase<TValue, TItem> : StandInInputBase<TVal
             b.AddAttribute(49, "value", _filterText);
             b.AddAttribute(50, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => FilterTextAsync(e.Value as string ?? "")));
             b.AddAttribute(51, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, KeyAsync));
-            b.AddElementReferenceCapture(52, e => _filterBox = e);
+            b.AddEventStopPropagationAttribute(52, "onkeydown", true);
+            b.AddElementReferenceCapture(53, e => _filterBox = e);
             b.CloseElement();
         }
         var shown = Shown();
         if (shown.Count == 0)
         {
-            b.OpenElement(53, "div");
-            b.AddAttribute(54, "class", "e-nodata");
-            b.AddContent(55, Caption("DropDowns_NoRecords"));
+            b.OpenElement(66, "div");
+            b.AddAttribute(67, "class", "e-nodata");
+            b.AddContent(68, Caption("DropDowns_NoRecords"));
             b.CloseElement();
         }
         else

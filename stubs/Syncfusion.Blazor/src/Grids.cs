@@ -311,9 +311,10 @@ public class SfGrid<TValue> : SfBase, IGridOwner
         var (rows, total) = result is DataResult data ? (data.Result, data.Count) : ((System.Collections.IEnumerable)result, -1);
         _view = rows?.Cast<object>().ToList() ?? [];
         _total = total >= 0 ? total : Leaves(_view).Count();
-        if (_view.Count == 0 && _page > 1 && _total > 0)
+        // A page past the end (the filter shrank the rows) moves back to the last page.
+        if (_view.Count == 0 && _total > 0 && (_total + _pageSize - 1) / _pageSize is var last && last < _page)
         {
-            _page = (_total + _pageSize - 1) / _pageSize;
+            _page = last;
             await LoadAsync();
             return;
         }

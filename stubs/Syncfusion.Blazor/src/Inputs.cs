@@ -75,8 +75,8 @@ namespace Syncfusion.Blazor.Inputs
     public class ChangedEventArgs { public string Value { get; set; } = ""; }
     public class TextAreaInputEventArgs { public string Value { get; set; } = ""; }
 
-    /// <summary>The field's validation messages, as the forms' own ValidationMessage shows them.</summary>
-    public class ValidationMessage<TValue> : Microsoft.AspNetCore.Components.Forms.ValidationMessage<TValue>;
+    // No ValidationMessage<T> here: a second component of that name next to the forms' own makes every
+    // .razor file importing both Microsoft.AspNetCore.Components.Forms and this namespace ambiguous (RZ9985).
 
     /// <summary>A text box (or a text area with Multiline). ValueChanged fires on commit, Input on each keystroke.</summary>
     public class SfTextBox : StandInInputBase<string>

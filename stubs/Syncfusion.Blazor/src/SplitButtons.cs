@@ -127,10 +127,10 @@ public class DropDownMenuItem : SfBase
         b.AddMultipleAttributes(3, HtmlAttributes?.Where(a => a.Key != "class"));
         b.AddAttribute(4, "class", Css("e-item", Disabled ? "e-disabled" : null, HtmlAttributes?.GetValueOrDefault("class") as string));
         b.AddAttribute(5, "role", "menuitem");
-        b.AddAttribute(6, "id", Id);
         b.AddAttribute(7, "aria-disabled", Disabled ? "true" : null);
         if (!Disabled && Button is not null)
             b.AddAttribute(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Button.SelectAsync(this)));
+        b.AddEventStopPropagationAttribute(12, "onclick", true);
         if (IconCss is not null)
         {
             b.OpenElement(9, "span");

@@ -1,8 +1,9 @@
 #pragma warning disable 1591
+using Microsoft.EntityFrameworkCore;
 
 namespace PrileNix.Tasks.Server.Infrastructure.Migrations
 {
-    [global::Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(global::PrileNix.Tasks.Server.Infrastructure.Persistence.TasksDbContext))]
+    [global::Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(global::PrileNix.Tasks.Server.Infrastructure.TasksDbContext))]
     partial class TasksDbContextModelSnapshot : global::Microsoft.EntityFrameworkCore.Infrastructure.ModelSnapshot
     {
         protected override void BuildModel(global::Microsoft.EntityFrameworkCore.ModelBuilder modelBuilder)

@@ -1,0 +1,127 @@
+using PrileNix.Contracts.Plugins;
+using PrileNix.Contracts.Updates;
+using PrileNix.Infrastructure.Installation;
+using PrileNix.Licensing;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]   // the tests take over the console
+
+namespace PrileNix.Updater.Tests;
+
+/// <summary>tfc-update's verbs through its own Main, on a Files install.</summary>
+public sealed class UpdaterTests : IDisposable
+{
+    private readonly FilesInstall _install = new();
+
+    public void Dispose() => _install.Dispose();
+
+    private static async Task<(int Exit, string Out, string Error)> RunAsync(params string[] args)
+    {
+        var (output, error) = (new StringWriter(), new StringWriter());
+        var (stdout, stderr) = (Console.Out, Console.Error);
+        Console.SetOut(output);
+        Console.SetError(error);
+        try
+        {
+            return (await Program.Main(args), output.ToString(), error.ToString());
+        }
+        finally
+        {
+            Console.SetOut(stdout);
+            Console.SetError(stderr);
+        }
+    }
+
+    [Fact]
+    public async Task Version_prints_the_updaters_version()
+    {
+        var (exit, output, _) = await RunAsync("version");
+        Assert.Equal(0, exit);
+        Assert.True(SemanticVersion.TryParse(output.Trim(), out _), output);
+    }
+
+    [Fact]
+    public async Task Backup_dumps_every_database_of_the_installation()
+    {
+        await _install.CreateDatabasesAsync();
+
+        var (exit, output, error) = await RunAsync("backup", "--root", _install.Root);
+
+        Assert.True(exit == 0, output + error);
+        var copy = Assert.Single(Directory.GetDirectories(Path.Combine(_install.Backups, Backups.ScheduledFolder)));
+        var manifest = Backups.Read(copy);
+        Assert.Equal((_install.Version, _install.Version), (manifest.From, manifest.To));
+        Assert.Equal(["system", "main"], manifest.Databases.Select(d => d.Key));
+        Assert.All(manifest.Databases, d => Assert.True(new FileInfo(Path.Combine(copy, d.File)).Length > 0));
+    }
+
+    [Fact]
+    public async Task Rollback_restores_the_databases_of_a_copy()
+    {
+        await _install.CreateDatabasesAsync();
+        _install.Query(_install.Database, "CREATE TABLE stock (quantity int); INSERT INTO stock VALUES (5);");
+        Assert.Equal(0, (await RunAsync("backup", "--root", _install.Root)).Exit);
+        var copy = Directory.GetDirectories(Path.Combine(_install.Backups, Backups.ScheduledFolder)).Single();
+        _install.Query(_install.Database, "UPDATE stock SET quantity = 7; CREATE TABLE added (id int);");
+
+        var (exit, output, error) = await RunAsync("rollback", "--root", _install.Root, "--backup", copy);
+
+        Assert.True(exit == 0, output + error);
+        Assert.Equal(5, _install.Query(_install.Database, "SELECT quantity FROM stock"));
+        Assert.Equal(true, _install.Query(_install.Database, "SELECT to_regclass('public.added') IS NULL"));
+        // The system database came back whole: the rollback wrote its entry into the system log.
+        Assert.Equal(1L, _install.Query(_install.SystemDatabase,
+            """SELECT count(*) FROM system.logs WHERE "MessageKey" = 'Log.updater.rolled_back'"""));
+    }
+
+    [Fact]
+    public async Task Agent_carries_out_a_request_file_and_writes_its_state()
+    {
+        var exchange = new UpdateExchange(Path.Combine(_install.Root, "agent"));
+        var request = new UpdateRequest(Guid.NewGuid(), UpdateAction.Check, "operator", DateTimeOffset.UtcNow);
+        Assert.True(exchange.TryWriteRequest(request));
+        File.Move(_install.UnsignedPackage(), exchange.PackageFile);
+
+        // What `agent run` keeps running as a service.
+        using var stop = new CancellationTokenSource();
+        var agent = new Agent(new UpdateOptions("", _install.Root), PublisherKey.Bytes);
+        var run = agent.RunAsync(stop.Token);
+        UpdateAgentStateDto? state = null;
+        bool Done() => state?.Job is { } job && job.Id == request.Id && job.Status != UpdateJobStatus.Working;
+        for (var wait = 0; wait < 300 && !Done(); wait++)
+        {
+            await Task.Delay(100);
+            state = exchange.ReadState();
+        }
+        stop.Cancel();
+        await run;
+
+        Assert.NotNull(state?.Job);
+        Assert.Equal(request.Id, state.Job.Id);
+        Assert.Equal(UpdateJobStatus.Failed, state.Job.Status);
+        Assert.Equal("The package is not a valid signed release (unsigned).", state.Job.Error);
+        Assert.Equal("not_signed", Assert.Single(state.Job.Problems).Code);
+        Assert.Equal(_install.Version, state.InstalledVersion);
+        Assert.Null(state.Package);
+        Assert.False(File.Exists(exchange.RequestFile));
+        Assert.Empty(Directory.GetFiles(exchange.Inbox));
+        Assert.Empty(Directory.GetFileSystemEntries(exchange.Work));
+    }
+
+    [Theory]
+    [InlineData("update")]
+    [InlineData("trial", "start")]
+    public async Task Unsigned_package_is_refused_at_the_signature_check(params string[] verb)
+    {
+        var package = _install.UnsignedPackage();
+
+        var (exit, _, error) = await RunAsync([.. verb, "--root", _install.Root, "--package", package]);
+
+        Assert.Equal(1, exit);
+        Assert.Contains("The package is not a valid signed release (unsigned).", error);
+        Assert.Equal(["PrileNix.Contracts.dll", "appsettings.json"],
+            Directory.GetFiles(_install.App).Select(Path.GetFileName).Order(StringComparer.Ordinal));
+        Assert.False(Directory.Exists(Path.Combine(_install.Root, "app.previous")));
+        Assert.False(Directory.Exists(Path.Combine(_install.Root, "trial")));
+        Assert.Empty(Directory.GetFileSystemEntries(_install.Backups));
+    }
+}

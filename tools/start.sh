@@ -1,0 +1,40 @@
+#!/usr/bin/env bash
+# Starts the program as a developer runs it: PostgreSQL (tools/postgres.sh, 127.0.0.1:5439), the
+# stand-ins for the NBP exchange-rate API (stubs/Nbp, 127.0.0.1:5081) and the publisher's licence
+# server (stubs/Publisher, 127.0.0.1:5082) in the background, builds, migrates and seeds every
+# company database (--migrate), then runs the host in Development on http://127.0.0.1:5080.
+# Ctrl+C stops the host and the stand-ins this script started.
+# The first start seeds the administrator of 014_PrileNixApi/appsettings.Development.json (Seed:*).
+set -euo pipefail
+ROOT="$(cd "$(dirname "$0")/.." && pwd)"
+cd "$ROOT"
+export ASPNETCORE_ENVIRONMENT=Development
+export Nbp__BaseUrl=http://127.0.0.1:5081
+export Publisher__Server=http://127.0.0.1:5082
+LOGS=${PRILENIX_RUN_LOGS:-/tmp/prilenix-run}
+mkdir -p "$LOGS"
+
+tools/postgres.sh
+
+# The solution lays out plugins/<id>/ for every plugin in the build; the host is built after it.
+dotnet build PrileNix.slnx -nologo -v q
+dotnet build 014_PrileNixApi/PrileNix.Api.csproj -nologo -v q
+
+listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
+STARTED=()
+stop() { for pid in "${STARTED[@]}"; do kill "$pid" 2>/dev/null || true; done; }
+trap stop EXIT
+
+start_stub() { # name port
+  if listening "$2"; then echo "$1 stand-in already answers on 127.0.0.1:$2"; return; fi
+  dotnet "stubs/$1/bin/Debug/net10.0/$1.StandIn.dll" --urls "http://127.0.0.1:$2" >"$LOGS/$1.log" 2>&1 &
+  STARTED+=("$!")
+  for _ in $(seq 50); do listening "$2" && break; sleep 0.2; done
+  echo "$1 stand-in on http://127.0.0.1:$2 (log $LOGS/$1.log)"
+}
+start_stub Nbp 5081
+start_stub Publisher 5082
+
+cd 014_PrileNixApi
+dotnet run --no-build -- --migrate
+dotnet run --no-build -- --urls http://127.0.0.1:5080
