@@ -254,18 +254,18 @@ public sealed partial class SalesPlugin : IServerPlugin
         // receipt return, which in turn corrects a receipt.
         services.AddDocumentType("sales.advance_correction", "Document.SalesAdvanceCorrection", DocumentKind.Sales, "KFZ",
             null, default(NumberingPeriod), false, false,
-            correctsCode: "sales.advance_invoice");
+            follows: "sales.advance_invoice");
         // Unlike the other correcting types, this one names no corrected type.
         services.AddDocumentType("sales.correction", "Document.SalesCorrection", DocumentKind.Sales, "FK",
             null, default(NumberingPeriod), false, false);
         // A return only ever of the receipt it returns.
         services.AddDocumentType("sales.receipt_return", "Document.SalesReceiptReturn", DocumentKind.Sales, "ZW",
             null, default(NumberingPeriod), false, false,
-            correctsCode: "sales.receipt");
+            follows: "sales.receipt");
         // The syvario refund corrects a receipt return.
         services.AddDocumentType("sales.syvario_refund", "Document.SalesSyvarioRefund", DocumentKind.Sales, "ZTF",
             null, default(NumberingPeriod), false, false,
-            correctsCode: "sales.receipt_return");
+            follows: "sales.receipt_return");
 
         AddDashboardWidgets(services);
     }

@@ -120,9 +120,9 @@ public sealed partial class SalesPlugin : IServerPlugin
             // rate-less issue is ungated; a supplied rate needs the dedicated right
             if (request?.ExchangeRate is not null && !user.HasClaim("permission", "sales.documents.exchange_rate"))
                 throw new DomainException("document_rate_not_allowed");
-            // This endpoint always passes acceptRateNow: false. Any supplied rate has already
-            // passed the right check above.
-            return Results.Ok(new CreatedResponse((await service.InvoiceAsync(id, ct, request, acceptRateNow: false)).Id));
+            // This endpoint never issues for a plugin (byPlugin stays false). Any supplied rate has
+            // already passed the right check above.
+            return Results.Ok(new CreatedResponse((await service.InvoiceAsync(id, ct, request)).Id));
         }).RequirePermission("sales.documents.issue");
 
         // Редагування замовлення — той самий клієнтський контракт, що й створення

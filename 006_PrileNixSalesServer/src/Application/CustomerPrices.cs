@@ -38,7 +38,7 @@ internal sealed class CustomerPrices(
         // An unknown customer, or one without a discount, yields null, which counts as no customer
         // discount below.
         var discount = await db.Customers.AsNoTracking()
-            .Where(c => c.Id == customerId).Select(c => c.DiscountPercent)
+            .Where(c => c.Id == customerId).Select(c => (decimal?)c.DiscountPercent)
             .SingleOrDefaultAsync(cancellationToken);
         var products = await catalog.GetAsync(productIds, cancellationToken); 
         // The price date is the local calendar day of the injected clock.

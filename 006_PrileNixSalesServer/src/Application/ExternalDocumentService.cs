@@ -65,7 +65,7 @@ public sealed class ExternalDocumentService(
             // An explicit price basis wins. Otherwise the default depends on type and on the
             // customer's tax id, which is null without a customer.
             var basis = request.PriceBasis ?? defaults.For(request.Type, customer?.TaxId);
-            var lines = prepared.Select(p => SalesCalculation.LineInput(p.Line, p.Product.Name, p.CustomFields, basis)).ToList();
+            var lines = prepared.Select(p => SalesCalculation.LineInput(p.Line, p.Product.Name, p.CustomFields, basis, 0m, defaults.Discounts)).ToList();
 
             // Noon of the issue day in calendar time, in UTC. Any offset within ±12 hours keeps
             // the instant on the same date.

@@ -61,6 +61,6 @@ public sealed class LinePriceSources(ICustomerPrices prices, IProductCatalog pro
         if (rate is null) return SalesLineRules.SamePrice(list, basis, product.NetPrice, PriceBasis.Net, product.VatRate);
         return product.CurrencyPrices.TryGetValue(rate.Currency, out var own)
             ? SalesLineRules.SamePrice(list, basis, own, PriceBasis.Net, product.VatRate)
-            : list == CurrencyCalculator.CatalogPrice(product.NetPrice, product.VatRate, basis, rate.Rate);
+            : list == CurrencyCalculator.CatalogPrice(product.NetPrice, product.VatRate, basis, rate.Rate, null);
     }
 }

@@ -57,7 +57,7 @@ public sealed class PortalService(
                 // active customer is loaded before matching.
                 var matches = await db.Customers.AsNoTracking().Where(c => c.IsActive)
                     .SelectMany(c => c.Contacts.Where(k => k.Phone != null)
-                        .Select(k => new { c.Id, k.Phone! })).ToListAsync(ct);
+                        .Select(k => new { c.Id, Phone = k.Phone! })).ToListAsync(ct);
                 // Compares at most the last 9 digits, which ignores country prefixes and leading
                 // zeros. For example, "+49 170 1234567" gives the suffix "701234567", and that
                 // matches a stored "0170 1234567". The first match in the loaded list wins.

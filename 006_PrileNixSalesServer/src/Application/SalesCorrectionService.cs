@@ -47,8 +47,8 @@ public sealed class SalesCorrectionService(
         // Only these three types make up the chain. Other documents that reference the original
         // through OriginalDocumentId are ignored.
         var corrections = await db.Documents.AsNoTracking().Include(d => d.Lines)
-            .Where(d => d.OriginalDocumentId == originalId && d.Type is
-                SalesDocumentType.Correction or SalesDocumentType.SyvarioRefund or SalesDocumentType.ReceiptReturn)
+            .Where(d => d.OriginalDocumentId == originalId && (d.Type ==
+                SalesDocumentType.Correction || d.Type == SalesDocumentType.SyvarioRefund || d.Type == SalesDocumentType.ReceiptReturn))
             .ToListAsync(cancellationToken);
 
         SalesDocument latest = original;

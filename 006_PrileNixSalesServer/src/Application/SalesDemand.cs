@@ -21,8 +21,8 @@ internal sealed class SalesDemand : ISalesDemand
         Guid warehouseId, CancellationToken cancellationToken = default)
         => (await this.db.Orders.AsNoTracking().Include(o => o.Lines)
             .Where(o => o.WarehouseId == warehouseId
-                && (o.Status == Domain.OrderStatus.Active
-                    || o.Status == Domain.OrderStatus.Locked))
+                && (o.Status == SalesOrderStatus.Confirmed
+                    || o.Status == SalesOrderStatus.PartiallyShipped))
             .ToListAsync(cancellationToken))
             .SelectMany(o => o.Lines.Where(l => !l.IsService && l.MissingQuantity > 0)
                 .Select(l => (o.Id, l)))

@@ -110,4 +110,7 @@ internal sealed partial class SalesDocumentIssuer(
             db.Documents.Add(document);
             return new IssuedSalesDocument(document.Id, document.Number, document.NetTotal, document.GrossTotal);
         }, cancellationToken);
+
+    /// <summary>Only an invoice states the sale date and the period; a receipt leaves them empty.</summary>
+    private static bool Invoiced(ServiceDocumentRequest request) => request.Type == SalesDocumentType.Invoice;
 }

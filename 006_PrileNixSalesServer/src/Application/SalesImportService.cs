@@ -49,7 +49,7 @@ internal sealed class SalesImportService(SalesDbContext db, ICustomFieldService 
         {
             var group = await db.CustomerGroups.SingleAsync(g => g.Id == groupId, cancellationToken);
             // Import zachowuje dane z zewnętrznego systemu — bez dziedziczenia.
-            customer.SetGroup(group, applyTerms: false, applyRole: false, applyEmail: false);
+            customer.SetGroup(group, false, false, false);
         }
 
         customer.SetRegon(data.Regon);

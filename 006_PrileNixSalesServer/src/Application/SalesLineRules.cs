@@ -177,7 +177,7 @@ public sealed class SalesLineRules(SalesDbContext db,
         // exactly, without round-trip tolerance.
         if (!product.CurrencyPrices.TryGetValue(rate.Currency, out var perCurrency))
             return List(line, basis, product.VatRate)
-                == CurrencyCalculator.CatalogPrice(product.NetPrice, product.VatRate, basis, rate.Rate);
+                == CurrencyCalculator.CatalogPrice(product.NetPrice, product.VatRate, basis, rate.Rate, null);
         return SamePrice(List(line, basis, product.VatRate), basis, perCurrency, PriceBasis.Net, product.VatRate);
     }
 

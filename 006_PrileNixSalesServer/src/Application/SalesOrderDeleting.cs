@@ -74,7 +74,7 @@ public sealed class SalesOrderDeleting(
 
             // Unlike the preview, this checks the number the operator typed against the order
             // number. Any refusal throws, so the unit of work makes no changes.
-            if (DeletePreviews.Refusal(notices, permission => Granted(principal, permission), order.Number, request.Number, checkNumber: true) is { } refused)
+            if (DeletePreviews.Refusal(notices, permission => Granted(principal, permission), order.Number, request.Number, byNumber: true) is { } refused)
             {
                 throw new DomainException(refused.Code, refused.Argument);
             }

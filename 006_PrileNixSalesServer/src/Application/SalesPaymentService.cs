@@ -50,8 +50,9 @@ public sealed class SalesPaymentService(
             chain.Payments.OrderBy(p => p.Date)
                 .ThenBy(p => p.CreatedAt)
                 .Select(p => new SalesPaymentDto(
-                    p.Id, p.DocumentId, p.DocumentId is { } id ? numbers[id] : null,
-                    p.Kind, p.Amount, p.Date, p.PaymentMethod, p.Note, p.CreatedBy, p.CreatedAt))
+                    p.Id, p.Date, p.Amount, p.PaymentMethod, p.Note,
+                    p.DocumentId ?? Guid.Empty, p.DocumentId is { } id ? numbers[id] : null,
+                    p.Kind != SalesPaymentKind.Document || p.OrderPaymentId is not null, p.CreatedBy, p.CreatedAt))
                 .ToList());
     }
 
@@ -287,7 +288,7 @@ public sealed class SalesPaymentService(
         => history.Record("sales.document", document.Id, document.Number, action,
             before: new { paid = paidBefore },
             after: new { paid = paidAfter },
-            description: $"{payment.Amount:N2} · {payment.Date:yyyy-MM-dd}"
+            note: $"{payment.Amount:N2} · {payment.Date:yyyy-MM-dd}"
                          + (payment.PaymentMethod is { } m ? $" · {m}" : "")
                          + (payment.Note is { } n ? $" · {n}" : ""));
 }

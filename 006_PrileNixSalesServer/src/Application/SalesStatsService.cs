@@ -41,10 +41,10 @@ public sealed class SalesStatsService(SalesDbContext db, IBusinessCalendar calen
         SalesSeries? compare = request.Compare switch
         {
             SalesComparison.PreviousPeriod =>
-                await SeriesAsync(Periods.Compare(request.Period, calendar.Today, sameLastYear: false),
+                await SeriesAsync(Periods.Compare(request.Period, calendar.Today, previousYear: false),
                     request.Grouping, request.WarehouseId, cancellationToken),
             SalesComparison.PreviousYear =>
-                await SeriesAsync(Periods.Compare(request.Period, calendar.Today, sameLastYear: true),
+                await SeriesAsync(Periods.Compare(request.Period, calendar.Today, previousYear: true),
                     request.Grouping, request.WarehouseId, cancellationToken),
             _ => null
         };

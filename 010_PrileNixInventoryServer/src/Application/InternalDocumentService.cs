@@ -227,7 +227,7 @@ public sealed class InternalDocumentService(
     {
         var rows = await (from m in db.StockMovements.AsNoTracking()
             from l in m.Lines
-            where m.Type == StockMovementType.Incoming && m.Status == StockMovementStatus.Posted
+            where m.Type == StockMovementType.Receipt && m.Status == StockMovementStatus.Posted
                 && l.UnitPrice != null && productIds.Contains(l.ProductId)
             select new { l.ProductId, l.UnitPrice, m.PostedAt }).ToListAsync(cancellationToken);
         // The latest PostedAt wins per product. Products with no posted priced receipt are absent

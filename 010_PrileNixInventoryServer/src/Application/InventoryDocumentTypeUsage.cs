@@ -30,7 +30,7 @@ internal sealed class InventoryDocumentTypeUsage : IDocumentTypeUsage
 		if (documentType == "inventory.stocktaking")
 		{
 			var active = await db.Stocktakings.CountAsync(
-				s => s.Status == StocktakingStatus.Draft || s.Status == StocktakingStatus.Counting, cancellationToken);
+				s => s.Status == StocktakingStatus.Open || s.Status == StocktakingStatus.Counted, cancellationToken);
 			if (active > 0)
 			{
 				result.Add(localizer["Inventory.TypeUsage.Stocktakings", active].Value);

@@ -126,7 +126,7 @@ internal sealed class StockCorrections(
             var earlier = await db.StockMovements
                 .AsNoTracking()
                 .Include(m => m.Lines)
-                .Where(m => m.Type == Contracts.StockMovementType.Correction
+                .Where(m => m.Type == Contracts.StockMovementType.IssueCorrection
                     && issueIds.Contains(m.CorrectedMovementId))
                 .ToListAsync(ct);
 
@@ -226,7 +226,7 @@ internal sealed class StockCorrections(
         // Receipts get a receipt correction; every other document gets a plain correction.
         var type = corrected.Type == Contracts.StockMovementType.Receipt
             ? Contracts.StockMovementType.ReceiptCorrection
-            : Contracts.StockMovementType.Correction;
+            : Contracts.StockMovementType.IssueCorrection;
         // The number comes from the warehouse's numbering for the correction's own document type.
         var number = await numbers.NextAsync(
             StockMovementService.DocumentType(type),

@@ -231,8 +231,8 @@ public sealed class StockMovementService(
         // Only Draft and Counting stocktakings block. An Audit blocks every movement touching its
         // warehouse; other kinds block only when they list one of the document's products.
         var counting = await db.Stocktakings.AsNoTracking()
-            .Where(s => warehouses.Contains(s.WarehouseId) && (s.Status == StocktakingStatus.Draft || s.Status == StocktakingStatus.Counting))
-            .Where(s => s.Kind == StocktakingKind.Audit || db.StocktakingLines
+            .Where(s => warehouses.Contains(s.WarehouseId) && (s.Status == StocktakingStatus.Open || s.Status == StocktakingStatus.Counted))
+            .Where(s => s.Kind == StocktakingKind.Full || db.StocktakingLines
                 .Any(l => l.StocktakingId == s.Id && products.Contains(l.ProductId)))
             .Select(s => s.Number)
             .FirstOrDefaultAsync(cancellationToken);

@@ -38,7 +38,7 @@ internal sealed class StockQuery(InventoryDbContext db, ICompanyProfile company)
     public async Task<IReadOnlyDictionary<Guid, decimal>> GetIssuedAsync(
         Guid warehouseId, DateTimeOffset from, CancellationToken cancellationToken = default)
         => await db.StockMovements.AsNoTracking()
-            .Where(m => m.Type == StockMovementType.OutgoingSale
+            .Where(m => m.Type == StockMovementType.Issue
                         && m.Status == StockMovementStatus.Posted
                         && m.SourceWarehouseId == warehouseId
                         && m.PostedAt >= from)

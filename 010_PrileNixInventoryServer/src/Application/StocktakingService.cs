@@ -46,7 +46,7 @@ public sealed class StocktakingService
 
         // Two live sheets of the same warehouse would count the same stock twice.
         var open = await _db.Stocktakings.Where(s => s.WarehouseId == request.WarehouseId
-                && (s.Status == StocktakingStatus.New || s.Status == StocktakingStatus.Counted))
+                && (s.Status == StocktakingStatus.Open || s.Status == StocktakingStatus.Counted))
             .Select(s => s.Number).FirstOrDefaultAsync(cancellationToken);
         if (open is not null) throw new DomainException("stocktaking_already_open", open);
 
@@ -226,7 +226,7 @@ public sealed class StocktakingService
         // have no lines.
         if (surplus.Count > 0)
         {
-            var document = await _documents.CreateAsync(Document(sheet, StockMovementType.Complement,
+            var document = await _documents.CreateAsync(Document(sheet, StockMovementType.InternalReceipt,
                 surplus.Select(d => (d.line, d.delta))), true, cancellationToken, reference);
             receipt = (document.Id, document.Number);
         }
@@ -237,7 +237,7 @@ public sealed class StocktakingService
         {
             // A shortage is written off as a positive quantity: book 10 and final 7 give delta -3,
             // so 3 units are written off.
-            var document = await _documents.CreateAsync(Document(sheet, StockMovementType.WriteOff,
+            var document = await _documents.CreateAsync(Document(sheet, StockMovementType.InternalIssue,
                 shortage.Select(d => (d.line, -d.delta))), true, cancellationToken, reference);
             issue = (document.Id, document.Number);
         }

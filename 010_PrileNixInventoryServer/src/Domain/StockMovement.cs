@@ -107,8 +107,8 @@ public sealed class StockMovement : AggregateRoot
         // Incoming types have no source, and Consumption and Decomposition have no target. Repack
         // issues from the source and receives into the target, so it needs both set.
         SourceWarehouseId = InternalStockDocuments.IsIncoming(Type) ? null : warehouse;
-        TargetWarehouseId = Type is StockMovementType.Consumption
-            or StockMovementType.Decomposition ? null : warehouse;
+        TargetWarehouseId = Type is StockMovementType.InternalIssue
+            or StockMovementType.WriteOff ? null : warehouse;
         Note = string.IsNullOrWhiteSpace(note) ? null : note.Trim();
 
         var incoming = Type == StockMovementType.Repack;
@@ -153,9 +153,9 @@ public sealed class StockMovement : AggregateRoot
         OrderNumber = details.OrderNumber;
         // Protocol fields are kept only for Decomposition. For other types they are cleared even
         // if supplied.
-        ProtocolDescription = Type == StockMovementType.Decomposition
+        ProtocolDescription = Type == StockMovementType.WriteOff
             && !string.IsNullOrWhiteSpace(details.ProtocolDescription) ? details.ProtocolDescription.Trim() : null;
-        ProtocolPersons = Type == StockMovementType.Decomposition
+        ProtocolPersons = Type == StockMovementType.WriteOff
             && !string.IsNullOrWhiteSpace(details.ProtocolPersons) ? details.ProtocolPersons.Trim() : null;
     }
 
@@ -186,10 +186,10 @@ public sealed class StockMovement : AggregateRoot
         };
         switch (type)
         {
-            case StockMovementType.Arrival:
+            case StockMovementType.Receipt:
                 movement.TargetWarehouseId = Required(targetWarehouseId, "Target");
                 break;
-            case StockMovementType.Dispatch:
+            case StockMovementType.Issue:
                 movement.SourceWarehouseId = Required(sourceWarehouseId, "Source");
                 break;
             case StockMovementType.Transfer:
@@ -219,10 +219,10 @@ public sealed class StockMovement : AggregateRoot
         // and the warehouses are copied from it below.
         var type = corrected?.Type switch
         {
-            StockMovementType.Arrival when corrected.Status == StockMovementStatus.Posted
-                => StockMovementType.ArrivalCorrection,
-            StockMovementType.Dispatch when corrected.Status == StockMovementStatus.Posted
-                => StockMovementType.DispatchCorrection,
+            StockMovementType.Receipt when corrected.Status == StockMovementStatus.Posted
+                => StockMovementType.ReceiptCorrection,
+            StockMovementType.Issue when corrected.Status == StockMovementStatus.Posted
+                => StockMovementType.IssueCorrection,
             _ => throw new DomainException("correction_not_allowed", corrected!.Number)
         };
         var movement = new StockMovement
@@ -263,7 +263,7 @@ public sealed class StockMovement : AggregateRoot
         if (Status != StockMovementStatus.Draft)
             throw new DomainException("movement_already_posted");
         // Arrival has only a target, so its target is compared. Other types compare the source.
-        EnsureWarehouse(Type == StockMovementType.Arrival ? targetWarehouseId : sourceWarehouseId);
+        EnsureWarehouse(Type == StockMovementType.Receipt ? targetWarehouseId : sourceWarehouseId);
         // Create validates the new data with the same number, type and creation time, and it
         // throws before anything is replaced. It accepts only Arrival, Dispatch and Transfer, so
         // no other type can be edited here. No reference is passed, and the existing reference is
@@ -292,28 +292,28 @@ public sealed class StockMovement : AggregateRoot
             // Od miejsca odwrotnego do wskazanego w kodzie księgowania.
             switch (Type)
             {
-                case StockMovementType.Arrival:
+                case StockMovementType.Receipt:
                     ledger.For(TargetWarehouseId!.Value, line.ProductId).Issue(line.Quantity);
                     break;
-                case StockMovementType.Dispatch:
+                case StockMovementType.Issue:
                     ledger.For(SourceWarehouseId!.Value, line.ProductId).Receive(line.Quantity);
                     break;
                 case StockMovementType.Transfer:
                     ledger.For(TargetWarehouseId!.Value, line.ProductId).Issue(line.Quantity);
                     ledger.For(SourceWarehouseId!.Value, line.ProductId).Receive(line.Quantity);
                     break;
-                case StockMovementType.ArrivalCorrection:
+                case StockMovementType.ReceiptCorrection:
                     ledger.For(TargetWarehouseId!.Value, line.ProductId).Receive(line.Quantity);
                     break;
-                case StockMovementType.DispatchCorrection:
+                case StockMovementType.IssueCorrection:
                     ledger.For(SourceWarehouseId!.Value, line.ProductId).Issue(line.Quantity);
                     break;
                 case StockMovementType.InternalReceipt:
-                case StockMovementType.Correction:
+                case StockMovementType.OpeningBalance:
                     ledger.For(TargetWarehouseId!.Value, line.ProductId).Issue(line.Quantity);
                     break;
-                case StockMovementType.Consumption:
-                case StockMovementType.Decomposition:
+                case StockMovementType.InternalIssue:
+                case StockMovementType.WriteOff:
                     ledger.For(SourceWarehouseId!.Value, line.ProductId).Receive(line.Quantity);
                     break;
             }
@@ -344,10 +344,10 @@ public sealed class StockMovement : AggregateRoot
         {
             switch (Type)
             {
-                case StockMovementType.Arrival:
+                case StockMovementType.Receipt:
                     ledger.For(TargetWarehouseId!.Value, line.ProductId).Receive(line.Quantity);
                     break;
-                case StockMovementType.Dispatch:
+                case StockMovementType.Issue:
                     // When a reserved map is given it takes precedence over fromReservations. A
                     // product missing from the map counts as zero reserved, so its whole line goes
                     // through Issue.
@@ -377,21 +377,21 @@ public sealed class StockMovement : AggregateRoot
                     break;
                 // A positive quantity takes stock back out of the target. Zero or less moves
                 // nothing.
-                case StockMovementType.ArrivalCorrection:
+                case StockMovementType.ReceiptCorrection:
                     if (line.Quantity > 0)
                         ledger.For(TargetWarehouseId!.Value, line.ProductId).Issue(line.Quantity, belowStock);
                     break;
                 // A positive quantity returns stock to the source. Zero or less moves nothing.
-                case StockMovementType.DispatchCorrection:
+                case StockMovementType.IssueCorrection:
                     if (line.Quantity > 0)
                         ledger.For(SourceWarehouseId!.Value, line.ProductId).Receive(line.Quantity);
                     break;
                 case StockMovementType.InternalReceipt:
-                case StockMovementType.Correction:
+                case StockMovementType.OpeningBalance:
                     ledger.For(TargetWarehouseId!.Value, line.ProductId).Receive(line.Quantity);
                     break;
-                case StockMovementType.Consumption:
-                case StockMovementType.Decomposition:
+                case StockMovementType.InternalIssue:
+                case StockMovementType.WriteOff:
                     ledger.For(SourceWarehouseId!.Value, line.ProductId).Issue(line.Quantity, belowStock);
                     break;
             }

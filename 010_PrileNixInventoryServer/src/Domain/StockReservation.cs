@@ -34,7 +34,7 @@ public sealed class StockReservation : AggregateRoot
         ReferenceNumber = string.IsNullOrWhiteSpace(reference.Number) ? null : reference.Number.Trim();
         CreatedAt = now;
         ExpiresAt = expiresAt;
-        Status = ReservationStatus.Open;
+        Status = ReservationStatus.Active;
     }
 
     public Guid WarehouseId { get; private set; }
@@ -68,7 +68,7 @@ public sealed class StockReservation : AggregateRoot
     {
         // A closed reservation or a non-positive request takes nothing and returns 0, so a
         // repeated call after closing moves no stock.
-        if (Status != ReservationStatus.Open || requested <= 0)
+        if (Status != ReservationStatus.Active || requested <= 0)
         {
             return 0;
         }
@@ -81,7 +81,7 @@ public sealed class StockReservation : AggregateRoot
         // still held.
         if (OpenQuantity == 0)
         {
-            Status = ReservationStatus.Consumed;
+            Status = ReservationStatus.Fulfilled;
         }
 
         return taken;
@@ -90,7 +90,7 @@ public sealed class StockReservation : AggregateRoot
     /// <summary>Uvolnění — the whole open part goes back to the warehouse, nothing left the stock.</summary>
     public decimal Release()
     {
-        if (Status != ReservationStatus.Open)
+        if (Status != ReservationStatus.Active)
         {
             return 0;
         }
@@ -106,7 +106,7 @@ public sealed class StockReservation : AggregateRoot
     {
         // This works only while Open. Passing null removes the expiry, so the reservation then
         // never expires on its own.
-        if (Status == ReservationStatus.Open)
+        if (Status == ReservationStatus.Active)
         {
             ExpiresAt = until;
         }
@@ -117,7 +117,7 @@ public sealed class StockReservation : AggregateRoot
     {
         // It is due from the moment now reaches ExpiresAt. A reservation without ExpiresAt never
         // expires here.
-        if (Status != ReservationStatus.Open || ExpiresAt is null || ExpiresAt.Value > now)
+        if (Status != ReservationStatus.Active || ExpiresAt is null || ExpiresAt.Value > now)
         {
             return 0;
         }

@@ -35,8 +35,8 @@ public sealed partial class TwoFactorService
     /// <summary>Checks a sign-in code of one of the user's methods, or a recovery code (used up by this).</summary>
     public async Task<bool> VerifyAsync(AppUser user, TwoFactorMethod method, string? code)
     {
-        // Spaces and dashes are dropped, as in EnableAsync.
-        var normalized = new string((code ?? "").Where(c => !char.IsWhiteSpace(c) && c != '-').ToArray());
+        // Spaces and dashes are dropped, as in EnableAsync; a recovery code keeps its dash ("XXXXX-XXXXX").
+        var normalized = new string((code ?? "").Where(c => !char.IsWhiteSpace(c) && (c != '-' || method == TwoFactorMethod.RecoveryCode)).ToArray());
 
         var verified = normalized.Length > 0 && (method == TwoFactorMethod.RecoveryCode
             ? user.TwoFactorEnabled && (await users.RedeemTwoFactorRecoveryCodeAsync(user, normalized)).Succeeded
