@@ -24,6 +24,7 @@ listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 STARTED=()
 stop() { for pid in "${STARTED[@]}"; do kill "$pid" 2>/dev/null || true; done; }
 trap stop EXIT
+trap 'exit 130' INT TERM
 
 start_stub() { # name port
   if listening "$2"; then echo "$1 stand-in already answers on 127.0.0.1:$2"; return; fi
@@ -35,6 +36,10 @@ start_stub() { # name port
 start_stub Nbp 5081
 start_stub Publisher 5082
 
+# Run from the project folder: it is the content root (appsettings*.json, ../plugins).
 cd 014_PrileNixApi
-dotnet run --no-build -- --migrate
-dotnet run --no-build -- --urls http://127.0.0.1:5080
+HOST=bin/Debug/net10.0/PrileNix.Api.dll
+dotnet "$HOST" --migrate
+dotnet "$HOST" --urls http://127.0.0.1:5080 &
+STARTED+=("$!")
+wait "$!"

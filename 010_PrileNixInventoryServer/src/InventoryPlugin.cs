@@ -109,7 +109,8 @@ public sealed class InventoryPlugin : IServerPlugin
         services.AddScoped<IProductKindGuard, InventoryProductKindGuard>();
 
         // This cron expression runs at every minute divisible by 15, which is four times an hour.
-        services.AddScheduledJob<ExpireReservationsJob>("inventory.expire-reservations", "Job.inventory.expire-reservations", "*/15 * * * *");
+        services.AddScheduledJob<ExpireReservationsJob>("inventory.expire-reservations", "Job.inventory.expire-reservations", "*/15 * * * *")
+            .Parameter("batch", "Job.Param.Batch", ParameterType.Number, "500");
         services.AddPermissions(InventoryPermissions.All);
         services.AddLocalizationResources(typeof(InventoryPermissions).Assembly);
         services.AddHelpResources(GetType().Assembly);
@@ -147,9 +148,9 @@ public sealed class InventoryPlugin : IServerPlugin
             .Panel("Warehouse.Code", "Product.Code", "Product.Name", "BelowZero")
             .PanelChoices("Warehouse.Code")
             .Rule("inventory.stock.negative-on-hand", nameof(StockLevel.OnHand), "OnHand < 0",
-                new ListRuleStyle(foregroundColor: ListRuleColor.Danger, isBold: true))
+                new ListRuleStyle(Text: ListRuleColor.Danger, Bold: true))
             .Rule("inventory.stock.negative-available", "Available", "Available < 0",
-                new ListRuleStyle(foregroundColor: ListRuleColor.Danger, isBold: true));
+                new ListRuleStyle(Text: ListRuleColor.Danger, Bold: true));
 
         // The computed fields below are raw SQL against the stock_movements columns, so renaming a
         // table or column means editing these strings as well.
@@ -183,8 +184,8 @@ public sealed class InventoryPlugin : IServerPlugin
 
         services.AddPrintDefinition<StockMovementPrintProvider>("inventory.movement", "Print.Movement",
                 "inventory.movements.view")
-            .Column("code", "Common.Code", required: false)
-            .Column("unit", "Catalog.Product.Unit", required: false);
+            .Column("code", "Common.Code")
+            .Column("unit", "Catalog.Product.Unit");
 
         services.AddDocumentType("inventory.receipt", "Document.GoodsReceipt", DocumentKind.Physical, "PZ");
         services.AddDocumentType("inventory.issue", "Document.GoodsIssue", DocumentKind.Physical, "WZ");
@@ -214,7 +215,7 @@ public sealed class InventoryPlugin : IServerPlugin
             .Description("Widget.Stock.Description")
             .Size(4, 3, 3, 2)
             .Parameter("warehouse", "Widget.Param.Warehouse", ParameterType.Choice,
-                source: "api/inventory/warehouses/options")
+                optionsEndpoint: "api/inventory/warehouses/options")
             .Parameter("top", "Widget.Param.Top", ParameterType.Number, "10")
             .InFactoryDashboard(3, 8);
     }

@@ -99,7 +99,7 @@ public sealed class FinancePlugin : IServerPlugin
         services.AddPluginSettings("finance", "Menu.Finance")
                 .Number("advance.remind_days", "Finance.Settings.AdvanceRemindDays", 5m, 0m, 20m)
                 .Field("advance.notify_group", "Finance.Settings.AdvanceNotifyGroup", ParameterType.Dictionary,
-                       optionsUrl: "api/finance/user-groups")
+                       optionsEndpoint: "api/finance/user-groups")
                 .Field("payment.receivable_date", "Finance.Settings.ReceivableDate", ParameterType.Dictionary,
                        defaultValue: "today", options: PaymentDateOptions())
                 .Field("payment.payable_date", "Finance.Settings.PayableDate", ParameterType.Dictionary,
@@ -117,8 +117,8 @@ public sealed class FinancePlugin : IServerPlugin
 
         // Settlement creation can be switched per sales document type and is on by default for
         // these four.
-        services.AddDocumentTypeOption("finance.creates_settlement", "Finance.Option.CreatesSettlement", defaultEnabled: true,
-                                       typeKeys: ["sales.invoice", "sales.receipt", "sales.correction", "sales.receipt_return"]);
+        services.AddDocumentTypeOption("finance.creates_settlement", "Finance.Option.CreatesSettlement", defaultValue: true,
+                                       documentTypes: ["sales.invoice", "sales.receipt", "sales.correction", "sales.receipt_return"]);
         // Finance's own document types carry the same option key, registered as fixed rather than
         // switchable.
         services.AddFixedDocumentTypeOption("finance.creates_settlement",
@@ -174,12 +174,12 @@ public sealed class FinancePlugin : IServerPlugin
         services.AddDocumentType("finance.settlement", "Document.ManualSettlement", DocumentKind.Accounting, "RR");
 
         // Cash books, and the receipts and payments that go through them.
-        services.AddDocumentType("finance.cash_in", "Document.CashIn", DocumentKind.Accounting, "KP", atomic: true);
-        services.AddDocumentType("finance.cash_out", "Document.CashOut", DocumentKind.Accounting, "KW", atomic: true);
+        services.AddDocumentType("finance.cash_in", "Document.CashIn", DocumentKind.Accounting, "KP", scoped: true);
+        services.AddDocumentType("finance.cash_out", "Document.CashOut", DocumentKind.Accounting, "KW", scoped: true);
 
         // Bank books with their incoming and outgoing operations.
-        services.AddDocumentType("finance.bank_in", "Document.BankIn", DocumentKind.Accounting, "BP", atomic: true);
-        services.AddDocumentType("finance.bank_out", "Document.BankOut", DocumentKind.Accounting, "BW", atomic: true);
+        services.AddDocumentType("finance.bank_in", "Document.BankIn", DocumentKind.Accounting, "BP", scoped: true);
+        services.AddDocumentType("finance.bank_out", "Document.BankOut", DocumentKind.Accounting, "BW", scoped: true);
 
         services.AddPrintDefinition<OperationPrintProvider>("finance.operation", "Print.CashOperation",
                                                             permissions: "finance.cash.view");
@@ -188,8 +188,8 @@ public sealed class FinancePlugin : IServerPlugin
             "finance.cash_report", "Print.CashReport", permissions: "finance.cash.view");
 
         // The partner and description columns of the cash report are registered as not optional.
-        reportDefinition.Column("partner", "Finance.Partner", optional: false);
-        reportDefinition.Column("description", "Finance.Settlement.Description", optional: false);
+        reportDefinition.Column("partner", "Finance.Partner", hiddenByDefault: false);
+        reportDefinition.Column("description", "Finance.Settlement.Description", hiddenByDefault: false);
 
         AddLists(services);
         AddWidgets(services);
@@ -247,7 +247,7 @@ public sealed class FinancePlugin : IServerPlugin
                 .Column("Remaining", 120)
                 .Column("Status", 150)
                 .Column("DaysOverdue", 110)
-                .SortBy("DueDate", descending: false)
+                .SortBy("DueDate", desc: false)
                 .Require("Number", "Status", "Kind", "CustomerId", "Remaining")
                 .PageSize(50);
 

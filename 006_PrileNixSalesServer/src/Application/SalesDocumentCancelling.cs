@@ -74,7 +74,7 @@ public sealed class SalesDocumentCancelling // guardrail:no-line-limit — cykl 
                                  document.Type is SalesDocumentType.Correction
                                               or SalesDocumentType.AdvanceCorrection
                                               or SalesDocumentType.SyvarioRefund
-                                              or SalesDocumentType.ReceiptReturn) with
+                                              or SalesDocumentType.ReceiptReturn ? 1 : 0) with
         {
             Cancels = mode == DocumentRemovalMode.Cancel
         };

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 using PrileNix.Contracts.Server;
+using PrileNix.Sales.Contracts;
 using PrileNix.Sales.Server.Domain;
 using PrileNix.Sales.Server.Infrastructure;
 
@@ -31,7 +32,7 @@ internal sealed class SalesDocumentTypeUsage : IDocumentTypeUsage
             case "sales.receipt":
                 {
                     // Only drafts block "sales.receipt"; orders are not checked here.
-                    var drafts = await db.Drafts.CountAsync(d => d.Type == SaleDocumentType.TaxRefundReceipt, cancellationToken);
+                    var drafts = await db.Drafts.CountAsync(d => d.Type == SalesDocumentType.Receipt, cancellationToken);
                     if (drafts > 0)
                     {
                         // The count fills the localized message's format argument.
@@ -42,8 +43,8 @@ internal sealed class SalesDocumentTypeUsage : IDocumentTypeUsage
             case "sales.order":
                 {
                     // Orders are counted by status alone, not by type; any order that is open,
-                    // awaiting payment or ready blocks removal of "sales.order".
-                    var orders = await db.Orders.CountAsync(o => o.Status == SalesOrderStatus.Open || o.Status == SalesOrderStatus.AwaitingPayment || o.Status == SalesOrderStatus.Ready, cancellationToken);
+                    // confirmed or partly shipped blocks removal of "sales.order".
+                    var orders = await db.Orders.CountAsync(o => o.Status == SalesOrderStatus.Draft || o.Status == SalesOrderStatus.Confirmed || o.Status == SalesOrderStatus.PartiallyShipped, cancellationToken);
                     if (orders > 0)
                     {
                         result.Add(localizer["Sales.TypeUsage.Orders", orders].Value);

@@ -77,17 +77,16 @@ sealed class SalesVatRegister(SalesDbContext db, IBusinessCalendar calendar) : I
         return chosen.Select(d =>
         {
             // A customer without stored fields gets an empty dictionary.
-            var v = new SalesVatDocument(d.Id, d.Number, d.Type, Day(d.IssuedAt), d.CustomerId, d.CustomerName,
+            var originalId = OriginalOf(d);
+            return new SalesVatDocument(d.Id, d.Number, d.Type, Day(d.IssuedAt), d.CustomerId, d.CustomerName,
                     d.CustomerTaxId, d.OutsideKsef, d.IsArchived, d.FiscalPrinterNumber,
                     d.CustomerId is { } id && fields.TryGetValue(id, out var json) ? Fields(json) : new Dictionary<string, string>(),
-                    Lines(d)) { ToReceipt = d.ToReceipt, OriginalDocumentId = OriginalOf(d) };
-            var originalId = OriginalOf(d);
-            // If the original isn't found, the correction falls back to its own VAT day or issue
-            // day.
-            v.PeriodDay = originalId is { } o && d.Correction() is { InOriginalPeriod: true } && originalDays.TryGetValue(o, out var original)
-                ? original : d.VatDay ?? Day(d.IssuedAt);
-            v.SoldOn = d.SoldOn;
-            return v;
+                    Lines(d)) { ToReceipt = d.ToReceipt, OriginalDocumentId = originalId,
+                // If the original isn't found, the correction falls back to its own VAT day or issue
+                // day.
+                PeriodDay = originalId is { } o && d.Correction() is { InOriginalPeriod: true } && originalDays.TryGetValue(o, out var original)
+                    ? original : d.VatDay ?? Day(d.IssuedAt),
+                SoldOn = d.SoldOn };
         }).ToList();
     }
 

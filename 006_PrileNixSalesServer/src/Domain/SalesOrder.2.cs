@@ -12,7 +12,7 @@ public sealed class SalesOrder : AggregateRoot
     private readonly List<SalesOrderHistory> _history = new();
 
     public string Number { get; private set; } = "";
-    public string PaymentMethod { get; private set; } = nameof(DocumentPaymentMethod.Transfer);
+    public string PaymentMethod { get; private set; } = "Transfer";
 
     private SalesOrder() { }
 

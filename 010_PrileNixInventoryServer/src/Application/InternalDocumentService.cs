@@ -29,7 +29,7 @@ public sealed class InternalDocumentService(
         // When a reference is passed, the warehouse checks are skipped.
         if (reference is null)
         {
-            await rules.EnsureNewAsync(request.WarehouseId, cancellationToken);
+            await rules.EnsureNewAsync([request.WarehouseId], cancellationToken);
             await rules.EnsureUserAsync(request.WarehouseId, cancellationToken);
         }
         var (lines, details) = await PrepareAsync(request, cancellationToken);
@@ -239,7 +239,7 @@ public sealed class InternalDocumentService(
     private async Task<(List<InternalLineData> Lines, InternalDetails Details)> PrepareAsync(
         SaveInternalDocumentRequest request, CancellationToken cancellationToken)
     {
-        await movements.EnsureWarehousesAsync(request.WarehouseId, cancellationToken);
+        await movements.EnsureWarehousesAsync([request.WarehouseId], cancellationToken);
         var found = await movements.EnsureProductsAsync(request.Lines.Select(l => l.ProductId), cancellationToken);
         // Each quantity is checked against the precision of its product's unit.
         await dictionaries.EnsurePrecisionAsync(

@@ -18,8 +18,8 @@ internal sealed class InternalStockDocumentsService : IInternalStockDocuments
 
 	/// <summary>
 	/// Creating and posting run inside one unit-of-work call, so a failure while posting leaves no
-	/// half-created document. Posting is requested both in the request body and through the post
-	/// argument.
+	/// half-created document. Posting is requested in the request body; a service caller may create
+	/// every internal type, write-offs included.
 	/// </summary>
 	public Task<InternalStockDocumentResult> CreateAsync(InternalStockDocument document, CancellationToken cancellationToken = default) =>
 		unitOfWork.ExecuteAsync(async ct =>
@@ -38,7 +38,7 @@ internal sealed class InternalStockDocumentsService : IInternalStockDocuments
 					UnitPrice = l.UnitPrice,
 					Incoming = l.Incoming,
 				}).ToList(),
-			}, post: true, ct, reference: document.Reference);
+			}, canWriteOff: true, ct, reference: document.Reference);
 			// Only the identifier and number go back to the caller.
 			return new InternalStockDocumentResult(movement.Id, movement.Number);
 		}, cancellationToken);

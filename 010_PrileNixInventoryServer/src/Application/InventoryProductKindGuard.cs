@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using PrileNix.Catalog.Contracts;
 using PrileNix.Domain;
+using PrileNix.Inventory.Contracts;
 using PrileNix.Inventory.Server.Domain;
 using PrileNix.Inventory.Server.Infrastructure;
 

@@ -236,7 +236,7 @@ internal sealed class StockCorrections(
 
         var correction = StockMovement.CreateCorrection(number, corrected, lines, now, note, reference);
         db.StockMovements.Add(correction);
-        await movements.PostAsync(correction, ct: ct);
+        await movements.PostAsync(correction, false, ct);
 
         return new IssuedStock(correction.Id, correction.Number);
     }

@@ -162,7 +162,7 @@ public sealed class StockMovementService(
         bool post,
         string? note = null,
         StockReference? reference = null,
-        bool fromReservations = false,
+        bool reservationsConsumed = false,
         CancellationToken cancellationToken = default,
         IReadOnlyDictionary<Guid, decimal>? reserved = null,
         IReadOnlyDictionary<Guid, decimal>? prices = null,
@@ -185,7 +185,7 @@ public sealed class StockMovementService(
             cancellationToken: cancellationToken);
         var movement = StockMovement.Create(number, type, sourceWarehouseId, targetWarehouseId, lines, clock.GetUtcNow(), note, reference, prices);
         db.StockMovements.Add(movement);
-        if (post) await PostAsync(movement, fromReservations, cancellationToken, reserved, belowStock);
+        if (post) await PostAsync(movement, reservationsConsumed, cancellationToken, reserved, belowStock);
         return movement;
     }
 

@@ -247,7 +247,7 @@ internal sealed class StockReservationService(InventoryDbContext db, StockMoveme
             await movements.EnsureWarehousesAsync([warehouseId], ct)
                 .ConfigureAwait(false);
             var movement = await movements.CreateAsync(StockMovementType.Issue, warehouseId, null, quantities,
-                    true, note, reference, reservationsConsumed: false, ct, allowBelowStock: belowStock)
+                    true, note, reference, reservationsConsumed: false, ct, belowStock: belowStock)
                 .ConfigureAwait(false);
             return new IssuedStock(movement.Id, movement.Number);
         }, cancellationToken);

@@ -214,13 +214,13 @@ internal static class InventoryEndpoints
                     request.Type != StockMovementType.Receipt ? request.SourceWarehouseId : null,
                     request.Type != StockMovementType.Issue ? request.TargetWarehouseId : null,
                     request.Lines.Select(l => new StockQuantity(l.ProductId, l.Quantity)).ToList(),
-                    request.Post, request.Note, unitPrices:
+                    request.Post, request.Note, prices:
                         request.Type == StockMovementType.Receipt
                             ? request.Lines.Where(l => l.UnitPrice != null)
                                 .GroupBy(l => l.ProductId)
                                 .ToDictionary(g => g.Key, g => g.First().UnitPrice!.Value)
                             : null,
-                    ct: ct)).Id;
+                    cancellationToken: ct)).Id;
             return TypedResults.Ok(new CreatedResponse(id));
         }).WithValidation<CreateStockMovementRequest>().RequirePermission("inventory.movements.post");
 

@@ -43,7 +43,6 @@ internal sealed class CategoryConfiguration : IEntityTypeConfiguration<Category>
         builder.Property(c => c.DefaultGtu).HasMaxLength(8);
         builder.Property(c => c.DefaultCn).HasMaxLength(ProductClassification.MaxCnLength);
         builder.Property(c => c.DefaultPkwiu).HasMaxLength(ProductClassification.MaxPkwiuLength);
-        builder.Property(c => c.ShipmentTolerance).HasPrecision(5, 2);
         // Path holds one 32-digit id and a slash per level; FullName one name and a separator per level.
         builder.Property(c => c.Path).HasColumnType("text");
         builder.Property(c => c.FullName).HasColumnType("text");

@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.EntityFrameworkCore;
 using PrileNix.Contracts.Server;
+using PrileNix.Finance.Contracts;
 using PrileNix.Finance.Server.Domain;
 using PrileNix.Finance.Server.Infrastructure;
 using PrileNix.Sales.Contracts;

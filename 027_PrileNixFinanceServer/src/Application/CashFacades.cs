@@ -32,7 +32,7 @@ internal sealed class DepositLedger(FinanceDbContext db, CashService cash, IUnit
 /// </summary>
 internal sealed class CostPayments(CashService cash, ICurrentUser user) : ICostPayments
 {
-    public async Task<(Guid OperationId, string? Number)> PayAsync(Guid costDocumentId, Guid registerId, bool allRegisters, CancellationToken cancellationToken = default)
+    public async Task<(Guid SettlementId, string Number)> PayAsync(Guid costDocumentId, Guid registerId, bool allRegisters, CancellationToken cancellationToken = default)
     {
         // Only the user id comes from the current user. Whether every register is allowed is left
         // to the caller.

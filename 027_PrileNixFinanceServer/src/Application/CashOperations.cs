@@ -10,8 +10,8 @@ internal sealed class CashOperations(CashService cash) : ICashOperations
     /// Both only forward to MoveAsync and differ solely in the direction handed over.
     /// </summary>
     public Task<CashMoveResult> PayOutAsync(CashMoveRequest request, CancellationToken cancellationToken = default)
-        => cash.MoveAsync(request, CashDirection.Out, cancellationToken);
+        => cash.MoveAsync(request, CashDirection.Expense, cancellationToken);
 
     public Task<CashMoveResult> PayInAsync(CashMoveRequest request, CancellationToken cancellationToken = default)
-        => cash.MoveAsync(request, CashDirection.In, cancellationToken);
+        => cash.MoveAsync(request, CashDirection.Income, cancellationToken);
 }

@@ -39,7 +39,7 @@ public sealed partial class CashService
             : request.Description;
 
         CashOperation operation = await RecordAsync(
-            register, report, direction, acu.Today, request.Amount,
+            register, report, direction, calendar.Today, request.Amount,
             request.CustomerId, request.CustomerName, description,
             request.SourceId, cancellationToken);
 
@@ -54,7 +54,7 @@ public sealed partial class CashService
     public Task<Guid> ReceiveOrderPaymentAsync(
         Guid orderId, ReceiveOrderPaymentRequest request, CashAccess access,
         CancellationToken cancellationToken) =>
-        acp.ExecuteAsync(async ct =>
+        unitOfWork.ExecuteAsync(async ct =>
         {
             if (request.Amount <= 0)
             {
@@ -71,7 +71,7 @@ public sealed partial class CashService
             {
                 // Only order payments are searched, so the same reference on another kind of
                 // settlement does not block this one.
-                Guid? existing = await aco.Settlements.AsNoTracking()
+                Guid? existing = await db.Settlements.AsNoTracking()
                     .Where(s => s.Source == SettlementSource.OrderPayment
                              && s.ExternalReference == reference)
                     .Select(s => (Guid?)s.Id)
@@ -82,7 +82,7 @@ public sealed partial class CashService
                 }
             }
 
-            SalesOrderSnapshot order = await acx.GetAsync(orderId, ct)
+            SalesOrderSnapshot order = await orders.GetAsync(orderId, ct)
                 ?? throw new NotFoundException("SalesOrder", orderId);
             // Invoiced and cancelled orders take no further payments.
             if (order.Status is SalesOrderStatus.Invoiced or SalesOrderStatus.Cancelled)
@@ -98,9 +98,9 @@ public sealed partial class CashService
             Register register = await RegisterAsync(request.RegisterId, access, ct);
             CashReport report = await OpenReportOfAsync(register, ct);
             // The operation and the settlement share this date, which falls back to today.
-            DateOnly date = request.Date ?? acu.Today;
+            DateOnly date = request.Date ?? calendar.Today;
             string description = string.IsNullOrWhiteSpace(request.Description)
-                ? acv["Finance.OrderPayment.For", order.Number].Value
+                ? localizer["Finance.OrderPayment.For", order.Number].Value
                 : request.Description.Trim();
 
             CashOperation operation = await RecordAsync(
@@ -113,13 +113,13 @@ public sealed partial class CashService
             Settlement payable = Settlement.OrderPayment(
                 order.Id, operation.Number, order.CustomerId, order.CustomerName,
                 order.CustomerTaxId, description, date, request.Amount,
-                register.PointOfSaleId, reference, acz.GetUtcNow(),
+                register.PointOfSaleId, reference, clock.GetUtcNow(),
                 request.InvoiceRequested, method);
-            aco.Settlements.Add(payable);
+            db.Settlements.Add(payable);
             payable.ReportOrderPaymentReceived(
                 order.Number, method, order.PointOfSaleId, operation.Id);
 
-            await aco.SaveChangesAsync(ct);
+            await db.SaveChangesAsync(ct);
             // The total is read back from the database, so it runs after the save; before it, the
             // new settlement would not be counted.
             payable.ReportOrderPayments(await PaidForOrderAsync(order.Id, ct));
@@ -131,7 +131,7 @@ public sealed partial class CashService
     /// the total.
     /// </summary>
     private async Task<decimal> PaidForOrderAsync(Guid orderId, CancellationToken cancellationToken) =>
-        (await aco.Settlements.AsNoTracking()
+        (await db.Settlements.AsNoTracking()
             .Include(s => s.Allocations)
             .Where(s => s.Source == SettlementSource.OrderPayment
                      && s.SourceDocumentId == orderId)
@@ -145,9 +145,9 @@ public sealed partial class CashService
     public Task<CashPosting> RefundOrderPaymentAsync(
         Guid payableId, RefundOrderPaymentRequest request, CashAccess access,
         CancellationToken cancellationToken) =>
-        acp.ExecuteAsync(async ct =>
+        unitOfWork.ExecuteAsync(async ct =>
         {
-            Settlement payable = await aco.Settlements.Include(s => s.Allocations)
+            Settlement payable = await db.Settlements.Include(s => s.Allocations)
                 .SingleOrDefaultAsync(s => s.Id == payableId, ct)
                 ?? throw new NotFoundException(nameof(Settlement), payableId);
             if (payable.Source is not SettlementSource.OrderPayment)
@@ -169,9 +169,9 @@ public sealed partial class CashService
             CashReport report = await OpenReportOfAsync(register, ct);
 
             CashOperation operation = await RecordAsync(
-                register, report, CashDirection.Expense, acu.Today,
+                register, report, CashDirection.Expense, calendar.Today,
                 request.Amount, payable.CustomerId, payable.CustomerName,
-                acv["Finance.OrderPayment.Refund", payable.Number].Value,
+                localizer["Finance.OrderPayment.Refund", payable.Number].Value,
                 payable.SourceDocumentId, ct);
             // Ties the outflow to the payment, which lowers its remaining amount for later
             // refunds.
@@ -182,11 +182,11 @@ public sealed partial class CashService
             {
                 // The correction is for the refunded amount only, dated today, whatever the
                 // payment's own date was.
-                await acy.CorrectAsync(
-                    advanceInvoiceId, request.Amount, acu.Today, ct);
+                await advanceInvoices.CorrectAsync(
+                    advanceInvoiceId, request.Amount, calendar.Today, ct);
             }
 
-            await aco.SaveChangesAsync(ct);
+            await db.SaveChangesAsync(ct);
             if (payable.SourceDocumentId is { } orderId)
             {
                 // Runs after the save so the total read back includes this refund. A settlement
@@ -203,9 +203,9 @@ public sealed partial class CashService
     public async Task<OrderPaymentsDto> OrderPaymentsAsync(
         Guid orderId, CancellationToken cancellationToken)
     {
-        SalesOrderSnapshot order = await acx.GetAsync(orderId, cancellationToken)
+        SalesOrderSnapshot order = await orders.GetAsync(orderId, cancellationToken)
             ?? throw new NotFoundException("SalesOrder", orderId);
-        List<Settlement> settlements = await aco.Settlements.AsNoTracking()
+        List<Settlement> settlements = await db.Settlements.AsNoTracking()
             .Include(s => s.Allocations)
             .Where(s => s.Source == SettlementSource.OrderPayment
                      && s.SourceDocumentId == orderId)
@@ -230,7 +230,7 @@ public sealed partial class CashService
     {
         Settlement payable = await OrderPaymentAsync(payableId, cancellationToken);
         // The preview uses the kept amount, the same figure the issue books.
-        return await acy.PreviewAsync(
+        return await advanceInvoices.PreviewAsync(
             payable.SourceDocumentId!.Value, KeptAmount(payable), payable.IssueDate,
             cancellationToken);
     }
@@ -241,7 +241,7 @@ public sealed partial class CashService
     /// </summary>
     public Task<IssuedAdvanceDocument> IssueAdvanceInvoiceAsync(
         Guid payableId, IssueAdvanceInvoiceRequest request, CancellationToken cancellationToken) =>
-        acp.ExecuteAsync(async ct =>
+        unitOfWork.ExecuteAsync(async ct =>
         {
             // Loaded with tracking so the context tracks the link set below.
             Settlement payable = await OrderPaymentAsync(
@@ -261,10 +261,10 @@ public sealed partial class CashService
             {
                 throw new DomainException("advance_amount_invalid");
             }
-            IssuedAdvanceDocument document = await acy.IssueAsync(
+            IssuedAdvanceDocument document = await advanceInvoices.IssueAsync(
                 new AdvanceInvoiceRequest(
                     payable.SourceDocumentId!.Value, payable.Id, kept,
-                    payable.IssueDate, request.IssueDate ?? acu.Today)
+                    payable.IssueDate, request.IssueDate ?? calendar.Today)
                 { Notes = request.Notes },
                 ct);
             // The stored id is what a later refund passes to the correction.
@@ -282,7 +282,7 @@ public sealed partial class CashService
     private async Task<Settlement> OrderPaymentAsync(
         Guid payableId, CancellationToken cancellationToken, bool tracking = false)
     {
-        IQueryable<Settlement> source = aco.Settlements.Include(s => s.Allocations);
+        IQueryable<Settlement> source = db.Settlements.Include(s => s.Allocations);
         // Read-only lookups skip tracking; only callers that change the payment ask for it.
         IQueryable<Settlement> query = tracking ? source : source.AsNoTracking();
         Settlement payable = await query
@@ -309,7 +309,7 @@ public sealed partial class CashService
         }
 
         // A customer id the lookup does not return counts as unknown.
-        CustomerSnapshot customer = (await acr
+        CustomerSnapshot customer = (await customers
             .GetAsync([request.CustomerId], cancellationToken))
             .GetValueOrDefault(request.CustomerId)
             ?? throw new DomainException("customer_unknown");
@@ -317,15 +317,15 @@ public sealed partial class CashService
         Register register = await PointRegisterAsync(
             request.PointOfSaleId, cancellationToken);
         CashReport report = await OpenReportOfAsync(register, cancellationToken);
-        DateOnly date = acu.Today;
+        DateOnly date = calendar.Today;
 
         // The deposit is created without a sales document, so it stays unapplied until it is
         // settled or repaid.
         Settlement payable = Settlement.Deposit(
             request.SourceId, request.SourceNumber, customer.Id, customer.Name,
             customer.TaxId, request.Description, date, request.Amount,
-            request.PointOfSaleId, acz.GetUtcNow());
-        aco.Settlements.Add(payable);
+            request.PointOfSaleId, clock.GetUtcNow());
+        db.Settlements.Add(payable);
 
         CashOperation operation = await RecordAsync(
             register, report, CashDirection.Income, date, request.Amount,
@@ -341,7 +341,7 @@ public sealed partial class CashService
         Guid payableId, Guid pointOfSaleId, decimal amount, string? description,
         CancellationToken cancellationToken)
     {
-        Settlement payable = await aco.Settlements.Include(s => s.Allocations)
+        Settlement payable = await db.Settlements.Include(s => s.Allocations)
             .SingleOrDefaultAsync(s => s.Id == payableId, cancellationToken)
             ?? throw new NotFoundException(nameof(Settlement), payableId);
         if (payable.Source is not SettlementSource.Deposit)
@@ -358,7 +358,7 @@ public sealed partial class CashService
         CashReport report = await OpenReportOfAsync(register, cancellationToken);
 
         CashOperation operation = await RecordAsync(
-            register, report, CashDirection.Expense, acu.Today, amount,
+            register, report, CashDirection.Expense, calendar.Today, amount,
             payable.CustomerId, payable.CustomerName, description,
             payable.SourceDocumentId, cancellationToken);
         operation.Settle(payable, amount);

@@ -18,8 +18,8 @@ public sealed partial class CashService
     {
         // Checks the context's tracked entries first, so a cost document added earlier in this
         // unit of work is found before it is saved.
-        var document = aco.CostDocuments.Local.FirstOrDefault(d => d.Id == costDocumentId)
-            ?? await aco.CostDocuments.SingleOrDefaultAsync(d => d.Id == costDocumentId, cancellationToken)
+        var document = db.CostDocuments.Local.FirstOrDefault(d => d.Id == costDocumentId)
+            ?? await db.CostDocuments.SingleOrDefaultAsync(d => d.Id == costDocumentId, cancellationToken)
             ?? throw new NotFoundException(nameof(CostDocument), costDocumentId);
         if (document.SettlementId is not { } settlementId)
         {
@@ -28,8 +28,8 @@ public sealed partial class CashService
 
         // A settlement already tracked is reused as is. Otherwise it is loaded with its
         // allocations, and SingleAsync throws if the id has no row.
-        var payable = aco.Settlements.Local.FirstOrDefault(s => s.Id == settlementId)
-            ?? await aco.Settlements.Include(s => s.Allocations).SingleAsync(s => s.Id == settlementId, cancellationToken);
+        var payable = db.Settlements.Local.FirstOrDefault(s => s.Id == settlementId)
+            ?? await db.Settlements.Include(s => s.Allocations).SingleAsync(s => s.Id == settlementId, cancellationToken);
         // A zero or negative remainder means nothing is left to pay.
         if (payable.Remaining <= 0)
         {
@@ -43,8 +43,8 @@ public sealed partial class CashService
         var (date, _) = await PaymentDateAsync(SettlementKind.Payable, payable.IssueDate, payable.DueDate, report, cancellationToken);
         // The outgoing amount is the whole remainder, so one payment closes the payable. For
         // example, 1,200 total with 200 already allocated posts 1,000.
-        var operation = await RecordAsync(register, report, CashDirection.Outgoing, date, payable.Remaining, payable.CustomerId, payable.CustomerName,
-            (string)acv["Finance.Operation.PaymentForSupplier", document.Number, document.SupplierNumber], null, cancellationToken);
+        var operation = await RecordAsync(register, report, CashDirection.Expense, date, payable.Remaining, payable.CustomerId, payable.CustomerName,
+            (string)localizer["Finance.Operation.PaymentForSupplier", document.Number, document.SupplierNumber], null, cancellationToken);
         operation.Settle(payable, payable.Remaining);
         return new CashPosting(operation.Id, operation.Number);
     }
@@ -60,20 +60,20 @@ public sealed partial class CashService
 
         // Point names are looked up only for POS registers. Bank registers take their name from
         // their bank account.
-        var names = (await PointNamesAsync(registers.Where(r => r.Type == RegisterType.Pos).Select(r => r.PointOfSaleId!.Value).ToList(), cancellationToken))
+        var names = (await PointNamesAsync(registers.Where(r => r.Type == RegisterType.Cash).Select(r => r.PointOfSaleId!.Value).ToList(), cancellationToken))
             .ToDictionary(p => p.Key, p => p.Value);
         // ToDictionary throws if two bank accounts share a RegisterId.
-        var banks = (await aco.BankAccounts.AsNoTracking().ToListAsync(cancellationToken)).ToDictionary(a => a.RegisterId, a => a.Name);
+        var banks = (await db.BankAccounts.AsNoTracking().ToListAsync(cancellationToken)).ToDictionary(a => a.RegisterId, a => a.Name);
         // ToDictionaryAsync throws if one register has two open reports.
-        var reports = await aco.CashReports
+        var reports = await db.CashReports
             .Where(r => registers.Select(x => x.Id).Contains(r.RegisterId) && r.Status == CashReportStatus.Open)
             .AsNoTracking().ToDictionaryAsync(r => r.RegisterId, cancellationToken);
         // One clock reading is shared, so every snapshot is taken at the same instant.
-        var now = acu.Now;
+        var now = calendar.Now;
         return registers
             .Select(r => new RegisterBalanceDto(
                 r.Id, r.Code,
-                r.Type == RegisterType.Pos && r.PointOfSaleId is { } pos && names.TryGetValue(pos, out var name) ? name : banks.GetValueOrDefault(r.Id),
+                r.Type == RegisterType.Cash && r.PointOfSaleId is { } pos && names.TryGetValue(pos, out var name) ? name : banks.GetValueOrDefault(r.Id),
                 r.Type, reports.TryGetValue(r.Id, out var report) ? ToDto(report) : null, r.Balance,
                 BalanceCalculator.Snapshot(r, now), r.OpeningBalanceOn))
             .OrderByDescending(r => r.Type).ThenBy(r => r.Code)
@@ -86,9 +86,9 @@ public sealed partial class CashService
     {
         // The number sequence is scoped by document type (register type plus direction), by
         // register code and by the period that starts at the operation date.
-        var number = await acq.NextScopedAsync(FinanceDocumentTypes.For(register.Type, direction), register.Code, acu.StartOf(date), cancellationToken);
-        var operationModel = CashOperation.Record(register, report, number, direction, date, acu.Today, amount, customerId, customerName, description, sourceDocumentId, acz.GetUtcNow());
-        aco.Operations.Add(operationModel);
+        var number = await numbers.NextScopedAsync(FinanceDocumentTypes.For(register.Type, direction), register.Code, calendar.StartOf(date), cancellationToken);
+        var operationModel = CashOperation.Record(register, report, number, direction, date, calendar.Today, amount, customerId, customerName, description, sourceDocumentId, clock.GetUtcNow());
+        db.Operations.Add(operationModel);
         return operationModel;
     }
 
@@ -108,7 +108,7 @@ public sealed partial class CashService
         }
 
         var ids = allocations.Select(a => a.SettlementId).ToList();
-        var settlements = await aco.Settlements.Include(s => s.Allocations).Where(s => ids.Contains(s.Id))
+        var settlements = await db.Settlements.Include(s => s.Allocations).Where(s => ids.Contains(s.Id))
             .ToDictionaryAsync(s => s.Id, cancellationToken);
         foreach (var request in allocations)
         {
@@ -129,20 +129,20 @@ public sealed partial class CashService
     private async Task<Register> PointRegisterAsync(Guid pointOfSaleId, CancellationToken cancellationToken)
     {
         // Throws if a point has more than one active POS register.
-        return await aco.Registers.SingleOrDefaultAsync(r => r.PointOfSaleId == pointOfSaleId && r.Type == RegisterType.Pos && r.IsActive, cancellationToken)
+        return await db.Registers.SingleOrDefaultAsync(r => r.PointOfSaleId == pointOfSaleId && r.Type == RegisterType.Cash && r.IsActive, cancellationToken)
             ?? throw new DomainException("cash_register_missing");
     }
 
     /// <summary>Открытый кассовый отчёт кассы.</summary>
     private async Task<CashReport> OpenReportOfAsync(Register register, CancellationToken cancellationToken)
     {
-        return await aco.CashReports.SingleOrDefaultAsync(r => r.RegisterId == register.Id && r.Status == CashReportStatus.Open, cancellationToken)
+        return await db.CashReports.SingleOrDefaultAsync(r => r.RegisterId == register.Id && r.Status == CashReportStatus.Open, cancellationToken)
             ?? throw new DomainException("cash_report_not_open", register.Code);
     }
 
     private async Task<CashReport> ReportAsync(Guid reportId, CashAccess access, CancellationToken cancellationToken)
     {
-        var report = await aco.CashReports.SingleOrDefaultAsync(r => r.Id == reportId, cancellationToken) ?? throw new NotFoundException(nameof(CashReport), reportId);
+        var report = await db.CashReports.SingleOrDefaultAsync(r => r.Id == reportId, cancellationToken) ?? throw new NotFoundException(nameof(CashReport), reportId);
         // Called only for the access check. The register itself is not used.
         await RegisterAsync(report.RegisterId, access, cancellationToken);
         return report;
@@ -150,13 +150,13 @@ public sealed partial class CashService
 
     private async Task<Register> RegisterAsync(Guid registerId, CashAccess access, CancellationToken cancellationToken)
     {
-        var register = await aco.Registers.SingleOrDefaultAsync(r => r.Id == registerId, cancellationToken) ?? throw new NotFoundException(nameof(Register), registerId);
+        var register = await db.Registers.SingleOrDefaultAsync(r => r.Id == registerId, cancellationToken) ?? throw new NotFoundException(nameof(Register), registerId);
         // Without full access, only POS registers of the user's points pass. Bank registers and
         // requests without a user id are refused.
         if (!access.AllRegisters)
         {
-            var points = access.UserId is { } userId ? await acs.GetIdsForUserAsync(userId, cancellationToken) : [];
-            if (register.Type != RegisterType.Pos || register.PointOfSaleId is null || !points.Contains(register.PointOfSaleId.Value))
+            var mine = access.UserId is { } userId ? await points.GetIdsForUserAsync(userId, cancellationToken) : [];
+            if (register.Type != RegisterType.Cash || register.PointOfSaleId is null || !mine.Contains(register.PointOfSaleId.Value))
             {
                 throw new DomainException("register_not_assigned", register.Code);
             }
@@ -168,16 +168,16 @@ public sealed partial class CashService
     /// <summary>Активные кассы, доступные по правам: все или кассы точек пользователя по <see cref="IPointOfSaleDirectory"/>.</summary>
     private async Task<List<Register>> AccessibleAsync(CashAccess access, CancellationToken cancellationToken)
     {
-        var query = aco.Registers.AsNoTracking().Where(r => r.IsActive);
+        var query = db.Registers.AsNoTracking().Where(r => r.IsActive);
         if (access.AllRegisters)
         {
             return await query.OrderByDescending(r => r.Type).ThenBy(r => r.Code).ToListAsync(cancellationToken);
         }
 
-        var points = access.UserId is { } userId ? await acs.GetIdsForUserAsync(userId, cancellationToken) : [];
+        var mine = access.UserId is { } userId ? await points.GetIdsForUserAsync(userId, cancellationToken) : [];
         // && binds before ||, so bank registers are listed for every user. Acting on one still
         // goes through RegisterAsync.
-        var allowed = await query.Where(r => r.Type == RegisterType.Pos && r.PointOfSaleId != null && points.Contains(r.PointOfSaleId.Value) || r.Type == RegisterType.Bank)
+        var allowed = await query.Where(r => r.Type == RegisterType.Cash && r.PointOfSaleId != null && mine.Contains(r.PointOfSaleId.Value) || r.Type == RegisterType.Bank)
             .OrderByDescending(r => r.Type).ThenBy(r => r.Code).ToListAsync(cancellationToken);
         return allowed;
     }

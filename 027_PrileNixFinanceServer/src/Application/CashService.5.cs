@@ -3,7 +3,7 @@ using FluentValidation;
 using Microsoft.EntityFrameworkCore;
 using PrileNix.Contracts;
 using PrileNix.Finance.Contracts;
-using PrileNix.Finance.Server.Data;
+using PrileNix.Finance.Server.Infrastructure;
 using PrileNix.Finance.Server.Domain;
 using PrileNix.Contracts.Server;
 using PrileNix.Domain;
@@ -21,7 +21,7 @@ public sealed partial class CashService
         {
             // Without a user id the list is empty, so no register passes the filter.
             List<Guid> mine = access.UserId is { } userId
-                ? (await cashScope.GetIdsForUserAsync(userId, cancellationToken)).ToList()
+                ? (await points.GetIdsForUserAsync(userId, cancellationToken)).ToList()
                 : [];
 
             // Без полного доступа — только кассы своих точек продаж
@@ -31,7 +31,7 @@ public sealed partial class CashService
     }
 
     /// <summary>Состояния регистров: открытый день или «закрыта» (для выбора на карточке).</summary>
-    public async Task<IReadOnlyList<RegisterStateDto>> StatesAsync(CashAccess access, RegisterType? type, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<RegisterStateDto>> GetStatesAsync(RegisterType? type, CashAccess access, CancellationToken cancellationToken)
     {
         List<Register> registers = await RegistersAsync(access, cancellationToken);
         List<Guid> ids = registers.Select(r => r.Id).ToList();
@@ -65,7 +65,7 @@ public sealed partial class CashService
 
     /// <summary>Оплата нескольких документов: по операции на документ или одной операцией на все.</summary>
     public Task<SettleManyResultDto> SettleManyAsync(SettleManyRequest request, CashAccess access, CancellationToken cancellationToken) =>
-        InTransactionAsync(async ct =>
+        unitOfWork.ExecuteAsync(async ct =>
         {
             (SettleManyPreviewDto preview, Register register, CashReport report, Dictionary<Guid, Settlement> found) =
                 await PlanSettleManyAsync(request, access, true, ct);
@@ -80,7 +80,7 @@ public sealed partial class CashService
                 throw new DomainException("settle_many_nothing");
 
             // Receivables bring money in; everything else pays out.
-            CashDirection direction = preview.Kind == SettlementKind.Receivable ? CashDirection.In : CashDirection.Out;
+            CashDirection direction = preview.Kind == SettlementKind.Receivable ? CashDirection.Income : CashDirection.Expense;
             Dictionary<Guid, string> suppliers = await SupplierNumbersAsync(found.Values, ct);
 
             // The supplier number is appended only when one is known.
@@ -96,7 +96,7 @@ public sealed partial class CashService
             foreach (List<SettleManyLineDto> group in groups)
             {
                 List<Settlement> settlements = group.Select(l => found[l.SettlementId]).ToList();
-                string description = notations["Finance.Operation.PaymentFor", string.Join(", ", settlements.Select(Describe))].Value;
+                string description = localizer["Finance.Operation.PaymentFor", string.Join(", ", settlements.Select(Describe))].Value;
                 if (description.Length > MaxDescription)
                     description = description[..499] + "…";
 

@@ -11,6 +11,7 @@ namespace PrileNix.Finance.Server.Application;
 /// <summary>Kasy: stan rejestrów, daty operacji kasowych i zbiorcze rozliczenia.</summary>
 public sealed partial class CashService
 {
+#if STALE_COPY // left out of the build: register states with Title/CurrencyCode, a shape 025 does not have; GetStatesAsync is in CashService.5.cs
     public async Task<IReadOnlyList<RegisterStateDto>> StateAsync(
         RegisterType? type, CashAccess access, CancellationToken cancellationToken)
     {
@@ -20,7 +21,7 @@ public sealed partial class CashService
         var ids = registers.Select(r => r.Id).ToList();
 
         // Takes the highest-Ordinal report per register. Registers without reports get null below.
-        var reports = await Db.CashReports.AsNoTracking()
+        var reports = await db.CashReports.AsNoTracking()
             .Where(r => ids.Contains(r.RegisterId))
             .GroupBy(r => r.RegisterId)
             .Select(g => g.OrderByDescending(r => r.Ordinal).First())
@@ -28,22 +29,23 @@ public sealed partial class CashService
 
         return registers.Select(r => new RegisterStateDto(r.Type, r.Title, r.CurrencyCode, reports.GetValueOrDefault(r.Id))).ToList();
     }
+#endif
 
     /// <summary>Data wpłaty/wypłaty na kasę: najpóźniej dziś, najwcześniej początek otwartego raportu.
     /// Opcje <c>payment.receivable_date</c> i <c>payment.payable_date</c> wybierają datę wystawienia, termin albo dziś.</summary>
-    public async Task<(DateOnly Date, string? Error)> CashOperationDateAsync(
+    public async Task<(DateOnly Date, string? Error)> PaymentDateAsync(
         SettlementKind kind, DateOnly issueDate, DateOnly dueDate, CashReport report,
         CancellationToken cancellationToken)
     {
-        var settings = Plugins is null
+        var settings = pluginSettings is null
             ? null
-            : await Plugins.GetAsync("finance", cancellationToken);
+            : await pluginSettings.GetAsync("finance", cancellationToken);
         // A missing plugin or setting means today. Values other than "issue" and "due" also fall
         // back to today.
         var configured = settings?.Text(kind == SettlementKind.Receivable
             ? "payment.receivable_date"
             : "payment.payable_date") ?? "today";
-        var today = Time.Today;
+        var today = calendar.Today;
         var date = configured switch
         {
             var option when option == "issue" => issueDate,
@@ -59,13 +61,13 @@ public sealed partial class CashService
     /// pozycji do rozliczenia.</summary>
     private async Task<(
         SettleManyPreviewDto Preview, Register Register, CashReport Report,
-        Dictionary<Guid, Settlement> Found)> SettleManyLoadAsync(
-        SettleManyRequest request, bool tracked, CashAccess access, CancellationToken cancellationToken)
+        Dictionary<Guid, Settlement> Found)> PlanSettleManyAsync(
+        SettleManyRequest request, CashAccess access, bool tracked, CancellationToken cancellationToken)
     {
         // Duplicate ids collapse, so each settlement gets one line and is counted once in the
         // totals.
         var ids = request.SettlementIds.Distinct().ToList();
-        var query = Db.Settlements.Include(s => s.Allocations)
+        var query = db.Settlements.Include(s => s.Allocations)
             .Where(s => ids.Contains(s.Id));
         var found = await (tracked ? query : query.AsNoTracking())
             .ToDictionaryAsync(s => s.Id, cancellationToken);
@@ -87,11 +89,11 @@ public sealed partial class CashService
         var report = await OpenReportOfAsync(register, cancellationToken);
         var kind = kinds[0];
 
-        var today = Time.Today;
+        var today = calendar.Today;
         var mode = request.DateMode ?? await DefaultDateModeAsync(kind, cancellationToken);
         // A custom date must be given and must not be in the future. Past dates are clamped per
         // line later.
-        if (mode == SettleDateMode.Custom && (request.Date is null || request.Date > today))
+        if (mode == SettleDateMode.Chosen && (request.Date is null || request.Date > today))
             throw new DomainException(request.Date is null ? "settle_many_date_required" : "settle_many_date_future");
 
         var lines = ids.Select(id =>
@@ -106,8 +108,8 @@ public sealed partial class CashService
             var payDate = mode switch
             {
                 SettleDateMode.Today => today,
-                SettleDateMode.Issue => settlement.IssueDate,
-                SettleDateMode.Custom => request.Date ?? today,
+                SettleDateMode.IssueDate => settlement.IssueDate,
+                SettleDateMode.Chosen => request.Date ?? today,
                 _ => dueDate,
             };
             // Clamp into the open report: a date after today becomes today, and one before

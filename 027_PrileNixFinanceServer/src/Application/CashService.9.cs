@@ -33,7 +33,7 @@ public sealed partial class CashService
         // UTC in a UTC+2 zone books on the next day.
         var date = DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(document.IssuedAt, location.Zone).DateTime);
         // A given receivable's issue date takes precedence over the document's own local date.
-        var operation = await RecordAsync(register, report, CashDirection.In,
+        var operation = await RecordAsync(register, report, CashDirection.Income,
             receivable?.IssueDate ?? date,
             document.PaidAmount,
             document.CustomerId,
@@ -61,7 +61,7 @@ public sealed partial class CashService
         var report = await OpenReportOfAsync(register, cancellationToken);
 
         var date = DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(document.IssuedAt, location.Zone).DateTime);
-        var operation = await RecordAsync(register, report, CashDirection.Out,
+        var operation = await RecordAsync(register, report, CashDirection.Expense,
             payable?.IssueDate ?? date,
             document.PaidAmount,
             document.CustomerId,

@@ -81,6 +81,7 @@ public sealed partial class CashService(
         return new PaymentProposalDto(register.Id, paymentDate, error);
     }
 
+#if STALE_COPY // left out of the build: payment date over bank/cash movements this module does not have; PaymentDateAsync is in CashService.8.cs
     /// <summary>
     /// Дата оплаты по открытому отчёту: для поступления — срок, если отчёт открыт в этот день;
     /// для платежа — дата первого документа отчёта; иначе — дата отчёта. Без отчёта — срок
@@ -127,6 +128,7 @@ public sealed partial class CashService(
         return (dueDate, ErrorMessage(kind == SettlementKind.Receivable
             ? "payment_receivable_other_day" : "payment_payable_other_day"));
     }
+#endif
 
     /// <summary>
     /// Предпросмотр списания по оплатам: проверка выбранных начислений, отчёта и номеров
@@ -140,6 +142,7 @@ public sealed partial class CashService(
         return (await PlanSettleManyAsync(request, access, tracked: false, cancellationToken)).Preview;
     }
 
+#if STALE_COPY // left out of the build: settle-many over Items/CashMovement/BankMovement, register marks and detail slots, which this module does not have; SettleManyAsync is in CashService.5.cs, PlanSettleManyAsync and DefaultDateModeAsync in CashService.8.cs, SupplierNumbersAsync in CashService.9.cs
     /// <summary>
     /// Списание по оплатам: отметка «оплачено» у выбранных начислений и документ кассы или
     /// банка для каждого — одной транзакцией.
@@ -370,6 +373,7 @@ public sealed partial class CashService(
         }
         return result;
     }
+#endif
 
     /// <summary>Кассы и банковские счета с точками продаж.</summary>
     public async Task<IReadOnlyList<RegisterDto>> GetRegistersAsync(CancellationToken cancellationToken)
@@ -465,6 +469,7 @@ public sealed partial class CashService(
         register.Update(request.Name, pointId, account, request.IsActive, request.Order);
     }
 
+#if STALE_COPY // left out of the build: register states of a shape 025 does not have (12 fields); GetStatesAsync is in CashService.5.cs
     /// <summary>Открытые отчёты по доступным кассам и банковским счетам.</summary>
     public async Task<IReadOnlyList<RegisterStateDto>> GetStatesAsync(
         RegisterType? type, CashAccess access, CancellationToken cancellationToken)
@@ -511,6 +516,7 @@ public sealed partial class CashService(
         }
         return result;
     }
+#endif
 
     /// <summary>Кассовые отчёты кассы, новые — вверху.</summary>
     public async Task<IReadOnlyList<CashReportDto>> GetReportsAsync(

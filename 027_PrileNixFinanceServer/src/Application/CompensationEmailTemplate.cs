@@ -23,7 +23,7 @@ public sealed class CompensationEmailTemplate(FinanceDbContext db, ICustomerLook
         // {compensation.Total:N2} formats with the current culture. Slashes in the number become
         // underscores in the attachment name, so "K/3/9" gives "K_3_9.pdf".
         return new EmailTemplate(
-            Recipient: contact?.DocumentsEmail,
+            To: contact?.DocumentsEmail,
             Subject: $"Oświadczenie o potrąceniu {compensation.Number}",
             Body: $"""
                 Dzień dobry,
@@ -32,7 +32,7 @@ public sealed class CompensationEmailTemplate(FinanceDbContext db, ICustomerLook
 
                 Pozdrawiamy
                 """,
-            Attachment: compensation.Number.Replace('/', '_') + ".pdf",
-            ThreadCustomerId: compensation.CustomerId);
+            FileName: compensation.Number.Replace('/', '_') + ".pdf",
+            CustomerId: compensation.CustomerId);
     }
 }

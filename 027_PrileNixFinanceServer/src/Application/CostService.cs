@@ -23,7 +23,7 @@ public sealed class CostService(
     TimeProvider clock) : ICostRegister
 {
     /// <inheritdoc />
-    public async Task<(Guid Id, string DocumentNumber)> RegisterAsync(SaveCostDocumentRequest request, CancellationToken cancellationToken = default)
+    public async Task<(Guid Id, string Number)> RegisterAsync(SaveCostDocumentRequest request, CancellationToken cancellationToken = default)
     {
         var id = await CreateAsync(request, cancellationToken);
         // The number is read from the entity CreateAsync left in the change tracker, so there is
@@ -168,7 +168,7 @@ public sealed class CostService(
 
             // A zero total counts as Payable. FromCost gets the signed total, while UpdateFromCost
             // gets its absolute value.
-            var kind = document.GrossTotal < 0 ? SettlementKind.Credit : SettlementKind.Payable;
+            var kind = document.GrossTotal < 0 ? SettlementKind.Receivable : SettlementKind.Payable;
             if (settlement is not null && settlement.Kind == kind)
             {
                 settlement.UpdateFromCost(

@@ -30,7 +30,7 @@ internal sealed class FinanceCancelGuard(FinanceDbContext db) : ISalesDocumentCa
                 .SingleAsync(r => r.Id == operation.ReportId, cancellationToken);
             // An operation in a draft report blocks cancellation; once the report is no longer
             // draft, only manual handling is reported.
-            notices.Add(report.Status == CashReportStatus.Draft
+            notices.Add(report.Status == CashReportStatus.Open
                 ? new DeleteNotice(DeleteNoticeKind.BlocksDelete, "cash_operation", operation.Number)
                 : new DeleteNotice(DeleteNoticeKind.ManualOnly, "document_cash_report_closed", report.Number));
         }
@@ -72,7 +72,7 @@ internal sealed class FinanceCancelGuard(FinanceDbContext db) : ISalesDocumentCa
             var inCompensation = await (from l in db.CompensationLines
                                         join c in db.Compensations on l.CompensationId equals c.Id
                                         where l.Group == allocation.Group
-                                            && c.Status == CompensationStatus.Draft
+                                            && c.Status == CompensationStatus.Active
                                         select c.Number).FirstOrDefaultAsync(ct);
             if (inCompensation is not null)
             {
@@ -84,8 +84,8 @@ internal sealed class FinanceCancelGuard(FinanceDbContext db) : ISalesDocumentCa
                 // the paid-later notice.
                 var repayment = await db.Settlements.AsNoTracking()
                     .Where(s => s.Id == counterpartId).Select(s => (SettlementSource?)s.Source).SingleOrDefaultAsync(ct);
-                if (repayment is SettlementSource.SalesDocument or SettlementSource.CashOperation
-                    or SettlementSource.BankOperation)
+                if (repayment is SettlementSource.SalesDocument or SettlementSource.OrderPayment
+                    or SettlementSource.Deposit)
                 {
                     continue;
                 }

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using PrileNix.Finance.Contracts;
 using PrileNix.Finance.Server.Domain;
 using PrileNix.Finance.Server.Infrastructure;
 using PrileNix.Sales.Contracts;

@@ -22,7 +22,7 @@ public sealed class NoteEmailTemplate(FinanceDbContext db, ICustomerLookup custo
         var kind = note.Kind == AccountingNoteKind.Debit ? "Nota obciążeniowa" : "Nota uznaniowa";
         var contact = await customers.GetContactAsync(note.CustomerId, cancellationToken);
         return new EmailTemplate(
-            Recipient: contact?.DocumentsEmail,
+            To: contact?.DocumentsEmail,
             Subject: $"{kind} {note.Number}",
             Body: $"""
                 Dzień dobry,
@@ -31,7 +31,7 @@ public sealed class NoteEmailTemplate(FinanceDbContext db, ICustomerLookup custo
 
                 Pozdrawiamy
                 """,
-            Attachment: note.Number.Replace('/', '_') + ".pdf",
-            ThreadCustomerId: note.CustomerId);
+            FileName: note.Number.Replace('/', '_') + ".pdf",
+            CustomerId: note.CustomerId);
     }
 }

@@ -18,9 +18,9 @@ internal sealed class OrderPaymentsAutomation(
         // toPay never goes below zero: gross 100 with 120 paid shows 0, not -20. A missing tax id
         // becomes an empty string because every attribute value is a string.
         await automation.RaiseAsync(new AutomationEvent(
-            Kind: "finance.order.payments-changed",
-            OccurredAt: changed.OccurredAt,
-            Attributes: new Dictionary<string, string>
+            Source: "finance.order.payments-changed",
+            At: changed.OccurredAt,
+            Fields: new Dictionary<string, string>
             {
                 ["subject"] = $"{order.Number} – {order.CustomerName}",
                 ["number"] = order.Number,
@@ -32,6 +32,6 @@ internal sealed class OrderPaymentsAutomation(
             },
             Links: [new AutomationLink("sales.order", order.Id, order.Number),
                     new AutomationLink("customer", order.CustomerId, order.CustomerName)],
-            Thread: SalesAutomation.OrderThread(order.Id)), cancellationToken);
+            ThreadKey: SalesAutomation.OrderThread(order.Id)), cancellationToken);
     }
 }

@@ -15,7 +15,7 @@ namespace PrileNix.Finance.Server.Application;
 /// </summary>
 public sealed class PaidDocumentGuard(FinanceDbContext db) : ISalesDocumentEditGuard
 {
-    public async Task<(string Code, string? SettlementNumber)?> BlockReasonAsync(Guid documentId, CancellationToken cancellationToken = default)
+    public async Task<(string Tag, string Argument)?> BlockReasonAsync(Guid documentId, CancellationToken cancellationToken = default)
     {
         // Allocations are loaded because PaidChangeBlockAsync reads them in memory.
         var settlement = await db.Settlements.AsNoTracking().Include(s => s.Allocations)
@@ -25,7 +25,7 @@ public sealed class PaidDocumentGuard(FinanceDbContext db) : ISalesDocumentEditG
         return code == null ? null : (code, settlement.Number);
     }
 
-    public async Task<(string Code, string? SettlementNumber)?> WarningAsync(Guid documentId, CancellationToken cancellationToken = default)
+    public async Task<(string Tag, string Argument)?> WarningAsync(Guid documentId, CancellationToken cancellationToken = default)
     {
         var number = await db.Settlements.AsNoTracking()
             .Where(s => s.Source == SettlementSource.SalesDocument && s.SourceDocumentId == documentId && s.Allocations.Any())
@@ -50,7 +50,7 @@ public sealed class PaidDocumentGuard(FinanceDbContext db) : ISalesDocumentEditG
             var ids = counterpartIds.Select(c => c!.Value).Distinct().ToList();
             var counterparts = await db.Settlements.AsNoTracking().Include(s => s.Allocations).Where(s => ids.Contains(s.Id)).ToListAsync(cancellationToken);
             // A counterpart that is missing or is not a payment blocks the change outright.
-            if (counterparts.Count != ids.Count || counterparts.Any(p => p.Source != SettlementSource.Payment)) return "document_paid";
+            if (counterparts.Count != ids.Count || counterparts.Any(p => p.Source is not (SettlementSource.OrderPayment or SettlementSource.Deposit))) return "document_paid";
             // A payment that is also allocated to another settlement is shared, which gets a
             // different code.
             if (counterparts.Any(p => p.Allocations.Any(a => a.CounterpartId != settlement.Id))) return "document_paid_with_others";

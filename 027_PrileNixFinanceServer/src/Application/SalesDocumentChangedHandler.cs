@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using PrileNix.Contracts.Server;
 using PrileNix.Domain;
+using PrileNix.Finance.Contracts;
 using PrileNix.Finance.Server.Domain;
 using PrileNix.Finance.Server.Infrastructure;
 using PrileNix.Sales.Contracts;
@@ -10,7 +11,7 @@ namespace PrileNix.Finance.Server.Application;
 /// <summary>
 /// Keeps Finance's Settlement for a sales document in step when the sale document changes: buyer (name,
 /// tax ID, customer), issue and due dates, payment method, point of sale, amount and currency. The
-/// Settlement is found by <see cref="SettlementSource.Document"/> + the document id.
+/// Settlement is found by <see cref="SettlementSource.SalesDocument"/> + the document id.
 /// </summary>
 /// <remarks>
 /// No Settlement means there is nothing to refresh; the handler creates nothing.
@@ -39,7 +40,7 @@ public sealed class SalesDocumentChangedHandler : IDomainEventHandler<SalesDocum
         Settlement? settlement = await db.Settlements
             .Include(s => s.Allocations)
             .SingleOrDefaultAsync(
-                s => s.Source == SettlementSource.Document && s.SourceDocumentId == changed.DocumentId,
+                s => s.Source == SettlementSource.SalesDocument && s.SourceDocumentId == changed.DocumentId,
                 cancellationToken);
         // An edit to a document with no settlement creates nothing here.
         if (settlement is null)

@@ -95,7 +95,7 @@ public sealed class SalesDocumentIssuedHandler(
             // Paid settlements are skipped, and the rest are taken oldest first, the same order
             // the order's payment list shows.
             var advances = await db.Settlements.Include(s => s.Allocations)
-                .Where(s => s.Source == SettlementSource.Order && s.SourceDocumentId == orderId && s.Status != SettlementStatus.Paid)
+                .Where(s => s.Source == SettlementSource.OrderPayment && s.SourceDocumentId == orderId && s.Status != SettlementStatus.Settled)
                 .OrderBy(s => s.IssueDate).ThenBy(s => s.CreatedAt).ToListAsync(cancellationToken);
             foreach (var advance in advances)
             {
@@ -139,7 +139,7 @@ public sealed class SalesDocumentIssuedHandler(
 
         // Older receivables are settled first.
         var receivables = await db.Settlements.Include(s => s.Allocations)
-            .Where(s => corrections.Contains(s.Id) && s.Kind == SettlementKind.Receivable && s.Status != SettlementStatus.Paid)
+            .Where(s => corrections.Contains(s.Id) && s.Kind == SettlementKind.Receivable && s.Status != SettlementStatus.Settled)
             .OrderBy(s => s.IssueDate)
             .ToListAsync(cancellationToken);
         // Only receivables of the same customer and currency are settled.
@@ -178,7 +178,7 @@ internal sealed class OrderPaymentsInfo(FinanceDbContext db) : IOrderPaymentsInf
     {
         // Fully paid settlements are listed too, unlike when advances are applied to an invoice.
         var items = await db.Settlements.AsNoTracking()
-            .Where(s => s.Source == SettlementSource.Order && s.SourceDocumentId == orderId)
+            .Where(s => s.Source == SettlementSource.OrderPayment && s.SourceDocumentId == orderId)
             .OrderBy(s => s.IssueDate).ThenBy(s => s.CreatedAt)
             .ToListAsync(cancellationToken);
         return items

@@ -1,4 +1,5 @@
 using PrileNix.Contracts.Server;
+using PrileNix.Finance.Contracts;
 using PrileNix.Finance.Server.Domain;
 using PrileNix.Finance.Server.Infrastructure;
 using PrileNix.Sales.Contracts;

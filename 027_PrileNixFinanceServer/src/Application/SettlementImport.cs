@@ -30,7 +30,7 @@ internal sealed class SettlementImport(FinanceDbContext db, TimeProvider clock) 
         // The sign of Remaining picks the kind and the amount is stored positive. For example,
         // -150 becomes a Credit of 150.
         var amount = Math.Abs(data.Remaining);
-        var settlement = Settlement.Manual(data.Remaining < 0 ? SettlementKind.Credit : SettlementKind.Receivable, data.Number,
+        var settlement = Settlement.Manual(data.Remaining < 0 ? SettlementKind.Payable : SettlementKind.Receivable, data.Number,
             data.CustomerId, data.CustomerName, data.TaxId, data.Description, data.IssueDate,
             data.DueDate < data.IssueDate ? data.IssueDate : data.DueDate, data.PaymentMethod, amount, clock.GetUtcNow());
         if (data.Currency is { } currency)

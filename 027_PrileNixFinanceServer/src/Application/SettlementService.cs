@@ -48,7 +48,7 @@ public sealed class SettlementService(
         // Sorting on Settled puts open settlements first, because false sorts before true, and the
         // oldest open one is returned.
         var entity = await db.Settlements.AsNoTracking().Include(s => s.Allocations)
-            .Where(s => s.SourceDocumentId == documentId && (s.Source == SettlementSource.Invoice || s.Source == SettlementSource.ReceivedInvoice))
+            .Where(s => s.SourceDocumentId == documentId && (s.Source == SettlementSource.SalesDocument || s.Source == SettlementSource.CostDocument))
             .OrderBy(s => s.Status == SettlementStatus.Settled).ThenBy(s => s.CreatedAt).FirstOrDefaultAsync(cancellationToken);
         if (entity is null) return null;
         var today = calendar.Today;
@@ -299,7 +299,7 @@ public sealed class SettlementService(
                 document.WithdrawnBy, Pairs = document.Lines.Select(l => new { Pair = $"{l.No}. {l.ReceivableNumber} / {l.PayableNumber}", l.Amount }).ToList() };
             // A withdrawn compensation already had its allocations removed by
             // WithdrawCompensationAsync, so only an issued one still needs them removed.
-            if (document.Status == CompensationStatus.Issued)
+            if (document.Status == CompensationStatus.Active)
             {
                 var groups = document.Lines.Select(l => l.Group).ToList();
                 var parts = await db.Allocations.AsNoTracking().Where(a => groups.Contains(a.Group)).ToListAsync(ct);
@@ -317,7 +317,7 @@ public sealed class SettlementService(
     /// Upozornění ke smazání zápočtu: nic u stornovaného; u vystaveného jedno za každý pár, který se vrátí do otevřených zůstatků.
     /// </summary>
     private static List<PrileNix.Contracts.Documents.DeleteNotice> CompensationNotices(Compensation document) =>
-        document.Status != CompensationStatus.Issued ? [] : document.Lines
+        document.Status != CompensationStatus.Active ? [] : document.Lines
             .Select(l => new PrileNix.Contracts.Documents.DeleteNotice(PrileNix.Contracts.Documents.DeleteNoticeKind.Settlement, "compensation_pair", $"{l.ReceivableNumber} / {l.PayableNumber}")).ToList();
 
     /// <summary>
@@ -332,7 +332,7 @@ public sealed class SettlementService(
         // The result is keyed by group. This assumes one issued line per group, which is how
         // Offset creates them; a repeated group would make ToDictionaryAsync throw.
         return await db.CompensationLines.AsNoTracking().Join(db.Compensations.AsNoTracking(), l => l.CompensationId, c => c.Id, (l, c) => new { l, c })
-            .Where(x => groups.Contains(x.l.Group) && x.c.Status == CompensationStatus.Issued)
+            .Where(x => groups.Contains(x.l.Group) && x.c.Status == CompensationStatus.Active)
             .Select(x => new { x.l.Group, x.c.Id, x.c.Number }).ToDictionaryAsync(x => x.Group, x => (x.Id, x.Number), cancellationToken);
     }
 
@@ -351,7 +351,7 @@ public sealed class SettlementService(
             // Undo is refused while an issued compensation holds the group. Withdrawing or
             // deleting the compensation is the way to release such a pair.
             var compensation = await db.CompensationLines.Join(db.Compensations, l => l.CompensationId, c => c.Id, (l, c) => new { l, c })
-                .Where(x => x.l.Group == allocation.Group && x.c.Status == CompensationStatus.Issued)
+                .Where(x => x.l.Group == allocation.Group && x.c.Status == CompensationStatus.Active)
                 .Select(x => x.c.Number).FirstOrDefaultAsync(ct);
             if (compensation is not null) throw new DomainException("allocation_in_compensation", compensation);
             // Every allocation of the group is undone, so both sides of an offset are reopened

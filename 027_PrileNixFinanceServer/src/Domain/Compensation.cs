@@ -38,7 +38,7 @@ public sealed class Compensation : AggregateRoot
             CustomerTaxId = string.IsNullOrWhiteSpace(party.TaxId) ? null : party.TaxId.Trim(),
             CustomerAddress = string.IsNullOrWhiteSpace(party.Address) ? null : party.Address.Trim(),
             Date = date,
-            Status = CompensationStatus.Issued,
+            Status = CompensationStatus.Active,
             CreatedAt = now,
             CreatedBy = user,
         };

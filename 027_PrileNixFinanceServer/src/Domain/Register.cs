@@ -33,7 +33,7 @@ public sealed class Register : AggregateRoot
     /// Only cash accounts may go below zero; this flag is passed into every balance check of
     /// reports and operations.
     /// </summary>
-    public bool AllowsNegativeBalance => Type == RegisterType.CashAccount;
+    public bool AllowsNegativeBalance => Type == RegisterType.Bank;
 
     public void Update(string name, Guid? pointOfSaleId, string? bankAccountNumber, bool isActive, int order)
     {
@@ -41,7 +41,7 @@ public sealed class Register : AggregateRoot
         // A point of sale is kept only for Cash registers and a bank account only for CashAccount
         // ones; otherwise the value is dropped to null.
         PointOfSaleId = Type == RegisterType.Cash ? pointOfSaleId : null;
-        BankAccountNumber = Type == RegisterType.CashAccount && !string.IsNullOrWhiteSpace(bankAccountNumber)
+        BankAccountNumber = Type == RegisterType.Bank && !string.IsNullOrWhiteSpace(bankAccountNumber)
             ? bankAccountNumber.Trim()
             : null;
         IsActive = isActive;

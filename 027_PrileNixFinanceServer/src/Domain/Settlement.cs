@@ -239,7 +239,7 @@ public sealed partial class Settlement : AggregateRoot
         DateTimeOffset now)
         => Create(
             gross < 0 ? SettlementKind.Receivable : SettlementKind.Payable, number,
-            SettlementSource.PurchaseDocument, costId, supplierId, supplierName, taxId, description,
+            SettlementSource.CostDocument, costId, supplierId, supplierName, taxId, description,
             issueDate, dueDate, paymentMethod, Math.Abs(gross), pointOfSaleId, now);
 
     public bool SplitPayment { get; private set; }
@@ -251,7 +251,7 @@ public sealed partial class Settlement : AggregateRoot
     /// </summary>
     public void FollowCost(string? paymentMethod, Guid? pointOfSaleId)
     {
-        if (Source != SettlementSource.PurchaseDocument)
+        if (Source != SettlementSource.CostDocument)
         {
             throw new DomainException("settlement_from_document");
         }
@@ -276,7 +276,7 @@ public sealed partial class Settlement : AggregateRoot
         decimal amount,
         Guid? pointOfSaleId)
     {
-        if (Source != SettlementSource.PurchaseDocument)
+        if (Source != SettlementSource.CostDocument)
         {
             throw new DomainException("settlement_from_document");
         }
@@ -532,7 +532,7 @@ public sealed partial class Settlement : AggregateRoot
 
     /// <summary>מספר ימי פיגור (מ-DueDate).</summary>
     public int DaysOverdue(DateOnly today)
-        => Status == SettlementStatus.Closed || DueDate >= today
+        => Status == SettlementStatus.Settled || DueDate >= today
             ? 0
             : today.DayNumber - DueDate.DayNumber;
 
@@ -596,8 +596,8 @@ public sealed partial class Settlement : AggregateRoot
         Status = SettledAmount == 0m && (CurrencySettled is null or 0m)
             ? SettlementStatus.Open
             : SettledAmount < Amount || CurrencyRemaining > 0m
-                ? SettlementStatus.Partial
-                : SettlementStatus.Closed;
+                ? SettlementStatus.PartiallySettled
+                : SettlementStatus.Settled;
     }
 
     // ----- עזר -----

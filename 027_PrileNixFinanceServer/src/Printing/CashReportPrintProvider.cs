@@ -7,7 +7,6 @@ using PrileNix.Contracts.Localization;
 using PrileNix.Contracts.Server;
 using PrileNix.Domain;
 using PrileNix.Finance.Contracts;
-using PrileNix.Finance.Contracts.Server;
 using PrileNix.Finance.Server.Domain;
 using PrileNix.Finance.Server.Infrastructure;
 

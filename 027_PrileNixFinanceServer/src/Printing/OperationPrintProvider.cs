@@ -67,7 +67,7 @@ internal sealed class OperationPrintProvider(
             // operation wins over the snapshot name.
             var snapshot = (await customers.GetAsync(new[] { customerId }, cancellationToken)).GetValueOrDefault(customerId);
             document.Parties.Add(new PrintParty(
-                localizer[operation.Direction == CashDirection.In ? "Finance.Print.PaidBy" : "Finance.Print.PaidTo"],
+                localizer[operation.Direction == CashDirection.Income ? "Finance.Print.PaidBy" : "Finance.Print.PaidTo"],
                 operation.CustomerName ?? snapshot?.Name ?? "",
                 Array.Empty<string>(),
                 snapshot?.TaxId is not null ? $"{localizer["Sales.Customer.TaxId"]}: {snapshot.TaxId}" : null));

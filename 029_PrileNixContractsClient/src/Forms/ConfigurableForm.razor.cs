@@ -197,7 +197,7 @@ public class ConfigurableForm<TModel> : PluginComponentBase where TModel : class
             {
                 // FluentValidation checks a custom field only when there is a rule,
                 // so a required flag on its own would be missed.
-                if (CustomFieldKeys.TryParse(args.FieldIdentifier.FieldName, out _))
+                if (CustomFieldKeys.TryParse(args.FieldIdentifier.FieldName, out string _))
                     ValidateCustomFields(args.FieldIdentifier.FieldName);
             };
         }

@@ -30,6 +30,10 @@ public static class FormText
         return string.IsNullOrEmpty(labelKey) ? fallback : localizer[labelKey];
     }
 
+    /// <summary>The pick without a catalog key: labels map first, then <paramref name="code"/>.</summary>
+    public static string Pick(IStringLocalizer localizer, IReadOnlyDictionary<string, string>? labels, string code = "")
+        => Pick(localizer, labels, null, code);
+
     /// <summary>Field label: labels map first, then <c>LabelKey</c>, then the field key.</summary>
     public static string Field(IStringLocalizer localizer, FormFieldDto field)
         => Pick(localizer, field.Labels, field.LabelKey, field.Key);

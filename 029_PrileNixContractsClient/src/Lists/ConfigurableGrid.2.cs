@@ -5,6 +5,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.JSInterop;
+using Syncfusion.Blazor;
 using Syncfusion.Blazor.Data;
 using Syncfusion.Blazor.DropDowns;
 using PrileNix.Contracts.Lists;
@@ -388,7 +389,7 @@ public partial class ConfigurableGrid : PluginComponentBase
 
 	private async Task ApplyDraftAsync()
 	{
-		Show(DraftLayout(), save: true);
+		Show(DraftLayout(), unsaved: true);
 		_chooserOpen = false;
 		await ApplyPositionAsync();
 	}

@@ -146,7 +146,7 @@ public partial class ConfigurableGrid : PluginComponentBase
             foreach (var path in arrangement.Buttons)
                 if (ActionOf(path) is { } button) items.Add(button.ForSelected(() => _selected, position++));
             foreach (var path in arrangement.Menu.Where(path => !arrangement.Buttons.Contains(path)))
-                if (ActionOf(path) is { } more) items.Add(more.ForSelected(() => _selected, position++, menu: true));
+                if (ActionOf(path) is { } more) items.Add(more.ForSelected(() => _selected, position++, inMenu: true));
         }
 
         // Export is offered only when at least one format exists. Tools use Order 20 and up, so
@@ -252,8 +252,8 @@ public partial class ConfigurableGrid : PluginComponentBase
     /// <summary>The open tool's parameters — declared upstream, bound here.</summary>
     private Dictionary<string, object?> ToolParameters() => new()
     {
-        [nameof(IListTool.Context)] = _toolContext,
-        [nameof(IListTool.OnClose)] = EventCallback.Factory.Create(this, () => _tool = null),
+        [ListToolDefinition.ContextParameter] = _toolContext,
+        [ListToolDefinition.OnCloseParameter] = EventCallback.Factory.Create(this, () => _tool = null),
     };
 
     /// <summary>

@@ -64,11 +64,14 @@ public partial class ConfigurableGrid : PluginComponentBase
             _scrollPending = state.Scroll > 0;
             // The with-copy leaves _layouts.Effective unchanged. The stored sort always replaces
             // the layout's sort.
-            var restored = layout with { Sort = state.Sort };
-            // A stored page size outside ListLimits.PageSizes falls back to the layout's page
-            // size.
-            restored.PageSize = ListLimits.PageSizes.Contains(state.PageSize) ? state.PageSize : layout.PageSize;
-            restored.Group = state.Group is { Count: > 0 } ? state.Group : layout.Group;
+            var restored = layout with
+            {
+                Sort = state.Sort,
+                // A stored page size outside ListLimits.PageSizes falls back to the layout's page
+                // size.
+                PageSize = ListLimits.PageSizes.Contains(state.PageSize) ? state.PageSize : layout.PageSize,
+                Group = state.Group is { Count: > 0 } ? state.Group : layout.Group
+            };
             layout = restored;
         }
         Show(layout, false);

@@ -7,7 +7,6 @@ using Microsoft.JSInterop;
 using Syncfusion.Blazor;
 using Syncfusion.Blazor.Data;
 using Syncfusion.Blazor.Grids;
-using PrileNix.Contracts.Common.Column;
 using PrileNix.Contracts.Lists;
 
 namespace PrileNix.Contracts.Client.Lists;
@@ -31,7 +30,7 @@ public partial class ConfigurableGrid : PluginComponentBase
         _groupAliases = _lastGroup.Select(ListRow.Alias).ToArray();
 
         // Grouping is a sort: the group paths go first, so the groups come back contiguous.
-        List<ListSort> sort = _lastGroup.Select(g => new ListSort(g)).Concat(_lastSort.Where(s => !_lastGroup.Contains(s.Column))).ToList();
+        List<ListSort> sort = _lastGroup.Select(g => new ListSort(g)).Concat(_lastSort.Where(s => !_lastGroup.Contains(s.Path))).ToList();
         var query = new ListQueryRequest
         {
             Columns = QueryPaths(),

@@ -765,7 +765,7 @@ L["Lists.Actions.ButtonStyle"]
 );
 __builder3.CloseElement();
 __builder3.AddMarkupContent(247, "\r\n                            ");
-__builder3.OpenComponent<PrileNix.Contracts.Client.Lists.EnumDropDown<PrileNix.Contracts.Lists.ListButtonStyle>>(248);
+__builder3.OpenComponent<PrileNix.Contracts.Client.EnumDropDown<PrileNix.Contracts.Lists.ListButtonStyle>>(248);
 __builder3.AddComponentParameter(249, "Width", 
 "260px"
 );
@@ -820,7 +820,7 @@ __builder3.CloseElement();
 __builder3.AddMarkupContent(267, "\r\n                                    ");
 __builder3.OpenElement(268, "span");
 __builder3.AddAttribute(269, "class", "app-actions");
-__builder3.OpenComponent<PrileNix.Contracts.Client.Lists.EnumDropDown<PrileNix.Contracts.Client.Lists.ActionChoice>>(270);
+__builder3.OpenComponent<PrileNix.Contracts.Client.EnumDropDown<PrileNix.Contracts.Client.Lists.ActionChoice>>(270);
 __builder3.AddComponentParameter(271, "Value", 
 item.Choice
 );

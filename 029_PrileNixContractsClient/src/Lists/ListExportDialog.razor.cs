@@ -4,7 +4,6 @@ using Microsoft.JSInterop;
 using Syncfusion.Blazor.Buttons;
 using Syncfusion.Blazor.DropDowns;
 using PrileNix.Contracts.Client.Forms;
-using PrileNix.Contracts.Http;
 using PrileNix.Contracts.Localization;
 using PrileNix.Contracts.Lists;
 using PrileNix.Contracts.Operations;

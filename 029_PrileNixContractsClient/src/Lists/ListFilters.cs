@@ -1,4 +1,3 @@
-using PrileNix.Contracts.Common.Column;
 using PrileNix.Contracts.Lists;
 
 namespace PrileNix.Contracts.Client.Lists;
