@@ -16,9 +16,8 @@ mkdir -p "$LOGS"
 
 tools/postgres.sh
 
-# The solution lays out plugins/<id>/ for every plugin in the build; the host is built after it.
+# The solution builds the host and lays out plugins/<id>/ for every plugin in the build.
 dotnet build PrileNix.slnx -nologo -v q
-dotnet build 014_PrileNixApi/PrileNix.Api.csproj -nologo -v q
 
 listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 STARTED=()

@@ -24,9 +24,9 @@ internal sealed class FiscalCancelGuard(FiscalDbContext db) : ISalesDocumentCanc
             notices.Add(new DeleteNotice(DeleteNoticeKind.Blocking, "document_fiscal_printing", document.Number));
         // Only completed receipts need the permission; completed jobs of any other kind add no
         // notice.
-        if (jobs.Any(j => j.Status == FiscalJobStatus.Completed && j.Kind == FiscalJobKind.Receipt))
+        if (jobs.Any(j => j.Status == FiscalJobStatus.Printed && j.Kind == FiscalJobKind.Receipt))
             notices.Add(new DeleteNotice(DeleteNoticeKind.Ack, "fiscal_printed", document.Number) { Permission = "fiscal.delete_printed" });
-        if (jobs.Any(j => j.Status is FiscalJobStatus.Queued or FiscalJobStatus.Failed))
+        if (jobs.Any(j => j.Status is FiscalJobStatus.Pending or FiscalJobStatus.Failed))
             notices.Add(new DeleteNotice(DeleteNoticeKind.Report, "fiscal_jobs", null));
         return notices;
     }

@@ -17,7 +17,7 @@ internal sealed class FiscalDocumentCancelledHandler(FiscalDbContext db) : IDoma
         // loses only queued and failed jobs.
         var tracked = await db.Jobs.Where(j => j.DocumentId == domainEvent.DocumentId
                 && (domainEvent.Deleted
-                    || j.Status == FiscalJobStatus.Queued || j.Status == FiscalJobStatus.Failed)).ToListAsync(cancellationToken);
+                    || j.Status == FiscalJobStatus.Pending || j.Status == FiscalJobStatus.Failed)).ToListAsync(cancellationToken);
         jobs.RemoveRange(tracked);
     }
 }

@@ -157,7 +157,7 @@ internal sealed class PrintedDocumentGuard(FiscalDbContext db) : ISalesDocumentE
     /// other job kinds never block. No match returns null, which lets the edit through, and the
     /// path is always null.
     /// </summary>
-    public async Task<(string ErrorKey, string Path)?> BlockReasonAsync(Guid documentId, CancellationToken cancellationToken = default) =>
+    public async Task<(string Tag, string Argument)?> BlockReasonAsync(Guid documentId, CancellationToken cancellationToken = default) =>
         await db.Jobs.AnyAsync(j => j.DocumentId == documentId && j.Kind == FiscalJobKind.Receipt
             && (j.Status == FiscalJobStatus.Printed || j.Status == FiscalJobStatus.Printing), cancellationToken)
             ? ("document_fiscal_printed", null) : null;
@@ -178,6 +178,6 @@ internal sealed class FiscalTestCopyCleaner(FiscalDbContext db) : ITestCopyClean
     public Task CleanAsync(CancellationToken cancellationToken) =>
         db.Jobs.Where(j => j.Status == FiscalJobStatus.Pending || j.Status == FiscalJobStatus.Printing)
             .ExecuteUpdateAsync(s => s
-                .SetProperty(j => j.Status, FiscalJobStatus.Cancelled)
+                .SetProperty(j => j.Status, FiscalJobStatus.Failed)
                 .SetProperty(j => j.LastError, "Test copy of the database: not printed."), cancellationToken);
 }

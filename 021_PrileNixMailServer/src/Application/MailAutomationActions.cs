@@ -1,5 +1,4 @@
 using PrileNix.Contracts.Server;
-using PrileNix.Infrastructure.Server.Caching;
 using PrileNix.Mail.Contracts;
 using PrileNix.Mail.Server.Infrastructure;
 using PrileNix.Sales.Contracts;

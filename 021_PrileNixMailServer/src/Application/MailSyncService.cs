@@ -8,6 +8,7 @@ using MailKit.Security;
 using PrileNix.Contracts.Server;
 using PrileNix.Mail.Contracts;
 using PrileNix.Mail.Server.Infrastructure;
+using MailFolder = PrileNix.Mail.Server.Infrastructure.MailFolder;
 
 namespace PrileNix.Mail.Server.Application;
 

@@ -217,8 +217,13 @@ public sealed partial class CashService
         return new OrderPaymentsDto(
             orderId, order.GrossTotal, paid, Math.Max(0, order.GrossTotal - paid),
             settlements.Select(s => new OrderPaymentDto(
-                s.Id, s.OperationNumber, s.IssueDate, s.Amount, KeptAmount(s),
-                s.Description, s.CreatedAt, s.Method, s.AdvanceInvoiceNumber)).ToList())
+                s.Id, s.Number, s.IssueDate, s.Amount, KeptAmount(s),
+                s.Description, s.ExternalReference)
+            {
+                AdvanceInvoiceId = s.AdvanceInvoiceId, AdvanceInvoiceNumber = s.AdvanceInvoiceNumber,
+                NeedsAdvanceInvoice = s.NeedsAdvanceInvoice, InvoiceRequested = s.InvoiceRequested,
+                AdvanceInvoiceDeadline = s.NeedsAdvanceInvoice ? AdvanceRules.Deadline(s.IssueDate) : null,
+            }).ToList())
             { Currency = order.Currency };
     }
 
@@ -277,7 +282,7 @@ public sealed partial class CashService
     /// </summary>
     private static decimal KeptAmount(Settlement payable) =>
         payable.Amount - payable.Allocations
-            .Where(a => a.Kind == AllocationKind.Invoice).Sum(a => a.Amount);
+            .Where(a => a.OperationId is null && a.CounterpartId is not null).Sum(a => a.Amount);
 
     private async Task<Settlement> OrderPaymentAsync(
         Guid payableId, CancellationToken cancellationToken, bool tracking = false)

@@ -62,20 +62,36 @@ public sealed partial class CashService
         // their bank account.
         var names = (await PointNamesAsync(registers.Where(r => r.Type == RegisterType.Cash).Select(r => r.PointOfSaleId!.Value).ToList(), cancellationToken))
             .ToDictionary(p => p.Key, p => p.Value);
-        // ToDictionary throws if two bank accounts share a RegisterId.
-        var banks = (await db.BankAccounts.AsNoTracking().ToListAsync(cancellationToken)).ToDictionary(a => a.RegisterId, a => a.Name);
+        // Bank registers are named after the company's account they hold.
+        var banks = (await company.GetAsync(cancellationToken)).BankAccounts
+            .GroupBy(a => a.Number).ToDictionary(g => g.Key, g => g.First().Name);
         // ToDictionaryAsync throws if one register has two open reports.
         var reports = await db.CashReports
             .Where(r => registers.Select(x => x.Id).Contains(r.RegisterId) && r.Status == CashReportStatus.Open)
             .AsNoTracking().ToDictionaryAsync(r => r.RegisterId, cancellationToken);
-        // One clock reading is shared, so every snapshot is taken at the same instant.
-        var now = calendar.Now;
+        // A register without an open report shows the closing balance of its last report.
+        var ids = registers.Select(x => x.Id).ToList();
+        var last = await db.CashReports.AsNoTracking()
+            .Where(r => ids.Contains(r.RegisterId))
+            .GroupBy(r => r.RegisterId)
+            .Select(g => g.OrderByDescending(r => r.Ordinal).First())
+            .ToDictionaryAsync(r => r.RegisterId, cancellationToken);
+        // One clock reading is shared, so every register counts the same day.
+        var today = calendar.Today;
+        var moves = await db.Operations.AsNoTracking()
+            .Where(o => ids.Contains(o.RegisterId) && o.Date == today)
+            .GroupBy(o => new { o.RegisterId, o.Direction })
+            .Select(g => new { g.Key.RegisterId, g.Key.Direction, Amount = g.Sum(o => o.Amount) })
+            .ToListAsync(cancellationToken);
+        decimal Today(Guid id, CashDirection direction) =>
+            moves.Where(m => m.RegisterId == id && m.Direction == direction).Sum(m => m.Amount);
         return registers
             .Select(r => new RegisterBalanceDto(
                 r.Id, r.Code,
-                r.Type == RegisterType.Cash && r.PointOfSaleId is { } pos && names.TryGetValue(pos, out var name) ? name : banks.GetValueOrDefault(r.Id),
-                r.Type, reports.TryGetValue(r.Id, out var report) ? ToDto(report) : null, r.Balance,
-                BalanceCalculator.Snapshot(r, now), r.OpeningBalanceOn))
+                r.Type == RegisterType.Cash && r.PointOfSaleId is { } pos && names.TryGetValue(pos, out var name) ? name
+                    : r.BankAccountNumber is { } account ? banks.GetValueOrDefault(account) ?? r.Name : r.Name,
+                r.Type, last.TryGetValue(r.Id, out var report) ? report.ClosingBalance : 0m,
+                Today(r.Id, CashDirection.Income), Today(r.Id, CashDirection.Expense), reports.ContainsKey(r.Id)))
             .OrderByDescending(r => r.Type).ThenBy(r => r.Code)
             .ToList();
     }

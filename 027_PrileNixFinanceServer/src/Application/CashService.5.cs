@@ -36,21 +36,14 @@ public sealed partial class CashService
         List<Register> registers = await RegistersAsync(access, cancellationToken);
         List<Guid> ids = registers.Select(r => r.Id).ToList();
 
-        // Состояние = ЗАКРЫТЫЙ период по этим регистрам (или их точкам
-        // при вводе): реестру нужен только последний ЗАКРЫТЫЙ — грид
-        // за одну выборку (был — двойной скан по всей таблице касс на
-        // каждый вызов). «Открытый» (окно интерфейса) — открытая
-        // ОПЕРАЦИЯ, по отдельному запросу.
+        // The state is the register's last report, open or closed: the cash book works while it is
+        // open and offers reopening once it is closed. Registers with no report get a null report.
         IQueryable<CashReport> visible = db.CashReports
-            .Where(r => r.Status == CashReportStatus.Closed
-                        && ids.Contains(r.RegisterId)
-                        && (type == null || r.Register.Type == type));
+            .Where(r => ids.Contains(r.RegisterId));
 
-        // Only the latest closed period per register is kept. Registers with no closed report are
-        // missing here and get a null report.
         Dictionary<Guid, CashReport> last = await visible
             .GroupBy(r => r.RegisterId)
-            .Select(g => g.OrderByDescending(r => r.Period).First())
+            .Select(g => g.OrderByDescending(r => r.Ordinal).First())
             .ToDictionaryAsync(r => r.RegisterId, cancellationToken);
         return registers
             .Where(r => type == null || r.Type == type)
@@ -58,7 +51,7 @@ public sealed partial class CashService
             {
                 return new RegisterStateDto(r.Id, r.Code, r.Name, r.Type,
                     last.GetValueOrDefault(r.Id) is { } rep ? ToDto(rep) : null,
-                    last.GetValueOrDefault(r.Id)?.Status == CashReportStatus.Open);
+                    last.GetValueOrDefault(r.Id)?.Status == CashReportStatus.Closed);
             })
             .ToList();
     }

@@ -101,9 +101,10 @@ public sealed partial class CashService
             var settlement = found[id];
             var signed = settlement.Kind == SettlementKind.Receivable ? settlement.Amount : -settlement.Amount;
             // Without a due date the line is blocked with zero amounts, whatever the date mode.
-            if (settlement.ExpectedDate is not { } dueDate)
-                return new SettleManyLineDto(id, settlement.CustomerName, settlement.Kind, signed, 0m, default, 0m,
-                    "settle_many_no_due_date");
+            var dueDate = settlement.DueDate;
+            if (dueDate == default)
+                return new SettleManyLineDto(id, settlement.Number, settlement.CustomerName, settlement.IssueDate, dueDate,
+                    0m, settlement.Currency ?? "", null, "settle_many_no_due_date", Blocking: true, Skipped: true);
 
             var payDate = mode switch
             {
@@ -113,19 +114,20 @@ public sealed partial class CashService
                 _ => dueDate,
             };
             // Clamp into the open report: a date after today becomes today, and one before
-            // report.FromDate becomes FromDate. Unlike CashOperationDateAsync, no error is
+            // report.FromDate becomes FromDate. Unlike PaymentDateAsync, no error is
             // returned.
             payDate = payDate > today ? today : payDate < report.FromDate ? report.FromDate : payDate;
             // The remaining unallocated amount, unsigned. For example, Amount 100 with 40
             // allocated gives 60. A fully allocated settlement gives 0 and is blocked.
-            var payAmount = Math.Abs(settlement.Amount - settlement.AllocatedAmount);
+            var payAmount = Math.Abs(settlement.Amount - settlement.SettledAmount);
 
             string? block = null;
             if (payAmount == 0m)
                 block = "settle_many_zero";
 
-            return new SettleManyLineDto(id, settlement.CustomerName, settlement.Kind, signed, payAmount, payDate,
-                0m, block);
+            // A line with nothing left to pay is skipped; the others are settled.
+            return new SettleManyLineDto(id, settlement.Number, settlement.CustomerName, settlement.IssueDate, dueDate,
+                payAmount, settlement.Currency ?? "", payDate, block, Blocking: false, Skipped: block is not null);
         }).ToList();
 
         var toSettle = lines.Where(l => !l.Skipped).ToList();

@@ -13,7 +13,7 @@ public sealed partial class CashService
     /// <summary>Records a <b>receipt</b>'s money into the cash register of the document's point
     /// of sale and, when a <paramref name="receivable"/> is given, settles it with the paid
     /// amount. A document without a point of sale is refused.</summary>
-    public async Task IssuedFromReceiptAsync(SalesDocumentIssuedEvent document,
+    public async Task RecordDocumentPaymentAsync(SalesDocumentIssuedEvent document,
         Settlement? receivable, CancellationToken cancellationToken)
     {
         // A payment is booked only into a point of sale's register, so a document without one
@@ -31,7 +31,7 @@ public sealed partial class CashService
 
         // The booking date is the issue day in the location's time zone, not UTC: issued at 23:30
         // UTC in a UTC+2 zone books on the next day.
-        var date = DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(document.IssuedAt, location.Zone).DateTime);
+        var date = DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(document.IssuedAt, calendar.Zone).DateTime);
         // A given receivable's issue date takes precedence over the document's own local date.
         var operation = await RecordAsync(register, report, CashDirection.Income,
             receivable?.IssueDate ?? date,
@@ -48,7 +48,7 @@ public sealed partial class CashService
     /// <summary>Records a <b>return</b>'s money paid out of the cash register of the document's
     /// point of sale and, when a <paramref name="payable"/> is given, settles it with the paid
     /// amount.</summary>
-    public async Task IssuedFromReturnAsync(SalesDocumentIssuedEvent document,
+    public async Task RecordDocumentRefundAsync(SalesDocumentIssuedEvent document,
         Settlement? payable, CancellationToken cancellationToken)
     {
         var pointOfSaleId = document.PointOfSaleId
@@ -60,7 +60,7 @@ public sealed partial class CashService
 
         var report = await OpenReportOfAsync(register, cancellationToken);
 
-        var date = DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(document.IssuedAt, location.Zone).DateTime);
+        var date = DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(document.IssuedAt, calendar.Zone).DateTime);
         var operation = await RecordAsync(register, report, CashDirection.Expense,
             payable?.IssueDate ?? date,
             document.PaidAmount,
@@ -75,13 +75,13 @@ public sealed partial class CashService
 
     /// <summary>The cost document numbers of the given settlements (settlement id → number) —
     /// a single round trip for lists that reference them.</summary>
-    public async Task<Dictionary<Guid, string>> NumbersOfAsync(IEnumerable<Settlement> list,
+    public async Task<Dictionary<Guid, string>> SupplierNumbersAsync(IEnumerable<Settlement> list,
         CancellationToken cancellationToken)
     {
         // Settlements without a cost document are dropped; the same settlement id given twice
         // makes ToDictionary throw.
-        var documents = list.Where(s => s.DocumentId is not null)
-            .ToDictionary(s => s.Id, s => s.DocumentId!.Value);
+        var documents = list.Where(s => s.Source == SettlementSource.CostDocument && s.SourceDocumentId is not null)
+            .ToDictionary(s => s.Id, s => s.SourceDocumentId!.Value);
         if (documents.Count == 0) return [];
 
         // Several settlements can point to one document, so each document id is queried once.

@@ -142,7 +142,7 @@ public sealed partial class CashService(
         return (await PlanSettleManyAsync(request, access, tracked: false, cancellationToken)).Preview;
     }
 
-#if STALE_COPY // left out of the build: settle-many over Items/CashMovement/BankMovement, register marks and detail slots, which this module does not have; SettleManyAsync is in CashService.5.cs, PlanSettleManyAsync and DefaultDateModeAsync in CashService.8.cs, SupplierNumbersAsync in CashService.9.cs
+#if STALE_COPY // left out of the build: settle-many over Items/CashMovement/BankMovement, register marks and detail slots, which this module does not have; SettleManyAsync is in CashService.5.cs, PlanSettleManyAsync in CashService.8.cs, SupplierNumbersAsync in CashService.9.cs, DefaultDateModeAsync in CashService.10.cs
     /// <summary>
     /// Списание по оплатам: отметка «оплачено» у выбранных начислений и документ кассы или
     /// банка для каждого — одной транзакцией.

@@ -513,9 +513,9 @@ public sealed class CostService(
         var duplicate = await db.CostDocuments.AsNoTracking()
             .Where(d => d.Id != id
                 && d.SupplierNumber == number
-                && (supplier.Id is not null && d.SupplierId == supplier.Id
-                    || taxId is not null && d.SupplierTaxId == taxId
-                    || supplier.Id is null && taxId is null && d.SupplierName == supplier.Name))
+                && (supplier.Id != null && d.SupplierId == supplier.Id
+                    || taxId != null && d.SupplierTaxId == taxId
+                    || supplier.Id == null && taxId == null && d.SupplierName == supplier.Name))
             .Select(d => d.Number)
             .FirstOrDefaultAsync(cancellationToken);
         if (duplicate is not null)

@@ -21,7 +21,7 @@ internal sealed class FinanceDocumentCancelledHandler(FinanceDbContext db, Finan
     {
         // The document's own settlements are loaded up front so LoadAsync can reuse these tracked
         // instances instead of loading a second copy.
-        var settlements = await guard.SettlementsAsync(domainEvent.DocumentId, forUpdate: true, cancellationToken);
+        var settlements = await guard.SettlementsAsync(domainEvent.DocumentId, tracked: true, cancellationToken);
         foreach (var other in await db.Settlements.Where(s => s.AdvanceInvoiceId == domainEvent.DocumentId).ToListAsync(cancellationToken))
             other.UnlinkAdvanceInvoice();
 

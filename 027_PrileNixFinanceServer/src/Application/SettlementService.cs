@@ -290,7 +290,7 @@ public sealed class SettlementService(
                 ?? throw new NotFoundException(nameof(Compensation), id);
             // The user must retype the document number; a mismatch or missing confirmation throws
             // before anything is changed.
-            if (PrileNix.Contracts.Documents.DeletePreviews.Refusal(CompensationNotices(document), _ => true, document.Number, request.Number, requireExplicitConfirmation: true) is var (problem, tokens))
+            if (PrileNix.Contracts.Documents.DeletePreviews.Refusal(CompensationNotices(document), _ => true, document.Number, request.Number, byNumber: true) is var (problem, tokens))
                 throw new DomainException(problem, tokens);
             // The snapshot is taken before any allocation or the document is removed, so the
             // history entry keeps the pairs as they were.
@@ -310,7 +310,7 @@ public sealed class SettlementService(
             db.Compensations.Remove(document);
             // The system log is optional, and a missing user name is written as an empty string.
             log?.Write(SystemLogEvent.Audit("finance", "Audit.finance.compensation_deleted", document.Number, currentUser.UserName ?? ""));
-            return new PrileNix.Contracts.Documents.DeleteResultDto(document.Number);
+            return new PrileNix.Contracts.Documents.DeleteResultDto(document.Number, []);
         }, cancellationToken);
 
     /// <summary>

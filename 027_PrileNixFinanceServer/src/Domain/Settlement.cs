@@ -107,6 +107,10 @@ public sealed partial class Settlement : AggregateRoot
             && a.Date.Year == IssueDate.Year
             && a.Date.Month == IssueDate.Month);
 
+    /// <summary>An allocation made by a register operation (a refund of this payment), as the
+    /// advance-invoice-due column of the order list counts it.</summary>
+    private static bool TiedToSameDocument(Allocation allocation) => allocation.OperationId is not null;
+
     /// <summary>
     /// Entries that are not order payments, or that have no source document, raise nothing.
     /// </summary>

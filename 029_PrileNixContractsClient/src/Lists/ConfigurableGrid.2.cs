@@ -425,7 +425,7 @@ public partial class ConfigurableGrid : PluginComponentBase
 		Notifier.Error(L["Lists.NoCompany"]);
 	}
 
-	private async Task SaveAsync(bool company)
+	private async Task SaveAsync(bool company = false)
 	{
 		var scope = company ? "company" : "user";
 
@@ -439,7 +439,7 @@ public partial class ConfigurableGrid : PluginComponentBase
 		}
 	}
 
-	private async Task DeleteAsync(bool company)
+	private async Task DeleteAsync(bool company = false)
 	{
 		var scope = company ? "company" : "user";
 

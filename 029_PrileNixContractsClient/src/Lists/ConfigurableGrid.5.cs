@@ -49,8 +49,8 @@ public partial class ConfigurableGrid : PluginComponentBase
         // Unless the call assigns them, the grid receives an empty list and a total of 0.
         await TryAsync(async () =>
         {
-            var page = await Api.ListRowsAsync(_layout.ListKey, query, CancellationToken.None);
-            rows = page.Rows.ToList();
+            var page = await Api.PostAsync<QueryResult>($"api/lists/{_layout.ListKey}/query", query, CancellationToken.None);
+            rows = page.Rows.Select(ToRow).ToList();
             total = page.Total;
         });
 

@@ -35,7 +35,7 @@ public partial class ConfigurableGrid : PluginComponentBase
     private long _lastTotal;
     private IReadOnlyList<ListAction<ListRow>>? _appliedActions;
     private bool _actionsLoaded;
-    private ListActionsArrangement _arrangement = new(ListDisplayMode.Split, ListButtonStyle.Icon, null);
+    private ListActionsArrangement _arrangement = new([], [], ListButtonStyle.Icon);
     private ListButtonStyle _styleDraft = ListButtonStyle.Icon;
     private IReadOnlyList<RibbonAction>? _appliedRibbonActions;
     private ListRow? _selected;
@@ -71,20 +71,18 @@ public partial class ConfigurableGrid : PluginComponentBase
 
             do
             {
-                var result = await ListQueryClient.PageAsync(new ListPageRequest
+                var result = await Api.PostAsync<QueryResult>($"api/lists/{ListKey}/query", new ListQueryRequest
                 {
-                    ObjectName = _layout!.ObjectName,
                     Skip = offset,
                     Take = Math.Clamp(Math.Min(100, max - offset), 1, 100),
                     Filter = _lastFilter,
-                    Sorts = SortClauses() ?? [],
-                    SortColumns = SortColumns(),
-                    Paths = QueryPaths(),
+                    Sort = [.. _lastSort],
+                    Columns = QueryPaths(),
                 });
                 // Each page overwrites the total, so the last response wins.
                 total = result.Total;
                 page = result.Rows.Count;
-                rows.AddRange(result.Rows.Select(row => new ListRow(row)));
+                rows.AddRange(result.Rows.Select(row => new ListRow(ToRow(row))));
                 offset += page;
             } while (page > 0 && offset < total && offset < max);
         }
@@ -96,7 +94,7 @@ public partial class ConfigurableGrid : PluginComponentBase
     }
 
     private void ShowSelectionPage(IEnumerable<ExpandoObject> rows) =>
-        Selection?.ShowPage(new ListSelectionPage<ListRow>(rows.Select(row => new ListRow(row)).ToList()));
+        Selection?.ShowPage(rows.Select(row => new ListRow(row)).ToList());
 
     private static string[] Classes(ListRuleResult result) =>
     [
@@ -165,14 +163,14 @@ public partial class ConfigurableGrid : PluginComponentBase
         var result = Resolve(column.Path, row);
         // Without a matching rule, or with a non-text format and no badge or icon, the cell
         // renders as if no rule existed.
-        if (result is null || (column.ValueFormat is not ListValueFormat.Text
-            && result.Badge is null && result.Icon is null))
+        if (result is null || (result.Format is not ListValueFormat.Text
+            && result.Badge is null && result.Icon is ListRuleIcon.None))
         {
-            Cell(column)(row)(parameters);
+            LinkCell(column, row)(parameters);
             return;
         }
 
-        AppendValue(parameters, column, row, result);
+        Display(row!, column)(parameters);
     };
 
     private static string IconGlyph(ListRuleIcon icon) => icon switch

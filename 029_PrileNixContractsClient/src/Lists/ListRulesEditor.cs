@@ -189,6 +189,33 @@ public partial class ListRulesEditor : ComponentBase
         draft.AsBadge && draft.Target.Length > 0 ? draft.BadgeColor : null,
         draft.Target.Length > 0 ? draft.Icon : ListRuleIcon.None);
 
+    /// <summary>
+    /// Opens the dialog on the rule at index, or on a blank draft (null) to add one. A stored
+    /// condition comes back as an expression; a blank one as Always.
+    /// </summary>
+    void Edit(int? index)
+    {
+        _editing = index;
+        _error = null;
+        _draft = new Draft();
+        if (index is { } i)
+        {
+            var rule = Rules[i];
+            var style = rule.Style ?? new ListRuleStyle();
+            _draft = new Draft
+            {
+                Target = rule.Column ?? "",
+                Mode = string.IsNullOrWhiteSpace(rule.Condition) ? ConditionMode.Always : ConditionMode.Expression,
+                Expression = rule.Condition,
+                Text = style.Text, Background = style.Background, Bold = style.Bold, Italic = style.Italic,
+                AsBadge = style.Badge is not null, BadgeColor = style.Badge ?? ListRuleColor.Gray, Icon = style.Icon,
+                Format = rule.Format, MaxLength = rule.MaxLength ?? 30,
+                Enabled = rule.Enabled, Stop = rule.Stop, Key = rule.Key,
+            };
+        }
+        _open = true;
+    }
+
     void Save()
     {
         var condition = Condition();

@@ -25,7 +25,7 @@ internal sealed class ExcludeConsumerInvoiceFromKsef(FiscalService fiscal, ISale
     public async Task HandleAsync(SalesDocumentIssuedEvent issued, CancellationToken cancellationToken)
     {
         // Only numbered invoices that were not imported can leave KSeF.
-        if (issued.Type is not SalesDocumentType.InvoiceNumbered
+        if (issued.Type is not SalesDocumentType.Invoice
             || issued.Imported) return;
         // With no receipt printer resolved for this type, buyer and point, the invoice stays in
         // KSeF.
@@ -161,7 +161,7 @@ internal sealed class TieAdvanceInvoiceToReceipt(FiscalDbContext db, ISalesDocum
         if (!string.IsNullOrWhiteSpace(issued.CustomerTaxId)) return;
         // SingleOrDefault throws if two advance jobs share this payment id.
         var job = await db.Jobs.AsNoTracking().SingleOrDefaultAsync(j => j.DocumentId == issued.PaymentId
-            && j.Kind == FiscalJobKind.AdvancePayment, cancellationToken);
+            && j.Kind == FiscalJobKind.AdvanceReceipt, cancellationToken);
         if (job is null) return;
         await flags.MarkToReceiptAsync(issued.DocumentId, cancellationToken);
         // The fiscal number is copied only once the slip has printed. Before that, only the

@@ -265,7 +265,7 @@ public sealed class FiscalService
         _unitOfWork.ExecuteAsync(async ct =>
         {
             // A worker retrying the same payment must not queue the receipt twice.
-            if (await _db.Jobs.SingleOrDefaultAsync(j => j.DocumentId == paymentId && j.Kind == FiscalJobKind.Advance, ct)
+            if (await _db.Jobs.SingleOrDefaultAsync(j => j.DocumentId == paymentId && j.Kind == FiscalJobKind.AdvanceReceipt, ct)
                 is { } existing)
                 return existing.Id;
 
@@ -278,7 +278,7 @@ public sealed class FiscalService
     /// <summary>The fiscal state of a payment's advance receipt.</summary>
     public async Task<FiscalJobDto?> AdvanceOfPaymentAsync(Guid paymentId, CancellationToken cancellationToken)
     {
-        var job = await _db.Jobs.AsNoTracking().SingleOrDefaultAsync(j => j.DocumentId == paymentId && j.Kind == FiscalJobKind.Advance, cancellationToken);
+        var job = await _db.Jobs.AsNoTracking().SingleOrDefaultAsync(j => j.DocumentId == paymentId && j.Kind == FiscalJobKind.AdvanceReceipt, cancellationToken);
         // The job's printer must exist, or SingleAsync throws.
         return job is null ? null : Map(job, (await _db.Printers.AsNoTracking().SingleAsync(p => p.Id == job.PrinterId, cancellationToken)).Name);
     }
@@ -377,7 +377,7 @@ public sealed class FiscalService
     public async Task<FiscalJobDto> DailyReportAsync(Guid printerId, CancellationToken cancellationToken)
     {
         var printer = await PrinterAsync(printerId, cancellationToken);
-        var enqueued = await EnqueueAsync(printer.Id, FiscalJobKind.Report, null, null, null, cancellationToken);
+        var enqueued = await EnqueueAsync(printer.Id, FiscalJobKind.DailyReport, null, null, null, cancellationToken);
 
         return await RunAsync(enqueued, cancellationToken);
     }
@@ -504,7 +504,7 @@ public sealed class FiscalService
         {
             // Every job still Running is marked, whoever started it. The returned count is the
             // number marked, zero when none.
-            var stuck = await _db.Jobs.Where(j => j.Status == FiscalJobStatus.Running).ToListAsync(ct);
+            var stuck = await _db.Jobs.Where(j => j.Status == FiscalJobStatus.Printing).ToListAsync(ct);
 
             stuck.ForEach(j => j.Abandoned());
 
@@ -522,7 +522,7 @@ public sealed class FiscalService
 
         switch (job.Kind)
         {
-            case FiscalJobKind.Report:
+            case FiscalJobKind.DailyReport:
                 await driver.DailyReportAsync(endpoint, _calendar.Today, cancellationToken);
 
                 return (null, null);
@@ -555,7 +555,7 @@ public sealed class FiscalService
         // The receipt is built before the counter is read or anything is recorded. A build failure
         // (an unmapped VAT letter, a total mismatch, an unprinted advance) therefore leaves the
         // job without a CounterBefore and nothing sent.
-        var receipt = job.Kind == FiscalJobKind.Advance
+        var receipt = job.Kind == FiscalJobKind.AdvanceReceipt
             ? await AdvanceReceiptAsync(job, printer, driver, endpoint, cancellationToken)
             : await ReceiptAsync(job.DocumentId!.Value, printer, driver, endpoint, cancellationToken);
 
@@ -566,7 +566,7 @@ public sealed class FiscalService
         if (job.CounterBefore is { } before && counter > before)
         {
             var others = await _db.Jobs.AsNoTracking().CountAsync(j => j.PrinterId == printer.Id && j.Id != job.Id
-                && (j.Kind == FiscalJobKind.Receipt || j.Kind == FiscalJobKind.Advance)
+                && (j.Kind == FiscalJobKind.Receipt || j.Kind == FiscalJobKind.AdvanceReceipt)
                 && j.Status == FiscalJobStatus.Printed && j.CounterBefore >= before, cancellationToken);
 
             if (counter >= before + 1 + others)
@@ -587,7 +587,7 @@ public sealed class FiscalService
             tracked.Sending(counter);
 
             // An advance keeps its lines, so the final receipt can settle them per VAT letter.
-            if (job.Kind == FiscalJobKind.Advance)
+            if (job.Kind == FiscalJobKind.AdvanceReceipt)
                 tracked.KeepLines(JsonSerializer.Serialize(receipt.Lines));
         }, cancellationToken);
 
@@ -661,7 +661,7 @@ public sealed class FiscalService
         if (document.OrderId is not { } orderId) return Array.Empty<FiscalAdvance>();
 
         var advances = await _db.Jobs.AsNoTracking()
-            .Where(j => j.Kind == FiscalJobKind.Advance && j.OrderId == orderId).ToListAsync(cancellationToken);
+            .Where(j => j.Kind == FiscalJobKind.AdvanceReceipt && j.OrderId == orderId).ToListAsync(cancellationToken);
 
         // Any advance job of the order that is not Printed, failed or still queued, blocks the
         // final receipt. Its number is given, or the document's if it has none.
@@ -785,7 +785,7 @@ public sealed class FiscalService
         var method = job.Kind switch
         {
             FiscalJobKind.CashIn or FiscalJobKind.CashOut => "Cash",
-            FiscalJobKind.Advance => job.PaymentMethod,
+            FiscalJobKind.AdvanceReceipt => job.PaymentMethod,
             FiscalJobKind.Receipt => (await _documents.GetAsync(job.DocumentId!.Value, cancellationToken))?.PaymentMethod,
             _ => "Transfer"
         };
@@ -799,7 +799,7 @@ public sealed class FiscalService
 
     /// <summary>The printer of a point that prints return slips for a document of that kind; null for other kinds.</summary>
     public async Task<FiscalPrinter?> ReturnPrinterAsync(SalesDocumentType type, Guid? pointOfSaleId, CancellationToken cancellationToken) =>
-        type == SalesDocumentType.Return && pointOfSaleId is { } pointId
+        type == SalesDocumentType.ReceiptReturn && pointOfSaleId is { } pointId
             ? await PointPrinterAsync(pointId, null, cancellationToken)
             : null;
 
@@ -1086,8 +1086,8 @@ public sealed class FiscalService
         decimal? wanted = rate?.Kind switch
         {
             VatRateKind.Exempt => 100m,
-            VatRateKind.Zero or VatRateKind.ZeroExport or VatRateKind.ZeroIntraCommunity => 0m,
-            VatRateKind.NotSubject or VatRateKind.ReverseCharge or VatRateKind.OutOfScope => null,
+            VatRateKind.Domestic0 or VatRateKind.Export0 or VatRateKind.IntraCommunity0 => 0m,
+            VatRateKind.NotSubjectAbroad or VatRateKind.ReverseCharge or VatRateKind.NotSubjectArt100 => null,
             _ => value
         };
 

@@ -25,7 +25,7 @@ internal sealed class FiscalTill(FiscalService fiscal) : IFiscalTill
     {
         // Resolved with the same arguments as OpenDrawerAsync, so a true answer refers to the
         // printer the drawer command would reach.
-        var printer = await fiscal.ReceiptPrinterAsync(SalesDocumentType.PointOfSale, null,
+        var printer = await fiscal.ReceiptPrinterAsync(SalesDocumentType.Receipt, null,
             pointOfSaleId, cancellationToken, printerId);
         // A point of sale with no receipt printer reports no drawer rather than failing.
         return printer is not null && printer.HasDrawer;
@@ -36,7 +36,7 @@ internal sealed class FiscalTill(FiscalService fiscal) : IFiscalTill
         CancellationToken cancellationToken = default)
     {
         // Unlike HasDrawerAsync, a missing printer is an error here, raised as fiscal_drawer_none.
-        var printer = await fiscal.ReceiptPrinterAsync(SalesDocumentType.PointOfSale, null,
+        var printer = await fiscal.ReceiptPrinterAsync(SalesDocumentType.Receipt, null,
             pointOfSaleId, cancellationToken, printerId)
             ?? throw new DomainException("fiscal_drawer_none", "");
         // Uses the resolved printer's id, which is set even when printerId is null.

@@ -71,7 +71,7 @@ public sealed class FiscalJob : Entity
     /// </summary>
     public static FiscalJob Advance(Guid printerId, Guid paymentId, Guid orderId, string orderNumber,
         decimal amount, string? paymentMethod, string? createdBy, DateTimeOffset now) => new(printerId,
-        FiscalJobKind.AdvancePayment, paymentId, orderNumber, amount, createdBy, now)
+        FiscalJobKind.AdvanceReceipt, paymentId, orderNumber, amount, createdBy, now)
     {
         OrderId = orderId,
         PaymentMethod = paymentMethod,
@@ -85,7 +85,7 @@ public sealed class FiscalJob : Entity
         // Only Pending or Failed jobs start. A job that is sending or printed returns false and
         // stays unchanged, and Attempts counts only real starts.
         if (Status is not (FiscalJobStatus.Pending or FiscalJobStatus.Failed)) return false;
-        Status = FiscalJobStatus.Sending;
+        Status = FiscalJobStatus.Printing;
         Attempts++;
         return true;
     }
