@@ -31,12 +31,12 @@ public sealed class SalesOrderLine : Entity, INumberedLine
     public Guid ProductId { get; private set; }
     public decimal Quantity { get; private set; }
     public decimal ShippedQuantity { get; private set; }
-    public string Description { get; private set; } = null!;
+    public string? Description { get; private set; }
     public decimal ListPrice { get; private set; }
     public decimal DiscountPercent { get; private set; }
     public decimal LineDiscountPercent { get; private set; }
-    public string PriceSourceKind { get; private set; } = null!;
-    public string PriceSourceText { get; private set; } = null!;
+    public string? PriceSourceKind { get; private set; }
+    public string? PriceSourceText { get; private set; }
     public bool NoHeaderDiscount { get; private set; }
     public bool PriceBinding { get; private set; }
     public decimal NetPrice { get; private set; }

@@ -85,7 +85,8 @@ internal sealed class SalesOrderHistoryConfiguration : IEntityTypeConfiguration<
     {
         builder.ToTable("order_history");
         builder.Property(h => h.Action).HasConversion<string>().HasMaxLength(24);
-        builder.Property(h => h.UserName).HasMaxLength(256);
+        // An expiry noticed by the system has no user.
+        builder.Property(h => h.UserName).HasMaxLength(256).IsRequired(false);
         builder.Property(h => h.Note).HasMaxLength(500);
         // Supports reading one order's history in time order.
         builder.HasIndex(h => new { h.OrderId, h.At });

@@ -53,6 +53,7 @@ public partial class ConfigurableGrid : PluginComponentBase
             rows = page.Rows.Select(ToRow).ToList();
             total = page.Total;
         });
+        _lastTotal = total; // the export dialog's row count
 
         ShowSelectionPage(rows);
         if (_scrollPending && _restore is { } saved)

@@ -423,7 +423,7 @@ public class ListFilterPanel : PluginComponentBase
                 // Updating on each keystroke keeps the Save button's disabled state in step with
                 // typing.
                 content.AddComponentParameter(167, "Input", EventCallback.Factory.Create<InputEventArgs>(this, e => _saveName = e.Value));
-                content.AddComponentParameter(168, "MaxLength", "ListPanel.MaxSetName");
+                content.AddComponentParameter(168, "MaxLength", ListPanel.MaxSetName);
                 content.AddComponentParameter(169, "Value", _saveName);
                 content.AddComponentParameter(170, "ValueChanged", EventCallback.Factory.Create<string>(this, v => _saveName = v));
                 content.AddComponentParameter(171, "ValueExpression", (Expression<Func<string>>)(() => _saveName));

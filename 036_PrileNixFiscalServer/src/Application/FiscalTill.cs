@@ -40,6 +40,6 @@ internal sealed class FiscalTill(FiscalService fiscal) : IFiscalTill
             pointOfSaleId, cancellationToken, printerId)
             ?? throw new DomainException("fiscal_drawer_none", "");
         // Uses the resolved printer's id, which is set even when printerId is null.
-        await fiscal.OpenDrawerByHandAsync(printer.Id, cancellationToken: cancellationToken);
+        await fiscal.OpenDrawerByHandAsync(printer.Id, anyPoint: false, cancellationToken: cancellationToken);
     }
 }

@@ -71,10 +71,10 @@ public sealed partial class PosnetDriver : IFiscalDriver
             var problem = okay ? null : $"ds={device.Get("ds")}, pr={mechanism.Get("pr")}";
 
             return new FiscalPrinterStatusDto(
-                OkayFromDriver: okay,
-                ProblemFromDriver: problem,
+                Ready: okay,
+                Message: problem,
                 VatRates: rates,
-                ReceiptCounter: long.TryParse(counters.Get("bt"), out var counter) ? counter : null);
+                LastReceiptNumber: long.TryParse(counters.Get("bt"), out var counter) ? counter : null);
         }, cancellationToken);
 
     public Task<long> ReceiptCounterAsync(FiscalEndpoint printer, CancellationToken cancellationToken) =>
@@ -158,14 +158,14 @@ public sealed partial class PosnetDriver : IFiscalDriver
             var last = closing.Get("bt");
 
             return new FiscalPrintResult(
-                FiscalReceiptNumber: long.TryParse(last, out var received) ? received : null,
-                FiscalMemoryNumber: Counter(closing),
-                NonFiscalNumber: string.IsNullOrWhiteSpace(last) ? null : last.Trim(),
+                Number: long.TryParse(last, out var received) ? received : null,
+                Counter: Counter(closing),
+                FiscalNumber: string.IsNullOrWhiteSpace(last) ? null : last.Trim(),
                 UniqueNumber: await UniqueAsync(connection, closing, cancellationToken));
         }, cancellationToken);
 
     public Task<bool?> FiscalModeAsync(FiscalEndpoint printer, CancellationToken cancellationToken) =>
-        WithPrinterAsync(printer, async connection =>
+        WithPrinterAsync<bool?>(printer, async connection =>
         {
             // `sfsk` reports the fiscal mode in `fs`: "1", "T" or "Y" means it is on.
             var setup = await TryAsync(connection, "sfsk", cancellationToken);
@@ -292,7 +292,7 @@ public sealed partial class PosnetDriver : IFiscalDriver
                     : null);
 
             // Present is true whenever the connection opened, even if every query was refused.
-            return new FiscalPrinterInfoDto(Present: true, Problem: null, UniqueNumber: serial, Items: items);
+            return new FiscalPrinterInfoDto(Connected: true, Error: null, UniqueNumber: serial, Items: items);
         }, cancellationToken);
 
     /// <summary>
