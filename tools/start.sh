@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts the program as a developer runs it: PostgreSQL (tools/postgres.sh, 127.0.0.1:5439), the
 # stand-ins for the NBP exchange-rate API (stubs/Nbp, 127.0.0.1:5081) and the publisher's licence
-# server (stubs/Publisher, 127.0.0.1:5082) in the background, builds, migrates and seeds every
+# server (stubs/Publisher, 127.0.0.1:5082) in the background, points the fiscal plugin at its own
+# POSNET simulator on 127.0.0.1:6666 (Fiscal:SimulatorPort), builds, migrates and seeds every
 # company database (--migrate), then runs the host in Development on http://127.0.0.1:5080.
 # Ctrl+C stops the host and the stand-ins this script started.
 # The first start seeds the administrator of 014_PrileNixApi/appsettings.Development.json (Seed:*).
@@ -11,6 +12,7 @@ cd "$ROOT"
 export ASPNETCORE_ENVIRONMENT=Development
 export Nbp__BaseUrl=http://127.0.0.1:5081
 export Publisher__Server=http://127.0.0.1:5082
+export Fiscal__SimulatorPort=${Fiscal__SimulatorPort:-6666}
 LOGS=${PRILENIX_RUN_LOGS:-/tmp/prilenix-run}
 mkdir -p "$LOGS"
 

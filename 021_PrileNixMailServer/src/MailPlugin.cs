@@ -52,7 +52,7 @@ public sealed class MailPlugin : IServerPlugin
         services.AddLocalizationResources(typeof(MailPermissions).Assembly);
         // Polling of subscribed inboxes (backend service).
         services.AddScheduledJob<MailSyncJob>("mail.sync", "Job.mail.sync",
-            cron: "*/2 * * * *", timeout: TimeSpan.FromMinutes(15));
+            defaultCron: "*/2 * * * *", timeout: TimeSpan.FromMinutes(15));
         AddAgentTools(services);
     }
 
@@ -94,7 +94,7 @@ public sealed class MailPlugin : IServerPlugin
             // the request's services, because the request scope ends before the background sync
             // does. The last argument, "mail.sync:" plus the account id, keys the operation per
             // account.
-            return operations.Start("mail.sync", "Mail.Operation.SyncTitle", progressFile: null, async (sp, progress, token) =>
+            return operations.Start("mail.sync", "Mail.Operation.SyncTitle", async (sp, progress, token) =>
             {
                 var result = await sp.GetRequiredService<MailSyncService>().SyncAsync(id, token, progress);
                 // A sync that reports an Error is shown as a failed operation rather than thrown.
@@ -109,7 +109,7 @@ public sealed class MailPlugin : IServerPlugin
 
         // Candidates for an "assignee" field (per-account task definition): users and workgroups.
         group.MapGet("/accounts/{id:guid}/assignees", async (Guid id, ClaimsPrincipal user, MailboxService box, CancellationToken ct) =>
-            (await box.AssigneesAsync(id, Sender(user), ct)).Select(a => new { key = a.Key, name = a.Name }));
+            (await box.AssigneesAsync(id, Sender(user), ct)).Select(a => new { id = a.Id, name = a.Name }));
 
         group.MapGet("/principals", async (IUserDirectory directory, CancellationToken ct) =>
         {

@@ -32,7 +32,7 @@ internal sealed class QuestPdfEngine : IPrintEngine
 
     public bool UsesTemplates => false;
 
-    public Task<byte[]> RenderAsync(PrintDocument document, PrintContext context, PrintTemplate template,
+    public Task<byte[]> RenderAsync(PrintDocument document, PrintContext context, PrintTemplate? template,
         PrintFormat format, CancellationToken cancellationToken)
     {
         // RenderAsync is not async, so a missing licence throws directly to the caller rather than

@@ -1,11 +1,18 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
+using FluentValidation;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using PrileNix.Catalog.Contracts;
 using PrileNix.Contracts;
 using PrileNix.Contracts.Api;
 using PrileNix.Contracts.Forms;
+using PrileNix.Contracts.Lists;
+using PrileNix.Contracts.Localization;
+using PrileNix.Contracts.Settings;
+using PrileNix.Finance.Contracts;
+using PrileNix.Sales.Contracts;
 using PrileNix.Contracts.Operations;
 using PrileNix.Contracts.Server;
 using PrileNix.Ksef.Contracts;
@@ -123,6 +130,167 @@ public sealed class KsefPlugin : IServerPlugin
             await service.RestoreAsync(id, ct);
             return Results.NoContent();
         });
+    }
+
+    public void ConfigureServices(PluginServiceContext context)
+    {
+        var services = context.Services;
+        services.AddPluginDbContext<KsefDbContext>();
+        services.AddPermissions(KsefPermissions.All);
+        services.AddLocalizationResources(typeof(KsefPermissions).Assembly);
+        services.AddValidatorsFromAssembly(typeof(KsefPermissions).Assembly, ServiceLifetime.Scoped);
+        services.Configure<KsefOptions>(context.Configuration.GetSection(KsefOptions.Section));
+
+        // One client set per KSeF address, shared by every request.
+        services.AddSingleton<KsefClients>();
+        services.AddScoped<KsefEnvironment>();
+        services.AddScoped<IKsefGateway, KsefClientGateway>();
+        services.AddScoped<KsefTokenService>();
+        services.AddScoped<KsefOfflineCertificate>();
+        services.AddScoped<KsefNotifications>();
+        services.AddScoped<KsefCustomerMail>();
+        services.AddScoped<KsefSendService>();
+        services.AddScoped<KsefStatusService>();
+        services.AddScoped<KsefPurchaseService>();
+        services.AddScoped<KsefPurchaseRuleService>();
+        services.AddScoped<KsefPurchaseRuleRunner>();
+        services.AddScoped<KsefSaleService>();
+        services.AddScoped<KsefInvoicePrint>();
+
+        // What Sales and Finance ask of KSeF.
+        services.AddScoped<ISalesKsefNumbers, KsefSalesNumbers>();
+        services.AddScoped<ISalesDocumentEditGuard, SentDocumentGuard>();
+        services.AddScoped<ISalesDocumentCancelGuard, KsefCancelGuard>();
+        services.AddDomainEventHandler<SalesDocumentCancelledEvent, KsefDocumentCancelledHandler>();
+        services.AddDomainEventHandler<SalesDocumentChangedEvent, OfflineFileHandler>();
+        services.AddDomainEventHandler<SalesDocumentNotesChangedEvent, OfflineFileHandler>();
+        services.AddScoped<IIncomingInvoiceSource, KsefIncomingInvoices>();
+        services.AddScoped<ITestCopyCleaner, KsefTestCopyCleaner>();
+        services.AddMenuBadge<KsefPurchasesMenuBadge>();
+        services.AddMenuBadge<KsefSalesMenuBadge>();
+
+        services.AddScheduledJob<KsefSendJob>(KsefKeys.SendJob, "Job.ksef.send", "*/5 * * * *");
+        services.AddScheduledJob<KsefImportJob>(KsefKeys.ImportJob, "Job.ksef.import", "0 6 * * *");
+        services.AddScheduledJob<KsefStatusJob>(KsefKeys.StatusJob, "Job.ksef.status", "*/10 * * * *");
+        services.AddScheduledJob<KsefSaleFetchJob>(KsefSaleKeys.FetchJob, "Job.ksef.sales", "30 6 * * *");
+
+        services.AddNotificationTemplate(KsefKeys.RejectedTemplate, "Notification.ksef.rejected", "number", "message", "link");
+        services.AddNotificationTemplate(KsefKeys.StatusTemplate, "Notification.ksef.status_changed", "status", "message");
+        services.AddNotificationTemplate(KsefKeys.CustomerInvoiceTemplate, "Notification.ksef.invoice_for_customer",
+            "number", "name", "gross", "topay", "due", "ksef", "company");
+
+        services.AddPrintDefinition<KsefConfirmationPrintProvider>(KsefKeys.ConfirmationPrint, "Print.ksef.confirmation", "sales.orders.view");
+        services.AddPrintDefinition<KsefInvoicePrintProvider>(KsefKeys.InvoicePrint, "Print.ksef.invoice", "sales.orders.view");
+        services.AddPrintDefinition<KsefPurchasePrintProvider>(KsefKeys.PurchasePrint, "Print.ksef.purchase", "ksef.import");
+        services.AddPrintDefinition<KsefSalePrintProvider>(KsefSaleKeys.Print, "Print.ksef.sale-invoice", "ksef.sales_import");
+        services.AddScoped<IPrintRule, KsefConfirmationPrintRule>();
+        services.AddScoped<IPrintRule, KsefInvoicePrintRule>();
+
+        services.AddDashboardWidget(KsefKeys.StatusWidget, "Widget.ksef.status", "ksef.send");
+
+        AddSubmissions(services);
+        AddPurchases(services);
+        AddSales(services);
+
+        var choices = (string prefix, IEnumerable<string> values) =>
+            values.Select(v => new FormOptionDto(v, $"{prefix}.{v}")).ToList();
+        services.AddPluginSettings(KsefKeys.Settings, "Ksef.Settings", "ksef.settings")
+            .Field(KsefKeys.AuthMethod, "Ksef.Settings.AuthMethod", ParameterType.Choice, KsefKeys.AuthByToken,
+                choices("Ksef.Settings.AuthMethod", [KsefKeys.AuthByToken, KsefKeys.AuthByCertificate]))
+            .Secret(KsefKeys.Token, "Ksef.Settings.Token")
+            .Secret(KsefKeys.AuthCertificate, "Ksef.Settings.AuthCertificate", ".pem,.crt,.cer")
+            .Secret(KsefKeys.AuthKey, "Ksef.Settings.AuthKey", ".pem,.key")
+            .Secret(KsefKeys.AuthKeyPassword, "Ksef.Settings.AuthKeyPassword")
+            .Secret(KsefKeys.OfflineCertificate, "Ksef.Settings.OfflineCertificate", ".pem,.crt,.cer")
+            .Secret(KsefKeys.OfflineKey, "Ksef.Settings.OfflineKey", ".pem,.key")
+            .Secret(KsefKeys.OfflineKeyPassword, "Ksef.Settings.OfflineKeyPassword")
+            .Field(KsefKeys.Environment, "Ksef.Settings.Environment", ParameterType.Choice, null,
+                choices("Ksef.Environment", KsefEnvironment.All))
+            .Field(KsefKeys.Anonymize, "Ksef.Settings.TestAnonymize", ParameterType.Boolean, "true")
+            .Field(KsefKeys.TestNip, "Ksef.Settings.TestNip")
+            .Field(KsefKeys.TestLighthouse, "Ksef.Settings.TestLighthouse", ParameterType.Choice, null,
+                choices("Enum.KsefAvailability", Enum.GetNames<KsefAvailability>().Where(n => n != nameof(KsefAvailability.Unknown))))
+            .Field(KsefKeys.AutoSend, "Ksef.Settings.AutoSend", ParameterType.Boolean, "false")
+            .Field(KsefKeys.SendFrom, "Ksef.Settings.SendFrom")
+            .Field(KsefKeys.ImportDays, "Ksef.Settings.ImportDays", ParameterType.Number, "3")
+            .Field(KsefKeys.NotifyGroup, "Ksef.Settings.NotifyGroup", ParameterType.Choice, null, null, "api/ksef/options/groups")
+            .Field(KsefKeys.SendToCustomer, "Ksef.Settings.SendToCustomer", ParameterType.Boolean, "false")
+            .Field(KsefKeys.CustomerPrint, "Ksef.Settings.CustomerPrint", ParameterType.Boolean, "false")
+            .Field(KsefKeys.CustomerOrderNumber, "Ksef.Settings.CustomerOrderNumber", ParameterType.Boolean, "true")
+            .Field(KsefKeys.LineDescriptions, "Ksef.Settings.LineDescriptions", ParameterType.Boolean, "true")
+            .Field(KsefKeys.DocumentNotes, "Ksef.Settings.DocumentNotes", ParameterType.Boolean, "false")
+            .Field(KsefSaleKeys.Mode, "Ksef.Settings.SalesMode", ParameterType.Choice, nameof(KsefSaleMode.History),
+                choices("Enum.KsefSaleMode", Enum.GetNames<KsefSaleMode>()))
+            .Field(KsefSaleKeys.Items, "Ksef.Settings.SalesItems", ParameterType.Choice, nameof(KsefSaleItems.Text),
+                choices("Enum.KsefSaleItems", Enum.GetNames<KsefSaleItems>()))
+            .Field(KsefSaleKeys.CreateProducts, "Ksef.Settings.SalesCreateProducts", ParameterType.Boolean, "false")
+            .Field(KsefSaleKeys.ConsumerCards, "Ksef.Settings.SalesConsumerCards", ParameterType.Boolean, "false")
+            .Field(KsefSaleKeys.ProductCategory, "Ksef.Settings.SalesProductCategory", ParameterType.Choice, null, null, "api/ksef/options/product-categories")
+            .Field(KsefSaleKeys.ProductPrefix, "Ksef.Settings.SalesProductPrefix", ParameterType.Text, KsefSaleKeys.DefaultPrefix)
+            .Field(KsefSaleKeys.ProductPrice, "Ksef.Settings.SalesProductPrice", ParameterType.Boolean, "false")
+            .Field(KsefSaleKeys.AutoFetch, "Ksef.Settings.SalesAutoFetch", ParameterType.Boolean, "false");
+    }
+
+    /// <summary>Declares the submission query entity and its list over <c>ksef.send</c>.</summary>
+    private static void AddSubmissions(IServiceCollection services)
+    {
+        services.AddQueryEntity<KsefDbContext, KsefSubmission>(KsefKeys.SubmissionEntity, "Ksef.Submission", "ksef.send")
+            .Field(nameof(KsefSubmission.DocumentNumber), "Sales.Document")
+            .Field(nameof(KsefSubmission.DocumentId), "Sales.Document")
+            .Field(nameof(KsefSubmission.DocumentType), "Ksef.DocumentType")
+            .Field(nameof(KsefSubmission.IssueDate), "Sales.Document.IssuedAt", format: "d")
+            .Field(nameof(KsefSubmission.Status), "Common.Status")
+            .Field(nameof(KsefSubmission.KsefNumber), "Ksef.Number")
+            .Field(nameof(KsefSubmission.AcceptedAt), "Ksef.AcceptedAt")
+            .Field(nameof(KsefSubmission.Attempts), "Ksef.Attempts")
+            .Field(nameof(KsefSubmission.NextAttemptAt), "Ksef.NextAttemptAt")
+            .Field(nameof(KsefSubmission.Message), "Ksef.Message")
+            .Field(nameof(KsefSubmission.CreatedAt), "Common.CreatedAt");
+
+        services.AddList(KsefKeys.Submissions, KsefKeys.SubmissionEntity, "Ksef.Submissions", "ksef.send")
+            .Column(nameof(KsefSubmission.IssueDate), 110).Column(nameof(KsefSubmission.DocumentNumber), 160)
+            .Column(nameof(KsefSubmission.Status), 130).Column(nameof(KsefSubmission.KsefNumber), 300)
+            .Column(nameof(KsefSubmission.AcceptedAt), 160).Column(nameof(KsefSubmission.Message))
+            .SortBy(nameof(KsefSubmission.CreatedAt), desc: true)
+            .Require(nameof(KsefSubmission.DocumentId), nameof(KsefSubmission.Status))
+            .PageSize(50);
+    }
+
+    /// <summary>Declares the purchase query entity and its list over <c>ksef.import</c>; the seller's active rule is looked up by <see cref="RuleSql"/>.</summary>
+    private static void AddPurchases(IServiceCollection services)
+    {
+        services.AddQueryEntity<KsefDbContext, KsefPurchase>(KsefKeys.PurchaseEntity, "Ksef.Purchase", "ksef.import")
+            .SummableIn(nameof(KsefPurchase.Currency), nameof(KsefPurchase.Net), nameof(KsefPurchase.Vat), nameof(KsefPurchase.Gross))
+            .Field(nameof(KsefPurchase.KsefNumber), "Ksef.Number")
+            .Field(nameof(KsefPurchase.InvoiceNumber), "Common.Number")
+            .Field(nameof(KsefPurchase.SellerNip), "Ksef.SellerNip")
+            .Field(nameof(KsefPurchase.SellerName), "Ksef.Seller")
+            .Field(nameof(KsefPurchase.IssueDate), "Sales.Document.IssuedAt", format: "d")
+            .Field(nameof(KsefPurchase.Net), "Sales.Order.NetTotal", format: "N2")
+            .Field(nameof(KsefPurchase.Vat), "Sales.Document.VatTotal", format: "N2")
+            .Field(nameof(KsefPurchase.Gross), "Sales.Order.GrossTotal", format: "N2")
+            .Field(nameof(KsefPurchase.Currency), "Ksef.Currency")
+            .Field(nameof(KsefPurchase.Status), "Common.Status")
+            .Field(nameof(KsefPurchase.CostDocumentId), "Ksef.CostDocument")
+            .Field(nameof(KsefPurchase.CostDocumentNumber), "Ksef.CostDocument")
+            .Field(nameof(KsefPurchase.RejectReason), "Ksef.RejectReason")
+            .Field(nameof(KsefPurchase.Message), "Ksef.Message")
+            .Field(nameof(KsefPurchase.ByRule), "Ksef.PurchaseRule.ByRule")
+            .Field(nameof(KsefPurchase.DecidedBy), "Ksef.DecidedBy")
+            .Field(nameof(KsefPurchase.ImportedAt), "Ksef.ImportedAt")
+            .Computed("RuleKind", "Ksef.PurchaseRule.Kind", RuleSql("r.\"Kind\""), ListFieldType.Text)
+            .Computed("AutoRegister", "Ksef.PurchaseRule.AutoRegister", RuleSql("r.\"AutoRegister\""), ListFieldType.Boolean);
+
+        services.AddList(KsefKeys.Purchases, KsefKeys.PurchaseEntity, "Ksef.Purchases", "ksef.import")
+            .Column(nameof(KsefPurchase.IssueDate), 110).Column(nameof(KsefPurchase.InvoiceNumber), 180)
+            .Column(nameof(KsefPurchase.SellerName)).Column(nameof(KsefPurchase.SellerNip), 130)
+            .Column(nameof(KsefPurchase.Gross), 120).Column(nameof(KsefPurchase.Status), 130)
+            .Column(nameof(KsefPurchase.CostDocumentNumber), 160)
+            .SortBy(nameof(KsefPurchase.IssueDate), desc: true)
+            .Require(nameof(KsefPurchase.KsefNumber), nameof(KsefPurchase.InvoiceNumber), nameof(KsefPurchase.SellerNip),
+                nameof(KsefPurchase.SellerName), nameof(KsefPurchase.Status), nameof(KsefPurchase.Message),
+                nameof(KsefPurchase.CostDocumentId), nameof(KsefPurchase.CostDocumentNumber))
+            .PageSize(50);
     }
 
     public void MapEndpoints(IEndpointRouteBuilder endpoints)

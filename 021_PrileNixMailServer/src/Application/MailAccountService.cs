@@ -45,7 +45,7 @@ public sealed class MailAccountService
     {
         var groups = (await directory.GetGroupsOfUserAsync(userId, cancellationToken)).Select(g => g.Id).ToList();
         var accounts = await db.Accounts.AsNoTracking().Include(a => a.Access)
-            .Where(a => a.OwnerUserId == userId || a.Kind == MailAccountKind.Team)
+            .Where(a => a.OwnerUserId == userId || a.Kind == MailAccountKind.Company)
             .ToListAsync(cancellationToken);
         var rights = new Dictionary<Guid, MailRights>();
         foreach (var account in accounts)
@@ -92,7 +92,7 @@ public sealed class MailAccountService
 
     public async Task<Guid> CreateAsync(SaveMailAccountRequest request, Guid userId, bool manager, CancellationToken cancellationToken)
     {
-        if (request.Kind == MailAccountKind.Team && !manager) throw new ForbiddenException();
+        if (request.Kind == MailAccountKind.Company && !manager) throw new ForbiddenException();
         var account = new MailAccount { Kind = request.Kind, OwnerUserId = request.Kind == MailAccountKind.Personal ? userId : null,
             CreatedAt = clock.GetUtcNow() };
         await ApplyAsync(account, request, cancellationToken);
@@ -181,13 +181,13 @@ public sealed class MailAccountService
         var password = await secrets.GetAsync("notify-email", "password", cancellationToken);
         db.Accounts.Add(new MailAccount
         {
-            Kind = MailAccountKind.Team,
+            Kind = MailAccountKind.Company,
             Name = "Powiadomienia",
             Email = from.Trim(),
             DisplayName = values.Text("from_name"),
             SmtpHost = host.Trim(),
             SmtpPort = values.Int("port", 587),
-            SmtpSecurity = values.Flag("starttls", true) ? MailSecurity.StartTls : MailSecurity.Ssl,
+            SmtpSecurity = values.Flag("starttls", true) ? MailSecurity.StartTls : MailSecurity.SslOnConnect,
             ProtectedUserName = Protect(user),
             ProtectedPassword = Protect(password),
             ForNotifications = true,
@@ -228,10 +228,10 @@ public sealed class MailAccountService
         account.SmtpPort = request.SmtpPort > 0 && request.SmtpPort < 65536 ? request.SmtpPort : 587;
         account.SmtpSecurity = request.SmtpSecurity;
         // Personal accounts keep no signature here; the user's own signature applies to them.
-        account.Signature = account.Kind == MailAccountKind.Team ? Clean(request.Signature, 4000) : null;
+        account.Signature = account.Kind == MailAccountKind.Company ? Clean(request.Signature, 4000) : null;
         account.IsActive = request.IsActive;
         // Only a team account with an SMTP host can send notifications.
-        account.ForNotifications = account.Kind == MailAccountKind.Team && request.ForNotifications && account.SmtpHost is not null;
+        account.ForNotifications = account.Kind == MailAccountKind.Company && request.ForNotifications && account.SmtpHost is not null;
         // brak hasła przy edycji = zostaje stare
         if (request.UserName is not null) account.ProtectedUserName = Protect(request.UserName.Trim());
         if (request.Password is not null) account.ProtectedPassword = Protect(request.Password);
@@ -241,7 +241,7 @@ public sealed class MailAccountService
                 .ExecuteUpdateAsync(u => u.SetProperty(a => a.ForNotifications, false), cancellationToken);
         // dostęp tylko dla skrzynek firmowych; personalna należy do właściciela
         account.Access.Clear();
-        if (account.Kind == MailAccountKind.Team)
+        if (account.Kind == MailAccountKind.Company)
             foreach (var access in request.Access.Where(a => a.UserId is not null || a.GroupId is not null).DistinctBy(a => (a.UserId, a.GroupId)))
             {
                 var row = new MailAccountAccess { AccountId = account.Id, UserId = access.UserId, GroupId = access.GroupId, CanSend = access.CanSend };

@@ -52,7 +52,7 @@ public sealed class MailAutomationEvents(MailDbContext db, IAutomationEvents eve
     {
         // The history skips accounts with sync turned off or hidden from the inbox. The realtime
         // path does not apply this filter.
-        var hidden = await db.Accounts.AsNoTracking().Where(a => !a.SyncEnabled || !a.ShowInInbox)
+        var hidden = await db.Accounts.AsNoTracking().Where(a => !a.IsActive)
             .Select(a => a.Id).ToListAsync(cancellationToken);
         // Only messages dated strictly after since are included.
         var ids = await db.Messages.AsNoTracking()

@@ -82,7 +82,7 @@ public static class MailConnector
     private static SecureSocketOptions Options(MailSecurity security) => security switch
     {
         MailSecurity.None    => SecureSocketOptions.None,
-        MailSecurity.Ssl     => SecureSocketOptions.SslOnConnect,
+        MailSecurity.SslOnConnect => SecureSocketOptions.SslOnConnect,
         MailSecurity.StartTls => SecureSocketOptions.StartTls,
         _                    => SecureSocketOptions.Auto
     };

@@ -129,9 +129,9 @@ public sealed class MailSendService(
         return await unitOfWork.ExecuteAsync(async ct =>
         {
             var folder = await SentFolderAsync(account, onServer: sentUid is not null, ct);
-            var stored = await store.StoreAsync(account, folder, sentUid?.Id, mime, isRead: true, hasAttachments: true, ct: ct);
+            var stored = await store.StoreAsync(account, folder, sentUid?.Id, mime, outgoing: true, seen: true, flagged: false, ct);
             foreach (var link in request.Links)
-                await links.AddAsync(stored, link.Kind, link.TargetId, suggested: true, ct);
+                await links.AddAsync(stored, link.Kind, link.TargetId, manual: false, ct);
             if (request.DraftId is { } draftId)
                 await db.Drafts.Where(d => d.Id == draftId && d.UserId == sender.UserId).ExecuteDeleteAsync(ct);
             await db.SaveChangesAsync(ct);
@@ -158,7 +158,7 @@ public sealed class MailSendService(
 
         var sentUid = await AppendToSentAsync(account, mime, cancellationToken);
         var sent = await SentFolderAsync(account, onServer: sentUid is not null, cancellationToken);
-        await store.StoreAsync(account, sent, sentUid?.Id, mime, isRead: true, hasAttachments: true, ct: cancellationToken);
+        await store.StoreAsync(account, sent, sentUid?.Id, mime, outgoing: true, seen: true, flagged: false, cancellationToken);
         await db.SaveChangesAsync(cancellationToken);
     }
 

@@ -45,7 +45,7 @@ public sealed class MailSyncJob: IScheduledJob
             {
                 failed++;
                 context.Log($"Account {id}: {result.Error}");
-                log?.Write(new SystemLogEvent(Contracts.Logs.SystemLogLevel.Error,
+                log?.Write(new SystemLogEvent(PrileNix.Contracts.Logs.SystemLogLevel.Error,
                     "mail.sync", "Log.mail.sync_failed", id, result.Error)
                 { Link = "mail/accounts" });
             }

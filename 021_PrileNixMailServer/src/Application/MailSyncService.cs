@@ -9,6 +9,7 @@ using PrileNix.Contracts.Server;
 using PrileNix.Mail.Contracts;
 using PrileNix.Mail.Server.Infrastructure;
 using MailFolder = PrileNix.Mail.Server.Infrastructure.MailFolder;
+using SearchQuery = MailKit.Search.SearchQuery;
 
 namespace PrileNix.Mail.Server.Application;
 
@@ -41,7 +42,7 @@ public sealed class MailSyncService(IServiceScopeFactory scopes, MailSyncLocks l
     // than as an error.
     if (!await gate.WaitAsync(0, cancellationToken))
     {
-      return new MailSyncResult(0, 0, 0, LastError: null);
+      return new MailSyncResult(0, 0, 0, Error: null);
     }
 
     try
@@ -65,7 +66,7 @@ public sealed class MailSyncService(IServiceScopeFactory scopes, MailSyncLocks l
     // untouched.
     if (string.IsNullOrWhiteSpace(account.ImapHost) || !account.IsActive)
     {
-      return new MailSyncResult(0, 0, 0, LastError: null);
+      return new MailSyncResult(0, 0, 0, Error: null);
     }
 
     var added = 0;
@@ -265,7 +266,7 @@ public sealed class MailSyncService(IServiceScopeFactory scopes, MailSyncLocks l
         if (folder.Kind == MailFolderKind.Inbox)
         {
           // Raised only for the inbox, after the save so the message has its Id.
-          await services.GetRequiredService<MailAutomationEvents>().RaiseAsync("mail.received", message.Id, cancellationToken, occurredAt: message.Date);
+          await services.GetRequiredService<MailAutomationEvents>().RaiseAsync("mail.received", message.Id, cancellationToken, at: message.Date);
         }
 
         db.ChangeTracker.Clear();
@@ -345,6 +346,6 @@ public sealed class MailSyncService(IServiceScopeFactory scopes, MailSyncLocks l
     "trash" or "deleted items" or "kosz" or "elementy usunięte" => MailFolderKind.Trash,
     "junk" or "spam" or "junk e-mail" => MailFolderKind.Junk,
     "archive" or "archiwum" => MailFolderKind.Archive,
-    _ => MailFolderKind.Generic,
+    _ => MailFolderKind.Other,
   };
 }

@@ -139,7 +139,7 @@ public sealed partial class MailboxService
             .ToList();
 
         // Widoczność obrazów inline. Domyślnie, to sygnał śledzący (pixel na wyciągnięcie) — w komunikatach „od nas” bezpieczne i potrzebne (graficzna stopka).
-        var body = message.Html;
+        var body = message.HtmlBody;
         var blocked = new List<MailAttachment>();
         // Only inline images that the HTML actually references by cid are reported as blocked.
         // Outgoing messages then have those images embedded as data URIs and the blocked list
@@ -179,14 +179,15 @@ public sealed partial class MailboxService
             }
         }
 
-        return new MailMessageDto(message.Id, message.AccountId, message.ShownFolderId, message.MailboxRole,
-            message.MessageId, message.Subject, message.FromName, message.FromAddress, message.To, message.Cc,
-            message.Date, message.Seen, message.Flagged, message.AssignedUserId, assignee,
-            MailText.Sanitize(body),
-            message.Text,
+        var accountEmail = await db.Accounts.AsNoTracking().Where(a => a.Id == message.AccountId).Select(a => a.Email).SingleAsync(cancellationToken);
+        await db.Entry(message).Collection(m => m.Links).LoadAsync(cancellationToken);
+        return new MailMessageDto(message.Id, message.AccountId, message.ShownFolderId, accountEmail,
+            message.Subject, message.FromName, message.FromAddress, message.To, message.Cc,
+            message.Date, message.MessageId, message.TextBody, MailText.Sanitize(body), blocked.Count > 0,
+            message.Seen, message.Flagged, message.Outgoing, message.AssignedUserId,
             attachments.Select(a => new MailAttachmentDto(a.Id, a.FileName, a.ContentType, a.Size)).ToList(),
-            message.Links.Where(l => !l.Excluded).Select(l => new MailLinkDto(l.Kind, l.TargetId, l.Title, l.Manual)).ToList(),
-            categoryNames, message.Outgoing, blocked.Select(a => a.Id).ToList());
+            message.Links.Where(l => !l.Excluded).Select(l => new MailLinkDto(l.Kind, l.TargetId, l.Title, l.Manual)).ToList())
+            { CategoryIds = categoryNames };
     }
 
     // Uwagi, flagi i dodanie adresata zmieniają tylko lokalny stan — nigdy dostawcy.
@@ -195,10 +196,10 @@ public sealed partial class MailboxService
         var message = await ReadableMessageAsync(id, user, cancellationToken);
         if (request.Seen != null) message.Seen = request.Seen.Value;
         if (request.Flagged != null) message.Flagged = request.Flagged.Value;
-        if (request.AssignedTo != null)
+        if (request.AssignedUserId != null || request.Unassign)
         {
-            // Null leaves the assignment untouched, while Guid.Empty clears it.
-            message.AssignedUserId = request.AssignedTo.Value == Guid.Empty ? null : request.AssignedTo.Value;
+            // Null leaves the assignment untouched, while Unassign clears it.
+            message.AssignedUserId = request.Unassign ? null : request.AssignedUserId;
             // Przypisanie uwalnia właściciela z ewentualnego oczekiwania na odpowiedź.
             if (!message.Outgoing) message.WaitingForReply = false;
         }
@@ -212,9 +213,9 @@ public sealed partial class MailboxService
         var ids = request.Ids.Distinct().ToList();
         if (ids.Count == 0) throw new DomainException("mail_bulk_empty");
         if (ids.Count > 500) throw new DomainException("mail_bulk_too_many", 500);
-        if (request.Action == MailBulkAction.AssignUser && request.AssignedUserId == null)
+        if (request.Action == MailBulkAction.Assign && request.AssignedUserId == null)
             throw new DomainException("mail_bulk_no_assignee");
-        if (request.Action == MailBulkAction.MoveToFolder && request.TargetFolderId == null)
+        if (request.Action == MailBulkAction.Move && request.TargetFolderId == null)
             throw new DomainException("mail_bulk_no_folder");
 
         var messages = await db.Messages.Where(m => ids.Contains(m.Id)).ToListAsync(cancellationToken);
@@ -228,7 +229,7 @@ public sealed partial class MailboxService
             await accounts.RequireAsync(accountId, user.UserId, user.Manager, cancellationToken);
 
         // One mail.moved event is raised per message, and only after MoveAsync has saved.
-        if (request.Action is MailBulkAction.MoveToFolder or MailBulkAction.UnsnoozeToFolder)
+        if (request.Action is MailBulkAction.Move)
         {
             var (count, moved) = await MoveAsync(messages, request, cancellationToken);
             foreach (var id in moved)
@@ -236,7 +237,7 @@ public sealed partial class MailboxService
             return new MailBulkResult(count);
         }
 
-        if (request.Action is MailBulkAction.SetCategory or MailBulkAction.RemoveCategory or MailBulkAction.ClearAllCategories)
+        if (request.Action is MailBulkAction.AddCategory or MailBulkAction.RemoveCategory or MailBulkAction.ClearCategories)
         {
             var (count, colored, color) = await CategoriesAsync(ids, request, cancellationToken);
             // Kolor bywa etapem obiegu; automatyzacja po zdarzeniu „mail.colored” (np. etap, który wymaga załącznika).
@@ -259,9 +260,6 @@ public sealed partial class MailboxService
         // All messages must belong to the target folder's account, so a single move never spans
         // accounts.
         if (messages.Any(m => m.AccountId != target.AccountId)) throw new DomainException("mail_folder_other_account");
-        // Unsnoozing is allowed only into an Inbox folder.
-        if (request.Action == MailBulkAction.UnsnoozeToFolder && target.Kind != MailFolderKind.Inbox)
-            throw new DomainException("mail_unsnooze_not_inbox");
 
         foreach (var message in messages)
         {
@@ -281,7 +279,7 @@ public sealed partial class MailboxService
         // Category links of the selected messages are loaded for all categories, because
         // ClearAllCategories removes them all.
         var links = await db.MessageCategories.Where(l => ids.Contains(l.MessageId)).ToListAsync(cancellationToken);
-        if (request.Action == MailBulkAction.ClearAllCategories)
+        if (request.Action == MailBulkAction.ClearCategories)
         {
             db.MessageCategories.RemoveRange(links);
             await db.SaveChangesAsync(cancellationToken);
@@ -296,7 +294,7 @@ public sealed partial class MailboxService
                     ?? throw new DomainException("mail_category_unknown");
         var colored = new List<Guid>();
         int changed;
-        if (request.Action == MailBulkAction.SetCategory)
+        if (request.Action == MailBulkAction.AddCategory)
         {
             if (!category.IsActive) throw new DomainException("mail_category_inactive", category.Name);
             // Only messages that lack the category get a new link. Setting it again therefore
@@ -446,9 +444,9 @@ public sealed partial class MailboxService
         var contact = document.CustomerId is { } customer ? await customers.GetContactAsync(customer, cancellationToken) : null;
         var title = document.Type switch
         {
-            SalesDocumentType.VatReceipt => "Paragon",
-            SalesDocumentType.DuplicateCorrection or SalesDocumentType.IndividualCorrection => "Faktura korygująca",
-            SalesDocumentType.Advance => "Faktura zaliczkowa",
+            SalesDocumentType.Receipt => "Paragon",
+            SalesDocumentType.Correction or SalesDocumentType.AdvanceCorrection => "Faktura korygująca",
+            SalesDocumentType.AdvanceInvoice => "Faktura zaliczkowa",
             _ => "Faktura"
         };
 

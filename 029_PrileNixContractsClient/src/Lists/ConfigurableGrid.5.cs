@@ -20,7 +20,7 @@ public partial class ConfigurableGrid : PluginComponentBase
         _lastPageSize = take; // the real page size, for the saved state and virtualisation
 
         _lastSort = (request.Sorted ?? [])
-            .Select(s => (Path: s.Name, s.Direction))
+            .Select(s => (Path: s.Name is null ? null : _pathByAlias.GetValueOrDefault(s.Name), s.Direction))
             .Where(s => s.Path is not null)
             .Select(s => new ListSort(s.Path!, string.Equals(s.Direction, "descending", StringComparison.OrdinalIgnoreCase)))
             .ToList() ?? [];

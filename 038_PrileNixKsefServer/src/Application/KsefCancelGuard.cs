@@ -28,7 +28,7 @@ internal sealed class KsefCancelGuard(KsefDbContext db) : ISalesDocumentCancelGu
                 ? new(DeleteNoticeKind.Confirm, "ksef_accepted", s.KsefNumber ?? s.DocumentNumber) { Permission = "ksef.delete_sent" }
                 : s.IsFrozen
                     ? new(DeleteNoticeKind.Confirm, "ksef_offline", s.DocumentNumber) { Permission = "ksef.delete_sent" }
-                    : s.Status is KsefSubmissionStatus.New && (s.SessionReference is not null || s.InvoiceReference is not null)
+                    : s.Status is KsefSubmissionStatus.Pending && (s.SessionReference is not null || s.InvoiceReference is not null)
                         ? new(DeleteNoticeKind.Block, "ksef_document_sending", s.DocumentNumber)
                         : new(DeleteNoticeKind.Cascade, "ksef_submission", null))];
     }

@@ -64,8 +64,8 @@ public sealed class KsefStatusJob : IScheduledJob
         context.Log($"KSeF: {availability}.");
         // An announced outage counts as success like Normal; every other availability value is a
         // warning.
-        return availability is PrileNix.Ksef.Contracts.KsefAvailability.Normal
-            or PrileNix.Ksef.Contracts.KsefAvailability.KnownOutage
+        return availability is PrileNix.Ksef.Contracts.KsefAvailability.Available
+            or PrileNix.Ksef.Contracts.KsefAvailability.Maintenance
             ? JobResult.Success(availability.ToString())
             : JobResult.Warning(availability.ToString());
     }

@@ -107,7 +107,7 @@ public sealed class KsefPurchaseRuleService
         await SetAsync(rule, new SaveKsefPurchaseRuleRequest
         {
             SellerName = purchase.SellerName,
-            Kind = KsefPurchaseKind.Invoice,
+            Kind = KsefPurchaseKind.Cost,
             CategoryId = request.CategoryId,
             Deduction = request.Deduction == KsefPurchaseRules.Deduction(null, category)
                 ? null : request.Deduction,
@@ -141,7 +141,7 @@ public sealed class KsefPurchaseRuleService
     {
         // Category and point-of-sale ids are checked only for invoice rules. For other kinds they
         // are stored unchecked.
-        if (request.Kind == KsefPurchaseKind.Invoice)
+        if (request.Kind == KsefPurchaseKind.Cost)
         {
             // CategoryAsync loads the full category list and matches by id. An id that is not in
             // it is rejected.

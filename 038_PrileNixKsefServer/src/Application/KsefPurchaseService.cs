@@ -160,7 +160,7 @@ public sealed class KsefPurchaseService(
             ?? throw new NotFoundException(nameof(KsefPurchase), id);
         // Only pending purchases can be registered. A registered or rejected one fails and reports
         // its current status.
-        if (purchase.Status != KsefPurchaseStatus.Pending)
+        if (purchase.Status != KsefPurchaseStatus.New)
             throw new DomainException("ksef_purchase_decided", purchase.Status.ToString());
         // The currency comparison ignores case, so "pln" is also accepted.
         if (!string.Equals(purchase.Currency, "PLN", StringComparison.OrdinalIgnoreCase))
@@ -282,7 +282,7 @@ public sealed class KsefPurchaseService(
             KsefNumber: purchase.KsefNumber,
             Net: purchase.Net, Vat: purchase.Vat, Gross: purchase.Gross,
             Lines: parsed.Lines, SourceLines: lines,
-            RequiresForm: purchase.Status != KsefPurchaseStatus.Pending)
+            RequiresForm: purchase.Status != KsefPurchaseStatus.New)
         { SplitPayment = parsed.SplitPayment };
     }
 

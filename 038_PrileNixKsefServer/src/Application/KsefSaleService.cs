@@ -148,13 +148,13 @@ public sealed class KsefSaleService
         string number = fa.Number.Trim();
         // Only entries still waiting get a suggested number, using the same 32-character limit and
         // taken-number test as ImportAsync.
-        bool otherBook = sale.Status == KsefSaleStatus.WaitingForDecision
+        bool otherBook = sale.Status == KsefSaleStatus.New
             && (number.Length > 32 || (await _sales.ExistingDocumentsAsync([number], cancellationToken)).Count > 0);
         return new KsefSaleDetailDto(sale.Id, sale.KsefNumber, fa.Number, fa.IssueDate, fa.DueDate, fa.Type.ToString(), sale.Status,
             sale.Message, fa.Buyer.Name, fa.Buyer.TaxId, fa.Buyer.Address, customer?.Id, customer?.Name,
             fa.Net, fa.Vat, fa.Gross, fa.Paid, fa.CorrectedNumber, fa.Problem is { } problem ? Code(problem) : null, otherBook,
             otherBook ? OtherNumber(number) : number, SettledBlock(fa) is { } settled ? Code(settled) : null,
-            Choice(values, "sales_mode", KsefSaleMode.All), Choice(values, "sales_items", default(KsefSaleItems)),
+            Choice(values, "sales_mode", KsefSaleMode.History), Choice(values, "sales_items", default(KsefSaleItems)),
             values.Flag("sales_consumer_cards"),
             fa.Lines.Select((l, i) => new KsefSaleLineDto(i, l.Name, l.Index, l.Gtin, l.Unit, l.Quantity, l.NetPrice,
                 l.VatCode, l.Net, l.Vat, l.FromInvoice, matches[i].Match, matches[i].Product?.Id,
@@ -204,7 +204,7 @@ public sealed class KsefSaleService
         // Problems found while reading the invoice stop every mode.
         if (fa.Problem is { } problem)
             throw new DomainException(problem.Code, problem.Value ?? "");
-        if (request.Mode == KsefSaleMode.BookOfRevenues && SettledBlock(fa) is { } settled)
+        if (request.Mode == KsefSaleMode.Settled && SettledBlock(fa) is { } settled)
             throw new DomainException(settled.Item1, settled.Item2 ?? "");
 
         var nip = await _send.SellerNipAsync(cancellationToken);
@@ -228,7 +228,7 @@ public sealed class KsefSaleService
             var customer = await EnsureCustomerAsync(fa.Buyer, request, rights, created, ct);
             var lines = await LinesAsync(fa, request, rights, values, created, ct);
 
-            bool settlesPayment = request.Mode == KsefSaleMode.BookOfRevenues;
+            bool settlesPayment = request.Mode == KsefSaleMode.Settled;
             DateOnly issued = KsefNumbers.Date(sale.KsefNumber) ?? fa.IssueDate;   // date of the KSeF number, else the issue date
             var document = new ImportedDocument("KSeF", number, fa.Type, _calendar.StartOf(fa.IssueDate).AddHours(12), customer?.Id,
             Clip(customer?.Name ?? fa.Buyer.Name, 200), fa.Buyer.TaxId, fa.Buyer.Address, PaymentMethod(fa.PaymentForm), fa.DueDate,
@@ -279,7 +279,7 @@ public sealed class KsefSaleService
         var values = await _settings.GetAsync("ksef", cancellationToken);
         // Ordered by issue date, then KSeF number, so an invoice is normally booked before a
         // correction of it, which looks it up in CorrectedAsync.
-        var ids = await _db.Sales.AsNoTracking().Where(s => s.Status == KsefSaleStatus.WaitingForDecision)
+        var ids = await _db.Sales.AsNoTracking().Where(s => s.Status == KsefSaleStatus.New)
             .OrderBy(s => s.IssueDate).ThenBy(s => s.KsefNumber).Select(s => s.Id).ToListAsync(cancellationToken);
 
         int imported = 0, waiting = 0;
@@ -298,7 +298,7 @@ public sealed class KsefSaleService
                 // on sales_consumer_cards.
                 await service.ImportAsync(id, new KsefSaleImportRequest
                 {
-                    Mode = Choice(values, "sales_mode", KsefSaleMode.All),
+                    Mode = Choice(values, "sales_mode", KsefSaleMode.History),
                     Items = Choice(values, "sales_items", default(KsefSaleItems)),
                     CreateProducts = values.Flag("sales_create_products"),
                     CreateCustomer = true,
@@ -389,7 +389,7 @@ public sealed class KsefSaleService
         // One result per invoice line in the same order, so matches[i] lines up with fa.Lines[i].
         // Lines not from the invoice are always New.
         foreach (var line in fa.Lines)
-            result.Add(line.FromInvoice ? await MatchAsync(line, rules, ruled, ct) : new LineMatch(KsefSaleMatch.New));
+            result.Add(line.FromInvoice ? await MatchAsync(line, rules, ruled, ct) : new LineMatch(KsefSaleMatch.None));
         return result;
     }
 
@@ -407,7 +407,7 @@ public sealed class KsefSaleService
             return new LineMatch(KsefSaleMatch.Rule, ruledProduct);
 
         var byName = await _products.SearchByNameAsync(line.Name, 1, ct);
-        return byName is { Count: >= 1 } ? new LineMatch(KsefSaleMatch.Name, byName[0]) : new LineMatch(KsefSaleMatch.New);
+        return byName is { Count: >= 1 } ? new LineMatch(KsefSaleMatch.Name, byName[0]) : new LineMatch(KsefSaleMatch.None);
     }
 
     private async Task<IReadOnlyList<ImportedDocumentLine>> LinesAsync(FaSale fa, KsefSaleImportRequest request, KsefSaleRights rights,
@@ -415,7 +415,7 @@ public sealed class KsefSaleService
     {
         var productOf = new Guid?[fa.Lines.Count];
 
-        if (request.Items == KsefSaleItems.Product)
+        if (request.Items == KsefSaleItems.Products)
         {
             var matches = await MatchAsync(fa, ct);
             // Choices are keyed by line position. If the request repeats a position, the last one
@@ -434,9 +434,9 @@ public sealed class KsefSaleService
                 key = KsefSaleProductRule.KeyOf(line.Index, line.Name);
                 var pick = choice.GetValueOrDefault(i);
                 // Skip leaves the line on the document, only without a product.
-                if (pick?.Action == KsefSaleLineAction.Skip)
+                if (pick?.Action == KsefSaleLineAction.Text)
                     continue;
-                if (pick?.Action == KsefSaleLineAction.Use)
+                if (pick?.Action == KsefSaleLineAction.Product)
                 {
                     if (pick.ProductId is not { } chosen)
                         throw new DomainException("product_unknown");

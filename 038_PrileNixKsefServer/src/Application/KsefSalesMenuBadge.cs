@@ -20,6 +20,6 @@ internal sealed class KsefSalesMenuBadge(KsefDbContext db) : IMenuBadgeSource
     /// status are not counted.
     /// </summary>
     public Task<int> CountAsync(ClaimsPrincipal user, CancellationToken cancellationToken)
-        => db.Submissions.AsNoTracking().CountAsync(s => s.Status == KsefSubmissionStatus.Preparing
-            || s.Status == KsefSubmissionStatus.SubmitFailed || s.Status == KsefSubmissionStatus.SendRetry, cancellationToken);
+        => db.Submissions.AsNoTracking().CountAsync(s => s.Status == KsefSubmissionStatus.Pending
+            || s.Status == KsefSubmissionStatus.Failed || s.Status == KsefSubmissionStatus.TotalFailure, cancellationToken);
 }

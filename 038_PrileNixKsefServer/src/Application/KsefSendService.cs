@@ -43,9 +43,9 @@ public sealed partial class KsefSendService(KsefDbContext db, IUnitOfWork unitOf
         var document = await documents.GetAsync(documentId, cancellationToken);
         return document switch
         {
-            { ArchiveSource: not null } archived => new(Guid.Empty, archived.Id, archived.Number, KsefSubmissionStatus.ArchiveOnly,
+            { ArchiveSource: not null } archived => new(Guid.Empty, archived.Id, archived.Number, KsefSubmissionStatus.Archive,
                 archived.KsefNumber, AcceptedOn(archived.KsefDate, archived.IssuedAt), null, 0, archived.IssuedAt, null),
-            { OutsideKsef: true } outside => new(Guid.Empty, outside.Id, outside.Number, KsefSubmissionStatus.Resolved, null,
+            { OutsideKsef: true } outside => new(Guid.Empty, outside.Id, outside.Number, KsefSubmissionStatus.Excluded, null,
                 null, null, 0, outside.IssuedAt, null),
             _ => null
         };
@@ -66,7 +66,7 @@ public sealed partial class KsefSendService(KsefDbContext db, IUnitOfWork unitOf
         var submission = await db.Submissions.AsNoTracking().SingleOrDefaultAsync(s => s.DocumentId == documentId, cancellationToken);
         // Frozen, resolved, archive-only and cancelled submissions get no warning, because their
         // rate day can no longer change.
-        if (submission is not null && (submission.IsFrozen || submission.Status is KsefSubmissionStatus.Resolved or KsefSubmissionStatus.ArchiveOnly or KsefSubmissionStatus.Cancelled))
+        if (submission is not null && (submission.IsFrozen || submission.Status is KsefSubmissionStatus.Excluded or KsefSubmissionStatus.Archive or KsefSubmissionStatus.Cancelled))
             return null;
 
         var issued = DateOnly.FromDateTime(document.IssuedAt.ToLocalTime().DateTime);

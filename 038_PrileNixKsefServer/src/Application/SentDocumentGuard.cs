@@ -20,7 +20,7 @@ public sealed class SentDocumentGuard(KsefDbContext db, IHttpContextAccessor? ht
     /// submissions block only callers without the ksef.change_offline claim. No submission, or one
     /// that is not frozen, allows editing.
     /// </summary>
-    public async Task<(string Reason, string? Number)?> BlockReasonAsync(Guid documentId, CancellationToken cancellationToken = default)
+    public async Task<(string Tag, string Argument)?> BlockReasonAsync(Guid documentId, CancellationToken cancellationToken = default)
     {
         var submission = await SubmissionAsync(documentId, cancellationToken);
         if (submission is null) return null;
@@ -37,14 +37,14 @@ public sealed class SentDocumentGuard(KsefDbContext db, IHttpContextAccessor? ht
     /// <summary>
     /// Notes follow exactly the same rules as the document itself.
     /// </summary>
-    public Task<(string Reason, string? Number)?> NotesBlockReasonAsync(Guid documentId,
+    public Task<(string Tag, string Argument)?> NotesBlockReasonAsync(Guid documentId,
         CancellationToken cancellationToken = default) => BlockReasonAsync(documentId, cancellationToken);
 
     /// <summary>
     /// Only the frozen state warns; an accepted submission that is not frozen gives no warning
     /// here.
     /// </summary>
-    public async Task<(string Reason, string? Number)?> WarningAsync(Guid documentId, CancellationToken cancellationToken = default)
+    public async Task<(string Tag, string Argument)?> WarningAsync(Guid documentId, CancellationToken cancellationToken = default)
     {
         var submission = await SubmissionAsync(documentId, cancellationToken);
         return submission?.IsFrozen == true ? ("ksef_document_frozen", submission.DocumentNumber) : null;

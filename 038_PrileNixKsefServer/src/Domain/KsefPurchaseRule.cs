@@ -50,7 +50,7 @@ public sealed class KsefPurchaseRule : AggregateRoot
     {
         // Only Suppliers keeps category, deduction, point of sale, description and auto-register;
         // other kinds clear them, so AutoRegister is true only for Suppliers.
-        var service = request.Kind == KsefPurchaseKind.Suppliers;
+        var service = request.Kind == KsefPurchaseKind.Cost;
 
         SellerName = Guard.NotEmpty(request.SellerName, nameof(SellerName));
         Kind = request.Kind;

@@ -85,7 +85,7 @@ public sealed class KsefSale : AggregateRoot
     {
         // Only a New sale can be matched to an existing document.
         RequireNew();
-        Status = KsefSaleStatus.Exists;
+        Status = KsefSaleStatus.InSystem;
         DocumentId = documentId;
         DocumentNumber = documentNumber;
         DecidedAt = now;
@@ -96,7 +96,7 @@ public sealed class KsefSale : AggregateRoot
     {
         // Checked before the status changes, so a decided sale cannot become NotSupported.
         RequireNew();
-        Status = KsefSaleStatus.NotSupported;
+        Status = KsefSaleStatus.Unsupported;
         Failed(code, argument);
     }
 
@@ -128,7 +128,7 @@ public sealed class KsefSale : AggregateRoot
     public void Skip(string reason, string by, DateTimeOffset now)
     {
         // Imported and Exists are final for Skip; only New and NotSupported may be skipped.
-        if (Status != KsefSaleStatus.New && Status != KsefSaleStatus.NotSupported)
+        if (Status != KsefSaleStatus.New && Status != KsefSaleStatus.Unsupported)
             throw new DomainException("ksef_sale_decided", Status.ToString());
         Status = KsefSaleStatus.Skipped;
         // The skip reason lives in Message and replaces any failure text.
@@ -141,7 +141,7 @@ public sealed class KsefSale : AggregateRoot
     public void Restore()
     {
         // Imported and Exists cannot be restored; document links are only set in those states.
-        if (Status != KsefSaleStatus.Skipped && Status != KsefSaleStatus.NotSupported)
+        if (Status != KsefSaleStatus.Skipped && Status != KsefSaleStatus.Unsupported)
             throw new DomainException("ksef_sale_decided", Status.ToString());
         Status = KsefSaleStatus.New;
         Message = null;

@@ -33,7 +33,7 @@ internal sealed class KsefConfirmationPrintRule : IPrintRule
         // submission blocks it.
         var sent = await db.Submissions
             .AsNoTracking()
-            .AnyAsync(s => s.DocumentId == recordId && s.Status == Contracts.KsefSubmissionStatus.Sent, cancellationToken);
+            .AnyAsync(s => s.DocumentId == recordId && s.Status == Contracts.KsefSubmissionStatus.Accepted, cancellationToken);
 
         if (sent)
         {

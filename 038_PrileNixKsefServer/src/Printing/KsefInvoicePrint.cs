@@ -121,12 +121,12 @@ internal sealed class KsefInvoicePrint(
         var mode = state?.Availability switch
         {
             KsefAvailability.TotalFailure => KsefOfflineMode.TotalFailure,
-            KsefAvailability.Emergency => KsefOfflineMode.Emergency,
+            KsefAvailability.Failure => KsefOfflineMode.Failure,
             KsefAvailability.Retrospectively => KsefOfflineMode.Retrospectively,
-            _ => KsefOfflineMode.Offline,
+            _ => KsefOfflineMode.Offline24,
         };
         // In Offline or Retrospectively mode, a buyer with a valid Polish NIP blocks printing.
-        if (mode is KsefOfflineMode.Offline or KsefOfflineMode.Retrospectively && HasPolishNip(document.CustomerTaxId))
+        if (mode is KsefOfflineMode.Offline24 or KsefOfflineMode.Retrospectively && HasPolishNip(document.CustomerTaxId))
             return new Decision(Way.Offline, mode, new PrintBlock("ksef_offline_buyer_nip", document.Number));
         // Total failure prints without a certificate. In every other mode the certificate must
         // load, and it is disposed straight after the check.
