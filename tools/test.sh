@@ -1,7 +1,9 @@
 #!/usr/bin/env bash
-# Builds the solution and runs every test; starts the PostgreSQL the tests need.
+# Builds the solution and runs every test; starts the PostgreSQL and installs the font the tests need.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 tools/postgres.sh
+# The print engine's font (the QuestPDF stand-in falls back to DejaVu Sans without it).
+[ -d /usr/share/fonts/truetype/lato ] || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq fonts-lato >/dev/null; }
 dotnet build PrileNix.slnx -nologo -v q
 dotnet test PrileNix.slnx --no-build -nologo

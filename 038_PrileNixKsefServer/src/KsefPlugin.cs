@@ -19,6 +19,7 @@ using PrileNix.Ksef.Contracts;
 using PrileNix.Ksef.Server.Application;
 using PrileNix.Ksef.Server.Domain;
 using PrileNix.Ksef.Server.Infrastructure;
+using PrileNix.Ksef.Server.Printing;
 
 namespace PrileNix.Ksef.Server;
 

@@ -29,7 +29,7 @@ public sealed class MailAutomationActions(MailDbContext db, MailboxService mailb
     {
         Color => (await db.Categories.AsNoTracking().Where(c => c.IsActive).OrderBy(c => c.Order).ThenBy(c => c.Name)
             .ToListAsync(cancellationToken)).Select(c => new AutomationActionOption(c.Id.ToString(), c.Name)).ToList(),
-        MoveTo => (await db.Folders.AsNoTracking().Where(f => f.Kind != MailFolderKind.System)
+        MoveTo => (await db.Folders.AsNoTracking()
             .Select(f => f.Name).Distinct().ToListAsync(cancellationToken))
             .Order(StringComparer.CurrentCultureIgnoreCase).Select(n => new AutomationActionOption(n, n)).ToList(),
         _ => []
@@ -50,8 +50,9 @@ public sealed class MailAutomationActions(MailDbContext db, MailboxService mailb
                 // value marks it read.
                 var unread = value == bool.FalseString;
                 // An unchanged state returns early, skipping the unread-count invalidation.
-                if (message.IsUnread == unread) return;
-                message.IsUnread = unread;
+                if (message.Seen != unread) return;
+                message.Seen = !unread;
+                message.FlagsChanged = true;
                 await mailbox.InvalidateUnreadCountAsync(db, cancellationToken);
                 return;
 
@@ -59,8 +60,13 @@ public sealed class MailAutomationActions(MailDbContext db, MailboxService mailb
                 // A blank value clears the category; non-blank text that is not a GUID makes the
                 // Guid constructor throw.
                 Guid? categoryId = string.IsNullOrWhiteSpace(value) ? null : new Guid(value);
-                if (message.CategoryId == categoryId) return;
-                message.CategoryId = categoryId;
+                // The message's categories are its colours: a blank value clears them, a category is added.
+                var (colored, _, _) = await mailbox.CategoriesAsync([message.Id], new MailBulkRequest
+                {
+                    Action = categoryId is null ? MailBulkAction.ClearCategories : MailBulkAction.AddCategory,
+                    CategoryId = categoryId,
+                }, cancellationToken);
+                if (colored == 0) return;
                 break;
 
             case MoveTo:
@@ -78,19 +84,16 @@ public sealed class MailAutomationActions(MailDbContext db, MailboxService mailb
                 break;
 
             case AssignToTask:
-                var user = assigneeUserId ?? throw new InvalidOperationException(MailTranslationKeys.RuleAssigneeRequired);
-                var firstName = (await directory.GetUserAsync(user, cancellationToken))?.FirstName;
-                var taskId = await mailbox.CreateTaskFromMessageAsync(db, message, Guid.Empty, Wordings.Message(MailTranslationKeys.AssignedTaskSubject, firstName),
-                    user, cancellationToken);
-                // The task is recorded on the event's links after it is created.
-                automationEvent.Links.Add(new AutomationLink(MailContractsConstants.AutomationLinkKind, taskId));
-                return;
+                // The rule engine's own task already carries the message as its mail.message link;
+                // the action hands the message itself to the rule's assignee.
+                message.AssignedUserId = assigneeUserId ?? throw new InvalidOperationException(MailTranslationKeys.RuleAssigneeRequired);
+                break;
 
             default:
                 throw new InvalidOperationException(MailTranslationKeys.UnknownActionKey);
         }
 
-        // Reached only by Color and MoveTo; MarkRead and AssignToTask return before this.
+        // Reached by Color, MoveTo and AssignToTask; MarkRead returns before this.
         await mailbox.InvalidateAfterReadChangeAsync(db, message, cancellationToken);
         await mailbox.PublishMessageChangedAsync(message, cancellationToken);
     }

@@ -126,6 +126,8 @@ public sealed partial class MailboxService
     public async Task<MailMessageDto> GetAsync(Guid id, bool showImages, MailSender user, CancellationToken cancellationToken)
     {
         var message = await ReadableMessageAsync(id, user, cancellationToken);
+        // Opening a message reads it (the mailbox lowers its unread counter without a reload); the next sync pushes the flag.
+        if (!message.Seen) { message.Seen = true; message.FlagsChanged = true; await db.SaveChangesAsync(cancellationToken); }
         var assignee = message.AssignedUserId == null ? null
             : (await directory.GetUsersAsync(cancellationToken)).FirstOrDefault(u => u.Id == message.AssignedUserId)?.DisplayName;
         var categoryNames = await db.MessageCategories.AsNoTracking()

@@ -49,6 +49,8 @@ public sealed class MailMessage
     public bool HasAttachments { get; set; }
     /// <summary>Opiekun wiadomości na wspólnym koncie; null = bez właściciela.</summary>
     public Guid? AssignedUserId { get; set; }
+    /// <summary>Wiadomość czeka na odpowiedź opiekuna; przypisanie ją zwalnia.</summary>
+    public bool WaitingForReply { get; set; }
     public DateTimeOffset StoredAt { get; set; }
 
     public List<MailAttachment> Attachments { get; set; } = [];

@@ -87,9 +87,12 @@ public sealed class OnlineLicense
 
     /// <summary>Connects the installation with the publisher with the activation key of the
     /// licence, and downloads that licence if the publisher still has a newer one.</summary>
-    public async Task<OnlineLicenseStatusDto> ActivateAsync(string activationKey, string server, string by, CancellationToken cancellationToken = default)
+    public async Task<OnlineLicenseStatusDto> ActivateAsync(string activationKey, string? server, string by, CancellationToken cancellationToken = default)
     {
-        var address = NormalizeServer(server);
+        // An empty server means the stored or configured one, as the operator page offers.
+        var address = string.IsNullOrWhiteSpace(server)
+            ? ServerOf(await ReadAsync(cancellationToken)) ?? throw new DomainException("publisher_server_invalid", "")
+            : NormalizeServer(server);
         using var client = Client(address);
         using var request = new HttpRequestMessage(HttpMethod.Post, "public/publisher/activate")
         {

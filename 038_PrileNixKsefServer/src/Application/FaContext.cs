@@ -9,7 +9,7 @@ public sealed record FaContext(CompanyInfo Seller,   // dane sprzedawcy (nazwa/a
     IReadOnlyDictionary<Guid, string> Units,         // FromUnitId → nazwa jednostki
     PaymentKind? PaymentKind,                        // rodzaj zapłaty
     string BankAccount,                              // NrRB (IBAN) sprzedawcy
-    IReadOnlyDictionary<string, (string Number, DateOnly IssueDate)> KsefDocuments, // numer+data vouchera KSeF
+    IReadOnlyDictionary<string, (string KsefNumber, DateOnly IssueDate)> KsefDocuments, // numer+data vouchera KSeF
     DateTimeOffset Now,                              // wspólny zegar
     IReadOnlyDictionary<string, VatRateDto>? VatRates = null)  // słownik stawek; null ⇒ klasyfikacja wyłącznie po stawce
 {

@@ -25,7 +25,7 @@ public sealed record FaSale(
     string? CorrectionPeriod,
     string? CorrectionReason,
     string? OrderNumber,
-    (string Key, string Reason)? Problem)
+    (string Code, string? Value)? Problem)
 {
     /// <summary>
     /// Outside the positional constructor, so it stays false unless set in an object initializer or

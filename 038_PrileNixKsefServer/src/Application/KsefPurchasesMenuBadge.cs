@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using System.Security.Claims;
 using PrileNix.Contracts.Server;
+using PrileNix.Ksef.Contracts;
 using PrileNix.Ksef.Server.Domain;
 using PrileNix.Ksef.Server.Infrastructure;
 

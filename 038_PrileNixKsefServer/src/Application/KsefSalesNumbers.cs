@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using PrileNix.Ksef.Contracts;
 using PrileNix.Ksef.Server.Domain;
 using PrileNix.Ksef.Server.Infrastructure;
 using PrileNix.Sales.Contracts;

@@ -19,6 +19,23 @@ public sealed class KsefStatusService(
     ILogger<KsefStatusService> logger,
     TimeProvider clock)
 {
+    /// <summary>The last stored probe with the queue counters; a forced test availability shows instead of the probe.</summary>
+    public async Task<KsefStatusDto> GetAsync(CancellationToken cancellationToken)
+    {
+        var endpoint = await environment.GetAsync(cancellationToken);
+        var state = await db.States.AsNoTracking().SingleOrDefaultAsync(s => s.Id == KsefState.SingleId, cancellationToken);
+        var messages = state is null ? [] : JsonSerializer.Deserialize<List<KsefStatusMessageDto>>(state.Messages, JsonSerializerOptions.Web) ?? [];
+        var pending = await db.Submissions.CountAsync(s => s.Status == KsefSubmissionStatus.Pending
+            || s.Status == KsefSubmissionStatus.Sending || s.Status == KsefSubmissionStatus.Failed, cancellationToken);
+        var rejected = await db.Submissions.CountAsync(s => s.Status == KsefSubmissionStatus.Rejected, cancellationToken);
+        var newPurchases = await db.Purchases.CountAsync(p => p.Status == KsefPurchaseStatus.New, cancellationToken);
+        return new KsefStatusDto(endpoint.LighthouseOverride ?? state?.Availability ?? KsefAvailability.Unknown, state?.CheckedAt, messages,
+            await gateway.IsConfiguredAsync(cancellationToken), endpoint.Name, pending, rejected, newPurchases, endpoint.PauseOnLighthouse)
+        {
+            LighthouseOverridden = endpoint.LighthouseOverride is not null,
+        };
+    }
+
     public async Task<KsefAvailability> RefreshAsync(CancellationToken cancellationToken)
     {
         var endpoint = await environment.GetAsync(cancellationToken);

@@ -115,7 +115,7 @@ public sealed class KsefPurchase : AggregateRoot
         Message = null; // ewentualne wcześniejsze „do sprawdzenia" nie jest już aktualne.
         Status = KsefPurchaseStatus.Rejected;
         // The reason is checked for emptiness before trimming, and the trimmed text is stored.
-        RejectReason = Guard.NotEmpty(reason).Trim();
+        RejectReason = Guard.NotEmpty(reason, nameof(RejectReason)).Trim();
         DecidedBy = by;
         DecidedAt = now;
     }

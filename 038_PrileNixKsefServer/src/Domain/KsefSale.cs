@@ -132,7 +132,7 @@ public sealed class KsefSale : AggregateRoot
             throw new DomainException("ksef_sale_decided", Status.ToString());
         Status = KsefSaleStatus.Skipped;
         // The skip reason lives in Message and replaces any failure text.
-        Message = Clip(Guard.NotEmpty(reason), MaxMessage);
+        Message = Clip(Guard.NotEmpty(reason, nameof(reason)), MaxMessage);
         DecidedBy = by;
         DecidedAt = now;
     }

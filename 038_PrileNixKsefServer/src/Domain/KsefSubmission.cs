@@ -85,8 +85,13 @@ public sealed class KsefSubmission : AggregateRoot
         SellerNip = sellerNip;
     }
 
-    /// <summary>One more attempt is under way.</summary>
-    public void Sending() => Attempts++;
+    /// <summary>One more attempt is under way; should no answer be recorded, it is due again at <paramref name="nextAttemptAt"/>.</summary>
+    public void Sending(DateTimeOffset nextAttemptAt)
+    {
+        Attempts++;
+        Status = KsefSubmissionStatus.Sending;
+        NextAttemptAt = nextAttemptAt;
+    }
 
     public void Accepted(string ksefNumber, string? sessionReference, string? invoiceReference, string verificationUrl, DateTimeOffset acceptedAt)
     {

@@ -6,7 +6,7 @@ public sealed record KsefOutgoing(Guid Id, string Xml, bool Offline = false);
 /// <summary>Envelope the sales module waits for (ADR Z‑08/Z‑09).</summary>
 public sealed record KsefSendOutcome(
     Guid Id, bool Accepted, bool Rejected, string? KsefNumber,
-    string? SessionReference, string? InvoiceReference, string? Message, DateTimeOffset? AcceptedAt);
+    string? SessionReference, string? InvoiceReference, string? Message, DateTimeOffset? AcceptedAt = null);
 
 /// <summary>A purchase invoice fetched from KSeF for host-side slot allocation (ADR Z‑11).</summary>
 public sealed record KsefIncoming(

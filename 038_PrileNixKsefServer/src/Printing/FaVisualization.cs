@@ -30,7 +30,8 @@ internal static class FaVisualization
 
     public static PrintDocument Read(string xml, IStringLocalizer L, CultureInfo culture)
     {
-        var print = new PrintDocument();
+        // Built once its title, number and VAT summary headings are read (those are init-only).
+        PrintDocument print = null!;
 
         var fa = XDocument.Parse(xml).Root
             ?? throw new DomainException("ksef_xml_invalid", []);
@@ -89,10 +90,13 @@ internal static class FaVisualization
 
         // An unknown kind code yields the resource key itself as the title, since the localizer
         // falls back to the name.
-        print.Title = L["Fa.Kind." + rodzaj];
-        print.Number = Txt(f, "P_2");
-        print.VatSummaryTitle = L["Fa.Podsumowanie"];
-        print.VatSummaryHeader = new PrintVatRow(L["Fa.P_12"], L["Fa.P_13"], L["Fa.P_14"], "");
+        print = new PrintDocument
+        {
+            Title = L["Fa.Kind." + rodzaj],
+            Number = Txt(f, "P_2"),
+            VatSummaryTitle = L["Fa.Podsumowanie"],
+            VatSummaryHeader = new PrintVatRow(L["Fa.P_12"], L["Fa.P_13"], L["Fa.P_14"], ""),
+        };
 
         Field("Fa.P_1", Date(Txt(f, "P_1")));
         Field("Fa.P_1M", Txt(f, "P_1M"));

@@ -1,3 +1,4 @@
+using PrileNix.Ksef.Contracts;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 
