@@ -22,7 +22,13 @@ public enum KsefSubmissionStatus
     Archive,
 
     /// <summary> Sending failed at a technical level and keeps failing on its own. </summary>
-    TotalFailure
+    TotalFailure,
+
+    /// <summary> An attempt is under way: set before the gateway call. </summary>
+    Sending,
+
+    /// <summary> The sales document was cancelled. </summary>
+    Cancelled
 }
 
 /// <summary> How a purchase invoice was registered. </summary>
@@ -64,7 +70,13 @@ public enum KsefOfflineMode
     Failure,
 
     /// <summary> The Ministry is unable to serve taxpayers at all. </summary>
-    TotalFailure
+    TotalFailure,
+
+    /// <summary> Issued offline while KSeF reported the retrospective mode (forced through <c>test_lighthouse</c>). </summary>
+    Retrospectively,
+
+    /// <summary> A frozen document handed over for later sending. </summary>
+    Later
 }
 
 /// <summary> How KSeF itself reported, rather than what the client is told. </summary>
@@ -83,5 +95,8 @@ public enum KsefAvailability
     Failure,
 
     /// <summary> KSeF is unable to serve taxpayers at all. </summary>
-    TotalFailure
+    TotalFailure,
+
+    /// <summary> Retrospective mode, forced through the <c>test_lighthouse</c> setting. </summary>
+    Retrospectively
 }
