@@ -95,10 +95,10 @@ public class MovementDialog : PluginComponentBase
             form.AddContent(13, WarehouseField("Inventory.Movement.Source", Own(_model.SourceWarehouseId), _editing is null,
                 _model.SourceWarehouseId, v => _model.SourceWarehouseId = v, () => _model.SourceWarehouseId));
 
-        // Expense has no target side, Receipt has no source side, and Transfer has both. The
+        // Issue has no target side, Receipt has no source side, and Transfer has both. The
         // target stays editable when editing a Transfer, while the source is fixed once the
         // document exists.
-        if (_model.Type != StockMovementType.Expense)
+        if (_model.Type != StockMovementType.Issue)
             form.AddContent(14, WarehouseField("Inventory.Movement.Target",
                 _model.Type == StockMovementType.Transfer ? Any(_model.TargetWarehouseId) : Own(_model.TargetWarehouseId),
                 _editing is null || _model.Type == StockMovementType.Transfer,
@@ -330,11 +330,11 @@ public class MovementDialog : PluginComponentBase
 
     public async Task OpenAsync(StockMovementDto? movement = null)
     {
-        // Only Receipt and Expense are always offered. Transfer appears only while the
+        // Only Receipt and Issue are always offered. Transfer appears only while the
         // "inventory.transfer" document type is enabled, and any other enum values are never
         // offered.
         _types = EnumOptions<StockMovementType>().Where(o =>
-            o.Value is StockMovementType.Receipt or StockMovementType.Expense || (o.Value == StockMovementType.Transfer && DocumentTypes.IsEnabled("inventory.transfer"))).ToList();
+            o.Value is StockMovementType.Receipt or StockMovementType.Issue || (o.Value == StockMovementType.Transfer && DocumentTypes.IsEnabled("inventory.transfer"))).ToList();
 
         // If loading fails, _warehouses and _products keep whatever they held before (empty on
         // first open), and the dialog still opens.
@@ -416,7 +416,7 @@ public class MovementDialog : PluginComponentBase
         // Скрытая под типом сторона не должна уехать на сервер.
         if (_model.Type == StockMovementType.Receipt)
             _model.SourceWarehouseId = null;
-        else if (_model.Type == StockMovementType.Expense)
+        else if (_model.Type == StockMovementType.Issue)
             _model.TargetWarehouseId = null;
 
         // An edit sends UpdateStockMovementRequest, which has no Type or Post, so editing never

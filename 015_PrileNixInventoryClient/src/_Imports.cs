@@ -4,5 +4,5 @@ global using System.Net.Http.Json;
 global using Microsoft.AspNetCore.Components;
 global using Microsoft.Extensions.Localization;
 global using PrileNix.Contracts.Client;
-global using PrileNix.Localization;
+global using PrileNix.Contracts.Localization;
 global using PrileNix.Inventory.Contracts;

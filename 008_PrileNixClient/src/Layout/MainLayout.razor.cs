@@ -11,7 +11,6 @@ using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;
 using Syncfusion.Blazor.Buttons;
 using PrileNix.Client.Services;
-using PrileNix.Client.Shared;
 using PrileNix.Contracts;
 using PrileNix.Contracts.Client;
 using PrileNix.Contracts.Licensing;

@@ -9,9 +9,6 @@ using PrileNix.Contracts.Client;
 
 namespace PrileNix.Client.Pages;
 
-[AllowAnonymous]
-[Layout(typeof(EmptyLayout))]
-[Route("/operator")]
 public partial class Operator
 {
     [Inject] private AppVersion Version { get; set; } = null!;

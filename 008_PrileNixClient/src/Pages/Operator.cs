@@ -6,7 +6,6 @@ using Contracts.Api;
 using Contracts.Client;
 using Contracts.Client.Lists;
 using Contracts.Lists;
-using Components.Web;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;

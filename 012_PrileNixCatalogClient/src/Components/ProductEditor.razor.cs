@@ -447,7 +447,7 @@ public class ProductEditor : PluginComponentBase
     private sealed class BarcodeRow
     {
         public string Code { get; set; } = "";
-        public BarcodeKind Kind { get; set; } = BarcodeKind.Gtin;
+        public BarcodeKind Kind { get; set; } = BarcodeKind.Ean13;
         public decimal Quantity { get; set; } = 1;
         /// <summary>
         /// The value from the text box may be null, hence the fallback before trimming.

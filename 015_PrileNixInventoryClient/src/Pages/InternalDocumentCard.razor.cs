@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
 using Syncfusion.Blazor.Buttons;
 using Syncfusion.Blazor.DropDowns;
 using Syncfusion.Blazor.Inputs;
@@ -221,7 +222,7 @@ public class InternalDocumentCard : PluginComponentBase
         builder.CloseElement();
 
         // Cost centre, employee and order apply only to consumption and write-off documents.
-        if (_model.Type is StockMovementType.Consumption or StockMovementType.WriteOff)
+        if (_model.Type is StockMovementType.InternalIssue or StockMovementType.WriteOff)
         {
             // Центр затрат
             builder.OpenElement(84, "div");

@@ -71,7 +71,7 @@ public partial class InternalDocuments : PluginComponentBase
                     Key = "inventory.internal.new." + type,
                     LabelKey = "Inventory.Internal.Short." + type,
                     Icon = "e-icons e-plus",
-                    Color = type == StockMovementType.Loss ? ActionColor.Danger : ActionColor.Default,
+                    Color = type == StockMovementType.WriteOff ? ActionColor.Danger : ActionColor.Default,
                     Group = "new",
                     Run = () =>
                     {

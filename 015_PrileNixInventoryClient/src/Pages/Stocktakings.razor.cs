@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Syncfusion.Blazor.Grids;
 using PrileNix.Contracts.Client;
-using PrileNix.Contracts.Client.Components;
 using PrileNix.Contracts.Client.Lists;
 using PrileNix.Contracts.Localization;
 using PrileNix.Inventory.Contracts;
@@ -195,11 +194,11 @@ namespace PrileNix.Inventory.Client.Pages
             _sheets = await Api.GetAsync<List<StocktakingSummaryDto>>("api/inventory/stocktakings"));
 
         /// <summary>
-        /// Completed maps to success and Cancelled to no extra class. Every other status, including
+        /// Approved maps to success and Cancelled to no extra class. Every other status, including
         /// any added later, gets the warning style.
         /// </summary>
         private static string Badge(StocktakingStatus status)
-            => status == StocktakingStatus.Completed ? "app-badge-success"
+            => status == StocktakingStatus.Approved ? "app-badge-success"
                 : status == StocktakingStatus.Cancelled ? "" : "app-badge-warning";
     }
 }

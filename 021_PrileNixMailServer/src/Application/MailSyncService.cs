@@ -99,8 +99,10 @@ public sealed class MailSyncService(IServiceScopeFactory scopes, MailSyncLocks l
 
     account.LastSyncAt = DateTimeOffset.UtcNow;
     // By this point the outcome is known, so the sync time and error are saved even if the caller
-    // cancels now.
-    await db.SaveChangesAsync(CancellationToken.None);
+    // cancels now. Storing messages clears the change tracker, which lets go of the account too, so
+    // the two columns are written directly.
+    await db.Accounts.Where(a => a.Id == account.Id).ExecuteUpdateAsync(u => u
+      .SetProperty(a => a.LastSyncAt, account.LastSyncAt).SetProperty(a => a.LastError, account.LastError), CancellationToken.None);
     return new MailSyncResult(added, removed, folders, account.LastError);
   }
 

@@ -38,11 +38,11 @@ public sealed record FaContext(CompanyInfo Seller,   // dane sprzedawcy (nazwa/a
     public IReadOnlyDictionary<string, (PaymentKind Kind, string Name)> PaymentMethods { get; init; } =
         new Dictionary<string, (PaymentKind, string)>();
 
-    /// <summary>Kategoria stawki VAT z zasilonego słownika. Brak słownika/wpisu ⇒ stawka 0 daje <see cref="VatRateKind.VatFree"/>, inna <see cref="VatRateKind.Other"/>.</summary>
+    /// <summary>Kategoria stawki VAT z zasilonego słownika. Brak słownika/wpisu ⇒ stawka 0 daje <see cref="VatRateKind.Domestic0"/>, inna <see cref="VatRateKind.Standard"/>.</summary>
     public VatRateKind KindOf(string? code, decimal rate)
         => VatRates != null && !string.IsNullOrWhiteSpace(code) && VatRates.TryGetValue(code, out var d)
             ? d.Kind
-            : rate == 0 ? VatRateKind.VatFree : VatRateKind.Other;
+            : rate == 0 ? VatRateKind.Domestic0 : VatRateKind.Standard;
 
     /// <summary>Wartość <c>P_12</c> z tej samej klasyfikacji.</summary>
     public string P12(string? code, decimal rate) => VatRateKinds.KsefCode(KindOf(code, rate), rate);

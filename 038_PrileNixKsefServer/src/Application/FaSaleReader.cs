@@ -52,10 +52,10 @@ public static partial class FaSaleReader
 		var vat = present.Sum(t => t.Vat);
 		var kind = invoiceType switch
 		{
-			"VAT" or "ROZ" => (SalesDocumentType?)SalesDocumentType.Vat,
-			"ZAL" => SalesDocumentType.Advance,
-			"KOR" or "KOR_ROZ" => SalesDocumentType.CorrectionVat,
-			"KOR_ZAL" => SalesDocumentType.CorrectionAdvance,
+			"VAT" or "ROZ" => (SalesDocumentType?)SalesDocumentType.Invoice,
+			"ZAL" => SalesDocumentType.AdvanceInvoice,
+			"KOR" or "KOR_ROZ" => SalesDocumentType.Correction,
+			"KOR_ZAL" => SalesDocumentType.AdvanceCorrection,
 			_ => null
 		};
 		(string Code, string Value)? refusal = null;

@@ -40,7 +40,7 @@ public static class FaXmlBuilder
 
     public static string Build(SalesDocumentDetailDto document, FaContext context)
     {
-        if (document.Type is SalesDocumentType.Proforma or SalesDocumentType.Transportation or SalesDocumentType.TransportationCorrection)
+        if (document.Type is SalesDocumentType.Proforma or SalesDocumentType.Receipt or SalesDocumentType.ReceiptReturn)
             throw new DomainException("ksef_not_invoice", [document.Number]);
 
         var sourceDocument = document;
@@ -56,7 +56,7 @@ public static class FaXmlBuilder
         // empty advance list leaves it "VAT".
         var variant = document.Type switch
         {
-            SalesDocumentType.Advance => "ZAL",
+            SalesDocumentType.AdvanceInvoice => "ZAL",
             SalesDocumentType.AdvanceCorrection => "KOR_ZAL",
             SalesDocumentType.Correction => "KOR",
             _ => document.Advance?.Settlement?.Advances is { Count: > 0 } ? "ROZ" : "VAT"
@@ -180,7 +180,7 @@ public static class FaXmlBuilder
                     // Each changed line is written as a pair of rows: the state before (StanPrzed) and the state after.
                     var row = 0;
                     // Prices follow the document's price basis: gross (P_9B, P_11A) or net (P_9A, P_11).
-                    var gross = document.PriceBasis == PriceBasis.GrossPrice;
+                    var gross = document.PriceBasis == PriceBasis.Gross;
                     // Before and after states are paired by position. Zip stops at the shorter
                     // list, and pairs that compare equal produce no rows.
                     foreach (var (before, after) in diff.Before.Zip(diff.After).Where(p => p.First != p.Second))
@@ -200,7 +200,7 @@ public static class FaXmlBuilder
             default:
                 {
                     var row = 0;
-                    var gross = document.PriceBasis == PriceBasis.GrossPrice;
+                    var gross = document.PriceBasis == PriceBasis.Gross;
                     foreach (var item in document.Lines)
                     {
                         invoice.Add(new XElement(Ns + "FaWiersz",
@@ -297,13 +297,13 @@ public static class FaXmlBuilder
         // The rate's kind decides the column first; an ordinary rate is placed by its value.
         return context.KindOf(code, rate) switch
         {
-            VatRateKind.ZeroKr => "6_1",
-            VatRateKind.ZeroWdt => "6_2",
-            VatRateKind.ZeroEx => "6_3",
-            VatRateKind.Zw => "7",
-            VatRateKind.Np => "8",
-            VatRateKind.NpUe => "9",
-            VatRateKind.Oo => "10",
+            VatRateKind.Domestic0 => "6_1",
+            VatRateKind.IntraCommunity0 => "6_2",
+            VatRateKind.Export0 => "6_3",
+            VatRateKind.Exempt => "7",
+            VatRateKind.NotSubjectAbroad => "8",
+            VatRateKind.NotSubjectArt100 => "9",
+            VatRateKind.ReverseCharge => "10",
             _ => rate switch
             {
                 4 => "4",
@@ -408,7 +408,7 @@ public static class FaXmlBuilder
 
     /// <summary>The 'PL' prefix of <c>Podmiot1</c>: written when the document has an intra-Community supply or an EU service.</summary>
     private static XElement? SellerPrefix(SalesDocumentDetailDto document, FaContext context) =>
-        Kinds(document, context).Any(k => k is VatRateKind.ZeroWdt or VatRateKind.NpUe)
+        Kinds(document, context).Any(k => k is VatRateKind.IntraCommunity0 or VatRateKind.NotSubjectArt100)
             ? El("PrefiksPodatnika", "PL")
             : null;
 
@@ -437,12 +437,12 @@ public static class FaXmlBuilder
         XElement exemption;
         // An exempt line needs a legal basis. Without one on the document or on any exempt rate,
         // building fails.
-        if (kinds.Contains(VatRateKind.Zw))
+        if (kinds.Contains(VatRateKind.Exempt))
         {
             // The legal basis of an exempt delivery goes into P_19A: the document's own, else the first one
             // of an exempt rate; cut to the text-element limit.
             var basis = document.ExemptionBasis
-                        ?? context.VatRates?.Values.FirstOrDefault(r => r.Kind == VatRateKind.Zw && !string.IsNullOrWhiteSpace(r.ExemptionBasis))?.ExemptionBasis
+                        ?? context.VatRates?.Values.FirstOrDefault(r => r.Kind == VatRateKind.Exempt && !string.IsNullOrWhiteSpace(r.ExemptionBasis))?.ExemptionBasis
                         ?? throw new DomainException("vat_exemption_basis_required", ["zw"]);
             // The basis is cut to 256 characters without collapsing its whitespace.
             var basisText = basis.Length <= MaxToken ? basis : basis[..MaxToken];
@@ -456,7 +456,7 @@ public static class FaXmlBuilder
         return new XElement(Ns + "Adnotacje",
             El("P_16", "2"), // Cash accounting: no
             El("P_17", "2"), // Self-billing: no
-            El("P_18", kinds.Any(k => k is VatRateKind.NpUe or VatRateKind.Oo) ? "1" : "2"), // Reverse charge
+            El("P_18", kinds.Any(k => k is VatRateKind.NotSubjectArt100 or VatRateKind.ReverseCharge) ? "1" : "2"), // Reverse charge
             El("P_18A", document.SplitPayment ? "1" : "2"), // Split payment
             exemption,
             new XElement(Ns + "NoweSrodkiTransportu", El("P_22N", "1")), // No new means of transport

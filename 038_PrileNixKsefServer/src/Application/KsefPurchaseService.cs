@@ -281,8 +281,8 @@ public sealed class KsefPurchaseService(
             purchase.InvoiceNumber, purchase.IssueDate, parsed.DueDate, purchase.Currency,
             KsefNumber: purchase.KsefNumber,
             Net: purchase.Net, Vat: purchase.Vat, Gross: purchase.Gross,
-            Lines: parsed.Lines, SourceLines: lines,
-            RequiresForm: purchase.Status != KsefPurchaseStatus.New)
+            Totals: parsed.Lines, Lines: lines,
+            Taken: purchase.Status != KsefPurchaseStatus.New)
         { SplitPayment = parsed.SplitPayment };
     }
 

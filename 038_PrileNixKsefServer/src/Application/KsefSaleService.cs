@@ -511,7 +511,7 @@ public sealed class KsefSaleService
             Code = code,
             Name = Clip(line.Name, 200),
             UnitCode = unit,
-            Kind = ProductKind.Product,
+            Kind = ProductKind.Goods,
             NetPrice = values.Flag("sales_product_price") ? line.NetPrice : 0m,
             VatCode = line.VatCode,
             Gtu = ProductClassification.TryGtu(line.Gtu, out var gtu) ? gtu : null,

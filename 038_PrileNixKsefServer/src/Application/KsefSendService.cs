@@ -26,8 +26,8 @@ public sealed partial class KsefSendService(KsefDbContext db, IUnitOfWork unitOf
     /// <summary>Document types that go to KSeF.</summary>
     public static readonly IReadOnlyCollection<SalesDocumentType> Sent =
     [
-        SalesDocumentType.Delivery, SalesDocumentType.Invoice,
-        SalesDocumentType.Correction, SalesDocumentType.CorrectiveDelivery
+        SalesDocumentType.AdvanceInvoice, SalesDocumentType.Invoice,
+        SalesDocumentType.Correction, SalesDocumentType.AdvanceCorrection
     ];
 
     /// <summary>
@@ -78,7 +78,7 @@ public sealed partial class KsefSendService(KsefDbContext db, IUnitOfWork unitOf
         if (today <= PublicHolidays.NextWorkingDay(issued)) return null;
 
         var rates = await referenceData.VatRatesByCodeAsync(cancellationToken);
-        var intraCommunity = document.Lines.Any(l => rates.GetValueOrDefault(l.VatCode)?.Kind == VatRateKind.IntraCommunity);
+        var intraCommunity = document.Lines.Any(l => rates.GetValueOrDefault(l.VatCode)?.Kind == VatRateKind.IntraCommunity0);
         DateOnly Stamped(DateOnly day) => SaleDates.RateDay(day, SaleDates.VatDay(day, document.SoldOn ?? issued, intraCommunity));
 
         var deadline = Stamped(today);

@@ -926,7 +926,7 @@ public class Documents : PluginComponentBase
         await PreviewAsync();
     }
 
-    private async Task ChangedAsync(Action change)
+    private async Task ChangedAsync(System.Action change)
     {
         change();
         await PreviewAsync();

@@ -2,10 +2,7 @@ using Microsoft.AspNetCore.Components;
 using Syncfusion.Blazor.Buttons;
 using Syncfusion.Blazor.Grids;
 using PrileNix.Contracts.Client;
-using PrileNix.Contracts.Client.Localization;
 using PrileNix.Contracts.Client.Navigation;
-using PrileNix.Contracts.Client.UI;
-using PrileNix.Contracts.Client.UI.Table;
 using PrileNix.Contracts.Localization;
 using PrileNix.Tasks.Contracts;
 

@@ -52,9 +52,9 @@ public class TaskCard : PluginComponentBase
     private string Value(TaskEntryDto entry, string? value)
     => value is null ? "–" : entry.Kind switch
     {
-        TaskEntryKind.Status or TaskEntryKind.Returned when Enum.TryParse<WorkTaskStatus>(value, out var status) => L.Enum(status),
-        TaskEntryKind.Priority when Enum.TryParse<WorkTaskPriority>(value, out var priority) => L.Enum(priority),
-        TaskEntryKind.Color when Enum.TryParse<TaskColor>(value, out var color) => L.Enum(color),
+        TaskEntryKind.StatusChanged or TaskEntryKind.Returned when Enum.TryParse<WorkTaskStatus>(value, out var status) => L.Enum(status),
+        TaskEntryKind.PriorityChanged when Enum.TryParse<WorkTaskPriority>(value, out var priority) => L.Enum(priority),
+        TaskEntryKind.ColorChanged when Enum.TryParse<TaskColor>(value, out var color) => L.Enum(color),
         _ => value
     };
 

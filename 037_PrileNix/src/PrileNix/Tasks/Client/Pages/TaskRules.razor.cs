@@ -7,7 +7,6 @@ using Microsoft.Extensions.Localization;
 
 using PrileNix.Contracts.Api;
 using PrileNix.Contracts.Client;
-using PrileNix.Contracts.Client.Components;
 using PrileNix.Contracts.Client.Lists;
 using PrileNix.Contracts.Operations;
 using PrileNix.Tasks.Contracts;
@@ -35,7 +34,7 @@ public partial class TaskRules : PluginComponentBase
             SimpleListActions.Edit<TaskRuleDto>("tasks.rule.edit", r => Open(r)),
             SimpleListActions.Action<TaskRuleDto>("tasks.rule.log", "Tasks.Rule.Log", "e-icons e-eye", LogAsync, order: 100),
             SimpleListActions.Action<TaskRuleDto>("tasks.rule.run", "Tasks.Rule.Run", "e-icons e-refresh", OpenRun,
-                canExecute: r => _sources.FirstOrDefault(s => s.Key == r.Source)?.CanRunOnPast == true, order: 100),
+                when: r => _sources.FirstOrDefault(s => s.Key == r.Source)?.CanRunOnPast == true, order: 100),
             SimpleListActions.Delete<TaskRuleDto>("tasks.rule.delete", DeleteAsync)
         };
 
@@ -205,7 +204,7 @@ public partial class TaskRules : PluginComponentBase
         (_model.AssigneeUserId, _model.AssigneeGroupId) = TaskAssigneePicker.Parse(_assignee);
         // Only rows with a field are saved.
         _model.Conditions = _conditions.Where(c => !string.IsNullOrWhiteSpace(c.Field))
-            .Select(c => new TaskRuleCondition(c.Field, c.Operator, c.Operator is TaskConditionOperator.IsEmpty or TaskConditionOperator.IsNotEmpty ? null : c.Words)).ToList();
+            .Select(c => new TaskRuleCondition(c.Field, c.Operator, c.Operator is TaskConditionOperator.Empty or TaskConditionOperator.NotEmpty ? null : c.Words)).ToList();
         // Only checked actions of the current source are saved, so after a source switch actions
         // of the old source are dropped. The label is null when the options were not loaded or the
         // value is no longer listed.
