@@ -20,22 +20,19 @@ public class DocumentCorrespondence : PluginComponentBase
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        // Delivery notes, picking lists and goods receipts get only the list, with no heading or
-        // send button. A null DocumentType still shows them.
-        if (!(DocumentType is SalesDocumentType.DeliveryNote or SalesDocumentType.PickingList or SalesDocumentType.GoodsReceipt))
-        {
-            builder.OpenElement(0, "h3");
-            builder.AddContent(1, (string)L["Mail.Correspondence"]);
-            builder.CloseElement();
-            builder.OpenElement(3, "div");
-            builder.AddAttribute(4, "class", "app-toolbar");
-            builder.OpenComponent<SfButton>(5);
-            builder.AddComponentParameter(6, "IconCss", "e-icons e-send");
-            builder.AddComponentParameter(7, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, SendAsync));
-            builder.AddAttribute(8, "ChildContent", (RenderFragment)(content => content.AddContent(9, (string)L["Mail.SendDocument"])));
-            builder.CloseComponent();
-            builder.CloseElement();
-        }
+        // The heading and the send button. The warehouse kinds once left out here (delivery notes,
+        // picking lists, goods receipts) are no SalesDocumentType, so every sales document gets them.
+        builder.OpenElement(0, "h3");
+        builder.AddContent(1, (string)L["Mail.Correspondence"]);
+        builder.CloseElement();
+        builder.OpenElement(3, "div");
+        builder.AddAttribute(4, "class", "app-toolbar");
+        builder.OpenComponent<SfButton>(5);
+        builder.AddComponentParameter(6, "IconCss", "e-icons e-send");
+        builder.AddComponentParameter(7, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, SendAsync));
+        builder.AddAttribute(8, "ChildContent", (RenderFragment)(content => content.AddContent(9, (string)L["Mail.SendDocument"])));
+        builder.CloseComponent();
+        builder.CloseElement();
 
         builder.OpenComponent<Correspondence>(10);
         builder.AddComponentParameter(11, "Kind", "sales.document");

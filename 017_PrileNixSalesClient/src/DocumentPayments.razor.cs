@@ -121,7 +121,6 @@ public partial class DocumentPayments : PluginComponentBase
     public static string StatusCss(SalesPaymentStatus status) => status switch
     {
         SalesPaymentStatus.Paid => "app-badge app-badge-success",
-        SalesPaymentStatus.Refunded => "app-badge app-badge-danger",
         SalesPaymentStatus.PartiallyPaid or SalesPaymentStatus.Overdue => "app-badge app-badge-warning",
         _ => "app-badge",
     };

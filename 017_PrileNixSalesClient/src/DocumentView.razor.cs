@@ -80,16 +80,16 @@ public partial class DocumentView : PluginComponentBase
     }
 
     private static bool IsCorrection(SalesDocumentType type) =>
-        type is SalesDocumentType.AdvanceCorrection or SalesDocumentType.CorrectionFiscalInvoice
-            or SalesDocumentType.CorrectionDeliveryNote or SalesDocumentType.CorrectionReceipt;
+        type is SalesDocumentType.AdvanceCorrection or SalesDocumentType.Correction
+            or SalesDocumentType.ReceiptReturn;
 
     /// <summary>Korygować można faktury, dokumenty dostawy i ich korekty, o ile dokument nie rozlicza faktur zaliczkowych.
     /// Korekty dokumentu dostawy, która wyzerowała wszystkie ilości, nie koryguje się ponownie.</summary>
     private static bool CanBeCorrected(SalesDocumentDetailDto d) =>
-        d.Type is SalesDocumentType.Invoice or SalesDocumentType.DeliveryNote or SalesDocumentType.CorrectionFiscalInvoice
-                  or SalesDocumentType.CorrectionDeliveryNote
+        d.Type is SalesDocumentType.Invoice or SalesDocumentType.Receipt or SalesDocumentType.Correction
+                  or SalesDocumentType.ReceiptReturn
               && !(d.Advance?.Settlement is { Advances.Count: > 0 })
-              && (d.Type != SalesDocumentType.CorrectionDeliveryNote
+              && (d.Type != SalesDocumentType.ReceiptReturn
                   || d.Correction is not { After: var lines } || lines.Any(l => l.Quantity != 0));
 
     protected override async Task OnInitializedAsync()

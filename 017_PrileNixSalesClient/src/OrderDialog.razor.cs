@@ -7,7 +7,6 @@ using PrileNix.Contracts.Api;
 using PrileNix.Contracts.Client;
 using PrileNix.Contracts.Client.Forms;
 using PrileNix.Contracts.Dictionaries;
-using PrileNix.Contracts.Identity;
 using PrileNix.Contracts.Forms;
 using PrileNix.Sales.Client.Lines;
 using PrileNix.Sales.Contracts;
@@ -295,7 +294,7 @@ public partial class OrderDialog : PluginComponentBase
 
         // Only buyers can be picked. Payers outside this list are therefore skipped at the payer
         // switch.
-        _customers = _customers.Where(c => c.Roles.HasFlag(CustomerRoles.Buyer)).ToList();
+        _customers = _customers.Where(c => c.Roles.HasFlag(CustomerRoles.Recipient)).ToList();
         _delivery = null;
 
         // Edit state is reset so a new order never shows the previous order's number or delivery.

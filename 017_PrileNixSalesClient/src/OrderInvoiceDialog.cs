@@ -278,7 +278,7 @@ public class OrderInvoiceDialog : PluginComponentBase
         // A line counts as OSS only if its VAT code is in _vatRates with kind Oss. A code missing
         // from that list, or an empty list after a failed load, leaves timeTest false, which can
         // change the rate day.
-        bool timeTest = order.Lines.Any(l => _vatRates.FirstOrDefault(r => r.Code == l.VatCode)?.Kind == VatRateKind.Oss);
+        bool timeTest = order.Lines.Any(l => _vatRates.FirstOrDefault(r => r.Code == l.VatCode)?.Kind == VatRateKind.IntraCommunity0);
         DateOnly day = SaleDates.RateDay(today, SaleDates.VatDay(today, _request.SoldOn ?? today, timeTest));
         if (_rateDay == day) return;
         _rate = null;

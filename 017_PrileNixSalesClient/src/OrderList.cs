@@ -73,7 +73,7 @@ public partial class OrderList : PluginComponentBase
     /// narrows further by reservation state.
     /// </summary>
     static bool Holds(ListRow row) =>
-        Status(row) is SalesOrderStatus.Confirmed or SalesOrderStatus.Shipped;
+        Status(row) is SalesOrderStatus.Confirmed or SalesOrderStatus.PartiallyShipped;
 
     RenderFragment<ListRow> Detail => row => builder =>
     {
@@ -148,7 +148,7 @@ public partial class OrderList : PluginComponentBase
             // распределения уже нечего досматривать, после отказа и отпуска не
             // на что (тронуть такой резерв запрещает и сервис).
             When = row => Holds(row) && ReservationState(row) is
-                OrderReservationState.Reserved or OrderReservationState.Partial,
+                OrderReservationState.Satisfied or OrderReservationState.NeedsMore,
             Run = row => _reservations.CompleteAsync(row.Id)
         },
         new ListAction<ListRow>
@@ -161,7 +161,7 @@ public partial class OrderList : PluginComponentBase
             Group = "reservation",
             // Продлевается любой удерживаемый резерв: даже отказавший может
             // ждать поставщика на новую дату, дальше уже подстановка.
-            When = row => Holds(row) && ReservationState(row) != OrderReservationState.Released,
+            When = row => Holds(row) && ReservationState(row) != OrderReservationState.Idle,
             Run = row => _reservations.ExtendAsync(row.Id,
                 row.Text("ReservedUntil") is { } until && DateTime.TryParse(until, out var date)
                     ? DateOnly.FromDateTime(date)
@@ -180,7 +180,7 @@ public partial class OrderList : PluginComponentBase
             // Снять можно и после частичного распределения (удерживаемое
             // возвращается на остаток); после полного отпуска — ни к чему.
             When = row => Holds(row) && ReservationState(row) is
-                OrderReservationState.Reserved or OrderReservationState.Shortage or OrderReservationState.Partial,
+                OrderReservationState.Satisfied or OrderReservationState.NeedsMore,
             Run = row => _reservations.ReleaseAsync(row.Id)
         },
         new ListAction<ListRow>
@@ -193,7 +193,7 @@ public partial class OrderList : PluginComponentBase
             Permission = "sales.orders.ship",
             Order = 30,
             Group = "status",
-            When = row => Status(row) is SalesOrderStatus.Confirmed or SalesOrderStatus.Shipped,
+            When = row => Status(row) is SalesOrderStatus.Confirmed or SalesOrderStatus.PartiallyShipped,
             Run = row => _ship.OpenAsync(row.Id)
         },
         new ListAction<ListRow>
@@ -208,7 +208,7 @@ public partial class OrderList : PluginComponentBase
             Permission = "sales.orders.ship",
             Order = 35,
             Group = "status",
-            When = row => Status(row) == SalesOrderStatus.Shipped,
+            When = row => Status(row) == SalesOrderStatus.PartiallyShipped,
             Run = row => _closeShort.OpenAsync(row.Id)
         },
         new ListAction<ListRow>
@@ -221,7 +221,7 @@ public partial class OrderList : PluginComponentBase
             Permission = "sales.documents.issue",
             Order = 40,
             Group = "status",
-            When = row => Status(row) == SalesOrderStatus.Delivered,
+            When = row => Status(row) == SalesOrderStatus.Closed,
             Run = row => _invoice.OpenAsync(row.Id)
         },
         new ListAction<ListRow>
@@ -237,7 +237,7 @@ public partial class OrderList : PluginComponentBase
             // счёт-фактуры: чек — расчётный документ, и печатать его стоит
             // уже на этом этапе, а закрывать позже. Чек валютной заявки
             // выбивается в точке расчёта, не здесь.
-            When = row => Status(row) == SalesOrderStatus.Delivered && string.IsNullOrEmpty(row.Text("Currency")),
+            When = row => Status(row) == SalesOrderStatus.Closed && string.IsNullOrEmpty(row.Text("Currency")),
             Run = row => IssueReceiptAsync(row.Id)
         },
         new ListAction<ListRow>
@@ -248,7 +248,7 @@ public partial class OrderList : PluginComponentBase
             Permission = "sales.orders.manage",
             Order = 60,
             Group = "edit",
-            When = row => Status(row) is SalesOrderStatus.Draft or SalesOrderStatus.Confirmed or SalesOrderStatus.Shipped,
+            When = row => Status(row) is SalesOrderStatus.Draft or SalesOrderStatus.Confirmed or SalesOrderStatus.PartiallyShipped,
             Run = row => _dialog.OpenAsync(id: row.Id)
         },
         new ListAction<ListRow>
@@ -262,7 +262,7 @@ public partial class OrderList : PluginComponentBase
             Permission = "sales.orders.reopen",
             Order = 70,
             Group = "edit",
-            When = row => Status(row) is SalesOrderStatus.Delivered or SalesOrderStatus.Closed,
+            When = row => Status(row) is SalesOrderStatus.Closed,
             Run = row =>
             {
                 // This only opens the reason dialog; the request is sent from ReopenAsync.

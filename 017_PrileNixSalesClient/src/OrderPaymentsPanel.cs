@@ -10,7 +10,6 @@ using Syncfusion.Blazor.Inputs;
 using Syncfusion.Blazor.Popups;
 using PrileNix.Contracts.Client;
 using PrileNix.Contracts.Client.Forms;
-using PrileNix.Contracts.Client.Mapping;
 using PrileNix.Contracts.Client.Navigation;
 using PrileNix.Contracts.Dictionaries;
 using PrileNix.Contracts.Forms;

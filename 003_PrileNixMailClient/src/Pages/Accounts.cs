@@ -49,8 +49,8 @@ public class Accounts : PluginComponentBase
     /// </summary>
     public Accounts() => _actions =
     [
-        SimpleListActions.Action<MailAccountDto>(id: "mail.account.edit", textKey: "Common.Edit", icon: "e-icons e-edit", execute: a => Open(a, a.Kind), placement: ListActionPlacement.Ribbon, enabled: a => a.CanEdit, order: 10),
-        SimpleListActions.Action<MailAccountDto>(id: "mail.account.delete", textKey: "Common.Delete", icon: "e-icons e-trash", execute: DeleteAsync, color: ActionColor.Danger, confirm: "Common.DeleteConfirm", enabled: a => a.CanEdit, order: 900),
+        SimpleListActions.Action<MailAccountDto>(key: "mail.account.edit", labelKey: "Common.Edit", icon: "e-icons e-edit", run: a => Open(a, a.Kind), placement: ListActionPlacement.Ribbon, when: a => a.CanEdit, order: 10),
+        SimpleListActions.Action<MailAccountDto>(key: "mail.account.delete", labelKey: "Common.Delete", icon: "e-icons e-trash", run: DeleteAsync, color: ActionColor.Danger, confirmKey: "Common.DeleteConfirm", when: a => a.CanEdit, order: 900),
     ];
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)

@@ -69,7 +69,7 @@ public partial class Mailbox : PluginComponentBase
     }
 
     private string FolderName(MailFolderDto folder) =>
-        folder.Kind is MailFolderKind.Custom ? folder.Name : L[$"Enum.MailFolderKind.{folder.Kind}"];
+        folder.Kind is MailFolderKind.Other ? folder.Name : L[$"Enum.MailFolderKind.{folder.Kind}"];
 
     private async Task SelectAccountAsync(Guid? id)
     {
@@ -417,8 +417,8 @@ public partial class Mailbox : PluginComponentBase
         {
             _message = action switch
             {
-                MailBulkAction.Read => opened with { Seen = true },
-                MailBulkAction.Unread => opened with { Seen = false },
+                MailBulkAction.MarkSeen => opened with { Seen = true },
+                MailBulkAction.MarkUnseen => opened with { Seen = false },
                 MailBulkAction.Flag => opened with { Flagged = true },
                 MailBulkAction.Unflag => opened with { Flagged = false },
                 MailBulkAction.Assign => opened with { AssignedUserId = assignee },

@@ -9,5 +9,5 @@ public readonly record struct DocumentDiscount(decimal Percent, DiscountCombinat
     /// Prefer this to default, whose Combination is the enum's zero value, not necessarily
     /// AdditionalSeparate.
     /// </summary>
-    public static readonly DocumentDiscount None = new(0, DiscountCombination.AdditionalSeparate);
+    public static readonly DocumentDiscount None = new(0, DiscountCombination.Multiplicative);
 }

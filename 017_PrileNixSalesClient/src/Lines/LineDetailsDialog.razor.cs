@@ -59,7 +59,7 @@ public class LineDetailsDialog : PluginComponentBase
     /// Every access recalculates, and the summary below reads it three times per render.
     /// </summary>
     private CalculatedLine Values => LinePricing.Calculate(
-        [_copy], Basis, VatCalculation.PerItem, HeaderDiscount).Lines[0];
+        [_copy], Basis, VatCalculation.LineSum, HeaderDiscount).Lines[0];
     /// <summary>
     /// If the selected product is not in Products, the lookup yields null and LineFields.Applies
     /// gets null for the product.

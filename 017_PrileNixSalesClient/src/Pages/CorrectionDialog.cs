@@ -35,7 +35,7 @@ public partial class CorrectionDialog : PluginComponentBase
     private List<SelectOption<string>> _refundMethods = [];
     /// <summary>Korygowany dokument rozliczany jest jako zwrot ilości.</summary>
     private bool IsReturn => _base?.Type is SalesDocumentType.Receipt
-        or SalesDocumentType.FiscalReturn or SalesDocumentType.NonFiscalReturn;
+        or SalesDocumentType.ReceiptReturn;
     private bool _open;
     private bool _busy;
     /// <summary>
@@ -87,7 +87,7 @@ public partial class CorrectionDialog : PluginComponentBase
             // ToDictionary below free of duplicate keys and lets each line's current code appear
             // in the rate dropdown.
             foreach (var line in _base!.Lines.Where(l => choices.All(c => c.Code != CodeOf(l))))
-                choices.Add(new VatChoice(CodeOf(line), $"{line.VatRate:0.##}%", line.VatRate, VatRateKind.Country, null));
+                choices.Add(new VatChoice(CodeOf(line), $"{line.VatRate:0.##}%", line.VatRate, VatRateKind.Standard, null));
             _rates = choices.Select(c => new SelectOption<string>(c.Code, c.Label)).ToList();
             // Maps code to rate, used to set a line's rate when its code is picked.
             _rateValues = choices.ToDictionary(c => c.Code, c => c.Rate);
@@ -106,7 +106,7 @@ public partial class CorrectionDialog : PluginComponentBase
             // defaults to the first allowed one, or null when there is none.
             _model = new CorrectionRequest
             {
-                Reason = IsReturn ? CorrectionReason.GoodsReturned : CorrectionReason.VatCorrection,
+                Reason = IsReturn ? CorrectionReason.Return : CorrectionReason.VatRateError,
                 RefundMethod = _refundMethods.FirstOrDefault()?.Value
             };
             _warehouseId = _base!.WarehouseId;
@@ -149,7 +149,7 @@ public partial class CorrectionDialog : PluginComponentBase
         // The line is recalculated alone with the document's price basis, and the stored gross
         // value of the original line is subtracted from the result.
         var after = DocumentCalculator.Calculate([new CalculationLine(quantity, price, rate, null)],
-            _base.PriceBasis, VatCalculation.Net);
+            _base.PriceBasis, VatCalculation.LineSum);
         return after.GrossTotal - line.Before.GrossValue;
     }
 
@@ -556,7 +556,7 @@ public partial class CorrectionDialog : PluginComponentBase
 
         content.OpenComponent<NotesField>(242);
         // Notes use the return type for returns and the correction type otherwise.
-        content.AddComponentParameter(243, "Type", IsReturn ? SalesDocumentType.FiscalReturn : SalesDocumentType.Correction);
+        content.AddComponentParameter(243, "Type", IsReturn ? SalesDocumentType.ReceiptReturn : SalesDocumentType.Correction);
         content.AddComponentParameter(244, "Value", _model.Notes);
         content.AddComponentParameter(245, "ValueChanged", EventCallback.Factory.Create<string>(this, v => _model.Notes = v));
         content.CloseComponent();

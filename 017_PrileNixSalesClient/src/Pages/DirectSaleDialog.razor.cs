@@ -243,7 +243,7 @@ public class DirectSaleDialog : PluginComponentBase
         builder.CloseComponent();
 
         var customer = Customer;
-        if (_model.Type == SalesDocumentType.Sales
+        if (_model.Type == SalesDocumentType.Invoice
             && customer?.VatStatus is CustomerVatStatus.NotRegistered or CustomerVatStatus.Removed)
         {
             builder.OpenElement(25, "p");
@@ -329,7 +329,7 @@ public class DirectSaleDialog : PluginComponentBase
         builder.CloseComponent();
         builder.CloseElement();
 
-        if (_model.Type == SalesDocumentType.Sales)
+        if (_model.Type == SalesDocumentType.Invoice)
         {
             builder.OpenElement(35, "div");
             builder.AddAttribute(36, "class", "app-field");
@@ -439,7 +439,7 @@ public class DirectSaleDialog : PluginComponentBase
             builder.CloseElement();
         }
 
-        if (_model.Type == SalesDocumentType.Sales)
+        if (_model.Type == SalesDocumentType.Invoice)
         {
             builder.OpenElement(20, "div");
             builder.AddAttribute(21, "class", "app-field");
@@ -468,7 +468,7 @@ public class DirectSaleDialog : PluginComponentBase
         builder.CloseComponent();
         builder.CloseElement();
 
-        if (_model.Type == SalesDocumentType.Sales)
+        if (_model.Type == SalesDocumentType.Invoice)
         {
             builder.OpenElement(38, "div");
             builder.AddAttribute(39, "class", "app-field");
@@ -500,7 +500,7 @@ public class DirectSaleDialog : PluginComponentBase
 
         // A currency can be chosen only on an invoice, and only when more than one active currency
         // exists.
-        if (_model.Type == SalesDocumentType.Sales && _currencies.Count > 1)
+        if (_model.Type == SalesDocumentType.Invoice && _currencies.Count > 1)
         {
             builder.OpenElement(52, "div");
             builder.AddAttribute(53, "class", "app-field");
@@ -795,7 +795,7 @@ public class DirectSaleDialog : PluginComponentBase
             var all = await Api.GetAsync<List<CustomerDto>>("api/sales/customers");
             // Only active customers with the ordering role can be chosen. ChooseCustomerAsync
             // applies the same filter.
-            _customers = all.Where(c => c.IsActive && c.Roles.HasFlag(CustomerRoles.Ordering)).ToList();
+            _customers = all.Where(c => c.IsActive && c.Roles.HasFlag(CustomerRoles.Recipient)).ToList();
             var products = await Api.GetAsync<List<LineProduct>>("api/catalog/products");
             _products = products.Where(p => p.IsActive).ToList();
             var warehouses = await Api.GetAsync<List<WarehouseLookup>>("api/inventory/warehouses");
@@ -900,7 +900,7 @@ public class DirectSaleDialog : PluginComponentBase
     private bool IsZeroRated(SalesOrderLineRequest line) =>
         line.ProductId != Guid.Empty
         && _vatRates.FirstOrDefault(r => r.Code == VatChoice.CodeOf(line)) is { } rate
-        && rate.Kind == VatRateKind.Zero;
+        && rate.Kind == VatRateKind.IntraCommunity0;
 
     /// <summary>
     /// An entered percent, including 0, replaces the customer's discount. An empty field uses the
@@ -955,7 +955,7 @@ public class DirectSaleDialog : PluginComponentBase
             await TryAsync(async () =>
             {
                 var all = await Api.GetAsync<List<CustomerDto>>("api/sales/customers");
-                _customers = all.Where(c => c.IsActive && c.Roles.HasFlag(CustomerRoles.Ordering)).ToList();
+                _customers = all.Where(c => c.IsActive && c.Roles.HasFlag(CustomerRoles.Recipient)).ToList();
             });
         }
         // A customer from the extension that fails the filter is still stored as CustomerId, but
@@ -1004,7 +1004,7 @@ public class DirectSaleDialog : PluginComponentBase
         SyncBasis();
         // Faktura do zagranicznego nabywcy idzie w jego walucie — kontrahent
         // wybrany w trakcie wystawiania nie wymaga ręcznego przełączania.
-        if (_model.Type == SalesDocumentType.Sales)
+        if (_model.Type == SalesDocumentType.Invoice)
         {
             var foreign = Foreign(Customer?.Currency);
             // Switches to the new customer's foreign currency when there is one. Otherwise it
@@ -1071,7 +1071,7 @@ public class DirectSaleDialog : PluginComponentBase
                 if (_draftId is not null) await OnDraftChanged.InvokeAsync();
                 // Issue is true only for an invoice to a buyer with a non-blank tax id. The number
                 // is empty when it cannot be fetched, so OnIssued still fires.
-                await OnIssued.InvokeAsync((created.Id, await TryNumberAsync(created.Id), _model.Type == SalesDocumentType.Sales && !string.IsNullOrWhiteSpace(Customer?.TaxId)));
+                await OnIssued.InvokeAsync((created.Id, await TryNumberAsync(created.Id), _model.Type == SalesDocumentType.Invoice && !string.IsNullOrWhiteSpace(Customer?.TaxId)));
             }
         }
         finally

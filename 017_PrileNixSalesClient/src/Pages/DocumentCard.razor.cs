@@ -133,9 +133,8 @@ public class DocumentCard : PluginComponentBase
         // The KSeF confirmation applies only to documents that are not archived, not marked
         // outside KSeF, and not PA, syvario or syvario refund.
         _toKsef = document is { ArchiveSource: null, OutsideKsef: false }
-                  && document.Type is not (SalesDocumentType.PA or SalesDocumentType.SyvaRio
-                      or SalesDocumentType.SyvaRioRefund);
-        _syvarioRefund = document.Type == SalesDocumentType.SyvaRioRefund;
+                  && document.Type is not (SalesDocumentType.Receipt or SalesDocumentType.SyvarioRefund);
+        _syvarioRefund = document.Type == SalesDocumentType.SyvarioRefund;
         // This is reset to null for non-KSeF documents so a result from a previously shown Id does
         // not linger.
         _check = _toKsef ? await CheckAsync() : null;

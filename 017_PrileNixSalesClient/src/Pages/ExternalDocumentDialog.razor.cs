@@ -41,10 +41,10 @@ public partial class ExternalDocumentDialog : PluginComponentBase
     {
         await TryAsync(async () =>
         {
-            _types = new[] { SalesDocumentType.FinalReceipt, SalesDocumentType.Receipt }
+            _types = new[] { SalesDocumentType.Invoice, SalesDocumentType.Receipt }
                 .Select(t => new SelectOption<SalesDocumentType>(t, L.Enum(t))).ToList();
             _customers = (await Api.GetAsync<List<CustomerDto>>("api/sales/customers"))
-                .Where(c => c.Roles.HasFlag(CustomerRoles.Client)).ToList();
+                .Where(c => c.Roles.HasFlag(CustomerRoles.Recipient)).ToList();
             _products = (await Api.GetAsync<List<LineProduct>>("api/catalog/products"))
                 .Where(p => p.IsActive).ToList();
             _vatRates = await VatChoice.LoadAsync(Api, L);
@@ -52,7 +52,7 @@ public partial class ExternalDocumentDialog : PluginComponentBase
                 .Select(o => new SelectOption<string>(o.Value, FormText.Option(L, o))).ToList();
             _defaults = await Api.GetAsync<CalculationDefaults>("api/sales/calculation");
         });
-        _model = new ExternalDocumentRequest { Type = SalesDocumentType.FinalReceipt, Lines = new() { new() { CustomFields = new() } } };
+        _model = new ExternalDocumentRequest { Type = SalesDocumentType.Invoice, Lines = new() { new() { CustomFields = new() } } };
         // Capture the basis the new lines start in before ChangeCustomer runs, so SyncBasis
         // converts from the basis actually shown rather than from a stale one.
         _shownBasis = Basis;

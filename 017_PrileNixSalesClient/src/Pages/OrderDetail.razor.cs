@@ -24,9 +24,9 @@ public partial class OrderDetail : PluginComponentBase
     /// <summary>CSS odznaku stavu rezervace.</summary>
     private static string StateCss(OrderReservationState state) => state switch
     {
-        OrderReservationState.Reserved => "app-badge app-badge-success",
-        OrderReservationState.Partial => "app-badge app-badge-warning",
-        OrderReservationState.Missing => "app-badge app-badge-danger",
+        OrderReservationState.Satisfied => "app-badge app-badge-success",
+        OrderReservationState.NeedsMore => "app-badge app-badge-warning",
+        OrderReservationState.Expired => "app-badge app-badge-danger",
         _ => "app-badge",
     };
 

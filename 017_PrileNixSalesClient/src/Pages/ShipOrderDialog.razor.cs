@@ -40,7 +40,7 @@ public partial class ShipOrderDialog : PluginComponentBase
     /// zur Überlieferung da? Der Server entscheidet die eigentliche Regel, dies dient
     /// nur der Anzeige.</summary>
     private bool MayShipOver => _shipOver &&
-        _shipment?.OverMode == ShipmentOverMode.WithApprovalAndReason;
+        _shipment?.OverMode == ShipmentOverMode.Warn;
 
     /// <summary>
     /// Öffnet den Dialog mit den noch nicht ausgelieferten Mengen.

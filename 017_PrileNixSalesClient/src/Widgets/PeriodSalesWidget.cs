@@ -29,7 +29,7 @@ public class PeriodSalesWidget : DashboardWidgetBase
         // Comparison with the previous period is on unless the compare flag is turned off.
         _stats = await Api.PostAsync<SalesStatsResponse>("api/sales/stats/sales", new SalesStatsRequest(
             period,
-            Flag("compare", true) ? SalesComparison.Previous : SalesComparison.None,
+            Flag("compare", true) ? SalesComparison.PreviousPeriod : SalesComparison.None,
             grouping,
             Id("warehouse")));
 

@@ -74,7 +74,7 @@ public class SalesRankingWidget : DashboardWidgetBase
     {
         // The defaults are the net measure, the product subject, this month and the top 5.
         _measure = Choice("measure", SalesMeasure.Net);
-        _subject = Choice("subject", SalesRankingSubject.Product);
+        _subject = Choice("subject", SalesRankingSubject.Products);
         // The measure goes out with the request and also picks the money column above.
         _ranking = await Api.PostAsync<SalesRankingResponse>("api/sales/stats/ranking",
             new SalesRankingRequest(Period("period", "this-month"), _subject, _measure, Number("top", 5), Id("warehouse")));
