@@ -208,7 +208,7 @@ public class CustomerSettlements : PluginComponentBase
     private void BuildRow(RenderTreeBuilder builder, SettlementDto s)
     {
         builder.OpenElement(0, "tr");
-        builder.AddAttribute(1, "class", s.Status == SettlementStatus.Closed ? "app-inactive" : "");
+        builder.AddAttribute(1, "class", s.Status == SettlementStatus.Settled ? "app-inactive" : "");
 
         builder.OpenElement(2, "td");
         // Only items with something left to settle get a checkbox. This matches the pruning in

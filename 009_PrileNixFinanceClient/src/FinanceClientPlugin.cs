@@ -82,7 +82,7 @@ public sealed class FinanceClientPlugin : IClientPlugin
                 Permission = "finance.cash.operate",
                 Order = order,
                 Group = "settle",
-                When = row => row.Enum<SettlementStatus>("Status") != SettlementStatus.Paid,
+                When = row => row.Enum<SettlementStatus>("Status") != SettlementStatus.Settled,
                 Run = context =>
                 {
                     // registerRoute must match the cash/bank page routes registered above; the row
@@ -104,7 +104,7 @@ public sealed class FinanceClientPlugin : IClientPlugin
             Permission = "finance.settlements.manage",
             Order = 12,
             Group = "settle",
-            When = row => row.Enum<SettlementStatus>("Status") != SettlementStatus.Paid
+            When = row => row.Enum<SettlementStatus>("Status") != SettlementStatus.Settled
                          && row["CustomerId"] != null,
             Run = async context =>
             {
@@ -177,7 +177,7 @@ public sealed class FinanceClientPlugin : IClientPlugin
             Permission = "finance.cash.operate",
             Order = 45,
             Group = "payments",
-            When = row => row.Enum<SalesOrderStatus>("Status") is not (SalesOrderStatus.Completed or SalesOrderStatus.Cancelled)
+            When = row => row.Enum<SalesOrderStatus>("Status") is not (SalesOrderStatus.Closed or SalesOrderStatus.Cancelled)
                          && string.IsNullOrEmpty(row.Text("Currency")),
             Run = context =>
             {
@@ -199,7 +199,7 @@ public sealed class FinanceClientPlugin : IClientPlugin
             Permission = "sales.documents.issue",
             Order = 46,
             Group = "payments",
-            When = row => row.Enum<SalesOrderStatus>("Status") is not (SalesOrderStatus.Completed or SalesOrderStatus.Cancelled)
+            When = row => row.Enum<SalesOrderStatus>("Status") is not (SalesOrderStatus.Closed or SalesOrderStatus.Cancelled)
                          && string.IsNullOrEmpty(row.Text("Currency")),
             Run = context =>
             {

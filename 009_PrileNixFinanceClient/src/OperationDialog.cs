@@ -131,7 +131,7 @@ return this.OnCustomerChangedAsync(args.Value);
             if (_model.CustomerId.HasValue || _rows.Count > 0) {
                 __builder3.OpenElement(59, "label");
                 __builder3.AddAttribute(60, "class", "app-label");
-                __builder3.AddContent(61, (string)base.L[_model.Direction == CashDirection.Incoming ? "Finance.Operation.SettleReceivables" : "Finance.Operation.SettlePayables"]);
+                __builder3.AddContent(61, (string)base.L[_model.Direction == CashDirection.Income ? "Finance.Operation.SettleReceivables" : "Finance.Operation.SettlePayables"]);
                 __builder3.CloseElement();
                 if (_rows.Count == 0) {
                     __builder3.OpenElement(62, "p");
@@ -409,7 +409,7 @@ _open = false;
     /// Transfer means an outgoing operation on a cash-type register only. Just then the account
     /// field and its check appear.
     /// </summary>
-    private bool IsTransfer => _register?.Type == RegisterType.Cash && _model.Direction == CashDirection.Outgoing;
+    private bool IsTransfer => _register?.Type == RegisterType.Cash && _model.Direction == CashDirection.Expense;
 
     /// <summary>
     /// Has the server check the counterparty account of the chosen customer; the answer
@@ -482,7 +482,7 @@ _open = false;
         {
             RegisterId = register.Id,
             Direction = first is null ? direction
-                        : first.Kind == SettlementKind.Supplier ? CashDirection.Outgoing : CashDirection.Incoming,
+                        : first.Kind == SettlementKind.Payable ? CashDirection.Expense : CashDirection.Income,
             Date = date ?? DateOnly.FromDateTime(DateTime.Today),
             CustomerId = first?.CustomerId,
         };
@@ -570,7 +570,7 @@ _open = false;
     private void BuildRows()
     {
         // Incoming settles customer receivables; outgoing settles supplier payables.
-        var kind = _model.Direction == CashDirection.Incoming ? SettlementKind.Customer : SettlementKind.Supplier;
+        var kind = _model.Direction == CashDirection.Income ? SettlementKind.Receivable : SettlementKind.Payable;
         // Preselected items are added only when the loaded list lacks their Id, so the loaded copy
         // wins and no settlement appears twice. They are added whatever their customer, and also
         // when loading failed.

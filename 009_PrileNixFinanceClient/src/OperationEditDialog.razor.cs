@@ -167,7 +167,7 @@ public class OperationEditDialog : PluginComponentBase
 
         // Only outgoing bank operations show this field. For other operations the copied value is
         // sent back untouched on save.
-        if (_operation.RegisterType == RegisterType.Bank && _operation.Direction == CashDirection.Out)
+        if (_operation.RegisterType == RegisterType.Bank && _operation.Direction == CashDirection.Expense)
         {
             OpenField(builder, 76, L["Finance.Operation.CounterpartyAccount"]);
             builder.OpenComponent<SfTextBox>(82);

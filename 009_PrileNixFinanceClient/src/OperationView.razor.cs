@@ -239,7 +239,7 @@ public class OperationView : PluginComponentBase
 		_operation = await Api.GetAsync<OperationDto>($"api/finance/cash/operations/{OperationId}");
 		// An inflow movement is matched only with inflow settlements. Every other direction maps
 		// to outflow.
-		var kind = _operation.Direction == CashDirection.Inflow ? SettlementKind.Inflow : SettlementKind.Outflow;
+		var kind = _operation.Direction == CashDirection.Income ? SettlementKind.Receivable : SettlementKind.Payable;
 		// Same guard as the settle controls in the toolbar; when it fails, the list stays empty.
 		// Only items with a positive remainder are kept, earliest due date first.
 		_open = _canOperate && _operation.Editable && _operation.Unallocated > 0 && _operation.CustomerId is { } customerId

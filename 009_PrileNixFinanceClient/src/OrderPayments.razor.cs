@@ -67,7 +67,7 @@ public class OrderPayments : PluginComponentBase
     /// A null _order (before the first load, or after a failed one) counts as not closed, so
     /// receiving stays offered until the order is known. CanIssueAdvance treats null the same way.
     /// </summary>
-    private bool Closed => _order?.Status is SalesOrderStatus.Realized or SalesOrderStatus.Cancelled;
+    private bool Closed => _order?.Status is SalesOrderStatus.Closed or SalesOrderStatus.Cancelled;
     /// <summary>
     /// This is re-evaluated on every access. A register whose last report is missing or not open is
     /// left out of both pickers and of the defaults in OpenReceive and OpenRefund.
@@ -112,7 +112,7 @@ public class OrderPayments : PluginComponentBase
            && DocumentTypes.IsEnabled(AdvanceInvoiceType)
            && payment.AdvanceInvoiceId is null
            && payment.Remaining > 0
-           && _order?.Status is not (SalesOrderStatus.Realized or SalesOrderStatus.Cancelled);
+           && _order?.Status is not (SalesOrderStatus.Closed or SalesOrderStatus.Cancelled);
 
     /// <summary>
     /// The preview and request are reset before the dialog opens, so another payment's preview
@@ -853,7 +853,7 @@ public class OrderPayments : PluginComponentBase
         AddLabel(builder, 73, "label", "Sales.Document.Notes");
         builder.OpenComponent<SfTextBox>(74);
         builder.AddComponentParameter(75, "Multiline", true);
-        builder.AddComponentParameter(76, "MaxLength", "SalesDocumentNotes.MaxLength");
+        builder.AddComponentParameter(76, "MaxLength", SalesDocumentNotes.MaxLength);
         builder.AddComponentParameter(77, "Value", _advanceRequest.Notes);
         builder.AddComponentParameter(78, "ValueChanged", EventCallback.Factory.Create<string>(this, v => _advanceRequest.Notes = v));
         builder.AddComponentParameter(79, "ValueExpression", (Expression<Func<string>>)(() => _advanceRequest.Notes));

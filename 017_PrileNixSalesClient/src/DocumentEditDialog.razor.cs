@@ -36,6 +36,9 @@ public partial class DocumentEditDialog : PluginComponentBase
     [Parameter] public EventCallback OnSaved { get; set; }
     [Parameter] public string? Warning { get; set; }
 
+    /// <summary>The document was issued from an order: its lines follow the order's products.</summary>
+    private bool FromOrder => _document?.OrderId is not null;
+
     public async Task OpenAsync(SalesDocumentDetailDto document)
     {
         _document = document;
@@ -112,7 +115,7 @@ public partial class DocumentEditDialog : PluginComponentBase
                 // The lookup uses the customer currently selected in the form and the local date
                 // of issue. Lines already filled are not re-priced if the customer is changed
                 // afterwards.
-                var prices = await Prices.GetAsync(_model.CustomerId, _document is null ? null : DateOnly.FromDateTime(_document.IssuedAt.LocalDateTime), product.Id);
+                var prices = await Prices.GetAsync(_model.CustomerId, _document is null ? null : DateOnly.FromDateTime(_document.IssuedAt.LocalDateTime), [product.Id]);
                 // A result whose source is the catalogue leaves the price computed above and the
                 // existing discount in place.
                 if (prices.TryGetValue(product.Id, out var negotiated) && negotiated.SourceKind != "catalog")

@@ -305,7 +305,7 @@ public partial class OrderDialog : PluginComponentBase
         {
             _defaults = await Api.GetAsync<CalculationDefaults>("api/sales/calculation");
             _paymentMethods = (await Api.GetAsync<List<FormOptionDto>>(DictionaryNames.OptionsEndpoint("payment-methods")))
-                .Select(o => new SelectOption<string>(o.Value, o.Option(L))).ToList();
+                .Select(o => new SelectOption<string>(o.Value, FormText.Option(L, o))).ToList();
         }))
             return;
         _vat = _defaults.Vat;

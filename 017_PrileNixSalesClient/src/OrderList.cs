@@ -54,7 +54,7 @@ public partial class OrderList : PluginComponentBase
         _ribbon =
         [
             RibbonAction.Create("sales.order.new", "Sales.Order.New",
-                () => _dialog.OpenAsync(customer: CustomerId), "sales.orders.manage", "sales.order")
+                () => _dialog.OpenAsync(customerId: CustomerId), "sales.orders.manage", "sales.order")
         ];
     }
 
@@ -249,7 +249,7 @@ public partial class OrderList : PluginComponentBase
             Order = 60,
             Group = "edit",
             When = row => Status(row) is SalesOrderStatus.Draft or SalesOrderStatus.Confirmed or SalesOrderStatus.PartiallyShipped,
-            Run = row => _dialog.OpenAsync(id: row.Id)
+            Run = row => _dialog.OpenAsync(orderId: row.Id)
         },
         new ListAction<ListRow>
         {
@@ -309,7 +309,7 @@ public partial class OrderList : PluginComponentBase
         if (_reopenId is not { } id ||
             !await TryAsync(() => Api.PostAsync($"api/sales/orders/{id}/reopen",
                 new ReopenOrderRequest { Reason = _reopenReason }),
-                successKey: "Sales.Order.Reopened"))
+                successMessageKey: "Sales.Order.Reopened"))
         {
             return;
         }
@@ -326,7 +326,7 @@ public partial class OrderList : PluginComponentBase
         // invoiced success message.
         if (await TryAsync(() => Api.PostAsync($"api/sales/orders/{orderId}/invoice",
                 new IssueDocumentRequest { Type = SalesDocumentType.Receipt }),
-                successKey: "Sales.Order.Invoiced"))
+                successMessageKey: "Sales.Order.Invoiced"))
         {
             await _grid!.RefreshAsync();
         }

@@ -644,7 +644,7 @@ public class OrderPaymentsPanel : PluginComponentBase
                     .Select(o => new SelectOption<string>(o.Value, FormText.Option(L, o))).ToList();
             }
         }
-        catch (Contracts.Client.ApiException)
+        catch (PrileNix.Contracts.Client.ApiException)
         {
             _payments = null;
         }

@@ -7,6 +7,7 @@ public static class TasksPermissions
     public const string View = "tasks.view";
     public const string ViewAll = "tasks.view-all";
     public const string Manage = "tasks.manage";
+    public const string Rules = "tasks.rules";
 
     /// <summary>
     /// Any new permission constant needs an entry here too, or it is missing from All.
@@ -16,5 +17,6 @@ public static class TasksPermissions
         new(View, "Permission.tasks.view", "Menu.Tasks"),
         new(ViewAll, "Permission.tasks.view-all", "Menu.Tasks"),
         new(Manage, "Permission.tasks.manage", "Menu.Tasks"),
+        new(Rules, "Permission.tasks.rules", "Menu.Tasks"),
     ];
 }

@@ -65,7 +65,7 @@ public class CreateWindowHost : ComponentBase, IDisposable
                 builder.AddAttribute(11, "href", url);
                 // With OpenNew the window reopens for another entry, so the link opens in a new
                 // tab rather than leaving this page.
-                builder.AddAttribute(12, "target", _after == AfterCreate.OpenNew ? "_blank" : null);
+                builder.AddAttribute(12, "target", _after == AfterCreate.Next ? "_blank" : null);
                 builder.AddContent(13, L["CreateWindow.Open"].Value);
                 builder.CloseElement();
             }
@@ -138,7 +138,7 @@ public class CreateWindowHost : ComponentBase, IDisposable
 
         _created = record;
         _ = HideAsync(record);
-        if (_after == AfterCreate.OpenNew)
+        if (_after == AfterCreate.Next)
         {
             // Passing the current generation lets NextAsync skip the reopen if a new request or a
             // navigation happens during the delay.

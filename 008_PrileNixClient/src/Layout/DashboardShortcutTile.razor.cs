@@ -18,10 +18,10 @@ public class DashboardShortcutTile : ComponentBase
     /// <summary>Where a shortcut-created record goes, by the name of an <see cref="AfterCreate"/> value.</summary>
     [Parameter] public string? After { get; set; }
     /// <summary>
-    /// A missing or unparsable After falls back to Grid; case is ignored, so "grid" and "Grid"
+    /// A missing or unparsable After falls back to Stay; case is ignored, so "stay" and "Stay"
     /// parse the same.
     /// </summary>
-    private AfterCreate AfterSaving => Enum.TryParse(After, true, out AfterCreate a) ? a : AfterCreate.Grid;
+    private AfterCreate AfterSaving => Enum.TryParse(After, true, out AfterCreate a) ? a : AfterCreate.Stay;
     /// <summary>
     /// A colour not in DashboardShortcuts.Colors, or none at all, renders as blue.
     /// </summary>

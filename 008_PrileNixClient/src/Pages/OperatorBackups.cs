@@ -29,7 +29,7 @@ public class OperatorBackups : ComponentBase
 		// for rows whose file still exists.
 		_actions =
 		[
-			SimpleListActions.Action<DatabaseBackupDto>("operator.backup.restore", "Operator.RestoreBackup", "e-icons e-undo", RestoreAsync, condition: b => b.FileExists),
+			SimpleListActions.Action<DatabaseBackupDto>("operator.backup.restore", "Operator.RestoreBackup", "e-icons e-undo", RestoreAsync, when: b => b.FileExists),
 			SimpleListActions.Delete<DatabaseBackupDto>("operator.backup.delete", DeleteAsync),
 		];
 	}

@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Runtime.Loader;
+using System.Net.Http.Json;
 using PrileNix.Contracts.Api;
 using PrileNix.Contracts.Client;
 

@@ -124,7 +124,7 @@ public sealed class MenuBadgeService : IMenuBadges, IDisposable
     /// Any notice can move a count, and the server has no typed notice per counter, so
     /// every notice refetches the whole menu.
     /// </summary>
-    private void OnNotice(UserNoticeDto _) => _ = RefreshAsync();
+    private void OnNotice(UserNoticeDto notice) => _ = RefreshAsync();
 
     public void Dispose() => _timer?.Dispose();
 }

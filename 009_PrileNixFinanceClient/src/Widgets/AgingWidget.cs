@@ -21,7 +21,7 @@ public class AgingWidget : DashboardWidgetBase
     {
         // The setting falls back to customer receipts, and the enum name goes into the query
         // string as it is.
-        _kind = Choice("kind", SettlementKind.CustomerReceipt);
+        _kind = Choice("kind", SettlementKind.Receivable);
         _aging = await Api.GetAsync<AgingDto>($"api/finance/stats/aging?kind={_kind}");
 
         // Each palette lists five colours from least to most overdue. Index i colours bucket i

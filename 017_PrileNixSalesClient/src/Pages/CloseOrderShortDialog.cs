@@ -169,7 +169,7 @@ public class CloseOrderShortDialog : PluginComponentBase
             builder.OpenElement(64, "td");
             builder.AddAttribute(65, "style", "width: 180px");
             builder.OpenComponent<SfTextBox>(66);
-            builder.AddAttribute(67, "MaxLength", "SalesShippingRules.MaxNote");
+            builder.AddAttribute(67, "MaxLength", SalesShippingRules.MaxNote);
             builder.AddAttribute(68, "Value", line.Note);
             builder.AddAttribute(69, "ValueChanged", EventCallback.Factory.Create<string>(this, (string value) => line.Note = value));
             builder.AddAttribute(70, "ValueExpression", (Expression<Func<string?>>)(() => line.Note));

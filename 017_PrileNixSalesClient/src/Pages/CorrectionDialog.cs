@@ -132,6 +132,9 @@ public partial class CorrectionDialog : PluginComponentBase
     /// <summary>Zwrot całej sprzedanej ilości każdej pozycji.</summary>
     private void ReturnAll() { foreach (var l in _lines) l.Returned = l.Before.Quantity; }
 
+    /// <summary>Korekta do zera: każda pozycja dostaje ilość 0.</summary>
+    private void ToZero() { foreach (var l in _lines) l.Quantity = 0; }
+
     /// <summary>Różnica brutto pozycji po zastosowaniu edycji, liczona kalkulatorem dokumentu.</summary>
     private decimal Difference(LineEdit line)
     {

@@ -1179,7 +1179,7 @@ public partial class CustomerDetail : PluginComponentBase
                         __builder4.AddComponentParameter(440, "ValueExpression", (System.Linq.Expressions.Expression<Func<System.String>>)(() => _address.Name));
                         __builder4.CloseComponent();
                         __builder4.AddMarkupContent(441, "\n                    ");
-                        __builder4.OpenComponent<Syncfusion.Blazor.Inputs.ValidationMessage<string>>(442);
+                        __builder4.OpenComponent<Microsoft.AspNetCore.Components.Forms.ValidationMessage<string>>(442);
                         __builder4.AddComponentParameter(443, "For", (System.Linq.Expressions.Expression<System.Func<string>>)(() => _address.Name));
                         __builder4.CloseComponent();
                         __builder4.CloseElement();
@@ -1218,7 +1218,7 @@ public partial class CustomerDetail : PluginComponentBase
                         __builder4.AddComponentParameter(472, "ValueExpression", (System.Linq.Expressions.Expression<Func<System.String>>)(() => _address.City));
                         __builder4.CloseComponent();
                         __builder4.AddMarkupContent(473, "\n                        ");
-                        __builder4.OpenComponent<Syncfusion.Blazor.Inputs.ValidationMessage<string>>(474);
+                        __builder4.OpenComponent<Microsoft.AspNetCore.Components.Forms.ValidationMessage<string>>(474);
                         __builder4.AddComponentParameter(475, "For", (System.Linq.Expressions.Expression<System.Func<string>>)(() => _address.City));
                         __builder4.CloseComponent();
                         __builder4.CloseElement();
@@ -1316,7 +1316,7 @@ public partial class CustomerDetail : PluginComponentBase
                         __builder4.AddComponentParameter(540, "ValueExpression", (System.Linq.Expressions.Expression<Func<System.String>>)(() => _contact.Name));
                         __builder4.CloseComponent();
                         __builder4.AddMarkupContent(541, "\n                    ");
-                        __builder4.OpenComponent<Syncfusion.Blazor.Inputs.ValidationMessage<string>>(542);
+                        __builder4.OpenComponent<Microsoft.AspNetCore.Components.Forms.ValidationMessage<string>>(542);
                         __builder4.AddComponentParameter(543, "For", (System.Linq.Expressions.Expression<System.Func<string>>)(() => _contact.Name));
                         __builder4.CloseComponent();
                         __builder4.CloseElement();
@@ -1344,7 +1344,7 @@ public partial class CustomerDetail : PluginComponentBase
                         __builder4.AddComponentParameter(563, "ValueExpression", (System.Linq.Expressions.Expression<Func<System.String>>)(() => _contact.Email));
                         __builder4.CloseComponent();
                         __builder4.AddMarkupContent(564, "\n                        ");
-                        __builder4.OpenComponent<Syncfusion.Blazor.Inputs.ValidationMessage<string>>(565);
+                        __builder4.OpenComponent<Microsoft.AspNetCore.Components.Forms.ValidationMessage<string>>(565);
                         __builder4.AddComponentParameter(566, "For", (System.Linq.Expressions.Expression<System.Func<string>>)(() => _contact.Email));
                         __builder4.CloseComponent();
                         __builder4.CloseElement();
@@ -1401,4 +1401,8 @@ public partial class CustomerDetail : PluginComponentBase
             __builder.CloseComponent();
         }
     }
+
+    /// <summary>The single roles a customer holds, each shown as its own badge.</summary>
+    private static IEnumerable<CustomerRoles> Roles(CustomerRoles roles) =>
+        Enum.GetValues<CustomerRoles>().Where(r => r is not (CustomerRoles.None or CustomerRoles.All) && roles.HasFlag(r));
 }

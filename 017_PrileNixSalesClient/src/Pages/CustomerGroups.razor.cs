@@ -65,14 +65,14 @@ public partial class CustomerGroups
                     StateHasChanged();
                 },
                 placement: ListActionPlacement.Inline,
-                visible: g => g.IsActive, permission: "sales.customers.manage", order: 100),
+                when: g => g.IsActive, permission: "sales.customers.manage", order: 100),
             SimpleListActions.Action<CustomerGroupDto>("sales.customer-group.delete", "Common.Delete", "e-icons e-trash",
                 async g =>
                 {
                     await DeleteAsync(g);
                     StateHasChanged();
                 },
-                visible: g => g.CustomerCount == 0, color: ActionColor.Danger, permission: "sales.customergroups.manage",
+                when: g => g.CustomerCount == 0, color: ActionColor.Danger, permission: "sales.customergroups.manage",
                 order: 900),
         ];
     }

@@ -83,17 +83,23 @@ public partial class PointsOfSale
     /// Run is called from the list, not from an event on this page, so StateHasChanged is needed
     /// for the dialog to render.
     /// </summary>
-    private readonly IReadOnlyList<ListAction<PointOfSaleDto>> _actions =
-    [
-        new() { Key = "sales.point.edit", LabelKey = "Common.Edit", Icon = "e-icons e-edit",
-                Placement = ListActionPlacement.RowHover,
-                Run = row => { Open(row); StateHasChanged(); return Task.CompletedTask; } },
-    ];
+    private readonly IReadOnlyList<ListAction<PointOfSaleDto>> _actions;
 
-    private readonly IReadOnlyList<RibbonAction> _ribbon =
-    [
-        RibbonAction.Create("sales.point.new", "Sales.PointOfSale.New", () => Open(null)),
-    ];
+    private readonly IReadOnlyList<RibbonAction> _ribbon;
+
+    public PointsOfSale()
+    {
+        _actions =
+        [
+            new() { Key = "sales.point.edit", LabelKey = "Common.Edit", Icon = "e-icons e-edit",
+                    Placement = ListActionPlacement.RowHover,
+                    Run = row => { Open(row); StateHasChanged(); return Task.CompletedTask; } },
+        ];
+        _ribbon =
+        [
+            RibbonAction.Create("sales.point.new", "Sales.PointOfSale.New", () => Open(null)),
+        ];
+    }
 
     /// <summary>
     /// Inactive warehouses stay in this list so the grid can still name them. Only the editor

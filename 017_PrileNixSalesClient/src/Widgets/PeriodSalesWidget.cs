@@ -103,7 +103,7 @@ public class PeriodSalesWidget : DashboardWidgetBase
                 __builder3.AddComponentParameter(49, "XName", "Label");
                 __builder3.AddComponentParameter(50, "YName", "Value");
                 __builder3.AddComponentParameter(51, "Type", global::Syncfusion.Blazor.Charts.ChartSeriesType.Column);
-                __builder3.AddComponentParameter(52, "Name", L["Widget.Sales"]);
+                __builder3.AddComponentParameter(52, "Name", L["Widget.Sales"].Value);
                 __builder3.CloseComponent();
             }));
             __builder2.CloseComponent();

@@ -14,9 +14,6 @@ internal sealed class ProductConfiguration : IEntityTypeConfiguration<Product>
         builder.Property(p => p.Code).HasMaxLength(32);
         builder.HasIndex(p => p.Code).IsUnique();
         builder.Property(p => p.Name).HasMaxLength(200);
-        builder.Property(p => p.UnitCode).HasMaxLength(16);
-        builder.Property(p => p.VatCode).HasMaxLength(16);
-        builder.Property(p => p.PurchaseVatCode).HasMaxLength(16);
         // Kinds are stored as member names, the values the list filters offer.
         builder.Property(p => p.Kind).HasConversion<string>().HasMaxLength(16);
         // Blank codes are stored as null (ProductClassification.Try* give null for "no code").

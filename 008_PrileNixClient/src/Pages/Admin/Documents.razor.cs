@@ -462,7 +462,7 @@ public class Documents : PluginComponentBase
                 __builder3.CloseComponent();
                 __builder3.AddMarkupContent(227, "\n            ");
                 __builder3.OpenComponent<SfButton>(228);
-                __builder3.AddComponentParameter(229, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, (Action)(() => _open = false)));
+                __builder3.AddComponentParameter(229, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, (System.Action)(() => _open = false)));
                 __builder3.AddAttribute(230, "ChildContent", (RenderFragment)(__builder4 => __builder4.AddContent(231, L["Common.Cancel"])));
                 __builder3.CloseComponent();
             }));
@@ -596,7 +596,7 @@ public class Documents : PluginComponentBase
                 __builder3.CloseComponent();
                 __builder3.AddMarkupContent(306, "\n            ");
                 __builder3.OpenComponent<SfButton>(307);
-                __builder3.AddComponentParameter(308, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, (Action)(() => _nextOpen = false)));
+                __builder3.AddComponentParameter(308, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, (System.Action)(() => _nextOpen = false)));
                 __builder3.AddAttribute(309, "ChildContent", (RenderFragment)(__builder4 => __builder4.AddContent(310, L["Common.Cancel"])));
                 __builder3.CloseComponent();
             }));
@@ -729,7 +729,7 @@ public class Documents : PluginComponentBase
                 __builder3.CloseComponent();
                 __builder3.AddMarkupContent(386, "\n            ");
                 __builder3.OpenComponent<SfButton>(387);
-                __builder3.AddComponentParameter(388, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, (Action)(() => _applyOpen = false)));
+                __builder3.AddComponentParameter(388, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, (System.Action)(() => _applyOpen = false)));
                 __builder3.AddAttribute(389, "ChildContent", (RenderFragment)(__builder4 => __builder4.AddContent(390, L["Common.Cancel"])));
                 __builder3.CloseComponent();
             }));

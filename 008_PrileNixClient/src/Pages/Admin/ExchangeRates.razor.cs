@@ -81,7 +81,7 @@ public partial class ExchangeRates : PluginComponentBase
                 Key        = "core.exchange-rate.delete",
                 LabelKey   = "Common.Delete",
                 Icon       = "e-icons e-trash",
-                Color      = ActionColor.Error,
+                Color      = ActionColor.Danger,
                 Permission = "core.exchange_rates.manage",
                 Order      = 90,
                 ConfirmKey = "Common.DeleteConfirm",

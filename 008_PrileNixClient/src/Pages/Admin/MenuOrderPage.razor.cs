@@ -97,11 +97,11 @@ public class MenuOrderPage : PluginComponentBase
         [
             SimpleListActions.Action<Row>
                 ("menu-order.up", "MenuOrder.Up", "e-icons e-chevron-up", r => Move(r, -1),
-                    visible: r => !r.Fixed && r.Position > 1, order: 10),
+                    when: r => !r.Fixed && r.Position > 1, order: 10),
 
             SimpleListActions.Action<Row>
                 ("menu-order.down", "MenuOrder.Down", "e-icons e-chevron-down", r => Move(r, +1),
-                    visible: r => !r.Fixed && r.Position < _order.Count(g => g.Key != "administration"),
+                    when: r => !r.Fixed && r.Position < _order.Count(g => g.Key != "administration"),
                     order: 20)
         ];
 

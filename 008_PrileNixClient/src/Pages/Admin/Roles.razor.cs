@@ -31,7 +31,7 @@ public partial class Roles : PluginComponentBase
         _actions =
         [
             SimpleListActions.Edit<RoleInfo>("roles.edit", role => Open(role),
-                condition: r => r.Name != "Administrator"),
+                when: r => r.Name != "Administrator"),
         ];
     }
 

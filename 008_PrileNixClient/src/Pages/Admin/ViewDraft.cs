@@ -227,7 +227,7 @@ public sealed class ViewDraft
             Sections.Select(s => new ViewLayoutSection(s.Key, s.Fields.Select(f => new ViewLayoutField(
                 f.Field.Key, f.Hidden && !f.Field.Locked, f.Field.IsCustom ? null : f.Labels.ToLabels(), f.Span, f.FlowWidth, f.NewRow, f.Joined,
                 f.Weight, f.Field.Element, f.Help.ToLabels())).ToList(), s.Labels.ToLabels(), s.Tab, s.Layout, s.Condition.ToCondition())).ToList(), 2, false,
-            Tabs: Tabs.Select(t => new ViewLayoutTab(t.Key, t.Labels.ToLabels(), t.LabelKey, t.Icon, t.Condition.ToCondition())).ToList(), Pinned: PinnedFields);
+            TabPages: Tabs.Select(t => new ViewLayoutTab(t.Key, t.Labels.ToLabels(), t.LabelKey, t.Icon, t.Condition.ToCondition())).ToList(), Pinned: PinnedFields);
     }
 
     /// <summary>
@@ -341,6 +341,9 @@ public sealed class DraftField
 {
     /// <summary>The field.</summary>
     public required FormFieldDto Field { get; init; }
+
+    /// <summary>Whether this is a form element (a note and the like) rather than a data field.</summary>
+    public bool IsElement => Field.Element is not null;
 
     /// <summary>
     /// The field's title in each language.
