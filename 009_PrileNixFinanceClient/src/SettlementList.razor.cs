@@ -19,7 +19,7 @@ namespace PrileNix.Finance.Client;
 /// Receivables / payables list with scope tabs and the batch "Settle selected" ribbon action.
 /// Also used inline on a customer page ([CustomerId] set): scoped to that counterparty.
 /// </summary>
-public class SettlementList : PluginComponentBase
+public partial class SettlementList : PluginComponentBase
 {
     private static readonly string[] Scopes = ["All", "Unsettled", "Overdue"];
 

@@ -51,7 +51,7 @@ public sealed class Customer : AggregateRoot
     public void SetRegon(string? regon) => Regon = Normalize(regon);
 
     public void SetRegistry(string? regon, string? krs, CustomerVatStatus status,
-        DateTimeOffset checkedAt, string? requestId)
+        DateTimeOffset? checkedAt, string? requestId)
     {
         Regon = Normalize(regon);
         Krs = Normalize(krs);
@@ -115,7 +115,7 @@ public sealed class Customer : AggregateRoot
         if (account.IsDefault && _bankAccounts.Count > 0) _bankAccounts[0].SetDefault(true);
     }
 
-    public void MarkBankAccountChecked(string number, bool onWhiteList, DateTimeOffset checkedAt, string? requestId)
+    public void MarkBankAccountChecked(string number, bool onWhiteList, DateTimeOffset? checkedAt, string? requestId)
     {
         var normalized = CustomerBankAccount.NormalizeNumber(number);
         var account = _bankAccounts.FirstOrDefault(a => a.Number == normalized);

@@ -36,7 +36,7 @@ public sealed class CustomerBankAccount : Entity
 
     internal void SetDefault(bool isDefault) => IsDefault = isDefault;
 
-    internal void MarkChecked(bool onWhiteList, DateTimeOffset checkedAt, string? requestId)
+    internal void MarkChecked(bool onWhiteList, DateTimeOffset? checkedAt, string? requestId)
     {
         OnWhiteList = onWhiteList;
         CheckedAt = checkedAt;

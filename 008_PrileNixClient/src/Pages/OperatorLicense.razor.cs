@@ -281,7 +281,7 @@ public class OperatorLicense : ComponentBase
 		builder.AddContent(107, L["License.Online.ActivationKey"].Value);
 		builder.CloseElement();
 		builder.OpenComponent<SfTextBox>(109);
-		builder.AddComponentParameter(110, "MaxLength", "PublisherApi.MaxActivationKey");
+		builder.AddComponentParameter(110, "MaxLength", PublisherApi.MaxActivationKey);
 		builder.AddComponentParameter(111, "Value", _activation.ActivationKey);
 		builder.AddComponentParameter(112, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { _activation.ActivationKey = value; }));
 		builder.AddComponentParameter(113, "ValueExpression", (Expression<Func<string>>)(() => _activation.ActivationKey));

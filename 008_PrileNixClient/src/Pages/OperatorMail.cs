@@ -78,7 +78,7 @@ public class OperatorMail : ComponentBase {
             builder.CloseElement();
             builder.AddMarkupContent(27, "\n                ");
             builder.OpenComponent<SfTextBox>(28);
-            builder.AddComponentParameter(29, "MaxLength", "256");
+            builder.AddComponentParameter(29, "MaxLength", 256);
             builder.AddComponentParameter(30, "Value", _model.Host);
             builder.AddComponentParameter(31, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _model.Host = value));
             builder.AddComponentParameter(32, "ValueExpression", (Expression<Func<string>>)(() => _model.Host));
@@ -113,7 +113,7 @@ public class OperatorMail : ComponentBase {
             builder.CloseElement();
             builder.AddMarkupContent(53, "\n                ");
             builder.OpenComponent<SfTextBox>(54);
-            builder.AddComponentParameter(55, "MaxLength", "256");
+            builder.AddComponentParameter(55, "MaxLength", 256);
             builder.AddComponentParameter(56, "Value", _model.From);
             builder.AddComponentParameter(57, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _model.From = value));
             builder.AddComponentParameter(58, "ValueExpression", (Expression<Func<string>>)(() => _model.From));
@@ -129,7 +129,7 @@ public class OperatorMail : ComponentBase {
             builder.CloseElement();
             builder.AddMarkupContent(65, "\n                ");
             builder.OpenComponent<SfTextBox>(66);
-            builder.AddComponentParameter(67, "MaxLength", "200");
+            builder.AddComponentParameter(67, "MaxLength", 200);
             builder.AddComponentParameter(68, "Value", _model.FromName);
             builder.AddComponentParameter(69, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _model.FromName = value));
             builder.AddComponentParameter(70, "ValueExpression", (Expression<Func<string>>)(() => _model.FromName));
@@ -145,7 +145,7 @@ public class OperatorMail : ComponentBase {
             builder.CloseElement();
             builder.AddMarkupContent(77, "\n                ");
             builder.OpenComponent<SfTextBox>(78);
-            builder.AddComponentParameter(79, "MaxLength", "256");
+            builder.AddComponentParameter(79, "MaxLength", 256);
             // Keeps the browser from filling saved login data into the mail server user name.
             builder.AddComponentParameter(80, "Autocomplete", AutoComplete.Off);
             builder.AddComponentParameter(81, "Value", _model.UserName);
@@ -223,7 +223,7 @@ public class OperatorMail : ComponentBase {
                 builder.CloseElement();
                 builder.AddMarkupContent(127, "\n                    ");
                 builder.OpenComponent<SfTextBox>(128);
-                builder.AddComponentParameter(129, "MaxLength", "256");
+                builder.AddComponentParameter(129, "MaxLength", 256);
                 builder.AddComponentParameter(130, "Value", _test.To);
                 builder.AddComponentParameter(131, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _test.To = value));
                 builder.AddComponentParameter(132, "ValueExpression", (Expression<Func<string>>)(() => _test.To));

@@ -212,7 +212,7 @@ public class ProductPickerHost : PluginComponentBase
                 __builder4.AddComponentParameter(94, "CssClass", (object)"e-small");
                 __builder4.AddComponentParameter(95, "type", (object)"button");
                 // Confirm is disabled while nothing is chosen. Confirm also checks this itself.
-                __builder4.AddComponentParameter(96, "disabled", (object?)(this._selection.Count == 0 ? "disabled" : (string?)null));
+                __builder4.AddComponentParameter(96, "Disabled", (object)(this._selection.Count == 0));
                 __builder4.AddComponentParameter(97, "OnClick", (object)RuntimeHelpers.TypeCheck<EventCallback<MouseEventArgs>>(EventCallback.Factory.Create<MouseEventArgs>((object)this, new Action(this.Confirm))));
                 __builder4.AddAttribute(98, "ChildContent", (RenderFragment)(__builder5 => __builder5.AddContent(117, (string)this.L[(string)"Catalog.Picker.Add", new object[1]
                 {

@@ -16,6 +16,7 @@ using PrileNix.Contracts.Lists;
 using PrileNix.Contracts.Operations;
 using PrileNix.Finance.Contracts;
 using PrileNix.Ksef.Contracts;
+using OperationDto = PrileNix.Contracts.Operations.OperationDto;
 
 namespace PrileNix.Ksef.Client.Pages;
 

@@ -1,8 +1,6 @@
 using System.Threading.Tasks;
 using PrileNix.Contracts.Client;
-using PrileNix.Contracts.Client.Controls;
 using PrileNix.Contracts.Client.Lists;
-using PrileNix.Contracts.Filtering;
 using PrileNix.Contracts.Localization;
 using PrileNix.Ksef.Contracts;
 

@@ -27,7 +27,7 @@ public partial class DocumentFiscalPanel : PluginComponentBase
     [Parameter]
     public SalesDocumentType? DocumentType { get; set; }
 
-    private bool IsReturn => DocumentType == SalesDocumentType.Return;
+    private bool IsReturn => DocumentType == SalesDocumentType.ReceiptReturn;
 
     private string Endpoint(string action) => $"api/fiscal/documents/{DocumentId}/{action}";
 
@@ -40,7 +40,7 @@ public partial class DocumentFiscalPanel : PluginComponentBase
         {
             await TryAsync(async () => _fiscal = await Api.GetAsync<DocumentFiscalDto>(Endpoint("return-slip")));
         }
-        else if (DocumentType is SalesDocumentType.Sale or SalesDocumentType.B2b)
+        else if (DocumentType is SalesDocumentType.Receipt or SalesDocumentType.Invoice)
         {
             await TryAsync(async () => _fiscal = await Api.GetAsync<DocumentFiscalDto>($"api/fiscal/documents/{DocumentId}"));
         }
@@ -91,7 +91,7 @@ public partial class DocumentFiscalPanel : PluginComponentBase
     {
         FiscalJobStatus.Printed => "app-badge app-badge-success",
         FiscalJobStatus.Failed => "app-badge app-badge-danger",
-        FiscalJobStatus.Uncertain or FiscalJobStatus.Submitted => "app-badge app-badge-warning",
+        FiscalJobStatus.Printing => "app-badge app-badge-warning",
         _ => "app-badge",
     };
 

@@ -114,9 +114,11 @@ public class ReceiptPrinterChoice : PrileNix.Contracts.Client.PluginComponentBas
     /// mean anything". Re-evaluated on every parameter change because the document type changes as
     /// the cashier switches buttons.
     /// </summary>
+    // As the server's FiscalService.ReceiptPrinterAsync: a receipt always prints, an invoice only
+    // for a buyer without a tax number when the settings ask for it.
     private bool Prints =>
-        DocumentType == SalesDocumentType.Invoice ||
-        (DocumentType == SalesDocumentType.ConsumerInvoice &&
+        DocumentType == SalesDocumentType.Receipt ||
+        (DocumentType == SalesDocumentType.Invoice &&
          string.IsNullOrWhiteSpace(CustomerTaxId) &&
          _printers?.ReceiptForConsumerInvoice == true);
 

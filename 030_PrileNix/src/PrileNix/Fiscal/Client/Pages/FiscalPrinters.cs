@@ -58,7 +58,7 @@ public class FiscalPrinters : PluginComponentBase
                 placement: ListActionPlacement.Menu, order: 40),
             SimpleListActions.Action<FiscalPrinterDto>(
                 "fiscal.printer.drawer", "Fiscal.OpenDrawer", "e-icons e-open-link",
-                Rendered(DrawerAsync), placement: ListActionPlacement.Menu, visible: p => p.HasDrawer,
+                Rendered(DrawerAsync), placement: ListActionPlacement.Menu, when: p => p.HasDrawer,
                 permission: "fiscal.drawer", order: 45),
             SimpleListActions.Action<FiscalPrinterDto>(
                 "fiscal.printer.edit", "Common.Edit",
@@ -692,7 +692,7 @@ public class FiscalPrinters : PluginComponentBase
             builder.OpenElement(31, "td");
             builder.AddAttribute(32, "class", "app-actions");
             // A retry is offered only for failed jobs. Drawer jobs are never retried from here.
-            if (job.Status == FiscalJobStatus.Failed && job.Kind != FiscalJobKind.Drawer)
+            if (job.Status == FiscalJobStatus.Failed && job.Kind != FiscalJobKind.OpenDrawer)
             {
                 builder.OpenComponent<SfButton>(33);
                 builder.AddComponentParameter(34, "CssClass", "e-small e-flat");
