@@ -42,13 +42,13 @@ public enum OrderReservationState { None, Idle, Satisfied, NeedsMore, Expired }
 /// <summary>Second factor of a portal account; None until the account is set up.</summary>
 public enum PortalTwoFactor { None, Totp, Email, Sms }
 
-/// <summary>Customer roles; a customer holds at least one.</summary>
+/// <summary>Customer roles; a customer holds at least one. The bits are the ones the customer list's SQL reads.</summary>
 [Flags]
 public enum CustomerRoles
 {
     None = 0,
-    Recipient = 1,
-    Supplier = 2,
+    Supplier = 1,
+    Recipient = 2,
     Other = 4,
     All = Recipient | Supplier | Other
 }

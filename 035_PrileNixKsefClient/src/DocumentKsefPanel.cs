@@ -38,7 +38,7 @@ public class DocumentKsefPanel : PluginComponentBase
     /// The panel is shown for every type except these three. A null DocumentType also counts as
     /// shown.
     /// </summary>
-    private bool Sent => !(DocumentType is SalesDocumentType.Invoice or SalesDocumentType.PrepaidSettlement or SalesDocumentType.PrepaidCorrection);
+    private bool Sent => !(DocumentType is SalesDocumentType.Receipt or SalesDocumentType.ReceiptReturn or SalesDocumentType.Proforma);
 
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
@@ -118,7 +118,7 @@ public class DocumentKsefPanel : PluginComponentBase
                     __builder.OpenElement(35, "span");
                     // A message on a queued submission is informational, so it is not styled as an
                     // error.
-                    __builder.AddAttribute(36, "class", submission.Status == KsefSubmissionStatus.Queued ? "" : "app-error");
+                    __builder.AddAttribute(36, "class", submission.Status == KsefSubmissionStatus.Pending ? "" : "app-error");
                     __builder.AddContent(37, Text(message));
                     __builder.CloseElement();
                     __builder.CloseElement();
@@ -140,9 +140,10 @@ public class DocumentKsefPanel : PluginComponentBase
 
             __builder.OpenElement(42, "div");
             __builder.AddAttribute(43, "class", "app-toolbar");
-            // Sending, Cancelled and PendingOffline hide both Send and the confirmation print.
+            // Sending and Cancelled hide both Send and the confirmation print (a frozen offline
+            // document is Pending on the server, so it keeps Send).
             // With no submission the status is null, which is not Accepted, so Send is offered.
-            if (!(_submission?.Status is KsefSubmissionStatus.Sending or KsefSubmissionStatus.Cancelled or KsefSubmissionStatus.PendingOffline))
+            if (!(_submission?.Status is KsefSubmissionStatus.Sending or KsefSubmissionStatus.Cancelled))
             {
                 if (_submission?.Status != KsefSubmissionStatus.Accepted)
                 {
@@ -278,13 +279,13 @@ public class DocumentKsefPanel : PluginComponentBase
     });
 
     /// <summary>
-    /// Pending and PendingOffline share the warning style. Any other status gets the plain badge.
+    /// Pending gets the warning style. Any other status gets the plain badge.
     /// </summary>
     public static string Css(KsefSubmissionStatus status) => status switch
     {
         KsefSubmissionStatus.Accepted => "app-badge app-badge-success",
         KsefSubmissionStatus.Rejected => "app-badge app-badge-danger",
-        KsefSubmissionStatus.Pending or KsefSubmissionStatus.PendingOffline => "app-badge app-badge-warning",
+        KsefSubmissionStatus.Pending => "app-badge app-badge-warning",
         _ => "app-badge",
     };
 }

@@ -36,7 +36,7 @@ public class KsefNotesHint : PluginComponentBase
     protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
     {
         // The hint is hidden for the same three types that hide the KSeF panel.
-        if (_sent is { } sent && !(DocumentType is SalesDocumentType.Invoice or SalesDocumentType.PrepaidSettlement or SalesDocumentType.PrepaidCorrection))
+        if (_sent is { } sent && !(DocumentType is SalesDocumentType.Receipt or SalesDocumentType.ReceiptReturn or SalesDocumentType.Proforma))
         {
             __builder.OpenElement(0, "div");
             __builder.AddAttribute(1, "class", "app-message");

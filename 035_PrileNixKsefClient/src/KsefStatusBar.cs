@@ -73,7 +73,7 @@ public class KsefStatusBar : PluginComponentBase
             }
             // The override note takes precedence. The "ignored" note appears only when the
             // lighthouse does not pause sending and availability is neither Available nor
-            // Disabled.
+            // Unknown.
             if (value.LighthouseOverridden)
             {
                 __builder.OpenElement(24, "span");
@@ -81,7 +81,7 @@ public class KsefStatusBar : PluginComponentBase
                 __builder.AddContent(26, base.L["Ksef.LighthouseOverridden"]);
                 __builder.CloseElement();
             }
-            else if (!value.LighthousePausesSending && value.Availability != KsefAvailability.Available && value.Availability != KsefAvailability.Disabled)
+            else if (!value.LighthousePausesSending && value.Availability != KsefAvailability.Available && value.Availability != KsefAvailability.Unknown)
             {
                 __builder.OpenElement(27, "span");
                 __builder.AddAttribute(28, "class", "app-message");
@@ -135,7 +135,7 @@ public class KsefStatusBar : PluginComponentBase
         _busy = true;
         try
         {
-            await RunAsync(async delegate
+            await RunAsync(async () =>
             {
                 // The POST response replaces the whole status, not just availability.
                 _status = await Api.PostAsync<KsefStatusDto>("api/ksef/status/refresh");
@@ -149,16 +149,16 @@ public class KsefStatusBar : PluginComponentBase
     }
 
     /// <summary>
-    /// Values not listed here, including Disabled, get the plain badge with no colour modifier.
+    /// Values not listed here, including Unknown, get the plain badge with no colour modifier.
     /// </summary>
     public static string Css(KsefAvailability availability)
     {
         return availability switch
         {
             KsefAvailability.Available => "app-badge app-badge-success", 
-            KsefAvailability.PausedByOffline => "app-badge app-badge-warning", 
-            KsefAvailability.TokenExpired => "app-badge app-badge-danger", 
-            KsefAvailability.ApiKeyPending => "app-badge app-badge-danger", 
+            KsefAvailability.Maintenance => "app-badge app-badge-warning", 
+            KsefAvailability.Failure => "app-badge app-badge-danger", 
+            KsefAvailability.TotalFailure => "app-badge app-badge-danger", 
             _ => "app-badge", 
         };
     }

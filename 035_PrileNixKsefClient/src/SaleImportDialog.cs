@@ -40,14 +40,14 @@ namespace PrileNix.Ksef.Client
         [Parameter] public EventCallback OnImported { get; set; }
 
         /// <summary>Można zaimportować — dokument oczekuje i nie ma problemu blokującego.</summary>
-        bool CanImport => _sale is { Status: KsefSaleStatus.Pending, Problem: null };
+        bool CanImport => _sale is { Status: KsefSaleStatus.New, Problem: null };
 
         /// <summary>Pokazywany jest wybór produktów — przy pozycjach branych z faktury.</summary>
-        bool ShowProducts => CanImport && _request.Items == KsefSaleItems.Invoice;
+        bool ShowProducts => CanImport && _request.Items == KsefSaleItems.Products;
 
         /// <summary>Choć jedna pozycja do rozwiązania nie ma produktu — import jest zablokowany.</summary>
         bool Undecided => ShowProducts && _choices.Values.Any(c
-            => c.Action == KsefSaleLineAction.Resolve && c.ProductId == null);
+            => c.Action == KsefSaleLineAction.Product && c.ProductId == null);
 
         /// <summary>
         /// Nazwa klienta sprzedaży, a gdy go nie ma — opis klienta, który zostanie utworzony przy imporcie.
@@ -310,9 +310,9 @@ namespace PrileNix.Ksef.Client
             }));
             b.CloseComponent();
 
-            // Only Resolve needs a product. Other actions skip the picker and are not counted by
+            // Only Product needs a product. Other actions skip the picker and are not counted by
             // Undecided, even if a ProductId remains from earlier.
-            if (choice.Action != KsefSaleLineAction.Resolve) return;
+            if (choice.Action != KsefSaleLineAction.Product) return;
 
             b.OpenComponent<SearchableDropDown<ProductOption>>(7);
             b.AddComponentParameter(8, "Items", (IEnumerable<ProductOption>)_products);
@@ -433,17 +433,17 @@ namespace PrileNix.Ksef.Client
             if (sale is null) return;
             _sale = sale;
             // Przy blokadzie rozliczenia dostępny jest tylko tryb pełny.
-            _modes = EnumOptions<KsefSaleMode>().Where(m => m.Value == KsefSaleMode.Full || sale.SettledBlock is null).ToList();
+            _modes = EnumOptions<KsefSaleMode>().Where(m => m.Value == KsefSaleMode.History || sale.SettledBlock is null).ToList();
             _lineActions = Enum.GetValues<KsefSaleLineAction>()
             .Select(a => new SelectOption<KsefSaleLineAction>(a, L["Ksef.Sales.Action." + a]))
             .ToList();
-            // Items starts as Simple so that ShowProducts is false when the invoice cannot be
+            // Items starts as Text so that ShowProducts is false when the invoice cannot be
             // imported. For importable invoices, ItemsChangedAsync below sets the invoice's
             // default and loads products if needed.
             _request = new KsefSaleImportRequest
             {
-                Mode = sale.SettledBlock is null ? sale.DefaultMode : KsefSaleMode.Full,
-                Items = KsefSaleItems.Simple,
+                Mode = sale.SettledBlock is null ? sale.DefaultMode : KsefSaleMode.History,
+                Items = KsefSaleItems.Text,
                 Number = sale.ProposedNumber,
                 CustomerId = sale.CustomerId
             };
@@ -452,7 +452,7 @@ namespace PrileNix.Ksef.Client
             _choices = sale.Lines.Where(l => l.FromInvoice).ToDictionary(l => l.Index, l => new KsefSaleLineChoice
             {
                 Index = l.Index,
-                Action = KsefSaleLineAction.Resolve,
+                Action = KsefSaleLineAction.Product,
                 ProductId = l.Match is KsefSaleMatch.None or KsefSaleMatch.Name ? null : l.ProductId
             });
             if (CanImport)
@@ -476,7 +476,7 @@ namespace PrileNix.Ksef.Client
             _request.Items = items;
             // Products are fetched on the first switch to invoice items and reused after that. An
             // empty or failed load leaves the list empty, so the next switch fetches again.
-            if (items == KsefSaleItems.Invoice && _products.Count == 0)
+            if (items == KsefSaleItems.Products && _products.Count == 0)
                 await TryAsync(async () =>
                 {
                     var products = await Api.GetAsync<List<ProductLookup>>("api/catalog/products");
@@ -496,7 +496,7 @@ namespace PrileNix.Ksef.Client
                 // Line decisions are sent only when items come from the invoice. Choices are kept
                 // while the user switches modes, so switching back restores them, but they are
                 // never posted in other modes.
-                _request.Lines = _request.Items == KsefSaleItems.Invoice ? _choices.Values.ToList() : [];
+                _request.Lines = _request.Items == KsefSaleItems.Products ? _choices.Values.ToList() : [];
                 KsefSaleImportedDto? imported = null;
                 // The dialog closes and the host is told to refresh only when the call succeeded
                 // and returned a document. Otherwise it stays open with the user's choices intact.

@@ -105,7 +105,8 @@ public sealed class TaskTests(TasksHost host)
         });
 
         var preview = await PreviewAsync(admin, rule);
-        Assert.Equal((1, 0, ["Overdue order 17"]), (preview.Matching, preview.WithTask, preview.Subjects));
+        Assert.Equal((1, 0), (preview.Matching, preview.WithTask));
+        Assert.Equal(["Overdue order 17"], preview.Subjects);
 
         var started = await (await admin.PostAsJsonAsync($"/api/tasks/rules/{rule}/run", new TaskRuleRunRequest { Days = 30 }, ApiJson.Options))
             .Content.ReadFromJsonAsync<PrileNix.Contracts.Operations.OperationDto>(ApiJson.Options);

@@ -55,7 +55,6 @@ public sealed class TasksHost : IDisposable
         }
         Host = _fixture.Host.WithWebHostBuilder(builder => builder
             .UseSetting("Jobs:PollSeconds", "1")
-            .UseSetting("Serilog:WriteTo:1:Args:path", "/tmp/tasks-tests-logs/p-.log")
             .ConfigureTestServices(services =>
             {
                 services.AddAutomationSource(Source, "Test.Order", "subject", "customer");
@@ -122,8 +121,10 @@ public sealed class TasksHost : IDisposable
         throw new TimeoutException("The operation did not finish.");
     }
 
+    /// <summary>The <c>code</c> of a problem answer; null for any other answer.</summary>
     public static async Task<string?> CodeAsync(HttpResponseMessage response) =>
-        (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString();
+        JsonDocument.Parse(await response.Content.ReadAsStringAsync() is { Length: > 0 } body ? body : "{}").RootElement
+            is { ValueKind: JsonValueKind.Object } root && root.TryGetProperty("code", out var code) ? code.GetString() : null;
 
     public void Dispose() => _fixture.Dispose();
 }

@@ -9,6 +9,11 @@
     let barcodeStream = null;
     let barcodeTimer = null;
 
+    // A component may be gone (its reference released) by the time the page calls it back.
+    function call(ref, method, ...args) {
+        return ref ? ref.invokeMethodAsync(method, ...args).catch(() => {}) : Promise.resolve();
+    }
+
     function effectiveTheme(theme) {
         return !theme || theme === "system"
             ? (matchMedia(darkQuery).matches ? "dark" : "light")
@@ -39,7 +44,7 @@
                 matchMedia(darkQuery).addEventListener("change", () => {
                     const current = localStorage.getItem(themeKey) || "system";
                     if (current === "system" && themeRef)
-                        themeRef.invokeMethodAsync("OnSystemChanged", setTheme(current));
+                        call(themeRef, "OnSystemChanged", setTheme(current));
                 });
                 return { theme: theme, effective: setTheme(theme) };
             },
@@ -53,7 +58,7 @@
             watch(ref) {
                 menuRef = ref;
                 const query = matchMedia(narrowQuery);
-                query.addEventListener("change", e => menuRef && menuRef.invokeMethodAsync("SetNarrow", e.matches));
+                query.addEventListener("change", e => call(menuRef, "SetNarrow", e.matches));
                 document.addEventListener("keydown", e => {
                     if (e.key === "Escape" && document.querySelector(".app-sidebar-open")) prilenix.menu.close();
                 });
@@ -64,7 +69,7 @@
                 if (menu) menu.focus({ preventScroll: true });
             },
             close() {
-                if (menuRef) return menuRef.invokeMethodAsync("MenuClosed");
+                return call(menuRef, "MenuClosed");
             }
         },
         dialogs: {
@@ -76,7 +81,7 @@
                 element.addEventListener("keydown", e => {
                     if (e.key === "F1") {
                         e.preventDefault();
-                        ref.invokeMethodAsync("ShowHelp");
+                        call(ref, "ShowHelp");
                     }
                 });
             },
@@ -143,7 +148,7 @@
                 const chapter = href.match(/^\/?help\/(.*)$/);
                 if (chapter) {
                     e.preventDefault();
-                    ref.invokeMethodAsync("OpenChapterAsync", decodeURIComponent(chapter[1]));
+                    call(ref, "OpenChapterAsync", decodeURIComponent(chapter[1]));
                 } else if (href.startsWith("#")) {
                     e.preventDefault();
                     prilenix.scrollToId(href.substring(1));
@@ -179,7 +184,7 @@
                 const codes = await detector.detect(video).catch(() => []);
                 if (codes.length && codes[0].rawValue !== last) {
                     last = codes[0].rawValue;
-                    ref.invokeMethodAsync("OnBarcode", last);
+                    call(ref, "OnBarcode", last);
                 }
             }, 400);
             return true;

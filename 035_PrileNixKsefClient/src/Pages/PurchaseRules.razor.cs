@@ -30,7 +30,7 @@ public partial class PurchaseRules : PluginComponentBase
 		_ribbon = new[]
 		{
 			RibbonAction.Create("ksef.purchase-rule.new", "Common.Add",
-				() => _dialog!.OpenAsync(), "finance.costs.manage")
+				() => _dialog!.OpenAsync(null), "finance.costs.manage")
 		};
 
 		_actions = new[]

@@ -57,20 +57,20 @@ public class Sales : PluginComponentBase
                 Group = "process", Order = 1, ConfirmKey = "Ksef.Sales.ImportAllConfirm", Run = ImportAllAsync, Receiver = this },
         ];
 
-        // Import is offered only for Pending rows. Skip is offered for Pending or Imported,
+        // Import is offered only for New rows. Skip is offered for New or Imported,
         // restore for Skipped or Imported. When Status yields null, none of these three is
         // offered.
         _actions =
         [
             new ListAction<ListRow> { Key = "ksef.sales.import", LabelKey = "Ksef.Sales.Import", Icon = "e-icons e-check",
                 Color = ActionColor.Success, Placement = ListActionPlacement.Context, Order = 10,
-                When = row => Status(row) == KsefSaleStatus.Pending,
+                When = row => Status(row) == KsefSaleStatus.New,
                 Run = row => _import!.OpenAsync(row.Id) },
             new ListAction<ListRow> { Key = "ksef.sales.preview", LabelKey = "Ksef.Sales.Preview", Icon = "e-icons e-eye",
                 Placement = ListActionPlacement.Context, Order = 20,
                 Run = row => Prints.ShowAsync("ksef.sale-invoice", row.Id, row.Text("InvoiceNumber") ?? L["Ksef.Sale"]) },
             new ListAction<ListRow> { Key = "ksef.sales.skip", LabelKey = "Ksef.Sales.Skip", Icon = "e-icons e-close",
-                Order = 30, When = row => Status(row) is KsefSaleStatus.Pending or KsefSaleStatus.Imported,
+                Order = 30, When = row => Status(row) is KsefSaleStatus.New or KsefSaleStatus.Imported,
                 Run = OpenSkip },
             new ListAction<ListRow> { Key = "ksef.sales.restore", LabelKey = "Ksef.Sales.Restore", Icon = "e-icons e-undo",
                 Order = 40, When = row => Status(row) is KsefSaleStatus.Skipped or KsefSaleStatus.Imported,
@@ -274,7 +274,7 @@ public class Sales : PluginComponentBase
             builder.CloseElement();
         }
 
-        // True shows B2C and false shows B2B. A missing or non-boolean value hides the line.
+        // True shows Settled and false shows History. A missing or non-boolean value hides the line.
         if (row["Settled"] is bool settled)
         {
             builder.OpenElement(14, "div");
@@ -282,7 +282,7 @@ public class Sales : PluginComponentBase
             builder.AddAttribute(16, "class", "app-label");
             builder.AddContent(17, L["Ksef.Sales.Mode"]);
             builder.CloseElement();
-            builder.AddContent(18, L.Enum(settled ? KsefSaleMode.B2C : KsefSaleMode.B2B));
+            builder.AddContent(18, L.Enum(settled ? KsefSaleMode.Settled : KsefSaleMode.History));
             builder.CloseElement();
         }
 
@@ -310,9 +310,9 @@ public class Sales : PluginComponentBase
             builder.CloseElement();
         }
 
-        // This button appears only for Ready rows, while the Import context action needs Pending.
-        // Both open the same dialog.
-        if (Status(row) == KsefSaleStatus.Ready)
+        // This button appears only for New rows, as does the Import context action. Both open the
+        // same dialog.
+        if (Status(row) == KsefSaleStatus.New)
         {
             builder.OpenComponent<SfButton>(29);
             builder.AddComponentParameter(30, "CssClass", "e-small e-flat");

@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using PrileNix.Contracts.Client;
 using PrileNix.Contracts.Localization;
 using PrileNix.Fiscal.Contracts;
+using PrileNix.Sales.Contracts;
 
 namespace PrileNix.Fiscal.Client;
 
@@ -18,8 +19,8 @@ public sealed class FiscalClientPlugin : IClientPlugin
         // The page itself asks for fiscal.print (FiscalPrinters' Authorize policy).
         services.AddMenuItem(new MenuItemDefinition(Extensibility.SalesMenuGroup, "Fiscal.Title", "fiscal/printers", 60, FiscalPermissions.Print, null));
         // Sales' direct sale asks the slot for the receipt printer (017 DirectSaleDialog).
-        services.AddSlotComponent<ReceiptPrinterChoice>("sales.directsale.receipt", 10, FiscalPermissions.Print);
-        services.AddSlotComponent<DocumentFiscalPanel>("sales.document.panel", 6, FiscalPermissions.Print);
+        services.AddSlotComponent<ReceiptPrinterChoice>(SalesExtensibility.DirectSaleReceiptSlot, 10, FiscalPermissions.Print);
+        services.AddSlotComponent<DocumentFiscalPanel>(SalesExtensibility.DocumentPanelSlot, 6, FiscalPermissions.Print);
         services.AddSlotComponent<DrawerButton>(Extensibility.HeaderSlot, 20, FiscalPermissions.Drawer);
     }
 }

@@ -1,0 +1,99 @@
+using System.Reflection;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Localization;
+using PrileNix.Contracts.Client;
+using PrileNix.Fiscal.Contracts;
+using PrileNix.Sales.Contracts;
+
+namespace PrileNix.Fiscal.Client.Tests;
+
+/// <summary>
+/// The receipt printer choice in the direct sale: offered only when a receipt will print (as the
+/// server's FiscalService.ReceiptPrinterAsync decides) and the point has more than one printer.
+/// </summary>
+public class ReceiptPrinterChoiceTests : BunitContext
+{
+    private static readonly Guid Point = Guid.NewGuid();
+    private static readonly FiscalPointPrinterDto Front = new(Guid.NewGuid(), "Front", true);
+    private static readonly FiscalPointPrinterDto Back = new(Guid.NewGuid(), "Back", false);
+    private FiscalPointPrintersDto _printers = new([Front, Back], ReceiptForConsumerInvoice: false);
+
+    public ReceiptPrinterChoiceTests()
+    {
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        Services.AddSingleton<IStringLocalizer, KeyLocalizer>();
+        Services.AddSingleton<IApiClient>(new PrintersApi(this));
+        Services.AddFallbackServiceProvider(new Nothing());
+    }
+
+    private IRenderedComponent<ReceiptPrinterChoice> Render(SalesDocumentType type, string? taxId = null) =>
+        Render<ReceiptPrinterChoice>(p => p
+            .Add(c => c.PointOfSaleId, Point)
+            .Add(c => c.DocumentType, type)
+            .Add(c => c.CustomerTaxId, taxId));
+
+    [Fact]
+    public void A_receipt_at_a_point_with_two_printers_offers_them() =>
+        Assert.Contains("Fiscal.ReceiptPrinter", Render(SalesDocumentType.Receipt).Markup);
+
+    [Fact]
+    public void An_invoice_for_a_company_prints_no_receipt() =>
+        Assert.DoesNotContain("Fiscal.ReceiptPrinter", Render(SalesDocumentType.Invoice, "5260250274").Markup);
+
+    [Fact]
+    public void A_consumer_invoice_offers_the_printers_only_when_the_settings_ask_for_a_receipt()
+    {
+        Assert.DoesNotContain("Fiscal.ReceiptPrinter", Render(SalesDocumentType.Invoice).Markup);
+        _printers = _printers with { ReceiptForConsumerInvoice = true };
+        Assert.Contains("Fiscal.ReceiptPrinter", Render(SalesDocumentType.Invoice).Markup);
+    }
+
+    [Fact]
+    public void A_single_printer_asks_nothing()
+    {
+        _printers = new([Front], false);
+        Assert.DoesNotContain("Fiscal.ReceiptPrinter", Render(SalesDocumentType.Receipt).Markup);
+    }
+
+    private sealed class PrintersApi(ReceiptPrinterChoiceTests test) : IApiClient
+    {
+        public Task<T> GetAsync<T>(string url, CancellationToken ct = default) =>
+            url == $"api/fiscal/points/{Point}/printers" ? Task.FromResult((T)(object)test._printers) : throw new InvalidOperationException(url);
+        public Task<T> PostAsync<T>(string url, object? body = null, CancellationToken ct = default) => throw new InvalidOperationException(url);
+        public Task PostAsync(string url, object? body = null, CancellationToken ct = default) => throw new InvalidOperationException(url);
+        public Task PutAsync(string url, object body, CancellationToken ct = default) => throw new InvalidOperationException(url);
+        public Task DeleteAsync(string url, CancellationToken ct = default) => throw new InvalidOperationException(url);
+        public Task<byte[]> GetBytesAsync(string url, CancellationToken ct = default) => throw new InvalidOperationException(url);
+    }
+
+    private sealed class KeyLocalizer : IStringLocalizer
+    {
+        public LocalizedString this[string name] => new(name, name);
+        public LocalizedString this[string name, params object[] arguments] => new(name, name);
+        public IEnumerable<LocalizedString> GetAllStrings(bool includeParentCultures) => [];
+    }
+
+    /// <summary>Any other PrileNix interface the base component injects: every call does nothing.</summary>
+    private sealed class Nothing : IServiceProvider
+    {
+        public object? GetService(Type type) => type.IsInterface && type.Namespace?.StartsWith("PrileNix.") == true
+            ? DispatchProxy.Create(type, typeof(NothingProxy))
+            : null;
+    }
+
+    public class NothingProxy : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            var type = method!.ReturnType;
+            if (type == typeof(Task)) return Task.CompletedTask;
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
+            {
+                var result = type.GetGenericArguments()[0];
+                return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(result)
+                    .Invoke(null, [result.IsValueType ? Activator.CreateInstance(result) : null]);
+            }
+            return type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
+        }
+    }
+}
