@@ -94,8 +94,13 @@ public sealed class EmailChannelTests(TasksHost host)
         var saved = await admin.PutAsJsonAsync("/api/plugin-settings/notify-email", new SavePluginSettingsRequest { Values = values, Version = settings.Version }, ApiJson.Options);
         Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
 
+        // The template's text as the administrator writes it on the notifications page.
+        (await admin.PutAsJsonAsync("/api/admin/notifications/templates/core.company_address/pl", new SaveNotificationTemplateRequest
+        {
+            Subject = "Address of {company}", Body = "Dear {name},\nour address: {address}",
+        }, ApiJson.Options)).EnsureSuccessStatusCode();
         var id = (await (await admin.PostAsJsonAsync("/api/admin/notifications/test",
-            new TestNotificationRequest { Email = "jan@example.com", Template = "tasks.due" }, ApiJson.Options))
+            new TestNotificationRequest { Email = "jan@example.com", Template = "core.company_address", Language = "pl" }, ApiJson.Options))
             .Content.ReadFromJsonAsync<CreatedResponse>(ApiJson.Options))!.Id;
         await RunJobAsync(admin, "core.send-notifications");
 
@@ -107,7 +112,7 @@ public sealed class EmailChannelTests(TasksHost host)
             await Task.Delay(250);
         Assert.Equal((NotificationStatus.Sent, "email"), (entry.Status, entry.Channel));
         Assert.Equal("erp@example.com", message.From.Mailboxes.Single().Address);
-        Assert.Equal(entry.Subject, message.Subject);
-        Assert.Contains("[title]", message.TextBody);
+        Assert.Equal("Address of [company]", message.Subject);
+        Assert.Contains("our address: [address]", message.TextBody);
     }
 }
