@@ -95,6 +95,7 @@ public class PortalCaptcha : ComponentBase
     {
         // Clears the development tick; a third-party widget is reset through the script.
         _checked = false;
+        StateHasChanged();
         if (_widget is not null && _widget.Provider != "development")
             await Js.InvokeVoidAsync("tfcPortal.captcha.reset", _id);
     }

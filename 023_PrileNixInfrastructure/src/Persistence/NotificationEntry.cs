@@ -21,7 +21,8 @@ public sealed class NotificationEntry
     public bool OnlyPreferredChannel { get; set; }
 
     public required string Subject { get; set; }
-    public required string Body { get; set; }
+    /// <summary>Null when the template has no body text (NotificationService clips blank text to null).</summary>
+    public string? Body { get; set; }
     public string? ShortBody { get; set; }
     /// <summary>The attachments as a JSON list of <c>NotificationAttachment</c>.</summary>
     public string Attachments { get; set; } = "[]";

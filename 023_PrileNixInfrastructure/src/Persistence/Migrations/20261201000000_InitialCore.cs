@@ -428,7 +428,7 @@ namespace PrileNix.Infrastructure.Persistence.Migrations
                     PreferredChannel = table.Column<string>(type: "text", nullable: true),
                     OnlyPreferredChannel = table.Column<bool>(type: "boolean", nullable: false),
                     Subject = table.Column<string>(type: "text", nullable: false),
-                    Body = table.Column<string>(type: "text", nullable: false),
+                    Body = table.Column<string>(type: "text", nullable: true),
                     ShortBody = table.Column<string>(type: "text", nullable: true),
                     Attachments = table.Column<string>(type: "text", nullable: false),
                     Reference = table.Column<string>(type: "text", nullable: true),
