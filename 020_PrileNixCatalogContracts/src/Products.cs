@@ -7,7 +7,10 @@ public enum ProductKind
     /// </summary>
     Goods = 0,
 
-    Service = 1
+    Service = 1,
+
+    /// <summary>A voucher; the external catalog marks it as such.</summary>
+    Voucher = 2
 }
 
 public static class Units
