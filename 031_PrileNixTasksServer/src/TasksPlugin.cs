@@ -168,7 +168,7 @@ public sealed class TasksPlugin : IServerPlugin
             var actor = await TaskActor.OfAsync(principal, user, directory, ct);
             // The response wraps whatever CreateAsync returns for the new task.
             return new CreatedResponse(await service.CreateAsync(actor, request, ct));
-        });
+        }).WithValidation<SaveTaskRequest>();
 
         api.MapPut("/{id:guid}", async (Guid id, SaveTaskRequest request,
         ClaimsPrincipal principal, ICurrentUser user, IUserDirectory directory,
@@ -178,7 +178,7 @@ public sealed class TasksPlugin : IServerPlugin
             // An update answers 204 with no body, and so does every verb below.
             await service.UpdateAsync(actor, id, request, ct);
             return Results.NoContent();
-        });
+        }).WithValidation<SaveTaskRequest>();
 
         // Each verb is one endpoint.
         api.MapPost("/{id:guid}/handover", async (Guid id, HandOverTaskRequest request,
@@ -188,7 +188,7 @@ public sealed class TasksPlugin : IServerPlugin
             var actor = await TaskActor.OfAsync(principal, user, directory, ct);
             await service.HandOverAsync(actor, id, request, ct);
             return Results.NoContent();
-        });
+        }).WithValidation<HandOverTaskRequest>();
 
         api.MapPost("/{id:guid}/take", async (Guid id, ClaimsPrincipal principal,
         ICurrentUser user, IUserDirectory directory, TaskService service, CancellationToken ct) =>
@@ -206,7 +206,7 @@ public sealed class TasksPlugin : IServerPlugin
             // Only the text is taken from the body and passed on to ReturnAsync.
             await service.ReturnAsync(actor, id, request.Text, ct);
             return Results.NoContent();
-        });
+        }).WithValidation<TaskTextRequest>();
 
         api.MapPost("/{id:guid}/status", async (Guid id, TaskStatusRequest request,
         ClaimsPrincipal principal, ICurrentUser user, IUserDirectory directory,
@@ -224,7 +224,7 @@ public sealed class TasksPlugin : IServerPlugin
             var actor = await TaskActor.OfAsync(principal, user, directory, ct);
             await service.CommentAsync(actor, id, request.Text, ct);
             return Results.NoContent();
-        });
+        }).WithValidation<TaskTextRequest>();
 
         api.MapPost("/{id:guid}/checklist", async (Guid id, TaskTextRequest request,
         ClaimsPrincipal principal, ICurrentUser user, IUserDirectory directory,
@@ -235,7 +235,7 @@ public sealed class TasksPlugin : IServerPlugin
             // the item by its guid.
             await service.AddChecklistAsync(actor, id, request.Text, ct);
             return Results.NoContent();
-        });
+        }).WithValidation<TaskTextRequest>();
 
         api.MapPost("/{id:guid}/checklist/{itemId:guid}/toggle",
         async (Guid id, Guid itemId, ClaimsPrincipal principal, ICurrentUser user,
@@ -277,7 +277,7 @@ public sealed class TasksPlugin : IServerPlugin
         // What the run would do, before it does it. Held in no transaction.
         rules.MapPost("/{id:guid}/run/preview", async (Guid id, TaskRuleRunRequest request,
         TaskRuleService service, CancellationToken ct) =>
-            await service.PreviewAsync(id, request.Days, ct)).WithoutTransaction();
+            await service.PreviewAsync(id, request.Days, ct)).WithoutTransaction().WithValidation<TaskRuleRunRequest>();
 
         // Start the run and answer with the operation; the rule's name is looked up
         // while the request is open.
@@ -299,12 +299,12 @@ public sealed class TasksPlugin : IServerPlugin
                 return OperationResult.Done("Tasks.Rule.RunDone", checked_, changed)
                 .WithLink("tasks/rules");
             }, $"tasks.rule.run:{id}");
-        }).WithoutTransaction();
+        }).WithoutTransaction().WithValidation<TaskRuleRunRequest>();
 
         // A null id goes to the same SaveAsync that PUT calls with the route id. Only this route
         // wraps the result in CreatedResponse.
         rules.MapPost("", async (SaveTaskRuleRequest request, TaskRuleService service, CancellationToken ct) =>
-            new CreatedResponse(await service.SaveAsync(null, request, ct)));
+            new CreatedResponse(await service.SaveAsync(null, request, ct))).WithValidation<SaveTaskRuleRequest>();
 
         rules.MapPut("/{id:guid}", async (Guid id, SaveTaskRuleRequest request,
         TaskRuleService service, CancellationToken ct) =>
@@ -312,7 +312,7 @@ public sealed class TasksPlugin : IServerPlugin
             // SaveAsync gets the route id, so this path edits an existing rule.
             await service.SaveAsync(id, request, ct);
             return Results.NoContent();
-        });
+        }).WithValidation<SaveTaskRuleRequest>();
 
         rules.MapDelete("/{id:guid}", async (Guid id, TaskRuleService service, CancellationToken ct) =>
         {
