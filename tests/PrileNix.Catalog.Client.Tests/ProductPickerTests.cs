@@ -40,7 +40,7 @@ public class ProductPickerTests : ClientTest
     [Fact]
     public async Task Without_a_host_a_pick_ends_at_once_with_nothing()
     {
-        Assert.Null(await Services.GetRequiredService<IProductPicker>().PickAsync(new ProductPickerOptions()));
+        Assert.Null(await Services.GetRequiredService<IProductPicker>().PickAsync(new ProductPickerOptions()).WaitAsync(TimeSpan.FromSeconds(5)));
     }
 
     [Fact]
@@ -55,7 +55,7 @@ public class ProductPickerTests : ClientTest
         cut.Find("aside.app-picker-chosen input").Change("3");
         cut.FindAll("button").Single(b => b.TextContent == "Catalog.Picker.Add").Click();
 
-        var result = await pick;
+        var result = await pick.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal([new PickedProduct(Screws, "S-1", "Screws", 3m)], result!.Products);
         Assert.False(result.IncreaseExisting);
     }
@@ -68,9 +68,9 @@ public class ProductPickerTests : ClientTest
         Task<ProductPick> first = null!, second = null!;
         await cut.InvokeAsync(() => first = picker.PickAsync(new ProductPickerOptions()));
         await cut.InvokeAsync(() => second = picker.PickAsync(new ProductPickerOptions()));
-        Assert.Null(await first);
+        Assert.Null(await first.WaitAsync(TimeSpan.FromSeconds(5)));
 
         cut.FindAll("button").Single(b => b.TextContent == "Common.Cancel").Click();
-        Assert.Null(await second);
+        Assert.Null(await second.WaitAsync(TimeSpan.FromSeconds(5)));
     }
 }
