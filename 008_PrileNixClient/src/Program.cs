@@ -30,7 +30,6 @@ services.AddSyncfusionBlazor();
 services.AddSingleton<ISyncfusionStringLocalizer, SyncfusionLocalizer>();
 
 services.AddCatalogLocalization();
-services.AddLocalizationResources(typeof(App).Assembly);
 services.AddLocalizationResources(typeof(PluginComponentBase).Assembly);
 
 services.AddAuthorizationCore(options =>
@@ -108,8 +107,10 @@ foreach (var (title, href, order, permission) in new (string, string, int, strin
 })
     services.AddMenuItem(new MenuItemDefinition(Extensibility.AdministrationMenuGroup, title, href, order, permission));
 
-// The enabled plugins configure the same container before it is built.
+// The enabled plugins configure the same container before it is built; the shell's own texts
+// come after theirs, so the shell's wording wins where both define a key.
 services.AddSingleton(await ClientPluginLoader.LoadAsync(http, services));
+services.AddLocalizationResources(typeof(App).Assembly);
 
 var host = builder.Build();
 await host.Services.GetRequiredService<CultureService>().InitializeAsync(config.Language);

@@ -48,7 +48,7 @@ public class ProductPickerTests : ClientTest
     {
         var cut = Render<ProductPickerHost>();
         Task<ProductPick> pick = null!;
-        await cut.InvokeAsync(() => pick = Services.GetRequiredService<IProductPicker>().PickAsync(new ProductPickerOptions()));
+        await cut.InvokeAsync(() => { pick = Services.GetRequiredService<IProductPicker>().PickAsync(new ProductPickerOptions()); });
         cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll("tr.e-row").Count));
 
         cut.FindAll("tr.e-row")[1].QuerySelector("input[type=checkbox]")!.Change(true);
@@ -66,8 +66,8 @@ public class ProductPickerTests : ClientTest
         var cut = Render<ProductPickerHost>();
         var picker = Services.GetRequiredService<IProductPicker>();
         Task<ProductPick> first = null!, second = null!;
-        await cut.InvokeAsync(() => first = picker.PickAsync(new ProductPickerOptions()));
-        await cut.InvokeAsync(() => second = picker.PickAsync(new ProductPickerOptions()));
+        await cut.InvokeAsync(() => { first = picker.PickAsync(new ProductPickerOptions()); });
+        await cut.InvokeAsync(() => { second = picker.PickAsync(new ProductPickerOptions()); });
         Assert.Null(await first.WaitAsync(TimeSpan.FromSeconds(5)));
 
         cut.FindAll("button").Single(b => b.TextContent == "Common.Cancel").Click();

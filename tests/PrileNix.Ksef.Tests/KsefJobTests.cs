@@ -1,0 +1,69 @@
+using System.Globalization;
+using PrileNix.Contracts.Jobs;
+using PrileNix.Ksef.Contracts;
+using PrileNix.Sales.Contracts;
+using static PrileNix.Ksef.Tests.KsefHost;
+
+namespace PrileNix.Ksef.Tests;
+
+/// <summary>The KSeF plugin's jobs through the host's HTTP API, against the KSeF system stand-in.</summary>
+[Collection(KsefCollection.Name)]
+public sealed class KsefJobTests(KsefHost host)
+{
+    [Fact]
+    public async Task An_issued_invoice_is_sent_by_the_send_job_and_accepted_with_a_valid_KSeF_number()
+    {
+        var admin = await host.AdminAsync();
+        await TokenAsync(admin, Token);
+        await SettingsAsync(admin, ("auto_send", "true"),
+            ("send_from", DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
+        var document = await host.IssueAsync(admin);
+
+        var run = await RunJobAsync(admin, KsefKeys.SendJob);
+
+        Assert.True(run.Status == JobRunStatus.Succeeded, $"{run.Status}: {run.Summary} {run.Log}");
+        var submission = await GetAsync<KsefSubmissionDto>(admin, $"/api/ksef/documents/{document}");
+        Assert.Equal(KsefSubmissionStatus.Accepted, submission.Status);
+        Assert.True(KsefNumbers.IsValid(submission.KsefNumber!), submission.KsefNumber);
+        Assert.Equal(await SellerNipAsync(admin), KsefNumbers.SellerTaxId(submission.KsefNumber!));
+        Assert.NotNull(submission.VerificationUrl);
+
+        // The confirmation print stops at the print engine until the operator sets its licence.
+        var print = await admin.GetAsync($"/api/print/{KsefKeys.ConfirmationPrint}/{document}?lang=pl");
+        Assert.Equal("print_license_not_configured", await CodeAsync(print));
+    }
+
+    [Fact]
+    public async Task A_purchase_sent_to_the_company_is_imported_by_the_import_job_and_registered_as_a_cost_by_its_seller_rule()
+    {
+        const string supplier = "7740001454";
+        var admin = await host.AdminAsync();
+        await TokenAsync(admin, Token);
+        await PostAsync(admin, "/api/ksef/purchase-rules", new SaveKsefPurchaseRuleRequest
+        {
+            SellerNip = supplier, SellerName = "Dostawca Usług", Kind = KsefPurchaseKind.Cost, AutoRegister = true,
+        });
+        var number = await host.SendPurchaseAsync(supplier, await SellerNipAsync(admin), "FZ/1/2026");
+
+        var run = await RunJobAsync(admin, KsefKeys.ImportJob);
+
+        Assert.True(run.Status == JobRunStatus.Succeeded, $"{run.Status}: {run.Summary} {run.Log}");
+        var purchase = await GetAsync<KsefPurchaseDto>(admin, $"/api/ksef/purchases/by-number/{number}");
+        Assert.Equal((KsefPurchaseStatus.Registered, true, "FZ/1/2026", 61.50m), (purchase.Status, purchase.ByRule, purchase.InvoiceNumber, purchase.Gross));
+        Assert.NotNull(purchase.CostDocumentNumber);
+    }
+
+    [Fact]
+    public async Task The_status_job_stores_the_availability_Latarnia_reports()
+    {
+        var admin = await host.AdminAsync();
+        await TokenAsync(admin, Token);
+
+        var run = await RunJobAsync(admin, KsefKeys.StatusJob);
+
+        Assert.True(run.Status == JobRunStatus.Succeeded, $"{run.Status}: {run.Summary} {run.Log}");
+        var status = await GetAsync<KsefStatusDto>(admin, "/api/ksef/status");
+        Assert.Equal((KsefAvailability.Available, true, "test"), (status.Availability, status.Configured, status.Environment));
+        Assert.NotNull(status.CheckedAt);
+    }
+}
