@@ -7,6 +7,7 @@ using PrileNix.Catalog.Contracts;
 using PrileNix.Contracts.Api;
 using PrileNix.Contracts.Dictionaries;
 using PrileNix.Contracts.Jobs;
+using PrileNix.Finance.Contracts;
 using PrileNix.Sales.Contracts;
 
 namespace PrileNix.Finance.Tests;
@@ -20,6 +21,10 @@ public class FinanceHost : IDisposable
 {
     private readonly HostFixture _fixture = new();
     private int _serial;
+    private (Guid Cash, Guid Bank)? _registers;
+
+    /// <summary>The company's bank account (first setup).</summary>
+    public const string BankAccount = "61109010140000071219812874";
 
     public WebApplicationFactory<Program> Host { get; }
     public Guid PointOfSaleId { get; }
@@ -46,12 +51,17 @@ public class FinanceHost : IDisposable
             foreach (var (key, value) in settings) builder.UseSetting(key, value);
         });
         var admin = AdminAsync().GetAwaiter().GetResult();
-        // A new company's dictionaries start empty: the payment methods, the VAT rate and the unit the tests use.
+        // A new company's dictionaries start empty: the payment methods, the VAT rate, the currency and the unit the tests use.
         foreach (var (code, kind) in new[] { ("Cash", PaymentKind.Cash), ("Card", PaymentKind.Card), ("Transfer", PaymentKind.Transfer) })
             OkAsync(admin.PostAsJsonAsync("/api/admin/dictionaries/payment-methods", new SavePaymentMethodRequest { Code = code, Kind = kind, Names = new() { ["pl"] = code } }, ApiJson.Options)).GetAwaiter().GetResult();
         OkAsync(admin.PostAsJsonAsync("/api/admin/dictionaries/vat-rates", new SaveVatRateRequest { Code = "23", Rate = 23m, Names = new() { ["pl"] = "23%" } }, ApiJson.Options)).GetAwaiter().GetResult();
+        OkAsync(admin.PostAsJsonAsync("/api/admin/dictionaries/currencies", new SaveCurrencyRequest { Code = "PLN", Names = new() { ["pl"] = "złoty" } }, ApiJson.Options)).GetAwaiter().GetResult();
         OkAsync(admin.PostAsJsonAsync("/api/admin/dictionaries/units", new SaveUnitRequest { Code = "pcs", Names = new() { ["pl"] = "szt." } }, ApiJson.Options)).GetAwaiter().GetResult();
-        var setup = admin.PostAsJsonAsync("/api/sales/setup", new FirstSetupRequest { Name = "Firma Testowa", TaxId = "5260250274", City = "Warszawa" }, ApiJson.Options).GetAwaiter().GetResult();
+        var setup = admin.PostAsJsonAsync("/api/sales/setup", new FirstSetupRequest
+        {
+            Name = "Firma Testowa", TaxId = "5260250274", City = "Warszawa",
+            BankAccounts = [new FirstSetupBankAccount { Number = BankAccount, Name = "Rachunek główny", IsDefault = true }],
+        }, ApiJson.Options).GetAwaiter().GetResult();
         Assert.True(setup.IsSuccessStatusCode, setup.Content.ReadAsStringAsync().GetAwaiter().GetResult());
         CategoryId = PostAsync(admin, "/api/catalog/categories", new SaveCategoryRequest { Name = "Usługi" }).GetAwaiter().GetResult();
         PointOfSaleId = GetAsync<List<JsonElement>>(admin, "/api/sales/points-of-sale").GetAwaiter().GetResult()
@@ -88,6 +98,17 @@ public class FinanceHost : IDisposable
     /// <summary>Gives the user the shop point, where documents are issued.</summary>
     public Task AssignAsync(HttpClient admin, Guid userId) =>
         OkAsync(admin.PutAsJsonAsync($"/api/sales/points-of-sale/of-user/{userId}", new SaveUserPointsOfSaleRequest { PointIds = [PointOfSaleId] }, ApiJson.Options));
+
+    /// <summary>The shop point's cash register and a bank register of the company's account, each with an open report; made once.</summary>
+    public async Task<(Guid Cash, Guid Bank)> RegistersAsync(HttpClient admin)
+    {
+        if (_registers is { } made) return made;
+        var cash = await PostAsync(admin, "/api/finance/registers", new SaveRegisterRequest { Code = "KASA", Name = "Kasa sklepu", Type = RegisterType.Cash, PointOfSaleId = PointOfSaleId });
+        var bank = await PostAsync(admin, "/api/finance/registers", new SaveRegisterRequest { Code = "BANK", Name = "Bank", Type = RegisterType.Bank, BankAccountNumber = BankAccount });
+        foreach (var id in new[] { cash, bank })
+            await PostAsync(admin, $"/api/finance/cash/registers/{id}/reports", new OpenReportRequest { OpeningBalance = 0m });
+        return (_registers = (cash, bank)).Value;
+    }
 
     /// <summary>A customer (buyer and supplier) of its own.</summary>
     public Task<Guid> CustomerAsync(HttpClient admin, string? taxId = null) =>

@@ -161,7 +161,7 @@ public sealed class KsefHost : IAsyncLifetime
     /// Sends an FA(3) invoice of <paramref name="sellerNip"/> to <paramref name="buyerNip"/> to the KSeF
     /// stand-in, as that seller's own program would, and returns its KSeF number.
     /// </summary>
-    public async Task<string> SendPurchaseAsync(string sellerNip, string buyerNip, string number, string kind = "VAT")
+    public async Task<string> SendInvoiceAsync(string sellerNip, string buyerNip, string number, string kind = "VAT")
     {
         var services = new ServiceCollection().AddLogging();
         services.AddKSeFClient(o => o.BaseUrl = _ksef.Url);
@@ -177,7 +177,7 @@ public sealed class KsefHost : IAsyncLifetime
             .WithFormCode(SystemCode.FA3.GetSystemCode(), SystemCode.FA3.GetSchemaVersion(), SystemCode.FA3.GetValue())
             .WithEncryption(encryption.EncryptionInfo.EncryptedSymmetricKey, encryption.EncryptionInfo.InitializationVector)
             .Build(), access)).ReferenceNumber;
-        var xml = Encoding.UTF8.GetBytes(PurchaseXml(sellerNip, buyerNip, number, kind));
+        var xml = Encoding.UTF8.GetBytes(InvoiceXml(sellerNip, buyerNip, number, kind));
         var encrypted = crypto.EncryptBytesWithAES256(xml, encryption.CipherKey, encryption.CipherIv);
         var (plain, wrapped) = (crypto.GetMetaData(xml), crypto.GetMetaData(encrypted));
         var sent = await client.SendOnlineSessionInvoiceAsync(SendInvoiceOnlineSessionRequestBuilder.Create()
@@ -189,7 +189,7 @@ public sealed class KsefHost : IAsyncLifetime
         return invoice.KsefNumber;
     }
 
-    private static string PurchaseXml(string sellerNip, string buyerNip, string number, string kind) => $"""
+    private static string InvoiceXml(string sellerNip, string buyerNip, string number, string kind) => $"""
         <?xml version="1.0" encoding="UTF-8"?>
         <Faktura xmlns="http://crd.gov.pl/wzor/2025/06/25/13775/">
           <Podmiot1><DaneIdentyfikacyjne><NIP>{sellerNip}</NIP><Nazwa>Dostawca Usług sp. z o.o.</Nazwa></DaneIdentyfikacyjne></Podmiot1>

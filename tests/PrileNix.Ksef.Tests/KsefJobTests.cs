@@ -43,7 +43,7 @@ public sealed class KsefJobTests(KsefHost host)
         {
             SellerNip = supplier, SellerName = "Dostawca Usług", Kind = KsefPurchaseKind.Cost, AutoRegister = true,
         });
-        var number = await host.SendPurchaseAsync(supplier, await SellerNipAsync(admin), "FZ/1/2026");
+        var number = await host.SendInvoiceAsync(supplier, await SellerNipAsync(admin), "FZ/1/2026");
 
         var run = await RunJobAsync(admin, KsefKeys.ImportJob);
 
@@ -65,5 +65,21 @@ public sealed class KsefJobTests(KsefHost host)
         var status = await GetAsync<KsefStatusDto>(admin, "/api/ksef/status");
         Assert.Equal((KsefAvailability.Available, true, "test"), (status.Availability, status.Configured, status.Environment));
         Assert.NotNull(status.CheckedAt);
+    }
+
+    [Fact]
+    public async Task The_sales_job_fetches_a_sales_invoice_issued_elsewhere_once_and_leaves_the_ones_sent_from_here()
+    {
+        var admin = await host.AdminAsync();
+        await TokenAsync(admin, Token);
+        await SettingsAsync(admin, ("sales_auto_fetch", "true"));
+        var seller = await SellerNipAsync(admin);
+        await host.SendInvoiceAsync(seller, CustomerNip, "ZEW/1/2026");
+
+        var first = await RunJobAsync(admin, KsefSaleKeys.FetchJob);
+        var second = await RunJobAsync(admin, KsefSaleKeys.FetchJob);
+
+        Assert.Equal((JobRunStatus.Succeeded, "1"), (first.Status, first.Summary));
+        Assert.Equal((JobRunStatus.Succeeded, "0"), (second.Status, second.Summary));
     }
 }

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using PrileNix.Api.Tests;
 using PrileNix.Catalog.Contracts;
 using PrileNix.Contracts.Api;
+using PrileNix.Contracts.Dictionaries;
 using PrileNix.Inventory.Contracts;
 using PrileNix.Sales.Contracts;
 
@@ -23,6 +24,8 @@ public sealed class SalesHost : IAsyncLifetime
     public HttpClient Admin { get; private set; } = null!;
     public Guid PointOfSaleId { get; private set; }
     public Guid WarehouseId { get; private set; }
+    public Guid CategoryId { get; private set; }
+    public Guid AdminId { get; private set; }
 
     public SalesHost()
     {
@@ -42,12 +45,25 @@ public sealed class SalesHost : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Admin = await SignInAsync("admin", "Admin-12345");
+        // A scratch database starts with empty dictionaries: the unit, rate, currency and payment methods the tests use.
+        await OkAsync(Admin.PostAsJsonAsync("/api/admin/dictionaries/units", new SaveUnitRequest { Code = "pcs", Names = Name("pcs") }, ApiJson.Options));
+        await OkAsync(Admin.PostAsJsonAsync("/api/admin/dictionaries/vat-rates", new SaveVatRateRequest { Code = "23", Rate = 23, Names = Name("23%") }, ApiJson.Options));
+        await OkAsync(Admin.PostAsJsonAsync("/api/admin/dictionaries/currencies", new SaveCurrencyRequest { Code = "PLN", IsBase = true, Names = Name("złoty") }, ApiJson.Options));
+        foreach (var (code, kind) in new[] { ("Cash", PaymentKind.Cash), ("Card", PaymentKind.Card), ("Transfer", PaymentKind.Transfer) })
+            await OkAsync(Admin.PostAsJsonAsync("/api/admin/dictionaries/payment-methods", new SavePaymentMethodRequest { Code = code, Kind = kind, Names = Name(code) }, ApiJson.Options));
         var setup = await SendAsync<FirstSetupResultDto>(Admin.PostAsJsonAsync("/api/sales/setup", new FirstSetupRequest
         {
             Name = "Test Sp. z o.o.", TaxId = "5252248481", Street = "Prosta 1", PostalCode = "00-001", City = "Warszawa",
         }, ApiJson.Options));
         (PointOfSaleId, WarehouseId) = (setup.PointOfSaleId!.Value, setup.WarehouseId!.Value);
+        // The administrator works at the setup's point, which makes its warehouse theirs.
+        AdminId = (await GetAsync<UserInfo>(Admin, "/api/auth/me")).Id;
+        await OkAsync(Admin.PutAsJsonAsync($"/api/sales/points-of-sale/of-user/{AdminId}",
+            new SaveUserPointsOfSaleRequest { PointIds = [PointOfSaleId], DefaultId = PointOfSaleId }, ApiJson.Options));
+        CategoryId = await PostAsync(Admin, "/api/catalog/categories", new SaveCategoryRequest { Name = "Goods" });
     }
+
+    private static Dictionary<string, string> Name(string name) => new() { ["pl"] = name, ["en"] = name };
 
     public async Task<HttpClient> SignInAsync(string userName, string password)
     {
@@ -72,7 +88,7 @@ public sealed class SalesHost : IAsyncLifetime
     /// <summary>A goods product in the catalog with <paramref name="stock"/> received into the setup's warehouse.</summary>
     public async Task<Guid> ProductAsync(string code, decimal netPrice, decimal stock = 0)
     {
-        var id = await PostAsync(Admin, "/api/catalog/products", new SaveProductRequest { Code = code, Name = "Product " + code, NetPrice = netPrice, VatCode = "S23" });
+        var id = await PostAsync(Admin, "/api/catalog/products", new SaveProductRequest { Code = code, Name = "Product " + code, NetPrice = netPrice, VatCode = "23", CategoryIds = [CategoryId] });
         if (stock > 0)
             await PostAsync(Admin, "/api/inventory/movements", new CreateStockMovementRequest
             {
