@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using PrileNix.Catalog.Contracts;
 using PrileNix.Contracts.Api;
+using PrileNix.Contracts.Lists;
 using PrileNix.Contracts.Search;
 using static PrileNix.Catalog.Tests.CatalogHost;
 
@@ -103,6 +104,23 @@ public sealed class ProductTests(CatalogHost host)
 
         var outsider = await host.UserAsync("searcher");
         Assert.DoesNotContain((await GetAsync<SearchResponse>(outsider, "/api/search?q=zebra")).Groups, g => g.Key == "catalog.products");
+    }
+
+    [Fact]
+    public async Task The_product_list_shows_categories_and_barcodes_and_filters_by_a_category_with_its_subcategories()
+    {
+        var admin = await host.AdminAsync();
+        var leaf = await LeafAsync(admin, "Cables");
+        var root = (await GetAsync<List<CategoryDto>>(admin, "/api/catalog/categories")).Single(c => c.Id == leaf).ParentId!.Value;
+        await PostAsync(admin, "/api/catalog/products", Product("CABLE-1", leaf, new BarcodeDto("CABLE-10", BarcodeKind.Own, 10), new BarcodeDto("CABLE-1", BarcodeKind.Own, 1)));
+        await PostAsync(admin, "/api/catalog/products", Product("OTHER-1", await LeafAsync(admin, "Other")));
+
+        var response = await admin.PostAsJsonAsync("/api/lists/catalog.products/query", new ListQueryRequest
+        {
+            Columns = ["Code", "Categories", "Barcodes"], Filter = CatalogLists.InCategory(root),
+        }, ApiJson.Options);
+        var row = Assert.Single((await response.Content.ReadFromJsonAsync<ListQueryResponse>(ApiJson.Options))!.Rows);
+        Assert.Equal(["CABLE-1", "Cables root › Cables", "CABLE-1, CABLE-10"], new[] { "Code", "Categories", "Barcodes" }.Select(c => row[c]?.ToString()));
     }
 
     /// <summary>A new root category with one leaf child of the given name; returns the leaf.</summary>

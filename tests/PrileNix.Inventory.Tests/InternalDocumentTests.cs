@@ -61,6 +61,29 @@ public sealed class InternalDocumentTests(InventoryHost host)
     }
 
     [Fact]
+    public async Task An_internal_draft_is_edited_and_posted_and_a_posted_one_changes_only_with_the_posted_right()
+    {
+        var admin = await host.AdminAsync();
+        var mill = await host.WarehouseAsync("MILL");
+        var flour = await host.ProductAsync("FLOUR");
+
+        var draft = Document(StockMovementType.InternalReceipt, mill, "PROD", (flour, 2, 1m));
+        draft.Post = false;
+        var id = await PostAsync(admin, "/api/inventory/internal", draft);
+        Assert.Equal(0m, (await StockAsync(admin, mill, flour)).OnHand);
+        await OkAsync(admin.PutAsJsonAsync($"/api/inventory/internal/{id}", Document(StockMovementType.InternalReceipt, mill, "PROD", (flour, 8, 1m)), ApiJson.Options));
+        await OkAsync(admin.PostAsync($"/api/inventory/internal/{id}/post", null));
+        Assert.Equal(8m, (await StockAsync(admin, mill, flour)).OnHand);
+
+        var miller = await host.UserAsync("miller", InventoryPermissions.ViewMovements, InventoryPermissions.ManageInternal);
+        Assert.Equal(HttpStatusCode.Forbidden, (await miller.PutAsJsonAsync($"/api/inventory/internal/{id}", Document(StockMovementType.InternalReceipt, mill, "PROD", (flour, 9, 1m)), ApiJson.Options)).StatusCode);
+        await OkAsync(admin.PutAsJsonAsync($"/api/inventory/internal/{id}", Document(StockMovementType.InternalReceipt, mill, "PROD", (flour, 9, 1m)), ApiJson.Options));
+        Assert.Equal(9m, (await StockAsync(admin, mill, flour)).OnHand);
+        await OkAsync(admin.DeleteAsync($"/api/inventory/internal/{id}"));
+        Assert.Equal(0m, (await StockAsync(admin, mill, flour)).OnHand);
+    }
+
+    [Fact]
     public async Task Reasons_are_added_kept_for_their_types_and_a_used_one_is_only_switched_off()
     {
         var admin = await host.AdminAsync();
@@ -68,12 +91,19 @@ public sealed class InternalDocumentTests(InventoryHost host)
         var acid = await host.ProductAsync("ACID");
         await MoveAsync(admin, StockMovementType.Receipt, null, lab, acid, 3);
 
+        // A reason serves internal documents only.
+        Assert.Equal((400, "validation"), await ProblemAsync(admin.PutAsJsonAsync("/api/inventory/internal/reasons", new SaveMovementReasonRequest
+        {
+            Code = "test", Name = "Tests", Types = [StockMovementType.InternalIssue, StockMovementType.Receipt],
+        }, ApiJson.Options)));
         await OkAsync(admin.PutAsJsonAsync("/api/inventory/internal/reasons", new SaveMovementReasonRequest
         {
-            Code = "test", Name = "Tests", Types = [StockMovementType.InternalIssue, StockMovementType.Receipt], Order = 5,
+            Code = "test", Name = "Tests", Types = [StockMovementType.InternalIssue], Order = 5,
         }, ApiJson.Options));
         var reason = Assert.Single(await GetAsync<List<MovementReasonDto>>(admin, "/api/inventory/internal/reasons"), r => r.Code == "TEST");
         Assert.Equal([StockMovementType.InternalIssue], reason.Types);
+        // Not for another type.
+        Assert.Equal((422, "movement_reason_unknown"), await ProblemAsync(admin.PostAsJsonAsync("/api/inventory/internal", Document(StockMovementType.InternalReceipt, lab, "TEST", (acid, 1, null)), ApiJson.Options)));
 
         await PostAsync(admin, "/api/inventory/internal", Document(StockMovementType.InternalIssue, lab, "TEST", (acid, 1, null)));
         await OkAsync(admin.DeleteAsync("/api/inventory/internal/reasons/TEST"));

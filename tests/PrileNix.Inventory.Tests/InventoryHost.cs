@@ -69,7 +69,7 @@ public sealed class InventoryHost : IDisposable
 
     /// <summary>A new active warehouse of the code given.</summary>
     public async Task<Guid> WarehouseAsync(string code) =>
-        await PostAsync(await AdminAsync(), "/api/inventory/warehouses", new SaveWarehouseRequest { Code = code, Name = "Warehouse " + code });
+        await PostAsync(await AdminAsync(), "/api/inventory/warehouses", new SaveWarehouseRequest { Code = code, Name = "Warehouse " + code, UseCompanyAddress = true });
 
     /// <summary>A new product of the catalog (goods unless said otherwise), with the barcodes given.</summary>
     public async Task<Guid> ProductAsync(string code, ProductKind kind = ProductKind.Goods, params BarcodeDto[] barcodes)

@@ -4,6 +4,7 @@ using PrileNix.Catalog.Contracts;
 using PrileNix.Contracts.Api;
 using PrileNix.Contracts.Documents;
 using PrileNix.Contracts.Jobs;
+using PrileNix.Contracts.Lists;
 using PrileNix.Contracts.Settings;
 using PrileNix.Inventory.Contracts;
 using static PrileNix.Inventory.Tests.InventoryHost;
@@ -34,6 +35,13 @@ public sealed class MovementTests(InventoryHost host)
 
         var read = await GetAsync<StockMovementDto>(admin, $"/api/inventory/movements/{receipt}");
         Assert.Equal(("MAIN", "CHAIR", 10m, 40m), (read.TargetWarehouseCode, read.Lines[0].ProductCode, read.Lines[0].Quantity, read.Lines[0].UnitPrice!.Value));
+
+        // The stock list reads the product from the catalog.
+        var list = await (await admin.PostAsJsonAsync("/api/lists/inventory.stock/query", new ListQueryRequest
+        {
+            Columns = ["Warehouse.Code", "Product.Code", "OnHand", "Available"], Filter = new ListFilter { Path = "Product.Code", Operator = "equal", Value = "CHAIR" },
+        }, ApiJson.Options)).Content.ReadFromJsonAsync<ListQueryResponse>(ApiJson.Options);
+        Assert.Equal([("MAIN", "CHAIR", 5m), ("SHOP", "CHAIR", 2m)], list!.Rows.Select(r => (r["Warehouse.Code"]!.ToString(), r["Product.Code"]!.ToString(), decimal.Parse(r["Available"]!.ToString()!))));
     }
 
     [Fact]
@@ -59,7 +67,7 @@ public sealed class MovementTests(InventoryHost host)
         await OkAsync(admin.DeleteAsync($"/api/inventory/movements/{draft}"));
         Assert.Equal(0m, (await StockAsync(admin, depot, lamp)).OnHand);
         Assert.Equal(404, (await ProblemAsync(admin.GetAsync($"/api/inventory/movements/{draft}"))).Status);
-        Assert.Equal(["Deleted", "Changed"], (await GetAsync<List<DocumentHistoryEntryDto>>(admin, $"/api/inventory/movements/{draft}/history")).Select(h => h.Action).Take(2));
+        Assert.Equal(["Changed", "Deleted"], (await GetAsync<List<DocumentHistoryEntryDto>>(admin, $"/api/inventory/movements/{draft}/history")).Select(h => h.Action));
     }
 
     [Fact]
@@ -67,7 +75,7 @@ public sealed class MovementTests(InventoryHost host)
     {
         var admin = await host.AdminAsync();
         var (yard, closed) = (await host.WarehouseAsync("YARD"), await host.WarehouseAsync("CLOSED"));
-        await OkAsync(admin.PutAsJsonAsync($"/api/inventory/warehouses/{closed}", new SaveWarehouseRequest { Code = "CLOSED", Name = "Closed", IsActive = false }, ApiJson.Options));
+        await OkAsync(admin.PutAsJsonAsync($"/api/inventory/warehouses/{closed}", new SaveWarehouseRequest { Code = "CLOSED", Name = "Closed", IsActive = false, UseCompanyAddress = true }, ApiJson.Options));
         var (brick, repair) = (await host.ProductAsync("BRICK"), await host.ProductAsync("REPAIR", ProductKind.Service));
         await MoveAsync(admin, StockMovementType.Receipt, null, yard, brick, 5);
 

@@ -31,7 +31,8 @@ public sealed class StocktakingTests(InventoryHost host)
         await OkAsync(admin.PostAsJsonAsync($"/api/inventory/stocktakings/{id}/count", new CountRequest { Code = "WASHER-BOX", Mode = CountMode.Add }, ApiJson.Options));
         var import = await (await OkAsync(admin.PostAsJsonAsync($"/api/inventory/stocktakings/{id}/import", new ImportCountsRequest("NUT;4\r\nNO-SUCH;2\r\n"), ApiJson.Options)))
             .Content.ReadFromJsonAsync<ImportCountsResultDto>(ApiJson.Options);
-        Assert.Equal((2, 1, ["NO-SUCH"]), (import!.Lines, import.Counted, import.Unknown.ToArray()));
+        Assert.Equal((2, 1), (import!.Lines, import.Counted));
+        Assert.Equal(["NO-SUCH"], import.Unknown);
 
         // While the sheet is open, the counted goods do not move.
         Assert.Equal((422, "stocktaking_in_progress"), await ProblemAsync(admin.PostAsJsonAsync("/api/inventory/movements", new CreateStockMovementRequest

@@ -68,7 +68,7 @@ public sealed class CustomerTests(SalesHost host)
         await OkAsync(admin.PutAsJsonAsync($"/api/sales/points-of-sale/of-user/{user}", new SaveUserPointsOfSaleRequest { PointIds = [id], DefaultId = id }, ApiJson.Options));
 
         var points = await GetAsync<UserPointsOfSaleDto>(admin, $"/api/sales/points-of-sale/of-user/{user}");
-        Assert.Equal(([id], id), (points.PointIds, points.DefaultId));
+        Assert.Equal((id, (Guid?)id), (Assert.Single(points.PointIds), points.DefaultId));
         Assert.Equal([id], (await GetAsync<List<PointOfSaleDto>>(client, "/api/sales/points-of-sale/mine")).Select(p => p.Id));
         var all = await GetAsync<List<PointOfSaleDto>>(admin, "/api/sales/points-of-sale");
         Assert.Contains(all, p => p.Id == id && p.Code == "KIOSK" && p.Users.Any(u => u.UserId == user));

@@ -140,7 +140,7 @@ public sealed class SalesOrderService(
     /// </summary>
     private DateTimeOffset? ExpiresAt(SalesOrder order) =>
         order.ReservationMode == ReservationMode.Until && order.ReservedUntil is { } until
-            ? calendar.StartOf(until.AddDays(1)) // holds until the end of the chosen day
+            ? calendar.StartOf(until.AddDays(1)).ToUniversalTime() // holds until the end of the chosen day
             : null;
 
     private string UntilNote(DateOnly? until) =>

@@ -253,7 +253,7 @@ public sealed class SalesStatsService(SalesDbContext db, IBusinessCalendar calen
     /// <summary>The half-open UTC range: <c>StartOf(From)</c> inclusive, <c>StartOf(To + 1 day)</c>
     /// exclusive — the whole DAY <c>To</c>, de-DST'd.</summary>
     private (DateTimeOffset Start, DateTimeOffset End) Bounds(DateRange period) =>
-        (calendar.StartOf(period.From), calendar.StartOf(period.To.AddDays(1)));
+        (calendar.StartOf(period.From).ToUniversalTime(), calendar.StartOf(period.To.AddDays(1)).ToUniversalTime());
 
     /// <summary>Strict parse — a bad/missing period → 400 <c>invalid_period</c>, no fallback
     /// (AGENTS.md §15.1).</summary>

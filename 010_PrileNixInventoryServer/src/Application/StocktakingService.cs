@@ -155,6 +155,8 @@ public sealed class StocktakingService
             ?? throw new DomainException("stocktaking_code_unknown", request.Code ?? "");
 
         var line = await CountAsync(sheet, product, request.Quantity * coefficient, request.Mode, cancellationToken);
+        // GetAsync reads the stored sheet, so the count is saved first (inside the request's transaction).
+        await _db.SaveChangesAsync(cancellationToken);
         return (await GetAsync(id, cancellationToken)).Lines.First(l => l.ProductId == line.ProductId);
     }
 
