@@ -114,9 +114,9 @@ postconf -M "postlog/unix-dgram=postlog unix-dgram n - n - 1 postlogd"
 mkdir -p /var/spool/postfix/etc
 for f in /etc/hosts /etc/resolv.conf /etc/services /etc/nsswitch.conf; do [ -f "$f" ] && cp -f "$f" /var/spool/postfix/etc/; done
 
-# --- start, or reload what runs already ---
-if doveadm -c "$CONF" reload 2>/dev/null; then :; else dovecot -c "$CONF"; fi
-if postfix status >/dev/null 2>&1; then postfix reload >/dev/null 2>&1; else postfix start >/dev/null 2>&1; fi
+# --- start, or reload what runs already (the daemons get no descriptor of the caller's) ---
+if ! doveadm -c "$CONF" reload </dev/null >/dev/null 2>&1; then dovecot -c "$CONF" </dev/null >/dev/null 2>&1; fi
+if postfix status </dev/null >/dev/null 2>&1; then postfix reload </dev/null >/dev/null 2>&1; else postfix start </dev/null >/dev/null 2>&1; fi
 
 listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 for port in 143 25 587; do

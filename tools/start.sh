@@ -19,6 +19,7 @@ LOGS=${PRILENIX_RUN_LOGS:-/tmp/prilenix-run}
 mkdir -p "$LOGS"
 
 tools/postgres.sh
+tools/mail.sh
 
 # The solution builds the host and lays out plugins/<id>/ for every plugin in the build.
 dotnet build PrileNix.slnx -nologo -v q

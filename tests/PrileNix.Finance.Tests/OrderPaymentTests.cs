@@ -37,8 +37,8 @@ public sealed class OrderPaymentTests(FinanceHost host)
 
         Assert.Equal((422, "order_payment_refund_exceeds"), await RefusalAsync(admin.PostAsJsonAsync($"/api/finance/order-payments/{payable}/refund", new RefundOrderPaymentRequest { RegisterId = cash, Amount = 60m }, ApiJson.Options)));
         await OkAsync(admin.PostAsJsonAsync($"/api/finance/order-payments/{payable}/refund", new RefundOrderPaymentRequest { RegisterId = cash, Amount = 20m }, ApiJson.Options));
-        // Paid keeps the full amounts taken; the payment keeps what was not refunded.
-        Assert.Equal(30m, Assert.Single((await GetAsync<OrderPaymentsDto>(admin, $"/api/finance/orders/{order}/payments")).Payments).Remaining);
+        // The refund settles the payment: what is left of it can still be refunded.
+        Assert.Equal(30m, (await GetAsync<SettlementDto>(admin, $"/api/finance/settlements/{payable}")).Remaining);
     }
 
     [Theory]
