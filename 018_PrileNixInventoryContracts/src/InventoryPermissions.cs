@@ -12,6 +12,7 @@ public static class InventoryPermissions
     public const string ManageWarehouses = "inventory.warehouses.manage";
     public const string ManageInternal = "inventory.internal.manage";
     public const string WriteOff = "inventory.write-off";
+    public const string AnyWarehouse = "inventory.any_warehouse";
 
     /// <summary>
     /// Any new permission constant needs an entry here too, or it is missing from All.
@@ -26,6 +27,7 @@ public static class InventoryPermissions
         new(ManageWarehouses, "Permission.inventory.warehouses.manage", "Menu.Inventory"),
         new(ManageInternal, "Permission.inventory.internal.manage", "Menu.Inventory"),
         new(WriteOff, "Permission.inventory.write-off", "Menu.Inventory"),
+        new(AnyWarehouse, "Permission.inventory.any_warehouse", "Menu.Inventory"),
         new(StocktakingPermissions.Manage, "Permission.inventory.stocktaking.manage", "Menu.Inventory"),
         new(StocktakingPermissions.Approve, "Permission.inventory.stocktaking.approve", "Menu.Inventory"),
     ];
