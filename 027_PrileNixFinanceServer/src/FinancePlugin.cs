@@ -93,6 +93,10 @@ public sealed class FinancePlugin : IServerPlugin
         services.AddScoped<IOrderPayments, OrderPayments>();
         services.AddScoped<IOrderPaymentsInfo, OrderPaymentsInfo>();
         services.AddScoped<ICashOperations, CashOperations>();
+        // The check-account job asks the VAT white list (setting Finance:WhiteListUrl); the
+        // 20-second timeout replaces the 100-second default.
+        services.AddHttpClient(WhiteListVerifier.HttpClientName, c => c.Timeout = TimeSpan.FromSeconds(20));
+        services.AddSingleton<Domain.IBankAccountVerifier, WhiteListVerifier>();
 
         // The finance settings: the advance invoice reminders (how many days ahead, and who gets them)
         // and what date a document payment is posted with.

@@ -8,15 +8,18 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using MimeKit;
 using PrileNix.Api.Tests;
 using PrileNix.Contracts.Api;
+using PrileNix.Contracts.Dictionaries;
 using PrileNix.Contracts.Jobs;
 using PrileNix.Contracts.Operations;
 using PrileNix.Mail.Contracts;
+using PrileNix.Sales.Contracts;
 
 namespace PrileNix.Mail.Tests;
 
 /// <summary>
 /// The host of the Api tests' fixture with the plugins <c>mail</c>, the <c>sales</c> it depends on
-/// (with <c>catalog</c>, <c>inventory</c>) and <c>tasks</c> (which runs the mail rules), as the build
+/// (with <c>catalog</c>, <c>inventory</c>), <c>tasks</c> (which runs the mail rules) and <c>notify-email</c>
+/// (whose settings the sync job reads), as the build
 /// lays them out under plugins/, jobs polled every second. The mail servers are dovecot and postfix
 /// on 127.0.0.1 as tools/mail.sh sets them up (the test command starts them).
 /// </summary>
@@ -32,7 +35,7 @@ public sealed class MailHost : IDisposable
     public MailHost()
     {
         var plugins = _fixture.Installation.Settings()["Plugins:Path"]!;
-        foreach (var id in new[] { "catalog", "inventory", "sales", "tasks", "mail" })
+        foreach (var id in new[] { "catalog", "inventory", "sales", "tasks", "notify-email", "mail" })
         {
             var from = Path.Combine(Repo.Root, "plugins", id);
             foreach (var file in Directory.EnumerateFiles(from, "*", SearchOption.AllDirectories))
@@ -72,6 +75,20 @@ public sealed class MailHost : IDisposable
             Password = "Mail-12345", Roles = [userName + "-role"],
         });
         return (id, await SignInAsync(userName, "Mail-12345"));
+    }
+
+    private bool _paymentMethod;
+
+    /// <summary>A customer of Sales (whose default payment method the scratch dictionaries get first).</summary>
+    public async Task<Guid> CustomerAsync(HttpClient admin, string name, string? email = null)
+    {
+        if (!_paymentMethod)
+            await SendAsync<object>(admin.PostAsJsonAsync("/api/admin/dictionaries/payment-methods", new SavePaymentMethodRequest
+            {
+                Code = "Transfer", Kind = PaymentKind.Transfer, Names = new() { ["pl"] = "Przelew", ["en"] = "Transfer" },
+            }, ApiJson.Options));
+        _paymentMethod = true;
+        return await PostAsync(admin, "/api/sales/customers", new SaveCustomerRequest { Name = name, Email = email });
     }
 
     /// <summary>The settings of a personal account on the local dovecot/postfix for <paramref name="address"/>.</summary>

@@ -8,7 +8,6 @@ using PrileNix.Contracts.Api;
 using PrileNix.Contracts.Jobs;
 using PrileNix.Contracts.Operations;
 using PrileNix.Mail.Contracts;
-using PrileNix.Sales.Contracts;
 using PrileNix.Tasks.Contracts;
 using static PrileNix.Mail.Tests.MailHost;
 
@@ -106,7 +105,7 @@ public sealed class MailTests(MailHost host)
         var admin = await host.AdminAsync();
         var account = await host.AccountAsync(admin, Anna);
         var token = Token();
-        var customer = await PostAsync(admin, "/api/sales/customers", new SaveCustomerRequest { Name = "Hurtownia " + token, Email = $"{token}@hurtownia.test" });
+        var customer = await host.CustomerAsync(admin, "Hurtownia " + token, $"{token}@hurtownia.test");
         await DeliverAsync(Letter($"{token}@hurtownia.test", Anna, $"Zamówienie {token}", "Proszę o 5 palet."));
         await DeliverAsync(Letter("kurier@przesylki.test", Anna, $"Awizo {token}", "Paczka dla Hurtowni."));
         var arrived = await ArrivedAsync(admin, account, token, 2);
@@ -133,7 +132,7 @@ public sealed class MailTests(MailHost host)
         var anna = await host.AccountAsync(admin, Anna);
         var bob = await host.AccountAsync(admin, Bob);
         var token = Token();
-        var customer = await PostAsync(admin, "/api/sales/customers", new SaveCustomerRequest { Name = "Odbiorca " + token });
+        var customer = await host.CustomerAsync(admin, "Odbiorca " + token);
         await SendAsync<object>(admin.PutAsJsonAsync("/api/mail/signature", new SaveMailSignatureRequest { Signature = "Anna Nowak, dział sprzedaży" }, ApiJson.Options));
         Assert.Equal("Anna Nowak, dział sprzedaży", (await GetAsync<SaveMailSignatureRequest>(admin, "/api/mail/signature")).Signature);
         var file = await SendAsync<MailUploadedFile>(admin.PostAsJsonAsync("/api/mail/files", new UploadMailFileRequest
@@ -224,6 +223,8 @@ public sealed class MailTests(MailHost host)
             AssigneeUserId = dora, Actions = [new TaskRuleAction("mail.assign", "", null)],
         });
 
+        // The rule takes events from its creation on; the Date header counts whole seconds.
+        await Task.Delay(1100);
         await DeliverAsync(Letter("klient@firma.test", Anna, $"Reklamacja {token}", "Towar uszkodzony."));
         var message = Assert.Single(await ArrivedAsync(admin, anna, token));
         Assert.Equal(dora, message.AssignedUserId);
