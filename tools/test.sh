@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
-# Builds the solution and runs every test; starts the PostgreSQL and installs the font the tests need.
+# Builds the solution and runs every test; starts the PostgreSQL and the mail servers (dovecot, postfix)
+# and installs the font the tests need.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 tools/postgres.sh

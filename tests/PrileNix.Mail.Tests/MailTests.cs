@@ -6,6 +6,7 @@ using MailKit.Search;
 using MimeKit;
 using PrileNix.Contracts.Api;
 using PrileNix.Contracts.Jobs;
+using PrileNix.Contracts.Notifications;
 using PrileNix.Contracts.Operations;
 using PrileNix.Mail.Contracts;
 using PrileNix.Tasks.Contracts;
@@ -119,7 +120,7 @@ public sealed class MailTests(MailHost host)
         var linked = await GetAsync<List<MailMessageSummaryDto>>(admin, $"/api/mail/linked/customer/{customer}");
         Assert.Equal(new[] { notice.Id, order.Id }.Order(), linked.Select(m => m.Id).Order());
 
-        // Unlinking excludes the pair, so the next matching does not bring it back.
+        // Unlinking takes the message out of the customer's mail, and a later sync keeps it out.
         await SendAsync<object>(admin.DeleteAsync($"/api/mail/messages/{order.Id}/links/customer/{customer}"));
         Assert.Equal(OperationState.Done, (await SyncAsync(admin, account)).State);
         Assert.Equal([notice.Id], (await GetAsync<List<MailMessageSummaryDto>>(admin, $"/api/mail/linked/customer/{customer}")).Select(m => m.Id));
@@ -229,5 +230,31 @@ public sealed class MailTests(MailHost host)
         var message = Assert.Single(await ArrivedAsync(admin, anna, token));
         Assert.Equal(dora, message.AssignedUserId);
         Assert.Contains(await GetAsync<List<TaskSummaryDto>>(doraClient, "/api/tasks/mine"), t => t.Title == $"Odpowiedz: Reklamacja {token}");
+    }
+
+    [Fact]
+    public async Task A_notification_goes_out_through_the_account_marked_for_notifications_and_lands_in_its_Sent()
+    {
+        var admin = await host.AdminAsync();
+        var token = Token();
+        var form = Account(Anna);
+        (form.Kind, form.Name, form.ForNotifications) = (MailAccountKind.Company, "Powiadomienia", true);
+        // A company account is read by those it is shared with; the manager shares it with himself.
+        form.Access = [new MailAccountAccessDto((await GetAsync<UserInfo>(admin, "/api/auth/me")).Id, null, "", true)];
+        var account = await PostAsync(admin, "/api/mail/accounts", form);
+        Assert.Equal(OperationState.Done, (await SyncAsync(admin, account)).State);
+
+        await SendAsync<object>(admin.PutAsJsonAsync("/api/admin/notifications/templates/core.company_address/pl",
+            new SaveNotificationTemplateRequest { Subject = $"Adres firmy {token}", Body = "Nasz adres: {address}" }, ApiJson.Options));
+        var id = await PostAsync(admin, "/api/admin/notifications/test", new TestNotificationRequest { Email = Bob, Template = "core.company_address" });
+        await RunJobAsync(admin, "core.send-notifications");
+
+        var letter = Assert.Single(await ArrivedAsync(admin, await host.AccountAsync(admin, Bob), token));
+        Assert.Equal(Anna, letter.FromAddress);
+        var entry = (await GetAsync<NotificationPageDto>(admin, $"/api/admin/notifications?search={Bob}&take=200")).Items.Single(n => n.Id == id);
+        Assert.Equal((NotificationStatus.Sent, "email"), (entry.Status, entry.Channel));
+        var sent = (await GetAsync<List<MailFolderDto>>(admin, $"/api/mail/accounts/{account}/folders")).Single(f => f.Path == "Sent");
+        Assert.Contains((await QueryAsync(admin, new MailMessageQuery { FolderId = sent.Id, Search = token })).Items, m => m.Outgoing);
+        await SendAsync<object>(admin.DeleteAsync($"/api/mail/accounts/{account}"));
     }
 }

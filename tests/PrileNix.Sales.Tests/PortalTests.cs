@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.RegularExpressions;
@@ -21,6 +22,14 @@ public sealed class PortalTests(SalesHost host)
         return Regex.Match(body, pattern).Groups[1].Value;
     }
 
+    /// <summary>
+    /// A portal visitor from an address of its own: the sign-in steps are limited per address
+    /// (PublicApi:StrictPermitPerMinute), as customers come from addresses of their own.
+    /// </summary>
+    private HttpClient Visitor(string address) =>
+        new(host.Host.Server.CreateHandler(context => context.Connection.RemoteIpAddress = IPAddress.Parse(address)))
+        { BaseAddress = host.Host.Server.BaseAddress };
+
     [Fact]
     public async Task The_portal_refuses_unknown_accounts_links_and_challenges_and_keeps_its_data_behind_a_customer_token()
     {
@@ -38,7 +47,7 @@ public sealed class PortalTests(SalesHost host)
         Assert.Equal(401, (await RefusedAsync(host.Admin.GetAsync("/public/sales/portal/documents"))).Status);
     }
 
-    [Fact(Skip = "The setup link and the sign-in code reach the test only in a sent message: the queue keeps the notice unrendered (Body null) until a channel (notify-email + an SMTP catcher) sends it; and /login asks for a captcha answer (X-Captcha-Token); not wired within the time.")]
+    [Fact]
     public async Task An_invited_customer_sets_up_the_account_signs_in_with_the_mailed_code_and_sees_only_its_documents()
     {
         const string email = "buyer@portal.test", password = "Portal-Secret-2026!";
@@ -53,20 +62,30 @@ public sealed class PortalTests(SalesHost host)
         var own = await sale(customer);
         var foreign = await sale(other);
 
+        // The texts of the two messages as the administrator writes them on the notifications page
+        // (the repository holds no default texts): the queue renders them with the link and the code.
+        foreach (var (template, body) in new[] { ("sales.portal_login", "Set up your account: {link}"), ("sales.portal_code", "Your code: {code}") })
+            await OkAsync(host.Admin.PutAsJsonAsync($"/api/admin/notifications/templates/{template}/en",
+                new SaveNotificationTemplateRequest { Subject = template, Body = body }, ApiJson.Options));
+
         await PostAsync(host.Admin, $"/api/sales/customers/{customer}/portal-accounts", new InvitePortalRequest { Email = email, Language = "en" });
         Assert.Contains(await GetAsync<List<PortalAccountDto>>(host.Admin, $"/api/sales/customers/{customer}/portal-accounts"), a => a.Email == email);
         var token = await LatestAsync(email, "sales.portal_login", @"token=([A-Za-z0-9_\-%]+)");
 
-        var portal = host.Host.CreateClient();
-        await SendAsync<PortalSetupDto>(portal.PostAsJsonAsync("/public/sales/portal/setup/start", new PortalSetupStartRequest { Token = token }, ApiJson.Options));
-        Assert.Equal("portal_password_weak", (await RefusedAsync(portal.PostAsJsonAsync("/public/sales/portal/setup",
+        var setup = Visitor("192.0.2.10");
+        await SendAsync<PortalSetupDto>(setup.PostAsJsonAsync("/public/sales/portal/setup/start", new PortalSetupStartRequest { Token = token }, ApiJson.Options));
+        Assert.Equal("portal_password_weak", (await RefusedAsync(setup.PostAsJsonAsync("/public/sales/portal/setup",
             new PortalSetupRequest { Token = token, Password = "short", Method = PortalTwoFactor.Email }, ApiJson.Options))).Code);
-        await SendAsync<PortalSetupResultDto>(portal.PostAsJsonAsync("/public/sales/portal/setup",
+        await SendAsync<PortalSetupResultDto>(setup.PostAsJsonAsync("/public/sales/portal/setup",
             new PortalSetupRequest { Token = token, Password = password, Method = PortalTwoFactor.Email }, ApiJson.Options));
 
+        // Sign-in as the Login page sends it: the language of the code and the development captcha's answer.
+        var portal = Visitor("192.0.2.11");
+        portal.DefaultRequestHeaders.Add("X-Captcha-Token", "development-ok");
         Assert.Equal("portal_login_failed", (await RefusedAsync(portal.PostAsJsonAsync("/public/sales/portal/login",
-            new PortalLoginRequest { Email = email, Password = "Wrong-Password-1!" }, ApiJson.Options))).Code);
-        var challenge = await SendAsync<PortalChallengeDto>(portal.PostAsJsonAsync("/public/sales/portal/login", new PortalLoginRequest { Email = email, Password = password }, ApiJson.Options));
+            new PortalLoginRequest { Email = email, Password = "Wrong-Password-1!", Language = "en" }, ApiJson.Options))).Code);
+        var challenge = await SendAsync<PortalChallengeDto>(portal.PostAsJsonAsync("/public/sales/portal/login",
+            new PortalLoginRequest { Email = email, Password = password, Language = "en" }, ApiJson.Options));
         Assert.Equal(PortalTwoFactor.Email, challenge.Method);
         Assert.Equal("portal_code_invalid", (await RefusedAsync(portal.PostAsJsonAsync("/public/sales/portal/login/verify",
             new PortalVerifyRequest { Challenge = challenge.Challenge, Code = "000000x" }, ApiJson.Options))).Code);
