@@ -2,7 +2,8 @@
 # Starts the program as a developer runs it: PostgreSQL (tools/postgres.sh, 127.0.0.1:5439), the
 # stand-ins for the NBP exchange-rate API (stubs/Nbp, 127.0.0.1:5081) and the publisher's licence
 # server (stubs/Publisher, 127.0.0.1:5082) and the KSeF system (stubs/KsefServer, 127.0.0.1:5083,
-# the test environment the KSeF plugin's Ksef:* settings point at) in the background, points the fiscal plugin at its own
+# the test environment the KSeF plugin's Ksef:* settings point at) and the VAT white list (stubs/WhiteList,
+# 127.0.0.1:5084, Finance:WhiteListUrl) in the background, points the fiscal plugin at its own
 # POSNET simulator on 127.0.0.1:6666 (Fiscal:SimulatorPort), builds, migrates and seeds every
 # company database (--migrate), then runs the host in Development on http://127.0.0.1:5080.
 # Ctrl+C stops the host and the stand-ins this script started.
@@ -13,6 +14,7 @@ cd "$ROOT"
 export ASPNETCORE_ENVIRONMENT=Development
 export Nbp__BaseUrl=http://127.0.0.1:5081
 export Publisher__Server=http://127.0.0.1:5082
+export Finance__WhiteListUrl=http://127.0.0.1:5084
 export Fiscal__SimulatorPort=${Fiscal__SimulatorPort:-6666}
 export Ksef__Environment=test Ksef__ApiUrl=http://127.0.0.1:5083 Ksef__LighthouseUrl=http://127.0.0.1:5083/
 LOGS=${PRILENIX_RUN_LOGS:-/tmp/prilenix-run}
@@ -40,6 +42,7 @@ start_stub() { # name port
 start_stub Nbp 5081
 start_stub Publisher 5082
 start_stub KsefServer 5083
+start_stub WhiteList 5084
 
 # Run from the project folder: it is the content root (appsettings*.json, ../plugins).
 cd 014_PrileNixApi
