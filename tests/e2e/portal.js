@@ -1,6 +1,6 @@
 // The customer portal in headless Chromium against a running host (tests/e2e/portal.sh starts one):
-// the staff API makes a customer with an invoice and invites it to the portal; notify-email mails the
-// setup link and the sign-in code to an SMTP catcher here; the customer sets up the account, a wrong
+// the staff API makes a customer with an invoice and invites it to the portal; the notification queue
+// mails the setup link and the sign-in code to an SMTP catcher here; the customer sets up the account, a wrong
 // password is refused, signs in at /portal/login, sees the documents and downloads one.
 // Usage: NODE_PATH=/tmp/node_modules node tests/e2e/portal.js http://127.0.0.1:5180
 const fs = require('fs'), net = require('net'), os = require('os'), path = require('path');
@@ -74,12 +74,16 @@ async function staffSetup(smtpPort) {
   const customer = (await api('POST', '/api/sales/customers', { name: 'Portal Buyer', taxId: '7740001454', email, street: 'Długa 2', postalCode: '80-001', city: 'Gdańsk' })).id;
   await api('POST', '/api/sales/documents', { type: 'Invoice', customerId: customer, pointOfSaleId: setup.pointOfSaleId, paymentMethod: 'Transfer',
     lines: [{ productId: product, quantity: 1, netPrice: 100, vatCode: '23' }] });
-  // The messages' texts as the administrator writes them (the repository holds none), and notify-email's SMTP server.
-  await api('PUT', '/api/admin/notifications/templates/sales.portal_login/en', { subject: 'Your portal', body: 'Set up your account: {link}' });
-  await api('PUT', '/api/admin/notifications/templates/sales.portal_code/en', { subject: 'Your code', body: 'Your code: {code}' });
-  const settings = await api('GET', '/api/plugin-settings/notify-email');
-  await api('PUT', '/api/plugin-settings/notify-email', { version: settings.version,
-    values: { host: '127.0.0.1', port: `${smtpPort}`, starttls: 'false', from: 'erp@example.com' } });
+  // The messages' texts as the administrator writes them (the repository holds none), and the SMTP server
+  // notifications go out by. With every plugin loaded the Mail plugin's "email" channel (priority 1) sends
+  // them through the company mailbox marked for notifications (it takes over notify-email's settings
+  // when none is marked); the mailbox is made here for the catcher, plain SMTP.
+  for (const language of ['pl', 'en', 'uk', 'be']) {   // the portal sends its own language with the sign-in
+    await api('PUT', `/api/admin/notifications/templates/sales.portal_login/${language}`, { subject: 'Your portal', body: 'Set up your account: {link}' });
+    await api('PUT', `/api/admin/notifications/templates/sales.portal_code/${language}`, { subject: 'Your code', body: 'Your code: {code}' });
+  }
+  await api('POST', '/api/mail/accounts', { kind: 'Company', name: 'Notifications', email: 'erp@example.com',
+    smtpHost: '127.0.0.1', smtpPort: smtpPort, smtpSecurity: 'None', forNotifications: true });
   await api('POST', `/api/sales/customers/${customer}/portal-accounts`, { email, language: 'en' });
 }
 

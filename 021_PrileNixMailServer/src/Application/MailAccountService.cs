@@ -187,7 +187,7 @@ public sealed class MailAccountService
             DisplayName = values.Text("from_name"),
             SmtpHost = host.Trim(),
             SmtpPort = values.Int("port", 587),
-            SmtpSecurity = values.Flag("starttls", true) ? MailSecurity.StartTls : MailSecurity.SslOnConnect,
+            SmtpSecurity = values.Flag("starttls", true) ? MailSecurity.StartTls : MailSecurity.None,
             ProtectedUserName = Protect(user),
             ProtectedPassword = Protect(password),
             ForNotifications = true,

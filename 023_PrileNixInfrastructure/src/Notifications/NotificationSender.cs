@@ -207,7 +207,7 @@ public sealed class NotificationSender
                     try
                     {
                         await channel.SendAsync(new NotificationMessage(
-                            address!, entry.RecipientName, subject, entry.Body, files)
+                            address!, entry.RecipientName, subject, entry.Body ?? "", files)
                         {
                             Id = entry.Id,
                             Template = entry.Template,
