@@ -62,7 +62,7 @@ public class PurchaseRuleDialog : PluginComponentBase
         b.OpenElement(0, "div");
         b.AddAttribute(1, "class", "app-form-columns");
         OpenField(b, 2, L["Finance.Cost.Supplier"], required: true);
-        TextBox(b, 10, "KsefPurchaseRules.MaxName", null,
+        TextBox(b, 10, KsefPurchaseRules.MaxName, null,
             _model.SellerName, v => _model.SellerName = v, () => _model.SellerName);
         b.CloseElement();
         OpenField(b, 20, L["Sales.Customer.TaxId"], required: true);
@@ -121,7 +121,7 @@ public class PurchaseRuleDialog : PluginComponentBase
             b.CloseElement();
 
             OpenField(b, 170, L["Finance.Settlement.Description"]);
-            TextBox(b, 180, "KsefPurchaseRules.MaxDescription", null,
+            TextBox(b, 180, KsefPurchaseRules.MaxDescription, null,
                 _model.Description, v => _model.Description = v, () => _model.Description);
             b.CloseElement();
 
@@ -181,7 +181,7 @@ public class PurchaseRuleDialog : PluginComponentBase
         b.CloseElement();
     }
 
-    private void TextBox(RenderTreeBuilder b, int seq, string? maxLength, bool? enabled,
+    private void TextBox(RenderTreeBuilder b, int seq, int? maxLength, bool? enabled,
         string? value, Action<string?> set, Expression<Func<string?>> expr)
     {
         b.OpenComponent<SfTextBox>(seq);

@@ -23,7 +23,7 @@ public static class PrintEndpoints
         // Rendering dokumentu: uprawnienia użytkownika (z ról) przekazywane
         // do silnika druku
         api.MapGet("/print/{definition}/{id:guid}", async (
-            string definition, Guid id, string lang, Guid? variant,
+            string definition, Guid id, string? lang, Guid? variant,
             ClaimsPrincipal principal, PermissionService permissions,
             PrintService print, CancellationToken ct) =>
         {

@@ -961,7 +961,7 @@ public class InternalDocumentCard : PluginComponentBase
                 // The result is not checked. The document is reloaded once after all files to
                 // refresh the photo list.
                 await TryAsync(() => Api.PostAsync<MovementPhotoDto>(
-                    $"api/inventory/internal/{_document.Id}/photos", new { content = dataUrl }));
+                    $"api/inventory/internal/{_document.Id}/photos", new UploadImageRequest(dataUrl)));
             }
 
             await LoadAsync(_document.Id);

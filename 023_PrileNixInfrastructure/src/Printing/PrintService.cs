@@ -143,11 +143,11 @@ public sealed class PrintService
     public Task<RenderedPrint> RenderForSystemAsync(string key, Guid id, string language, CancellationToken cancellationToken, Guid? variantId = null)
         => RenderCoreAsync(key, id, language, permissions: null, variantId, cancellationToken);
 
-    public Task<RenderedPrint> RenderAsync(string key, Guid? id, string language, IReadOnlySet<string> permissions,
+    public Task<RenderedPrint> RenderAsync(string key, Guid? id, string? language, IReadOnlySet<string> permissions,
         CancellationToken cancellationToken, Guid? variantId = null)
         => RenderCoreAsync(key, id, language, permissions, variantId, cancellationToken);
 
-    private async Task<RenderedPrint> RenderCoreAsync(string key, Guid? id, string language,
+    private async Task<RenderedPrint> RenderCoreAsync(string key, Guid? id, string? language,
         IReadOnlySet<string>? permissions, Guid? variantId, CancellationToken cancellationToken)
     {
         var definition = Definition(key);
