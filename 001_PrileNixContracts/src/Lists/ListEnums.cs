@@ -30,10 +30,11 @@ public enum ListLayoutSource { Factory, Company, Personal }
 
 public enum ListGroupPeriod { Value, Month, Quarter, Year, None = Value }
 
+/// <summary>Enum is a record id (a Guid): the query builder parses its values as Guids and the export names it a chosen record.</summary>
 public enum ListFieldType
 {
-    Text, Number, Money, Boolean, Date, DateTime, Enum, Dictionary, Guid, ObjectKey,
-    String = Text, Numeric = Number, Decimal = Number, Bool = Boolean, Flag = Boolean, Moment = DateTime
+    Text, Number, Money, Boolean, Date, DateTime, Enum, Dictionary, ObjectKey,
+    Guid = Enum, String = Text, Numeric = Number, Decimal = Number, Bool = Boolean, Flag = Boolean, Moment = DateTime
 }
 
 public enum ListActionPlacement

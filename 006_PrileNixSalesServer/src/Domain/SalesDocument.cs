@@ -122,7 +122,7 @@ public sealed partial class SalesDocument : AggregateRoot
             CustomerTaxId = document.CustomerTaxId,
             IssuedAt = document.IssuedAt,
             DueDate = document.DueDate,
-            PaymentMethod = document.PaymentMethod,
+            PaymentMethod = document.PaymentMethod ?? "",
             Imported = true,
             // Zapłacone poza programem, ograniczone do brutto dokumentu.
             PaidElsewhere = Math.Clamp(input.PaidElsewhere, 0m, Math.Max(0m, document.GrossTotal)),

@@ -230,7 +230,7 @@ public sealed class KsefSaleService
 
             bool settlesPayment = request.Mode == KsefSaleMode.Settled;
             DateOnly issued = KsefNumbers.Date(sale.KsefNumber) ?? fa.IssueDate;   // date of the KSeF number, else the issue date
-            var document = new ImportedDocument("KSeF", number, fa.Type, _calendar.StartOf(fa.IssueDate).AddHours(12), customer?.Id,
+            var document = new ImportedDocument("KSeF", number, fa.Type, _calendar.StartOf(fa.IssueDate).AddHours(12).ToUniversalTime(), customer?.Id,
             Clip(customer?.Name ?? fa.Buyer.Name, 200), fa.Buyer.TaxId, fa.Buyer.Address, PaymentMethod(fa.PaymentForm), fa.DueDate,
             PriceBasis.Net, fa.Net, fa.Vat, fa.Gross, lines)
             {
