@@ -16,6 +16,7 @@ public sealed class PosnetSimulator : IAsyncDisposable
     private readonly CancellationTokenSource _stop = new();
     private readonly object _gate = new();
     private readonly Task _loop;
+    private int _disposed;
 
     // current transaction / form state / issuance memory
     private bool _inTransaction;
@@ -431,6 +432,9 @@ public sealed class PosnetSimulator : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        // The host may stop its services twice (the test factory and the program's own run both do);
+        // only the first call stops the simulator.
+        if (Interlocked.Exchange(ref _disposed, 1) == 1) return;
         // Cancel first, so the accept loop's exception filter sees a requested stop. Then stop the
         // listener and await the loop. The token source is disposed last because the loop still
         // reads it.
