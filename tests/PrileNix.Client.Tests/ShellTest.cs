@@ -8,6 +8,7 @@ using PrileNix.Client.Services;
 using PrileNix.Contracts.Api;
 using PrileNix.Contracts.Branding;
 using PrileNix.Contracts.Client;
+using PrileNix.Contracts.Client.Tests;
 
 namespace PrileNix.Client.Tests;
 
@@ -27,7 +28,7 @@ public abstract class ShellTest : BunitContext, IAsyncLifetime
         services.AddSingleton(new HttpClient(Server) { BaseAddress = new Uri("http://localhost/") });
         services.AddSingleton(new AppVersion("1.0.0"));
         services.AddSingleton(BrandInfo.Find(""));
-        services.AddSingleton<IStringLocalizer, KeyLocalizer>();
+        services.AddSingleton<IStringLocalizer, ClientTest.KeyLocalizer>();
         services.AddAuthorizationCore();
         services.AddSingleton<AppAuthenticationStateProvider>();
         services.AddSingleton<AuthenticationStateProvider>(sp => sp.GetRequiredService<AppAuthenticationStateProvider>());
@@ -43,43 +44,13 @@ public abstract class ShellTest : BunitContext, IAsyncLifetime
         services.AddSingleton<OperationsService>();
         services.AddSingleton<MenuBadgeService>();
         services.AddSingleton<ChangelogNotice>();
-        services.AddFallbackServiceProvider(new Nothing());
+        services.AddFallbackServiceProvider(new ClientTest.Nothing());
     }
 
     // OperationsService only disposes asynchronously, so the container must be disposed that way.
     Task IAsyncLifetime.InitializeAsync() => Task.CompletedTask;
     Task IAsyncLifetime.DisposeAsync() => DisposeAsync().AsTask();
 
-    private sealed class KeyLocalizer : IStringLocalizer
-    {
-        public LocalizedString this[string name] => new(name, name);
-        public LocalizedString this[string name, params object[] arguments] => new(name, name);
-        public IEnumerable<LocalizedString> GetAllStrings(bool includeParentCultures) => [];
-    }
-
-    private sealed class Nothing : IServiceProvider
-    {
-        public object? GetService(Type type) => type.IsInterface && type.Namespace?.StartsWith("PrileNix.") == true
-            ? DispatchProxy.Create(type, typeof(NothingProxy))
-            : null;
-    }
-
-    /// <summary>Every call returns a default: a finished task, zero, false or null.</summary>
-    public class NothingProxy : DispatchProxy
-    {
-        protected override object? Invoke(MethodInfo? method, object?[]? args)
-        {
-            var type = method!.ReturnType;
-            if (type == typeof(Task)) return Task.CompletedTask;
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
-            {
-                var result = type.GetGenericArguments()[0];
-                return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(result)
-                    .Invoke(null, [result.IsValueType ? Activator.CreateInstance(result) : null]);
-            }
-            return type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
-        }
-    }
 }
 
 /// <summary>Answers "METHOD path" routes with a status and JSON, keeps every request with its body; 404 elsewhere.</summary>

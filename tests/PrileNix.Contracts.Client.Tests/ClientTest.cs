@@ -27,7 +27,7 @@ public abstract class ClientTest : BunitContext
         Services.AddFallbackServiceProvider(new Nothing());
     }
 
-    private sealed class KeyLocalizer : IStringLocalizer
+    public sealed class KeyLocalizer : IStringLocalizer
     {
         public LocalizedString this[string name] => new(name, name);
         public LocalizedString this[string name, params object[] arguments] => new(name, name);
@@ -49,7 +49,7 @@ public abstract class ClientTest : BunitContext
             : throw new ApiException(new ApiError("http_" + (int)response.StatusCode, response.ReasonPhrase ?? "", (int)response.StatusCode));
     }
 
-    private sealed class Nothing : IServiceProvider
+    public sealed class Nothing : IServiceProvider
     {
         public object? GetService(Type type) => type.IsInterface && type.Namespace?.StartsWith("PrileNix.") == true
             ? DispatchProxy.Create(type, typeof(NothingProxy))

@@ -4,6 +4,7 @@ using Microsoft.Extensions.Localization;
 using PrileNix.Contracts.Client;
 using PrileNix.Fiscal.Contracts;
 using PrileNix.Sales.Contracts;
+using PrileNix.Contracts.Client.Tests;
 
 namespace PrileNix.Fiscal.Client.Tests;
 
@@ -21,9 +22,9 @@ public class ReceiptPrinterChoiceTests : BunitContext
     public ReceiptPrinterChoiceTests()
     {
         JSInterop.Mode = JSRuntimeMode.Loose;
-        Services.AddSingleton<IStringLocalizer, KeyLocalizer>();
+        Services.AddSingleton<IStringLocalizer, ClientTest.KeyLocalizer>();
         Services.AddSingleton<IApiClient>(new PrintersApi(this));
-        Services.AddFallbackServiceProvider(new Nothing());
+        Services.AddFallbackServiceProvider(new ClientTest.Nothing());
     }
 
     private IRenderedComponent<ReceiptPrinterChoice> Render(SalesDocumentType type, string? taxId = null) =>
@@ -64,36 +65,5 @@ public class ReceiptPrinterChoiceTests : BunitContext
         public Task PutAsync(string url, object body, CancellationToken ct = default) => throw new InvalidOperationException(url);
         public Task DeleteAsync(string url, CancellationToken ct = default) => throw new InvalidOperationException(url);
         public Task<byte[]> GetBytesAsync(string url, CancellationToken ct = default) => throw new InvalidOperationException(url);
-    }
-
-    private sealed class KeyLocalizer : IStringLocalizer
-    {
-        public LocalizedString this[string name] => new(name, name);
-        public LocalizedString this[string name, params object[] arguments] => new(name, name);
-        public IEnumerable<LocalizedString> GetAllStrings(bool includeParentCultures) => [];
-    }
-
-    /// <summary>Any other PrileNix interface the base component injects: every call does nothing.</summary>
-    private sealed class Nothing : IServiceProvider
-    {
-        public object? GetService(Type type) => type.IsInterface && type.Namespace?.StartsWith("PrileNix.") == true
-            ? DispatchProxy.Create(type, typeof(NothingProxy))
-            : null;
-    }
-
-    public class NothingProxy : DispatchProxy
-    {
-        protected override object? Invoke(MethodInfo? method, object?[]? args)
-        {
-            var type = method!.ReturnType;
-            if (type == typeof(Task)) return Task.CompletedTask;
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
-            {
-                var result = type.GetGenericArguments()[0];
-                return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(result)
-                    .Invoke(null, [result.IsValueType ? Activator.CreateInstance(result) : null]);
-            }
-            return type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
-        }
     }
 }

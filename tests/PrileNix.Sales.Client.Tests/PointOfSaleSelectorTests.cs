@@ -6,6 +6,7 @@ using Microsoft.Extensions.Localization;
 using PrileNix.Contracts.Api;
 using PrileNix.Contracts.Client;
 using PrileNix.Sales.Contracts;
+using PrileNix.Contracts.Client.Tests;
 
 namespace PrileNix.Sales.Client.Tests;
 
@@ -20,12 +21,12 @@ public class PointOfSaleSelectorTests : BunitContext
     {
         JSInterop.Mode = JSRuntimeMode.Loose;
         AddAuthorization();
-        Services.AddSingleton<IStringLocalizer, KeyLocalizer>();
+        Services.AddSingleton<IStringLocalizer, ClientTest.KeyLocalizer>();
         Services.AddSingleton<IApiClient>(new MineApi(this));
         Services.AddSingleton<IWorkContext, WorkContext>();
         Services.AddSingleton<CurrentPointOfSale>();
         Services.AddSingleton<PointOfSaleRequestHeader>();
-        Services.AddFallbackServiceProvider(new Nothing());
+        Services.AddFallbackServiceProvider(new ClientTest.Nothing());
     }
 
     private string? HeaderValue() => Services.GetRequiredService<PointOfSaleRequestHeader>().Get()
@@ -63,13 +64,6 @@ public class PointOfSaleSelectorTests : BunitContext
         Assert.Null(HeaderValue());
     }
 
-    private sealed class KeyLocalizer : IStringLocalizer
-    {
-        public LocalizedString this[string name] => new(name, name);
-        public LocalizedString this[string name, params object[] arguments] => new(name, name);
-        public IEnumerable<LocalizedString> GetAllStrings(bool includeParentCultures) => [];
-    }
-
     /// <summary>Answers only the user's points of sale.</summary>
     private sealed class MineApi(PointOfSaleSelectorTests test) : IApiClient
     {
@@ -86,29 +80,5 @@ public class PointOfSaleSelectorTests : BunitContext
         public Task PutAsync(string url, object body, CancellationToken ct = default) => throw new NotSupportedException();
         public Task DeleteAsync(string url, CancellationToken ct = default) => throw new NotSupportedException();
         public Task<byte[]> GetBytesAsync(string url, CancellationToken ct = default) => throw new NotSupportedException();
-    }
-
-    /// <summary>Any other shell interface (notifier, culture …) does nothing.</summary>
-    private sealed class Nothing : IServiceProvider
-    {
-        public object? GetService(Type type) => type.IsInterface && type.Namespace?.StartsWith("PrileNix.") == true
-            ? DispatchProxy.Create(type, typeof(NothingProxy))
-            : null;
-    }
-
-    public class NothingProxy : DispatchProxy
-    {
-        protected override object? Invoke(MethodInfo? method, object?[]? args)
-        {
-            var type = method!.ReturnType;
-            if (type == typeof(Task)) return Task.CompletedTask;
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
-            {
-                var result = type.GetGenericArguments()[0];
-                return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(result)
-                    .Invoke(null, [result.IsValueType ? Activator.CreateInstance(result) : null]);
-            }
-            return type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
-        }
     }
 }
