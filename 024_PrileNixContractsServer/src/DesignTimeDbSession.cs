@@ -21,4 +21,6 @@ public sealed class DesignTimeDbSession : IDbSession
 	/// Design time has no session state to track.
 	/// </summary>
 	public void Enlist(DbContext context) { }
+
+	public ValueTask DisposeAsync() => Connection.DisposeAsync();
 }

@@ -4,7 +4,7 @@ using Microsoft.EntityFrameworkCore;
 namespace PrileNix.Contracts.Server;
 
 /// <summary>The database session of a scope: one connection that every plugin context shares.</summary>
-public interface IDbSession
+public interface IDbSession : IAsyncDisposable
 {
 	/// <summary>The session's connection; contexts use it and never open one of their own.</summary>
 	DbConnection Connection { get; }

@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using Npgsql;
 using PrileNix.Contracts.Api;
 using PrileNix.Sales.Contracts;
 using static PrileNix.Sales.Tests.SalesHost;
@@ -40,6 +41,26 @@ public sealed class DocumentTests(SalesHost host)
 
         // 10 received, 6 sold: 5 more is more than the warehouse holds.
         Assert.Equal(422, (await RefusedAsync(host.Admin.PostAsJsonAsync("/api/sales/documents", Sale(SalesDocumentType.Receipt, product, 5), ApiJson.Options))).Status);
+    }
+
+    [Fact]
+    public async Task Issued_documents_give_their_database_connections_back()
+    {
+        var product = await host.ProductAsync("CN1", 100m, stock: 40);
+        await PostAsync(host.Admin, "/api/sales/documents", Sale(SalesDocumentType.Receipt, product, 1));
+        var before = await ConnectionsAsync();
+        for (var i = 0; i < 30; i++)
+            await PostAsync(host.Admin, "/api/sales/documents", Sale(SalesDocumentType.Receipt, product, 1));
+        Assert.InRange(await ConnectionsAsync(), 0, before + 3);
+    }
+
+    private async Task<long> ConnectionsAsync()
+    {
+        await using var connection = new NpgsqlConnection("Host=127.0.0.1;Port=5439;Username=prilenix;Password=prilenix;Database=postgres;Pooling=false");
+        await connection.OpenAsync();
+        await using var command = new NpgsqlCommand("SELECT count(*) FROM pg_stat_activity WHERE datname = @db", connection);
+        command.Parameters.AddWithValue("db", host.Company);
+        return (long)(await command.ExecuteScalarAsync())!;
     }
 
     private static int Seq(string number) => int.Parse(number[(number.LastIndexOf('/') + 1)..]);

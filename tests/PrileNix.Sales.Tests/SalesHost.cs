@@ -21,6 +21,7 @@ public sealed class SalesHost : IAsyncLifetime
     private readonly HostFixture _fixture = new();
 
     public WebApplicationFactory<Program> Host => _fixture.Host;
+    public string Company => _fixture.Installation.Company;
     public HttpClient Admin { get; private set; } = null!;
     public Guid PointOfSaleId { get; private set; }
     public Guid WarehouseId { get; private set; }
