@@ -4,10 +4,10 @@ using System.Diagnostics;
 namespace PrileNix.Updater;
 
 /// <summary>
-/// How a command is run: whether a non-zero exit code is allowed, where it
-/// runs, extra environment, and streams for its input and output. Arguments
-/// travel as a list, never one string: a version or a path with a space must
-/// not change what runs.
+/// How a command is run: whether a non-zero exit code or a missing program
+/// is allowed, where it runs, extra environment, and streams for its input
+/// and output. Arguments travel as a list, never one string: a version or a
+/// path with a space must not change what runs.
 /// </summary>
 public sealed record CommandOptions(
     bool AllowFailure = false,
@@ -35,6 +35,7 @@ public sealed class CommandRunner : ICommandRunner
 
         Process? started;
         try { started = Process.Start(start); }
+        catch (Win32Exception ex) when (options.AllowFailure) { return $"{file} cannot be run: {ex.Message}"; }
         catch (Win32Exception ex) { throw new InvalidOperationException($"{file} cannot be run: {ex.Message}", ex); }
 
         using var process = started ?? throw new InvalidOperationException($"{file} did not start.");

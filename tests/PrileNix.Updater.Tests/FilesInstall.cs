@@ -81,7 +81,7 @@ public sealed class FilesInstall : IDisposable
     public void Dispose()
     {
         NpgsqlConnection.ClearAllPools();
-        foreach (var database in new[] { Database, SystemDatabase })
+        foreach (var database in new[] { Database, SystemDatabase, Database + "_trial", SystemDatabase + "_trial" })
             Query("postgres", $"DROP DATABASE IF EXISTS \"{database}\" WITH (FORCE)");
         Directory.Delete(Root, true);
     }

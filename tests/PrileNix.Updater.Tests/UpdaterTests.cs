@@ -107,6 +107,27 @@ public sealed class UpdaterTests : IDisposable
         Assert.Empty(Directory.GetFileSystemEntries(exchange.Work));
     }
 
+    [Fact]
+    public async Task Trial_remove_drops_the_copies_and_the_trial_folder()
+    {
+        // The trial as `trial start` leaves it: the copies of the databases, the state, the app and data folders.
+        await _install.CreateDatabasesAsync();
+        var deployment = Deployments.Open(new UpdateOptions("", _install.Root), PublisherKey.Bytes, new CommandRunner());
+        var databases = new TrialDatabases(new Installation(deployment.Configuration).System, deployment.Tools);
+        var plan = await databases.PlanAsync(null, CancellationToken.None);
+        await databases.CopyAsync(plan, "99.0.0", _ => { }, CancellationToken.None);
+        var paths = new TrialPaths(_install.Root);
+        new TrialState("99.0.0", "", TrialStatus.Running, DateTimeOffset.Now, DateTimeOffset.Now.AddDays(30), databases.SystemCopy, plan) { Port = 5081 }.Write(paths);
+        Directory.CreateDirectory(paths.App);
+        Directory.CreateDirectory(Path.Combine(paths.Data, "files"));
+
+        var (exit, output, error) = await RunAsync("trial", "remove", "--root", _install.Root);
+
+        Assert.True(exit == 0, output + error);
+        Assert.False(Directory.Exists(paths.Folder));
+        Assert.Empty(await databases.ExistingAsync(plan, CancellationToken.None));
+    }
+
     [Theory]
     [InlineData("update")]
     [InlineData("trial", "start")]
