@@ -75,6 +75,8 @@ public sealed class MailTests(MailHost host)
         var id = Assert.Single(await ArrivedAsync(admin, account, token)).Id;
 
         await SendAsync<object>(admin.PutAsJsonAsync($"/api/mail/messages/{id}/flags", new UpdateMailFlagsRequest { Flagged = true }, ApiJson.Options));
+        // The next sync sends the flag to dovecot rather than taking dovecot's state back.
+        Assert.Equal(OperationState.Done, (await SyncAsync(admin, account)).State);
         Assert.Contains((await QueryAsync(admin, new MailMessageQuery { AccountId = account, FlaggedOnly = true, UnreadOnly = true })).Items, m => m.Id == id);
 
         var category = await PostAsync(admin, "/api/mail/categories", new SaveMailCategoryRequest { Name = "Pilne " + token, Color = "#dc2626" });
@@ -98,6 +100,41 @@ public sealed class MailTests(MailHost host)
         var remove = new MailBulkRequest { Action = MailBulkAction.RemoveCategory, CategoryId = category, Ids = [id] };
         Assert.Equal(1, (await SendAsync<MailBulkResult>(admin.PostAsJsonAsync("/api/mail/messages/bulk", remove, ApiJson.Options))).Changed);
         Assert.Empty((await QueryAsync(admin, new MailMessageQuery { CategoryId = category })).Items);
+    }
+
+    [Fact]
+    public async Task A_message_moved_to_Trash_by_hand_or_by_a_rule_is_moved_on_the_server_and_stays_there_after_a_sync()
+    {
+        var admin = await host.AdminAsync();
+        var account = await host.AccountAsync(admin, Anna);
+        var token = Token();
+        // The Trash folder must be known before the rule looks it up by name.
+        Assert.Equal(OperationState.Done, (await SyncAsync(admin, account)).State);
+        await PostAsync(admin, "/api/tasks/rules", new SaveTaskRuleRequest
+        {
+            Name = "Kosz " + token, Source = "mail.received", SubjectContains = "Spam " + token, TitleTemplate = "{subject}",
+            AssigneeUserId = (await GetAsync<UserInfo>(admin, "/api/auth/me")).Id,
+            Actions = [new TaskRuleAction("mail.move_to", "Trash", null)],
+        });
+        await Task.Delay(1100); // the rule takes mail dated (in whole seconds) from its creation on
+        await DeliverAsync(Letter("sklep@firma.test", Anna, $"Oferta {token}", "Rabat."));
+        await DeliverAsync(Letter("loteria@firma.test", Anna, $"Spam {token}", "Wygrana."));
+        var offer = (await ArrivedAsync(admin, account, token, 2)).Single(m => m.Subject.StartsWith("Oferta")).Id;
+        var trash = (await GetAsync<List<MailFolderDto>>(admin, $"/api/mail/accounts/{account}/folders")).Single(f => f.Path == "Trash").Id;
+        var move = new MailBulkRequest { Action = MailBulkAction.Move, TargetFolderId = trash, Ids = [offer] };
+        Assert.Equal(1, (await SendAsync<MailBulkResult>(admin.PostAsJsonAsync("/api/mail/messages/bulk", move, ApiJson.Options))).Changed);
+
+        // The sync moves both on dovecot; neither comes back into the inbox.
+        Assert.Equal(OperationState.Done, (await SyncAsync(admin, account)).State);
+        Assert.Equal([trash, trash], (await QueryAsync(admin, new MailMessageQuery { AccountId = account, Search = token })).Items.Select(m => m.FolderId));
+        using var imap = new ImapClient();
+        await imap.ConnectAsync("127.0.0.1", 143, MailKit.Security.SecureSocketOptions.None);
+        await imap.AuthenticateAsync(Anna, Passwords[Anna]);
+        await imap.Inbox.OpenAsync(FolderAccess.ReadOnly);
+        Assert.Empty(await imap.Inbox.SearchAsync(SearchQuery.SubjectContains(token)));
+        var trashFolder = await imap.GetFolderAsync("Trash");
+        await trashFolder.OpenAsync(FolderAccess.ReadOnly);
+        Assert.Equal(2, (await trashFolder.SearchAsync(SearchQuery.SubjectContains(token))).Count);
     }
 
     [Fact]

@@ -72,15 +72,15 @@ public sealed class MailAutomationActions(MailDbContext db, MailboxService mailb
             case MoveTo:
                 var name = value?.Trim();
                 if (string.IsNullOrEmpty(name)) return;
-                // All folders are loaded, including system ones, so a rule can still target a
-                // system folder by name or path.
-                var folders = await db.Folders.ToListAsync(cancellationToken);
+                // All folders of the message's account are loaded, including system ones, so a rule
+                // can still target a system folder by name or path.
+                var folders = await db.Folders.Where(f => f.AccountId == message.AccountId).ToListAsync(cancellationToken);
                 // Name match wins over path match; among folders sharing a name, the first one
                 // loaded is used.
                 var folder = folders.FirstOrDefault(f => string.Equals(f.Name, name, StringComparison.CurrentCultureIgnoreCase));
                 folder ??= folders.FirstOrDefault(f => string.Equals(f.Path, name, StringComparison.CurrentCultureIgnoreCase));
                 if (folder is null) return;
-                message.FolderId = folder.Id;
+                MailboxService.MoveTo(message, folder.Id);
                 break;
 
             case AssignToTask:

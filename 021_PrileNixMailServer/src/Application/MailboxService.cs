@@ -192,12 +192,13 @@ public sealed partial class MailboxService
             { CategoryIds = categoryNames };
     }
 
-    // Uwagi, flagi i dodanie adresata zmieniają tylko lokalny stan — nigdy dostawcy.
+    // Przeczytanie i flaga czekają (FlagsChanged) na przesłanie do serwera przy następnej synchronizacji.
     public async Task UpdateFlagsAsync(Guid id, UpdateMailFlagsRequest request, MailSender user, CancellationToken cancellationToken)
     {
         var message = await ReadableMessageAsync(id, user, cancellationToken);
         if (request.Seen != null) message.Seen = request.Seen.Value;
         if (request.Flagged != null) message.Flagged = request.Flagged.Value;
+        message.FlagsChanged |= request.Seen != null || request.Flagged != null;
         if (request.AssignedUserId != null || request.Unassign)
         {
             // Null leaves the assignment untouched, while Unassign clears it.
@@ -265,15 +266,23 @@ public sealed partial class MailboxService
 
         foreach (var message in messages)
         {
-            message.FolderId = target.Id;
-            // Clearing TargetFolderId makes FolderId the shown folder again, since listings use
-            // TargetFolderId ?? FolderId.
-            message.TargetFolderId = null;
+            MoveTo(message, target.Id);
         }
 
         await db.SaveChangesAsync(cancellationToken);
         // The count includes messages that were already in the target folder.
         return (messages.Count, messages.Select(m => m.Id).ToList());
+    }
+
+    /// <summary>
+    /// A message on the server waits in TargetFolderId for the next sync to move it there (listings
+    /// show it there already, as they use TargetFolderId ?? FolderId); one with no Uid yet takes its
+    /// folder directly.
+    /// </summary>
+    internal static void MoveTo(MailMessage message, Guid folderId)
+    {
+        if (message.Uid == null) (message.FolderId, message.TargetFolderId) = (folderId, null);
+        else message.TargetFolderId = folderId == message.FolderId ? null : folderId;
     }
 
     internal async Task<(int Count, List<Guid> Ids, string Color)> CategoriesAsync(List<Guid> ids, MailBulkRequest request, CancellationToken cancellationToken)
