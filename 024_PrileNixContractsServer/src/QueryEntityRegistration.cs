@@ -147,11 +147,11 @@ public sealed class QueryEntityExtensionBuilder
 
     public QueryEntityExtensionBuilder(QueryEntityExtension extension) => _extension = extension;
 
-    /// <summary>Adds a computed SQL column with an explicit logical type.</summary>
+    /// <summary>Adds a computed SQL column with an explicit logical type; <paramref name="valuePrefix"/> labels its values.</summary>
     public QueryEntityExtensionBuilder Computed(string name, string labelKey, string sql,
-        ListFieldType type, string? permission = null, string? format = null)
+        ListFieldType type, string? permission = null, string? format = null, string? valuePrefix = null)
     {
-        _extension.Fields.Add(new QueryFieldRegistration(name, labelKey, null, sql, type, permission, null, format));
+        _extension.Fields.Add(new QueryFieldRegistration(name, labelKey, null, sql, type, permission, valuePrefix, format));
         return this;
     }
 

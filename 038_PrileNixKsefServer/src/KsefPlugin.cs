@@ -255,6 +255,12 @@ public sealed class KsefPlugin : IServerPlugin
             .SortBy(nameof(KsefSubmission.CreatedAt), desc: true)
             .Require(nameof(KsefSubmission.DocumentId), nameof(KsefSubmission.Status))
             .PageSize(50);
+
+        // The sales register: the status of each document's submission, empty when it has none.
+        services.ExtendQueryEntity("sales.document")
+            .Computed("KsefStatus", "Ksef.Status", """
+                (SELECT s."Status" FROM "ksef"."submissions" s WHERE s."DocumentId" = {t}."Id")
+                """, ListFieldType.Text, valuePrefix: "Enum.KsefSubmissionStatus.");
     }
 
     /// <summary>Declares the purchase query entity and its list over <c>ksef.import</c>; the seller's active rule is looked up by <see cref="RuleSql"/>.</summary>

@@ -5,8 +5,8 @@
 // online sessions (AES-256 session key RSA-OAEP-encrypted to this server), invoices decrypted and
 // checked (hashes, FA(3) root, seller NIP of the context, P_1, P_2, KodWaluty, P_15, RodzajFaktury),
 // each accepted one given a KSeF number valid under 016 KsefNumbers (NIP-yyyyMMdd-12 hex-CRC-8 0x07),
-// a refused one a 4xx status with the reasons; metadata query by seller (Subject1) or buyer (Subject2)
-// and issue-date range with paging; the invoice XML by KSeF number; Latarnia "status" AVAILABLE.
+// a refused one a 4xx status with the reasons (440 when the seller's P_2 + RodzajFaktury was already
+// accepted); metadata query by seller (Subject1) or buyer (Subject2) and issue-date range with paging; the invoice XML by KSeF number; Latarnia "status" AVAILABLE.
 // Listens on http://127.0.0.1:5083 unless --urls says otherwise; --Token X accepts only that KSeF
 // token (any non-empty one without it). Point the host at it with Ksef:Environment=test,
 // Ksef:ApiUrl=http://127.0.0.1:5083 and Ksef:LighthouseUrl=http://127.0.0.1:5083/.
@@ -282,6 +282,9 @@ app.Run();
         : Text(buyer, "NrVatUE") is { } ue ? ("VatUe", Text(buyer, "KodUE") + ue)
         : Text(buyer, "NrID") is { } other ? ("Other", other)
         : ("None", (string?)null);
+    if (invoices.Values.Any(i => i.Summary.Seller?.Nip == session.Nip && i.Summary.InvoiceNumber == Text(body, "P_2")
+                                 && i.Summary.InvoiceType == Text(body, "RodzajFaktury")))
+        return (Refused(440, "Duplikat faktury", $"Faktura {Text(body, "P_2")} ({Text(body, "RodzajFaktury")}) sprzedawcy {session.Nip} została już przyjęta."), null);
     string number;
     do
     {

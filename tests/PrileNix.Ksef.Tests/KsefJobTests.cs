@@ -1,5 +1,6 @@
 using System.Globalization;
 using PrileNix.Contracts.Jobs;
+using PrileNix.Contracts.Operations;
 using PrileNix.Ksef.Contracts;
 using PrileNix.Sales.Contracts;
 using static PrileNix.Ksef.Tests.KsefHost;
@@ -31,6 +32,41 @@ public sealed class KsefJobTests(KsefHost host)
         // The confirmation print stops at the print engine until the operator sets its licence.
         var print = await admin.GetAsync($"/api/print/{KsefKeys.ConfirmationPrint}/{document}?lang=pl");
         Assert.Equal("print_license_not_configured", await CodeAsync(print));
+    }
+
+    [Fact]
+    public async Task One_run_sends_an_invoice_frozen_by_an_offline_print_under_its_NIP_and_a_new_one_under_the_changed_test_NIP()
+    {
+        var admin = await host.AdminAsync();
+        await TokenAsync(admin, Token);
+        var printedUnder = await SellerNipAsync(admin);
+        // In a total failure of KSeF the invoice prints offline without a certificate: its XML is frozen
+        // before the print engine stops at its licence.
+        await SettingsAsync(admin, ("test_lighthouse", nameof(KsefAvailability.TotalFailure)));
+        await RunJobAsync(admin, KsefKeys.StatusJob);
+        var printed = await host.IssueAsync(admin);
+        Assert.Equal("print_license_not_configured", await CodeAsync(await admin.GetAsync($"/api/print/{KsefKeys.InvoicePrint}/{printed}?lang=pl")));
+        await SettingsAsync(admin, ("test_lighthouse", ""), ("test_nip", "1111111111"), ("auto_send", "true"),
+            ("send_from", DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
+        try
+        {
+            await RunJobAsync(admin, KsefKeys.StatusJob);
+            var issued = await host.IssueAsync(admin);
+
+            var run = await OperationAsync(admin, "/api/ksef/submissions/send-now");
+
+            Assert.Equal(OperationState.Done, run.State);
+            foreach (var (document, nip) in new[] { (printed, printedUnder), (issued, "1111111111") })
+            {
+                var submission = await GetAsync<KsefSubmissionDto>(admin, $"/api/ksef/documents/{document}");
+                Assert.True(submission.Status == KsefSubmissionStatus.Accepted, $"{submission.Status}: {submission.Message}");
+                Assert.Equal(nip, KsefNumbers.SellerTaxId(submission.KsefNumber!));
+            }
+        }
+        finally
+        {
+            await SettingsAsync(admin, ("test_nip", ""));
+        }
     }
 
     [Fact]

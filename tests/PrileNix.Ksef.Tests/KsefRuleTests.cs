@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using PrileNix.Contracts.Api;
 using PrileNix.Contracts.Jobs;
+using PrileNix.Contracts.Lists;
 using PrileNix.Contracts.Operations;
 using PrileNix.Ksef.Contracts;
 using PrileNix.Sales.Contracts;
@@ -50,6 +51,38 @@ public sealed class KsefRuleTests(KsefHost host)
         Assert.Equal("ksef_not_invoice", await CodeAsync(await admin.PostAsync($"/api/ksef/documents/{receipt}/send", null)));
         Assert.Equal(HttpStatusCode.Forbidden, (await clerk.PostAsync($"/api/ksef/documents/{invoice}/send", null)).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await admin.GetAsync($"/api/ksef/documents/{invoice}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task An_invoice_whose_number_KSeF_already_accepted_for_the_seller_is_rejected_as_a_duplicate()
+    {
+        var admin = await host.AdminAsync();
+        await TokenAsync(admin, Token);
+        // A seller of its own, so that the invoice sent beside this program is no sale the other tests fetch.
+        await SettingsAsync(admin, ("test_nip", "2222222222"));
+        try
+        {
+            var document = await host.IssueAsync(admin);
+            var number = (await GetAsync<SalesDocumentDto>(admin, $"/api/sales/documents/{document}")).Number;
+            await host.SendInvoiceAsync("2222222222", CustomerNip, number);
+
+            await admin.PostAsync($"/api/ksef/documents/{document}/send", null);
+
+            var submission = await GetAsync<KsefSubmissionDto>(admin, $"/api/ksef/documents/{document}");
+            Assert.Equal((KsefSubmissionStatus.Rejected, null), (submission.Status, submission.KsefNumber));
+            Assert.StartsWith("440 Duplikat faktury", submission.Message);
+            // The sales register's panel filters on the KSeF status.
+            var register = await (await admin.PostAsJsonAsync("/api/lists/sales.documents/query", new ListQueryRequest
+            {
+                Columns = ["Number", "KsefStatus"], Filter = new ListFilter { Path = "KsefStatus", Operator = "in", Values = ["Rejected"] },
+            }, ApiJson.Options)).Content.ReadFromJsonAsync<ListQueryResponse>(ApiJson.Options);
+            var row = Assert.Single(register!.Rows);
+            Assert.Equal((number, "Rejected"), (row["Number"]!.ToString(), row["KsefStatus"]!.ToString()));
+        }
+        finally
+        {
+            await SettingsAsync(admin, ("test_nip", ""));
+        }
     }
 
     [Fact]

@@ -10,8 +10,9 @@ public sealed partial class KsefSendService
 {
     /// <summary>
     /// Sends up to <paramref name="limit"/> due submissions (only <paramref name="only"/> when given) in one
-    /// KSeF session and records the answers. Returns the accepted, rejected and failed counts, and a reason
-    /// when nothing was sent: "not configured", or the availability that pauses sending.
+    /// KSeF session per seller NIP their XML was made under, and records the answers. Returns the accepted,
+    /// rejected and failed counts, and a reason when nothing was sent: "not configured", or the availability
+    /// that pauses sending.
     /// </summary>
     public async Task<(int Accepted, int Rejected, int Failed, string? Paused)> SendDueAsync(
         int limit, Guid? only, CancellationToken cancellationToken, IOperationProgress? progress = null)
@@ -56,7 +57,10 @@ public sealed partial class KsefSendService
         await unitOfWork.ExecuteAsync(_ => Task.CompletedTask, cancellationToken);
         if (outgoing.Count == 0) return (0, 0, 0, null);
 
-        var outcomes = await gateway.SendAsync(sellerNip, outgoing, cancellationToken);
+        // A frozen XML keeps the NIP it was made under, though the company or test NIP changed since.
+        var outcomes = new List<KsefSendOutcome>();
+        foreach (var batch in outgoing.GroupBy(o => due.Single(s => s.Id == o.Id).SellerNip ?? sellerNip))
+            outcomes.AddRange(await gateway.SendAsync(batch.Key, batch.ToList(), cancellationToken));
         int accepted = 0, rejected = 0, failed = 0;
         var acceptedIds = new List<(Guid DocumentId, string KsefNumber)>();
         var rejectedOnes = new List<KsefSubmission>();
