@@ -8,7 +8,7 @@ public sealed class ExternalDocumentRequestValidator : AbstractValidator<Externa
     public ExternalDocumentRequestValidator(IStringLocalizer localizer)
     {
         // Any other document type fails here, with the generic required message.
-        RuleFor(x => x.Type).Must(t => t is SalesDocumentType.Invoice or SalesDocumentType.Proforma)
+        RuleFor(x => x.Type).Must(t => t is SalesDocumentType.Invoice or SalesDocumentType.Receipt)
             .WithMessage(_ => localizer["Validation.Required"]);
         RuleFor(x => x.Number).NotEmpty().WithMessage(_ => localizer["Validation.Required"])
             .MaximumLength(32).WithMessage(_ => localizer["Validation.MaxLength", 32]);
@@ -19,7 +19,7 @@ public sealed class ExternalDocumentRequestValidator : AbstractValidator<Externa
             .WithMessage(_ => localizer["Validation.Required"]);
 
         // Only invoices need a national e-invoice number, and WithoutKsefNumber waives it;
-        // proformas are never checked.
+        // receipts are never checked.
         RuleFor(x => x.KsefNumber).NotEmpty()
             .When(x => x.Type == SalesDocumentType.Invoice && !x.WithoutKsefNumber)
             .WithMessage(_ => localizer["Sales.External.KsefRequired"]);

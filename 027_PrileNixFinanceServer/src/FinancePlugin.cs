@@ -128,14 +128,14 @@ public sealed class FinancePlugin : IServerPlugin
         services.AddFixedDocumentTypeOption("finance.creates_settlement",
                                             "finance.settlement", "finance.cost", "finance.note.debit", "finance.note.credit");
 
-        // The order, in the lists: what was paid for it and what is left to pay.
+        // The order, in the lists: what was paid for it (less refunds) and what is left to pay.
         services.ExtendQueryEntity("sales.order")
                 .Summable("Paid", "ToPay")
                 .Computed("Paid", "Finance.OrderPayment.Paid", """
-                    (SELECT COALESCE(SUM(s."Amount"), 0) FROM "finance"."settlements" s WHERE s."Source" = 'OrderPayment' AND s."SourceDocumentId" = {t}."Id")
+                    (SELECT COALESCE(SUM(s."Amount" - (SELECT COALESCE(SUM(a."Amount"), 0) FROM "finance"."allocations" a WHERE a."SettlementId" = s."Id" AND a."OperationId" IS NOT NULL)), 0) FROM "finance"."settlements" s WHERE s."Source" = 'OrderPayment' AND s."SourceDocumentId" = {t}."Id")
                     """, ListFieldType.Decimal, permission: "finance.cash.view", format: "N2")
                 .Computed("ToPay", "Finance.OrderPayment.ToPay", """
-                    GREATEST({t}."GrossTotal" - (SELECT COALESCE(SUM(s."Amount"), 0) FROM "finance"."settlements" s WHERE s."Source" = 'OrderPayment' AND s."SourceDocumentId" = {t}."Id"), 0)
+                    GREATEST({t}."GrossTotal" - (SELECT COALESCE(SUM(s."Amount" - (SELECT COALESCE(SUM(a."Amount"), 0) FROM "finance"."allocations" a WHERE a."SettlementId" = s."Id" AND a."OperationId" IS NOT NULL)), 0) FROM "finance"."settlements" s WHERE s."Source" = 'OrderPayment' AND s."SourceDocumentId" = {t}."Id"), 0)
                     """, ListFieldType.Decimal, permission: "finance.cash.view", format: "N2")
                 .Computed("AdvanceInvoiceDue", "Finance.OrderPayment.AdvanceInvoiceDue", AdvanceDueSql,
                           ListFieldType.Date, permission: "finance.cash.view");

@@ -89,6 +89,7 @@ public sealed class CashTests(FinanceHost host)
         Assert.Equal((422, "operation_customer_allocated"), await RefusalAsync(admin.PutAsJsonAsync($"/api/finance/cash/operations/{id}",
             new UpdateOperationRequest { Date = operation.Date, Amount = 123m, CustomerId = await host.CustomerAsync(admin) }, ApiJson.Options)));
         await OkAsync(admin.DeleteAsync($"/api/finance/cash/operations/{id}"));
+        Assert.Equal(404, (await RefusalAsync(admin.GetAsync($"/api/finance/cash/operations/{id}"))).Status);
         Assert.Equal(123m, (await GetAsync<SettlementDto>(admin, $"/api/finance/settlements/{settlement.Id}")).Remaining);
     }
 

@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using PrileNix.Contracts.Api;
 using PrileNix.Contracts.Jobs;
+using PrileNix.Contracts.Lists;
 using PrileNix.Finance.Contracts;
 using PrileNix.Sales.Contracts;
 using static PrileNix.Finance.Tests.FinanceHost;
@@ -39,6 +40,16 @@ public sealed class OrderPaymentTests(FinanceHost host)
         await OkAsync(admin.PostAsJsonAsync($"/api/finance/order-payments/{payable}/refund", new RefundOrderPaymentRequest { RegisterId = cash, Amount = 20m }, ApiJson.Options));
         // The refund settles the payment: what is left of it can still be refunded.
         Assert.Equal(30m, (await GetAsync<SettlementDto>(admin, $"/api/finance/settlements/{payable}")).Remaining);
+        // The order's payments, the payment's remaining and the order list count the refund.
+        payments = await GetAsync<OrderPaymentsDto>(admin, $"/api/finance/orders/{order}/payments");
+        Assert.Equal((30m, 93m, 30m), (payments.Paid, payments.ToPay, Assert.Single(payments.Payments).Remaining));
+        var number = (await GetAsync<JsonElement>(admin, $"/api/sales/orders/{order}")).GetProperty("number").GetString();
+        var list = await PostAsync<ListQueryRequest, ListQueryResponse>(admin, "/api/lists/sales.orders/query", new ListQueryRequest
+        {
+            Columns = ["Paid", "ToPay"], Filter = new ListFilter { Path = "Number", Operator = "equal", Value = number },
+        });
+        var row = Assert.Single(list!.Rows);
+        Assert.Equal((30m, 93m), (decimal.Parse(row["Paid"]!.ToString()!), decimal.Parse(row["ToPay"]!.ToString()!)));
     }
 
     [Theory]

@@ -105,6 +105,18 @@ public sealed class DocumentTests(SalesHost host)
     }
 
     [Fact]
+    public async Task A_receipt_issued_outside_the_program_is_registered_with_its_own_number()
+    {
+        var id = await PostAsync(host.Admin, "/api/sales/documents/external", new ExternalDocumentRequest
+        {
+            Type = SalesDocumentType.Receipt, Number = "PA/ZEW/1", IssueDate = DateOnly.FromDateTime(DateTime.Today.AddDays(-1)), FiscalPrinterNumber = "ABC12345678",
+            Lines = [new SalesOrderLineRequest { ProductId = await host.ProductAsync("EX1", 100m), Quantity = 1, NetPrice = 100m, VatCode = "23" }],
+        });
+        var receipt = await GetAsync<SalesDocumentDetailDto>(host.Admin, $"/api/sales/documents/{id}");
+        Assert.Equal(("PA/ZEW/1", SalesDocumentType.Receipt, 123m), (receipt.Number, receipt.Type, receipt.GrossTotal));
+    }
+
+    [Fact]
     public async Task A_draft_is_kept_listed_and_approved_into_a_receipt()
     {
         var product = await host.ProductAsync("DR1", 100m, stock: 5);

@@ -56,11 +56,12 @@ public sealed partial class CashService
             report.Reopen();
         }, cancellationToken);
 
-    /// <summary><c>null</c> when there is no operation with this identifier.</summary>
-    public async Task<OperationDto?> GetOperationAsync(Guid id, CancellationToken cancellationToken)
+    /// <summary>Throws <see cref="NotFoundException"/> when there is no operation with this identifier.</summary>
+    public async Task<OperationDto> GetOperationAsync(Guid id, CancellationToken cancellationToken)
     {
-        var operation = await db.Operations.AsNoTracking().SingleOrDefaultAsync(o => o.Id == id, cancellationToken);
-        return operation is null ? null : await OperationAsync(operation, cancellationToken);
+        var operation = await db.Operations.AsNoTracking().SingleOrDefaultAsync(o => o.Id == id, cancellationToken)
+            ?? throw new NotFoundException(nameof(CashOperation), id);
+        return await OperationAsync(operation, cancellationToken);
     }
 
     /// <summary>Posts money onto the register's open report and optionally applies the

@@ -127,8 +127,8 @@ public sealed partial class CashService
         }, cancellationToken);
 
     /// <summary>
-    /// Adds the kept amount of every payment on the order, so invoice allocations are left out of
-    /// the total.
+    /// Adds the kept amount of every payment on the order, so refunds and invoice allocations are
+    /// left out of the total.
     /// </summary>
     private async Task<decimal> PaidForOrderAsync(Guid orderId, CancellationToken cancellationToken) =>
         (await db.Settlements.AsNoTracking()
@@ -211,9 +211,9 @@ public sealed partial class CashService
                      && s.SourceDocumentId == orderId)
             .OrderBy(s => s.IssueDate).ThenBy(s => s.CreatedAt)
             .ToListAsync(cancellationToken);
-        // Paid sums full settlement amounts, while each row also shows what is kept after invoice
-        // allocations. Owed never goes below zero: a total of 100 with 120 paid gives 0 owed.
-        decimal paid = settlements.Sum(s => s.Amount);
+        // Paid sums settlement amounts less refunds, while each row also shows what is kept after
+        // refunds and invoice allocations. Owed never goes below zero: a total of 100 with 120 paid gives 0 owed.
+        decimal paid = settlements.Sum(s => s.Amount - s.Allocations.Where(a => a.OperationId is not null).Sum(a => a.Amount));
         return new OrderPaymentsDto(
             orderId, order.GrossTotal, paid, Math.Max(0, order.GrossTotal - paid),
             settlements.Select(s => new OrderPaymentDto(
@@ -258,8 +258,8 @@ public sealed partial class CashService
                 throw new DomainException("advance_invoice_exists");
             }
 
-            // Only invoice allocations reduce the amount: a payment of 100 with 30 allocated to
-            // invoices gives an advance of 70.
+            // Refunds and invoice allocations reduce the amount: a payment of 100 with 30 allocated
+            // to invoices gives an advance of 70.
             decimal kept = KeptAmount(payable);
             // A payment already fully covered by invoices has nothing left to invoice.
             if (kept <= 0)
@@ -278,11 +278,12 @@ public sealed partial class CashService
         }, cancellationToken);
 
     /// <summary>
-    /// What remains of the advance once settlements are deducted.
+    /// What remains of the advance once refunds (allocations made by a register operation) and
+    /// invoice settlements are deducted.
     /// </summary>
     private static decimal KeptAmount(Settlement payable) =>
         payable.Amount - payable.Allocations
-            .Where(a => a.OperationId is null && a.CounterpartId is not null).Sum(a => a.Amount);
+            .Where(a => a.OperationId is not null || a.CounterpartId is not null).Sum(a => a.Amount);
 
     private async Task<Settlement> OrderPaymentAsync(
         Guid payableId, CancellationToken cancellationToken, bool tracking = false)
