@@ -117,7 +117,7 @@ public sealed class MovementTests(InventoryHost host)
 
         // Sales reserves through the service; nothing else of the plugin's HTTP API does.
         var order = new StockReference("sales.order", Guid.NewGuid(), "ZS/1");
-        using (var scope = host.Host.Services.CreateScope())
+        await using (var scope = host.Host.Services.CreateAsyncScope())
             await scope.ServiceProvider.GetRequiredService<IStockReservationService>()
                 .ReserveAvailableAsync(order, store, [new StockQuantity(desk, 4)], DateTimeOffset.UtcNow.AddMinutes(-1));
 

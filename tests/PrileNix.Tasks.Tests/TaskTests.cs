@@ -133,7 +133,7 @@ public sealed class TaskTests(TasksHost host)
             Conditions = [new TaskRuleCondition("subject", TaskConditionOperator.Contains, "complaint")],
         });
 
-        using (var scope = host.Host.Services.CreateScope())
+        await using (var scope = host.Host.Services.CreateAsyncScope())
         {
             var events = scope.ServiceProvider.GetRequiredService<IAutomationEvents>();
             await events.RaiseAsync(Event("Complaint about order 20", DateTimeOffset.UtcNow) with { ThreadKey = "order-20" }, default);
