@@ -77,7 +77,7 @@ internal static class SalesListRegistrations {
             .Field("DeliveryDate", "Sales.Order.DeliveryDate", format: "d")
             .Computed("DeliveryHours", "Sales.Order.DeliveryHours",
                 "NULLIF(concat_ws('–', left({t}.\"DeliveryFrom\"::text, 5), left({t}.\"DeliveryTo\"::text, 5)), '')",
-                ListFieldType.String)
+                ListFieldType.Text)
             .Computed("HasShortage", "Sales.Order.HasShortage",
                 "EXISTS (SELECT 1 FROM sales.order_lines ol WHERE ol.\"OrderId\" = {t}.\"Id\" " +
                 "AND ol.\"ShortageCode\" IS NOT NULL)")
@@ -133,9 +133,9 @@ internal static class SalesListRegistrations {
                 "('Receipt', 'ReceiptReturn', 'SyvarioRefund')")
             .ComputedDictionary("PaymentStatus", "Sales.Payment.Status", PaymentStatusExpression,
                 "Enum.SalesPaymentStatus.")
-            .Computed("Paid", "Sales.Payment.Paid", PaidExpression, ListFieldType.Decimal, format: "N2")
+            .Computed("Paid", "Sales.Payment.Paid", PaidExpression, ListFieldType.Number, format: "N2")
             .Computed("PaymentRemaining", "Sales.Payment.Remaining", PaymentRemainingExpression,
-                ListFieldType.Decimal, format: "N2")
+                ListFieldType.Number, format: "N2")
             .Field("CorrectedNumber", "Sales.Correction.Corrected")
             .Field("StockReturnNumber", "Sales.Correction.StockReturn")
             .Field("CustomerId", "Sales.Customer")
@@ -196,7 +196,7 @@ internal static class SalesListRegistrations {
             .Field("NetValue", "Sales.Line.NetValue", format: "N2")
             .Field("VatValue", "Sales.Line.VatValue", format: "N2")
             .Computed("GrossValue", "Sales.Line.GrossValue",
-                "{t}.\"NetValue\" + {t}.\"VatValue\"", ListFieldType.Decimal, format: "N2")
+                "{t}.\"NetValue\" + {t}.\"VatValue\"", ListFieldType.Number, format: "N2")
             .Relation("Document", "sales.document", "DocumentId", "Sales.Document")
             .Relation("Product", "catalog.product", "ProductId", "Sales.Order.Product")
             .WithCustomFields()

@@ -58,31 +58,31 @@ public sealed partial class SalesPlugin : IServerPlugin
         var defaults = CalculationDefaults.Standard;
         services
             .AddPluginSettings("sales", "Sales.Settings")
-            .Field("calculation.vat", "Sales.Settings.VatCalculation", ParameterType.Enum,
+            .Field("calculation.vat", "Sales.Settings.VatCalculation", ParameterType.Select,
                 defaults.Vat.ToString(), EnumOptions<VatCalculation>())
             .Field("calculation.basis.invoice_no_tax_id", "Sales.Settings.InvoiceWithoutTaxIdBasis",
-                ParameterType.Enum, defaults.InvoiceWithoutTaxId.ToString(),
+                ParameterType.Select, defaults.InvoiceWithoutTaxId.ToString(),
                 EnumOptions<PriceBasis>())
             .Field("calculation.basis.invoice", "Sales.Settings.InvoiceBasis",
-                ParameterType.Enum, defaults.Invoice.ToString(),
+                ParameterType.Select, defaults.Invoice.ToString(),
                 EnumOptions<PriceBasis>())
             .Field("calculation.discounts", "Sales.Settings.DiscountCombination",
-                ParameterType.Enum, defaults.Discounts.ToString(),
+                ParameterType.Select, defaults.Discounts.ToString(),
                 EnumOptions<DiscountCombination>())
             .Field("documents.removal", "Sales.Settings.DocumentRemoval",
-                ParameterType.Enum, "Cancel",
+                ParameterType.Select, "Cancel",
                 EnumOptions<DocumentRemovalMode>())
             .Field("reservation.reserve", "Sales.Settings.ReserveStock",
                 ParameterType.Boolean, "true")
             .Field("reservation.mode", "Sales.Settings.ReservationMode",
-                ParameterType.Enum, "Indefinite",
+                ParameterType.Select, "Indefinite",
                 EnumOptions<ReservationMode>())
             .Number("reservation.days", "Sales.Settings.ReservationDays", 7, 1, 365)
             .Field("reservation.working_days", "Sales.Settings.ReservationWorkingDays",
                 ParameterType.Boolean, "true")
             .Number("reservation.remind_days", "Sales.Settings.ReservationRemindDays", 1, 0, 30)
             .Number("shipping.tolerance", "Sales.Settings.ShippingTolerance", 0, 0, 100)
-                .Field("shipping.over", "Sales.Settings.ShippingOver", ParameterType.Enum,
+                .Field("shipping.over", "Sales.Settings.ShippingOver", ParameterType.Select,
                 "Block",
                 EnumOptions<ShipmentOverMode>())
             // One switch for the SMS messages to customers, whatever they are for.
@@ -171,8 +171,8 @@ public sealed partial class SalesPlugin : IServerPlugin
         services.AddScoped<INumberingScopeSource, Application.PointOfSaleNumbering>();
         // Sales orders are numbered per document and also per warehouse location, which is why
         // sales.order is left out of the list below.
-        services.AddDocumentTypeNumbering("sales.order", NumberingScope.Document,
-            NumberingScope.WarehouseLocation);
+        services.AddDocumentTypeNumbering("sales.order", NumberingScope.None,
+            NumberingScope.Warehouse);
         // Each code here is also registered as a document type further down, and each of them is
         // numbered per document only.
         foreach (var code in new[]
@@ -182,7 +182,7 @@ public sealed partial class SalesPlugin : IServerPlugin
             "sales.syvario_refund",
         })
         {
-            services.AddDocumentTypeNumbering(code, NumberingScope.Document);
+            services.AddDocumentTypeNumbering(code, NumberingScope.None);
         }
         // This forwards to the DocumentPoints instance registered further up, so the concrete
         // class and the interface share one instance per scope.

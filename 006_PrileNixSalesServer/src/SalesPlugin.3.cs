@@ -50,7 +50,7 @@ public sealed partial class SalesPlugin : IServerPlugin
             .Size(6, 3, minCols: 3, minRows: 2)
             .Description("Widget.SalesPeriod.Description")
             .Parameter("period", "Widget.Param.Period", ParameterType.DateRange, "this-month")
-            .Parameter("compare", "Widget.Param.ComparePrevious", ParameterType.Toggle, "true")
+            .Parameter("compare", "Widget.Param.ComparePrevious", ParameterType.Boolean, "true")
             .Parameter("measure", "Widget.Param.Measure", ParameterType.Select, "Net", options: measures)
             .Parameter("warehouse", "Widget.Param.Warehouse", ParameterType.Select, optionsEndpoint: "api/inventory/warehouses/options")
             .InFactoryDashboard();

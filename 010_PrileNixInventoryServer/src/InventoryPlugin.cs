@@ -34,7 +34,7 @@ public sealed class InventoryPlugin : IServerPlugin
                      "inventory.write-off", "inventory.repack",
                      "inventory.opening-balance", "inventory.stocktaking"
                  })
-            services.AddDocumentTypeNumbering(type, NumberingScope.ByScope);
+            services.AddDocumentTypeNumbering(type, NumberingScope.Warehouse);
 
         services.AddScoped<WarehouseRules>();
         // Resolves the interface to the same scoped WarehouseRules instance, so code that asks for
@@ -129,7 +129,7 @@ public sealed class InventoryPlugin : IServerPlugin
             .Summable(nameof(StockLevel.OnHand), nameof(StockLevel.Reserved), "Available")
             .Field(nameof(StockLevel.OnHand), "Inventory.Stock.OnHand", format: "N2")
             .Field(nameof(StockLevel.Reserved), "Inventory.Stock.Reserved", format: "N2")
-            .Computed("Available", "Inventory.Stock.Available", "{t}.\"OnHand\" - {t}.\"Reserved\"", ListFieldType.Numeric, format: "N2")
+            .Computed("Available", "Inventory.Stock.Available", "{t}.\"OnHand\" - {t}.\"Reserved\"", ListFieldType.Number, format: "N2")
             .Computed("BelowZero", "Inventory.Stock.BelowZero", "{t}.\"OnHand\" < 0", ListFieldType.Boolean)
             .Relation("Warehouse", "inventory.warehouse", nameof(StockLevel.WarehouseId), "Inventory.Warehouse")
             .Relation("Product", "catalog.product", nameof(StockLevel.ProductId), "Inventory.Product");
@@ -148,9 +148,9 @@ public sealed class InventoryPlugin : IServerPlugin
             .Panel("Warehouse.Code", "Product.Code", "Product.Name", "BelowZero")
             .PanelChoices("Warehouse.Code")
             .Rule("inventory.stock.negative-on-hand", nameof(StockLevel.OnHand), "OnHand < 0",
-                new ListRuleStyle(Text: ListRuleColor.Danger, Bold: true))
+                new ListRuleStyle(Text: ListRuleColor.Red, Bold: true))
             .Rule("inventory.stock.negative-available", "Available", "Available < 0",
-                new ListRuleStyle(Text: ListRuleColor.Danger, Bold: true));
+                new ListRuleStyle(Text: ListRuleColor.Red, Bold: true));
 
         // The computed fields below are raw SQL against the stock_movements columns, so renaming a
         // table or column means editing these strings as well.
@@ -214,7 +214,7 @@ public sealed class InventoryPlugin : IServerPlugin
         services.AddDashboardWidget("inventory.stock", "Inventory.Stock.ChartTitle", "inventory.stock.view")
             .Description("Widget.Stock.Description")
             .Size(4, 3, 3, 2)
-            .Parameter("warehouse", "Widget.Param.Warehouse", ParameterType.Choice,
+            .Parameter("warehouse", "Widget.Param.Warehouse", ParameterType.Select,
                 optionsEndpoint: "api/inventory/warehouses/options")
             .Parameter("top", "Widget.Param.Top", ParameterType.Number, "10")
             .InFactoryDashboard(3, 8);

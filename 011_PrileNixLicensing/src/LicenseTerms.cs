@@ -23,7 +23,7 @@ public static class LicenseTerms
         // AddDays never runs on MaxValue, where it would overflow.
         return today <= expiry.AddDays(Math.Max(0, license.GraceDays))
             ? LicenseState.Grace
-            : LicenseState.Expired;
+            : LicenseState.ReadOnly;
     }
 
     /// <summary>
@@ -32,7 +32,7 @@ public static class LicenseTerms
     /// Null when the license is not a lease with an expiry.
     /// </summary>
     public static DateOnly? ReadOnlyFrom(LicenseData? license)
-        => license is { Model: LicenseModel.Lease, ExpiresOn: { } expiry }
+        => license is { Model: LicenseModel.Timed, ExpiresOn: { } expiry }
            ? expiry.AddDays(Math.Max(0, license.GraceDays) + 1)
            : null;
 

@@ -27,7 +27,7 @@ public sealed class NotifyEmailPlugin : IServerPlugin
             .Field(EmailSettingKeys.Host, "NotifyEmail.Settings.Host")                         // required to send
             .Number(EmailSettingKeys.Port, "NotifyEmail.Settings.Port", 587, 1, 65535)
             .Field(EmailSettingKeys.StartTls, "NotifyEmail.Settings.StartTls",
-                ParameterType.Switch, defaultValue: "true")
+                ParameterType.Boolean, defaultValue: "true")
             .Field(EmailSettingKeys.From, "NotifyEmail.Settings.From")                         // required to send
             .Field(EmailSettingKeys.FromName, "NotifyEmail.Settings.FromName")
             .Number(EmailSettingKeys.Timeout, "NotifyEmail.Settings.Timeout", 30, 5, 300)

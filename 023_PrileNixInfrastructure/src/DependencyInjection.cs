@@ -168,13 +168,13 @@ public static class DependencyInjection
 		// The default "Top" has to be one of the RibbonPosition names. Both the option value and
 		// its label key come from the member name, so renaming a member changes both.
 		services.AddPluginSettings("core.lists", "ListAppearance.Title", "core.views.manage")
-		        .Field("ribbon", "ListAppearance.Ribbon", ParameterType.Enum, "Top",
+		        .Field("ribbon", "ListAppearance.Ribbon", ParameterType.Select, "Top",
 			       Enum.GetNames<RibbonPosition>().Select(n => new FormOptionDto(n, $"Enum.RibbonPosition.{n}")).ToList());
 		// The fallbacks passed to Flag equal the field defaults (true, true, false), so an unsaved
 		// field counts as its default. With app and email off and SMS never saved, the rule
 		// returns "TwoFactor.Settings.NoMethod".
 		services.AddPluginSettings("security", "TwoFactor.Settings", "core.users.manage")
-		        .Field("twoFactor", "TwoFactor.Settings.Mode", ParameterType.Enum, "Off",
+		        .Field("twoFactor", "TwoFactor.Settings.Mode", ParameterType.Select, "Off",
 			       Enum.GetNames<TwoFactorMode>().Select(n => new FormOptionDto(n, $"Enum.TwoFactorMode.{n}")).ToList())
 		        .Field("twoFactorRoles", "TwoFactor.Settings.Roles", ParameterType.Roles, null)
 		        .Field("twoFactorApp", "TwoFactor.Settings.AllowApp", ParameterType.Boolean, "true")

@@ -28,14 +28,14 @@ public static class DocumentServiceCollectionExtensions
         services.AddSingleton(new DocumentTypeFixedOptionRegistration(key, documentTypes));
 
     /// <summary>The numbering scopes a document type may be numbered by. <paramref name="byDefault"/>
-    /// names the scope a brand-new database uses; <see cref="NumberingScope.Year"/> is always offered.</summary>
+    /// names the scope a brand-new database uses; <see cref="NumberingScope.None"/> is always offered.</summary>
     public static IServiceCollection AddDocumentTypeNumbering(
         this IServiceCollection services, string key, NumberingScope byDefault, params NumberingScope[] others)
     {
         // Year and the default scope are always added, duplicates dropped and the rest ordered by
         // enum value. With no others and byDefault Year the list is just [Year]; passing byDefault
         // again in others still lists it once.
-        var scopes = others.Concat([NumberingScope.Year, byDefault]).Distinct().Order().ToList();
+        var scopes = others.Concat([NumberingScope.None, byDefault]).Distinct().Order().ToList();
         // Each call adds one more singleton. Consumers resolving all registrations see every call,
         // and a repeated key is not merged.
         return services.AddSingleton(new DocumentTypeNumberingRegistration(key, byDefault, scopes));

@@ -38,7 +38,7 @@ public sealed class FormBuilder(FormRegistration registration)
     /// wins". <paramref name="editable"/> adds a one-click overlay editor; <paramref name="placement"/> is
     /// where the band sits (above, or the right side of, the tab nav). Last call wins.
     /// </summary>
-    public FormBuilder Pin(string key, bool editable = false, PinnedPlacement placement = PinnedPlacement.Above)
+    public FormBuilder Pin(string key, bool editable = false, PinnedPlacement placement = PinnedPlacement.Before)
     {
         // Pinning a key again removes its old entry and appends the new one at the end. For
         // example, pinning A, then B, then A again gives the order B, A, and the last call's

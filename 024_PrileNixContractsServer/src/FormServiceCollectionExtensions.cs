@@ -49,7 +49,7 @@ public static class FormServiceCollectionExtensions
     }
 
     /// <summary>
-    /// Champ personnalisé adossé à un <b>renvoi de dictionnaire</b> : <c>type = Picklist</c>.
+    /// Champ personnalisé adossé à un <b>renvoi de dictionnaire</b> : <c>type = Select</c>.
     /// <paramref name="dictionary"/> doit être un dictionnaire RENVOYABLE (<see
     /// cref="Dictionaries.DictionaryNames.ForCustomFields"/>).
     /// </summary>
@@ -64,10 +64,10 @@ public static class FormServiceCollectionExtensions
             throw new ArgumentException(
                 $"Dictionary '{dictionary}' cannot be the source of a custom field.", nameof(dictionary));
 
-        // The type is always Picklist here, whatever the caller wants. Options stay empty and the
+        // The type is always Select here, whatever the caller wants. Options stay empty and the
         // field points at the dictionary instead.
         return context.Services.AddSingleton(new PluginCustomFieldRegistration(
-            context.Manifest.Id, entityKey, key, CustomFieldType.Picklist, labelKey, required,
+            context.Manifest.Id, entityKey, key, CustomFieldType.Select, labelKey, required,
             Array.Empty<FormOptionDto>())
         { Rules = rules, Dictionary = dictionary });
     }

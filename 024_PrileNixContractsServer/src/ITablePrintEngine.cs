@@ -24,8 +24,4 @@ public enum PrintAlign
     Left,
     Center,
     Right,
-    /// <summary>The same as <see cref="Left"/>.</summary>
-    Start = Left,
-    /// <summary>The same as <see cref="Right"/>.</summary>
-    End = Right,
 }

@@ -13,7 +13,7 @@ public sealed record ListPanelFilterRegistration(
     string LabelKey,
     string Sql,
     string OptionsEndpoint,
-    ListFieldType ValueType = ListFieldType.Guid,
+    ListFieldType ValueType = ListFieldType.Enum,
     string? Permission = null);
 
 /// <summary>Fluent view over a list registration: its factory layout, panel and rules.</summary>
@@ -66,7 +66,7 @@ public sealed class ListBuilder
 
     /// <summary>Adds a server-side panel filter; <paramref name="permissions"/> is the permission needed to see it.</summary>
     public ListBuilder PanelFilter(string key, string labelKey, string sql, string optionsEndpoint,
-        string? permissions = null, ListFieldType valueType = ListFieldType.Guid)
+        string? permissions = null, ListFieldType valueType = ListFieldType.Enum)
     {
         _list.PanelFilters.Add(new ListPanelFilterRegistration(key, labelKey, sql, optionsEndpoint, valueType, permissions));
         return this;

@@ -54,7 +54,7 @@ public sealed class QueryEntityBuilder
 
     /// <summary>Adds a computed SQL column with an explicit logical type.</summary>
     public QueryEntityBuilder Computed(string name, string labelKey, string sql,
-        ListFieldType type = ListFieldType.String, string? permission = null, string? format = null)
+        ListFieldType type = ListFieldType.Text, string? permission = null, string? format = null)
     {
         // Computed fields have Sql and no Property. Mapped fields have the reverse, so every field
         // built here has exactly one of the two.

@@ -133,10 +133,10 @@ public sealed class FinancePlugin : IServerPlugin
                 .Summable("Paid", "ToPay")
                 .Computed("Paid", "Finance.OrderPayment.Paid", """
                     (SELECT COALESCE(SUM(s."Amount"), 0) FROM "finance"."settlements" s WHERE s."Source" = 'OrderPayment' AND s."SourceDocumentId" = {t}."Id")
-                    """, ListFieldType.Decimal, permission: "finance.cash.view", format: "N2")
+                    """, ListFieldType.Number, permission: "finance.cash.view", format: "N2")
                 .Computed("ToPay", "Finance.OrderPayment.ToPay", """
                     GREATEST({t}."GrossTotal" - (SELECT COALESCE(SUM(s."Amount"), 0) FROM "finance"."settlements" s WHERE s."Source" = 'OrderPayment' AND s."SourceDocumentId" = {t}."Id"), 0)
-                    """, ListFieldType.Decimal, permission: "finance.cash.view", format: "N2")
+                    """, ListFieldType.Number, permission: "finance.cash.view", format: "N2")
                 .Computed("AdvanceInvoiceDue", "Finance.OrderPayment.AdvanceInvoiceDue", AdvanceDueSql,
                           ListFieldType.Date, permission: "finance.cash.view");
 
@@ -225,16 +225,16 @@ public sealed class FinancePlugin : IServerPlugin
                 .Field("SettledAmount", "Finance.Settlement.Settled", format: "N2")
                 .Computed("Remaining", "Finance.Settlement.Remaining", """
                     {t}."Amount" - {t}."SettledAmount"
-                    """, ListFieldType.Decimal, format: "N2")
+                    """, ListFieldType.Number, format: "N2")
                 .Field("Currency", "Finance.Settlement.Currency")
                 .Field("CurrencyAmount", "Finance.Settlement.CurrencyAmount", format: "N2")
                 .Computed("CurrencyRemaining", "Finance.Settlement.CurrencyRemaining", """
                     {t}."CurrencyAmount" - {t}."CurrencySettled"
-                    """, ListFieldType.Decimal, format: "N2")
+                    """, ListFieldType.Number, format: "N2")
                 .Field("Status", "Common.Status")
                 .Computed("DaysOverdue", "Finance.Settlement.DaysOverdue", """
                     CASE WHEN {t}."Status" <> 'Settled' AND {t}."DueDate" < CURRENT_DATE THEN CURRENT_DATE - {t}."DueDate" ELSE 0 END
-                    """, ListFieldType.Decimal, format: "N0")
+                    """, ListFieldType.Number, format: "N0")
                 .Field("CreatedAt", "Finance.Settlement.CreatedAt")
                 .Field("CustomerId", "Finance.Partner")
                 .Relation("Customer", "sales.customer", "CustomerId", "Finance.Partner")
@@ -272,14 +272,14 @@ public sealed class FinancePlugin : IServerPlugin
                 .Field("Amount", "Finance.Settlement.Amount", format: "N2")
                 .Computed("Income", "Enum.CashDirection.Income", """
                     CASE WHEN {t}."Direction" = 'Income' THEN {t}."Amount" END
-                    """, ListFieldType.Decimal, format: "N2")
+                    """, ListFieldType.Number, format: "N2")
                 .Computed("Expense", "Enum.CashDirection.Expense", """
                     CASE WHEN {t}."Direction" = 'Expense' THEN {t}."Amount" END
-                    """, ListFieldType.Decimal, format: "N2")
+                    """, ListFieldType.Number, format: "N2")
                 .Field("AllocatedAmount", "Finance.Operation.Allocated", format: "N2")
                 .Computed("Unallocated", "Finance.Operation.Unallocated", """
                     {t}."Amount" - {t}."AllocatedAmount"
-                    """, ListFieldType.Decimal, format: "N2")
+                    """, ListFieldType.Number, format: "N2")
                 .Field("CreatedAt", "Finance.Settlement.CreatedAt")
                 .Relation("Customer", "sales.customer", "CustomerId", "Finance.Partner")
                 .Card("finance/operations/{id}", titleFields: ["Number"])
@@ -331,7 +331,7 @@ public sealed class FinancePlugin : IServerPlugin
                 .Field("CostAmount", "Finance.Cost.CostAmount", format: "N2")
                 .Computed("Paid", "Finance.Cost.Paid", """
                     (SELECT COALESCE(SUM(s."SettledAmount"), 0) FROM "finance"."settlements" s WHERE s."Id" = {t}."SettlementId")
-                    """, ListFieldType.Decimal, format: "N2")
+                    """, ListFieldType.Number, format: "N2")
                 .Field("KsefNumber", "Finance.Cost.KsefNumber")
                 .Field("SupplierId", "Finance.Cost.Supplier")
                 .Field("PointOfSaleId", "Finance.Cost.CostCentre")
@@ -408,7 +408,7 @@ public sealed class FinancePlugin : IServerPlugin
                 .Field("Total", "Finance.Note.Total", format: "N2")
                 .Computed("Paid", "Finance.Cost.Paid", """
                     (SELECT COALESCE(SUM(s."SettledAmount"), 0) FROM "finance"."settlements" s WHERE s."Id" = {t}."SettlementId")
-                    """, ListFieldType.Decimal, format: "N2")
+                    """, ListFieldType.Number, format: "N2")
                 .Field("SourceNumber", "Finance.Note.SourceNumber")
                 .Field("CustomerId", "Finance.Partner")
                 .Field("CreatedAt", "Finance.Settlement.CreatedAt")
@@ -492,7 +492,7 @@ public sealed class FinancePlugin : IServerPlugin
         services.AddDashboardWidget("finance.debtors", "Widget.Debtors", "finance.settlements.view")
                 .Description("Widget.Debtors.Description")
                 .Size(4, 3, 3, 2)
-                .Parameter("top", "Widget.Param.Top", ParameterType.Integer, "5", null)
+                .Parameter("top", "Widget.Param.Top", ParameterType.Number, "5", null)
                 .InFactoryDashboard(6, 10);
 
         // "All" comes first and is not a RegisterType name. A register type named All would give

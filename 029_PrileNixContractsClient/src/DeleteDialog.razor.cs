@@ -104,7 +104,7 @@ public class DeleteDialog : PluginComponentBase
                 }
                 content.CloseElement();
             }
-            foreach (var blocker in preview.Notices.Where(n => n.Kind == DeleteNoticeKind.Blocker))
+            foreach (var blocker in preview.Notices.Where(n => n.Kind == DeleteNoticeKind.Blocking))
             {
                 content.OpenElement(18, "p");
                 content.AddAttribute(19, "class", "app-message");
@@ -117,7 +117,7 @@ public class DeleteDialog : PluginComponentBase
                 content.AddContent(24, L["Error." + blocker.Code, blocker.Argument ?? preview.Number].Value);
                 content.CloseElement();
             }
-            foreach (var warning in preview.Notices.Where(n => n.Kind == DeleteNoticeKind.Warning))
+            foreach (var warning in preview.Notices.Where(n => n.Kind == DeleteNoticeKind.Advisory))
             {
                 content.OpenElement(25, "p");
                 content.AddAttribute(26, "class", "app-message");
@@ -142,14 +142,14 @@ public class DeleteDialog : PluginComponentBase
             }
             // The effects heading and list are rendered only if the document has at least one
             // effect.
-            if (preview.Notices.Any(n => n.Kind == DeleteNoticeKind.Effect))
+            if (preview.Notices.Any(n => n.Kind == DeleteNoticeKind.AdvisoryBlocking))
             {
                 content.OpenElement(36, "p");
                 content.AddContent(37, L[Key("Effects")].Value);
                 content.CloseElement();
                 content.AddMarkupContent(38, "\n                            ");
                 content.OpenElement(39, "ul");
-                foreach (var effect in preview.Notices.Where(n => n.Kind == DeleteNoticeKind.Effect))
+                foreach (var effect in preview.Notices.Where(n => n.Kind == DeleteNoticeKind.AdvisoryBlocking))
                 {
                     content.OpenElement(40, "li");
                     content.AddContent(41, L["Delete." + effect.Code, effect.Argument ?? ""].Value);

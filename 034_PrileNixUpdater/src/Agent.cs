@@ -86,9 +86,9 @@ public sealed class Agent(UpdateOptions options, byte[] publicKey, ICommandRunne
         {
             // The remembered package is only kept if its file still exists in Work.
             _package = File.Exists(Package) ? loaded.Package : null;
-            // A job still Working after a restart belonged to a process that is gone, so it is
+            // A job still Running after a restart belonged to a process that is gone, so it is
             // marked Interrupted rather than left running forever.
-            _job = loaded.Job is { Status: UpdateJobStatus.Working } stale
+            _job = loaded.Job is { Status: UpdateJobStatus.Running } stale
                 ? stale with { Status = UpdateJobStatus.Interrupted, FinishedAt = Now }
                 : loaded.Job;
             _log.AddRange(_job?.Log ?? []);
@@ -174,7 +174,7 @@ public sealed class Agent(UpdateOptions options, byte[] publicKey, ICommandRunne
             _log.Clear();
             _job = new UpdateJobDto(request.Id, request.Action, requestedBy, Now)
             {
-                Status = UpdateJobStatus.Working,
+                Status = UpdateJobStatus.Running,
                 Version = VersionOf(request.Action),
             };
         }
@@ -188,7 +188,7 @@ public sealed class Agent(UpdateOptions options, byte[] publicKey, ICommandRunne
             {
                 UpdateAction.Check => await CheckAsync(),
                 UpdateAction.StartTrial => Ended(await StartTrialAsync(request)),
-                UpdateAction.Update => Ended(await UpdateAsync(request)),
+                UpdateAction.UpdateProduction => Ended(await UpdateAsync(request)),
                 UpdateAction.Discard => Ended(await NewTrial().RemoveAsync(CancellationToken.None, false)),
                 UpdateAction.DiscardPackage => Discard(),
                 _ => throw new InvalidOperationException("Unknown request."),
@@ -359,7 +359,7 @@ public sealed class Agent(UpdateOptions options, byte[] publicKey, ICommandRunne
                 _log.Clear();
                 _job = new UpdateJobDto(Guid.NewGuid(), UpdateAction.Discard, "agent", Now)
                 {
-                    Status = UpdateJobStatus.Working, Version = trial.Version,
+                    Status = UpdateJobStatus.Running, Version = trial.Version,
                 };
             }
 

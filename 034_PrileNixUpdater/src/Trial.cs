@@ -125,7 +125,7 @@ public sealed class Trial(UpdateOptions options, byte[] publicKey, ICommandRunne
 
                 // The trial keeps a copy of the package it was started from.
                 if (File.Exists(trial.Package)) File.Copy(trial.Package, Paths.Package, overwrite: true);
-                await installation.LogAsync(SystemLogLevel.System, SystemLogKind.Update,
+                await installation.LogAsync(SystemLogLevel.Information, SystemLogKind.Update,
                     "Log.updater.trial_started", "Trial of " + version + " started", [version]);
 
                 Step("prepare");
@@ -276,7 +276,7 @@ public sealed class Trial(UpdateOptions options, byte[] publicKey, ICommandRunne
         // this reach the file only if a later WriteLog recreates the folder, as on a replace.
         Directory.Delete(Paths.Folder, recursive: true);
         Log("The trial of " + state.Version + " was removed.");
-        await installation.LogAsync(SystemLogLevel.System, SystemLogKind.Update,
+        await installation.LogAsync(SystemLogLevel.Information, SystemLogKind.Update,
             "Log.updater.trial_removed", "Trial of " + state.Version + " removed", [state.Version]);
         return 0;
     }

@@ -162,7 +162,7 @@ public sealed class Updater( UpdateOptions options, byte[] publicKey, ICommandRu
             Log( $"  older copy removed: {Path.GetFileName( removed )}" );
         Log( $"Updated {installed} → {target}. The copy: {backup}" );
         await installation.LogAsync(
-            SystemLogLevel.Info, SystemLogKind.Update,
+            SystemLogLevel.Information, SystemLogKind.Update,
             "Log.updater.finished", $"Update {installed} → {target} finished", installed, target );
 
         await SelfUpdate.ApplyAsync( _deployment.Root, _commands ?? new CommandRunner(), Log, cancellationToken );

@@ -25,9 +25,9 @@ internal sealed class FiscalCancelGuard(FiscalDbContext db) : ISalesDocumentCanc
         // Only completed receipts need the permission; completed jobs of any other kind add no
         // notice.
         if (jobs.Any(j => j.Status == FiscalJobStatus.Printed && j.Kind == FiscalJobKind.Receipt))
-            notices.Add(new DeleteNotice(DeleteNoticeKind.Ack, "fiscal_printed", document.Number) { Permission = "fiscal.delete_printed" });
+            notices.Add(new DeleteNotice(DeleteNoticeKind.Advisory, "fiscal_printed", document.Number) { Permission = "fiscal.delete_printed" });
         if (jobs.Any(j => j.Status is FiscalJobStatus.Pending or FiscalJobStatus.Failed))
-            notices.Add(new DeleteNotice(DeleteNoticeKind.Report, "fiscal_jobs", null));
+            notices.Add(new DeleteNotice(DeleteNoticeKind.AdvisoryBlocking, "fiscal_jobs", null));
         return notices;
     }
 }

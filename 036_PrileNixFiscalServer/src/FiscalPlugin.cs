@@ -63,9 +63,9 @@ public sealed class FiscalPlugin : IServerPlugin
         services.AddHostedService<ReleaseAbandonedJobs>();
         services.AddHostedService<PosnetSimulatorHost>();
         services.AddPluginSettings("fiscal", "Fiscal.Title", "fiscal.printers.manage")
-            .Field("receipt_for_consumer_invoice", "Fiscal.Settings.ReceiptForConsumerInvoice", ParameterType.Bool, "false")
-            .Field("automatic_daily_report", "Fiscal.Settings.AutomaticDailyReport", ParameterType.Bool, "false")
-            .Field("form_qr", "Fiscal.Settings.FormQr", ParameterType.Bool, "false")
+            .Field("receipt_for_consumer_invoice", "Fiscal.Settings.ReceiptForConsumerInvoice", ParameterType.Boolean, "false")
+            .Field("automatic_daily_report", "Fiscal.Settings.AutomaticDailyReport", ParameterType.Boolean, "false")
+            .Field("form_qr", "Fiscal.Settings.FormQr", ParameterType.Boolean, "false")
             .Field("form_qr_template", "Fiscal.Settings.FormQrTemplate", ParameterType.Text, "{numer}");
     }
 

@@ -196,7 +196,7 @@ public sealed class KsefPlugin : IServerPlugin
         var choices = (string prefix, IEnumerable<string> values) =>
             values.Select(v => new FormOptionDto(v, $"{prefix}.{v}")).ToList();
         services.AddPluginSettings(KsefKeys.Settings, "Ksef.Settings", "ksef.settings")
-            .Field(KsefKeys.AuthMethod, "Ksef.Settings.AuthMethod", ParameterType.Choice, KsefKeys.AuthByToken,
+            .Field(KsefKeys.AuthMethod, "Ksef.Settings.AuthMethod", ParameterType.Select, KsefKeys.AuthByToken,
                 choices("Ksef.Settings.AuthMethod", [KsefKeys.AuthByToken, KsefKeys.AuthByCertificate]))
             .Secret(KsefKeys.Token, "Ksef.Settings.Token")
             .Secret(KsefKeys.AuthCertificate, "Ksef.Settings.AuthCertificate", ".pem,.crt,.cer")
@@ -205,28 +205,28 @@ public sealed class KsefPlugin : IServerPlugin
             .Secret(KsefKeys.OfflineCertificate, "Ksef.Settings.OfflineCertificate", ".pem,.crt,.cer")
             .Secret(KsefKeys.OfflineKey, "Ksef.Settings.OfflineKey", ".pem,.key")
             .Secret(KsefKeys.OfflineKeyPassword, "Ksef.Settings.OfflineKeyPassword")
-            .Field(KsefKeys.Environment, "Ksef.Settings.Environment", ParameterType.Choice, null,
+            .Field(KsefKeys.Environment, "Ksef.Settings.Environment", ParameterType.Select, null,
                 choices("Ksef.Environment", KsefEnvironment.All))
             .Field(KsefKeys.Anonymize, "Ksef.Settings.TestAnonymize", ParameterType.Boolean, "true")
             .Field(KsefKeys.TestNip, "Ksef.Settings.TestNip")
-            .Field(KsefKeys.TestLighthouse, "Ksef.Settings.TestLighthouse", ParameterType.Choice, null,
+            .Field(KsefKeys.TestLighthouse, "Ksef.Settings.TestLighthouse", ParameterType.Select, null,
                 choices("Enum.KsefAvailability", Enum.GetNames<KsefAvailability>().Where(n => n != nameof(KsefAvailability.Unknown))))
             .Field(KsefKeys.AutoSend, "Ksef.Settings.AutoSend", ParameterType.Boolean, "false")
             .Field(KsefKeys.SendFrom, "Ksef.Settings.SendFrom")
             .Field(KsefKeys.ImportDays, "Ksef.Settings.ImportDays", ParameterType.Number, "3")
-            .Field(KsefKeys.NotifyGroup, "Ksef.Settings.NotifyGroup", ParameterType.Choice, null, null, "api/ksef/options/groups")
+            .Field(KsefKeys.NotifyGroup, "Ksef.Settings.NotifyGroup", ParameterType.Select, null, null, "api/ksef/options/groups")
             .Field(KsefKeys.SendToCustomer, "Ksef.Settings.SendToCustomer", ParameterType.Boolean, "false")
             .Field(KsefKeys.CustomerPrint, "Ksef.Settings.CustomerPrint", ParameterType.Boolean, "false")
             .Field(KsefKeys.CustomerOrderNumber, "Ksef.Settings.CustomerOrderNumber", ParameterType.Boolean, "true")
             .Field(KsefKeys.LineDescriptions, "Ksef.Settings.LineDescriptions", ParameterType.Boolean, "true")
             .Field(KsefKeys.DocumentNotes, "Ksef.Settings.DocumentNotes", ParameterType.Boolean, "false")
-            .Field(KsefSaleKeys.Mode, "Ksef.Settings.SalesMode", ParameterType.Choice, nameof(KsefSaleMode.History),
+            .Field(KsefSaleKeys.Mode, "Ksef.Settings.SalesMode", ParameterType.Select, nameof(KsefSaleMode.History),
                 choices("Enum.KsefSaleMode", Enum.GetNames<KsefSaleMode>()))
-            .Field(KsefSaleKeys.Items, "Ksef.Settings.SalesItems", ParameterType.Choice, nameof(KsefSaleItems.Text),
+            .Field(KsefSaleKeys.Items, "Ksef.Settings.SalesItems", ParameterType.Select, nameof(KsefSaleItems.Text),
                 choices("Enum.KsefSaleItems", Enum.GetNames<KsefSaleItems>()))
             .Field(KsefSaleKeys.CreateProducts, "Ksef.Settings.SalesCreateProducts", ParameterType.Boolean, "false")
             .Field(KsefSaleKeys.ConsumerCards, "Ksef.Settings.SalesConsumerCards", ParameterType.Boolean, "false")
-            .Field(KsefSaleKeys.ProductCategory, "Ksef.Settings.SalesProductCategory", ParameterType.Choice, null, null, "api/ksef/options/product-categories")
+            .Field(KsefSaleKeys.ProductCategory, "Ksef.Settings.SalesProductCategory", ParameterType.Select, null, null, "api/ksef/options/product-categories")
             .Field(KsefSaleKeys.ProductPrefix, "Ksef.Settings.SalesProductPrefix", ParameterType.Text, KsefSaleKeys.DefaultPrefix)
             .Field(KsefSaleKeys.ProductPrice, "Ksef.Settings.SalesProductPrice", ParameterType.Boolean, "false")
             .Field(KsefSaleKeys.AutoFetch, "Ksef.Settings.SalesAutoFetch", ParameterType.Boolean, "false");

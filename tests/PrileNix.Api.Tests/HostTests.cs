@@ -4,6 +4,7 @@ using System.Text.Json;
 using PrileNix.Contracts.Api;
 using PrileNix.Contracts.Dictionaries;
 using PrileNix.Contracts.Licensing;
+using PrileNix.Contracts.Settings;
 
 namespace PrileNix.Api.Tests;
 
@@ -90,6 +91,33 @@ public sealed class HostTests(HostFixture fixture)
 
         var status = await client.GetFromJsonAsync<LicenseStatusDto>("/api/operator/license", ApiJson.Options);
         Assert.False(status!.Online?.Connected ?? false);
+    }
+
+    [Fact]
+    public async Task The_two_factor_policy_saves_as_it_comes_and_Everyone_asks_the_admin_for_a_second_step()
+    {
+        var admin = await fixture.AdminAsync();
+        var form = await admin.GetFromJsonAsync<PluginSettingsDto>("/api/plugin-settings/security", ApiJson.Options);
+        var mode = form!.Fields.Single(f => f.Key == "twoFactor");
+        Assert.Contains(mode.Options!, o => o.Value == mode.DefaultValue);
+        var values = form.Fields.Where(f => f.DefaultValue is not null).ToDictionary(f => f.Key, f => form.Values.GetValueOrDefault(f.Key) ?? f.DefaultValue!);
+        var saved = await admin.PutAsJsonAsync("/api/plugin-settings/security", new SavePluginSettingsRequest { Values = values, Version = form.Version }, ApiJson.Options);
+        Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+
+        var version = (await admin.GetFromJsonAsync<PluginSettingsDto>("/api/plugin-settings/security", ApiJson.Options))!.Version;
+        values["twoFactor"] = "Everyone";
+        Assert.Equal(HttpStatusCode.OK, (await admin.PutAsJsonAsync("/api/plugin-settings/security", new SavePluginSettingsRequest { Values = values, Version = version }, ApiJson.Options)).StatusCode);
+        try
+        {
+            var login = await Host.CreateClient().PostAsJsonAsync("/api/auth/login", new LoginRequest("admin", "Admin-12345"), ApiJson.Options);
+            Assert.NotNull((await login.Content.ReadFromJsonAsync<LoginResponse>(ApiJson.Options))!.TwoFactor);
+        }
+        finally
+        {
+            values["twoFactor"] = mode.DefaultValue!;
+            version = (await admin.GetFromJsonAsync<PluginSettingsDto>("/api/plugin-settings/security", ApiJson.Options))!.Version;
+            await admin.PutAsJsonAsync("/api/plugin-settings/security", new SavePluginSettingsRequest { Values = values, Version = version }, ApiJson.Options);
+        }
     }
 
     private static async Task<string?> CodeAsync(HttpResponseMessage response) =>

@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using PrileNix.Contracts.Api;
 using PrileNix.Contracts.Documents;
+using PrileNix.Contracts.Lists;
 using PrileNix.Finance.Contracts;
 using static PrileNix.Finance.Tests.FinanceHost;
 
@@ -31,6 +32,23 @@ public sealed class SettlementTests(FinanceHost host)
         Assert.Equal(settlement, await GetAsync<SettlementDto>(admin, $"/api/finance/settlements/{settlement.Id}"), new SameId());
         Assert.Contains(await GetAsync<List<SettlementDto>>(admin, $"/api/finance/settlements/customer/{customer}"), s => s.Id == settlement.Id);
         Assert.Equal(123m, (await GetAsync<SettlementSummaryDto>(admin, $"/api/finance/settlements/summary?kind=Receivable&scope=Unsettled&customerId={customer}")).Remaining);
+    }
+
+    [Fact]
+    public async Task An_issued_invoice_is_cancelled_and_its_receivable_removed_as_an_effect()
+    {
+        var admin = await host.AdminAsync();
+        var invoice = await host.SellAsync(admin, await host.CustomerAsync(admin), 100m);
+        var settlement = await GetAsync<SettlementDto>(admin, $"/api/finance/settlements/source/{invoice}");
+
+        var preview = await GetAsync<DeletePreviewDto>(admin, $"/api/sales/documents/{invoice}/delete-preview");
+        Assert.True(preview.Deletable);
+        Assert.Equal(DeleteNoticeKind.AdvisoryBlocking, Assert.Single(preview.Notices, n => n.Code == "receivable").Kind);
+        await OkAsync(admin.PostAsJsonAsync($"/api/sales/documents/{invoice}/delete", new DeleteRequest { Reason = "Wrong customer" }, ApiJson.Options));
+
+        var cancelled = await admin.PostAsJsonAsync("/api/lists/sales.documents-cancelled/query", new ListQueryRequest { Columns = ["Number"] }, ApiJson.Options);
+        Assert.Contains((await cancelled.Content.ReadFromJsonAsync<ListQueryResponse>(ApiJson.Options))!.Rows, r => r["Number"]?.ToString() == preview.Number);
+        Assert.Equal(404, (await RefusalAsync(admin.GetAsync($"/api/finance/settlements/{settlement.Id}"))).Status);
     }
 
     [Fact]

@@ -86,7 +86,7 @@ public sealed class UpdaterTests : IDisposable
         var agent = new Agent(new UpdateOptions("", _install.Root), PublisherKey.Bytes);
         var run = agent.RunAsync(stop.Token);
         UpdateAgentStateDto? state = null;
-        bool Done() => state?.Job is { } job && job.Id == request.Id && job.Status != UpdateJobStatus.Working;
+        bool Done() => state?.Job is { } job && job.Id == request.Id && job.Status != UpdateJobStatus.Running;
         for (var wait = 0; wait < 300 && !Done(); wait++)
         {
             await Task.Delay(100);

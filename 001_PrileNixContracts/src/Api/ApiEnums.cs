@@ -2,12 +2,11 @@ namespace PrileNix.Contracts.Api;
 
 public enum TwoFactorMethod
 {
-    Email, Sms, Authenticator, RecoveryCode,
-    App = Authenticator, AuthenticatorApp = Authenticator, Recovery = RecoveryCode
+    Email, Sms, Authenticator, Recovery
 }
 
-public enum TestCopyMethod { Dump, Rows, CopyData = Rows }
+public enum TestCopyMethod { Dump, Template }
 
-public enum BackupTargetKind { Folder, Ftp, S3, Local = Folder }
+public enum BackupTargetKind { Folder, Ftp, S3 }
 
 public enum BackupRunStatus { Running, Ok, Partial, Failed }

@@ -33,7 +33,7 @@ public static class DeletePreviews
             .ToList();
 
         //Deletable - nothing blocked and every named relief held. A notice needing no permission is granted already, so it never says no on its own.
-        var deletable = rows.All(n => n.Kind != DeleteNoticeKind.Block && n.Granted);
+        var deletable = rows.All(n => n.Kind != DeleteNoticeKind.Blocking && n.Granted);
         return new DeletePreviewDto(id, number, deletable, rows) { Priority = priority };
     }
 
@@ -42,7 +42,7 @@ public static class DeletePreviews
     {
         // Listed once, so a lazy source is read a single time across both searches.
         var all = notices.ToList();
-        var block = all.FirstOrDefault(n => n.Kind == DeleteNoticeKind.Block);
+        var block = all.FirstOrDefault(n => n.Kind == DeleteNoticeKind.Blocking);
         // A block without an argument names the document number instead.
         if (block is not null) return (block.Code, block.Argument ?? number);
 

@@ -45,7 +45,7 @@ public sealed record DocumentTypeDto(
     /// <summary>
     /// Unless set, a type offers only company-wide counting: the default list holds Company alone.
     /// </summary>
-    public IReadOnlyList<NumberingScope> Scopes { get; init; } = new[] { NumberingScope.Company };
+    public IReadOnlyList<NumberingScope> Scopes { get; init; } = new[] { NumberingScope.None };
 
     //
     // ------------------------------

@@ -27,11 +27,11 @@ public sealed record ListActionsArrangement(
         // after it, and a Both action lands in both lists.
         var buttons = (layout?.Buttons ?? [])
             .Where(available.Contains).Distinct(StringComparer.Ordinal)
-            .Concat(unset.Where(a => a.Placement is ListActionPlacement.ButtonOnly or ListActionPlacement.Both).Select(a => a.Key))
+            .Concat(unset.Where(a => a.Placement is ListActionPlacement.Inline or ListActionPlacement.Both).Select(a => a.Key))
             .ToList();
         var menu = (layout?.Menu ?? [])
             .Where(available.Contains).Distinct(StringComparer.Ordinal)
-            .Concat(unset.Where(a => a.Placement is ListActionPlacement.MenuOnly or ListActionPlacement.Both).Select(a => a.Key))
+            .Concat(unset.Where(a => a.Placement is ListActionPlacement.Menu or ListActionPlacement.Both).Select(a => a.Key))
             .ToList();
 
         // Without a layout, buttons show icon and label.

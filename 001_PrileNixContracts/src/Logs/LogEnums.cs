@@ -1,6 +1,6 @@
 namespace PrileNix.Contracts.Logs;
 
-public enum SystemLogLevel { Debug, Information, Warning, Error, Critical, Info = Information, System = Information, Fatal = Critical }
+public enum SystemLogLevel { Debug, Information, Warning, Error, Critical }
 
 public enum SystemLogKind { Application, Audit, ErrorLog, Operational, Update }
 

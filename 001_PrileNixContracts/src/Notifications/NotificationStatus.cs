@@ -1,3 +1,3 @@
 namespace PrileNix.Contracts.Notifications;
 
-public enum NotificationStatus { Pending, Queued, Sending, Sent, Failed, Cancelled, Paused, NoChannel, NotSent, Rejected, Abandoned }
+public enum NotificationStatus { Pending, Sending, Sent, Failed, Cancelled, Paused, NoChannel, NotSent, Rejected, Abandoned }

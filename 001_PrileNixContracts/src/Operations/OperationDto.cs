@@ -1,6 +1,6 @@
 namespace PrileNix.Contracts.Operations;
 
-public enum OperationState { Running, Done, Failed, Success = Done, Completed = Done }
+public enum OperationState { Running, Done, Failed }
 
 /// <summary>A background operation as its owner sees it: the title, the current step, the count and how it ended.</summary>
 public sealed record OperationDto(

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 
 namespace PrileNix.Contracts.Plugins;
 
-public enum PluginDistribution { Shared, Internal, Dedicated, Demo = Shared }
+public enum PluginDistribution { Shared, Internal, Dedicated }
 
 /// <summary>The server part of a plugin: its assembly in the plugin's <c>server/</c> folder.</summary>
 public sealed record PluginServerManifest

@@ -1,8 +1,3 @@
 namespace PrileNix.Contracts.Settings;
 
-public enum ParameterType
-{
-    Text, Number, Boolean, Choice, Period, Dictionary, Roles,
-    Integer = Number, Bool = Boolean, Toggle = Boolean, Switch = Boolean,
-    Select = Choice, Enum = Choice, List = Choice, DateRange = Period
-}
+public enum ParameterType { Text, Number, Boolean, Select, DateRange, Dictionary, Roles }

@@ -42,7 +42,7 @@ public static class ParameterValues
         if (string.IsNullOrEmpty(value))
             return false;
 
-        // Choice values compare case-sensitively. Any other type, including text, only has to be
+        // Select values compare case-sensitively. Any other type, including text, only has to be
         // 500 characters or fewer.
         return definition.Type switch
         {
@@ -50,9 +50,9 @@ public static class ParameterValues
                 decimal.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out _),
             ParameterType.Boolean =>
                 bool.TryParse(value, out _),
-            ParameterType.Period =>
+            ParameterType.DateRange =>
                 Periods.TryParse(value, out _),
-            ParameterType.Choice =>
+            ParameterType.Select =>
                 definition.Options is not { Count: > 0 }
                 || definition.Options.Any(o => o.Value == value),
             _ => value.Length <= 500,

@@ -49,7 +49,7 @@ public class Accounts : PluginComponentBase
     /// </summary>
     public Accounts() => _actions =
     [
-        SimpleListActions.Action<MailAccountDto>(key: "mail.account.edit", labelKey: "Common.Edit", icon: "e-icons e-edit", run: a => Open(a, a.Kind), placement: ListActionPlacement.Ribbon, when: a => a.CanEdit, order: 10),
+        SimpleListActions.Action<MailAccountDto>(key: "mail.account.edit", labelKey: "Common.Edit", icon: "e-icons e-edit", run: a => Open(a, a.Kind), placement: ListActionPlacement.Inline, when: a => a.CanEdit, order: 10),
         SimpleListActions.Action<MailAccountDto>(key: "mail.account.delete", labelKey: "Common.Delete", icon: "e-icons e-trash", run: DeleteAsync, color: ActionColor.Danger, confirmKey: "Common.DeleteConfirm", when: a => a.CanEdit, order: 900),
     ];
 

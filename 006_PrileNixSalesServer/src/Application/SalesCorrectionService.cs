@@ -158,7 +158,7 @@ public sealed class SalesCorrectionService(
                     : request.RefundMethod.Trim();
                 var methodKind = (await dictionaries.GetPaymentMethodsAsync(ct))
                     .FirstOrDefault(m => m.Code == paymentMethod)?.Kind;
-                if (methodKind is not (PaymentKind.Cash or PaymentKind.NonCash))
+                if (methodKind is not (PaymentKind.Cash or PaymentKind.Card))
                     throw new DomainException("payment_method_not_at_counter");
             }
 

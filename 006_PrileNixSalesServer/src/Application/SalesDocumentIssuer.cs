@@ -70,7 +70,7 @@ internal sealed partial class SalesDocumentIssuer(
                     .FirstOrDefault(m => m.Code == code)?.Kind;
                 // A code missing from the dictionary gives a null kind and is rejected the same
                 // way as a non-counter method.
-                if (kind is not (PaymentKind.InCash or PaymentKind.PaymentOrder))
+                if (kind is not (PaymentKind.Cash or PaymentKind.Card))
                     throw new DomainException("payment_method_not_at_counter");
             }
 

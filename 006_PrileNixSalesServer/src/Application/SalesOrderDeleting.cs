@@ -95,9 +95,9 @@ public sealed class SalesOrderDeleting(
                 await reservations.ReleaseAsync(SalesOrderService.Reference(order), ct);
             }
 
-            // Only Remark notices go into the history entry. Context and list notices are left
+            // Only Advisory notices go into the history entry. Blocking and effect notices are left
             // out.
-            var remarks = string.Join("; ", notices.Where(n => n.Kind == DeleteNoticeKind.Remark)
+            var remarks = string.Join("; ", notices.Where(n => n.Kind == DeleteNoticeKind.Advisory)
                 .Select(n => n.Argument is null ? n.Code : $"{n.Code}: {n.Argument}"));
 
             // Remarks are cut to 1000 characters, so 1500 characters of remarks keep the first
@@ -124,7 +124,7 @@ public sealed class SalesOrderDeleting(
         // list everything else.
         if (!Granted(principal, "sales.orders.delete"))
         {
-            notices.Add(new DeleteNotice(DeleteNoticeKind.Context, "document_delete_forbidden", null));
+            notices.Add(new DeleteNotice(DeleteNoticeKind.Blocking, "document_delete_forbidden", null));
         }
 
         // Query filters are ignored, so documents hidden by the context's filters still block the
@@ -133,7 +133,7 @@ public sealed class SalesOrderDeleting(
 
         if (document is not null)
         {
-            notices.Add(new DeleteNotice(DeleteNoticeKind.Context, "order_has_documents", document));
+            notices.Add(new DeleteNotice(DeleteNoticeKind.Blocking, "order_has_documents", document));
         }
 
         foreach (var info in paymentsInfo)
@@ -142,7 +142,7 @@ public sealed class SalesOrderDeleting(
             // comes from it.
             if ((await info.GetAsync(order.Id, ct)).Count > 0)
             {
-                notices.Add(new DeleteNotice(DeleteNoticeKind.Context, "order_has_payments", order.Number));
+                notices.Add(new DeleteNotice(DeleteNoticeKind.Blocking, "order_has_payments", order.Number));
                 break;
             }
         }
@@ -151,15 +151,15 @@ public sealed class SalesOrderDeleting(
         if (await db.Payments.AnyAsync(p => p.OrderId == order.Id, ct)
             && !notices.Any(n => n.Code == "order_has_payments"))
         {
-            notices.Add(new DeleteNotice(DeleteNoticeKind.Context, "order_has_payments", order.Number));
+            notices.Add(new DeleteNotice(DeleteNoticeKind.Blocking, "order_has_payments", order.Number));
         }
 
         // The preview lists shipments oldest first.
-        notices.AddRange(order.Shipments.OrderBy(s => s.ShippedAt).Select(s => new DeleteNotice(DeleteNoticeKind.ContextList, "goods_issue", s.MovementNumber)));
+        notices.AddRange(order.Shipments.OrderBy(s => s.ShippedAt).Select(s => new DeleteNotice(DeleteNoticeKind.AdvisoryBlocking, "goods_issue", s.MovementNumber)));
 
         if (order.HoldsReservations)
         {
-            notices.Add(new DeleteNotice(DeleteNoticeKind.ContextList, "order_reservations", order.Number));
+            notices.Add(new DeleteNotice(DeleteNoticeKind.AdvisoryBlocking, "order_reservations", order.Number));
         }
 
         var deletion = new SalesOrderDeletion(order.Id, order.Number);

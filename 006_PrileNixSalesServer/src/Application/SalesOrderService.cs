@@ -408,7 +408,7 @@ public sealed class SalesOrderService(
                 await stockRules.EnsureNewAsync([request.WarehouseId], ct);
                 // An order numbered per warehouse keeps its warehouse, because its number belongs
                 // to that warehouse's range.
-                if (await numbers.ScopeAsync("sales.order", ct) == NumberingScope.PerWarehouse)
+                if (await numbers.ScopeAsync("sales.order", ct) == NumberingScope.Warehouse)
                     throw new DomainException("order_warehouse_fixed", order.Number);
             }
             await warehouseRules.EnsureOrderWarehouseAsync(request.WarehouseId, ct);

@@ -64,11 +64,11 @@ internal sealed class SalesOrderPrintProvider(SalesDbContext db, IProductCatalog
 
         document.Columns.AddRange(new PrintColumn[]
         {
-            new("no", L["Print.No"], PrintAlign.End, 0.4f), new("code", L["Common.Code"], PrintAlign.Start, 1.2f),
-            new("name", L["Common.Name"], PrintAlign.Start, 3.2f), new("qty", L["Common.Quantity"], PrintAlign.End, 0.8f),
-            new("shipped", L["Sales.Order.Shipped"], PrintAlign.End, 0.8f), new("discount", L["Sales.Line.Discount"], PrintAlign.End, 0.6f),
-            new("price", L[order.PriceBasis == PriceBasis.Gross ? "Sales.Line.GrossPrice" : "Sales.Order.NetPrice"], PrintAlign.End, 1.0f),
-            new("rate", L["Sales.Order.VatRate"], PrintAlign.End, 0.6f), new("gross", L["Sales.Line.GrossValue"], PrintAlign.End, 1.0f)
+            new("no", L["Print.No"], PrintAlign.Right, 0.4f), new("code", L["Common.Code"], PrintAlign.Left, 1.2f),
+            new("name", L["Common.Name"], PrintAlign.Left, 3.2f), new("qty", L["Common.Quantity"], PrintAlign.Right, 0.8f),
+            new("shipped", L["Sales.Order.Shipped"], PrintAlign.Right, 0.8f), new("discount", L["Sales.Line.Discount"], PrintAlign.Right, 0.6f),
+            new("price", L[order.PriceBasis == PriceBasis.Gross ? "Sales.Line.GrossPrice" : "Sales.Order.NetPrice"], PrintAlign.Right, 1.0f),
+            new("rate", L["Sales.Order.VatRate"], PrintAlign.Right, 0.6f), new("gross", L["Sales.Line.GrossValue"], PrintAlign.Right, 1.0f)
         });
         // Row numbers start at 1.
         var index = 0;

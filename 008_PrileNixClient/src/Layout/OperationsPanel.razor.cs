@@ -211,7 +211,7 @@ public class OperationsPanel : ComponentBase, IDisposable
     static string Icon(OperationDto operation) => operation.State switch
     {
         OperationState.Running => "e-icons e-refresh app-spin",
-        OperationState.Success => "e-icons e-check app-success",
+        OperationState.Done => "e-icons e-check app-success",
         _ => "e-icons e-warning app-danger",
     };
 

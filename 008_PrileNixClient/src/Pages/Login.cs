@@ -59,7 +59,7 @@ public class Login : ComponentBase
     /// <summary>
     /// Replaced by the challenge's first method when a challenge arrives.
     /// </summary>
-    TwoFactorMethod _method = TwoFactorMethod.App;
+    TwoFactorMethod _method = TwoFactorMethod.Authenticator;
 
     /// <summary>
     /// The method being set up when the account has to turn two factor on first; null until the user
@@ -149,7 +149,7 @@ public class Login : ComponentBase
                 if (challenge.Allowed.Contains(TwoFactorMethod.Email) && challenge.EmailHint is null)
                     Paragraph(builder, 20, "app-message", L["TwoFactor.NoEmail"]);
             }
-            else if (setup == TwoFactorMethod.App && _app is { } app)
+            else if (setup == TwoFactorMethod.Authenticator && _app is { } app)
             {
                 Paragraph(builder, 30, "app-message", L["TwoFactor.ScanHint"]);
 
@@ -645,7 +645,7 @@ public class Login : ComponentBase
         {
             // SMS needs nothing from the server at this point; its code is sent from the phone
             // step.
-            if (method == TwoFactorMethod.App)
+            if (method == TwoFactorMethod.Authenticator)
             {
                 var (setup, failed) = await Auth.StartTwoFactorAppAsync();
                 _error = failed?.Message;

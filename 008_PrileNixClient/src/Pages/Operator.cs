@@ -502,7 +502,7 @@ public partial class Operator : ComponentBase
         {
             Name = _copyExisting?.Name,
             TestEmail = _copyExisting?.TestEmail,
-            Method = _tools.DumpAvailable ? TestCopyMethod.Dump : TestCopyMethod.Rows,
+            Method = _tools.DumpAvailable ? TestCopyMethod.Dump : TestCopyMethod.Template,
         };
         _copyOpen = true;
     }

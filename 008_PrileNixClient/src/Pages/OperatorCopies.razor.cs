@@ -255,7 +255,7 @@ public partial class OperatorCopies : IDisposable
     // od razu było widać, gdzie trafi która kopia.
     static string Address(BackupTargetDto t) => t.Kind switch
     {
-        BackupTargetKind.Local => t.Path ?? "",
+        BackupTargetKind.Folder => t.Path ?? "",
         BackupTargetKind.Ftp => $"{(t.Tls ? "ftps" : "ftp")}://{t.Host}{(t.Port is { } p ? ":" + p : "")}/{t.Path?.TrimStart('/')}",
         _ => $"{t.Endpoint ?? "Amazon S3 " + t.Region} – {t.Bucket}/{t.Path}"
     };

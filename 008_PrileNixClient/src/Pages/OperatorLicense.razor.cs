@@ -329,7 +329,7 @@ public class OperatorLicense : ComponentBase
 			_status = await Operators.GetLicenseAsync();
 			// Starts expanded when the licence is not Valid, so the operator sees the actions
 			// straight away.
-			_open = _status.State != LicenseState.Valid;
+			_open = _status.State != LicenseState.Active;
 		}
 		catch (ApiException e)
 		{

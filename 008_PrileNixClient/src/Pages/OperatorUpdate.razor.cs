@@ -220,7 +220,7 @@ public class OperatorUpdate : ComponentBase, IDisposable
 
             // After an upload that left a package, its problems are listed under the package, so
             // they are not repeated here.
-            if (job.Action != UpdateAction.Upload || agent.Package == null)
+            if (job.Action != UpdateAction.Check || agent.Package == null)
             {
                 builder.AddContent(27, Problems(job.Problems));
             }
@@ -634,7 +634,7 @@ public class OperatorUpdate : ComponentBase, IDisposable
         catch (ApiException ex)
         {
             // Paigalduse või hoolduse ajal on server lühiajaliselt eemal.
-            if (_away || _status?.Agent?.Job is { Action: UpdateAction.Install, Status: UpdateJobStatus.Running }
+            if (_away || _status?.Agent?.Job is { Action: UpdateAction.UpdateProduction, Status: UpdateJobStatus.Running }
                 || ex.Error.Code == "maintenance")
             {
                 // An expired session always ends the away state, so its error is shown instead of

@@ -201,8 +201,8 @@ public sealed class OperationsService(
                 ? ""
                 : localizer[operation.ResultKey, Args(operation.ResultArgs)].Value;
 
-            // Every terminal state other than Completed is reported as an error.
-            if (operation.State == OperationState.Completed)
+            // Every terminal state other than Done is reported as an error.
+            if (operation.State == OperationState.Done)
             {
                 notifier.Success($"{title}: {result}");
             }

@@ -64,13 +64,13 @@ internal sealed partial class StockMovementPrintProvider
         // Column keys are the keys each row dictionary below uses.
         doc.Columns.AddRange(
         [
-            new PrintColumn("no", localizer["Print.No"], PrintAlign.End, 0.4f),
-            new PrintColumn("code", localizer["Common.Code"], PrintAlign.Start, 1.3f),
-            new PrintColumn("name", localizer["Common.Name"], PrintAlign.Start, 3.2f),
-            new PrintColumn("quantity", localizer["Common.Quantity"], PrintAlign.End, 0.9f),
+            new PrintColumn("no", localizer["Print.No"], PrintAlign.Right, 0.4f),
+            new PrintColumn("code", localizer["Common.Code"], PrintAlign.Left, 1.3f),
+            new PrintColumn("name", localizer["Common.Name"], PrintAlign.Left, 3.2f),
+            new PrintColumn("quantity", localizer["Common.Quantity"], PrintAlign.Right, 0.9f),
             new PrintColumn("unit", localizer["Catalog.Product.Unit"], PrintAlign.Center, 0.6f),
-            new PrintColumn("price", localizer["Inventory.Movement.UnitPrice"], PrintAlign.End, 1f),
-            new PrintColumn("value", localizer["Inventory.Movement.Value"], PrintAlign.End, 1f)
+            new PrintColumn("price", localizer["Inventory.Movement.UnitPrice"], PrintAlign.Right, 1f),
+            new PrintColumn("value", localizer["Inventory.Movement.Value"], PrintAlign.Right, 1f)
         ]);
 
         foreach (var line in movement.Lines)

@@ -54,15 +54,15 @@ internal sealed class StocktakingPrintProvider(
         // Column keys are the keys each row dictionary below uses.
         doc.Columns.AddRange(
         [
-            new PrintColumn("no", localizer["Print.No"], PrintAlign.End, 0.4f),
-            new PrintColumn("code", localizer["Common.Code"], PrintAlign.Start, 1.3f),
-            new PrintColumn("name", localizer["Common.Name"], PrintAlign.Start, 3.2f),
+            new PrintColumn("no", localizer["Print.No"], PrintAlign.Right, 0.4f),
+            new PrintColumn("code", localizer["Common.Code"], PrintAlign.Left, 1.3f),
+            new PrintColumn("name", localizer["Common.Name"], PrintAlign.Left, 3.2f),
             new PrintColumn("unit", localizer["Catalog.Product.Unit"], PrintAlign.Center, 0.6f),
-            new PrintColumn("book", localizer["Inventory.Stocktaking.Book"], PrintAlign.End, 0.9f),
-            new PrintColumn("counted", localizer["Inventory.Stocktaking.Counted"], PrintAlign.End, 0.9f),
-            new PrintColumn("diff", localizer["Inventory.Stocktaking.Difference"], PrintAlign.End, 0.9f),
-            new PrintColumn("price", localizer["Inventory.Internal.LastPrice"], PrintAlign.End, 1f),
-            new PrintColumn("value", localizer["Inventory.Movement.Value"], PrintAlign.End, 1f)
+            new PrintColumn("book", localizer["Inventory.Stocktaking.Book"], PrintAlign.Right, 0.9f),
+            new PrintColumn("counted", localizer["Inventory.Stocktaking.Counted"], PrintAlign.Right, 0.9f),
+            new PrintColumn("diff", localizer["Inventory.Stocktaking.Difference"], PrintAlign.Right, 0.9f),
+            new PrintColumn("price", localizer["Inventory.Internal.LastPrice"], PrintAlign.Right, 1f),
+            new PrintColumn("value", localizer["Inventory.Movement.Value"], PrintAlign.Right, 1f)
         ]);
 
         var no = 0;

@@ -43,7 +43,7 @@ public partial class Products : PluginComponentBase
             new()
             {
                 Key = "catalog.product.edit", LabelKey = "Common.Edit", Icon = "e-icons e-edit",
-                Placement = ListActionPlacement.Row, Permission = "catalog.products.manage", Order = 10,
+                Placement = ListActionPlacement.Inline, Permission = "catalog.products.manage", Order = 10,
                 Run = row => OpenAsync(id: row.Id)
             },
             new()

@@ -31,14 +31,14 @@ public sealed class SystemLogSink : ILogEventSink
         if (category.StartsWith("PrileNix.SystemLog", StringComparison.Ordinal)
             || category.StartsWith("PrileNix.Infrastructure.Logs", StringComparison.Ordinal))
             return;   // внутренние логи журнала — не в его же буфер: это и есть защита от цикла
-        // Verbose folds into Debug; Fatal and any level above Error map to Fatal.
+        // Verbose folds into Debug; Fatal and any level above Error map to Critical.
         var level = logEvent.Level switch
         {
             LogEventLevel.Verbose or LogEventLevel.Debug => SystemLogLevel.Debug,
             LogEventLevel.Information => SystemLogLevel.Information,
             LogEventLevel.Warning => SystemLogLevel.Warning,
             LogEventLevel.Error => SystemLogLevel.Error,
-            _ => SystemLogLevel.Fatal,
+            _ => SystemLogLevel.Critical,
         };
         // Раскладка по источнику — общей функцией хранилища.
         var (sourceKind, source) = _store.SourceOfCategory(category);

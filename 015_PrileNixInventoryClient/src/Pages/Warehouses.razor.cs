@@ -41,7 +41,7 @@ public class Warehouses : PluginComponentBase
                 Key = "inventory.warehouse.edit",
                 LabelKey = "Common.Edit",
                 Icon = "e-icons e-edit",
-                Placement = ListActionPlacement.Row,
+                Placement = ListActionPlacement.Inline,
                 Run = row =>
                 {
                     // Opening only sets state, so the action completes synchronously.

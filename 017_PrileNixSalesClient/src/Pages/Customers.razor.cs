@@ -32,7 +32,7 @@ public class Customers : PluginComponentBase
                 Key = "sales.customer.card",
                 LabelKey = "Sales.Card.Open",
                 Icon = "e-icons e-open-link",
-                Placement = ListActionPlacement.Row,
+                Placement = ListActionPlacement.Inline,
                 Order = 10,
                 Run = row => OpenCardAsync(row.Id),
             },

@@ -92,7 +92,7 @@ public partial class PointsOfSale
         _actions =
         [
             new() { Key = "sales.point.edit", LabelKey = "Common.Edit", Icon = "e-icons e-edit",
-                    Placement = ListActionPlacement.RowHover,
+                    Placement = ListActionPlacement.Inline,
                     Run = row => { Open(row); StateHasChanged(); return Task.CompletedTask; } },
         ];
         _ribbon =

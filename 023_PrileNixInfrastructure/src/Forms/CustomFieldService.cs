@@ -288,7 +288,7 @@ public sealed partial class CustomFieldService
                 return DateTimeOffset.TryParse(raw, invariant, System.Globalization.DateTimeStyles.AssumeUniversal, out var moment)
                     ? DateOnly.FromDateTime(moment.UtcDateTime).ToString("yyyy-MM-dd", invariant)
                     : null;
-            case CustomFieldType.Bool:
+            case CustomFieldType.Checkbox:
                 // bool.TryParse ignores case, so "TRUE" is stored as "true".
                 return bool.TryParse(raw, out var flag) ? flag ? "true" : "false" : null;
             case CustomFieldType.Select:

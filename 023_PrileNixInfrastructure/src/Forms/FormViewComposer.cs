@@ -49,7 +49,7 @@ namespace PrileNix.Infrastructure.Forms
             var editor = field.Type switch
             {
                 CustomFieldType.MultiSelect => FormEditor.Checkboxes,
-                CustomFieldType.Boolean => FormEditor.Boolean,
+                CustomFieldType.Checkbox => FormEditor.Checkbox,
                 CustomFieldType.Tristate => FormEditor.Tristate,
                 CustomFieldType.Select or CustomFieldType.Dictionary => FormEditor.Select,
                 _ => FormEditor.Text

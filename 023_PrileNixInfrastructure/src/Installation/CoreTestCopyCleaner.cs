@@ -38,7 +38,7 @@ public sealed class CoreTestCopyCleaner : ITestCopyCleaner
 
         // Pending sending is rejected, so that the restored test copy does not send anything
         await _db.Notifications
-            .Where(n => n.Status == NotificationStatus.Queued
+            .Where(n => n.Status == NotificationStatus.Pending
                 || n.Status == NotificationStatus.Failed
                 || n.Status == NotificationStatus.Sending)
             .ExecuteUpdateAsync(s => s

@@ -204,7 +204,7 @@ public sealed partial class DatabaseProvisioner
             var created = false;
             try
             {
-                if (request.Method == TestCopyMethod.CopyData)
+                if (request.Method == TestCopyMethod.Template)
                 {
                     await CopyByTemplateAsync(source, server, databaseName, cancellationToken);
                     created = true;

@@ -296,7 +296,7 @@ public sealed class UpdateService : IDisposable
             throw new DomainException("update_trial_missing");
         }
 
-        Ask(Request(UpdateAction.RemoveTrial, operatorName));
+        Ask(Request(UpdateAction.Discard, operatorName));
     }
 
     /// <summary>

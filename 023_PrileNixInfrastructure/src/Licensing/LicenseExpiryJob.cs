@@ -40,11 +40,11 @@ public sealed class LicenseExpiryJob(
         }
 
         string template;
-        // Grace sends every day whatever the count; Expiring sends only on the listed days; every
+        // Grace sends every day whatever the count; Active sends only on the listed days; every
         // other state sends nothing.
         if (notice.State is LicenseState.Grace)
             template = "core.license_grace";
-        else if (notice.State is LicenseState.Expiring && WarningDays.Contains(days))
+        else if (notice.State is LicenseState.Active && WarningDays.Contains(days))
             template = "core.license_expiring";
         else
             return JobResult.Success("-");

@@ -99,7 +99,7 @@ public sealed class ListModel(IEnumerable<ListEntityModel> entities, IEnumerable
         }
         return result;
     }
-    private static Contracts.Lists.ListRuleColor Color(Contracts.Lists.ListRuleColor color) => Enum.IsDefined(color) ? color : Contracts.Lists.ListRuleColor.Neutral;
+    private static Contracts.Lists.ListRuleColor Color(Contracts.Lists.ListRuleColor color) => Enum.IsDefined(color) ? color : Contracts.Lists.ListRuleColor.Default;
     private List<Contracts.Lists.ListRule> NormalizeRules(ListDefinitionModel list, IReadOnlyList<Contracts.Lists.ListRule> rules, IReadOnlySet<string> permissions, List<string> removed)
     {
         var result = new List<Contracts.Lists.ListRule>();
@@ -125,16 +125,16 @@ public sealed class ListModel(IEnumerable<ListEntityModel> entities, IEnumerable
             }
             // Format, badge and icon apply only to column rules; condition-only rules fall back to
             // none.
-            var style = rule.Style ?? new(default, default, false, false, null, default); var format = column is not null && Enum.IsDefined(rule.Format) ? rule.Format : ListValueFormat.None;
-            // MaxLength applies only to Truncate, defaulting to 30 and clamped to 1..500.
-            result.Add(new(column, condition, new(Color(style.Text), Color(style.Background), style.Bold, style.Italic, column is not null && style.Badge is { } badge ? Color(badge) : null, column is not null && Enum.IsDefined(style.Icon) ? style.Icon : ListRuleIcon.None), format, format == ListValueFormat.Truncate ? Math.Clamp(rule.MaxLength ?? 30, 1, 500) : null, rule.Enabled, rule.Stop, string.IsNullOrWhiteSpace(rule.Key) || rule.Key.Length > 100 ? null : rule.Key.Trim()));
+            var style = rule.Style ?? new(default, default, false, false, null, default); var format = column is not null && Enum.IsDefined(rule.Format) ? rule.Format : ListValueFormat.Default;
+            // MaxLength applies only to Thumbnail, defaulting to 30 and clamped to 1..500.
+            result.Add(new(column, condition, new(Color(style.Text), Color(style.Background), style.Bold, style.Italic, column is not null && style.Badge is { } badge ? Color(badge) : null, column is not null && Enum.IsDefined(style.Icon) ? style.Icon : ListRuleIcon.None), format, format == ListValueFormat.Thumbnail ? Math.Clamp(rule.MaxLength ?? 30, 1, 500) : null, rule.Enabled, rule.Stop, string.IsNullOrWhiteSpace(rule.Key) || rule.Key.Length > 100 ? null : rule.Key.Trim()));
         }
         return result;
     }
     private static ListActionsLayout? NormalizeActions(ListActionsLayout? actions)
     {
         if (actions is null) return null;
-        var buttonStyle = Enum.IsDefined(actions.ButtonStyle) ? actions.ButtonStyle : ListButtonStyle.Outline;
+        var buttonStyle = Enum.IsDefined(actions.ButtonStyle) ? actions.ButtonStyle : ListButtonStyle.IconAndLabel;
         var buttons = Keys(actions.Buttons); var menu = Keys(actions.Menu);
         // Placed buttons and menu items are always counted as known.
         IReadOnlyList<string> known = [.. buttons, .. menu, .. (actions.Known ?? [])];

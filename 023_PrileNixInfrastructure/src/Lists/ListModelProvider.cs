@@ -254,7 +254,7 @@ public sealed class ListModelProvider
                     CustomFieldType.Number => ($"NULLIF({column} ->> '{key}', '')::numeric", ListFieldType.Number),
                     CustomFieldType.Date => ($"NULLIF({column} ->> '{key}', '')::date", ListFieldType.Date),
                     CustomFieldType.Checkbox => ($"NULLIF({column} ->> '{key}', '')::boolean", ListFieldType.Boolean),
-                    _ => ($"{column} ->> '{key}'", ListFieldType.String)
+                    _ => ($"{column} ->> '{key}'", ListFieldType.Text)
                 };
                 // It is not in the entity model — its name, label, type and the choices come
                 // from the field itself.
@@ -326,15 +326,15 @@ public sealed class ListModelProvider
     /// </summary>
     private static ListFieldType TypeOf(Type type)
     {
-        if (type == typeof(string) || type.IsEnum) return ListFieldType.String;
+        if (type == typeof(string) || type.IsEnum) return ListFieldType.Text;
         if (type == typeof(bool)) return ListFieldType.Boolean;
-        if (type == typeof(Guid)) return ListFieldType.Guid;
+        if (type == typeof(Guid)) return ListFieldType.Enum;
         if (type == typeof(DateTime) || type == typeof(DateTimeOffset) || type == typeof(DateOnly))
             return ListFieldType.Date;
         if (type == typeof(decimal) || type == typeof(double) || type == typeof(float)
             || type == typeof(int) || type == typeof(long) || type == typeof(short) || type == typeof(uint))
             return ListFieldType.Number;
-        return ListFieldType.String;
+        return ListFieldType.Text;
     }
 
     private static readonly IReadOnlyList<ListAggregate> AllAggregates = Enum.GetValues<ListAggregate>();

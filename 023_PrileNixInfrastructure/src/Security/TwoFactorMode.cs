@@ -4,7 +4,7 @@ namespace PrileNix.Infrastructure.Security;
 public enum TwoFactorMode
 {
     /// <summary>Nobody by policy; single users may still be required by an administrator.</summary>
-    None,
+    Off,
     /// <summary>Users holding one of the roles of <c>twoFactorRoles</c>.</summary>
     Roles,
     Everyone,

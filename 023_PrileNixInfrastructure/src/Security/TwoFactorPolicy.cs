@@ -15,7 +15,7 @@ public sealed record TwoFactorPolicy(
     /// </summary>
     public IReadOnlyList<TwoFactorMethod> Allowed => new[]
     {
-        (TwoFactorMethod.App, AllowApp),
+        (TwoFactorMethod.Authenticator, AllowApp),
         (TwoFactorMethod.Email, AllowEmail),
         (TwoFactorMethod.Sms, AllowSms),
     }.Where(m => m.Item2).Select(m => m.Item1).ToList();

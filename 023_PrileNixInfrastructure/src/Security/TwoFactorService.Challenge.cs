@@ -36,13 +36,13 @@ public sealed partial class TwoFactorService
     public async Task<bool> VerifyAsync(AppUser user, TwoFactorMethod method, string? code)
     {
         // Spaces and dashes are dropped, as in EnableAsync; a recovery code keeps its dash ("XXXXX-XXXXX").
-        var normalized = new string((code ?? "").Where(c => !char.IsWhiteSpace(c) && (c != '-' || method == TwoFactorMethod.RecoveryCode)).ToArray());
+        var normalized = new string((code ?? "").Where(c => !char.IsWhiteSpace(c) && (c != '-' || method == TwoFactorMethod.Recovery)).ToArray());
 
-        var verified = normalized.Length > 0 && (method == TwoFactorMethod.RecoveryCode
+        var verified = normalized.Length > 0 && (method == TwoFactorMethod.Recovery
             ? user.TwoFactorEnabled && (await users.RedeemTwoFactorRecoveryCodeAsync(user, normalized)).Succeeded
             : (await MethodsOfAsync(user)).Contains(method) && await users.VerifyTwoFactorTokenAsync(user, method switch
             {
-                TwoFactorMethod.AuthenticatorApp => TokenOptions.DefaultAuthenticatorProvider,
+                TwoFactorMethod.Authenticator => TokenOptions.DefaultAuthenticatorProvider,
                 TwoFactorMethod.Email            => TokenOptions.DefaultEmailProvider,
                 _                                => TokenOptions.DefaultPhoneProvider,
             }, normalized));

@@ -53,9 +53,9 @@ public sealed partial class TwoFactorService(
         var values = await settings.GetAsync("security", cancellationToken);
 
         // TryParse accepts numeric strings such as "7"; IsDefined rejects those, so anything
-        // unknown falls back to None.
+        // unknown falls back to Off.
         var mode = Enum.TryParse<TwoFactorMode>(values.Text("twoFactor"), out var parsed)
-            && Enum.IsDefined(parsed) ? parsed : TwoFactorMode.None;
+            && Enum.IsDefined(parsed) ? parsed : TwoFactorMode.Off;
         // Comma list, trimmed and case-insensitive: " Admin, ,sales" gives {Admin, sales}.
         var roles = (values.Text("twoFactorRoles") ?? "")
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
@@ -105,7 +105,7 @@ public sealed partial class TwoFactorService(
         var claims = await users.GetClaimsAsync(user);
 
         var methods = new List<TwoFactorMethod>();
-        if (claims.Any(c => c.Type == AppClaim)) methods.Add(TwoFactorMethod.AuthenticatorApp);
+        if (claims.Any(c => c.Type == AppClaim)) methods.Add(TwoFactorMethod.Authenticator);
         // Email is listed only with an address on the account, SMS only with a confirmed number.
         if (claims.Any(c => c.Type == EmailClaim) && !string.IsNullOrWhiteSpace(user.Email)) methods.Add(TwoFactorMethod.Email);
         if (claims.Any(c => c.Type == SmsClaim) && user is { PhoneNumberConfirmed: true, PhoneNumber.Length: > 0 }) methods.Add(TwoFactorMethod.Sms);
@@ -271,7 +271,7 @@ public sealed partial class TwoFactorService(
         var policy = await PolicyAsync(CancellationToken.None);
         // Recovery codes are a way in, never a method to enable; other methods must also be
         // allowed by policy.
-        if (method == TwoFactorMethod.RecoveryCode || !policy.Allowed.Contains(method))
+        if (method == TwoFactorMethod.Recovery || !policy.Allowed.Contains(method))
         {
             throw new DomainException("two_factor_method_not_allowed");
         }
@@ -284,7 +284,7 @@ public sealed partial class TwoFactorService(
         // checks the token and stores the number.
         var verified = normalized.Length > 0 && (method switch
         {
-            TwoFactorMethod.AuthenticatorApp => await users.VerifyTwoFactorTokenAsync(
+            TwoFactorMethod.Authenticator => await users.VerifyTwoFactorTokenAsync(
                 user, TokenOptions.DefaultAuthenticatorProvider, normalized),
             TwoFactorMethod.Email => !string.IsNullOrWhiteSpace(user.Email)
                 && await users.VerifyTwoFactorTokenAsync(user, TokenOptions.DefaultEmailProvider, normalized),
@@ -304,7 +304,7 @@ public sealed partial class TwoFactorService(
 
         var claim = method switch
         {
-            TwoFactorMethod.AuthenticatorApp => AppClaim,
+            TwoFactorMethod.Authenticator => AppClaim,
             TwoFactorMethod.Email            => EmailClaim,
             _                                => SmsClaim,
         };

@@ -28,11 +28,11 @@ internal sealed class FinanceCancelGuard(FinanceDbContext db) : ISalesDocumentCa
             // SingleAsync throws if the operation's report is missing.
             var report = await db.CashReports.AsNoTracking()
                 .SingleAsync(r => r.Id == operation.ReportId, cancellationToken);
-            // An operation in a draft report blocks cancellation; once the report is no longer
-            // draft, only manual handling is reported.
+            // An operation in an open report is removed with the document; once the report is
+            // closed it blocks, to be handled by hand.
             notices.Add(report.Status == CashReportStatus.Open
-                ? new DeleteNotice(DeleteNoticeKind.BlocksDelete, "cash_operation", operation.Number)
-                : new DeleteNotice(DeleteNoticeKind.ManualOnly, "document_cash_report_closed", report.Number));
+                ? new DeleteNotice(DeleteNoticeKind.AdvisoryBlocking, "cash_operation", operation.Number)
+                : new DeleteNotice(DeleteNoticeKind.Blocking, "document_cash_report_closed", report.Number));
         }
         // Operations made by this document itself; allocations to them are not later payments.
         var counterIds = counter.Select(o => o.Id).ToHashSet();
@@ -41,7 +41,7 @@ internal sealed class FinanceCancelGuard(FinanceDbContext db) : ISalesDocumentCa
         {
             // Amount shown unsigned with two decimals in the current culture, e.g. -1500 as
             // 1,500.00.
-            notices.Add(new DeleteNotice(DeleteNoticeKind.BlocksDelete,
+            notices.Add(new DeleteNotice(DeleteNoticeKind.AdvisoryBlocking,
                 settlement.Kind == SettlementKind.Receivable ? "receivable" : "payable",
                 $"{settlement.Number} ({Math.Abs(settlement.Amount).ToString("N2")})"));
             var notice = await BlockAsync(settlement, counterIds, cancellationToken);
@@ -67,7 +67,7 @@ internal sealed class FinanceCancelGuard(FinanceDbContext db) : ISalesDocumentCa
                 {
                     continue;
                 }
-                return new DeleteNotice(DeleteNoticeKind.ManualOnly, "document_paid_later", settlement.Number);
+                return new DeleteNotice(DeleteNoticeKind.Blocking, "document_paid_later", settlement.Number);
             }
             var inCompensation = await (from l in db.CompensationLines
                                         join c in db.Compensations on l.CompensationId equals c.Id
@@ -76,7 +76,7 @@ internal sealed class FinanceCancelGuard(FinanceDbContext db) : ISalesDocumentCa
                                         select c.Number).FirstOrDefaultAsync(ct);
             if (inCompensation is not null)
             {
-                return new DeleteNotice(DeleteNoticeKind.ManualOnly, "allocation_in_compensation", inCompensation);
+                return new DeleteNotice(DeleteNoticeKind.Blocking, "allocation_in_compensation", inCompensation);
             }
             if (allocation.CounterpartId is { } counterpartId)
             {
@@ -90,7 +90,7 @@ internal sealed class FinanceCancelGuard(FinanceDbContext db) : ISalesDocumentCa
                     continue;
                 }
             }
-            return new DeleteNotice(DeleteNoticeKind.ManualOnly, "document_paid_later", settlement.Number);
+            return new DeleteNotice(DeleteNoticeKind.Blocking, "document_paid_later", settlement.Number);
         }
         return null;
     }

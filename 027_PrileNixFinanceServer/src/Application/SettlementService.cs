@@ -318,7 +318,7 @@ public sealed class SettlementService(
     /// </summary>
     private static List<PrileNix.Contracts.Documents.DeleteNotice> CompensationNotices(Compensation document) =>
         document.Status != CompensationStatus.Active ? [] : document.Lines
-            .Select(l => new PrileNix.Contracts.Documents.DeleteNotice(PrileNix.Contracts.Documents.DeleteNoticeKind.Settlement, "compensation_pair", $"{l.ReceivableNumber} / {l.PayableNumber}")).ToList();
+            .Select(l => new PrileNix.Contracts.Documents.DeleteNotice(PrileNix.Contracts.Documents.DeleteNoticeKind.AdvisoryBlocking, "compensation_pair", $"{l.ReceivableNumber} / {l.PayableNumber}")).ToList();
 
     /// <summary>
     /// Issued compensation documents (id, number) by allocation group, for the non-cash allocations of the settlements.

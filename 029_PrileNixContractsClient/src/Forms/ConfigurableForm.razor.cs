@@ -317,7 +317,7 @@ public class ConfigurableForm<TModel> : PluginComponentBase where TModel : class
         // field is passed as "true" or "false". Other fields are passed as their invariant text,
         // e.g. a decimal 12.50 as "12.5".
         if (!AllFields.TryGetValue(condition.FieldKey, out var field)) return true;
-        return condition.IsMet(field.Editor == FormEditor.Flag ? (Flag(field) ? "true" : "false") : Text(field));
+        return condition.IsMet(field.Editor == FormEditor.Checkbox ? (Flag(field) ? "true" : "false") : Text(field));
     }
 
     /// <summary>
@@ -344,7 +344,7 @@ public class ConfigurableForm<TModel> : PluginComponentBase where TModel : class
                 builder.AddAttribute(8, "class", "app-label");
                 builder.AddContent(9, FormText.Field(L, field));
                 builder.CloseElement();
-                if (field.Editor == FormEditor.Flag)
+                if (field.Editor == FormEditor.Checkbox)
                 {
                     builder.OpenComponent<YesNoBadge>(10);
                     builder.AddComponentParameter(11, "Value", Flag(field));
@@ -368,15 +368,15 @@ public class ConfigurableForm<TModel> : PluginComponentBase where TModel : class
         var culture = System.Globalization.CultureInfo.CurrentCulture;
         var value = field.Editor switch
         {
-            FormEditor.Flag => Flag(field) ? L["Common.Yes"].Value : L["Common.No"].Value,
+            FormEditor.Checkbox => Flag(field) ? L["Common.Yes"].Value : L["Common.No"].Value,
             FormEditor.Number => Number(field)?.ToString("#,0.####", culture),
             FormEditor.Date => Date(field)?.ToString("d", culture),
-            FormEditor.Choice => Text(field) is { Length: > 0 } c
+            FormEditor.Select => Text(field) is { Length: > 0 } c
                 ? Choices(field).FirstOrDefault(o => o.Value == c)?.Label ?? c : null,
             _ => Text(field)
         };
         // A null, empty or blank value shows as a dash. For example, a Number 1234.5 in en-US
-        // reads "1,234.5", and a Choice value with no matching option shows as stored.
+        // reads "1,234.5", and a Select value with no matching option shows as stored.
         return string.IsNullOrWhiteSpace(value) ? "—" : value;
     }
 
@@ -405,7 +405,7 @@ public class ConfigurableForm<TModel> : PluginComponentBase where TModel : class
 
     /// <summary>What gives a section its look.</summary>
     private static string ToneClass(FormSectionDto section) =>
-        (section.Layout?.Tone ?? SectionTone.Normal) is var tone && tone != SectionTone.Normal
+        (section.Layout?.Tone ?? SectionTone.None) is var tone && tone != SectionTone.None
             ? $"app-tone-{tone.ToString().ToLowerInvariant()}"
             : "";
 
@@ -786,7 +786,7 @@ public class ConfigurableForm<TModel> : PluginComponentBase where TModel : class
                 builder.AddComponentParameter(5, "FloatLabelType", floating);
                 builder.CloseComponent();
             },
-            FormEditor.Flag => builder =>
+            FormEditor.Checkbox => builder =>
             {
                 // The field's heading already labels it; restating the caption would double it.
                 builder.OpenComponent<SfCheckBox<bool>>(0);
@@ -796,7 +796,7 @@ public class ConfigurableForm<TModel> : PluginComponentBase where TModel : class
                 builder.AddComponentParameter(4, "Label", inside);
                 builder.CloseComponent();
             },
-            FormEditor.Choice => builder =>
+            FormEditor.Select => builder =>
             {
                 builder.OpenComponent<SfDropDownList<string, Choice>>(0);
                 builder.AddComponentParameter(1, "DataSource", Choices(field));
@@ -816,7 +816,7 @@ public class ConfigurableForm<TModel> : PluginComponentBase where TModel : class
                 }));
                 builder.CloseComponent();
             },
-            FormEditor.LongText => builder =>
+            FormEditor.TextArea => builder =>
             {
                 builder.OpenComponent<SfTextBox>(0);
                 builder.AddComponentParameter(1, "Multiline", true);

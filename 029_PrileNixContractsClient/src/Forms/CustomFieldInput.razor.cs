@@ -76,7 +76,7 @@ public class CustomFieldInput : ComponentBase
                 __builder.CloseComponent();
                 return;
 
-            case CustomFieldType.Choice:
+            case CustomFieldType.Select:
                 __builder.OpenComponent<SfDropDownList<string, FormOptionDto>>(12);
                 __builder.AddComponentParameter(13, "DataSource", (IEnumerable<FormOptionDto>)Field.Options);
                 __builder.AddComponentParameter(14, "Value", Text);

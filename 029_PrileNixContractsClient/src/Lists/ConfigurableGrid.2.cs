@@ -86,9 +86,9 @@ public partial class ConfigurableGrid : PluginComponentBase
 			// text. Dates are shown in local time.
 			values[ListRow.Alias(key)] = json.ValueKind == JsonValueKind.Null ? null : FieldOf(key)?.Type switch
 			{
-				ListFieldType.Decimal => json.GetDecimal(),
+				ListFieldType.Number => json.GetDecimal(),
 				ListFieldType.DateTime => json.GetDateTimeOffset().LocalDateTime,
-				ListFieldType.Bool => json.GetBoolean(),
+				ListFieldType.Boolean => json.GetBoolean(),
 				_ => json.ToString()
 			};
 		}

@@ -416,7 +416,7 @@ public partial class ConfigurableGrid : PluginComponentBase
         var type = _pathByAlias.TryGetValue(filter.Field, out var path) ? FieldOf(path)?.Type : null;
         return type switch
         {
-            ListFieldType.Decimal when decimal.TryParse(filter.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) => number,
+            ListFieldType.Number when decimal.TryParse(filter.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) => number,
             ListFieldType.Date when DateTimeOffset.TryParse(filter.Value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var value) => value.LocalDateTime,
             ListFieldType.Boolean when bool.TryParse(filter.Value, out var flag) => flag,
             _ => filter.Value,
@@ -533,7 +533,7 @@ public partial class ConfigurableGrid : PluginComponentBase
     /// <c>contains</c>, every other column gets none.
     /// </summary>
     private static IReadOnlyDictionary<string, object> TextFilter(Column column) =>
-        column.Field.Type == ListFieldType.String && column.Field.ValuePrefix is null ? ContainsFilter : NoAttributes;
+        column.Field.Type == ListFieldType.Text && column.Field.ValuePrefix is null ? ContainsFilter : NoAttributes;
 
     /// <summary>
     /// The panel filter, the fixed filter and the user's filters, joined with AND —

@@ -52,7 +52,7 @@ public partial class ConfigurableGrid : PluginComponentBase
         {
             ListFieldType.Number => ColumnType.Double,
             ListFieldType.Date => ColumnType.DateTime,
-            ListFieldType.Bool => ColumnType.Boolean,
+            ListFieldType.Boolean => ColumnType.Boolean,
             _ => ColumnType.String
         };
 

@@ -21,7 +21,7 @@ public partial class ConfigurableGrid : PluginComponentBase
         var prefix = column.Field.ValuePrefix;
         // A prefixed value is shown translated, and the rule's format is ignored.
         if (prefix != null && value != null) text = L[prefix + value].Value;
-        else text = FormatValue(column, value, rule?.Format ?? ListValueFormat.Auto);
+        else text = FormatValue(column, value, rule?.Format ?? ListValueFormat.Default);
         // Only Text-format values are shortened. With MaxLength 30, a 45-character text shows its
         // first 30 characters, end-trimmed, plus "…".
         var shown = rule is { Format: ListValueFormat.Text } && text.Length > (rule.MaxLength ?? 30)

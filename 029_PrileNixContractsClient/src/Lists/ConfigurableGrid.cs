@@ -405,7 +405,7 @@ __builder5.AddContent(123,
 ));
 __builder4.CloseComponent();
 }
-else if (column.Field.Type == PrileNix.Contracts.Lists.ListFieldType.Bool)
+else if (column.Field.Type == PrileNix.Contracts.Lists.ListFieldType.Boolean)
 {
 __builder4.OpenComponent<Syncfusion.Blazor.Grids.GridColumn>(124);
 __builder4.AddComponentParameter(125, "Field", 

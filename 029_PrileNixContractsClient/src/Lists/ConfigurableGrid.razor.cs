@@ -98,8 +98,8 @@ public partial class ConfigurableGrid : PluginComponentBase
 
     private static string[] Classes(ListRuleResult result) =>
     [
-        .. result.Text is null or ListRuleColor.Auto ? Array.Empty<string>() : new[] { $"app-rule-fg-{Name(result.Text.Value)}" },
-        .. result.Background is null or ListRuleColor.Auto ? Array.Empty<string>() : new[] { $"app-rule-bg-{Name(result.Background.Value)}" },
+        .. result.Text is null or ListRuleColor.Default ? Array.Empty<string>() : new[] { $"app-rule-fg-{Name(result.Text.Value)}" },
+        .. result.Background is null or ListRuleColor.Default ? Array.Empty<string>() : new[] { $"app-rule-bg-{Name(result.Background.Value)}" },
         .. result.Bold ? new[] { "app-rule-bold" } : Array.Empty<string>(),
         .. result.Italic ? new[] { "app-rule-italic" } : Array.Empty<string>(),
     ];

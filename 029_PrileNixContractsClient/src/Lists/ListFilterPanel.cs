@@ -720,7 +720,7 @@ public class ListFilterPanel : PluginComponentBase
                 return new PanelField(path, label, FieldKind.Date);
             case ListFieldType.Number:
                 return new PanelField(path, label, FieldKind.Number);
-            case ListFieldType.Flag:
+            case ListFieldType.Boolean:
                 return new PanelField(path, label, FieldKind.Flag);
         }
 

@@ -230,7 +230,7 @@ public partial class ListRulesEditor : ComponentBase
             targeted ? _draft.Target : null,
             condition.Length > 0 ? condition : null,
             StyleOf(_draft),
-            targeted ? _draft.Format : ListValueFormat.None,
+            targeted ? _draft.Format : ListValueFormat.Default,
             targeted && _draft.Format == ListValueFormat.Thumbnail ? _draft.MaxLength : null,
             _draft.Enabled, _draft.Stop, _draft.Key);
         // Editing replaces the rule at its index and keeps its position. A new rule is appended,
@@ -250,8 +250,8 @@ public partial class ListRulesEditor : ComponentBase
     static IEnumerable<string> Classes(ListRuleStyle? style)
     {
         if (style is null) yield break;
-        if (style.Text != ListRuleColor.None) yield return "app-rule-fg-" + style.Text.ToString().ToLowerInvariant();
-        if (style.Background != ListRuleColor.None) yield return "app-rule-bg-" + style.Background.ToString().ToLowerInvariant();
+        if (style.Text != ListRuleColor.Default) yield return "app-rule-fg-" + style.Text.ToString().ToLowerInvariant();
+        if (style.Background != ListRuleColor.Default) yield return "app-rule-bg-" + style.Background.ToString().ToLowerInvariant();
         if (style.Bold) yield return "app-rule-bold";
         if (style.Italic) yield return "app-rule-italic";
     }
@@ -260,7 +260,7 @@ public partial class ListRulesEditor : ComponentBase
     /// With a value format, the sample text is that format's localized name. For example, Thumbnail
     /// reads key "Enum.ListValueFormat.Thumbnail".
     /// </summary>
-    string Sample(ListRule rule) => rule.Format == ListValueFormat.None ? L["Lists.Rule.Sample"] : L["Enum.ListValueFormat." + rule.Format];
+    string Sample(ListRule rule) => rule.Format == ListValueFormat.Default ? L["Lists.Rule.Sample"] : L["Enum.ListValueFormat." + rule.Format];
 
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
@@ -693,7 +693,7 @@ public partial class ListRulesEditor : ComponentBase
                 __builder3.OpenElement(266, "span");
                 // Mirrors StyleOf: the badge shows only for a column target. A badge colour gives
                 // an extra class, for example "app-badge-gray", and None leaves the plain badge.
-                __builder3.AddAttribute(267, "class", _draft.AsBadge && _draft.Target.Length > 0 ? ("app-badge" + (_draft.BadgeColor == ListRuleColor.None ? "" : " app-badge-" + _draft.BadgeColor.ToString().ToLowerInvariant())) : "");
+                __builder3.AddAttribute(267, "class", _draft.AsBadge && _draft.Target.Length > 0 ? ("app-badge" + (_draft.BadgeColor == ListRuleColor.Default ? "" : " app-badge-" + _draft.BadgeColor.ToString().ToLowerInvariant())) : "");
                 __builder3.AddContent(268, L["Lists.Rule.Sample"]);
                 __builder3.CloseElement();
                 __builder3.CloseElement();

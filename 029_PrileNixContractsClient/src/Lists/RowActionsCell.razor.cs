@@ -43,7 +43,7 @@ public class RowActionsCell<TRow> : ComponentBase
     /// <summary>
     /// Empty until OnParametersSet, so a render before parameters shows nothing.
     /// </summary>
-    private ListActionsArrangement _arrangement = new([], [], ListButtonStyle.Both);
+    private ListActionsArrangement _arrangement = new([], [], ListButtonStyle.IconAndLabel);
     private bool _busy;
 
     private ListAction<TRow> _confirming;

@@ -12,7 +12,7 @@ public static class SimpleListActions
     public static ListAction<T> Edit<T>(string key, Action<T> open, string? permission = null,
         Func<T, bool>? when = null) => new()
     {
-        Key = key, LabelKey = "Common.Edit", Icon = "e-icons e-edit", Placement = ListActionPlacement.Edit,
+        Key = key, LabelKey = "Common.Edit", Icon = "e-icons e-edit", Placement = ListActionPlacement.Inline,
         Permission = permission, When = when, Run = row => { open(row); return Task.CompletedTask; }, Receiver = open.Target
     };
 
@@ -20,7 +20,7 @@ public static class SimpleListActions
         string? permission = null) => new()
     {
         Key = key, LabelKey = "Common.Delete", Icon = "e-icons e-trash", Color = ActionColor.Danger,
-        Placement = ListActionPlacement.Button, ConfirmKey = confirmKey, Permission = permission,
+        Placement = ListActionPlacement.Inline, ConfirmKey = confirmKey, Permission = permission,
         Order = 900, Run = delete, Receiver = delete.Target
     };
 
@@ -29,7 +29,7 @@ public static class SimpleListActions
     /// the visibility test to ListAction.
     /// </summary>
     public static ListAction<T> Action<T>(string key, string labelKey, string icon, Func<T, Task> run,
-        ListActionPlacement placement = ListActionPlacement.Button, Func<T, bool>? when = null,
+        ListActionPlacement placement = ListActionPlacement.Inline, Func<T, bool>? when = null,
         ActionColor color = ActionColor.Default, string? confirmKey = null, string? permission = null,
         int order = 100) => new()
     {

@@ -71,7 +71,7 @@ public class ParameterEditor : ComponentBase
 
             switch (definition.Type)
             {
-                case ParameterType.Period:
+                case ParameterType.DateRange:
                     var custom = IsCustomRange(definition);
                     builder.OpenComponent<SfDropDownList<string, Option>>(5);
                     builder.AddComponentParameter(6, "DataSource", PeriodOptions());
@@ -105,7 +105,7 @@ public class ParameterEditor : ComponentBase
                     }
                     break;
 
-                case ParameterType.List:
+                case ParameterType.Select:
                     builder.OpenComponent<SfDropDownList<string, Option>>(23);
                     builder.AddComponentParameter(24, "DataSource", ChoiceOptions(definition));
                     builder.AddComponentParameter(25, "Value", Get(definition));
@@ -175,7 +175,7 @@ public class ParameterEditor : ComponentBase
         // definitions sharing an endpoint share one list. A failed call caches an empty list, so
         // it is not retried on later parameter sets.
         foreach (var d in Definitions)
-            if (d.Type == ParameterType.List && d.OptionsEndpoint != null && !_loaded.ContainsKey(d.OptionsEndpoint))
+            if (d.Type == ParameterType.Select && d.OptionsEndpoint != null && !_loaded.ContainsKey(d.OptionsEndpoint))
                 try
                 {
                     _loaded[d.OptionsEndpoint] = [.. (await Api.GetAsync<List<FormOptionDto>>(d.OptionsEndpoint))

@@ -495,7 +495,7 @@ public class Purchases : PluginComponentBase
             new ListAction<ListRow>
             {
                 Key = "ksef.purchase.preview", LabelKey = "Ksef.Purchase.Preview", Icon = "e-icons e-eye",
-                Placement = ListActionPlacement.ToolbarAndDropdown, Order = 10,
+                Placement = ListActionPlacement.Both, Order = 10,
                 Run = row => PreviewAsync(row.Id, row.Text("InvoiceNumber")),
             },
             new ListAction<ListRow>

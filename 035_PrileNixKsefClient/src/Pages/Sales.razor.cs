@@ -63,11 +63,11 @@ public class Sales : PluginComponentBase
         _actions =
         [
             new ListAction<ListRow> { Key = "ksef.sales.import", LabelKey = "Ksef.Sales.Import", Icon = "e-icons e-check",
-                Color = ActionColor.Success, Placement = ListActionPlacement.Context, Order = 10,
+                Color = ActionColor.Success, Placement = ListActionPlacement.Menu, Order = 10,
                 When = row => Status(row) == KsefSaleStatus.New,
                 Run = row => _import!.OpenAsync(row.Id) },
             new ListAction<ListRow> { Key = "ksef.sales.preview", LabelKey = "Ksef.Sales.Preview", Icon = "e-icons e-eye",
-                Placement = ListActionPlacement.Context, Order = 20,
+                Placement = ListActionPlacement.Menu, Order = 20,
                 Run = row => Prints.ShowAsync("ksef.sale-invoice", row.Id, row.Text("InvoiceNumber") ?? L["Ksef.Sale"]) },
             new ListAction<ListRow> { Key = "ksef.sales.skip", LabelKey = "Ksef.Sales.Skip", Icon = "e-icons e-close",
                 Order = 30, When = row => Status(row) is KsefSaleStatus.New or KsefSaleStatus.Imported,

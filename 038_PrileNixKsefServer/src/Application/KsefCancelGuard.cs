@@ -25,12 +25,12 @@ internal sealed class KsefCancelGuard(KsefDbContext db) : ISalesDocumentCancelGu
         // document.
         return [.. submissions.Select<KsefSubmission, DeleteNotice>(
             s => s is { Status: KsefSubmissionStatus.Accepted }
-                ? new(DeleteNoticeKind.Confirm, "ksef_accepted", s.KsefNumber ?? s.DocumentNumber) { Permission = "ksef.delete_sent" }
+                ? new(DeleteNoticeKind.Advisory, "ksef_accepted", s.KsefNumber ?? s.DocumentNumber) { Permission = "ksef.delete_sent" }
                 : s.IsFrozen
-                    ? new(DeleteNoticeKind.Confirm, "ksef_offline", s.DocumentNumber) { Permission = "ksef.delete_sent" }
+                    ? new(DeleteNoticeKind.Advisory, "ksef_offline", s.DocumentNumber) { Permission = "ksef.delete_sent" }
                     : s.Status is KsefSubmissionStatus.Pending && (s.SessionReference is not null || s.InvoiceReference is not null)
-                        ? new(DeleteNoticeKind.Block, "ksef_document_sending", s.DocumentNumber)
-                        : new(DeleteNoticeKind.Cascade, "ksef_submission", null))];
+                        ? new(DeleteNoticeKind.Blocking, "ksef_document_sending", s.DocumentNumber)
+                        : new(DeleteNoticeKind.AdvisoryBlocking, "ksef_submission", null))];
     }
 }
 

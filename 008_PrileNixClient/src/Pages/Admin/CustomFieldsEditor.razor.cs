@@ -422,7 +422,7 @@ public class CustomFieldsEditor : PluginComponentBase
         _model = new SaveCustomFieldRequest
         {
             Key = field?.Key ?? "",
-            Type = field?.Type ?? CustomFieldType.String,
+            Type = field?.Type ?? CustomFieldType.Text,
             Required = field?.Required ?? false,
             IsActive = field?.IsActive ?? true,
             Dictionary = field?.Dictionary

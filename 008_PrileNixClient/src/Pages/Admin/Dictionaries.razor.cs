@@ -170,7 +170,7 @@ public class Dictionaries : PluginComponentBase
     /// </summary>
     private static ListAction<T> EditAction<T>(string key, Action<T> edit) => new()
     {
-        Key = key, LabelKey = "Common.Edit", Icon = "e-icons e-edit", Placement = ListActionPlacement.Row,
+        Key = key, LabelKey = "Common.Edit", Icon = "e-icons e-edit", Placement = ListActionPlacement.Inline,
         Run = row => { edit(row); return Task.CompletedTask; },
     };
 

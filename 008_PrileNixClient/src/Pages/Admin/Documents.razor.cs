@@ -65,7 +65,7 @@ public class Documents : PluginComponentBase
             {
                 await EditAsync(t);
                 StateHasChanged();
-            }, ListActionPlacement.Primary, null, default, null, null, 100),
+            }, ListActionPlacement.Inline, null, default, null, null, 100),
             SimpleListActions.Action<DocumentTypeDto>("documents.next", "Documents.SetNext", "e-icons e-settings", async t =>
             {
                 await OpenNextAsync(t);
@@ -76,10 +76,10 @@ public class Documents : PluginComponentBase
 
     /// <summary>
     /// True when the edited type is numbered per register, or when its effective scope is not
-    /// Common. The effective scope is the pending choice in _model, or the saved scope when nothing
+    /// None. The effective scope is the pending choice in _model, or the saved scope when nothing
     /// was chosen. It selects the example set and adds the scope-token hint under the format field.
     /// </summary>
-    private bool Apart => _editing is { } type && (type.PerRegister || (_model.Scope ?? type.Scope) != NumberingScope.Common);
+    private bool Apart => _editing is { } type && (type.PerRegister || (_model.Scope ?? type.Scope) != NumberingScope.None);
 
     private string[] Examples => Apart ? ScopedExamples : CompanyExamples;
 
@@ -632,8 +632,8 @@ public class Documents : PluginComponentBase
                 __builder3.AddComponentParameter(332, "Options", (IEnumerable<SelectOption<DocumentKind>>)_kinds);
                 __builder3.AddComponentParameter(333, "Value", _apply.Kind);
                 // Changing the kind resets the scope to that kind's own scope. The Company kind
-                // gets Company scope, and every other kind gets Branch.
-                __builder3.AddComponentParameter(334, "ValueChanged", EventCallback.Factory.Create<DocumentKind>(this, (Func<DocumentKind, Task>)(v => ChangeApplyAsync(v, v == DocumentKind.Company ? NumberingScope.Company : NumberingScope.Branch))));
+                // gets None, and every other kind gets PointOfSale.
+                __builder3.AddComponentParameter(334, "ValueChanged", EventCallback.Factory.Create<DocumentKind>(this, (Func<DocumentKind, Task>)(v => ChangeApplyAsync(v, v == DocumentKind.Company ? NumberingScope.None : NumberingScope.PointOfSale))));
                 __builder3.CloseComponent();
                 __builder3.CloseElement();
                 __builder3.AddMarkupContent(335, "\n                ");
@@ -647,8 +647,8 @@ public class Documents : PluginComponentBase
                 __builder3.OpenComponent<EnumDropDown<NumberingScope>>(342);
                 __builder3.AddComponentParameter(343, "Value", _apply.Scope);
                 __builder3.AddComponentParameter(344, "ValueChanged", EventCallback.Factory.Create<NumberingScope>(this, (Func<NumberingScope, Task>)(v => ChangeApplyAsync(_apply.Kind, v))));
-                // Only Common and the kind's own scope can be chosen here.
-                __builder3.AddComponentParameter(345, "Options", ScopeOptions([NumberingScope.Common, _apply.Kind == DocumentKind.Company ? NumberingScope.Company : NumberingScope.Branch]));
+                // Only None and the kind's own scope can be chosen here; a Company kind's own scope is None.
+                __builder3.AddComponentParameter(345, "Options", ScopeOptions(_apply.Kind == DocumentKind.Company ? [NumberingScope.None] : [NumberingScope.None, NumberingScope.PointOfSale]));
                 __builder3.CloseComponent();
                 __builder3.CloseElement();
                 __builder3.CloseElement();
@@ -783,10 +783,10 @@ public class Documents : PluginComponentBase
     private void SetScope(NumberingScope scope)
     {
         _model.Scope = scope;
-        if (scope == NumberingScope.Common)
+        if (scope == NumberingScope.None)
         {
             // Only the first example is swapped between its company and scoped forms. For example,
-            // "{SYMBOL}/{YYYY}/{N:6}" becomes "{SYMBOL}/{SCOPE}/{YYYY}/{N:6}" when leaving Common.
+            // "{SYMBOL}/{YYYY}/{N:6}" becomes "{SYMBOL}/{SCOPE}/{YYYY}/{N:6}" when leaving None.
             // Any other format, including the other examples, is kept as typed.
             _model.Format = _model.Format == ScopedExamples[0] ? CompanyExamples[0] : _model.Format;
         }
@@ -802,9 +802,9 @@ public class Documents : PluginComponentBase
         _kinds = new[] { default(DocumentKind), DocumentKind.Company }
             .Select(k => new SelectOption<DocumentKind>(k, L.Enum(k)))
             .ToList();
-        // Opens with the default kind and Branch scope, the same pairing ChangeApplyAsync uses for
+        // Opens with the default kind and PointOfSale scope, the same pairing ChangeApplyAsync uses for
         // any kind other than Company.
-        await ChangeApplyAsync(default, NumberingScope.Branch);
+        await ChangeApplyAsync(default, NumberingScope.PointOfSale);
         _applyOpen = true;
     }
 

@@ -69,7 +69,7 @@ public partial class ExchangeRates : PluginComponentBase
                 Key        = "core.exchange-rate.edit",
                 LabelKey   = "Common.Edit",
                 Icon       = "e-icons e-edit",
-                Placement  = ListActionPlacement.RowMenu,
+                Placement  = ListActionPlacement.Menu,
                 Permission = "core.exchange_rates.manage",
                 Order      = 10,
                 When       = IsManual,

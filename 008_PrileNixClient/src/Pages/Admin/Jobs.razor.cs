@@ -45,7 +45,7 @@ public partial class Jobs : PluginComponentBase
                 color: ActionColor.Primary),
             SimpleListActions.Edit<JobDto>("jobs.edit", Edit),
             SimpleListActions.Action<JobDto>("jobs.history", "Jobs.History", "e-icons e-clock", HistoryAsync,
-                ListActionPlacement.RowOnly, order: 200)
+                ListActionPlacement.Inline, order: 200)
         ];
     }
 

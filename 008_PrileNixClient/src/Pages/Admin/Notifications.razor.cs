@@ -76,7 +76,7 @@ public class Notifications : PluginComponentBase
                     await RetryAsync(n.Id);
                     StateHasChanged();
                 },
-                ListActionPlacement.ListTools, Pending, order: 10),
+                ListActionPlacement.Inline, Pending, order: 10),
             SimpleListActions.Action<NotificationDto>(
                 "notifications.cancel", "Common.Cancel", "e-icons e-close",
                 async n =>
@@ -84,7 +84,7 @@ public class Notifications : PluginComponentBase
                     await CancelAsync(n.Id);
                     StateHasChanged();
                 },
-                ListActionPlacement.ListTools, Pending, order: 20),
+                ListActionPlacement.Inline, Pending, order: 20),
         ];
     }
 

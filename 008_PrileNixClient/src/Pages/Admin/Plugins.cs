@@ -38,9 +38,9 @@ public class Plugins : PrileNix.Contracts.Client.PluginComponentBase
         _actions =
         [
             SimpleListActions.Action<PluginInfo>("plugins.enable", "Plugins.Enable", "e-icons e-check", p => SetEnabledAsync(p, true),
-                placement: ListActionPlacement.RowAndMenu, when: p => !p.Enabled && p.Licensed && p.NotDistributed is null, ActionColor.Success),
+                placement: ListActionPlacement.Both, when: p => !p.Enabled && p.Licensed && p.NotDistributed is null, ActionColor.Success),
             SimpleListActions.Action<PluginInfo>("plugins.disable", "Plugins.Disable", "e-icons e-close", p => SetEnabledAsync(p, false),
-                placement: ListActionPlacement.RowAndMenu, when: p => p.Enabled),
+                placement: ListActionPlacement.Both, when: p => p.Enabled),
         ];
     }
 

@@ -176,7 +176,7 @@ public sealed class ViewDraft
         // below. A section naming a tab that is not in the view falls back to null.
         draft.Tabs.AddRange(view.Tabs.Select(t => new DraftTab { Key = t.Key, LabelKey = t.LabelKey, Labels = LanguageTexts.From(t.Labels), Icon = t.Icon, Condition = DraftCondition.From(t.VisibleWhen) }));
         // A view saved without pinned sub-objects opens with the placement Right.
-        draft.PinnedPlacement = view.Pinned?.Placement ?? PinnedPlacement.Right;
+        draft.PinnedPlacement = view.Pinned?.Placement ?? PinnedPlacement.Side;
         draft.Pinned.AddRange((view.Pinned?.Fields ?? []).Select(p => new DraftPinned { Key = p.Key, Editable = p.Editable }));
         foreach (var section in view.Sections)
         {
@@ -313,7 +313,7 @@ public sealed class DraftSection
     public FieldLabelPosition LabelPosition { get; set; }
 
     /// <summary>How wide a field's label gets.</summary>
-    public LabelWidth LabelWidth { get; set; } = LabelWidth.Normal;
+    public LabelWidth LabelWidth { get; set; } = LabelWidth.Medium;
 
     /// <summary>How the section stands out on the page.</summary>
     public SectionTone Tone { get; set; }

@@ -149,12 +149,12 @@ public sealed class ListDescriber
         ListFieldType.Number when decimal.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number)
             => number.ToString("0.############", culture),
 
-        ListFieldType.Moment when DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var moment)
+        ListFieldType.DateTime when DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var moment)
             => _reader.Local(moment) is var local && local.TimeOfDay == TimeSpan.Zero
                 ? local.ToString("d", culture)
                 : local.ToString("g", culture),
 
-        ListFieldType.Flag when bool.TryParse(value, out var flag)
+        ListFieldType.Boolean when bool.TryParse(value, out var flag)
             => _localizer[flag ? "Common.Yes" : "Common.No"],
 
         _ when field.ValuePrefix is { } prefix

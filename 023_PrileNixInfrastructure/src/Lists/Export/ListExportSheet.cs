@@ -154,11 +154,11 @@ public sealed class ListExportSheet(IStringLocalizer localizer, ListRuleSet rule
     public string Text(ListExportColumn column, object? value, ListRuleResult? rule = null, bool shorten = false)
     {
         var full = Full(column, value, rule?.Format ?? ListValueFormat.Text);
-        // Shortening applies only to the Image format. With the default limit of 30, a
+        // Shortening applies only to the Thumbnail format. With the default limit of 30, a
         // 40-character value becomes its first 30 characters, trailing blanks trimmed, plus "…".
         var limit = rule?.MaxLength ?? 30;
 
-        return shorten && rule?.Format == ListValueFormat.Image && full.Length > limit
+        return shorten && rule?.Format == ListValueFormat.Thumbnail && full.Length > limit
             ? string.Concat(full.AsSpan(0, limit).TrimEnd(), "…")
             : full;
     }

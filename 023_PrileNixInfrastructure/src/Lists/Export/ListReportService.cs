@@ -190,7 +190,7 @@ public sealed partial class ListReportService: IListReports
         List<bool> desc = plan.Groups.Select(((ResolvedListPath, ListGroupPeriod) g) => plan.Definition.Sort.FirstOrDefault((ListSort s) => Same(s.Path, g.Item1.Path))?.Descending ?? false).ToList();
         // Sort entries on a group without a period are dropped, because their direction already
         // goes into `desc`.
-        List<ListSort> sort = plan.Definition.Sort.Where((ListSort s) => plan.Groups.All(((ResolvedListPath, ListGroupPeriod) g) => !Same(g.Item1.Path, s.Path) || g.Item2 != ListGroupPeriod.None)).ToList();
+        List<ListSort> sort = plan.Definition.Sort.Where((ListSort s) => plan.Groups.All(((ResolvedListPath, ListGroupPeriod) g) => !Same(g.Item1.Path, s.Path) || g.Item2 != ListGroupPeriod.Value)).ToList();
         // The list's default sort is used only when nothing else orders the rows, and only for
         // paths this user can resolve.
         if (sort.Count == 0 && plan.Groups.Count == 0)

@@ -236,8 +236,8 @@ internal sealed class XlsxExportWriter : IListExportWriter
         switch (rule?.Format)
         {
             case ListValueFormat.Integer: return Decimals(0);
-            case ListValueFormat.Decimal1: return Decimals(2);
-            case ListValueFormat.Decimal4: return Decimals(4);
+            case ListValueFormat.Currency: return Decimals(2);
+            case ListValueFormat.Volume: return Decimals(4);
         }
 
         var format = column.Field.Format;
