@@ -44,6 +44,20 @@ public sealed class CashTests(FinanceHost host)
     }
 
     [Fact]
+    public async Task A_refusal_reads_in_English_with_its_argument_filled_in()
+    {
+        var admin = await host.AdminAsync();
+        var register = await PostAsync(admin, "/api/finance/registers", new SaveRegisterRequest { Code = "BANK-T", Name = "Teksty", Type = RegisterType.Bank });
+        using var request = new HttpRequestMessage(HttpMethod.Post, "/api/finance/cash/operations")
+        {
+            Content = JsonContent.Create(new SaveOperationRequest { RegisterId = register, Direction = CashDirection.Income, Amount = 1m }, options: ApiJson.Options),
+        };
+        request.Headers.AcceptLanguage.ParseAdd("en");
+        var problem = await (await admin.SendAsync(request)).Content.ReadFromJsonAsync<System.Text.Json.JsonElement>();
+        Assert.Equal("Register BANK-T has no open report.", problem.GetProperty("title").GetString());
+    }
+
+    [Fact]
     public async Task A_cash_report_is_opened_closed_and_reopened_only_while_it_is_the_last()
     {
         var admin = await host.AdminAsync();

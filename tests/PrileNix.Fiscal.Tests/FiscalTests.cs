@@ -54,6 +54,20 @@ public sealed class FiscalTests(FiscalHost host)
     }
 
     [Fact]
+    public async Task A_refusal_reads_in_English_with_its_argument_filled_in()
+    {
+        var admin = await host.AdminAsync();
+        await host.PrinterAsync(admin);
+        using var request = new HttpRequestMessage(HttpMethod.Post, "/api/fiscal/printers")
+        {
+            Content = JsonContent.Create(new SaveFiscalPrinterRequest { PointOfSaleId = host.PointOfSaleId, Code = "SIM", Name = "X", Host = "127.0.0.1" }, options: ApiJson.Options),
+        };
+        request.Headers.AcceptLanguage.ParseAdd("en");
+        var problem = await (await admin.SendAsync(request)).Content.ReadFromJsonAsync<System.Text.Json.JsonElement>();
+        Assert.Equal("The printer code SIM is already used.", problem.GetProperty("title").GetString());
+    }
+
+    [Fact]
     public async Task A_direct_sale_receipt_is_printed_once_and_printing_it_again_does_not_print_twice()
     {
         var admin = await host.AdminAsync();
