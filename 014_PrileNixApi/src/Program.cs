@@ -133,6 +133,7 @@ try
     builder.Services.AddCoreFiles(builder.Configuration, builder.Environment.ContentRootPath);
     builder.Services.AddCatalogLocalization();
     builder.Services.AddSignalR();
+    builder.Services.AddMcpEndpoint();
     builder.Services.AddSingleton<PrileNix.Infrastructure.Operations.IOperationBroadcaster, HubOperationBroadcaster>();
     builder.Services.AddScoped<IUserNotices, HubUserNotices>();
 
@@ -574,6 +575,7 @@ try
     api.MapLogEndpoints();
     api.MapLicenseEndpoints();
     api.MapServiceAccessEndpoints();
+    api.MapMcpEndpoints();
     app.MapHub<OperationsHub>("/api/operations/hub");
     foreach (var plugin in plugins.Loaded.Where(p => p.Instance != null))
     {
