@@ -684,7 +684,7 @@ public sealed class ListExpression
             switch (token.Kind)
             {
                 case Kind.Number:
-                    return new Constant(token.Position, decimal.Parse(token.Value, CultureInfo.InvariantCulture));
+                    return new Constant(token.Position, ParseNumber(token));
 
                 case Kind.Text:
                     return new Constant(token.Position, token.Value);
@@ -701,7 +701,7 @@ public sealed class ListExpression
                     // A minus is folded only into a number that follows it; before a column or
                     // bracket it is unexpected. In "a - 3", Sum has already taken the minus as
                     // subtraction.
-                    if (token.Value == "-" && Current.Kind is Kind.Number) return new Constant(token.Position, -decimal.Parse(Next().Value, CultureInfo.InvariantCulture));
+                    if (token.Value == "-" && Current.Kind is Kind.Number) return new Constant(token.Position, -ParseNumber(Next()));
 
                     break;
 
@@ -756,6 +756,11 @@ public sealed class ListExpression
 
             return new Call(name.Position, function.Canonical, arguments);
         }
+
+        private static decimal ParseNumber(Token token)
+            => decimal.TryParse(token.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out var number)
+                ? number
+                : throw new ListExpressionException("unexpected", token.Position, token.Value);
 
         private void SkipWord(string word)
         {

@@ -544,7 +544,7 @@ public sealed class ListQueryBuilder
                 _ => value,
             };
         }
-        catch (FormatException)
+        catch (Exception ex) when (ex is FormatException or OverflowException)
         {
             throw new DomainException("list_invalid_filter");
         }
