@@ -298,9 +298,20 @@ public class ComposeDialog : PluginComponentBase
         _busy = true;
         try
         {
-            // Selecting more than 20 files makes GetMultipleFiles throw. The finally block still
-            // clears _busy.
-            foreach (var file in args.GetMultipleFiles(20))
+            // Selecting more than 20 files makes GetMultipleFiles throw; the error is shown and
+            // nothing is attached. The finally block still clears _busy.
+            IReadOnlyList<IBrowserFile> files;
+            try
+            {
+                files = args.GetMultipleFiles(20);
+            }
+            catch (InvalidOperationException ex)
+            {
+                Notifier.Error(ex.Message);
+                return;
+            }
+
+            foreach (var file in files)
             {
                 if (file.Size > MaxAttachmentBytes)
                 {
