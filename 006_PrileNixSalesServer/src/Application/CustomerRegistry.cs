@@ -125,6 +125,7 @@ internal sealed class CustomerRegistry(SalesDbContext db, IUnitOfWork unitOfWork
             {
                 customer.Classify(customer.Type, customer.Roles | roles);
             }
+            await db.SaveChangesAsync(ct);
         }, cancellationToken);
 
     public async Task<Guid?> FindPrivateByEmailAsync(string email, CancellationToken cancellationToken = default)
