@@ -43,5 +43,6 @@ public sealed class PointOfSaleWarehouses(SalesDbContext db, DocumentPoints poin
         // The target keeps its default warehouse, and the moved warehouse is added to the end of
         // its list.
         target.SetWarehouses(target.WarehouseId, [.. target.WarehouseIds, warehouseId]);
+        await db.SaveChangesAsync(cancellationToken);
     }
 }
