@@ -90,6 +90,19 @@ public sealed class OrderTests(SalesHost host)
     }
 
     [Fact]
+    public async Task The_credit_limit_counts_the_confirmed_order_once_and_the_other_open_orders_in_full()
+    {
+        var product = await host.ProductAsync("OR4", 50m, stock: 100);
+        var limited = await PostAsync(host.Admin, "/api/sales/customers", new SaveCustomerRequest { Name = "Limited 700", CreditLimit = 700m });
+        var (_, clerk) = await host.UserAsync("credit-clerk", SalesPermissions.ViewOrders, SalesPermissions.ManageOrders);
+        // 615 gross under a limit of 700 passes; another 123 on top of it does not.
+        var first = await PostAsync(host.Admin, "/api/sales/orders", Order(limited, product, 10));
+        await OkAsync(clerk.PostAsJsonAsync($"/api/sales/orders/{first}/confirm", new ConfirmSalesOrderRequest(), ApiJson.Options));
+        var second = await PostAsync(host.Admin, "/api/sales/orders", Order(limited, product, 2));
+        Assert.Equal("customer_credit_limit_exceeded", (await RefusedAsync(clerk.PostAsJsonAsync($"/api/sales/orders/{second}/confirm", new ConfirmSalesOrderRequest(), ApiJson.Options))).Code);
+    }
+
+    [Fact]
     public async Task Stats_sum_the_period_sales_and_count_orders_by_status()
     {
         var product = await host.ProductAsync("ST1", 100m, stock: 5);

@@ -246,7 +246,7 @@ public sealed class SalesOrderService(
             // The credit limit covers this order together with the customer's open orders.
             if (customer.CreditLimit is { } limit && !allowCreditOverride)
             {
-                var exposure = await OpenOrdersGrossAsync(customer.Id, ct) + order.GrossTotal;
+                var exposure = await OpenOrdersGrossAsync(customer.Id, ct) + (order.Status == SalesOrderStatus.Draft ? 0m : order.GrossTotal);
 
                 // External receivables (created by other modules) are added on top of outstanding orders.
                 foreach (var source in exposures) exposure += await source.GetOpenAmountAsync(customer.Id, ct);
