@@ -908,7 +908,8 @@ public sealed partial class SalesDocument : AggregateRoot
 
     private static IReadOnlyDictionary<string, string> ReadFields(string? json)
     {
-        try { return JsonSerializer.Deserialize<Dictionary<string, string>>(json!) ?? new Dictionary<string, string>(); }
+        if (json is null) return new Dictionary<string, string>();
+        try { return JsonSerializer.Deserialize<Dictionary<string, string>>(json) ?? new Dictionary<string, string>(); }
         catch (JsonException) { return new Dictionary<string, string>(); }
     }
 
