@@ -89,7 +89,7 @@ internal sealed class SalesInvoicePrintProvider(
                 invoice.IsAdvanceDocument ? Math.Abs(invoice.GrossTotal)
                     : advanceSettlement != null ? invoice.ToPay
                     : invoice.CurrencyGross ?? invoice.GrossTotal,
-                context.Culture, invoice.Currency),
+                context.Culture, !invoice.IsAdvanceDocument && advanceSettlement != null ? null : invoice.Currency),
             Notes = PrintVat.Join(SplitPaymentNote(invoice, L),
                 PrintVat.Join(PrintVat.Join(AdvanceNotes(invoice, order, advanceSettlement, context, L),
                 vatRates.Notes(invoice.Lines.Select(l => l.VatCode), invoice.ExemptionBasis)),
