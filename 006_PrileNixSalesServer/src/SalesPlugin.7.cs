@@ -52,19 +52,19 @@ public sealed partial class SalesPlugin : IServerPlugin
         // DocumentPoints comparte su emisor. Tests: V-* / SalesInvariant*.
         services.AddScoped<SalesAdvanceInvoices>();
         services.AddScoped<DocumentPoints>();
-        services.AddSingleton<PrileNix.Sales.Contracts.IAdvanceInvoices>(sp =>
+        services.AddScoped<PrileNix.Sales.Contracts.IAdvanceInvoices>(sp =>
             sp.GetRequiredService<SalesAdvanceInvoices>());
-        services.AddSingleton<PrileNix.Sales.Contracts.ISalesOrderShipping>(sp =>
+        services.AddScoped<PrileNix.Sales.Contracts.ISalesOrderShipping>(sp =>
             sp.GetRequiredService<OrderShippingService>());
-        services.AddSingleton<PrileNix.Sales.Contracts.ISalesDocumentReader>(sp =>
+        services.AddScoped<PrileNix.Sales.Contracts.ISalesDocumentReader>(sp =>
             sp.GetRequiredService<SalesDocumentReader>());
-        services.AddSingleton<PrileNix.Sales.Contracts.IDocumentPoints>(sp =>
+        services.AddScoped<PrileNix.Sales.Contracts.IDocumentPoints>(sp =>
             sp.GetRequiredService<DocumentPoints>());
 
         // Portal cliente (v0.7.16).
         services.AddScoped<PortalService>();
         services.AddScoped<PortalAuthService>();
-        services.AddSingleton<PrileNix.Sales.Contracts.ICustomerPortal>(sp =>
+        services.AddScoped<PrileNix.Sales.Contracts.ICustomerPortal>(sp =>
             sp.GetRequiredService<PortalService>());
 
         // Primera configuración (v0.8.3).
