@@ -916,9 +916,12 @@ public class Logs : PluginComponentBase
     {
         // Export uses the filter fields as they are now, not the query of the last loaded page. A
         // filter changed without pressing Refresh is already applied to the CSV.
-        var bytes = await Api.GetBytesAsync("api/logs/export?" + Query(1));
-        // The export file name uses the browser's local time, to the minute.
-        await SaveAsync(bytes, "text/csv", $"logs-{DateTime.Now:yyyyMMdd-HHmm}.csv");
+        await TryAsync(async () =>
+        {
+            var bytes = await Api.GetBytesAsync("api/logs/export?" + Query(1));
+            // The export file name uses the browser's local time, to the minute.
+            await SaveAsync(bytes, "text/csv", $"logs-{DateTime.Now:yyyyMMdd-HHmm}.csv");
+        });
     }
 
     private Task TailAsync(string name) =>
@@ -927,8 +930,11 @@ public class Logs : PluginComponentBase
 
     private async Task DownloadAsync(string name)
     {
-        var bytes = await Api.GetBytesAsync("api/logs/files/" + Uri.EscapeDataString(name) + "/download");
-        await SaveAsync(bytes, "text/plain", name);
+        await TryAsync(async () =>
+        {
+            var bytes = await Api.GetBytesAsync("api/logs/files/" + Uri.EscapeDataString(name) + "/download");
+            await SaveAsync(bytes, "text/plain", name);
+        });
     }
 
     private async Task SaveAsync(byte[] bytes, string type, string fileName)
