@@ -619,6 +619,7 @@ public class Login : ComponentBase
             // field does not disappear.
             _smsSent = failed is null || _smsSent;
         }
+        catch (HttpRequestException) { _error = L["Error.network"]; }
         finally { _busy = false; }
     }
 
@@ -633,6 +634,7 @@ public class Login : ComponentBase
             // Unlike SMS, a failed resend clears the sent note.
             _emailSent = failed is null;
         }
+        catch (HttpRequestException) { _error = L["Error.network"]; }
         finally { _busy = false; }
     }
 
@@ -662,6 +664,7 @@ public class Login : ComponentBase
             // on screen to try again.
             if (_error is null) _setupMethod = method;
         }
+        catch (HttpRequestException) { _error = L["Error.network"]; }
         finally { _busy = false; }
     }
 
