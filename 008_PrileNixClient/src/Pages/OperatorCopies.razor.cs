@@ -80,7 +80,7 @@ public partial class OperatorCopies : IDisposable
             KeepWeekly = plan.KeepWeekly
         };
         // A missing or malformed time leaves the picker empty instead of failing.
-        _time = TimeOnly.TryParseExact(plan.Time, "HH:mm", out var t) ? t : null;
+        _time = TimeOnly.TryParseExact(plan.Time, "HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var t) ? t : null;
         // Show runs after every load and save, so typed passwords are cleared each time.
         _password = null;
         _passwordRepeat = null;
