@@ -127,8 +127,10 @@ public sealed class AuthService(HttpClient http, IJSRuntime js) {
 	public async Task<ApiError?> ServiceSignInAsync(string code, string database, string language) {
 		_language = language;
 		// the target database rides the same header a password sign-in sends
-		if (!string.IsNullOrEmpty(database))
+		if (!string.IsNullOrEmpty(database)) {
 			Database = database;
+			await js.InvokeVoidAsync("localStorage.setItem", DatabaseKey, database);
+		}
 		var (answer, error) = await PostAnonymousAsync<LoginResponse>("api/auth/service",
 			new ServiceLoginRequest { Code = code });
 		if (error is null)
@@ -324,10 +326,15 @@ public sealed class AuthService(HttpClient http, IJSRuntime js) {
 		if (forceRefresh || _tokens.ExpiresAt - DateTimeOffset.UtcNow < RefreshMargin) {
 			// concurrent callers share one refresh rather than racing with two
 			_refresh ??= RefreshAsync();
-			var refreshed = await _refresh;
-			// Every caller awaiting the shared task sets this to null; that is harmless once the
-			// task has finished.
-			_refresh = null;
+			bool refreshed;
+			try {
+				refreshed = await _refresh;
+			}
+			finally {
+				// Every caller awaiting the shared task sets this to null; that is harmless once the
+				// task has finished.
+				_refresh = null;
+			}
 			// A failed refresh ends the session, because the refresh token can no longer renew it.
 			if (!refreshed) {
 				await ClearAsync();
