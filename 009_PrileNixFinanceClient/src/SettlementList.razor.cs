@@ -68,7 +68,7 @@ public partial class SettlementList : PluginComponentBase
         _ribbon = CustomerId is not null
             ? [RibbonAction.Create("finance.settlement.new", "Finance.Settlement.New", OpenNewAsync, "finance.settlements.manage"),
                settleMany,
-               new RibbonAction { Key = "finance.settlement.settle", LabelKey = "Finance.Settlement.Settle", Icon = "e-icons e-check", Group = "process", Permission = "finance.settlements.view", Run = () => { _settleOpen = true; return Task.CompletedTask; } }]
+               new RibbonAction { Key = "finance.settlement.settle", LabelKey = "Finance.Settlement.Settle", Icon = "e-icons e-check", Group = "process", Permission = "finance.cash.operate", Run = () => { _settleOpen = true; return Task.CompletedTask; } }]
             : [RibbonAction.Create("finance.settlement.new", "Finance.Settlement.New", OpenNewAsync, "finance.settlements.manage"),
                settleMany];
     }
@@ -103,8 +103,8 @@ public partial class SettlementList : PluginComponentBase
     private async Task SetAsync(SettlementKind kind, string scope)
     {
         // the selection holds row ids, and a selected row might not be on the other
-        // kind's page — never batch-settle what the user can't see.
-        if (kind != _kind) _selection?.Clear();
+        // kind's or scope's page — never batch-settle what the user can't see.
+        if (kind != _kind || scope != _scope) _selection?.Clear();
         _kind = kind;
         _scope = scope;
 
