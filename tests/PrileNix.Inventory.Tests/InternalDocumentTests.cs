@@ -61,6 +61,21 @@ public sealed class InternalDocumentTests(InventoryHost host)
     }
 
     [Fact]
+    public async Task A_write_off_is_deleted_only_as_an_internal_document_and_not_as_a_plain_movement()
+    {
+        var admin = await host.AdminAsync();
+        var kiln = await host.WarehouseAsync("KILN");
+        var rope = await host.ProductAsync("ROPE");
+        await MoveAsync(admin, StockMovementType.Receipt, null, kiln, rope, 5);
+        var lt = await PostAsync(admin, "/api/inventory/internal", Document(StockMovementType.WriteOff, kiln, "ZNISZ", (rope, 2, null)));
+
+        Assert.Equal(404, (await ProblemAsync(admin.DeleteAsync($"/api/inventory/movements/{lt}"))).Status);
+        Assert.Equal(3m, (await StockAsync(admin, kiln, rope)).OnHand);
+        await OkAsync(admin.DeleteAsync($"/api/inventory/internal/{lt}"));
+        Assert.Equal(5m, (await StockAsync(admin, kiln, rope)).OnHand);
+    }
+
+    [Fact]
     public async Task An_internal_draft_is_edited_and_posted_and_a_posted_one_changes_only_with_the_posted_right()
     {
         var admin = await host.AdminAsync();

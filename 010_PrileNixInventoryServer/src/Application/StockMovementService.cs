@@ -67,7 +67,7 @@ public sealed class StockMovementService(
     public async Task DeleteAsync(Guid id, bool canChangePosted, CancellationToken cancellationToken = default,
         bool internalDocument = false)
     {
-        var movement = await EditableAsync(id, canChangePosted, cancellationToken, false, internalDocument);
+        var movement = await EditableAsync(id, canChangePosted, cancellationToken, true, internalDocument);
         var before = Snapshot(movement);
         if (movement.Status == StockMovementStatus.Posted)
             await RevertAsync(movement, cancellationToken);
