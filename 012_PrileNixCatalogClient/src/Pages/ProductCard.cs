@@ -68,9 +68,8 @@ public class ProductCard : PluginComponentBase
         _uploading = true;
         try
         {
-            // GetMultipleFiles throws when more than 20 files are picked. The finally still clears
-            // _uploading, but the reload at the end is then skipped.
-            foreach (var file in args.GetMultipleFiles(20))
+            // Only the first 20 picked files are taken; any beyond that are skipped.
+            foreach (var file in args.GetMultipleFiles(args.FileCount).Take(20))
             {
                 // Size is the browser-reported size. An oversized file gets its own error and the
                 // remaining files still go through.
