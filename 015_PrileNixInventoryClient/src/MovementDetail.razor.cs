@@ -124,10 +124,14 @@ public class MovementDetail : PluginComponentBase
         {
             // Recorded before the await, so a parameter set with the same id that arrives during
             // the request does not start a second fetch.
-            _loaded = MovementId;
+            var id = MovementId;
+            _loaded = id;
             await TryAsync(async () =>
-                _movement = await Api.GetAsync<StockMovementDto>(
-                    $"api/inventory/movements/{MovementId}"));
+                _movement = KeepIfCurrent(id, await Api.GetAsync<StockMovementDto>(
+                    $"api/inventory/movements/{id}")));
         }
     }
+
+    private StockMovementDto? KeepIfCurrent(Guid id, StockMovementDto? fetched)
+        => _loaded == id ? fetched : _movement;
 }
