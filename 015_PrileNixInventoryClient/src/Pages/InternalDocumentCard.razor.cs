@@ -820,7 +820,7 @@ public class InternalDocumentCard : PluginComponentBase
                 Quantity = l.Quantity,
                 // Ввод цены нужен там, где формируется партия с её ценой; в остальных
                 // документах он неактивен.
-                UnitPrice = PriceEditable(null) || _document.Type == StockMovementType.Repack && l.Incoming
+                UnitPrice = InternalStockDocuments.IsIncoming(_document.Type) || _document.Type == StockMovementType.Repack && l.Incoming
                     ? l.UnitPrice
                     : null,
                 Incoming = l.Incoming
@@ -964,7 +964,14 @@ public class InternalDocumentCard : PluginComponentBase
                     $"api/inventory/internal/{_document.Id}/photos", new UploadImageRequest(dataUrl)));
             }
 
+            // The form keeps its unsaved values; only the document with its photos is refreshed.
+            var edits = _model;
             await LoadAsync(_document.Id);
+            _model = edits;
+        }
+        catch (InvalidOperationException ex)
+        {
+            Notifier.Error(ex.Message);
         }
         finally
         {
@@ -976,7 +983,11 @@ public class InternalDocumentCard : PluginComponentBase
     {
         if (_document is not null
             && await TryAsync(() => Api.DeleteAsync($"api/inventory/internal/{_document.Id}/photos/{photo.Id}")))
+        {
+            var edits = _model;
             await LoadAsync(_document.Id);
+            _model = edits;
+        }
     }
 
     private static RenderFragment Text(int sequence, string text) => b => b.AddContent(sequence, text);
