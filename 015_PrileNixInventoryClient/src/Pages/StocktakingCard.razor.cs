@@ -92,10 +92,18 @@ public partial class StocktakingCard : PluginComponentBase
 
     private async Task ImportAsync(InputFileChangeEventArgs args)
     {
-        // Files larger than 5 MiB make the stream throw while reading, so only files up to that
-        // size are imported.
-        using var reader = new StreamReader(args.File.OpenReadStream(5_242_880));
-        var content = await reader.ReadToEndAsync();
+        // Files larger than 5 MiB make the stream throw; that is reported and nothing is imported.
+        string content;
+        try
+        {
+            using var reader = new StreamReader(args.File.OpenReadStream(5_242_880));
+            content = await reader.ReadToEndAsync();
+        }
+        catch (IOException ex)
+        {
+            Notifier.Error(ex.Message);
+            return;
+        }
         if (await TryAsync(async () => _import = await Api.PostAsync<ImportCountsResultDto>(
             $"api/inventory/stocktakings/{Id}/import", new ImportCountsRequest(content))))
         {
