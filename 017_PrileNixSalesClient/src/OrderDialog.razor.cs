@@ -335,6 +335,7 @@ public partial class OrderDialog : PluginComponentBase
             }
         });
 
+        await Points.EnsureLoadedAsync();
         // The warehouse is the point of sale's, else the first active one, else Guid.Empty. A new
         // order starts with one empty line.
         _model = new CreateSalesOrderRequest
