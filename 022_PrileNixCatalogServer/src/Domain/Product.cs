@@ -81,7 +81,7 @@ public sealed class Product : AggregateRoot
     {
         ShortDescription = Limit(shortDescription, 500, "product_short_description_too_long");
         Description = Limit(description, 20000, "product_description_too_long");
-        Translations = translations!;
+        Translations = translations ?? "{}";
         External = external;
     }
 
