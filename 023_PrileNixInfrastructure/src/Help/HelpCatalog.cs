@@ -322,7 +322,7 @@ public sealed class HelpCatalog
             var end = body.IndexOf("\n---", 3, StringComparison.Ordinal);
             if (end > 0)
             {
-                foreach (var line in body[4..end].Split('\n'))
+                foreach (var line in body[Math.Min(4, end)..end].Split('\n'))
                 {
                     var colon = line.IndexOf(':', StringComparison.Ordinal);
                     if (colon > 0)
