@@ -16,6 +16,7 @@ public sealed class BackupScheduler : BackgroundService
 
     private readonly BackupService backups;
     private readonly ILogger<BackupScheduler> logger;
+    private CancellationToken stopping;
 
     public BackupScheduler(BackupService backups, ILogger<BackupScheduler> logger)
     {
@@ -26,6 +27,7 @@ public sealed class BackupScheduler : BackgroundService
     /// <inheritdoc />
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
+        stopping = stoppingToken;
         try
         {
             // Nothing runs in the first 30 seconds; a stop during this wait ends the service
@@ -54,7 +56,7 @@ public sealed class BackupScheduler : BackgroundService
         {
             await action();
         }
-        catch (Exception exception) when (exception is not OperationCanceledException)
+        catch (Exception exception) when (exception is not OperationCanceledException || !stopping.IsCancellationRequested)
         {
             logger.LogError(exception, "The schedule of the copies of the installation failed");
         }
