@@ -837,6 +837,14 @@ public sealed partial class DatabaseProvisioner
                 created = true;
                 await tool.RestoreAsync(targetConnection, Path.Combine(BackupFolder(), copy.FileName), cancellationToken);
             }
+            catch (OperationCanceledException)
+            {
+                // A cancelled copy drops the target only when this call created it, and the
+                // database is served again where it was.
+                if (created) await DropOnServerAsync(target, databaseName);
+                _catalog.SetAvailable(key);
+                throw;
+            }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // The target is dropped only when this call created it. An existing database by
