@@ -102,3 +102,28 @@ public sealed class JobScheduleSaveTests(MigratedDatabase fixture) : IClassFixtu
         Assert.Equal(next is null ? null : DateTimeOffset.Parse(next), schedule.NextRunAt);
     }
 }
+
+/// <summary>Claiming queued runs of "core.cleanup-job-runs", a job whose runs must not overlap.</summary>
+public sealed class JobClaimTests(MigratedDatabase fixture) : IClassFixture<MigratedDatabase>
+{
+    private const string Job = "core.cleanup-job-runs";
+    private readonly MigratedDatabase _fixture = fixture;
+
+    [Fact]
+    public async Task Two_due_runs_of_a_job_that_must_not_overlap_start_one_at_a_time()
+    {
+        var scheduler = _fixture.Services.GetRequiredService<JobScheduler>();
+        _fixture.Clock.Now = DateTimeOffset.Parse("2025-07-05T10:00:00Z");
+        // A manual run and a retry, both due in the same pass.
+        await scheduler.EnqueueAsync(Job, JobTrigger.Manual, null, CancellationToken.None);
+        await scheduler.EnqueueAsync(Job, JobTrigger.Retry, null, CancellationToken.None, attempt: 2);
+
+        Assert.Single(await scheduler.StartQueuedAsync(CancellationToken.None));
+        await scheduler.WhenIdleAsync();
+
+        await using var scope = _fixture.Services.CreateAsyncScope();
+        var statuses = await scope.ServiceProvider.GetRequiredService<CoreDbContext>().JobRuns.AsNoTracking()
+            .Where(r => r.JobKey == Job).OrderBy(r => r.Status).Select(r => r.Status).ToListAsync();
+        Assert.Equal([JobRunStatus.Queued, JobRunStatus.Succeeded], statuses);
+    }
+}

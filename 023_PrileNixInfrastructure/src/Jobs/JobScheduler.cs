@@ -154,7 +154,7 @@ public sealed class JobScheduler(IServiceScopeFactory scopes, JobCatalog catalog
                 {
                     // Skipped rows are not changed, so they stay Queued and become unlocked at
                     // commit, ready for a later pass.
-                    if (!catalog.Find(run.JobKey).AllowConcurrent && await db.JobRuns.AnyAsync(r => r.JobKey == run.JobKey && r.Status == JobRunStatus.Running, ct)) continue;
+                    if (!catalog.Find(run.JobKey).AllowConcurrent && (result.Any(r => r.JobKey == run.JobKey) || await db.JobRuns.AnyAsync(r => r.JobKey == run.JobKey && r.Status == JobRunStatus.Running, ct))) continue;
                     run.Status = JobRunStatus.Running;
                     run.StartedAt = now;
                     run.HeartbeatAt = now;
@@ -217,7 +217,17 @@ public sealed class JobScheduler(IServiceScopeFactory scopes, JobCatalog catalog
         timeout.CancelAfter(registration.Timeout);
         // Parameters are read from the schedule row at every run start, so an edit applies to the
         // next run.
-        var parameters = await LoadParametersAsync(registration, CancellationToken.None);
+        IReadOnlyDictionary<string, string> parameters;
+        try
+        {
+            parameters = await LoadParametersAsync(registration, CancellationToken.None);
+        }
+        catch (Exception ex)
+        {
+            logger.LogError(ex, "Job {Job} run {Run} failed", run.JobKey, run.Id);
+            await FinishAsync(run, registration, JobRunStatus.Failed, ex.Message, ex.ToString());
+            return;
+        }
         var context = new JobContext(run.Id, run.JobKey, run.Trigger == JobTrigger.Manual, run.Attempt, parameters);
         using var heartbeat = new CancellationTokenSource();
         var heartbeatTask = HeartbeatAsync(run.Id, heartbeat.Token);
