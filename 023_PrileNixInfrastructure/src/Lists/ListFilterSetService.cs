@@ -173,10 +173,11 @@ public sealed class ListFilterSetService(
             }
 
             // This runs straight against the database, outside the change tracker. It clears every
-            // company default of the list, so at most one flag is set afterwards. With no SetId,
+            // other company default of the list, so at most one flag is set afterwards. With no SetId,
             // this step alone clears the company default.
             await db.ListFilterSets
-                .Where(s => s.ListKey == list.Key && s.UserId == null && s.IsCompanyDefault)
+                .Where(s => s.ListKey == list.Key && s.UserId == null && s.IsCompanyDefault
+                    && s.Id != (entry == null ? Guid.Empty : entry.Id))
                 .ExecuteUpdateAsync(u => u.SetProperty(s => s.IsCompanyDefault, false), cancellationToken);
             if (entry is not null)
             {
