@@ -109,11 +109,11 @@ public sealed class AuditFilter : IEndpointFilter
         var entry = Actions.TryGetValue(request, out var action)
             ? new SystemLogEvent(SystemLogLevel.Information, "core.audit", "Audit." + action, [parameters])
             : new SystemLogEvent(SystemLogLevel.Information, "core.audit", "Audit.change", [request, parameters]);
-        // The audit entry is always stored as Operational. Its level is lowered to Warning on
+        // The audit entry is always stored as Audit. Its level is lowered to Warning on
         // failure.
         http.RequestServices.GetRequiredService<ISystemLog>().Write(entry with
         {
-            Kind = SystemLogKind.Operational,
+            Kind = SystemLogKind.Audit,
             Level = succeeded ? SystemLogLevel.Information : SystemLogLevel.Warning,
             UserName = http.User.Identity?.Name ?? http.User.FindFirstValue("name"),
             Properties = new Dictionary<string, object>
