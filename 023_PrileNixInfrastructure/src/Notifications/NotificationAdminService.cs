@@ -201,10 +201,13 @@ public sealed class NotificationAdminService(
 
     /// <summary>Back to the language's defaults — the edited version deleted.</summary>
     public Task ResetTemplateAsync(
-        string key, string language, CancellationToken cancellationToken) =>
-        db.NotificationTemplates
+        string key, string language, CancellationToken cancellationToken)
+    {
+        language = NotificationTemplates.Language(language);
+        return db.NotificationTemplates
             .Where(t => t.Key == key && t.Language == language)
             .ExecuteDeleteAsync(cancellationToken);
+    }
 
     /// <summary>
     /// Enqueues a test message with the template's placeholders filled by their
