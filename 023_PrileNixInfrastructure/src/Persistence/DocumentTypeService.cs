@@ -459,13 +459,15 @@ public sealed class DocumentTypeService(
     }
 
     /// <summary>
-    /// An unknown key counts as enabled, as does a type that cannot be disabled. The lookup uses
+    /// An unknown key counts as enabled, as does a type that cannot be disabled. A type that
+    /// follows another is enabled exactly when the followed type is. The lookup uses
     /// every registered type, not only the available ones.
     /// </summary>
     public async Task<bool> IsEnabledAsync(string documentType, CancellationToken cancellationToken = default)
         => !_types.TryGetValue(documentType, out var type)
-           || !type.CanDisable
-           || !await db.DisabledDocumentTypes.AsNoTracking().AnyAsync(t => t.Key == type.Key, cancellationToken);
+           || !_types.TryGetValue(type.Follows ?? type.Key, out var decisive)
+           || !decisive.CanDisable
+           || !await db.DisabledDocumentTypes.AsNoTracking().AnyAsync(t => t.Key == decisive.Key, cancellationToken);
 
     public async Task EnsureEnabledAsync(string documentType, CancellationToken cancellationToken = default)
     {

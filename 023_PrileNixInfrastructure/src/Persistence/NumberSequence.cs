@@ -127,7 +127,7 @@ ON CONFLICT (""Key"") DO UPDATE SET ""Value"" = GREATEST(core.number_sequences."
 			throw new InvalidOperationException("Document numbers must be generated inside a unit of work.");
 		}
 		var (type, settings) = await this.types.ResolveAsync(documentType, cancellationToken);
-		if (type.CanDisable && !await this.types.IsEnabledAsync(type.Key, cancellationToken))
+		if (!await this.types.IsEnabledAsync(type.Key, cancellationToken))
 		{
 			throw new DomainException("document_type_disabled", settings.Symbol);
 		}
