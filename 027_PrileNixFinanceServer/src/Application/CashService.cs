@@ -336,7 +336,7 @@ public sealed partial class CashService(
         {
             if (group.Count() == 1)
             {
-                Remember(group.Key, group.Single().Document!);
+                Remember(group.Single().Id, group.Single().Document!);
                 continue;
             }
             // Documents are matched ignoring case. Two payables of one order whose documents
