@@ -35,8 +35,8 @@ internal sealed class SettlementImport(FinanceDbContext db, TimeProvider clock) 
             data.DueDate < data.IssueDate ? data.IssueDate : data.DueDate, data.PaymentMethod, amount, clock.GetUtcNow());
         if (data.Currency is { } currency)
             settlement.InCurrency(new PrileNix.Sales.Contracts.DocumentCurrencyDto(currency,
-                Math.Round(amount / data.CurrencyRemaining, 4, MidpointRounding.AwayFromZero), data.IssueDate, null,
-                data.CurrencyRemaining, 0, data.CurrencyRemaining));
+                Math.Round(amount / Math.Abs(data.CurrencyRemaining), 4, MidpointRounding.AwayFromZero), data.IssueDate, null,
+                Math.Abs(data.CurrencyRemaining), 0, Math.Abs(data.CurrencyRemaining)));
 
         db.Settlements.Add(settlement);
 
