@@ -301,7 +301,7 @@ public class ConfigurableForm<TModel> : PluginComponentBase where TModel : class
     /// <summary>The pinned fields that exist, each with whether it is editable.</summary>
     private List<(FormFieldDto Field, bool Editable)> PinnedFields => (_view!.Pinned?.Fields ?? Array.Empty<PinnedField>())
         .Select(p => (Field: AllFields.GetValueOrDefault(p.Key), p.Editable))
-        .Where(p => p.Field is not null)
+        .Where(p => p.Field is not null && !p.Field.Hidden)
         .Select(p => (p.Field!, p.Editable))
         .ToList();
 
@@ -993,7 +993,9 @@ public class ConfigurableForm<TModel> : PluginComponentBase where TModel : class
             _customMessages.Clear(Identifier(field));
             // Only emptiness is checked here, and whitespace counts as empty. Clearing first means
             // a field that is now filled loses its earlier message.
-            if (field.Required && string.IsNullOrWhiteSpace(Text(field)))
+            if (field.Required && !field.Hidden
+                && _view.Sections.Any(s => s.Fields.Contains(field) && Met(s.VisibleWhen))
+                && string.IsNullOrWhiteSpace(Text(field)))
                 _customMessages.Add(Identifier(field), L["Validation.Required"]);
         }
         // This is needed so that fields and tab markers redraw when messages change outside
