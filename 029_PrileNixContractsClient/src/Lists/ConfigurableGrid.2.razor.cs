@@ -345,6 +345,9 @@ public partial class ConfigurableGrid : PluginComponentBase
     /// </summary>
     private string StateKey => "prilenix.list:" + ListKey + ":" + Navigation.ToBaseRelativePath(Navigation.Uri).Split('#')[0];
 
+    /// <summary>The key the last state was saved under, kept for the final write in Dispose.</summary>
+    private string? _stateKey;
+
     private async Task<GridState?> LoadStateAsync()
     {
         try
@@ -361,16 +364,17 @@ public partial class ConfigurableGrid : PluginComponentBase
     private void SaveState(GridState state)
     {
         _current = state;
+        _stateKey = StateKey;
         // The write is not awaited. _current keeps the state so that Dispose can write it again
         // together with the scroll position.
-        _ = JS.InvokeVoidAsync("prilenix.sessionSet", StateKey, JsonSerializer.Serialize(state, ApiJson.Options)).AsTask();
+        _ = JS.InvokeVoidAsync("prilenix.sessionSet", _stateKey, JsonSerializer.Serialize(state, ApiJson.Options)).AsTask();
     }
 
     protected override void Dispose(bool disposing)
     {
         // Only an in-process runtime can be called synchronously here; elsewhere the last stored
         // state is the one SaveState wrote, without a scroll position.
-        if (disposing && _current is { } state &&
+        if (disposing && _current is { } state && _stateKey is { } key &&
             JS is IJSInProcessRuntime inProcess)
         {
             // Disposal cannot await: the captured state is written synchronously,
@@ -378,7 +382,7 @@ public partial class ConfigurableGrid : PluginComponentBase
             try
             {
                 var scroll = inProcess.Invoke<int>("prilenix.scrollTop");
-                inProcess.InvokeVoid("prilenix.sessionSet", StateKey, JsonSerializer.Serialize(state with { Scroll = scroll }, ApiJson.Options));
+                inProcess.InvokeVoid("prilenix.sessionSet", key, JsonSerializer.Serialize(state with { Scroll = scroll }, ApiJson.Options));
             }
             catch (JSException)
             {
