@@ -196,7 +196,7 @@ public partial class ConfigurableGrid : PluginComponentBase
             ListValueFormat.Date when value is DateTime d => d.ToString("d", culture),
             ListValueFormat.DateTime when value is DateTime d => d.ToString("g", culture),
             ListValueFormat.Time when value is DateTime d => d.ToString("t", culture),
-            ListValueFormat.Currency when value is decimal n => n.ToString("N0", culture),
+            ListValueFormat.Currency when value is decimal n => n.ToString("N2", culture),
             ListValueFormat.SignedCurrency when value is decimal n => n.ToString("N2", culture),
             ListValueFormat.Percent when value is decimal n => n.ToString("N4", culture),
             _ => column.Display(value),
