@@ -44,6 +44,10 @@ public class ListFilterPanel : PluginComponentBase
     /// are matched case-insensitively, as in ValueOf.
     /// </summary>
     private readonly HashSet<string> _custom = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>
+    /// Holds the dates picked for a custom period while only one end is set, keyed by path.
+    /// </summary>
+    private readonly Dictionary<string, (DateTime? from, DateTime? to)> _pending = new(StringComparer.OrdinalIgnoreCase);
     private List<SetOption> _periods = [];
     private List<SetOption> _flags = [];
     /// <summary>
@@ -130,6 +134,7 @@ public class ListFilterPanel : PluginComponentBase
         _values = [.. State.Values];
         // Custom-period marks belong to the previous values and are dropped with them.
         _custom.Clear();
+        _pending.Clear();
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -313,7 +318,7 @@ public class ListFilterPanel : PluginComponentBase
                         {
                             // Right after the custom choice, Period is empty or relative, so both
                             // pickers start blank.
-                            var (from, to) = Range(value.Period);
+                            var (from, to) = _pending.TryGetValue(field.Path, out var pending) ? pending : Range(value.Period);
                             builder.OpenElement(103, "div");
                             builder.AddAttribute(104, "class", "app-filter-panel-range");
                             builder.OpenComponent<SfDatePicker<DateTime?>>(105);
@@ -540,6 +545,7 @@ public class ListFilterPanel : PluginComponentBase
         }
         _setId = next;
         _custom.Clear();
+        _pending.Clear();
         // Set values are copied with Copy. Editing conditions therefore does not alter the set's
         // values held in _sets. Choosing no set empties the conditions.
         _values = next is null ? [] : (_sets?.Sets.FirstOrDefault(s => s.Id == next)?.Values ?? []).Select(Copy).ToList();
@@ -802,6 +808,7 @@ public class ListFilterPanel : PluginComponentBase
         // Any other choice leaves custom mode. The "any" entry ("") clears Period, and UpdateAsync
         // then drops the emptied value.
         _custom.Remove(path);
+        _pending.Remove(path);
         return UpdateAsync(path, v => v.Period = string.IsNullOrEmpty(rule) ? null : rule);
     }
 
@@ -825,12 +832,14 @@ public class ListFilterPanel : PluginComponentBase
         // until the other one is set as well.
         if (from is null || to is null)
         {
+            _pending[path] = (from, to);
             return from is null && to is null
                 ? UpdateAsync(path, v => v.Period = null)
                 : Task.CompletedTask; // выбрали одну границу — ждём вторую
         }
         // Reversed dates are swapped, so a range always runs from the earlier date to the later
         // one.
+        _pending.Remove(path);
         var (start, end) = from <= to ? (from.Value, to.Value) : (to.Value, from.Value);
         return UpdateAsync(path, v => v.Period = new PrileNix.Contracts.Settings.DateRange(
             DateOnly.FromDateTime(start), DateOnly.FromDateTime(end)).ToString());
@@ -879,6 +888,7 @@ public class ListFilterPanel : PluginComponentBase
     {
         _values.Clear();
         _custom.Clear();
+        _pending.Clear();
         _setId = null;
         await OnChanged.InvokeAsync([]);
     }
