@@ -92,12 +92,14 @@ public class ParameterEditor : ComponentBase
                         builder.AddAttribute(15, "class", "app-range");
                         builder.OpenComponent<SfDatePicker<DateTime?>>(16);
                         builder.AddComponentParameter(17, "Value", range.From);
+                        builder.AddComponentParameter(11, "Enabled", editable);
                         builder.AddComponentParameter(18, "ValueChanged",
                             EventCallback.Factory.Create<DateTime?>(this, v => SetRange(definition, v, range.To)));
                         builder.CloseComponent();
                         builder.AddMarkupContent(19, "\n");
                         builder.OpenComponent<SfDatePicker<DateTime?>>(20);
                         builder.AddComponentParameter(21, "Value", range.To);
+                        builder.AddComponentParameter(12, "Enabled", editable);
                         builder.AddComponentParameter(22, "ValueChanged",
                             EventCallback.Factory.Create<DateTime?>(this, v => SetRange(definition, range.From, v)));
                         builder.CloseComponent();
