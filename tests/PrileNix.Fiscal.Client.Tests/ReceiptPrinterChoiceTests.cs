@@ -14,10 +14,13 @@ namespace PrileNix.Fiscal.Client.Tests;
 /// </summary>
 public class ReceiptPrinterChoiceTests : BunitContext
 {
-    private static readonly Guid Point = Guid.NewGuid();
+    private static readonly Guid Point = Guid.NewGuid(), Other = Guid.NewGuid();
     private static readonly FiscalPointPrinterDto Front = new(Guid.NewGuid(), "Front", true);
     private static readonly FiscalPointPrinterDto Back = new(Guid.NewGuid(), "Back", false);
+    private static readonly FiscalPointPrinterDto Left = new(Guid.NewGuid(), "Left", true);
+    private static readonly FiscalPointPrinterDto Right = new(Guid.NewGuid(), "Right", false);
     private FiscalPointPrintersDto _printers = new([Front, Back], ReceiptForConsumerInvoice: false);
+    private TaskCompletionSource<FiscalPointPrintersDto>? _slow;
 
     public ReceiptPrinterChoiceTests()
     {
@@ -56,10 +59,31 @@ public class ReceiptPrinterChoiceTests : BunitContext
         Assert.DoesNotContain("Fiscal.ReceiptPrinter", Render(SalesDocumentType.Receipt).Markup);
     }
 
+    [Fact]
+    public async Task A_load_for_a_point_left_meanwhile_neither_shows_nor_announces_its_printers()
+    {
+        _slow = new();
+        JSInterop.Setup<string?>("localStorage.getItem", "fiscal.receipt-printer." + Point).SetResult(Front.Id.ToString());
+        var announced = new List<Guid?>();
+        var cut = Render<ReceiptPrinterChoice>(p => p
+            .Add(c => c.PointOfSaleId, Point)
+            .Add(c => c.DocumentType, SalesDocumentType.Receipt)
+            .Add(c => c.OnReceiptPrinterChosen, id => announced.Add(id)));
+        cut.Render(p => p.Add(c => c.PointOfSaleId, Other));
+
+        await cut.InvokeAsync(() => _slow.SetResult(_printers));
+
+        Assert.Contains("Left", cut.Markup);
+        Assert.DoesNotContain("Front", cut.Markup);
+        Assert.Equal([null], announced);
+    }
+
     private sealed class PrintersApi(ReceiptPrinterChoiceTests test) : IApiClient
     {
-        public Task<T> GetAsync<T>(string url, CancellationToken ct = default) =>
-            url == $"api/fiscal/points/{Point}/printers" ? Task.FromResult((T)(object)test._printers) : throw new InvalidOperationException(url);
+        public async Task<T> GetAsync<T>(string url, CancellationToken ct = default) =>
+            url == $"api/fiscal/points/{Point}/printers" ? (T)(object)(test._slow is { } slow ? await slow.Task : test._printers)
+            : url == $"api/fiscal/points/{Other}/printers" ? (T)(object)new FiscalPointPrintersDto([Left, Right], false)
+            : throw new InvalidOperationException(url);
         public Task<T> PostAsync<T>(string url, object? body = null, CancellationToken ct = default) => throw new InvalidOperationException(url);
         public Task PostAsync(string url, object? body = null, CancellationToken ct = default) => throw new InvalidOperationException(url);
         public Task PutAsync(string url, object body, CancellationToken ct = default) => throw new InvalidOperationException(url);

@@ -174,14 +174,18 @@ public class ReceiptPrinterChoice : PrileNix.Contracts.Client.PluginComponentBas
 
             await TryAsync(async () =>
             {
-                _printers = await Api.GetAsync<FiscalPointPrintersDto>(
+                var loaded = await Api.GetAsync<FiscalPointPrintersDto>(
                     $"api/fiscal/points/{pointId}/printers");
+                // A load for a point that is no longer current is dropped.
+                if (_loadedPoint == pointId) _printers = loaded;
             });
 
             // The remembered printer stays only a default: it is announced as the choice only when
             // it is an EXISTING printer of the point (a remembered one that is gone must not become
             // the cashier's selection), otherwise the choice is cleared.
             var remembered = await RememberedAsync(pointId);
+            // The point changed while loading, so the newer load announces the choice.
+            if (_loadedPoint != pointId) return;
             // A remembered id that is not among the loaded printers, or any id when nothing
             // loaded, announces null rather than a stale printer.
             await OnReceiptPrinterChosen.InvokeAsync(
