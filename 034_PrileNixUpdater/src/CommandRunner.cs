@@ -39,6 +39,13 @@ public sealed class CommandRunner : ICommandRunner
         catch (Win32Exception ex) { throw new InvalidOperationException($"{file} cannot be run: {ex.Message}", ex); }
 
         using var process = started ?? throw new InvalidOperationException($"{file} did not start.");
+        // A cancelled run stops the child too, so it does not keep running unobserved.
+        using var stopOnCancel = cancellationToken.Register(() =>
+        {
+            try { process.Kill(entireProcessTree: true); }
+            catch (InvalidOperationException) { } // already exited
+            catch (Win32Exception) { } // could not be stopped
+        });
 
         // Both pipes are drained before the input is written and before waiting for exit.
         // Otherwise a full pipe buffer could block the child for good.

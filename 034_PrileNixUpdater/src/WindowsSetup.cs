@@ -429,7 +429,15 @@ public sealed class WindowsSetup(SetupAnswers answers, ICommandRunner commands, 
         // pipe cannot keep the child from exiting.
         var output = process.StandardOutput.ReadToEndAsync(cancellationToken);
         var errors = process.StandardError.ReadToEndAsync(cancellationToken);
-        await process.WaitForExitAsync(cancellationToken);
+        try
+        {
+            await process.WaitForExitAsync(cancellationToken);
+        }
+        catch (OperationCanceledException)
+        {
+            process.Kill(true);
+            throw;
+        }
         // Only the lines of the results and the errors are shown. The full output goes to the
         // program's log.
         foreach (var line in (await output + Environment.NewLine + await errors).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)

@@ -108,6 +108,19 @@ public sealed class UpdaterTests : IDisposable
     }
 
     [Fact]
+    public async Task A_cancelled_command_stops_its_process()
+    {
+        var finished = Path.Combine(_install.Root, "finished");
+        using var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(500));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            new CommandRunner().RunAsync("sh", ["-c", $"sleep 2; touch '{finished}'"], cancellationToken: cancel.Token));
+
+        await Task.Delay(TimeSpan.FromSeconds(3));
+        Assert.False(File.Exists(finished));
+    }
+
+    [Fact]
     public async Task Trial_remove_drops_the_copies_and_the_trial_folder()
     {
         // The trial as `trial start` leaves it: the copies of the databases, the state, the app and data folders.
