@@ -33,7 +33,7 @@ public static class TrialConfiguration
         Set(root, trial.Version, "Trial", "Version");
         Set(root, trial.StartedAt.ToString("O", CultureInfo.InvariantCulture), "Trial", "CopiedAt");
         Set(root, trial.ExpiresAt.ToString("O", CultureInfo.InvariantCulture), "Trial", "Until");
-        root.Remove("Serilog");
+        foreach (var key in root.Where(p => string.Equals(p.Key, "Serilog", StringComparison.OrdinalIgnoreCase)).Select(p => p.Key).ToList()) root.Remove(key);
         root["Serilog"] = new JsonObject { ["WriteTo"] = new JsonArray(
             new JsonObject { ["Name"] = "Console" },
             new JsonObject { ["Name"] = "File", ["Args"] = new JsonObject
@@ -45,7 +45,8 @@ public static class TrialConfiguration
         var kestrel = Find(root, "Kestrel") as JsonObject ?? new JsonObject();
         // A node can have only one parent, so Kestrel is detached before its endpoints are
         // replaced and it is added back.
-        root.Remove("Kestrel"); kestrel["Endpoints"] = endpoints; root["Kestrel"] = kestrel;
+        foreach (var key in root.Where(p => string.Equals(p.Key, "Kestrel", StringComparison.OrdinalIgnoreCase)).Select(p => p.Key).ToList()) root.Remove(key);
+        kestrel["Endpoints"] = endpoints; root["Kestrel"] = kestrel;
         return new Result(root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }), local, proxy);
     }
     private static (JsonObject, string, bool) Endpoints(JsonObject root, TrialSettings trial)

@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using PrileNix.Contracts.Plugins;
 using PrileNix.Contracts.Updates;
 using PrileNix.Infrastructure.Installation;
@@ -118,6 +119,21 @@ public sealed class UpdaterTests : IDisposable
 
         await Task.Delay(TimeSpan.FromSeconds(3));
         Assert.False(File.Exists(finished));
+    }
+
+    [Fact]
+    public void Trial_settings_replace_the_logging_and_Kestrel_sections_written_in_another_case()
+    {
+        var trial = new TrialSettings("99.0.0", DateTimeOffset.Now, DateTimeOffset.Now.AddDays(30), "trial_system", "", 5081, 5082,
+            "", "", Path.Combine(_install.Root, "files"), Path.Combine(_install.Root, "logs"), "key");
+
+        var settings = TrialConfiguration.Build("""
+            { "serilog": { "MinimumLevel": "Debug" }, "kestrel": { "Endpoints": { "Http": { "Url": "http://0.0.0.0:80" } } } }
+            """, trial);
+
+        var root = JsonNode.Parse(settings.Content)!.AsObject();
+        Assert.Equal(["Serilog", "Kestrel"], root.Select(p => p.Key).Where(k => k.ToLowerInvariant() is "serilog" or "kestrel"));
+        Assert.Equal("http://0.0.0.0:5081", (string?)root["Kestrel"]!["Endpoints"]!["Http"]!["Url"]);
     }
 
     [Fact]
