@@ -190,7 +190,7 @@ public sealed class KsefClientGateway : IKsefGateway
             // 4xx — KSeF refused the document itself. 5xx — the service failed, and the
             // same document would still be accepted once it is back.
             return new KsefSendOutcome(
-                invoice.Id, false, status.Status.Code >= 400, null, session, sent.ReferenceNumber,
+                invoice.Id, false, status.Status.Code is >= 400 and < 500, null, session, sent.ReferenceNumber,
                 $"{status.Status.Code} {description}");
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
