@@ -43,7 +43,7 @@ public abstract class StandInDateInput<TValue> : StandInInputBase<TValue>
             var moment = DateTime.ParseExact(text, pattern, CultureInfo.InvariantCulture);
             value = target == typeof(DateOnly) ? DateOnly.FromDateTime(moment)
                 : target == typeof(DateTimeOffset) ? new DateTimeOffset(moment)
-                : moment;
+                : (object)moment;
         }
         await SetValueAsync((TValue)value);
     }
