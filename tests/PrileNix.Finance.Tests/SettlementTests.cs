@@ -11,7 +11,8 @@ namespace PrileNix.Finance.Tests;
 [Collection(FinanceCollection.Name)]
 public sealed class SettlementTests(FinanceHost host)
 {
-    private static DateOnly Today => DateOnly.FromDateTime(DateTime.Today);
+    // The server counts days in the business calendar's zone (Europe/Warsaw by default).
+    private static DateOnly Today => DateOnly.FromDateTime(TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.UtcNow, "Europe/Warsaw"));
 
     private static SaveSettlementRequest Manual(SettlementKind kind, Guid customer, decimal amount, int dueInDays = 14) => new()
     {
