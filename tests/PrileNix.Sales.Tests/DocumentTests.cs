@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using Npgsql;
 using PrileNix.Contracts.Api;
+using PrileNix.Contracts.Lists;
 using PrileNix.Sales.Contracts;
 using static PrileNix.Sales.Tests.SalesHost;
 
@@ -41,6 +42,20 @@ public sealed class DocumentTests(SalesHost host)
 
         // 10 received, 6 sold: 5 more is more than the warehouse holds.
         Assert.Equal(422, (await RefusedAsync(host.Admin.PostAsJsonAsync("/api/sales/documents", Sale(SalesDocumentType.Receipt, product, 5), ApiJson.Options))).Status);
+    }
+
+    [Fact]
+    public async Task The_document_list_filters_by_a_period_of_the_issue_date()
+    {
+        var product = await host.ProductAsync("PF1", 100m, stock: 5);
+        var receipt = await PostAsync(host.Admin, "/api/sales/documents", Sale(SalesDocumentType.Receipt, product, 1));
+        var number = (await GetAsync<SalesDocumentDetailDto>(host.Admin, $"/api/sales/documents/{receipt}")).Number;
+
+        async Task<List<string?>> NumbersAsync(string period) => (await SendAsync<ListQueryResponse>(host.Admin.PostAsJsonAsync("/api/lists/sales.documents/query",
+            new ListQueryRequest { Columns = ["Number"], Take = 1000, Filter = new ListFilter { Path = "IssuedAt", Operator = "period", Value = period } }, ApiJson.Options)))
+            .Rows.Select(r => r["Number"]?.ToString()).ToList();
+        Assert.Contains(number, await NumbersAsync("today"));
+        Assert.DoesNotContain(number, await NumbersAsync("last-month"));
     }
 
     [Fact]

@@ -458,7 +458,7 @@ public sealed class ListQueryBuilder
         {
             // The period must be half-open, [from, to), so adjacent periods do not share a
             // boundary instant.
-            if (type != ListFieldType.DateTime || _periods is null || !Periods.TryParse(node.Value, out var period))
+            if (type is not (ListFieldType.Date or ListFieldType.DateTime) || _periods is null || !Periods.TryParse(node.Value, out var period))
             {
                 throw new DomainException("list_invalid_filter");
             }

@@ -68,7 +68,7 @@ public sealed class ListService
     internal ListQueryBuilder QueryBuilder() => new(Model, _calendar is null ? null : (string rule) =>
     {
         var range = Periods.Resolve(rule, _calendar.Today);
-        return (_calendar.StartOf(range.From), _calendar.StartOf(range.To.AddDays(1)));
+        return (_calendar.StartOf(range.From).ToUniversalTime(), _calendar.StartOf(range.To.AddDays(1)).ToUniversalTime());
     }, _calendar?.TimeZoneId);
 
     /// <summary>Unavailable lists react like unknown keys.</summary>
