@@ -81,7 +81,7 @@ public sealed partial class CashService(
         return new PaymentProposalDto(register.Id, paymentDate, error);
     }
 
-#if STALE_COPY // left out of the build: payment date over bank/cash movements this module does not have; PaymentDateAsync is in CashService.8.cs
+#if STALE_COPY // left out of the build: payment date over bank/cash movements this module does not have; PaymentDateAsync is in CashService.PaymentDates.cs
     /// <summary>
     /// Дата оплаты по открытому отчёту: для поступления — срок, если отчёт открыт в этот день;
     /// для платежа — дата первого документа отчёта; иначе — дата отчёта. Без отчёта — срок
@@ -142,7 +142,7 @@ public sealed partial class CashService(
         return (await PlanSettleManyAsync(request, access, tracked: false, cancellationToken)).Preview;
     }
 
-#if STALE_COPY // left out of the build: settle-many over Items/CashMovement/BankMovement, register marks and detail slots, which this module does not have; SettleManyAsync is in CashService.5.cs, PlanSettleManyAsync in CashService.8.cs, SupplierNumbersAsync in CashService.9.cs, DefaultDateModeAsync in CashService.10.cs
+#if STALE_COPY // left out of the build: settle-many over Items/CashMovement/BankMovement, register marks and detail slots, which this module does not have; SettleManyAsync is in CashService.Registers.cs, PlanSettleManyAsync in CashService.PaymentDates.cs, SupplierNumbersAsync in CashService.DocumentPayments.cs, DefaultDateModeAsync in CashService.Lookups.cs
     /// <summary>
     /// Списание по оплатам: отметка «оплачено» у выбранных начислений и документ кассы или
     /// банка для каждого — одной транзакцией.
@@ -469,7 +469,7 @@ public sealed partial class CashService(
         register.Update(request.Name, pointId, account, request.IsActive, request.Order);
     }
 
-#if STALE_COPY // left out of the build: register states of a shape 025 does not have (12 fields); GetStatesAsync is in CashService.5.cs
+#if STALE_COPY // left out of the build: register states of a shape 025 does not have (12 fields); GetStatesAsync is in CashService.Registers.cs
     /// <summary>Открытые отчёты по доступным кассам и банковским счетам.</summary>
     public async Task<IReadOnlyList<RegisterStateDto>> GetStatesAsync(
         RegisterType? type, CashAccess access, CancellationToken cancellationToken)

@@ -11,7 +11,7 @@ namespace PrileNix.Finance.Server.Application;
 /// <summary>Kasy: stan rejestrów, daty operacji kasowych i zbiorcze rozliczenia.</summary>
 public sealed partial class CashService
 {
-#if STALE_COPY // left out of the build: register states with Title/CurrencyCode, a shape 025 does not have; GetStatesAsync is in CashService.5.cs
+#if STALE_COPY // left out of the build: register states with Title/CurrencyCode, a shape 025 does not have; GetStatesAsync is in CashService.Registers.cs
     public async Task<IReadOnlyList<RegisterStateDto>> StateAsync(
         RegisterType? type, CashAccess access, CancellationToken cancellationToken)
     {
