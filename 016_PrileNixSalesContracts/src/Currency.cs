@@ -84,11 +84,11 @@ public static class CurrencyCalculator
     /// rozdíl oproti přepočtenému součtu skupiny přičte k pozici s největší absolutní
     /// hodnotou netto v dané skupině.
     public static IReadOnlyList<(decimal NetValue, decimal VatValue)> Lines(
-        IReadOnlyList<(string VatCode, decimal NetPrice, decimal NetValue, decimal VatValue)> lines, decimal rate)
+        IReadOnlyList<(string VatCode, decimal VatRate, decimal NetValue, decimal VatValue)> lines, decimal rate)
     {
         var result = new (decimal, decimal)[lines.Count];
-        // Lines are grouped by their normalised VAT code together with their net price.
-        foreach (var group in lines.Select((line, index) => (line, index)).GroupBy(x => (DictionaryRules.VatCodeOf(x.line.VatCode, x.line.NetPrice), x.line.NetPrice)))
+        // Lines are grouped by their normalised VAT code together with their VAT rate.
+        foreach (var group in lines.Select((line, index) => (line, index)).GroupBy(x => (DictionaryRules.VatCodeOf(x.line.VatCode, x.line.VatRate), x.line.VatRate)))
         {
             var entries = group.ToList();
             foreach (var (line, index) in entries)
