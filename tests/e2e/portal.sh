@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Browser check of the customer portal (issue 8), not run by tools/test.sh: starts the built host
+# Browser check of the customer portal, not run by tools/test.sh: starts the built host
 # (dotnet build PrileNix.slnx first) with every plugin of plugins/ on 127.0.0.1:${PORT:-5180} with
 # databases of its own, and the NBP, publisher and KSeF stand-ins on the ports after it; then
 # tests/e2e/portal.js drives headless Chromium (/usr/bin/chromium, playwright-core from npm in /tmp).
