@@ -125,7 +125,7 @@ public static class FaPurchaseReader
     // surowy tekst).
     // ==========================================================================
 
-    public static (string? Address, string? PostalCode, string? City) ReadObneTraddress(string xml)
+    public static (string? Address, string? PostalCode, string? City) ReadSellerAddress(string xml)
     {
         // With no Podmiot1 or no Adres, all three parts are null.
         var address = XDocument.Parse(xml).Descendants()

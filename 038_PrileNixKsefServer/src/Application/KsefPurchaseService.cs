@@ -274,10 +274,10 @@ public sealed class KsefPurchaseService(
         var xml = await XmlAsync(id, cancellationToken);
         var parsed = FaPurchaseReader.Read(xml);
         var lines = FaPurchaseReader.ReadLines(xml);
-        var (obneTraddress, buyerNip, buyerName) = FaPurchaseReader.ReadObneTraddress(xml);
+        var (sellerStreet, sellerPostalCode, sellerCity) = FaPurchaseReader.ReadSellerAddress(xml);
 
         return new IncomingInvoiceDto("ksef", purchase.Id, purchase.SellerNip, purchase.SellerName,
-            obneTraddress, buyerNip, buyerName,
+            sellerStreet, sellerPostalCode, sellerCity,
             purchase.InvoiceNumber, purchase.IssueDate, parsed.DueDate, purchase.Currency,
             KsefNumber: purchase.KsefNumber,
             Net: purchase.Net, Vat: purchase.Vat, Gross: purchase.Gross,
