@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using ISalesCalendar = PrileNix.Contracts.Server.IBusinessCalendar;
 using PrileNix.Domain;
 using PrileNix.Contracts.Server;
 using PrileNix.Sales.Contracts;
@@ -17,7 +16,7 @@ public sealed class CostService(
     INumberSequence numbers,
     ICustomerLookup customers,
     IPointOfSaleDirectory points,
-    ISalesCalendar calendar,
+    IBusinessCalendar calendar,
     ICurrentUser currentUser,
     IDocumentHistory history,
     TimeProvider clock) : ICostRegister
