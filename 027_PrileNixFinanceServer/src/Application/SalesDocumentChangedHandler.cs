@@ -103,13 +103,13 @@ public sealed class SalesDocumentChangedHandler : IDomainEventHandler<SalesDocum
                     payment.ChangeOrderPaymentBuyer(changed.CustomerId, changed.CustomerName, changed.CustomerTaxId);
 
                     // ...and so do the counterpart's own operations that still name the previous buyer.
-                    List<CashOperation> cops = await db.Operations.Where(o =>
+                    List<CashOperation> operations = await db.Operations.Where(o =>
                             o.SourceDocumentId == payment.SourceDocumentId && o.Number == payment.Number &&
                             o.CustomerId == previousBuyer)
                         .ToListAsync(cancellationToken);
-                    foreach (CashOperation cop in cops)
+                    foreach (CashOperation operation in operations)
                     {
-                        cop.ChangeCustomer(changed.CustomerId, changed.CustomerName);
+                        operation.ChangeCustomer(changed.CustomerId, changed.CustomerName);
                     }
                 }
             }

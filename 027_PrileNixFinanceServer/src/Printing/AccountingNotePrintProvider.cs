@@ -36,8 +36,8 @@ internal sealed class AccountingNotePrintProvider(FinanceDbContext db, IStringLo
         if (note.SourceNumber is { } source)
             document.Fields.Add(new PrintField(localizer["Finance.Note.SourceNumber"], source));
 
-        var issuerTaxId = context.Company.TaxId is { } inn ? $"{localizer["Sales.Customer.TaxId"]}: {inn}" : null;
-        var customerTaxId = note.CustomerTaxId is { } customerInn ? $"{localizer["Sales.Customer.TaxId"]}: {customerInn}" : null;
+        var issuerTaxId = context.Company.TaxId is { } issuerTax ? $"{localizer["Sales.Customer.TaxId"]}: {issuerTax}" : null;
+        var customerTaxId = note.CustomerTaxId is { } customerTax ? $"{localizer["Sales.Customer.TaxId"]}: {customerTax}" : null;
         // The address is stored as newline-separated text. A null address gives no lines, and
         // empty lines are skipped.
         var address = (note.CustomerAddress ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries);
