@@ -13,7 +13,6 @@ using PrileNix.Contracts.Client.Lists;
 using PrileNix.Contracts.Dictionaries;
 using PrileNix.Contracts.Forms;
 using PrileNix.Contracts.Lists;
-using S = PrileNix.Catalog.Contracts.CatalogLists;
 
 namespace PrileNix.Catalog.Client.Picker;
 
@@ -386,7 +385,7 @@ public class ProductPickerHost : PluginComponentBase
         if (categoryId.HasValue)
         {
             id = categoryId.GetValueOrDefault();
-            filterList.Add(S.InCategory(id));
+            filterList.Add(CatalogLists.InCategory(id));
         }
         ProductPickerOptions? options = this._options;
         // Inactive products are hidden unless the caller asks for them.
