@@ -100,7 +100,7 @@ public sealed class SalesDocumentCancelling // guardrail:no-line-limit — cykl 
             var snapshot = Snapshot(document);
             // One timestamp is shared by the order undo and the cancellation.
             var issued = clock.GetUtcNow();
-            if (document.GoodsIssueId is { } gid) await stock.DeleteAsync(gid, ct);
+            if (document.GoodsIssueId is { } goodsIssueId) await stock.DeleteAsync(goodsIssueId, ct);
             if (document.StockReturnId is { } rid) await stock.DeleteAsync(rid, ct);
 
             // Zamówienie cofa się dopiero teraz, gdy wszystkie rejestry pozwalają się usunąć.

@@ -730,7 +730,7 @@ public sealed class SalesOrder : AggregateRoot
         // Read before the status changes, because HoldsReservations is derived from Status. The
         // return value tells the caller whether the order held reservations before it was
         // cancelled.
-        var holdedReserves = HoldsReservations;
+        var heldReservations = HoldsReservations;
         Status = SalesOrderStatus.Cancelled;
         foreach (var line in _lines)
             line.ClearReserved();
@@ -738,7 +738,7 @@ public sealed class SalesOrder : AggregateRoot
         UpdateReservationState();
 
         Raise(new SalesOrderCancelledEvent(Id, Number));
-        return holdedReserves;
+        return heldReservations;
     }
 
     private void RequireOpen()

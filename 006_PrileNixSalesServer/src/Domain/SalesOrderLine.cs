@@ -141,11 +141,11 @@ public sealed class SalesOrderLine : Entity, INumberedLine
     /// </summary>
     internal void ReplaceInvoiced(OrderLineInput input, PriceBasis basis)
     {
-        var toInvoice = IsService || Quantity == ShippedQuantity ? null : (decimal?)Quantity;
+        var previousQuantity = IsService || Quantity == ShippedQuantity ? null : (decimal?)Quantity;
         // Service flag and custom fields stay as they were, and reservation is switched off.
         Set(input with { Reserve = false, ReserveQuantity = null, IsService = IsService, CustomFields = CustomFields }, basis);
         ShippedQuantity = IsService ? 0 : Quantity;
-        if (toInvoice is { } doDoplneni) { Quantity = doDoplneni; Done = true; }
+        if (previousQuantity is { } previous) { Quantity = previous; Done = true; }
         ReservedQuantity = 0;
     }
 
