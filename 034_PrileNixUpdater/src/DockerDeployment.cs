@@ -137,8 +137,8 @@ public sealed class DockerDeployment : IDeployment
     public string SetFile(string package, string file)
     {
         // A file carried in the package's deploy/linux wins over the copy already in the root.
-        var carted = Path.Combine(package, PackageSet, file);
-        return File.Exists(carted) ? carted : Path.Combine(Root, file);
+        var packagedFile = Path.Combine(package, PackageSet, file);
+        return File.Exists(packagedFile) ? packagedFile : Path.Combine(Root, file);
     }
 
     public async Task<Health.State?> HealthAsync(CancellationToken cancellationToken) => await HealthOfAsync(_compose, "app", cancellationToken);
