@@ -260,19 +260,19 @@ public sealed partial class PosnetDriver : IFiscalDriver
             Add("counters", "InvoicesCancelled", Text(counters?.Get("fc")));
             Add("counters", "LastReceipt", Text(counters?.Get("bt")));
 
-            var on = await TryAsync(connection, "sdev", cancellationToken);
-            var feeder = await TryAsync(connection, "sprn", cancellationToken);
-            var device = on?.Get("ds");
+            var deviceState = await TryAsync(connection, "sdev", cancellationToken);
+            var printerState = await TryAsync(connection, "sprn", cancellationToken);
+            var device = deviceState?.Get("ds");
 
             // The state code becomes a translation key, and any code other than "0" is flagged.
             Add("state", "Device", null, device is null ? null : "Fiscal.Info.Device." + device,
                 warning: device is not null and not "0");
 
-            var mechanism = feeder?.Get("pr");
+            var mechanism = printerState?.Get("pr");
 
             Add("state", "Mechanism", null, mechanism is null ? null : "Fiscal.Info.Mechanism." + mechanism,
                 warning: mechanism is not null and not "0");
-            Add("state", "PaperEnding", null, Flag(on?.Get("pe")), warning: on?.Get("pe") is "1" or "T");
+            Add("state", "PaperEnding", null, Flag(deviceState?.Get("pe")), warning: deviceState?.Get("pe") is "1" or "T");
 
             var use = await TryAsync(connection, "usetypeget", cancellationToken);
             var ownership = await TryAsync(connection, "ownershiptypeget", cancellationToken);
@@ -353,9 +353,9 @@ public sealed partial class PosnetDriver : IFiscalDriver
 
         // Only a value containing 'T' goes to the general parser; the device's own
         // "yyyy-MM-dd;HH:mm" form falls through to the exact parse below.
-        if (DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var offsetted) &&
+        if (DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed) &&
             value.Contains('T'))
-            return offsetted;
+            return parsed;
 
         // AssumeLocal gives the result the station's current offset, not the printer's.
         return DateTime.TryParseExact(value.Trim(), "yyyy-MM-dd;HH:mm", CultureInfo.InvariantCulture,
