@@ -1006,7 +1006,7 @@ public sealed class FiscalService
     /// <summary>A line with its two ends pushed to both ends of the printer's 40 columns.</summary>
     public static string Sides(string left, string right)
     {
-        const int width = 40;
+        const int width = PosnetDriver.FormWidth;
         // Example: right "12,50" leaves 34 columns, and the left is cut or padded to 35 for a
         // 40-character line. A right part longer than 39 cuts the left to nothing, and the line
         // runs past 40.
@@ -1026,7 +1026,7 @@ public sealed class FiscalService
             var rest = word;
             // Closes the current line when the next word does not fit after a space. It runs at
             // most once per word.
-            while (line.Length > 0 && line.Length + 1 + rest.Length > 40)
+            while (line.Length > 0 && line.Length + 1 + rest.Length > PosnetDriver.FormWidth)
             {
                 lines.Add(line);
                 line = "";
@@ -1034,10 +1034,10 @@ public sealed class FiscalService
 
             // Example: a 95-character word gives lines of 40 and 40, and the last 15 stay open for
             // the next word.
-            while (rest.Length > 40)
+            while (rest.Length > PosnetDriver.FormWidth)
             {
-                lines.Add(rest[..40]);
-                rest = rest[40..];
+                lines.Add(rest[..PosnetDriver.FormWidth]);
+                rest = rest[PosnetDriver.FormWidth..];
             }
 
             line = line.Length == 0 ? rest : line + " " + rest;
