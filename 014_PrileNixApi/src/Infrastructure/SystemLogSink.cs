@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using LogContextEnricher = Serilog.Context.LogContext;
+using Serilog.Context;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
@@ -152,11 +152,11 @@ public static class SystemLogEnrichment
             context.RequestServices.GetService<Serilog.IDiagnosticContext>()?.Set("ClientAddress", ip);
             // The pushed properties cover every event logged during the rest of the pipeline. They
             // are removed in reverse order once it completes.
-            using (LogContextEnricher.PushProperty("UserId", id))
-            using (LogContextEnricher.PushProperty("UserName", name))
-            using (LogContextEnricher.PushProperty("ClientAddress", ip))
+            using (LogContext.PushProperty("UserId", id))
+            using (LogContext.PushProperty("UserName", name))
+            using (LogContext.PushProperty("ClientAddress", ip))
             // База — из области текущего запроса.
-            using (LogContextEnricher.PushProperty("Database", DatabaseScope.Current))
+            using (LogContext.PushProperty("Database", DatabaseScope.Current))
                 await next();
         });
 }
