@@ -73,7 +73,7 @@ public sealed class SystemLogSink : ILogEventSink
                 Database = SystemLogStore.Cap(Text(logEvent, "Database") ?? DatabaseScope.Current, 32),
                 RequestId = SystemLogStore.Cap(Text(logEvent, "RequestId"), 100),
                 Path = SystemLogStore.Cap(Text(logEvent, "RequestPath"), 500),
-                JobRunId = Guid.TryParse(Text(logEvent, "JobRunId"), out var jid) ? jid : null,
+                JobRunId = Guid.TryParse(Text(logEvent, "JobRunId"), out var jobRunId) ? jobRunId : null,
                 ClientAddress = SystemLogStore.Cap(Text(logEvent, "ClientAddress"), 64),
             };
             _store.Enqueue(r);
