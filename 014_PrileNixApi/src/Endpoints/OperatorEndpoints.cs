@@ -36,8 +36,7 @@ public static class OperatorEndpoints
         {
             // Rate-limited with the other anonymous posts, since it is reachable without
             // credentials.
-            var token = await operators.SetUpAsync(request, ct);
-            return token;
+            return await operators.SetUpAsync(request, ct);
         }).AllowAnonymous().RequireRateLimiting("public");
 
         // Operator login — for the admin Login page (Server-integrated): returns a JWT carrying the operator role
