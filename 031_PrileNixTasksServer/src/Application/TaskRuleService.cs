@@ -55,9 +55,9 @@ public sealed class TaskRuleService(
         var subjects = new List<string>();
         // Out-of-range days are clamped, so 0 becomes 1 and 1000 becomes 365. Events that already
         // have a task are counted apart and never added to matching.
-        await foreach (var (movement, withTaskInst) in engine.PastAsync(rule, clock.GetUtcNow().AddDays(-Math.Clamp(days, 1, 365)), cancellationToken))
+        await foreach (var (movement, hasTask) in engine.PastAsync(rule, clock.GetUtcNow().AddDays(-Math.Clamp(days, 1, 365)), cancellationToken))
         {
-            if (withTaskInst) withTask++;
+            if (hasTask) withTask++;
             else
             {
                 matching++;
