@@ -65,7 +65,7 @@ public class SalesComparisonWidget : DashboardWidgetBase
             __builder.OpenElement(30, "div"); __builder.AddAttribute(31, "class", "app-widget-chart");
 
             __builder.OpenComponent<Syncfusion.Blazor.Charts.SfChart>(32);
-            __builder.AddComponentParameter(33, "Theme", (global::Syncfusion.Blazor.Theme)(object)(ChartTheme));
+            __builder.AddComponentParameter(33, "Theme", ChartTheme);
             __builder.AddComponentParameter(34, "Background", "transparent");
             __builder.AddComponentParameter(35, "Palettes", (string[])(ChartPalette));
             __builder.AddComponentParameter(36, "Height", "100%");
@@ -76,8 +76,8 @@ public class SalesComparisonWidget : DashboardWidgetBase
                 __builder2.OpenComponent<Syncfusion.Blazor.Charts.ChartPrimaryXAxis>(40);
                 // On a category axis the x values are the string labels of Point. The comparison
                 // period is plotted by bucket position under the current period's labels.
-                __builder2.AddComponentParameter(41, "ValueType", (global::Syncfusion.Blazor.Charts.ValueType)(object)(global::Syncfusion.Blazor.Charts.ValueType.Category));
-                __builder2.AddComponentParameter(42, "LabelIntersectAction", (global::Syncfusion.Blazor.Charts.LabelIntersectAction)(object)(global::Syncfusion.Blazor.Charts.LabelIntersectAction.Hide));
+                __builder2.AddComponentParameter(41, "ValueType", global::Syncfusion.Blazor.Charts.ValueType.Category);
+                __builder2.AddComponentParameter(42, "LabelIntersectAction", global::Syncfusion.Blazor.Charts.LabelIntersectAction.Hide);
                 __builder2.CloseComponent();
                 __builder2.AddMarkupContent(43, "\n            ");
 
@@ -101,7 +101,7 @@ public class SalesComparisonWidget : DashboardWidgetBase
                     __builder3.AddComponentParameter(54, "DataSource", (global::System.Collections.Generic.IEnumerable<object>)(_points));
                     __builder3.AddComponentParameter(55, "XName", "Label");
                     __builder3.AddComponentParameter(56, "YName", "Current");
-                    __builder3.AddComponentParameter(57, "Type", (Syncfusion.Blazor.Charts.ChartSeriesType)(object)(Syncfusion.Blazor.Charts.ChartSeriesType.Line));
+                    __builder3.AddComponentParameter(57, "Type", Syncfusion.Blazor.Charts.ChartSeriesType.Line);
                     __builder3.AddComponentParameter(58, "Width", (double)(2d));
                     __builder3.AddComponentParameter(59, "Name", (string)(CurrentName));
                     __builder3.AddAttribute(60, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
@@ -119,7 +119,7 @@ public class SalesComparisonWidget : DashboardWidgetBase
                     __builder3.AddComponentParameter(67, "DataSource", (global::System.Collections.Generic.IEnumerable<object>)(_points));
                     __builder3.AddComponentParameter(68, "XName", "Label");
                     __builder3.AddComponentParameter(69, "YName", "Previous");
-                    __builder3.AddComponentParameter(70, "Type", (Syncfusion.Blazor.Charts.ChartSeriesType)(object)(Syncfusion.Blazor.Charts.ChartSeriesType.Line));
+                    __builder3.AddComponentParameter(70, "Type", Syncfusion.Blazor.Charts.ChartSeriesType.Line);
                     __builder3.AddComponentParameter(71, "Width", (double)(2d));
                     // The dashed line sets the comparison apart from the solid current line.
                     __builder3.AddComponentParameter(72, "DashArray", "5,3");
