@@ -7,7 +7,7 @@ using static PrileNix.Contracts.Dictionaries.DictionaryRules;
 
 namespace PrileNix.Sales.Client.Pages;
 
-/// <summary>Objednávka (detail) — read-only, incl. historie a vytvořený/uzavřený doklad. Důvod.21.</summary>
+/// <summary>Objednávka (detail) — read-only, incl. historie a vytvořený/uzavřený doklad.</summary>
 public partial class OrderDetail : PluginComponentBase
 {
     /// <summary>ID objednávky.</summary>
@@ -37,7 +37,7 @@ public partial class OrderDetail : PluginComponentBase
     {
         _order = await Api.GetAsync<SalesOrderDto>($"api/sales/orders/{OrderId}");
 
-        // Custom sloupce: políčka, která mají alespoň jedna řádka hodnotu — prázdný sloupec by stál na nic (Důvod.23).
+        // Custom sloupce: políčka, která mají alespoň jedna řádka hodnotu — prázdný sloupec by stál na nic.
         var definitions = await Api.GetAsync<List<CustomFieldDto>>("api/custom-fields/sales.order-line");
         // Only definitions that at least one line has a key for become columns, in the order the
         // definitions come back; with no such keys no extra columns show.
