@@ -1,7 +1,7 @@
 namespace PrileNix.Sales.Contracts;
 
 /// <summary>
-/// Korekta sprzedaży — wspólne reguły powodu i ograniczeń (Faza 18).
+/// Korekta sprzedaży — wspólne reguły powodu i ograniczeń.
 /// </summary>
 public static class CorrectionRules
 {
