@@ -13,7 +13,7 @@ public sealed record KsefStatusDto(
     KsefAvailability Availability,
     DateTimeOffset? CheckedAt,
     IReadOnlyList<KsefStatusMessageDto> Messages,
-    // Phase 2 counters for the purchases queue header button.
+    // Counters for the purchases queue header button.
     bool Configured,
     string Environment,
     int Pending,
@@ -64,10 +64,10 @@ public sealed class KsefRegisterCostRequest
     /// <summary>VAT deduction class; null uses the category default.</summary>
     public PrileNix.Finance.Contracts.VatDeduction? Deduction { get; set; }
 
-    /// <summary>Stage 151: remember the settings for this NIP's next invoices.</summary>
+    /// <summary>Remember the settings for this NIP's next invoices.</summary>
     public bool Remember { get; set; }
 
-    /// <summary>Stage 151: from now on auto-register invoices from this seller (standing instruction).</summary>
+    /// <summary>From now on auto-register invoices from this seller (standing instruction).</summary>
     public bool AutoRegister { get; set; }
 }
 
@@ -79,9 +79,9 @@ public sealed record KsefTokenStatusDto(
     string Environment,
     string? AnonymizedNip = null);
 
-/// <summary>Stage 140: the KSeF token is configured on the plugin's settings page now (the
+/// <summary>The KSeF token is configured on the plugin's settings page now (the
 /// platform store encrypts it); this body shape survives only for the removed-in-v3 endpoint.</summary>
-[Obsolete("Stage 140: the KSeF token is a secret of the plugin settings; removed in the next major version.")]
+[Obsolete("The KSeF token is a secret of the plugin settings; removed in the next major version.")]
 public sealed class SaveKsefTokenRequest
 {
     public string Token { get; set; } = "";
