@@ -13,7 +13,7 @@ public sealed record ProductDto(
     decimal VatRate,
     bool IsActive,
     IReadOnlyDictionary<string, string>? CustomFields = null,
-    // Task 3 additions (appended — positional args stay compatible).
+    // Additions (appended — positional args stay compatible).
     string VatCode = "",
     IReadOnlyList<string>? Barcodes = null,
     string? Image = null,
@@ -39,10 +39,10 @@ public sealed record ProductDto(
     /// <summary>Whether the product is exempt (załącznik nr 15 / TaxExemption ANNEX_15); drives the invoice FA_3 exemption annotation.</summary>
     public bool Annex15 { get; init; }
 
-    /// <summary>Purchase VAT code (Task 5; e.g. "Z23" for services) — decides input-VAT deductibility.</summary>
+    /// <summary>Purchase VAT code (e.g. "Z23" for services) — decides input-VAT deductibility.</summary>
     public string? PurchaseVatCode { get; init; }
 
-    /// <summary>Resolved purchase VAT rate — written back by the VAT resolver (task 5).</summary>
+    /// <summary>Resolved purchase VAT rate — written back by the VAT resolver.</summary>
     public decimal? PurchaseVatRate { get; init; }
 
     /// <summary>Currency code → price overrides for this product.</summary>

@@ -38,10 +38,10 @@ public sealed class SaveProductRequest : IHasCustomFields
     /// <summary>Net sale price (prices are NET — VatRate holds the rate).</summary>
     public decimal NetPrice { get; set; }
 
-    /// <summary>VAT code (e.g. "S23"); rate written back by the VAT resolver (Task 5).</summary>
+    /// <summary>VAT code (e.g. "S23"); rate written back by the VAT resolver.</summary>
     public string? VatCode { get; set; }
 
-    /// <summary>Purchase VAT code (e.g. "Z23", service) — Task 5; decides deductibility.</summary>
+    /// <summary>Purchase VAT code (e.g. "Z23", service) — decides deductibility.</summary>
     public string? PurchaseVatCode { get; set; }
 
     /// <summary>Per-currency price overrides (currency code → amount).</summary>
@@ -70,7 +70,7 @@ public sealed class SaveProductRequest : IHasCustomFields
     /// <summary>Whether the product is exempt (załącznik nr 15 / TaxExemption ANNEX_15).</summary>
     public bool Annex15 { get; set; }
 
-    /// <summary>Code translations (Task 12): culture → { column → translated text }. The base row stays
+    /// <summary>Code translations: culture → { column → translated text }. The base row stays
     /// the source of truth; non-default-culture entries land in catalog.product_translation.
     /// Also carries TaxPrintName translations (sales-invoice localization).</summary>
     public Dictionary<string, Dictionary<string, string>> Translations { get; set; } = new();
