@@ -13,7 +13,7 @@ using PrileNix.Contracts.Help;
 namespace PrileNix.Client.Layout;
 
 /// <summary>
-/// The right-hand help panel of the application shell (KB plan Faza A3): the
+/// The right-hand help panel of the application shell: the
 /// chapter contents by default, an open chapter below it, and a full-text
 /// search box above both. Opening a link or a search hit swaps the panel's
 /// content without leaving the page — the user keeps editing what she is

@@ -6,7 +6,7 @@ using PrileNix.Contracts.Help;
 
 namespace PrileNix.Client.Layout;
 
-/// <summary>The search results in the help panel (KB plan Faza A3) — one line
+/// <summary>The search results in the help panel — one line
 /// per chapter with its area and a fragment of the text; a click asks the
 /// panel to open the chapter.</summary>
 public class HelpSearchResults : ComponentBase
