@@ -188,7 +188,7 @@ public sealed class SystemDbContext(DbContextOptions<SystemDbContext> options) :
             e.HasIndex(x => x.RequestId);
         });
 
-        // бутстрап (этап 3): поставка по зашитому ключу привязывается к установке
+        // бутстрап: поставка по зашитому ключу привязывается к установке
         builder.Entity<InstallationRecord>(e =>
         {
             // The same single-row rule applies as for the backup plan: only Id = 1 passes the
