@@ -61,10 +61,10 @@ public static class BackupEncryption
     {
         var header = new byte[HeaderSize];
         await ReadAsync(source, header, cancellationToken);
-        var iterations = BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(8));
+        var iterations = BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(Magic.Length));
         // The bounds are checked before key derivation, so a damaged count cannot trigger an
         // unbounded PBKDF2 run.
-        if (!header.AsSpan(0, 8).SequenceEqual(Magic) || iterations < 1 || iterations > MaxIterations)
+        if (!header.AsSpan(0, Magic.Length).SequenceEqual(Magic) || iterations < 1 || iterations > MaxIterations)
         {
             throw new DomainException("backup_damaged");
         }
@@ -181,7 +181,7 @@ public static class BackupEncryption
         {
             _target = target;
             Magic.CopyTo(_header, 0);
-            BinaryPrimitives.WriteInt32BigEndian(_header.AsSpan(8), Iterations);
+            BinaryPrimitives.WriteInt32BigEndian(_header.AsSpan(Magic.Length), Iterations);
             RandomNumberGenerator.Fill(_header.AsSpan(12));
             _aes = new AesGcm(KeyOf(password, _header.AsSpan(12, SaltSize), Iterations), TagSize);
             _target.Write(_header);
