@@ -45,7 +45,7 @@ public interface ISystemLog
     void Write(SystemLogEvent entry);
 }
 
-/// <summary>Учётные записи пользователей для прав, ссылок и разового надёжного разрешения (спецификация §14.8, §14.10.12).</summary>
+/// <summary>Учётные записи пользователей для прав, ссылок и разового надёжного разрешения.</summary>
 public interface IUserDirectory
 {
     /// <summary>
@@ -64,14 +64,14 @@ public interface IUserDirectory
     Task<IReadOnlyList<Guid>> GetMembersAsync(Guid groupId, CancellationToken cancellationToken = default);
 }
 
-/// <summary>Разовое надёжное разрешение — не право и не auth: направленное уведомление (спецификация §14.8.9, §14.10.12, задача 33).
+/// <summary>Разовое надёжное разрешение — не право и не auth: направленное уведомление.
 /// Не передаётся на сторону платформенных сервисов: сборка доставки независима от сборки модуля.</summary>
 public interface IUserNotices
 {
     Task SendAsync(IReadOnlyCollection<Guid> userIds, UserNotice notice, CancellationToken cancellationToken = default);
 }
 
-/// <summary>Вход без пароля по выбранному признаку доверия (спецификация §10.2.10): второй фактор заводит учётную запись в обход миграции,
+/// <summary>Вход без пароля по выбранному признаку доверия: второй фактор заводит учётную запись в обход миграции,
 /// но уже за ней идёт полное право входа: замок, ожидание подтверждения, документы — тот же отказ с тем же сообщением.</summary>
 public interface IUserSignIn
 {
@@ -82,6 +82,6 @@ public interface IUserSignIn
 /// <summary>Признаки учётной записи, нужные входу без пароля ответом <c>/token</c> — в миграции хранятся не они.</summary>
 public interface IUserSecurityInfo
 {
-    /// <summary>Включён ли двухфакторный вход: двойной запуск не делает запись доверенной (§10.2.10).</summary>
+    /// <summary>Включён ли двухфакторный вход: двойной запуск не делает запись доверенной.</summary>
     Task<bool> HasTwoFactorAsync(Guid userId, CancellationToken cancellationToken = default);
 }

@@ -1,6 +1,6 @@
 namespace PrileNix.Contracts.Server;
 
-/// <summary>Полнотекстовый поиск (архитектура §20.4). Вид документа ищет по полям <see cref="FullTextSearch.ExtractWordsOf"/>.
+/// <summary>Полнотекстовый поиск. Вид документа ищет по полям <see cref="FullTextSearch.ExtractWordsOf"/>.
 /// Свои поставщики регистрируются коллекцией — честный отсчёт лишь из них; в состав карты входят и сами документы.</summary>
 public interface ISearchProvider
 {

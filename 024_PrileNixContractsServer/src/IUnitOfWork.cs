@@ -1,9 +1,9 @@
 namespace PrileNix.Contracts.Server;
 
-/// <summary>Транзакционная граница (спецификация §4.2, §5.7, §13.2): изменение учётного состава и регистрация сохранения
+/// <summary>Транзакционная граница: изменение учётного состава и регистрация сохранения
 /// не расходятся по процессам и не теряются при сбое. DbContext, инфраструктура записи и шины сообщений не «знают»
 /// об открытой транзакции — она живёт на соединении AsyncLocal.
-/// Границы конкретных сценариев — задачи 18 и 20; здесь — только примитив.</summary>
+/// Здесь — только примитив; границы конкретных сценариев задаются не здесь.</summary>
 public interface IUnitOfWork
 {
     /// <summary>
@@ -15,7 +15,7 @@ public interface IUnitOfWork
     Task<T> ExecuteAsync<T>(Func<CancellationToken, Task<T>> work, CancellationToken cancellationToken = default);
 }
 
-/// <summary>Пост-коммитный диспетчер: публикация событий доменной модели после фиксации транзакции (спецификация §4.3, §12.4.2, §13.2).</summary>
+/// <summary>Пост-коммитный диспетчер: публикация событий доменной модели после фиксации транзакции.</summary>
 public interface IPostCommitEventHandler<in TEvent> where TEvent : PrileNix.Contracts.Events.IDomainEvent
 {
     /// <summary>
