@@ -8,7 +8,7 @@ using PrileNix.Sales.Server.Infrastructure;
 namespace PrileNix.Sales.Server.Application;
 
 /// <summary>
-/// Grupy odbiorców (PRD §5.1.4): CRUD + przypisywanie odbiorców. Członkostwo liczone
+/// Grupy odbiorców: CRUD + przypisywanie odbiorców. Członkostwo liczone
 /// na bieżąco (<see cref="Customer.GroupId"/>). Przypisanie masowe przepisuje domyślne
 /// warunki; pojedynczy zapis z zaznaczonym dziedziczeniem
 /// ustawia schemat grupy (<see cref="ApplyToCustomerAsync"/>).

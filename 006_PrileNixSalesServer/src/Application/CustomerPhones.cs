@@ -7,7 +7,7 @@ using PrileNix.Sales.Server.Infrastructure;
 namespace PrileNix.Sales.Server.Application;
 
 /// <summary>
-/// Telefony kontaktów odbiorcy pod port powiadomień ([PRD §4.5]): wszystkie podane, pierwszy poprawny obowiązuje.
+/// Telefony kontaktów odbiorcy pod port powiadomień: wszystkie podane, pierwszy poprawny obowiązuje.
 /// </summary>
 internal sealed class CustomerPhones(SalesDbContext db) : INotificationCustomerPhones
 {

@@ -12,12 +12,12 @@ namespace PrileNix.Sales.Server.Application;
 /// <summary>
 /// Read-side sales statistics: the time series behind KPIs/charts, sales-by-order-status and the
 /// top-N ranking. A query service over the SAME document / order rows the posting & trade reports
-/// use — no new measure, and nothing written back (RULES §9.1, §15.3). The period is server-resolved
-/// from the shared <see cref="Periods"/> kernel (§15.1).
+/// use — no new measure, and nothing written back. The period is server-resolved
+/// from the shared <see cref="Periods"/> kernel.
 ///
 /// Grouping and the ranking read paths run in SQL and return only aggregates. The daily grouping
 /// uses <see cref="DbTime.LocalDate"/>, which is valid only inside server-evaluated GROUP BY / WHERE /
-/// ORDER BY (AGENTS §3.3); filtering is done on half-open UTC instants, and the re-bucketing to
+/// ORDER BY; filtering is done on half-open UTC instants, and the re-bucketing to
 /// week / month is done on the per-day aggregates, never per row.
 /// </summary>
 public sealed class SalesStatsService(SalesDbContext db, IBusinessCalendar calendar)
@@ -185,7 +185,7 @@ public sealed class SalesStatsService(SalesDbContext db, IBusinessCalendar calen
         // GROUP BY the CALENDAR DAY of the posting, aggregated in SQL — only the per-day aggregates
         // come back, never every document row of the period. DbTime.LocalDate truncates an instant
         // to the day in the configured business time zone: valid ONLY INSIDE GROUP BY / WHERE /
-        // ORDER BY (AGENTS.md §3.3 trap 1), which is exactly the server-evaluated grouping here.
+        // ORDER BY, which is exactly the server-evaluated grouping here.
         // Re-bucketing to week / month happens on those handful of rows below.
         var zone = calendar.TimeZoneId;
         // The zone is captured once, so the query sends it as a single value.
@@ -255,8 +255,7 @@ public sealed class SalesStatsService(SalesDbContext db, IBusinessCalendar calen
     private (DateTimeOffset Start, DateTimeOffset End) Bounds(DateRange period) =>
         (calendar.StartOf(period.From).ToUniversalTime(), calendar.StartOf(period.To.AddDays(1)).ToUniversalTime());
 
-    /// <summary>Strict parse — a bad/missing period → 400 <c>invalid_period</c>, no fallback
-    /// (AGENTS.md §15.1).</summary>
+    /// <summary>Strict parse — a bad/missing period → 400 <c>invalid_period</c>, no fallback.</summary>
     private DateRange Period(string? period)
     {
         // A null period is rejected just like an unparseable one.

@@ -4,13 +4,13 @@ using PrileNix.Domain;
 namespace PrileNix.Sales.Server.Domain;
 
 /// <summary>
-/// Płatność w sekcji Sprzedaż (PRD §3.15) — dwa kanały:
+/// Płatność w sekcji Sprzedaż — dwa kanały:
 /// • dokumentowy (Kupon/Faktura): dopisek do <c>documents.payments jsonb</c>,
-///   dozwolony do opłacenia dokumentu (§3.15.1); księgowany bez pozycji, z opcjonalnym
-///   przypięciem dokumentu zaliczkowej FV (§3.15.2);
-/// • zamówieniowy: wpłata/zwrot do zamówienia handlowego (§9.4) — <c>POST .../payment|refund</c>
+///   dozwolony do opłacenia dokumentu; księgowany bez pozycji, z opcjonalnym
+///   przypięciem dokumentu zaliczkowej FV;
+/// • zamówieniowy: wpłata/zwrot do zamówienia handlowego — <c>POST .../payment|refund</c>
 ///   w Sprzedaży, księgowane jako dopisek do <c>payments jsonb</c>; model domowy (nie kod WMS).
-/// Przy zatwierdzeniu płatność przechodzi „do przelewu" — <see cref="TransferredAt"/> (§3.15.1).
+/// Przy zatwierdzeniu płatność przechodzi „do przelewu" — <see cref="TransferredAt"/>.
 /// </summary>
 public sealed class SalesPayment : Entity
 {
@@ -31,7 +31,7 @@ public sealed class SalesPayment : Entity
 
     /// <summary>
     /// Dopisek do <c>payments jsonb</c> zamówienia, który księgujemy — m.in. wpłata zaliczkowa
-    /// dokumentu (§9.4: zaliczka z Kuponu/Faktury). <c>null</c> dla wpłaty dokumentowej z listy
+    /// dokumentu (zaliczka z Kuponu/Faktury). <c>null</c> dla wpłaty dokumentowej z listy
     /// płatności dokumentu; przy zwrocie — Id zwracanego dopisku.
     /// </summary>
     public Guid? OrderPaymentId { get; private set; }
@@ -43,21 +43,21 @@ public sealed class SalesPayment : Entity
     public string? Note { get; private set; }
 
     /// <summary>
-    /// „Co do wystawienia faktury przez firmę" (§3.15.1) — tylko dla <see cref="SalesPaymentKind.Order"/>.
+    /// „Co do wystawienia faktury przez firmę" — tylko dla <see cref="SalesPaymentKind.Order"/>.
     /// </summary>
     public bool InvoiceRequested { get; private set; }
 
-    /// <summary>Dokument, który opłaciła (Kupon/Faktura) — przypięcie wsteczne (§3.15.2).</summary>
+    /// <summary>Dokument, który opłaciła (Kupon/Faktura) — przypięcie wsteczne.</summary>
     public Guid? AdvanceInvoiceId { get; private set; }
 
-    /// <summary>Numer tego dokumentu (snapshot, by lista §3.15.3 nie odpytywała o dokumenty).</summary>
+    /// <summary>Numer tego dokumentu (snapshot, by lista płatności nie odpytywała o dokumenty).</summary>
     public string? AdvanceInvoiceNumber { get; private set; }
 
     public string? CreatedBy { get; private set; }
     public DateTimeOffset CreatedAt { get; private set; }
 
     /// <summary>
-    /// Moment przejścia „do przelewu" (§3.15.1) — wypełniane przy zatwierdzeniu dokumentu
+    /// Moment przejścia „do przelewu" — wypełniane przy zatwierdzeniu dokumentu
     /// jako pochodne; obecność oznacza status „Przeniesiona do przelewu".
     /// </summary>
     public DateTimeOffset? TransferredAt { get; private set; }
@@ -72,7 +72,7 @@ public sealed class SalesPayment : Entity
         {
             Kind = SalesPaymentKind.Document,
             DocumentId = documentId,
-            // Dopisek zamówienia opłacony w tym kroku (zaliczka z Kuponu/Faktury, §9.4).
+            // Dopisek zamówienia opłacony w tym kroku (zaliczka z Kuponu/Faktury).
             OrderPaymentId = orderPaymentId,
             Amount = amount == 0m ? throw new DomainException("payment_amount_invalid") : Round(amount),
             Date = date,
@@ -91,7 +91,7 @@ public sealed class SalesPayment : Entity
         {
             Kind = SalesPaymentKind.Order,
             OrderId = orderId,
-            // Kwota dodatnia = wpłata (zwrot — metoda Refund, §9.4).
+            // Kwota dodatnia = wpłata (zwrot — metoda Refund).
             Amount = amount <= 0m ? throw new DomainException("payment_amount_invalid") : Round(amount),
             Date = date,
             PaymentMethod = Clip(method, 32),
@@ -102,7 +102,7 @@ public sealed class SalesPayment : Entity
         };
 
     /// <summary>
-    /// Zwrot wpłaty zamówieniowej (§9.4 — POST .../refund): odrębny dopisek doliczany do
+    /// Zwrot wpłaty zamówieniowej (POST .../refund): odrębny dopisek doliczany do
     /// <c>payments jsonb</c> zamówienia, ze zwrotną referencją do wpłaty (<see cref="OrderPaymentId"/>).
     /// </summary>
     public SalesPayment Refund(decimal amount, DateOnly date, string? note, string? createdBy,
@@ -134,7 +134,7 @@ public sealed class SalesPayment : Entity
         };
     }
 
-    /// <summary>Przypina wystawione FV zaliczkową do opłaconego dokumentu (§3.15.2).</summary>
+    /// <summary>Przypina wystawione FV zaliczkową do opłaconego dokumentu.</summary>
     public void LinkAdvanceInvoice(Guid documentId, string number)
     {
         // A payment carries at least one advance invoice link; relinking requires
@@ -153,7 +153,7 @@ public sealed class SalesPayment : Entity
         AdvanceInvoiceNumber = null;
     }
 
-    /// <summary>Oznacza moment „do przelewu" (§3.15.1; jednorazowo, po zatwierdzeniu).</summary>
+    /// <summary>Oznacza moment „do przelewu" (jednorazowo, po zatwierdzeniu).</summary>
     public void MarkTransferred(DateTimeOffset now) => TransferredAt ??= now;
 
     /// <summary>

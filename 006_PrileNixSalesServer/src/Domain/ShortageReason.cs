@@ -1,8 +1,8 @@
 namespace PrileNix.Sales.Server.Domain;
 
 /// <summary>
-/// Powód niedoboru — słownik globalny w bazie (PRD §3.3, §3.4); edycja i usuwanie
-/// wyłącznie w panelu operatora (§3.3). Paczkomat nie używa słownika (PRD §7) —
+/// Powód niedoboru — słownik globalny w bazie; edycja i usuwanie
+/// wyłącznie w panelu operatora. Paczkomat nie używa słownika —
 /// dozwolony „Inny" to stała aplikacyjna (<see cref="Lib.ShortageReasons"/>).
 /// </summary>
 public sealed class ShortageReason
