@@ -14,7 +14,7 @@ using MailFolder = PrileNix.Mail.Server.Infrastructure.MailFolder;
 
 namespace PrileNix.Mail.Server.Application;
 
-// Outbound flow (docs/mail.md §5.10): attachments and prints from the registry, threading
+// Outbound flow: attachments and prints from the registry, threading
 // headers, a copy into the Sent folder on the server, and the local copy stored in one unit of work.
 public sealed class MailSendService(
     MailDbContext db,
@@ -58,7 +58,7 @@ public sealed class MailSendService(
             throw new DomainException("mail_no_recipient");
         mime.Subject = (request.Subject ?? "").Trim();
 
-        // Threading (docs/mail.md §5.7): the original's message-id goes to In-Reply-To and the root
+        // Threading: the original's message-id goes to In-Reply-To and the root
         // of the chain (one of the References) so the recipient client groups the thread.
         if (request.ReplyToMessageId is { } replyTo)
         {
@@ -73,7 +73,7 @@ public sealed class MailSendService(
             }
         }
 
-        // Signatures (docs/mail.md §3.1): the entered text, then the sender's personal signature,
+        // Signatures: the entered text, then the sender's personal signature,
         // then the account signature of a personal account.
         var body = new BodyBuilder();
         var text = await WithSignaturesAsync(request.Body ?? "", account, sender.UserId, cancellationToken);
@@ -90,7 +90,7 @@ public sealed class MailSendService(
                 string.IsNullOrWhiteSpace(file.ContentType) ? "application/octet-stream" : file.ContentType));
         }
 
-        // Forwarding (docs/mail.md §5.11): the other person's attachments travel as they were
+        // Forwarding: the other person's attachments travel as they were
         // received, not through the uploaded-file staging area. The sender must be able to see the
         // message they forward — its account, like any read — or this would hand out any
         // attachment in the system by id alone.
@@ -139,7 +139,7 @@ public sealed class MailSendService(
         }, cancellationToken);
     }
 
-    // The notification channel (docs/mail.md §5.10.3): the body is already rendered and travels
+    // The notification channel: the body is already rendered and travels
     // with its files; the sent copy is stored like any other, without links.
     public async Task SendNotificationAsync(MailAccount account, NotificationMessage notification, CancellationToken cancellationToken)
     {
@@ -192,13 +192,13 @@ public sealed class MailSendService(
         mime.Subject = SafeMode.RedirectedSubject(mime.Subject ?? "", string.Join(", ", recipients));
     }
 
-    /// <summary>Appends the copy to the Sent folder the server names (identified by flag, docs/mail.md §5.10).</summary>
+    /// <summary>Appends the copy to the Sent folder the server names (identified by flag).</summary>
     private async Task<MailKit.UniqueId?> AppendToSentAsync(MailAccount account, MimeMessage mime, CancellationToken cancellationToken)
     {
         if (database?.IsTest == true) return null;
         if (string.IsNullOrWhiteSpace(account.ImapHost) || SavesSentItself(account)) return null;
 
-        // The Sent folder is whatever the server flags as it (docs/mail.md §5.5); the local-only
+        // The Sent folder is whatever the server flags as it; the local-only
         // "~sent" is the fallback when there is none to append to.
         var remote = await db.Folders.AsNoTracking().Where(f => f.AccountId == account.Id && f.Kind == MailFolderKind.Sent)
             .Select(f => f.Path).FirstOrDefaultAsync(cancellationToken);
@@ -221,8 +221,8 @@ public sealed class MailSendService(
     }
 
     /// <summary>
-    /// Servers that save the sent copy into the Sent folder themselves (detected by the server,
-    /// docs/mail.md §5.5) — appending again only produces a duplicate.
+    /// Servers that save the sent copy into the Sent folder themselves (detected by the server)
+    /// — appending again only produces a duplicate.
     /// </summary>
     private static bool SavesSentItself(MailAccount account) =>
         account.SmtpHost is { } host && (host.Contains("gmail", StringComparison.OrdinalIgnoreCase)
