@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace PrileNix.Contracts.Forms;
 
-/// <summary>contracts/forms.md §7.6 — KALICI form-alanı tanım satırı. <see cref="Labels"/> locale-indeksli insan-adı sözlüğü; frontend aktif dile göre okur.</summary>
+/// <summary>KALICI form-alanı tanım satırı. <see cref="Labels"/> locale-indeksli insan-adı sözlüğü; frontend aktif dile göre okur.</summary>
 public sealed record CustomFieldDto(Guid Id, string EntityKey, string Key, CustomFieldType Type, IReadOnlyDictionary<string, string> Labels, bool Required, bool IsActive, IReadOnlyList<FormOptionDto> Options)
 {
     /// <summary>Alanı ekleyen eklenti; <c>null</c> = temel-kod tanımı — API doldurur.</summary>

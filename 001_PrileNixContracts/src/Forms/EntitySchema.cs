@@ -1,6 +1,6 @@
 // Factory entity schema: stable field keys and enumeration values.
 // Human-readable labels never cross the wire — they resolve in the
-// frontend via form.field.* (see CONVENTIONS.md i18n rules).
+// frontend via form.field.*.
 
 namespace PrileNix.Contracts.Forms;
 

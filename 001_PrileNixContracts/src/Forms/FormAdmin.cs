@@ -1,6 +1,4 @@
 // Admin wire contracts: layouts, schema view, and import/export payloads.
-// Maps to API-CONTRACT.md: ViewGroupLayout, FormAdminDto, ViewExport,
-// ViewImportResponse.
 
 namespace PrileNix.Contracts.Forms;
 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace PrileNix.Contracts.Forms;
 
-/// <summary>contracts/forms.md §7.9 — <c>POST /api/v1/forms/fields</c> gövdesi. <see cref="Labels"/> sözlüğü locale-indekslidir. Bkz. contracts/forms.md §11 #8.</summary>
+/// <summary><c>POST /api/v1/forms/fields</c> gövdesi. <see cref="Labels"/> sözlüğü locale-indekslidir.</summary>
 public sealed class SaveCustomFieldRequest
 {
     /// <summary>
@@ -18,6 +18,6 @@ public sealed class SaveCustomFieldRequest
     public bool IsActive { get; set; } = true;
     public List<FormOptionDto> Options { get; set; } = new();
 
-    /// <summary>Seçim (optionset) için hangi tablo kümesinden — forms.md §6/§7.7.</summary>
+    /// <summary>Seçim (optionset) için hangi tablo kümesinden.</summary>
     public string? Dictionary { get; set; }
 }
