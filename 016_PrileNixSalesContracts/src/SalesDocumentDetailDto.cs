@@ -21,7 +21,7 @@ public sealed record SalesDocumentDetailDto(Guid Id, string Number, SalesDocumen
     /// <summary>Adres odbiorcy (kopia na dokumencie).</summary>
     public string? CustomerAddress { get; init; }
 
-    /// <summary>Rodzaj ceny towaru (DOCUMENT_FORM §3.5).</summary>
+    /// <summary>Rodzaj ceny towaru.</summary>
     public PriceBasis PriceBasis { get; init; }
 
     /// <summary>

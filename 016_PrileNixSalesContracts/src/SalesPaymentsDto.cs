@@ -1,7 +1,7 @@
 namespace PrileNix.Sales.Contracts;
 
 // ============================================================
-// Płatności (#51 C) — po stronie SPRZEDAŻY: rejestracja wpłat
+// Płatności — po stronie SPRZEDAŻY: rejestracja wpłat
 // i terminy. Wpłaty wprowadzone w logistyce pozostają widoczne
 // read-only (FromOrder).
 // ============================================================
@@ -69,7 +69,7 @@ public sealed class RegisterPaymentRequest
 }
 
 /// <summary>
-/// Wejście masowej rejestracji wpłat (#51 pkt 5): zaznaczone
+/// Wejście masowej rejestracji wpłat: zaznaczone
 /// dokumenty + jedna data + forma.
 /// </summary>
 public sealed class RegisterPaymentsRequest
