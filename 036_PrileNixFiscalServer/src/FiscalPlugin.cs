@@ -86,7 +86,7 @@ public sealed class FiscalPlugin : IServerPlugin
             return Results.NoContent();
         }).RequirePermission("fiscal.printers.manage");
 
-        // Ping a printer that isn't on the list yet (§V2.3.1 "Test printera").
+        // Ping a printer that isn't on the list yet ("Test printera").
         endpoints.MapPost("/printers/test", async (FiscalPrinterTestRequest request, FiscalService fiscal, CancellationToken ct) =>
             await fiscal.TestAsync(request, ct))
             .WithoutTransaction().RequirePermission("fiscal.printers.manage");
@@ -100,11 +100,11 @@ public sealed class FiscalPlugin : IServerPlugin
         endpoints.MapPost("/printers/{id:guid}/daily-report", async (Guid id, FiscalService fiscal, CancellationToken ct) =>
             await fiscal.DailyReportAsync(id, ct)).WithoutTransaction().RequirePermission("fiscal.print");
 
-        // Withdraws or deposits cash in the drawer, with the receipt coming from the printer (§V2.4.6).
+        // Withdraws or deposits cash in the drawer, with the receipt coming from the printer.
         endpoints.MapPost("/printers/{id:guid}/cash", async (Guid id, FiscalCashRequest request, FiscalService fiscal, CancellationToken ct) =>
             await fiscal.CashAsync(id, request, ct)).WithoutTransaction().RequirePermission("fiscal.print");
 
-        // Which drawers answer, and what each holds right now (§V2.3.6 / §V2.13.6) — the view reads it
+        // Which drawers answer, and what each holds right now — the view reads it
         // when a printer is picked, so a picker that matters is not a blind one.
         endpoints.MapGet("/drawers", async (FiscalService fiscal, CancellationToken ct) =>
             await fiscal.DrawersAsync(ct)).RequirePermission("fiscal.drawer");
@@ -122,22 +122,22 @@ public sealed class FiscalPlugin : IServerPlugin
         endpoints.MapPost("/jobs/{id:guid}/retry", async (Guid id, FiscalService fiscal, CancellationToken ct) =>
             await fiscal.RetryAsync(id, ct)).WithoutTransaction().RequirePermission("fiscal.print");
 
-        // Print status of a document — sales.orders.view, the user looking at the document (§V2.2.4).
+        // Print status of a document — sales.orders.view, the user looking at the document.
         endpoints.MapGet("/documents/{id:guid}", async (Guid id, FiscalService fiscal, CancellationToken ct) =>
             await fiscal.ForDocumentAsync(id, ct)).RequirePermission("sales.orders.view");
 
-        // Return slip — whether one exists, and who may print one (§V2.6.3, §V2.6.6).
+        // Return slip — whether one exists, and who may print one.
         endpoints.MapGet("/documents/{id:guid}/return-slip", async (Guid id, FiscalService fiscal, CancellationToken ct) =>
             await fiscal.ReturnSlipStateAsync(id, ct)).RequirePermission("sales.orders.view");
         endpoints.MapPost("/documents/{id:guid}/return-slip", async (Guid id, FiscalService fiscal, CancellationToken ct) =>
             await fiscal.PrintReturnSlipAsync(id, ct)).WithoutTransaction().RequirePermission("fiscal.print");
 
-        // Which printer the documents issued at a point print on (§H3.1) — the terminal's own, else the
+        // Which printer the documents issued at a point print on — the terminal's own, else the
         // point's. The payment screen asks it so it reads the right printer's state, not the mode's (TEST-48).
         endpoints.MapGet("/points/{id:guid}/printers", async (Guid id, FiscalService fiscal, CancellationToken ct) =>
             await fiscal.PointPrintersAsync(id, ct)).RequirePermission("sales.documents.issue");
 
-        // Printed again by hand (§V2.2.1) — needs the printing right, not the settings right.
+        // Printed again by hand — needs the printing right, not the settings right.
         endpoints.MapPost("/documents/{id:guid}/print", async (Guid id, FiscalPrintDocumentRequest? request, FiscalService fiscal, CancellationToken ct) =>
             await fiscal.PrintDocumentAsync(id, ct, request?.PrinterId))
             .WithoutTransaction().RequirePermission("fiscal.print");
@@ -145,7 +145,7 @@ public sealed class FiscalPlugin : IServerPlugin
 }
 
 /// <summary>
-/// Stops a fiscal document from being edited once its receipt has been printed (§11.29 bullet 1) — the printer
+/// Stops a fiscal document from being edited once its receipt has been printed — the printer
 /// hands back the number it assigned to the entry, so the document behind it can't quietly change. A correction
 /// is another document, not a change to this one.
 /// </summary>
