@@ -9,7 +9,7 @@ using PrileNix.Infrastructure.Persistence;
 namespace PrileNix.Infrastructure.Dictionaries;
 
 /// <summary>
-/// Tabele kursów NBP (kody A i B) i ręczne wprowadzenia — §10.7.3.<br />
+/// Tabele kursów NBP (kody A i B) i ręczne wprowadzenia.<br />
 /// Pobiera kursy przez klienta HTTP <see cref="NbpClient" /> i obsługuje
 /// wpisywanie kursów ręcznych.
 /// </summary>
@@ -19,7 +19,7 @@ public sealed class ExchangeRateService(CoreDbContext db, IReferenceData diction
     /// <summary>Waluta bazowa kursów NBP.</summary>
     private const string BaseCurrency = "PLN";
 
-    /// <summary>Ile dni wstecz szukać kursu w NBP przy weryfikacji (§10.7.3).</summary>
+    /// <summary>Ile dni wstecz szukać kursu w NBP przy weryfikacji.</summary>
     private const int SearchDays = 14;
 
     /// <summary>Najdłuższa luka w dostępnych datach kursów (święto + weekend).</summary>
@@ -33,7 +33,7 @@ public sealed class ExchangeRateService(CoreDbContext db, IReferenceData diction
         // since been deactivated can still be read.
         var code = await ForeignAsync(currency, false, cancellationToken);
         // Ostatni dzień roboczy przed datą zdarzenia (najpóźniej przed dzisiejszym
-        // dniem): kurs z tego dnia powinien być już zapisany (§10.7.3).
+        // dniem): kurs z tego dnia powinien być już zapisany.
         var expected = LastWorkingDayBefore(day < calendar.Today ? day : calendar.Today);
         // The strict "before day" lookup means a rate dated on the event day itself is never used,
         // only one from an earlier day.
@@ -183,7 +183,7 @@ public sealed class ExchangeRateService(CoreDbContext db, IReferenceData diction
         return new SaveExchangeRateRequest { Currency = entry.Currency, Date = entry.Date, Rate = entry.Rate, Note = entry.Note };
     }
 
-    /// <summary>Ostatni dzień roboczy przed podanym — wprost, bez ciągu dat (§10.7.3).</summary>
+    /// <summary>Ostatni dzień roboczy przed podanym — wprost, bez ciągu dat.</summary>
     private static DateOnly LastWorkingDayBefore(DateOnly day)
     {
         do
@@ -198,7 +198,7 @@ public sealed class ExchangeRateService(CoreDbContext db, IReferenceData diction
     private static DateOnly Min(DateOnly a, DateOnly b) => a < b ? a : b;
 
     /// <summary>
-    /// Sprawdza w NBP, czy nie ma nowszego kursu (§10.7.3), i zwraca ostatni zapisany
+    /// Sprawdza w NBP, czy nie ma nowszego kursu, i zwraca ostatni zapisany
     /// kurs, o ile jest dość świeży. Chroni przed awarią zadania aktualizującego;
     /// wynik sprawdzenia jest zapamiętywany na 12 godzin.
     /// </summary>
@@ -267,8 +267,8 @@ public sealed class ExchangeRateService(CoreDbContext db, IReferenceData diction
 
     /// <summary>
     /// Pobiera tabele kursów NBP (A i B) za zakres i zapisuje je do odczytu. Dane
-    /// przychodzą z zewnątrz i są walidowane (§10.1) przez <see cref="NbpClient" />
-    /// (§10.7.3). Kurs NBP zastępuje kurs ręczny z tego samego dnia.
+    /// przychodzą z zewnątrz i są walidowane przez <see cref="NbpClient" />.
+    /// Kurs NBP zastępuje kurs ręczny z tego samego dnia.
     /// </summary>
     private async Task<FetchExchangeRatesResult> ImportAsync(DateOnly from, DateOnly to, string? also,
         CancellationToken cancellationToken)
@@ -285,7 +285,7 @@ public sealed class ExchangeRateService(CoreDbContext db, IReferenceData diction
 
         var tables = 0;
         var saved = 0;
-        // Maks. 93 dni na zapytanie (limit §10.7.3).
+        // Maks. 93 dni na zapytanie.
         for (var start = from; start <= to; start = start.AddDays(93))
         {
             // Each chunk is start..start+92 inclusive, i.e. 93 days. 366 days become chunks of 93,
@@ -324,7 +324,7 @@ public sealed class ExchangeRateService(CoreDbContext db, IReferenceData diction
             """, cancellationToken);
 
     /// <summary>
-    /// Waluta kursu — skonfigurowana waluta inna niż bazowa (PLN, §10.7.3), przy
+    /// Waluta kursu — skonfigurowana waluta inna niż bazowa (PLN), przy
     /// <paramref name="activeOnly" /> tylko aktywna. Kod nieskonfigurowany jest odrzucany.
     /// </summary>
     private async Task<string> ForeignAsync(string currency, bool activeOnly, CancellationToken cancellationToken)

@@ -37,7 +37,7 @@ public sealed class ExchangeRatesJob : IScheduledJob
         }
         catch (DomainException ex)
         {
-            // Brak kursów walut i niedostępność NBP (§10.8.3, §11).
+            // Brak kursów walut i niedostępność NBP.
             return JobResult.Failure(_localizer["Error." + ex.Code]);
         }
 

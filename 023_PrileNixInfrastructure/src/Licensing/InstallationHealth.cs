@@ -11,7 +11,7 @@ using PrileNix.Infrastructure.Plugins;
 
 namespace PrileNix.Infrastructure.Licensing;
 
-/// <summary>Содержимое signed heartbeat-конверта, кроме транспорта и подписи (<see cref="PublisherHeartbeat"/>). Плагины — только id, имена и описания не покидают установку; агрегаты ошибок — без аккаунта, пути и дословного exception-message (ADR-0049).</summary>
+/// <summary>Содержимое signed heartbeat-конверта, кроме транспорта и подписи (<see cref="PublisherHeartbeat"/>). Плагины — только id, имена и описания не покидают установку; агрегаты ошибок — без аккаунта, пути и дословного exception-message.</summary>
 public sealed class InstallationHealth
 {
     private LicenseLimits limits;

@@ -7,7 +7,7 @@ namespace PrileNix.Infrastructure.Licensing;
 
 /// <summary>
 /// Enforces <c>license.json</c> limits — the user count across all tenant databases and the database
-/// count — at the operation that would cross them (ADR-0044). A missing file is DEMO mode — no limits.
+/// count — at the operation that would cross them. A missing file is DEMO mode — no limits.
 /// </summary>
 public sealed class LicenseLimits
 {
