@@ -151,7 +151,7 @@ public static class LicenseEndpoints
             return await StatusAsync(license, limits, catalog, online, ct);
         });
 
-        // Platformaning o'z xabar tizimi qanday xizmat orqali yuborishi (docs/installation.md).
+        // Platformaning o'z xabar tizimi qanday xizmat orqali yuborishi.
         panel.MapGet("/mail", (InstallationMail mail, CancellationToken ct) => mail.GetAsync(ct));
 
         panel.MapPut("/mail", async (
@@ -224,7 +224,7 @@ public static class LicenseEndpoints
                 // Litsenziya talab qilmaydigan plugin hammaga ochiq.
                 !p.Manifest.RequiresLicense || license.Covers(p.Manifest.Id))
                 // Taqsimot toifasi haqiqiy manba — operator paneli shu bilan bir
-                // qatorda taqsimotini ham bevosita ko'rsata oladi (docs/plugins.md).
+                // qatorda taqsimotini ham bevosita ko'rsata oladi.
                 { Distribution = p.Manifest.Distribution })
             .ToList();
         return new LicenseStatusDto(

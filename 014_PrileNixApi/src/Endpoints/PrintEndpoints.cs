@@ -13,7 +13,7 @@ using PrileNix.Infrastructure.Security;
 namespace PrileNix.Api.Endpoints;
 
 /// <summary>
-/// Druk dokumentów (Plan 31): rendering, kontrola przed drukiem, szablony,
+/// Druk dokumentów: rendering, kontrola przed drukiem, szablony,
 /// ustawienia druku oraz dane firmy (logo, kolejność menu, konta bankowe).
 /// </summary>
 public static class PrintEndpoints
@@ -35,7 +35,7 @@ public static class PrintEndpoints
             return Results.File(result.Content, result.ContentType, result.FileName);
         }).RequireAuthorization().WithTags("Printing");
 
-        // Kontrola przed pobraniem (Plan 40): null gdy druk pójdzie,
+        // Kontrola przed pobraniem: null gdy druk pójdzie,
         // inaczej przyczyna (545) – UI zaraz informuje zamiast pobierać plik
         api.MapGet("/print/{definition}/{id:guid}/check", async (
             string definition, Guid id, PrintService print,
@@ -82,7 +82,7 @@ public static class PrintEndpoints
             return Results.NoContent();
         });
 
-        // Podgląd wydruku (Plan 31): te same zmienne co przy wydruku,
+        // Podgląd wydruku: te same zmienne co przy wydruku,
         // z przykładowym dokumentem zamiast wskazanego
         admin.MapGet("/{definition}/preview", async (string definition, string lang,
             Guid? variant, ClaimsPrincipal principal,
