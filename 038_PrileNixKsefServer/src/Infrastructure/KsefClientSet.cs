@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 
 namespace PrileNix.Ksef.Server.Infrastructure;
 
-/// <summary>One KSeF environment, wired through the official SDK (ADR Z‑04). Every outgoing
+/// <summary>One KSeF environment, wired through the official SDK. Every outgoing
 /// connection terminates here; the SDK owns auth, encryption and session mechanics. Built once
 /// per environment and long-lived.</summary>
 public sealed class KsefClientSet : IDisposable
@@ -35,7 +35,7 @@ public sealed class KsefClientSet : IDisposable
     public IAuthorizationClient Authorization => _provider.GetRequiredService<IAuthorizationClient>();
     public ILighthouseClient Lighthouse => _provider.GetRequiredService<ILighthouseClient>();
 
-    /// <summary>Cryptography warmup (certificate fetch) is mandatory before login (Z‑04).</summary>
+    /// <summary>Cryptography warmup (certificate fetch) is mandatory before login.</summary>
     public async Task<ICryptographyService> CryptographyAsync(CancellationToken cancellationToken)
     {
         var crypto = _provider.GetRequiredService<ICryptographyService>();
