@@ -7,7 +7,7 @@
 # POSNET simulator on 127.0.0.1:6666 (Fiscal:SimulatorPort), builds, migrates and seeds every
 # company database (--migrate), then runs the host in Development on http://127.0.0.1:5080.
 # Ctrl+C stops the host and the stand-ins this script started.
-# The first start seeds the administrator of 014_PrileNixApi/appsettings.Development.json (Seed:*).
+# The first start seeds the administrator of PrileNix.Api/appsettings.Development.json (Seed:*).
 set -euo pipefail
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
 cd "$ROOT"
@@ -45,7 +45,7 @@ start_stub KsefServer 5083
 start_stub WhiteList 5084 --AccountsFile=stubs/WhiteList/accounts.json
 
 # Run from the project folder: it is the content root (appsettings*.json, ../plugins).
-cd 014_PrileNixApi
+cd PrileNix.Api
 HOST=bin/Debug/net10.0/PrileNix.Api.dll
 dotnet "$HOST" --migrate
 dotnet "$HOST" --urls http://127.0.0.1:5080 &

@@ -1,10 +1,10 @@
 // Stand-in for the KSeF system (the Ministry's e-invoicing API, api[-test].ksef.mf.gov.pl, and its
 // Latarnia availability service), which cannot be reached here. It answers the calls the client
-// stand-in stubs/KSeF.Client makes for 038_PrileNixKsefServer, keeping everything in memory:
+// stand-in stubs/KSeF.Client makes for PrileNix.Ksef.Server, keeping everything in memory:
 // public-key certificate, auth challenge → KSeF token or signed (XML-DSig) request → status → redeem;
 // online sessions (AES-256 session key RSA-OAEP-encrypted to this server), invoices decrypted and
 // checked (hashes, FA(3) root, seller NIP of the context, P_1, P_2, KodWaluty, P_15, RodzajFaktury),
-// each accepted one given a KSeF number valid under 016 KsefNumbers (NIP-yyyyMMdd-12 hex-CRC-8 0x07),
+// each accepted one given a KSeF number valid under PrileNix.Sales.Contracts KsefNumbers (NIP-yyyyMMdd-12 hex-CRC-8 0x07),
 // a refused one a 4xx status with the reasons (440 when the seller's P_2 + RodzajFaktury was already
 // accepted); metadata query by seller (Subject1) or buyer (Subject2) and issue-date range with paging; the invoice XML by KSeF number; Latarnia "status" AVAILABLE.
 // Listens on http://127.0.0.1:5083 unless --urls says otherwise; --Token X accepts only that KSeF

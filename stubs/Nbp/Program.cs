@@ -1,5 +1,5 @@
 // Stand-in for the NBP exchange-rate table API (api.nbp.pl). It serves what
-// 023 Dictionaries/NbpClient.cs calls: GET /api/exchangerates/tables/a/{from}/{to}/?format=json,
+// PrileNix.Infrastructure Dictionaries/NbpClient.cs calls: GET /api/exchangerates/tables/a/{from}/{to}/?format=json,
 // answering table A for each working day (Mon–Fri, up to today) with rates computed from a small
 // fixed table of base rates varied by the day; a range without a table answers 404 "Brak danych"
 // as NBP does. Point the host at it with the setting Nbp:BaseUrl (e.g. http://127.0.0.1:5081).

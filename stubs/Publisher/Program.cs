@@ -1,5 +1,5 @@
 // Stand-in for the publisher's licence server that the host reaches at its Publisher:Server
-// setting (023 Licensing/OnlineLicense.cs). It answers every call the host makes with a refusal
+// setting (PrileNix.Infrastructure Licensing/OnlineLicense.cs). It answers every call the host makes with a refusal
 // in the form the host reads, and never issues a licence, token or signature:
 //   POST /public/publisher/activate  -> 404, PublisherCodes.UnknownKey: no key is known here
 //                                       (the host reports DomainErrorCodes.PublisherKeyUnknown)

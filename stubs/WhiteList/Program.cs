@@ -1,5 +1,5 @@
 // Stand-in for the Ministry of Finance's VAT white-list API (wl-api.mf.gov.pl). It serves what
-// 027 Infrastructure/WhiteListVerifier.cs calls: GET /api/check/nip/{nip}/bank-account/{account}?date=yyyy-MM-dd,
+// PrileNix.Finance.Server Infrastructure/WhiteListVerifier.cs calls: GET /api/check/nip/{nip}/bank-account/{account}?date=yyyy-MM-dd,
 // answering {"result":{"accountAssigned":"TAK"|"NIE","requestId":…,"requestDateTime":…}}: "TAK" for a pair
 // it is given, "NIE" for any other. As the real service, it answers 400 with a code and a message
 // for a malformed NIP (10 digits with a valid check digit), account (26 digits, a valid IBAN

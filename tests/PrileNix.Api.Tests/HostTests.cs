@@ -8,7 +8,7 @@ using PrileNix.Contracts.Settings;
 
 namespace PrileNix.Api.Tests;
 
-/// <summary>The host 014 as it joins 023 on a real PostgreSQL: sign-in, permissions, NBP rates, the publisher.</summary>
+/// <summary>The host PrileNix.Api as it joins PrileNix.Infrastructure on a real PostgreSQL: sign-in, permissions, NBP rates, the publisher.</summary>
 [Collection(HostCollection.Name)]
 public sealed class HostTests(HostFixture fixture)
 {

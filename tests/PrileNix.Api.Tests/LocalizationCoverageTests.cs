@@ -9,7 +9,7 @@ namespace PrileNix.Api.Tests;
 
 /// <summary>
 /// Every key the code registers has an English text: the notification templates in the host's own catalog,
-/// the menu items and list columns in the staff client's catalog (029, the plugins' contracts, 008), as the
+/// the menu items and list columns in the staff client's catalog (PrileNix.Contracts.Client, the plugins' contracts, PrileNix.Client), as the
 /// host and the client join every plugin the build lays out under plugins/.
 /// </summary>
 public sealed class LocalizationCoverageTests
@@ -38,9 +38,9 @@ public sealed class LocalizationCoverageTests
                 if (hostCatalog.Find($"Notification.{template.Key}.{part}", English) is null)
                     missing.Add($"host, template {template.Key}: Notification.{template.Key}.{part}");
 
-        // The staff client: each plugin's IClientPlugin configures the services, as 008 loads them.
+        // The staff client: each plugin's IClientPlugin configures the services, as PrileNix.Client loads them.
         var folders = Directory.GetDirectories(source).Select(p => Path.Combine(p, "client"))
-            .Append(Path.GetDirectoryName(Repo.Output("008_PrileNixClient", "PrileNix.Client.dll"))!).ToList();
+            .Append(Path.GetDirectoryName(Repo.Output("PrileNix.Client", "PrileNix.Client.dll"))!).ToList();
         var client = new AssemblyLoadContext("staff-client");
         client.Resolving += (context, name) => folders.Select(f => Path.Combine(f, name.Name + ".dll"))
             .Where(File.Exists).Select(context.LoadFromAssemblyPath).FirstOrDefault();

@@ -25,8 +25,8 @@ public sealed class SetupCompanyTests
         var settings = installation.Settings();
         settings["ASPNETCORE_ENVIRONMENT"] = "Production";
         var output = new StringBuilder();
-        using (var process = Processes.Start(Repo.Output("014_PrileNixApi", "PrileNix.Api.dll"),
-                   ["--migrate", "--setup-company", answers], Path.Combine(Repo.Root, "014_PrileNixApi"), settings, output))
+        using (var process = Processes.Start(Repo.Output("PrileNix.Api", "PrileNix.Api.dll"),
+                   ["--migrate", "--setup-company", answers], Path.Combine(Repo.Root, "PrileNix.Api"), settings, output))
         {
             using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(2));
             await process.WaitForExitAsync(timeout.Token);

@@ -68,7 +68,7 @@ public sealed class ScratchInstallation : IDisposable
     }
 }
 
-/// <summary>The host 014 in-process, with the settings given (read before its services are built).</summary>
+/// <summary>The host PrileNix.Api in-process, with the settings given (read before its services are built).</summary>
 public sealed class HostFactory(IReadOnlyDictionary<string, string?> settings) : WebApplicationFactory<Program>
 {
     protected override void ConfigureWebHost(IWebHostBuilder builder)

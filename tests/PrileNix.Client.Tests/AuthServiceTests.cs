@@ -5,7 +5,7 @@ using PrileNix.Contracts.Api;
 
 namespace PrileNix.Client.Tests;
 
-/// <summary>008's AuthService renewing the access token against the auth endpoints.</summary>
+/// <summary>PrileNix.Client's AuthService renewing the access token against the auth endpoints.</summary>
 public class AuthServiceTests : ShellTest
 {
     [Fact]

@@ -7,7 +7,7 @@ using PrileNix.Contracts.Api;
 
 namespace PrileNix.Client.Tests;
 
-/// <summary>The /login page against the auth endpoints, with 008's AuthService behind it.</summary>
+/// <summary>The /login page against the auth endpoints, with PrileNix.Client's AuthService behind it.</summary>
 public class LoginTests : ShellTest
 {
     public LoginTests()

@@ -13,7 +13,7 @@ using PrileNix.Contracts.Client.Tests;
 namespace PrileNix.Client.Tests;
 
 /// <summary>
-/// A bUnit context with the shell's own services registered as 008's Program.cs registers them,
+/// A bUnit context with the shell's own services registered as PrileNix.Client's Program.cs registers them,
 /// over an HttpClient whose server is <see cref="FakeApi"/>. Texts show as their keys; any other
 /// PrileNix interface gets a double whose calls return defaults.
 /// </summary>

@@ -9,7 +9,7 @@ using PrileNix.Contracts.Client.Navigation;
 namespace PrileNix.Contracts.Client.Tests;
 
 /// <summary>
-/// A bUnit context with the shell services the 029 components inject: the API over a fake server,
+/// A bUnit context with the shell services the PrileNix.Contracts.Client components inject: the API over a fake server,
 /// a localizer that shows keys, the real work context and navigation trail, and for any other
 /// PrileNix interface (notifier, culture, themes, UI state ...) a double that does nothing.
 /// </summary>
@@ -34,7 +34,7 @@ public abstract class ClientTest : BunitContext
         public IEnumerable<LocalizedString> GetAllStrings(bool includeParentCultures) => [];
     }
 
-    /// <summary>What 008's ApiClient does, without tokens: JSON both ways, a failure as ApiException.</summary>
+    /// <summary>What PrileNix.Client's ApiClient does, without tokens: JSON both ways, a failure as ApiException.</summary>
     private sealed class HttpApiClient(HttpClient http) : IApiClient
     {
         public async Task<T> GetAsync<T>(string url, CancellationToken ct = default) => await ReadAsync<T>(await http.GetAsync(url, ct));

@@ -10,7 +10,7 @@ using PrileNix.Sales.Portal.Pages;
 namespace PrileNix.Portal.Tests;
 
 /// <summary>
-/// 005's documents page behind 026's RequireSignIn, wired as the portal wires it: the app info first,
+/// PrileNix.Sales.Portal's documents page behind PrileNix.Contracts.Portal's RequireSignIn, wired as the portal wires it: the app info first,
 /// then the Sales portal plugin's Configure (which names the sign-in page).
 /// </summary>
 public sealed class RequireSignInTests : BunitContext

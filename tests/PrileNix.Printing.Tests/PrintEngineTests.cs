@@ -14,8 +14,8 @@ using PrileNix.Printing.QuestPdf;
 namespace PrileNix.Printing.Tests;
 
 /// <summary>
-/// 032's engines as the host gets them: registered by QuestPdfPlugin.ConfigureServices, with the host's
-/// localizer. (023's PrintService reads its settings and the company from the database, so it is left out.)
+/// PrileNix.Printing.QuestPdf's engines as the host gets them: registered by QuestPdfPlugin.ConfigureServices, with the host's
+/// localizer. (PrileNix.Infrastructure's PrintService reads its settings and the company from the database, so it is left out.)
 /// One class, so the tests run one after another over QuestPDF's process-wide licence.
 /// </summary>
 public sealed class PrintEngineTests

@@ -9,7 +9,7 @@ using static PrileNix.Sales.Tests.SalesHost;
 
 namespace PrileNix.Sales.Tests;
 
-/// <summary>The customer portal's public API as the portal pages of 005 call it.</summary>
+/// <summary>The customer portal's public API as the portal pages of PrileNix.Sales.Portal call it.</summary>
 [Collection(SalesCollection.Name)]
 public sealed class PortalTests(SalesHost host)
 {

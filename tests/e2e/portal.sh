@@ -32,7 +32,7 @@ export Plugins__Path="$ROOT/plugins" Files__Root="$WORK/files" Serilog__WriteTo_
 export Nbp__BaseUrl=http://127.0.0.1:$((PORT + 1)) Publisher__Server=http://127.0.0.1:$((PORT + 2))
 export Ksef__Environment=test Ksef__ApiUrl=http://127.0.0.1:$((PORT + 3)) Ksef__LighthouseUrl=http://127.0.0.1:$((PORT + 3))/
 export Fiscal__SimulatorPort=$((PORT + 4)) Jobs__PollSeconds=1 Printing__QuestPdf__License=Community
-cd "$ROOT/014_PrileNixApi"
+cd "$ROOT/PrileNix.Api"
 dotnet bin/Debug/net10.0/PrileNix.Api.dll --migrate >"$WORK/migrate.log" 2>&1
 dotnet bin/Debug/net10.0/PrileNix.Api.dll --urls "http://127.0.0.1:$PORT" >"$WORK/host.log" 2>&1 &
 STARTED+=("$!")

@@ -1,5 +1,5 @@
 // Stand-in for the KSeF client library (KSeF.Client, not served): authentication as
-// 038_PrileNixKsefServer calls it — AuthCoordinator (challenge, KSeF token or signed request, status,
+// PrileNix.Ksef.Server calls it — AuthCoordinator (challenge, KSeF token or signed request, status,
 // redeem) and SignatureService, which signs the request XML with the certificate (an enveloped
 // XML-DSig signature, RSA-SHA256 or ECDSA-SHA256, the certificate in KeyInfo).
 using System.Security.Cryptography;

@@ -1,5 +1,5 @@
 // Stand-in for the KSeF client library (KSeF.Client, not served): the online-session request
-// builders 038_PrileNixKsefServer calls.
+// builders PrileNix.Ksef.Server calls.
 using KSeF.Client.Core.Models.Sessions;
 
 namespace KSeF.Client.Api.Builders.Online;

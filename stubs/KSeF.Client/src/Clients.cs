@@ -1,5 +1,5 @@
 // Stand-in for the KSeF client library (KSeF.Client, not served): the client interfaces
-// 038_PrileNixKsefServer resolves and their HTTP (JSON) implementations against the address in
+// PrileNix.Ksef.Server resolves and their HTTP (JSON) implementations against the address in
 // KSeFClientOptions.BaseUrl (the Latarnia one against the address given to AddLighthouseClient).
 using KSeF.Client.Core.Models.Authorization;
 using KSeF.Client.Core.Models.Invoices;

@@ -1,5 +1,5 @@
 // Stand-in for the KSeF client library (KSeF.Client, not served): the cryptography service
-// 038_PrileNixKsefServer calls. Warmup reads the server's public-key certificates; a session key is
+// PrileNix.Ksef.Server calls. Warmup reads the server's public-key certificates; a session key is
 // AES-256 (CBC, PKCS#7) sent RSA-OAEP-SHA256-encrypted; hashes are SHA-256 in base64.
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;

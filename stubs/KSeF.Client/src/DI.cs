@@ -1,5 +1,5 @@
 // Stand-in for the KSeF client library (KSeF.Client, not served): the DI setup
-// 038_PrileNixKsefServer's KsefClientSet calls.
+// PrileNix.Ksef.Server's KsefClientSet calls.
 using KSeF.Client.Api.Services;
 using KSeF.Client.Core.Interfaces.Clients;
 using KSeF.Client.Core.Interfaces.Services;

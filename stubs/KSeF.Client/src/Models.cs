@@ -1,5 +1,5 @@
 // Stand-in for the KSeF client library (KSeF.Client, not served): the request and response models
-// 038_PrileNixKsefServer reads, in the namespaces it imports. They travel as JSON (web defaults,
+// PrileNix.Ksef.Server reads, in the namespaces it imports. They travel as JSON (web defaults,
 // camelCase) to and from stubs/KsefServer.
 namespace KSeF.Client.Core.Models.Sessions
 {

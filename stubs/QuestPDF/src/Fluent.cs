@@ -1,4 +1,4 @@
-// Stand-in for QuestPDF (not served): the fluent API 032_PrileNixPrintingQuestPdf calls, laid out by
+// Stand-in for QuestPDF (not served): the fluent API PrileNix.Printing.QuestPdf calls, laid out by
 // QuestPDF.Elements and drawn through PDFsharp.
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
@@ -168,7 +168,7 @@ public sealed class TextDescriptor
     }
 }
 
-/// <summary>Style calls change the span in place (032 discards the result, e.g. <c>text.SemiBold();</c>).</summary>
+/// <summary>Style calls change the span in place (PrileNix.Printing.QuestPdf discards the result, e.g. <c>text.SemiBold();</c>).</summary>
 public sealed class TextSpanDescriptor
 {
     internal TextSpanDescriptor(string text, int kind) => (Text, Kind) = (text, kind);

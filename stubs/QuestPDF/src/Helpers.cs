@@ -1,4 +1,4 @@
-// Stand-in for QuestPDF (not served): page sizes and the Material palette colours 032 uses.
+// Stand-in for QuestPDF (not served): page sizes and the Material palette colours PrileNix.Printing.QuestPdf uses.
 using QuestPDF.Infrastructure;
 
 namespace QuestPDF.Helpers;

@@ -1,12 +1,12 @@
 // Stand-in for QuestPDF (not served): settings, licence type, colours, text styles and the container interfaces
-// that 032_PrileNixPrintingQuestPdf uses.
+// that PrileNix.Printing.QuestPdf uses.
 using System.Globalization;
 
 namespace QuestPDF
 {
     public static class Settings
     {
-        /// <summary>Must be set before a document is generated; 032 sets it from Printing:QuestPdf:License.</summary>
+        /// <summary>Must be set before a document is generated; PrileNix.Printing.QuestPdf sets it from Printing:QuestPdf:License.</summary>
         public static Infrastructure.LicenseType? License { get; set; }
     }
 }

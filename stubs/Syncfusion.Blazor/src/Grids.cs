@@ -19,7 +19,7 @@ public enum SortDirection { Ascending, Descending }
 public enum SelectionMode { Row }
 public enum SelectionType { Single }
 
-/// <summary>Grid actions; 029 ConfigurableGrid names the type in a using alias only.</summary>
+/// <summary>Grid actions; PrileNix.Contracts.Client ConfigurableGrid names the type in a using alias only.</summary>
 public enum Action { }
 
 /// <summary>A column's filter-bar settings: the operator its filter uses.</summary>

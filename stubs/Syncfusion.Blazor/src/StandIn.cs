@@ -1,6 +1,6 @@
 // Stand-in for Syncfusion.Blazor: this project stands in for the Syncfusion Blazor package, which is
 // not served here. It keeps the vendor's namespaces and type names but holds only the members the
-// client folders (003 008 009 012 015 017 029 030 035 037) use, written from those callers; the
+// client projects (Mail, staff, Finance, Catalog, Inventory, Sales, contracts, Fiscal, KSeF, Tasks) use, written from those callers; the
 // components render plain HTML (and SVG for charts) and carry no licence logic.
 // This file: the root namespace (services, localizer, request/filter types, enums) and the shared
 // helpers every stand-in component uses.
@@ -65,7 +65,7 @@ public class SyncfusionStringLocalizer : ISyncfusionStringLocalizer
     }
 }
 
-/// <summary>Chart themes (029 IThemeService.ChartTheme).</summary>
+/// <summary>Chart themes (PrileNix.Contracts.Client IThemeService.ChartTheme).</summary>
 public enum Theme { Fluent2, Fluent2Dark, Fluent2HighContrast }
 
 /// <summary>Filter operators; the grid writes them lower-case into <see cref="WhereFilter.Operator"/>.</summary>
