@@ -22,7 +22,7 @@ public sealed record InstalledDatabaseDto(
     DateTimeOffset? ArchivedAt = null,
     string? ArchivedBy = null)
 {
-    /// <summary>Business lock (TAX-95) — why the service operator blocked this
+    /// <summary>Business lock — why the service operator blocked this
     /// owner's access (non-payment, a dispute, contract end), or null when
     /// not blocked.</summary>
     public string? Blocked { get; init; }
@@ -34,7 +34,7 @@ public sealed record InstalledDatabaseDto(
     /// sign-on card, where the owner's users open it.</summary>
     public string? Url { get; init; }
 
-    /// <summary>The firm's own planned-maintenance flag (TAX-170): when ON the
+    /// <summary>The firm's own planned-maintenance flag: when ON the
     /// firm's users see the maintenance notice on the sign-in screen, with
     /// <see cref="MaintenanceMessage"/>.</summary>
     public bool Maintenance { get; init; }
@@ -42,7 +42,7 @@ public sealed record InstalledDatabaseDto(
     /// <summary>The owner's maintenance notice; null when none was set.</summary>
     public string? MaintenanceMessage { get; init; }
 
-    /// <summary>The service operator's Unavailable lock (TAX-169): why the
+    /// <summary>The service operator's Unavailable lock: why the
     /// installer disabled the firm's access (below gives the detail). Null when
     /// the group is available.</summary>
     public string? Unavailable { get; init; }
@@ -50,7 +50,7 @@ public sealed record InstalledDatabaseDto(
     /// <summary>The service operator's free-text detail for the Unavailable lock.</summary>
     public string? UnavailableDetail { get; init; }
 
-    /// <summary>Timed service-operator access (TAX-107): until when the account
+    /// <summary>Timed service-operator access: until when the account
     /// owner allows the installer to open the firm; a past moment means access
     /// has expired.</summary>
     public DateTimeOffset? ServiceAccessUntil { get; init; }

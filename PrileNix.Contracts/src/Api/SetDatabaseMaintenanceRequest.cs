@@ -2,7 +2,7 @@ namespace PrileNix.Contracts.Api;
 
 /// <summary>
 /// The service operator's service-availability lock, set or cleared by the
-/// account owner (TAX-169). On: users are blocked <b>with a message</b>
+/// account owner. On: users are blocked <b>with a message</b>
 /// (<see cref="Message"/>); off: the group becomes available again.
 /// </summary>
 public sealed class SetDatabaseMaintenanceRequest

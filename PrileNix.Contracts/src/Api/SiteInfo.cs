@@ -2,7 +2,7 @@ namespace PrileNix.Contracts.Api;
 
 /// <summary>
 /// A database's sign-on card: who you sign in against and whether the email address can be
-/// remembered (TAX-116). Public (no credentials).
+/// remembered. Public (no credentials).
 /// </summary>
 public sealed record SiteInfo(
     bool Cloud,

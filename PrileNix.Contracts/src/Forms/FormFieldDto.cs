@@ -22,7 +22,7 @@ public sealed record FormFieldDto(
     public bool NewRow { get; init; }
 
     /// <summary>Stay on the previous cell's row even if there is room to the right of it — the way the
-    /// surname sits next to the forename (FR-034-7).</summary>
+    /// surname sits next to the forename.</summary>
     public bool Joined { get; init; }
 
     /// <summary>Ordering hint inside a table row; lower comes first.</summary>
@@ -31,28 +31,28 @@ public sealed record FormFieldDto(
     /// <summary>Which portal control draws the cell — <c>null</c> when the layout derives it from
     /// <see cref="Editor"/>. Distinct from the editor because two very different things both value as
     /// an integer (an amount and a count): the engine needs to know which it is, and the portal needs to
-    /// know which validation and which mask to draw — without a title guessing at the field's NAME
-    /// (FR-086-1..4). The editor follows from the kind, never the reverse, because a definition says
+    /// know which validation and which mask to draw — without a title guessing at the field's NAME.
+    /// The editor follows from the kind, never the reverse, because a definition says
     /// what it IS and the portal decides how to ask for it.</summary>
     public FormElementKind? Element { get; init; }
 
-    /// <summary>One label per panel that owns this column (FR-086-5) — so the help <em>on</em> a reused
+    /// <summary>One label per panel that owns this column — so the help <em>on</em> a reused
     /// column reads in its panel's terms, not the first panel's. The engine attaches it the same
     /// per-panel way the label is attached, so reuse across panels costs nothing.</summary>
     public IReadOnlyDictionary<string, string>? Help { get; init; }
 
     /// <summary>Fixed input constraints the portal enforces as the value is typed — length bounds,
     /// numeric range, whole-number — surfaced from the definition at layout time. <c>null</c> for a
-    /// lookup or a group, which carry no constraints of their own (FR-107-11..13). These are catch-early
-    /// rules (FR-107-7): the server re-enforces them and still governs; they never loosen the FR-095
+    /// lookup or a group, which carry no constraints of their own. These are catch-early
+    /// rules: the server re-enforces them and still governs; they never loosen the
     /// hard ceilings. The entry/display snapshots deliberately omit them — a captured value does not
-    /// describe how it was once allowed to be keyed (FR-107-13).</summary>
+    /// describe how it was once allowed to be keyed.</summary>
     public CustomFieldRules? Rules { get; init; }
 }
 
 /// <summary>The fixed input constraints of a native custom field, shaped for the portal to enforce as
 /// the value is typed. Every member is optional: a field states only the constraints its type carries —
-/// text length, numeric range, whole-number (FR-107-12). Mirrors the admin definition's
+/// text length, numeric range, whole-number. Mirrors the admin definition's
 /// <c>CustomFieldDefinitionDto.Rules</c> at layout time.</summary>
 public sealed record CustomFieldRules
 {
