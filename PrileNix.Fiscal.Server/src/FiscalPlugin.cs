@@ -133,7 +133,7 @@ public sealed class FiscalPlugin : IServerPlugin
             await fiscal.PrintReturnSlipAsync(id, ct)).WithoutTransaction().RequirePermission("fiscal.print");
 
         // Which printer the documents issued at a point print on — the terminal's own, else the
-        // point's. The payment screen asks it so it reads the right printer's state, not the mode's (TEST-48).
+        // point's. The payment screen asks it so it reads the right printer's state, not the mode's.
         endpoints.MapGet("/points/{id:guid}/printers", async (Guid id, FiscalService fiscal, CancellationToken ct) =>
             await fiscal.PointPrintersAsync(id, ct)).RequirePermission("sales.documents.issue");
 
