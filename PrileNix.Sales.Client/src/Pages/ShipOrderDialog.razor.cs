@@ -5,11 +5,11 @@ using PrileNix.Sales.Contracts;
 namespace PrileNix.Sales.Client.Pages;
 
 /// <summary>
-/// Versand gegen einen Kundenauftrag über live wählbare Mengen (PROJ-134): je aktive
+/// Versand gegen einen Kundenauftrag über live wählbare Mengen: je aktive
 /// Position die noch offene Menge voreingetragen, anpassbar, mit Status je Position.
 /// Der Versand wird als gebuchte Warenbewegung angelegt. Über die Toleranz hinaus ist
 /// nur mit Rechten zur Überlieferung und bewusster Bestätigung versendbar – der Server
-/// erzwingt welche Regel tatsächlich greift (PROJ-125).
+/// erzwingt welche Regel tatsächlich greift.
 /// </summary>
 public partial class ShipOrderDialog : PluginComponentBase
 {
