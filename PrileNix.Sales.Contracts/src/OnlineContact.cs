@@ -3,7 +3,7 @@ using PrileNix.Contracts;
 namespace PrileNix.Sales.Contracts;
 
 /// <summary>
-/// Affiliate terminal client login (LOGIN-3). Existing users are linked
+/// Affiliate terminal client login. Existing users are linked
 /// by email; new users are created.
 /// </summary>
 public sealed record OnlineContact(

@@ -1,23 +1,23 @@
 namespace PrileNix.Sales.Contracts;
 
-/// <summary>The form defaults (СЗ-9).</summary>
+/// <summary>The form defaults.</summary>
 public sealed record ReservationDefaultsDto(
     bool Reserve, ReservationMode Mode, DateOnly Until, int Days, bool WorkingDays);
 
-/// <summary>What confirming needs from the client (СЗ-7/9).</summary>
+/// <summary>What confirming needs from the client.</summary>
 public sealed class ConfirmSalesOrderRequest
 {
     public ReservationMode? Mode { get; set; }
     public DateOnly? Until { get; set; }
 }
 
-/// <summary>Extend a reservation (СЗ-11).</summary>
+/// <summary>Extend a reservation.</summary>
 public sealed class ExtendReservationRequest
 {
     public DateOnly? Until { get; set; }
 }
 
-/// <summary>Manual release of selected lines (СЗ-12).</summary>
+/// <summary>Manual release of selected lines.</summary>
 public sealed class ReleaseReservationRequest
 {
     /// <summary>
@@ -39,7 +39,7 @@ public sealed record ReservationShortageDto(
     public decimal Missing => ToReserve - Reserved;
 }
 
-/// <summary>Reservation state of an order (СЗ-13).</summary>
+/// <summary>Reservation state of an order.</summary>
 public sealed record OrderReservationDto(
     ReservationMode Mode,
     DateOnly? Until,

@@ -3,7 +3,7 @@ using System.Globalization;
 namespace PrileNix.Sales.Contracts;
 
 /// <summary>
-/// Automation protocol for the sales module (DOC-2). Publishers and
+/// Automation protocol for the sales module. Publishers and
 /// consumers reference these constants, never string literals.
 /// </summary>
 public static class SalesAutomation

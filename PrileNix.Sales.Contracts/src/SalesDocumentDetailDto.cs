@@ -1,6 +1,6 @@
 namespace PrileNix.Sales.Contracts;
 
-/// <summary>Pełny szczegół dokumentu sprzedażowego (DOC-013) — karta dokumentu z listy linii.</summary>
+/// <summary>Pełny szczegół dokumentu sprzedażowego — karta dokumentu z listy linii.</summary>
 public sealed record SalesDocumentDetailDto(Guid Id, string Number, SalesDocumentType Type, DateTimeOffset IssuedAt, Guid? CustomerId,
     string CustomerName, string? CustomerTaxId, string? PaymentMethod, DateOnly? DueDate, string? PointOfSaleCode,
     string? OrderNumber, string? GoodsIssueNumber, string? SourceNumber, decimal NetTotal, decimal VatTotal, decimal GrossTotal,
@@ -39,7 +39,7 @@ public sealed record SalesDocumentDetailDto(Guid Id, string Number, SalesDocumen
     /// <summary>Korekta zaszyta w dokumencie ORIGINAL.</summary>
     public CorrectionDto? Correction { get; init; }
 
-    /// <summary>Relacje dokumentu (korekty etc.) — DOC-016.</summary>
+    /// <summary>Relacje dokumentu (korekty etc.).</summary>
     public IReadOnlyList<SalesDocumentLinkDto> Corrections { get; init; } = Array.Empty<SalesDocumentLinkDto>();
 
     /// <summary>Podstawa zwolnienia z ewidencji transakcji.</summary>
@@ -54,31 +54,31 @@ public sealed record SalesDocumentDetailDto(Guid Id, string Number, SalesDocumen
     /// <summary>Wybór MPP przez użytkownika (fakt — aktywuje flagę IS_SPLIT_PAYMENT).</summary>
     public bool SplitPayment { get; init; }
 
-    /// <summary>BR-SP-01: MPP wymagany (przekroczenie progu + towary splity + sprzedaż krajowa trzech typów + nie finalny paragon + druk włączony).</summary>
+    /// <summary>MPP wymagany (przekroczenie progu + towary splity + sprzedaż krajowa trzech typów + nie finalny paragon + druk włączony).</summary>
     public bool SplitPaymentRequired { get; init; }
 
     /// <summary>Stan wyboru MPP (faktyczna flaga — jawnie, nie wywód z faktu).</summary>
     public bool SplitPaymentChosen { get; init; }
 
-    /// <summary>Wystawiony do paragonu (flaga IS_ISSUED_ON_RECEIPT — wyklucza wyłączenie z KSeF BR-RE-07).</summary>
+    /// <summary>Wystawiony do paragonu (flaga IS_ISSUED_ON_RECEIPT — wyklucza wyłączenie z KSeF).</summary>
     public bool ToReceipt { get; init; }
 
-    /// <summary>Numer paragonu sprzedaży detalicznej (powiązanie — SRD-017).</summary>
+    /// <summary>Numer paragonu sprzedaży detalicznej (powiązanie).</summary>
     public string? FiscalNumber { get; init; }
 
-    /// <summary>Numer kasy fiskalnej (powiązanie — SRD-017).</summary>
+    /// <summary>Numer kasy fiskalnej (powiązanie).</summary>
     public string? FiscalPrinterNumber { get; init; }
 
     /// <summary>Numer paragonu korygowanego.</summary>
     public string? CorrectedFiscalNumber { get; init; }
 
-    /// <summary>Numer zwrotu magazynowego (MWZ-020) — z entrustedDocumentNumberStockReturn.</summary>
+    /// <summary>Numer zwrotu magazynowego — z entrustedDocumentNumberStockReturn.</summary>
     public string? StockReturnNumber { get; init; }
 
-    /// <summary>Z archiwum (ARCHIWALNY) — pole sourceArchive (SRC-005/SRC-006).</summary>
+    /// <summary>Z archiwum (ARCHIWALNY) — pole sourceArchive.</summary>
     public string? ArchiveSource { get; init; }
 
-    /// <summary>Z importu danych (IMPORTOWANY) — pole sourceSystem (SRC-007).</summary>
+    /// <summary>Z importu danych (IMPORTOWANY) — pole sourceSystem.</summary>
     public string? ImportSource { get; init; }
 
     /// <summary>Numer KSeF.</summary>
@@ -96,7 +96,7 @@ public sealed record SalesDocumentDetailDto(Guid Id, string Number, SalesDocumen
     /// <summary>Nabywca — adres.</summary>
     public string? RecipientAddress { get; init; }
 
-    /// <summary>Wydania magazynowe powiązane z dokumentem — SAL-005.</summary>
+    /// <summary>Wydania magazynowe powiązane z dokumentem.</summary>
     public IReadOnlyList<SalesShipmentDto> GoodsIssues { get; init; } = Array.Empty<SalesShipmentDto>();
 
     /// <summary>Wystawił (nazwa profilu uwierzytelnionego).</summary>
@@ -105,7 +105,7 @@ public sealed record SalesDocumentDetailDto(Guid Id, string Number, SalesDocumen
     /// <summary>Uwagi handlowe dokumentu.</summary>
     public string? Notes { get; init; }
 
-    /// <summary>Data sprzedaży (SoldOn) — przepływ A SD-020.</summary>
+    /// <summary>Data sprzedaży (SoldOn) — przepływ A.</summary>
     public DateOnly? SoldOn { get; init; }
 
     /// <summary>Okres sprzedaży — początek/koniec (UdokumentowanieOkresuSprzedazy). Oba lub żaden.</summary>

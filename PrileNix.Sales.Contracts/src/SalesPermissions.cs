@@ -6,7 +6,7 @@ namespace PrileNix.Sales.Contracts;
 /// Sales module permissions. </summary>
 public static class SalesPermissions
 {
-    /// <summary>Customers and addresses (ADMIN-2, PDD-6).</summary>
+    /// <summary>Customers and addresses.</summary>
     public const string ManageCustomers = "sales.customers.manage";
     /// <summary>
     /// Separators in the values vary between dots, underscores and hyphens, so reference these
@@ -17,35 +17,35 @@ public static class SalesPermissions
     /// <summary>Creating, editing and confirming sales orders.</summary>
     public const string ManageOrders = "sales.orders.manage";
 
-    /// <summary>Shipping (СЗ-24).</summary>
+    /// <summary>Shipping.</summary>
     public const string ShipOrders = "sales.orders.ship";
 
-    /// <summary>Registering sales documents of any kind (ACC-4).</summary>
+    /// <summary>Registering sales documents of any kind.</summary>
     public const string IssueDocuments = "sales.documents.issue";
 
-    /// <summary>Confirming an order that breaches the credit limit (ACC-5).</summary>
+    /// <summary>Confirming an order that breaches the credit limit.</summary>
     public const string OverrideCreditLimit = "sales.orders.credit_override";
 
     /// <summary>
-    /// Selling points: availabilities and shop-card numbers (SHOP-2/3),
-    /// tariffs and refund cards (PDD-3/4).
+    /// Selling points: availabilities and shop-card numbers,
+    /// tariffs and refund cards.
     /// </summary>
     public const string ManagePointsOfSale = "sales.points.manage";
     public const string ManagePortal = "sales.portal.manage";
 
-    /// <summary>A draft correction of an issued document (ADOC-4, ADOC-12).</summary>
+    /// <summary>A draft correction of an issued document.</summary>
     public const string EditDocuments = "sales.documents.edit";
 
-    /// <summary>Reopening a confirmed or executed order (ADOC-22).</summary>
+    /// <summary>Reopening a confirmed or executed order.</summary>
     public const string ReopenOrders = "sales.orders.reopen";
 
-    /// <summary>Correcting an issued document (DOC-45).</summary>
+    /// <summary>Correcting an issued document.</summary>
     public const string CorrectDocuments = "sales.documents.correct";
 
-    /// <summary>Editing an issued document (ADOC-4, ADOC-14).</summary>
+    /// <summary>Editing an issued document.</summary>
     public const string EditIssuedDocuments = "sales.documents.edit-issued";
 
-    /// <summary>Deleting issued documents (ADOC-5), by type — one permission per type (ADOC-13).</summary>
+    /// <summary>Deleting issued documents, by type — one permission per type.</summary>
     public const string DeleteInvoices = "sales.documents.delete.invoice";
     /// <summary>
     /// DeleteOf maps each deletable document type to one of these five; any type it does not map
@@ -60,10 +60,10 @@ public static class SalesPermissions
     /// </summary>
     public const string DeleteAdvanceInvoices = "sales.documents.delete.advance-invoice";
 
-    /// <summary>Deleting an order (ADOC-17).</summary>
+    /// <summary>Deleting an order.</summary>
     public const string DeleteOrders = "sales.orders.delete";
 
-    /// <summary>History of orders and of documents (OBS-2, OBS-3).</summary>
+    /// <summary>History of orders and of documents.</summary>
     public const string OrderHistory = "sales.order";
     /// <summary>
     /// Unlike the others, these two values carry no action suffix and equal
@@ -71,22 +71,20 @@ public static class SalesPermissions
     /// </summary>
     public const string DocumentHistory = "sales.document";
 
-    /// <summary>Excluding orders from reservation calculations (СЗ-15).</summary>
+    /// <summary>Excluding orders from reservation calculations.</summary>
     public const string ManageReservations = "sales.orders.reservations";
 
-    /// <summary>Customer groups (GRP-5).</summary>
+    /// <summary>Customer groups.</summary>
     public const string ManageCustomerGroups = "sales.customergroups.manage";
 
     /// <summary>
-    /// Placing and editing sales orders distributed between warehouses
-    /// (СЗ-3, ORDER-4..7).
+    /// Placing and editing sales orders distributed between warehouses.
     /// </summary>
     public const string AnyWarehouse = "sales.orders.any_warehouse";
 
     /// <summary>
     /// Registering and reverting receipts of cash and acquiring
-    /// payments against sales documents (ACC-22, ACC-23/24,
-    /// PAY-1/PAY-2).
+    /// payments against sales documents.
     /// </summary>
     public const string RegisterPayments = "sales.payments.register";
     /// <summary>
@@ -94,29 +92,29 @@ public static class SalesPermissions
     /// </summary>
     public const string RevertPayments = "sales.payments.revert";
 
-    /// <summary>Shipping beyond what was paid for or available (ORDER-20..23).</summary>
+    /// <summary>Shipping beyond what was paid for or available.</summary>
     public const string ShipOver = "sales.orders.ship_over";
 
     /// <summary>
     /// The line fields behind the magnifier — article, color, size,
-    /// dimensions (ORDER-30; PDD-19).
+    /// dimensions.
     /// </summary>
     public const string EditLineDetails = "sales.documents.line_details";
 
-    /// <summary>Discounts in the document prices (ACC-29, ORDER-30..32, DSC-7..8, PDD-19).</summary>
+    /// <summary>Discounts in the document prices.</summary>
     public const string GiveDiscounts = "sales.documents.discounts";
 
-    /// <summary>Changing the currency exchange rate of a document (ACC-30).</summary>
+    /// <summary>Changing the currency exchange rate of a document.</summary>
     public const string ChangeExchangeRate = "sales.documents.exchange_rate";
 
-    /// <summary>Confirming an order whose prices differ from the computed ones (ORDER-17, ORDER-18).</summary>
+    /// <summary>Confirming an order whose prices differ from the computed ones.</summary>
     public const string OverrideOrderPrices = "sales.orders.price_override";
 
-    /// <summary>Editing the prices of a binding contract order (CTR-29, CTR-33).</summary>
+    /// <summary>Editing the prices of a binding contract order.</summary>
     public const string OverrideBindingPrices = "sales.prices.override_contract";
 
     /// <summary>
-    /// The permission for deleting one document, by its type (SHARE-12).
+    /// The permission for deleting one document, by its type.
     /// null — the type cannot be deleted.
     /// </summary>
     public static string? DeleteOf(SalesDocumentType type) => type switch
