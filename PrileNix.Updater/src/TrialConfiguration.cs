@@ -33,7 +33,7 @@ public static class TrialConfiguration
         Set(root, trial.Version, "Trial", "Version");
         Set(root, trial.StartedAt.ToString("O", CultureInfo.InvariantCulture), "Trial", "CopiedAt");
         Set(root, trial.ExpiresAt.ToString("O", CultureInfo.InvariantCulture), "Trial", "Until");
-        foreach (var key in root.Where(p => string.Equals(p.Key, "Serilog", StringComparison.OrdinalIgnoreCase)).Select(p => p.Key).ToList()) root.Remove(key);
+        Remove(root, "Serilog");
         root["Serilog"] = new JsonObject { ["WriteTo"] = new JsonArray(
             new JsonObject { ["Name"] = "Console" },
             new JsonObject { ["Name"] = "File", ["Args"] = new JsonObject
@@ -45,7 +45,7 @@ public static class TrialConfiguration
         var kestrel = Find(root, "Kestrel") as JsonObject ?? new JsonObject();
         // A node can have only one parent, so Kestrel is detached before its endpoints are
         // replaced and it is added back.
-        foreach (var key in root.Where(p => string.Equals(p.Key, "Kestrel", StringComparison.OrdinalIgnoreCase)).Select(p => p.Key).ToList()) root.Remove(key);
+        Remove(root, "Kestrel");
         kestrel["Endpoints"] = endpoints; root["Kestrel"] = kestrel;
         return new Result(root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }), local, proxy);
     }
@@ -68,15 +68,19 @@ public static class TrialConfiguration
     }
     private static string LogPrefix(JsonObject root) => BrandInfo.FilePrefixOf(Find(root, "Branding") is JsonObject branding && Find(branding, "Brand") is JsonValue value && value.TryGetValue<string>(out var brand) ? brand : null);
     private static JsonNode? Find(JsonObject parent, string name) => parent.FirstOrDefault(p => string.Equals(p.Key, name, StringComparison.OrdinalIgnoreCase)).Value;
+    private static void Remove(JsonObject parent, string name)
+    {
+        foreach (var key in parent.Where(p => string.Equals(p.Key, name, StringComparison.OrdinalIgnoreCase)).Select(p => p.Key).ToList()) parent.Remove(key);
+    }
     private static void Set(JsonObject root, JsonNode? value, string section, string name)
     {
         // Flattened "Section:Name" keys at the root would override the nested value when read as
         // configuration, so they are dropped first, matched without regard to case.
-        foreach (var key in root.Where(p => string.Equals(p.Key, section + ":" + name, StringComparison.OrdinalIgnoreCase)).Select(p => p.Key).ToList()) root.Remove(key);
+        Remove(root, section + ":" + name);
         // A missing or non-object section is replaced by a new empty object.
         if (Find(root, section) is not JsonObject container) { container = new JsonObject(); root[section] = container; }
         // Removes differently-cased copies of the key so exactly one entry remains.
-        foreach (var key in container.Where(p => string.Equals(p.Key, name, StringComparison.OrdinalIgnoreCase)).Select(p => p.Key).ToList()) container.Remove(key);
+        Remove(container, name);
         container[name] = value;
     }
     private static readonly JsonDocumentOptions Reading = new() { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
