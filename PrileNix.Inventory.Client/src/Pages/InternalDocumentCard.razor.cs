@@ -939,8 +939,8 @@ public class InternalDocumentCard : PluginComponentBase
 
         try
         {
-            // GetMultipleFiles throws when more than 20 files are selected; the finally block
-            // still clears _uploading. Each file is posted in its own request.
+            // GetMultipleFiles throws when more than 20 files are selected; the catch reports it
+            // and the finally block still clears _uploading. Each file is posted in its own request.
             foreach (var file in args.GetMultipleFiles(20))
             {
                 if (file.Size > MaxUploadBytes)
@@ -964,10 +964,7 @@ public class InternalDocumentCard : PluginComponentBase
                     $"api/inventory/internal/{_document.Id}/photos", new UploadImageRequest(dataUrl)));
             }
 
-            // The form keeps its unsaved values; only the document with its photos is refreshed.
-            var edits = _model;
-            await LoadAsync(_document.Id);
-            _model = edits;
+            await ReloadPhotosAsync(_document.Id);
         }
         catch (InvalidOperationException ex)
         {
@@ -983,11 +980,15 @@ public class InternalDocumentCard : PluginComponentBase
     {
         if (_document is not null
             && await TryAsync(() => Api.DeleteAsync($"api/inventory/internal/{_document.Id}/photos/{photo.Id}")))
-        {
-            var edits = _model;
-            await LoadAsync(_document.Id);
-            _model = edits;
-        }
+            await ReloadPhotosAsync(_document.Id);
+    }
+
+    /// <summary>The form keeps its unsaved values; only the document with its photos is refreshed.</summary>
+    private async Task ReloadPhotosAsync(Guid id)
+    {
+        var edits = _model;
+        await LoadAsync(id);
+        _model = edits;
     }
 
     private static RenderFragment Text(int sequence, string text) => b => b.AddContent(sequence, text);
