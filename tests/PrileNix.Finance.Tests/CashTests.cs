@@ -163,6 +163,7 @@ public sealed class CashTests(FinanceHost host)
         await PostAsync(cashier, "/api/finance/cash/operations", new SaveOperationRequest { RegisterId = cash, Direction = CashDirection.Income, Amount = 1m });
         Assert.Equal((422, "register_not_assigned"), await RefusalAsync(cashier.PostAsJsonAsync("/api/finance/cash/operations",
             new SaveOperationRequest { RegisterId = bank, Direction = CashDirection.Expense, Amount = 1m }, ApiJson.Options)));
+        Assert.Equal([cash], (await GetAsync<List<RegisterBalanceDto>>(cashier, "/api/finance/cash/balances")).Select(b => b.Id));
         Assert.Equal(403, (await RefusalAsync(cashier.PostAsJsonAsync($"/api/finance/cash/registers/{cash}/reports", new OpenReportRequest(), ApiJson.Options))).Status);
         Assert.Equal(400, (await RefusalAsync(cashier.PostAsJsonAsync("/api/finance/cash/operations", new SaveOperationRequest { RegisterId = cash, Amount = 0m }, ApiJson.Options))).Status);
 

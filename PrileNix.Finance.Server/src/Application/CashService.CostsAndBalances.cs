@@ -191,9 +191,9 @@ public sealed partial class CashService
         }
 
         var mine = access.UserId is { } userId ? await points.GetIdsForUserAsync(userId, cancellationToken) : [];
-        // && binds before ||, so bank registers are listed for every user. Acting on one still
-        // goes through RegisterAsync.
-        var allowed = await query.Where(r => r.Type == RegisterType.Cash && r.PointOfSaleId != null && mine.Contains(r.PointOfSaleId.Value) || r.Type == RegisterType.Bank)
+        // Without full access only POS registers of the user's points are listed, as RegisterAsync
+        // allows; bank registers are not.
+        var allowed = await query.Where(r => r.Type == RegisterType.Cash && r.PointOfSaleId != null && mine.Contains(r.PointOfSaleId.Value))
             .OrderByDescending(r => r.Type).ThenBy(r => r.Code).ToListAsync(cancellationToken);
         return allowed;
     }
