@@ -406,10 +406,10 @@ _open = false;
     /// </summary>
     private decimal Allocated => System.Linq.Enumerable.Sum(System.Linq.Enumerable.Where(_rows, (OperationDialog.Row r) => r.Selected), (OperationDialog.Row r) => r.Amount);
     /// <summary>
-    /// Transfer means an outgoing operation on a cash-type register only. Just then the account
+    /// Transfer means an outgoing operation on a bank register only. Just then the account
     /// field and its check appear.
     /// </summary>
-    private bool IsTransfer => _register?.Type == RegisterType.Cash && _model.Direction == CashDirection.Expense;
+    private bool IsTransfer => _register?.Type == RegisterType.Bank && _model.Direction == CashDirection.Expense;
 
     /// <summary>
     /// Has the server check the counterparty account of the chosen customer; the answer
