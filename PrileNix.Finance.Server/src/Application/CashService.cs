@@ -164,9 +164,9 @@ public sealed partial class CashService(
                 // The settlement is paid on the open report's date, not on the item's document
                 // date.
                 chosen[item.SettlementId].Pay(report.OpenedOn);
-                // Item numbers were already normalized during planning, so the preview's number is
-                // used only where that left null.
-                var number = NumberOrEmpty(item.DocumentNumber ?? preview.DocumentNumber);
+                // Planning already turned a missing item number into an empty one, so an empty
+                // number takes the preview's.
+                var number = NumberOrEmpty(string.IsNullOrEmpty(item.DocumentNumber) ? preview.DocumentNumber : item.DocumentNumber);
                 CashMovement? movement = null;
                 BankMovement? bank = null;
                 // A cash register gets an expense document. Any other register type gets a bank
