@@ -45,4 +45,29 @@ public sealed class McpTests(SalesHost host)
         http.DefaultRequestHeaders.Authorization = new("Bearer", token);
         Assert.Equal(401, (await RefusedAsync(http.GetAsync("/api/admin/users"))).Status);
     }
+
+    [Fact]
+    public async Task The_assistant_prepares_an_invoice_draft_and_reads_it_back()
+    {
+        var customer = await host.CustomerAsync("Szkic Mcp Sp. z o.o.");
+        var product = await host.ProductAsync("MCP-DRAFT", 100m);
+        var token = (await SendAsync<CreatedPersonalToken>(host.Admin.PostAsJsonAsync("/api/auth/me/tokens", new CreatePersonalTokenRequest { Name = "Assistant drafts" }, ApiJson.Options))).Token;
+
+        var http = host.Host.CreateClient();
+        await using var mcp = await McpClient.CreateAsync(new HttpClientTransport(new HttpClientTransportOptions
+        {
+            Endpoint = new Uri(http.BaseAddress!, "/api/ai/mcp"), TransportMode = HttpTransportMode.StreamableHttp,
+            AdditionalHeaders = new Dictionary<string, string> { ["Authorization"] = "Bearer " + token },
+        }, http));
+
+        var created = await mcp.CallToolAsync("create_invoice_draft", new Dictionary<string, object?>
+        {
+            ["customerId"] = customer.ToString(),
+            ["lines"] = new[] { new Dictionary<string, object?> { ["productId"] = product.ToString(), ["quantity"] = 1 } },
+        });
+        var text = Assert.IsType<TextContentBlock>(Assert.Single(created.Content)).Text;
+        Assert.True(created.IsError is not true, text);
+        var data = System.Text.Json.JsonDocument.Parse(text).RootElement.GetProperty("data");
+        Assert.Equal(data.GetProperty("draftId").GetGuid(), data.GetProperty("draft").GetProperty("id").GetGuid());
+    }
 }
