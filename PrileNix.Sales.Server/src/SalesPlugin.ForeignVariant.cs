@@ -307,7 +307,7 @@ public sealed partial class SalesPlugin : IServerPlugin
         // Login por email (v0.7.17): el cliente introduce su correo y se le
         // envía el enlace — ya no comunica USR- por teléfono/WhatsApp. Público;
         // anti-enumeración intacta (misma respuesta exista o no el correo).
-        module.AddRoute(r => r.MapPost("/api/v1/portal/login", async (LoginLinkRequest request, PortalService svc, CancellationToken ct) =>
+        module.AddRoute(r => r.MapPost("/api/v1/portal/login-link", async (LoginLinkRequest request, PortalService svc, CancellationToken ct) =>
             Results.Ok(Envelope.Ok(new LoginLinkResponse(await svc.RequestLoginLinkByEmailAsync(request)))))
             .WithName("PortalLoginLink").WithTags("Portal", "Auth")
             .AllowAnonymous().RateLimit("portal-login"));
