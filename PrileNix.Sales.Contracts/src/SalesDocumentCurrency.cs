@@ -13,7 +13,8 @@ public static class SalesDocumentCurrency
             NetTotal = own.NetTotal,
             VatTotal = own.VatTotal,
             GrossTotal = own.GrossTotal,
-            ToPay = own.GrossTotal,
+            // ToPay is the base amount after the prepayment; without a deduction it is the own gross.
+            ToPay = document.ToPay == document.GrossTotal ? own.GrossTotal : CurrencyCalculator.FromBase(document.ToPay, own.Rate),
             Lines = document.Lines.Select(line => line.Currency is null ? line : line with
             {
                 ListPrice = line.Currency.ListPrice,
