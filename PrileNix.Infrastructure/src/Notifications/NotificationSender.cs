@@ -340,8 +340,8 @@ public sealed class NotificationSender
     /// </summary>
     private async Task<IReadOnlyList<NotificationFile>> AttachmentsAsync(NotificationEntry entry, CancellationToken cancellationToken)
     {
-        // A JSON null yields no attachments.
-        var attachments = JsonSerializer.Deserialize<List<NotificationAttachment>>(entry.Attachments) ?? [];
+        // An empty text or a JSON null yields no attachments, as the channel choice reads them.
+        var attachments = entry.Attachments is "" ? [] : JsonSerializer.Deserialize<List<NotificationAttachment>>(entry.Attachments) ?? [];
         var files = new List<NotificationFile>();
 
         foreach (var attachment in attachments)
