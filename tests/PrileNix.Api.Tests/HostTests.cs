@@ -1,9 +1,13 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
 using PrileNix.Contracts.Api;
 using PrileNix.Contracts.Dictionaries;
+using PrileNix.Contracts.Forms;
 using PrileNix.Contracts.Licensing;
+using PrileNix.Contracts.Server;
 using PrileNix.Contracts.Settings;
 
 namespace PrileNix.Api.Tests;
@@ -118,6 +122,21 @@ public sealed class HostTests(HostFixture fixture)
             version = (await admin.GetFromJsonAsync<PluginSettingsDto>("/api/plugin-settings/security", ApiJson.Options))!.Version;
             await admin.PutAsJsonAsync("/api/plugin-settings/security", new SavePluginSettingsRequest { Values = values, Version = version }, ApiJson.Options);
         }
+    }
+
+    [Fact]
+    public async Task The_admin_list_of_custom_fields_holds_an_inactive_field_so_it_can_be_switched_on_again()
+    {
+        using var host = Host.WithWebHostBuilder(b => b.ConfigureServices(s => s.AddSingleton(new ExtensibleEntityRegistration("test.thing", "Test.Thing"))));
+        var admin = host.CreateClient();
+        var login = await admin.PostAsJsonAsync("/api/auth/login", new LoginRequest("admin", "Admin-12345"), ApiJson.Options);
+        admin.DefaultRequestHeaders.Authorization = new("Bearer", (await login.Content.ReadFromJsonAsync<LoginResponse>(ApiJson.Options))!.AccessToken);
+        var created = await admin.PostAsJsonAsync("/api/admin/custom-fields/test.thing",
+            new SaveCustomFieldRequest { Key = "off", Labels = new() { ["en"] = "Off" }, Type = CustomFieldType.Text, IsActive = false }, ApiJson.Options);
+        Assert.Equal(HttpStatusCode.OK, created.StatusCode);
+
+        var fields = await admin.GetFromJsonAsync<List<CustomFieldDto>>("/api/admin/custom-fields/test.thing", ApiJson.Options);
+        Assert.Contains(fields!, f => f.Key == "off" && !f.IsActive);
     }
 
     private static async Task<string?> CodeAsync(HttpResponseMessage response) =>

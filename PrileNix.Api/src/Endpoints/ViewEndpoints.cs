@@ -123,9 +123,9 @@ public static class ViewEndpoints
             // Checks the entity key before the lookup, so an unknown entity is rejected rather
             // than queried.
             service.RequireEntity(entityKey);
-            // The admin list leaves out inactive fields, while the render description below
-            // includes them.
-            return await service.GetAsync(entityKey, activeOnly: true, ct);
+            // The admin list holds inactive fields too, so they can be edited and switched on
+            // again, as does the render description below.
+            return await service.GetAsync(entityKey, activeOnly: false, ct);
         });
         fields.MapPost("/{entityKey}", async (string entityKey, SaveCustomFieldRequest request, CustomFieldService service, CancellationToken ct) =>
             await service.CreateAsync(entityKey, request, ct));

@@ -121,7 +121,8 @@ public sealed class ViewService(
     public async Task<FormAdminDto> GetAdminAsync(string formKey, CancellationToken cancellationToken)
     {
         var form = Form(formKey);
-        var fields = form.EntityKey is null ? Array.Empty<CustomFieldDto>() : await customFields.GetAsync(form.EntityKey, true, cancellationToken);
+        // Inactive fields too, for the custom-field editor; the factory view takes only the active ones.
+        var fields = form.EntityKey is null ? Array.Empty<CustomFieldDto>() : await customFields.GetAsync(form.EntityKey, false, cancellationToken);
         var factory = FormViewComposer.Factory(form, fields);
         var entries = await db.ViewLayouts.AsNoTracking().Where(v => v.FormKey == form.Key && v.UserId == null).ToListAsync(cancellationToken);
         var groups = await directory.GetGroupsAsync(cancellationToken);
