@@ -20,7 +20,7 @@ public class TestDatabaseBanner : ComponentBase, IDisposable
     /// </summary>
     /// <remarks>
     /// Static, so the title is marked once for the app rather than once per
-    /// instance of this component.
+    /// instance of this component; cleared again once the signed-in database is not a test one.
     /// </remarks>
     private static bool _titleMarked;
 
@@ -58,18 +58,15 @@ public class TestDatabaseBanner : ComponentBase, IDisposable
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        // The title, once — not once per render.
-        if (_titleMarked) return;
-
         var database = Auth.User is null ? null : Auth.User.Database;
 
-        if (database is { IsTest: true })
-        {
-            // Set before the await, so a render that overlaps the script call does not mark the
-            // title twice.
-            _titleMarked = true;
-            await JS.InvokeVoidAsync("prilenix.markTitle", "TEST · ");
-        }
+        // The title, once per change of database — not once per render.
+        if (_titleMarked == (database is { IsTest: true })) return;
+
+        // Set before the await, so a render that overlaps the script call does not mark the
+        // title twice.
+        _titleMarked = !_titleMarked;
+        await JS.InvokeVoidAsync("prilenix.markTitle", _titleMarked ? "TEST · " : "");
     }
 
     public void Dispose() => Auth.Changed -= OnChanged;

@@ -6,6 +6,7 @@
     let menuRef = null;
     let themeRef = null;
     let titlePrefix = "";
+    let titleObserver = null;
     let barcodeStream = null;
     let barcodeTimer = null;
 
@@ -160,15 +161,16 @@
                 ? document.title.substring(titlePrefix.length)
                 : document.title;
         },
-        // Keeps the prefix in front of every later title the pages set.
+        // Keeps the prefix in front of every later title the pages set; an empty one takes the old prefix off.
         markTitle(prefix) {
+            if (titlePrefix) document.title = prilenix.pageTitle();
             titlePrefix = prefix;
             const mark = () => {
-                if (!document.title.startsWith(prefix)) document.title = prefix + document.title;
+                if (!document.title.startsWith(titlePrefix)) document.title = titlePrefix + document.title;
             };
             mark();
             const title = document.querySelector("title");
-            if (title) new MutationObserver(mark).observe(title, { childList: true, characterData: true, subtree: true });
+            if (title && !titleObserver) (titleObserver = new MutationObserver(mark)).observe(title, { childList: true, characterData: true, subtree: true });
         },
         // The camera into the <video> element, with the browser's BarcodeDetector; each code read goes to OnBarcode.
         async startBarcodeScanById(videoId, ref) {
