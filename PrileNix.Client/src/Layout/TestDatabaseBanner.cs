@@ -46,9 +46,14 @@ public class TestDatabaseBanner : ComponentBase, IDisposable
 
     /// <summary>
     /// Re-renders on sign-in and sign-out so the banner follows the current database; undone in
-    /// Dispose.
+    /// Dispose. Renders again once the stored session is restored, since after a page load the
+    /// layout renders before it is.
     /// </summary>
-    protected override void OnInitialized() => Auth.Changed += OnChanged;
+    protected override Task OnInitializedAsync()
+    {
+        Auth.Changed += OnChanged;
+        return Auth.InitializeAsync();
+    }
 
     private void OnChanged()
     {
