@@ -8,6 +8,7 @@ using PrileNix.Contracts.Api;
 using PrileNix.Contracts.Jobs;
 using PrileNix.Contracts.Notifications;
 using PrileNix.Contracts.Operations;
+using PrileNix.Contracts.Settings;
 using PrileNix.Mail.Contracts;
 using PrileNix.Tasks.Contracts;
 using static PrileNix.Mail.Tests.MailHost;
@@ -245,6 +246,25 @@ public sealed class MailTests(MailHost host)
         var run = await RunJobAsync(admin, "mail.sync");
         Assert.True(run.Status == JobRunStatus.Succeeded, $"{run.Status}: {run.Summary} {run.Log}");
         Assert.Single((await QueryAsync(admin, new MailMessageQuery { AccountId = anna, Search = token })).Items);
+    }
+
+    [Fact]
+    public async Task The_sync_job_takes_the_notification_settings_over_once_and_a_deleted_account_stays_deleted()
+    {
+        var admin = await host.AdminAsync();
+        var settings = await GetAsync<PluginSettingsDto>(admin, "/api/plugin-settings/notify-email");
+        await SendAsync<object>(admin.PutAsJsonAsync("/api/plugin-settings/notify-email", new SavePluginSettingsRequest
+        {
+            Values = new() { ["host"] = "127.0.0.1", ["port"] = "587", ["starttls"] = "false", ["from"] = "erp@prilenix.test" },
+            Version = settings.Version,
+        }, ApiJson.Options));
+
+        await RunJobAsync(admin, "mail.sync");
+        var taken = Assert.Single(await GetAsync<List<MailAccountDto>>(admin, "/api/mail/accounts"), a => a.Email == "erp@prilenix.test");
+        Assert.True(taken.ForNotifications);
+        await SendAsync<object>(admin.DeleteAsync($"/api/mail/accounts/{taken.Id}"));
+        await RunJobAsync(admin, "mail.sync");
+        Assert.DoesNotContain(await GetAsync<List<MailAccountDto>>(admin, "/api/mail/accounts"), a => a.Email == "erp@prilenix.test");
     }
 
     [Fact]

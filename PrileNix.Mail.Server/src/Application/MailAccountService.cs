@@ -170,8 +170,10 @@ public sealed class MailAccountService
     /// </summary>
     public async Task<bool> TakeOverNotifyEmailAsync(CancellationToken cancellationToken)
     {
-        // This runs again whenever no account has the flag, for example after it was switched off.
-        if (await db.Accounts.AnyAsync(a => a.ForNotifications, cancellationToken)) return false;
+        // A settings row under the all-ones id, which is no user's, marks the takeover as done, so an
+        // account whose flag was switched off, or that was deleted, is not made again.
+        if (await db.Accounts.AnyAsync(a => a.ForNotifications, cancellationToken)
+            || await db.UserSettings.AnyAsync(s => s.UserId == Guid.AllBitsSet, cancellationToken)) return false;
         var values = await settings.GetAsync("notify-email", cancellationToken);
         var host = values.Text("host");
         var from = values.Text("from");
@@ -193,6 +195,7 @@ public sealed class MailAccountService
             ForNotifications = true,
             CreatedAt = clock.GetUtcNow()
         });
+        db.UserSettings.Add(new MailUserSettings { UserId = Guid.AllBitsSet });
         await db.SaveChangesAsync(cancellationToken);
         return true;
     }
