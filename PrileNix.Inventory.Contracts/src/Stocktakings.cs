@@ -32,7 +32,7 @@ public sealed class OpenStocktakingRequest
     public StocktakingKind Kind { get; set; }
 
     /// <summary>
-    /// Both lists start empty, so the scope rule can add their counts directly; with Kind All they
+    /// Both lists start empty, so the scope rule can add their counts directly; with Kind Full they
     /// may stay empty.
     /// </summary>
     public List<Guid> CategoryIds { get; set; } = [];
@@ -48,7 +48,7 @@ public sealed class OpenStocktakingRequestValidator : AbstractValidator<OpenStoc
         // NotEmpty rejects Guid.Empty, so a request that never sets WarehouseId fails here.
         RuleFor(x => x.WarehouseId).NotEmpty()
             .WithMessage(_ => localizer["Validation.Required"]);
-        // Бүгд биш бол тооллогод юу ч орохгүй тайлбар болно.
+        // Бүрэн биш бол тооллогод юу ч орохгүй тайлбар болно.
         RuleFor(x => x).Must(x => x.Kind == StocktakingKind.Full
                 || x.CategoryIds.Count + x.ProductIds.Count > 0)
             .WithMessage(_ => localizer["Inventory.Stocktaking.Validation.Scope"]);
