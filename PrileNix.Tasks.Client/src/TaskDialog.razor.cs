@@ -52,6 +52,8 @@ public partial class TaskDialog : PluginComponentBase
             DueDate = task.DueDate,
             DueTime = task.DueTime
         };
+        _assignee = task.AssigneeGroupId is { } group ? $"g:{group}" : task.AssigneeUserId is { } user ? $"u:{user}" : null;
+        _checklist = null;
         _open = true;
         StateHasChanged();
     }
