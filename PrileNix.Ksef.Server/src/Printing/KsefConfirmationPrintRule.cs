@@ -29,7 +29,7 @@ internal sealed class KsefConfirmationPrintRule : IPrintRule
             return null;
         }
 
-        // Only a submission in Sent status lets the print through; a pending, failed or missing
+        // Only an accepted submission lets the print through; a pending, failed or missing
         // submission blocks it.
         var sent = await db.Submissions
             .AsNoTracking()
