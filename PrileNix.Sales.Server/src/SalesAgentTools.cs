@@ -101,9 +101,7 @@ internal static class SalesAgentTools
                 await ValidateAsync(context, request);
                 await context.Service<SalesLineRules>().EnsureAllowedAsync(request, null, context.CancellationToken);
                 var id = await context.Service<DocumentDraftService>().CreateAsync(request, context.CancellationToken);
-                // The draft is read back so the result shows the totals as they were stored. The
-                // request's unit of work saves only at its end, so the draft is saved first.
-                await context.Service<SalesDbContext>().SaveChangesAsync(context.CancellationToken);
+                // The draft is read back so the result shows the totals as they were stored.
                 var draft = await context.Service<DocumentDraftService>().GetAsync(id, context.CancellationToken);
                 return AgentToolResult.Of(
                     new { draftId = id, status = "open draft – not issued", customer = customer.Name, paymentMethod = request.PaymentMethod, dueDate = request.DueDate, draft },

@@ -47,8 +47,10 @@ public static class McpEndpoints
                 }
             });
 
+    /// <summary>Without the request's unit of work: the tools' services open their own, so what a
+    /// tool writes is committed before its result goes out, and a tool can read it back.</summary>
     public static void MapMcpEndpoints(this IEndpointRouteBuilder api) =>
-        api.MapMcp("/ai/mcp").RequireAuthorization().WithTags("AI");
+        api.MapMcp("/ai/mcp").RequireAuthorization().WithTags("AI").WithoutTransaction();
 
     /// <summary>The registered tools the user may run: those without a permission and those whose
     /// permission the user holds, checked as <see cref="EndpointExtensions.RequirePermission"/> does.</summary>
