@@ -52,7 +52,8 @@ public partial class TaskDialog : PluginComponentBase
             DueDate = task.DueDate,
             DueTime = task.DueTime
         };
-        _assignee = task.AssigneeGroupId is { } group ? $"g:{group}" : task.AssigneeUserId is { } user ? $"u:{user}" : null;
+        _assignee = task.AssigneeUserId is null && task.AssigneeGroupId is null
+            ? null : TaskAssigneePicker.Key(new TaskAssigneeDto(task.AssigneeUserId, task.AssigneeGroupId, null));
         _checklist = null;
         _open = true;
         StateHasChanged();
